@@ -1,0 +1,371 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Jotunn.Managers;
+using Rift.Arena;
+using Rift.Config;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Rift.Boss.Skills;
+
+/// <summary>
+/// Runs the two-seal shield mechanic on the boss's owning client; it needs an arena holding exactly
+/// two live members.
+/// </summary>
+internal static class TwinSealsSkill
+{
+	internal const string ShieldKey = "Rift_SealShield";
+	private const string Rpc = "Rift_SealEvt";
+	private const float Refresh = 0.5f;
+	private const long ShieldWindowMs = 2500L;
+
+	internal static IEnumerator Run(BossPhaseController owner, Character boss, TwinSealsConfig cfg)
+	{
+		ZNetView nview = ((Component)boss).GetComponent<ZNetView>();
+		float next = Time.time + (float)cfg.FirstDelay;
+		try
+		{
+			// Only the ZNetView owner drives the cycle; losing ownership ends the loop, and the
+			// finally block clears the shield.
+			while (!((Object)boss == (Object)null) && !boss.IsDead() && !((Object)nview == (Object)null) && nview.IsOwner())
+			{
+				if (!cfg.Enabled)
+				{
+					// While the skill is disabled the timer keeps resetting, so re-enabling waits
+					// a full FirstDelay before the first cycle.
+					next = Time.time + (float)cfg.FirstDelay;
+					yield return new WaitForSeconds(1f);
+				}
+				else if (Time.time < next || owner.SeekersSuppressed)
+				{
+					yield return new WaitForSeconds(0.5f);
+				}
+				else
+				{
+					ArenaLifecycleComponent arena = MountainSkillCommon.FindArena(((Component)boss).transform.position);
+					// Only two-player arenas qualify; Pair returns null for any other headcount.
+					List<Player> pair = (((Object)arena != (Object)null && arena.IsParty2()) ? Pair(arena) : null);
+					if (pair == null)
+					{
+						yield return new WaitForSeconds(1f);
+						continue;
+					}
+					yield return Cycle(owner, boss, nview, arena, pair, cfg);
+					next = Time.time + (float)cfg.Interval;
+				}
+			}
+		}
+		finally
+		{
+			// The shield lives in the ZDO with an expiry, so it is cleared here when the coroutine
+			// stops early.
+			if ((Object)boss != (Object)null && (Object)nview != (Object)null && nview.IsValid() && nview.IsOwner())
+			{
+				ClearShield(boss, nview);
+			}
+		}
+	}
+
+	private static List<Player> Pair(ArenaLifecycleComponent arena)
+	{
+		List<Player> list = new List<Player>();
+		foreach (Player allPlayer in Player.GetAllPlayers())
+		{
+			// Members up to 2 m past the floor edge still count, so a player standing at the rim
+			// is not dropped.
+			if (!((Object)allPlayer == (Object)null) && !((Character)allPlayer).IsDead() && arena.IsMember(allPlayer) && !(SwampSkillCommon.Horizontal(((Component)allPlayer).transform.position, ((Component)arena).transform.position) > arena.FloorRadius + 2f))
+			{
+				list.Add(allPlayer);
+			}
+		}
+		// With anything other than exactly two eligible players, the cycle is skipped this time.
+		if (list.Count != 2)
+		{
+			return null;
+		}
+		return list;
+	}
+
+	private static IEnumerator Cycle(BossPhaseController owner, Character boss, ZNetView nview, ArenaLifecycleComponent arena, List<Player> pair, TwinSealsConfig cfg)
+	{
+		float floorY = ((Component)arena).transform.position.y;
+		float radius = (float)cfg.SealRadius;
+		PlaceSeals(arena, pair, cfg, out var seal, out var other);
+		try
+		{
+			SetShield(boss, nview, on: true);
+			// RPC arguments are seal index, event code, position and value; code 0 spawns a seal
+			// with its radius as the value.
+			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 0, seal, radius);
+			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 1, 0, other, radius);
+			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 5, ((Component)boss).transform.position, 1f);
+			Plugin.Log.LogInfo((object)$"[Rift] 쌍둥이 봉인 시작: 봉인 간격 {SwampSkillCommon.Horizontal(seal, other):F1}m, 제한 {cfg.TimeoutSeconds}s, 공명 {cfg.ChannelSeconds}s");
+			float elapsed = 0f;
+			float progress = 0f;
+			float refreshT = 0f;
+			float sendT = 0f;
+			bool litSeal = false;
+			bool litOther = false;
+			bool success = false;
+			// ChannelSeconds has a floor of 0.5, so progress / channel never divides by zero or a
+			// negative.
+			float channel = Mathf.Max(0.5f, (float)cfg.ChannelSeconds);
+			while (elapsed < (float)cfg.TimeoutSeconds)
+			{
+				// The cycle is abandoned without success or failure when either player dies or
+				// ownership moves; the finally block still tidies up.
+				if ((Object)boss == (Object)null || boss.IsDead() || !nview.IsOwner() || (Object)arena == (Object)null || pair.Exists((Player p) => (Object)p == (Object)null || ((Character)p).IsDead()))
+				{
+					yield break;
+				}
+				List<Player> onSeal = On(pair, seal, floorY, radius);
+				List<Player> onOther = On(pair, other, floorY, radius);
+				bool nowSeal = onSeal.Count > 0;
+				bool nowOther = onOther.Count > 0;
+				if (nowSeal != litSeal)
+				{
+					litSeal = nowSeal;
+					nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 1, seal, litSeal ? 1f : 0f);
+				}
+				if (nowOther != litOther)
+				{
+					litOther = nowOther;
+					nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 1, 1, other, litOther ? 1f : 0f);
+				}
+				// Progress counts only while two different players occupy the two seals; one
+				// player standing on both never counts.
+				if (Distinct(onSeal, onOther))
+				{
+					progress += Time.deltaTime;
+				}
+				sendT += Time.deltaTime;
+				// Progress is sent at most every 0.2 s to limit RPC traffic, so clients see it in
+				// 0.2 s steps.
+				if (sendT >= 0.2f)
+				{
+					sendT = 0f;
+					nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 2, Vector3.zero, Mathf.Clamp01(progress / channel));
+				}
+				if (progress >= channel)
+				{
+					success = true;
+					break;
+				}
+				refreshT += Time.deltaTime;
+				// The shield expires 2.5 s after its last write, so it is renewed every 0.5 s. If
+				// this owner stalls or vanishes, the boss loses the shield within 2.5 s.
+				if (refreshT >= 0.5f)
+				{
+					refreshT = 0f;
+					SetShield(boss, nview, on: true);
+				}
+				// Only the time spent inside the loop counts toward TimeoutSeconds; a cycle that
+				// succeeds never reaches this line.
+				elapsed += Time.deltaTime;
+				yield return null;
+			}
+			// The shield is cleared before the outcome, so the boss can already be hit during the
+			// success stagger.
+			ClearShield(boss, nview);
+			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 5, ((Component)boss).transform.position, 0f);
+			if (success)
+			{
+				yield return Success(boss, nview, pair, cfg);
+			}
+			else
+			{
+				Fail(boss, nview, pair, cfg);
+			}
+		}
+		finally
+		{
+			if ((Object)nview != (Object)null && nview.IsValid())
+			{
+				// Event code 6 tells every client to remove the seal visuals, whatever the
+				// outcome.
+				nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 6, Vector3.zero, 0f);
+				if ((Object)boss != (Object)null && nview.IsOwner())
+				{
+					ClearShield(boss, nview);
+				}
+			}
+		}
+	}
+
+	private static IEnumerator Success(Character boss, ZNetView nview, List<Player> pair, TwinSealsConfig cfg)
+	{
+		Plugin.Log.LogInfo((object)"[Rift] 쌍둥이 봉인 성공");
+		nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 3, ((Component)boss).transform.position, 0f);
+		ZDO z = nview.GetZDO();
+		long now = NowMs();
+		if (z != null)
+		{
+			// Vulnerability is stored as an absolute ZNet time in milliseconds. For example,
+			// VulnSeconds 8 at a time of 100000 ms gives 108000.
+			z.Set("Rift_VulnUntil", now + (long)((double)cfg.VulnSeconds * 1000.0));
+			// Stored as a multiplier: a VulnPercent of 25 gives 1.25.
+			z.Set("Rift_VulnMult", 1f + (float)cfg.VulnPercent / 100f);
+		}
+		foreach (Player item in pair)
+		{
+			if ((Object)item != (Object)null && !((Character)item).IsDead())
+			{
+				((Character)item).Heal(((Character)item).GetMaxHealth() * (float)cfg.HealPercent / 100f);
+			}
+		}
+		BaseAI component = ((Component)boss).GetComponent<BaseAI>();
+		Rigidbody component2 = ((Component)boss).GetComponent<Rigidbody>();
+		component?.StopMoving();
+		// The AI is switched off for StaggerSeconds and switched on again after the wait. If the
+		// coroutine is stopped during the wait, the AI stays off.
+		if ((Object)component != (Object)null)
+		{
+			((Behaviour)component).enabled = false;
+		}
+		if ((Object)component2 != (Object)null)
+		{
+			component2.velocity = Vector3.zero;
+		}
+		boss.Stagger(Vector3.zero);
+		yield return new WaitForSeconds((float)cfg.StaggerSeconds);
+		if ((Object)component != (Object)null)
+		{
+			((Behaviour)component).enabled = true;
+		}
+	}
+
+	private static void Fail(Character boss, ZNetView nview, List<Player> pair, TwinSealsConfig cfg)
+	{
+		Plugin.Log.LogInfo((object)"[Rift] 쌍둥이 봉인 실패 — 봉인 폭발");
+		nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 4, ((Component)boss).transform.position, 0f);
+		foreach (Player item in pair)
+		{
+			if ((Object)item != (Object)null && !((Character)item).IsDead())
+			{
+				SwampSkillCommon.Hit(boss, nview, item, (double)cfg.FailDamagePercent / 100.0);
+			}
+		}
+	}
+
+	private static List<Player> On(List<Player> pair, Vector3 seal, float floorY, float radius)
+	{
+		List<Player> list = new List<Player>();
+		foreach (Player item in pair)
+		{
+			if ((Object)item != (Object)null && !((Character)item).IsDead())
+			{
+				Vector3 position = ((Component)item).transform.position;
+				// A player more than 5 m above the arena floor does not count as standing on a
+				// seal, even when directly over it.
+				if (position.y - floorY <= 5f && SwampSkillCommon.Horizontal(position, seal) <= radius)
+				{
+					list.Add(item);
+				}
+			}
+		}
+		return list;
+	}
+
+	private static bool Distinct(List<Player> onA, List<Player> onB)
+	{
+		foreach (Player a in onA)
+		{
+			foreach (Player b in onB)
+			{
+				// True as soon as any pair across the two lists are different players, so with
+				// only two candidates a lone player on both seals yields false.
+				if ((Object)a != (Object)b)
+				{
+					return true;
+				}
+			}
+		}
+		return false;
+	}
+
+	private static void PlaceSeals(ArenaLifecycleComponent arena, List<Player> pair, TwinSealsConfig cfg, out Vector3 a, out Vector3 b)
+	{
+		Vector3 position = ((Component)arena).transform.position;
+		// Seal centres stay this far inside the floor, so the whole seal disc plus a 4 m margin
+		// fits on the floor.
+		float num = arena.FloorRadius - (float)cfg.SealRadius - 4f;
+		float num2 = (float)cfg.SeparationMin;
+		// The upper bound gets 4 m of slack because clamping to the floor can move the seals after
+		// placement.
+		float num3 = (float)cfg.SeparationMax + 4f;
+		// First, up to 60 tries place each seal near its own player; the spacing between the two
+		// seals must land inside the band.
+		for (int i = 0; i < 60; i++)
+		{
+			a = Near(((Component)pair[0]).transform.position, cfg, position, num);
+			b = Near(((Component)pair[1]).transform.position, cfg, position, num);
+			float num4 = SwampSkillCommon.Horizontal(a, b);
+			if (num4 >= num2 && num4 <= num3)
+			{
+				return;
+			}
+		}
+		// If that fails, up to 30 tries place a random pair that ignores player positions and
+		// accepts 80% of the minimum separation.
+		for (int j = 0; j < 30; j++)
+		{
+			Vector2 vector = UnityEngine.Random.insideUnitCircle * num * 0.8f;
+			a = new Vector3(position.x + vector.x, position.y, position.z + vector.y);
+			float f = UnityEngine.Random.value * ((float)Math.PI * 2f);
+			b = MountainSkillCommon.ClampInside(a + new Vector3(Mathf.Cos(f), 0f, Mathf.Sin(f)) * UnityEngine.Random.Range(num2, (float)cfg.SeparationMax), position, num);
+			b.y = position.y;
+			if (SwampSkillCommon.Horizontal(a, b) >= num2 * 0.8f)
+			{
+				return;
+			}
+		}
+		// As a final fallback, the seals are placed on either side of the centre at exactly
+		// SeparationMin apart.
+		a = position + Vector3.left * (num2 * 0.5f);
+		b = position + Vector3.right * (num2 * 0.5f);
+	}
+
+	private static Vector3 Near(Vector3 playerPos, TwinSealsConfig cfg, Vector3 center, float limit)
+	{
+		float f = UnityEngine.Random.value * ((float)Math.PI * 2f);
+		Vector3 point = playerPos + new Vector3(Mathf.Cos(f), 0f, Mathf.Sin(f)) * UnityEngine.Random.Range((float)cfg.PlayerDistMin, (float)cfg.PlayerDistMax);
+		point = MountainSkillCommon.ClampInside(point, center, limit);
+		point.y = center.y;
+		return point;
+	}
+
+	private static long NowMs()
+	{
+		if ((Object)ZNet.instance != (Object)null)
+		{
+			return (long)(ZNet.instance.GetTimeSeconds() * 1000.0);
+		}
+		// Without a ZNet instance this returns 0, so any expiry written then is already in the
+		// past.
+		return 0L;
+	}
+
+	private static void SetShield(Character boss, ZNetView nview, bool on)
+	{
+		ZDO zDO = nview.GetZDO();
+		if (zDO != null && !((Object)boss == (Object)null))
+		{
+			// The same expiry goes into both keys, so invulnerability and the shield marker end
+			// together.
+			long num = (on ? (NowMs() + 2500) : 0);
+			zDO.Set("Rift_InvulnUntil", num);
+			zDO.Set("Rift_SealShield", num);
+		}
+	}
+
+	private static void ClearShield(Character boss, ZNetView nview)
+	{
+		ZDO zDO = nview.GetZDO();
+		if (zDO != null)
+		{
+			zDO.Set("Rift_InvulnUntil", 0L);
+			zDO.Set("Rift_SealShield", 0L);
+		}
+	}
+}
