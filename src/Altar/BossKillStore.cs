@@ -60,6 +60,11 @@ namespace Rift.Altar
             return Kills.Keys.ToList();
         }
 
+        /// <summary>
+        /// 서버 진단용 — 캐릭터의 보스 처치 기록 수(서버 권한). 클라이언트에서 호출하면 0.
+        /// </summary>
+        internal static int ServerGetTotalKills(long playerId) => ServerGetKills(playerId).Count;
+
         /// <summary>ZRoutedRpc 함수 등록.</summary>
         internal static void Register()
         {
@@ -394,7 +399,8 @@ namespace Rift.Altar
             }
 
             // Daily rift limit per tier.
-            if (player != null && !Session.RiftDailyLimit.CanUseToday(player, tier.TierId))
+            if (player != null && !Session.RiftDailyLimit.CanUseToday(player, tier.TierId,
+                    chosenKey != null ? chosenKey.Players == 2 && partyLimitIds.Count == 1 : partyLimitIds.Count == 1))
             {
                 string limitMsg = RiftLocalization.Get("rift_altar_limit");
                 user.Message(MessageHud.MessageType.Center, limitMsg);

@@ -210,6 +210,10 @@ namespace Rift.Altar
         private static string Clean(string text) =>
             (text ?? "").Replace('|', ' ').Replace(';', ' ').Replace('#', ' ').Replace('\n', ' ').Trim();
 
+        // 직업 id는 행 구분자와 섞이지 않도록 영숫자·밑줄만 남긴다(없으면 "").
+        private static string SafeId(string id) =>
+            new string((id ?? "").Where(ch => char.IsLetterOrDigit(ch) || ch == '_').Take(32).ToArray());
+
         private static bool TryResolveSender(long sender, out long playerId, out string name)
         {
             playerId = 0L;

@@ -10,6 +10,7 @@ namespace Rift.Arena
     {
         private const float AltitudeMargin = 50f;
         private const string BossPrefix = "Rift_";
+        private const string EggPrefix = "SeekerEgg";
         /// <summary>
         /// Shared across calls and cleared before and after use.
         /// </summary>
@@ -77,6 +78,38 @@ namespace Rift.Arena
                     Plugin.Log.LogWarning($"[Rift] 아레나 정리 실패({prefab.name}): {e.Message}");
                 }
             }
+        }
+
+        // 아레나 바닥 위(수평 반경, 높이 차 AltitudeMargin 안)에 남은 보스 알(SeekerEgg)을 지우고 지운 수를 돌려준다.
+        internal static int ClearEggs(Vector3 center, float radius)
+        {
+            if (ZDOMan.instance == null || ZNetScene.instance == null) return 0;
+            Buffer.Clear();
+            ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(center), new SimulationDistance(1, 0, false), Buffer, null);
+            List<ZDO> snapshot = new List<ZDO>(Buffer);
+            Buffer.Clear();
+
+            int eggs = 0;
+            foreach (ZDO zdo in snapshot)
+            {
+                if (zdo == null || !zdo.IsValid()) continue;
+                Vector3 pos = zdo.GetPosition();
+                float dx = pos.x - center.x;
+                float dz = pos.z - center.z;
+                if (dx * dx + dz * dz > radius * radius || Mathf.Abs(pos.y - center.y) > AltitudeMargin) continue;
+                GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
+                if (prefab == null || !prefab.name.StartsWith(EggPrefix, StringComparison.Ordinal)) continue;
+                try
+                {
+                    DestroyZdo(zdo);
+                    eggs++;
+                }
+                catch (Exception e)
+                {
+                    Plugin.Log.LogWarning($"[Rift] 아레나 알 정리 실패({prefab.name}): {e.Message}");
+                }
+            }
+            return eggs;
         }
 
         // 로컬 인스턴스는 DestroyNet, 없으면 소유권을 가져온 뒤 ZDOMan으로 지운다.

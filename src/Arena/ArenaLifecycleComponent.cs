@@ -457,7 +457,7 @@ namespace Rift.Arena
                 if (cleared && IsMember(player))
                 {
                     var leave = player.transform.position - transform.position;
-                    if (Shape.Contains(new Vector2(leave.x, leave.z), Plugin.Global.Arena.BoundaryMargin) && Mathf.Abs(leave.y) <= BoundaryHeight)
+                    if (Shape.Contains(new Vector2(leave.x, leave.z), (float)Plugin.Global.Arena.BoundaryMargin) && Mathf.Abs(leave.y) <= BoundaryHeight)
                         memberInside = true;
                     continue;
                 }
@@ -479,12 +479,12 @@ namespace Rift.Arena
                     var offset = player.transform.position - transform.position;
                     float horizontalDistance = new Vector2(offset.x, offset.z).magnitude;
                     float verticalDistance = Mathf.Abs(offset.y);
-                    float horizontalLimit = FloorRadius + Plugin.Global.Arena.BoundaryMargin;
+                    float horizontalLimit = FloorRadius + (float)Plugin.Global.Arena.BoundaryMargin;
                     float verticalLimit = BoundaryHeight;
 
                     // The horizontal test is the shape widened by BoundaryMargin. The vertical
                     // test is a ±BoundaryHeight band around the arena center.
-                    if (!Shape.Contains(new Vector2(offset.x, offset.z), Plugin.Global.Arena.BoundaryMargin) || verticalDistance > verticalLimit)
+                    if (!Shape.Contains(new Vector2(offset.x, offset.z), (float)Plugin.Global.Arena.BoundaryMargin) || verticalDistance > verticalLimit)
                     {
                         // A local player not marked in-arena is ignored and does not count as
                         // inside.
@@ -588,7 +588,7 @@ namespace Rift.Arena
             float grace = IsEvent()
                 ? EventEmptyGracePeriodSeconds
                 : (IsParty2() || ArenaDeathState.AnyInRespawnGraceForSlot(SlotIndex))
-                    ? Mathf.Max(EmptyGracePeriodSeconds, Plugin.Global.Lives.RespawnDelaySeconds + RejoinArriveDistance)
+                    ? Mathf.Max(EmptyGracePeriodSeconds, (float)Plugin.Global.Lives.RespawnDelaySeconds + RejoinArriveDistance)
                     : EmptyGracePeriodSeconds;
             if (Time.time - _emptySince >= grace)
             {
@@ -696,7 +696,7 @@ namespace Rift.Arena
         internal bool IsInsideBoundary(Player player)
         {
             var offset = player.transform.position - transform.position;
-            return Shape.Contains(new Vector2(offset.x, offset.z), Plugin.Global.Arena.BoundaryMargin)
+            return Shape.Contains(new Vector2(offset.x, offset.z), (float)Plugin.Global.Arena.BoundaryMargin)
                    && Mathf.Abs(offset.y) <= BoundaryHeight;
         }
 

@@ -51,6 +51,8 @@ namespace Rift.Arena
                 && Mathf.Abs(localOffset.y - _cz) <= _b + margin;
         }
 
+        internal bool Contains(Vector2 localOffset) => Contains(localOffset, 0f);
+
         internal Vector2 Clamp(Vector2 localOffset, float inset)
         {
             if (!_isRect)

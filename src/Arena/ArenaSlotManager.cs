@@ -41,7 +41,7 @@ namespace Rift.Arena
                     surfaceY = ground;
                 }
             }
-            return new Vector3(gatewayPos.x, surfaceY + Plugin.Global.Arena.Altitude, gatewayPos.z);
+            return new Vector3(gatewayPos.x, surfaceY + (float)Plugin.Global.Arena.Altitude, gatewayPos.z);
         }
 
         /// <summary>살아 있는 아레나(내부에 플레이어 있음) 중 겹칠 것이 있나.</summary>

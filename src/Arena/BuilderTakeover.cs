@@ -62,10 +62,10 @@ namespace Rift.Arena
 
         private void EnsureGuideStone()
         {
-            foreach (RiftGuideStone stone in FindObjectsOfType<RiftGuideStone>())
+            foreach (RiftGuideStone existing in FindObjectsOfType<RiftGuideStone>())
             {
-                if (stone == null || stone.IsAltarStone) continue; // Rift_EntryAltar도 'RiftGuideStone'이라 필터
-                Vector3 offset = stone.transform.position - transform.position;
+                if (existing == null || existing.IsAltarStone) continue; // Rift_EntryAltar도 'RiftGuideStone'이라 필터
+                Vector3 offset = existing.transform.position - transform.position;
                 // An existing stone counts if it is inside the shape with zero margin and within
                 // 10 m vertically.
                 if (_arena.Shape.Contains(new Vector2(offset.x, offset.z), 0f) && Mathf.Abs(offset.y) <= 10f) return;

@@ -7,6 +7,7 @@ namespace Rift.Arena
     /// arena instance. It applies only to instances whose name starts with the Mistlands
     /// prefab name, and it skips instances that already carry the component.
     /// </summary>
+    [HarmonyLib.HarmonyPatch(typeof(ArenaLifecycleComponent), "Awake")]
     internal static class MistZoneAttach
     {
         /// <summary>

@@ -291,6 +291,31 @@ namespace Rift.Audio
             return true;
         }
 
+        // 이름으로 임베디드 효과음(Rift.asset.<name>.wav)을 꺼낸다. 없으면 null.
+        internal static AudioClip Clip(string name) { return Get(name); }
+
+        internal static bool PlayEmbedded(string name, Vector3 pos, float volume, float maxDistance, float delay)
+        {
+            var clip = Get(name);
+            if (clip == null) return false;
+            var src = CreateSource(pos, clip, volume, maxDistance);
+            if (delay > 0f) src.PlayDelayed(delay); else src.Play();
+            Object.Destroy(src.gameObject, delay + clip.length + 0.3f);
+            return true;
+        }
+
+        // 2D: heard at the same level wherever the listener is.
+        internal static bool PlayEmbedded2D(string name, float volume)
+        {
+            var clip = Get(name);
+            if (clip == null) return false;
+            var src = CreateSource(Vector3.zero, clip, volume, 0f);
+            src.spatialBlend = 0f;
+            src.Play();
+            Object.Destroy(src.gameObject, clip.length + 0.3f);
+            return true;
+        }
+
         private static AudioSource CreateSource(Vector3 pos, AudioClip clip, float volume, float maxDistance)
         {
             var go = new GameObject("Rift_SealSfx");

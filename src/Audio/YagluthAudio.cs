@@ -288,6 +288,13 @@ namespace Rift.Audio
         }
 
         /// <summary>
+        /// Plays a named clip as a one-shot at pos, for effects that pick their own sound;
+        /// returns false when the clip is missing.
+        /// </summary>
+        internal static bool PlayClip(string name, Vector3 pos, float pitch = 1f, float spatial = 1f, float delay = 0f) =>
+            Spawn(name, pos, pitch, spatial, delay) != null;
+
+        /// <summary>
         /// A key that has never played is never throttled.
         /// </summary>
         private static bool Throttled(string key, float window) =>

@@ -648,6 +648,9 @@ namespace Rift.Boss
                 case "plains_phase3":
                     StartPhaseCo(phase, PlainsPhase3Skill.Run(this, _boss, phase.Params));
                     break;
+                case "plains_phase4":
+                    StartPhaseCo(phase, PlainsPhase4Skill.Run(this, _boss, phase.Params));
+                    break;
                 case "plains_phase1":
                     StartPhaseCo(phase, PlainsPhase1Skill.Run(this, _boss, phase.Params));
                     break;

@@ -1,6 +1,7 @@
 using HarmonyLib;
 using System;
 using Rift.Util;
+using Rift.Config;
 
 namespace Rift.Command
 {

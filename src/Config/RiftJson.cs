@@ -165,6 +165,14 @@ namespace Rift.Config
             return new Dictionary<string, object>();
         }
 
+        internal static Dictionary<string, object> GetMap(Dictionary<string, object> obj, string key)
+        {
+            // Unlike GetObj, a missing or non-object value gives null, and a found object comes
+            // back as a copy, so the caller may add to it without touching the config.
+            if (obj != null && obj.TryGetValue(key, out var v) && v is Dictionary<string, object> d) return new Dictionary<string, object>(d);
+            return null;
+        }
+
         internal static List<object> GetArr(Dictionary<string, object> obj, string key)
         {
             if (obj != null && obj.TryGetValue(key, out var v) && v is List<object> l) return l;

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Jotunn.Extensions;
 using Rift.Config;
 using Rift.Util;
 using UnityEngine;

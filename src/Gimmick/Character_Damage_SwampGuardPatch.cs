@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Rift.Config;
 using Rift.Util;

@@ -1,6 +1,5 @@
 using HarmonyLib;
 using Jotunn.Configs;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Rift.Config;
 using Rift.Util;

@@ -253,7 +253,7 @@ internal class DistantFriendshipHost : MonoBehaviour
         }
 
         // 매초 감소하는 카운트다운. 5초 표시부터 초 틱 비프를 함께 울린다.
-        int count = Mathf.CeilToInt(cfg.GraceSeconds - closeFor);
+        int count = Mathf.CeilToInt((float)(cfg.GraceSeconds - closeFor));
         // If DamageText is missing, _lastShownCount is not updated, so the number is shown once it
         // becomes available.
         if (count == _lastShownCount || DamageText.instance == null) return;
@@ -279,12 +279,12 @@ internal class DistantFriendshipHost : MonoBehaviour
         }
 
         // 스턴은 본인에게만
-        PlayerStun.Apply(_me, cfg.StunSeconds);
+        PlayerStun.Apply(_me, (float)cfg.StunSeconds);
         _me.Message(MessageHud.MessageType.Center, RiftLocalization.Get("rift_friendship_stun"));
 
         // Example: 200 max health at 25% gives 50 damage, before any reduction for distance from
         // the boss.
-        float damage = _me.GetMaxHealth() * cfg.DamagePercent / 100f;
+        float damage = _me.GetMaxHealth() * (float)cfg.DamagePercent / 100f;
         float final = damage;
         // With no living boss within 110 m, the full unreduced damage is applied.
         if (TryGetBossPosition(_me, out Vector3 bossPos))

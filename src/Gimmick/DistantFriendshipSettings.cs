@@ -41,3 +41,19 @@ internal static class EmberRelaySettings
         return Fallback;
     }
 }
+
+/// <summary>티어별 사슬 결속 설정. 해당 티어 설정이 없으면 기본값.</summary>
+internal static class ChainedBondSettings
+{
+    private static readonly ChainedBondConfig Fallback = new ChainedBondConfig();
+
+    internal static ChainedBondConfig Get(string tierId)
+    {
+        if (Plugin.Tiers != null)
+        {
+            foreach (TierConfig tier in Plugin.Tiers)
+                if (tier.TierId == tierId && tier.ChainedBond != null) return tier.ChainedBond;
+        }
+        return Fallback;
+    }
+}

@@ -282,8 +282,8 @@ internal class RoleSwapHost : MonoBehaviour
         // Blocking and hitting share one 1 s cooldown, so at most one effect fires per second.
         if (!_active || _myRole < 0 || Time.time < _effectReadyAt) return;
         _effectReadyAt = Time.time + EffectCooldown;
-        if (_myRole == RoleRed) Trigger(EffectPenalty, _cfg.PenaltyPercent);
-        else Trigger(EffectHeal, _cfg.HealPercent);
+        if (_myRole == RoleRed) Trigger(EffectPenalty, (float)_cfg.PenaltyPercent);
+        else Trigger(EffectHeal, (float)_cfg.HealPercent);
     }
 
     /// <summary>로컬 플레이어의 적중 — 파랑이면 피해.</summary>
@@ -291,7 +291,7 @@ internal class RoleSwapHost : MonoBehaviour
     {
         if (!_active || _myRole != RoleBlue || Time.time < _effectReadyAt) return;
         _effectReadyAt = Time.time + EffectCooldown;
-        Trigger(EffectPenalty, _cfg.PenaltyPercent);
+        Trigger(EffectPenalty, (float)_cfg.PenaltyPercent);
     }
 
     private void Trigger(int effect, float percent)

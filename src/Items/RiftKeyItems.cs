@@ -167,6 +167,36 @@ namespace Rift.Items
             new[] { "de", "German" }, new[] { "pt_BR", "Portuguese_Brazilian" }, new[] { "zh-cn", "Chinese" },
             new[] { "ja", "Japanese" }, new[] { "vi", "Vietnamese" }, new[] { "cz", "Czech" },
         };
+
+        // Key names and descriptions in every language, handed to Jotunn per language name.
+        // Meadows has no entry in RiftKeyTexts; its texts come from the RiftLocalization table.
+        private static void AddLocalization()
+        {
+            var localization = LocalizationManager.Instance.GetLocalization();
+            foreach (var lang in Languages)
+            {
+                var words = new System.Collections.Generic.Dictionary<string, string>();
+                foreach (var biome in Biomes)
+                {
+                    foreach (bool duo in new[] { false, true })
+                    {
+                        string nameKey = NameKey(biome, duo);
+                        string descKey = DescKey(biome, duo);
+                        if (Util.RiftKeyTexts.Has(biome.TierId))
+                        {
+                            words[nameKey] = Util.RiftKeyTexts.Name(biome.TierId, duo, lang[0]);
+                            words[descKey] = Util.RiftKeyTexts.Desc(biome.TierId, duo, duo ? DuoTrophies : SoloTrophies, lang[0]);
+                        }
+                        else
+                        {
+                            words[nameKey] = Util.RiftLocalization.GetFor(nameKey, lang[0]);
+                            words[descKey] = Util.RiftLocalization.GetFor(descKey, lang[0]);
+                        }
+                    }
+                }
+                localization.AddTranslation(lang[1], words);
+            }
+        }
     }
 
 }

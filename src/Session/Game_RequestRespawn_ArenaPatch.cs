@@ -30,7 +30,7 @@ namespace Rift.Session
             }
 
             // 아레나 전용 리스폰 지연으로 자동 리스폰
-            delay = Plugin.Global.Lives.RespawnDelaySeconds;
+            delay = (float)Plugin.Global.Lives.RespawnDelaySeconds;
         }
     }
 }

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Rift.DeathCurse;
 
 namespace Rift.Session;
 

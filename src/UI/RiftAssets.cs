@@ -16,6 +16,18 @@ namespace Rift.UI
             => Loader.GetSprite(name);
     }
 
+    /// <summary>
+    /// 현황판 창 번들 "riftboardui"의 창 프리팹 RiftBoard. 번들이 없으면 null(창을 열지 않는다).
+    /// </summary>
+    internal static class RiftBoardBundle
+    {
+        private static readonly RiftVfxBundle Loader =
+            new("riftboardui", "현황판 창", "현황판 창 없이 진행");
+
+        internal static GameObject GetPrefab()
+            => Loader.Get("RiftBoard");
+    }
+
     internal static class RiftSpectateBundle
     {
         private static readonly RiftVfxBundle Loader =

@@ -1,5 +1,4 @@
 using Jotunn.Configs;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using BepInEx;

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Rift.Command;
-using Rift.Phase;
-using Rift.World;
 
 namespace Rift.Util {
     // The Ashlands trial: every player-visible line it speaks, in each supported language.

@@ -123,7 +123,7 @@ internal static class RiftLocalization
             // Only keys absent from the table reach the second source. A key present in both
             // always takes the table's text, even when the table has no entry for the current
             // language.
-            if (RiftMistlandsTexts.TryGet(key, out var asset)) return asset;
+            if (RiftMistlandsTexts.TryGet(key, out var asset) || RiftAshlandsTexts.TryGet(key, out asset)) return asset;
             // Returning the key lets a missing text show up on screen as its "rift_*" name instead
             // of failing.
             return key;

@@ -220,7 +220,11 @@ internal static class RiftMistTexts
         // Table is checked before the phase 3 table, so a key present in both resolves to this
         // file's text.
         if (!Table.TryGetValue(key, out Dictionary<string, string> row)
-            && !RiftMistPhase3Texts.TryGet(key, out row))
+            && !RiftMistPhase3Texts.TryGet(key, out row)
+            && !RiftMistRaidTexts.TryGet(key, out row)
+            && !RiftMistRoleBattleTexts.TryGet(key, out row)
+            && !RiftMistEggFieldTexts.TryGet(key, out row)
+            && !RiftMistAscentTexts.TryGet(key, out row))
         {
             // Returning the key itself keeps callers from having to handle null.
             return key;

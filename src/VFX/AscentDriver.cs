@@ -15,6 +15,9 @@ namespace Rift.VFX
     // 미로 들어올림 뷰 드라이버.
     internal sealed class AscentDriver : MonoBehaviour
     {
+        // Piece view kinds by name: BuildDeck makes the platform tiles, kind 6 is a bridge.
+        internal enum PieceKind { PlatformTile = 5, Bridge = 6 }
+
         private const float DeckThickness = 1.5f;
         internal BossPhaseController Owner;
         internal AscentCfg Cfg;

@@ -95,7 +95,7 @@ namespace Rift.VFX
         internal static MeshRenderer Disc(Transform parent, string name, float radius, float height)
             => Shape(parent, name, PlainsVFX.DiscMesh(), new Vector3(0f, height, 0f), new Vector3(radius, 1f, radius));
 
-        internal static LineRenderer Ring(Transform parent, string name, float radius, float width, Color c, float height)
+        internal static LineRenderer Ring(Transform parent, string name, float radius, float width, Color c, float height = 0.05f)
         {
             LineRenderer lr = PlainsVFX.NewRing(parent, name, width, c);
             lr.transform.localPosition = new Vector3(0f, height, 0f);
@@ -214,67 +214,6 @@ namespace Rift.VFX
                 float k = 1f + 0.18f * Mathf.Sin(time * 11f) + 0.10f * Mathf.Sin(time * 23f); // Ash Kingdom 화로 흔들림
                 _flame.transform.localScale = new Vector3(1.1f * k, 1.6f * k, 1.1f * k);
                 AshFx.Tint(_flame, AshFx.WithAlpha(AshFx.Flame, 0.85f));
-            }
-        }
-    }
-
-    // 게시판 3D 글자 번들 — 파일 경로는 RiftVfxBundle에서 얻고 머티리얼만 꺼내 쓴다.
-    internal static class BoardBundle
-    {
-        private const string BundleName = "riftboard";
-        private const string MaterialName = "RiftBoardText";
-        private static AssetBundle _bundle;
-        private static Material _material;
-        private static bool _tried;
-
-        /// <summary>
-        /// Loading is attempted once. After a failure this keeps returning null, and callers fall
-        /// back to the existing display.
-        /// </summary>
-        internal static Material GetTextMaterial()
-        {
-            if (!_tried) Load();
-            return _material;
-        }
-
-        private static void Load()
-        {
-            // The flag is set first so that an early return or an exception still counts as the
-            // single attempt.
-            _tried = true;
-            try
-            {
-                string path = RiftVfxBundle.FilePath(BundleName);
-                if (!System.IO.File.Exists(path))
-                {
-                    Plugin.Log.LogWarning("[Rift] 게시판 글자 번들 파일(riftboard)을 플러그인 폴더에서 찾지 못함 — 기존 방식으로 표시");
-                    return;
-                }
-                _bundle = AssetBundle.LoadFromFile(path);
-                if (_bundle == null)
-                {
-                    Plugin.Log.LogWarning("[Rift] 게시판 글자 번들 로드 실패(이미 로드됐거나 버전 불일치) — 기존 방식으로 표시");
-                    return;
-                }
-                Material mat = _bundle.LoadAsset<Material>(MaterialName);
-                if (mat == null || mat.shader == null)
-                {
-                    Plugin.Log.LogWarning("[Rift] 게시판 글자 번들에 머티리얼 " + MaterialName + "이 없음 — 기존 방식으로 표시");
-                    return;
-                }
-                if (!mat.shader.isSupported)
-                {
-                    Plugin.Log.LogWarning("[Rift] 게시판 글자 셰이더 " + mat.shader.name + "이 이 그래픽 API(" + SystemInfo.graphicsDeviceType + ")에서 지원되지 않음 — 기존 방식으로 표시");
-                    return;
-                }
-                // The material is stored only after every check has passed. Any failure leaves it
-                // null.
-                _material = mat;
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogWarning("[Rift] 게시판 글자 번들 로드 예외: " + e.Message + " — 기존 방식으로 표시");
-                _material = null;
             }
         }
     }

@@ -25,14 +25,14 @@ namespace Rift.VFX
             if (Physics.Raycast(start, Vector3.down, out RaycastHit hit, 12f,
                 GroundMask, QueryTriggerInteraction.Ignore) && Mathf.Abs(hit.point.y - center.y) <= SnapThreshold)
                 return new Vector3(center.x, hit.point.y, center.z);
-            GameObject arena = MountainSkillCommon.FindArena(center);
+            ArenaLifecycleComponent arena = MountainSkillCommon.FindArena(center);
             ArenaFloor.TryGetFloorY(center, arena, out float floorY);
             return new Vector3(center.x, floorY, center.z);
         }
 
         internal static Vector3 Surface(Vector3 pos)
         {
-            GameObject arena = MountainSkillCommon.FindArena(pos);
+            ArenaLifecycleComponent arena = MountainSkillCommon.FindArena(pos);
             ArenaFloor.TryGetFloorY(pos, arena, out float floorY);
             // Outside the 3 m window, pos.y is kept as given.
             if (Mathf.Abs(floorY - pos.y) <= SnapThreshold) pos.y = floorY;

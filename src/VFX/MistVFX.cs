@@ -312,7 +312,7 @@ namespace Rift.VFX
 
         // --- Shared materials/meshes (created on first use, then cached) -------------
 
-        internal static Material NewMat(Color c, Texture tex)
+        internal static Material NewMat(Color c, Texture tex = null)
         {
             // If the sprite shader is unavailable, the additive particle shader is used instead.
             Shader sh = Shader.Find("Sprites/Default") ?? Shader.Find("Legacy Shaders/Particles/Additive");
@@ -350,7 +350,7 @@ namespace Rift.VFX
             return _disc;
         }
 
-        internal static GameObject NewDisc(Transform parent, string name, Material mat, float radius, float height)
+        internal static GameObject NewDisc(Transform parent, string name, Material mat, float radius, float height = MinFloorHeight)
         {
             // Floor FX floats at least 12cm above its parent.
             var go = new GameObject(name);
@@ -386,7 +386,7 @@ namespace Rift.VFX
 
         internal static ParticleSystem NewParticles(Transform parent, string name, Vector3 localPos, Vector3 localEuler,
             Color color, float sizeMin, float sizeMax, float life, float rate, float speed,
-            ParticleSystemShapeType shapeType, float shapeRadius, float gravity, bool worldSpace, int maxParticles)
+            ParticleSystemShapeType shapeType, float shapeRadius, float gravity = 0f, bool worldSpace = false, int maxParticles = 50)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);

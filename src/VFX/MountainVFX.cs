@@ -295,13 +295,13 @@ internal static class MountainVFX
         GameObject imported = MountainPrefabVFX.Disc(pos, radius);
         if (imported != null)
         {
-            DiscView view = imported.AddComponent<DiscView>();
-            view.Radius = radius;
-            view.FillMat = MountainPrefabVFX.Mat(imported, "Fill");
-            view.RuneMat = MountainPrefabVFX.Mat(imported, "Rune");
-            view.Ground = imported.transform.Find("Ground");
+            DiscView prefabView = imported.AddComponent<DiscView>();
+            prefabView.Radius = radius;
+            prefabView.FillMat = MountainPrefabVFX.Mat(imported, "Fill");
+            prefabView.RuneMat = MountainPrefabVFX.Mat(imported, "Rune");
+            prefabView.Ground = imported.transform.Find("Ground");
             // Prefab mode tells DiscView to scale the Ground quad in XY and to use shader alpha.
-            view.Prefab = true;
+            prefabView.Prefab = true;
             imported.AddComponent<SmoothFollow>().Target = pos;
             // The 20-second lifetime is a backstop in case the release event never arrives.
             Object.Destroy(imported, 20f);

@@ -312,7 +312,7 @@ namespace Rift.VFX
 
         // ---------- 스턴 ----------
 
-        static GameObject StunBegin(BossPhaseController owner, float seconds)
+        internal static GameObject StunBegin(BossPhaseController owner, float seconds)
         {
             // Starting a stun always clears the previous one so stars never stack.
             StunEnd();
@@ -331,7 +331,7 @@ namespace Rift.VFX
             return go;
         }
 
-        static void StunEnd()
+        internal static void StunEnd()
         {
             if (_stun != null) UnityEngine.Object.Destroy(_stun);
             _stun = null;

@@ -83,7 +83,7 @@ namespace Rift.VFX
         internal static GameObject Begin(BossPhaseController owner, int seed, Vector3 center, float chargeSeconds)
         {
             if (owner == null) return null;
-            Dictionary<string, object> p = owner.PhaseParams("rage_nova");
+            Dictionary<string, object> p = NovaParams(owner);
             // Clear dead entries first so End(seed) below does not look at a stale slot with the
             // same key.
             PruneStale();
@@ -150,7 +150,7 @@ namespace Rift.VFX
         {
             if (owner == null) return null;
             center = SurfacePoint(center);
-            Dictionary<string, object> p = owner.PhaseParams("rage_nova");
+            Dictionary<string, object> p = NovaParams(owner);
             int sectors = RageNovaSkill.EvenSectors(p);
             float omega = (float)RiftJson.GetNum(p, "rotateDegPerSec", 37.5) * Mathf.Deg2Rad;
             float charge;
@@ -174,6 +174,30 @@ namespace Rift.VFX
             float angle = RageNovaSkill.StartAngle(seed) -
                           omega * RageNovaSkill.Rot(fireTime, charge, gap, stop, waveCount);
             return PlainsNovaVFX.Waves(owner, center, angle, sectors, n, p);
+        }
+
+        // 얼음 항아리 구간의 회전·파동 속도 배율(서버의 frostSpeedScale, Rift_FrostEvt 20).
+        // scale 0 이하는 원래 속도로 되돌린다. seconds 가 0 보다 크면 그 뒤 저절로 풀린다.
+        private static float _frostScale = 1f;
+        private static float _frostUntil;
+
+        internal static void SetFrostSpeed(float scale, float seconds)
+        {
+            _frostScale = scale > 0f ? scale : 1f;
+            _frostUntil = scale > 0f && seconds > 0f ? Time.time + seconds : 0f;
+        }
+
+        // rage_nova 값. 얼음 배율이 걸려 있으면 서버(PlainsPhase1Plain.ScaledCopies)처럼 회전·파동
+        // 속도에 곱한 복사본을 쓴다.
+        private static Dictionary<string, object> NovaParams(BossPhaseController owner)
+        {
+            Dictionary<string, object> p = owner.PhaseParams("rage_nova");
+            float scale = _frostUntil > 0f && Time.time > _frostUntil ? 1f : _frostScale;
+            if (scale == 1f) return p;
+            p = new Dictionary<string, object>(p);
+            p["rotateDegPerSec"] = RiftJson.GetNum(p, "rotateDegPerSec", 37.5) * scale;
+            p["waveSpeed"] = RiftJson.GetNum(p, "waveSpeed", 14d) * scale;
+            return p;
         }
 
         internal static void End(int seed)

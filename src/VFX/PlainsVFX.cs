@@ -78,7 +78,8 @@ namespace Rift.VFX
             return cached;
         }
 
-        internal static bool NearLocal(Vector3 pos, float range)
+        // 기본 60 m — 효과음이 들리는 거리.
+        internal static bool NearLocal(Vector3 pos, float range = 60f)
         {
             var p = Player.m_localPlayer;
             if (p == null) return false;
@@ -176,6 +177,9 @@ namespace Rift.VFX
                     return null;
                 case 100: return PlainsGiantMeteorVFX.Show(owner, id, pos, f);
                 case 101: return ProceduralVFX.CreateExpandingRing(owner, pos, id / 10f, f, new Color(1f, 0.85f, 0.3f, 0.9f), 0.4f, 0.1f, 0f);
+                // 용암 오르기(PlainsLavaFloodSkill)와 멸망의 구속(ChainsOfApocalypseSkill).
+                case 111: case 112: case 113: case 114: case 115: case 116: case 117: case 118: return PlainsLavaFloodVFX.Event(owner, id, type, pos, f);
+                case 120: case 121: case 122: case 123: case 124: case 125: case 126: case 127: return PlainsChainsVFX.Event(owner, id, type, pos, f);
                 default: return null;
             }
         }

@@ -166,6 +166,11 @@ namespace Rift.VFX
             internal LineRenderer RingLine;
             internal GameObject FullGlow;
             internal GameObject FillSplash;
+            // 꽉 참 연출(번들 전용, 없으면 null — 호출부가 절차적 폭발로 대신한다).
+            internal GameObject FullBurst;
+            internal GameObject FullBeam;
+            // 붓기 횟수 숫자를 둘 자리(구 번들에는 없다).
+            internal Transform CountAnchor;
             internal bool Bundle;
         }
 
@@ -189,6 +194,11 @@ namespace Rift.VFX
                 if (p.FullGlow != null) p.FullGlow.SetActive(false);
                 p.FillSplash = go.transform.Find("FillSplash") != null ? go.transform.Find("FillSplash").gameObject : null;
                 if (p.FillSplash != null) p.FillSplash.SetActive(false);
+                p.FullBurst = go.transform.Find("FullBurst") != null ? go.transform.Find("FullBurst").gameObject : null;
+                if (p.FullBurst != null) p.FullBurst.SetActive(false);
+                p.FullBeam = go.transform.Find("FullBeam") != null ? go.transform.Find("FullBeam").gameObject : null;
+                if (p.FullBeam != null) p.FullBeam.SetActive(false);
+                p.CountAnchor = go.transform.Find("CountAnchor");
                 // The pour effect starts hidden so the jar looks empty until it is filled.
                 SetChildActive(go, "Pour", false);
                 return p;
@@ -209,6 +219,9 @@ namespace Rift.VFX
             // Find works here because Prim named the child "FullGlow" just above.
             p.FullGlow = model.transform.Find("FullGlow").gameObject;
             p.FullGlow.SetActive(false);
+            // 붓기 횟수 자리 — HeadJarView 가 매 프레임 옮기므로 빈 자리면 된다.
+            p.CountAnchor = new GameObject("CountAnchor").transform;
+            p.CountAnchor.SetParent(model.transform, false);
             return p;
         }
 

@@ -475,8 +475,7 @@ namespace Rift.VFX
             _owner = owner;
             switch (state)
             {
-                case (int)SkillNet.JarState.Left:
-                case (int)SkillNet.JarState.Dead:
+                case PoisonJarState.PS.Lost:   // PS.Removed 도 같은 0
                     HeadJarView gone;
                     // The view is asked for its special removal only for state 0 with f ≥ 1.
                     // Either way the entry is dropped.
@@ -484,7 +483,7 @@ namespace Rift.VFX
                     Heads.Remove(playerId);
                     if (IsLocal(playerId)) ClearArrow();
                     break;
-                case (int)SkillNet.JarState.Spawned:
+                case PoisonJarState.PS.Installed:
                     // A respawned jar replaces the old view, which is removed first so two never
                     // sit on one head.
                     if (Heads.TryGetValue(playerId, out gone) && gone != null) gone.Remove(false);
@@ -505,17 +504,17 @@ namespace Rift.VFX
                         if (o != null) Guide(owner, "rift_jar_install_other", o.GetPlayerName());
                     }
                     break;
-                case (int)SkillNet.JarState.Filling:
+                case PoisonJarState.PS.Filling:
                     {
                         if (Heads.TryGetValue(playerId, out var hj) && hj != null) hj.SetFilling(true, f);
                         break;
                     }
-                case (int)SkillNet.JarState.Done:
+                case PoisonJarState.PS.Emptying:
                     {
                         if (Heads.TryGetValue(playerId, out var hj) && hj != null) hj.SetFilling(false, f);
                         break;
                     }
-                case (int)SkillNet.JarState.Full:
+                case PoisonJarState.PS.Full:
                     {
                         HeadJarView hj;
                         // With no head view, a Full event shows nothing, including the arrow and
@@ -530,7 +529,7 @@ namespace Rift.VFX
                         }
                         break;
                     }
-                case (int)SkillNet.JarState.Poured:
+                case PoisonJarState.PS.Poured:
                     {
                         HeadJarView hj;
                         // The pour is counted and recorded even when no head view exists.

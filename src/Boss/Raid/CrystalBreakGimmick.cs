@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Rift.Arena;
 using Rift.Boss.Skills;
 using Rift.Config;
-using Rift.Run;
 using UnityEngine;
 
 namespace Rift.Boss.Raid

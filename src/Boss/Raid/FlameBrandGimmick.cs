@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Rift.Boss.Skills;
 using Rift.Config;
-using Rift.Run;
 using UnityEngine;
 
 namespace Rift.Boss.Raid

@@ -49,7 +49,7 @@ namespace Rift.Boss.Raid
                 if (!RaidGimmickUtil.HostAlive(ctx)) yield break;
                 RaidGimmickCommon.Announce(ctx, 4);
 
-                baseAI = SwampSkillCommon.BeginCast(ctx.Boss);
+                baseAI = SwampSkillCommon.BeginCast(ctx.Boss, "");
 
                 Vector3 curse = RaidGimmickCommon.RandomPointInArena(ctx.Arena, ctx.Boss, 4f, curseR + 2f);
                 // Circles must be at least this far apart centre to centre so the curse and shield
@@ -195,8 +195,12 @@ namespace Rift.Boss.Raid
         public bool Success;
         public List<Character> Extras = new List<Character>();
         public List<Character> TempBodies = new List<Character>();
+        // Set by RaidGimmickDirector: a late trigger on a non-hold slot, so WaitForSlot first lets
+        // the running phase skill finish.
+        internal bool MidSlot;
     }
 
+#if false // repeat of RaidGimmickCommon.cs (older copy: WaitForSlot has no MidSlot wait)
     internal static class RaidGimmickCommon
     {
         internal const string LockId = "raid_gimmick";
@@ -424,4 +428,5 @@ namespace Rift.Boss.Raid
             return cand;
         }
     }
+#endif
 }

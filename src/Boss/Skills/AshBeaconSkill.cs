@@ -1,4 +1,4 @@
-using System; using System.Collections; using System.Collections.Generic; using Rift.Arena; using Rift.Config; using Rift.Data.Resolve; using UnityEngine;
+using System; using System.Collections; using System.Collections.Generic; using Rift.Arena; using Rift.Config; using UnityEngine;
 namespace Rift.Boss.Skills
 {
     /// <summary>4P beacon ignition. Δv5.17 / doc 06 §18.</summary>

@@ -113,7 +113,7 @@ namespace Rift.Boss.Skills
                 if (damageMult < 1f) RiftDamagePatch.SetReduce(nv, damageMult, 3600f);
                 AshEclipseSkill.Reset(nv);
                 // Collapse runs only when an ascent stage is active.
-                if (owner.Ascent.State != AstralAscentProcedure.Stage.None)
+                if (owner.Ascent.State != MistAscentState.None)
                 {
                     if (owner.PhaseParams("ash_collapse").Count == 0)
                         Plugin.Log.LogWarning("[Rift] ash_collapse 항목이 없어 기본값으로 실행합니다");
@@ -319,7 +319,7 @@ namespace Rift.Boss.Skills
                 InvulnBonusWindow.Release(boss, 4, stopAtHp);
                 if (nv != null && nv.IsValid() && nv.IsOwner()) RiftDamagePatch.ClearReduce(nv);
                 // Shuts the ascent down unless the phase is handing over to it.
-                if (owner != null && owner.Ascent.State != AstralAscentProcedure.Stage.None && !MistAscentState.IsHandover(boss, stopAtHp))
+                if (owner != null && owner.Ascent.State != MistAscentState.None && !MistAscentState.IsHandover(boss, stopAtHp))
                 {
                     ZNetView guard = boss != null ? boss.GetComponent<ZNetView>() : null;
                     owner.Ascent.Guard.Unpin(owner, boss);

@@ -1,6 +1,5 @@
 using Rift.Arena;
 using UnityEngine;
-using ZNetView = global::ZNetView;
 
 namespace Rift.Boss.Skills
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using Rift.Config;
-using Rift.Data;
 
 namespace Rift.Boss.Skills
 {

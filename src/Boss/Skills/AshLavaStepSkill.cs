@@ -52,6 +52,6 @@ namespace Rift.Boss.Skills
         internal float OuterR;               // 바깥 연결 계단 바깥 가장자리
         internal float BossX, BossZ;         // 보스 현재 위치
         internal readonly List<(float X, float Z, float Dist)> Players = new List<(float X, float Z, float Dist)>();
-        internal readonly List<(float X, float Z, float Radius)> Blockers = new List<(float X, float Z, float Radius)>();
+        internal readonly List<(float X, float Z, float R)> Blockers = new List<(float X, float Z, float R)>();
     }
 }

@@ -473,6 +473,10 @@ namespace Rift.Boss.Skills
 
         internal static bool InZone(AshZone z, float px, float pz) => Dist(z.X, z.Z, px, pz) <= z.R;
 
+        /// <summary>RoarTier's near tier and RoarGuard's front block.</summary>
+        internal const int RoarNear = 0;
+        internal const int RoarGuardGuarded = 1;
+
         internal static int RoarTier(float dist, float nearRadius)
         {
             return dist <= nearRadius ? 0 : 1;

@@ -1,7 +1,6 @@
 using System.Collections; using System.Collections.Generic;
 using Rift.Arena;
-using Rift.Boss.Cycle; using Rift.Config;
-using Rift.Movement;
+using Rift.Config;
 using Rift.VFX;
 using Rift.Session;
 using UnityEngine;

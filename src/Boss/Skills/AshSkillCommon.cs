@@ -31,7 +31,25 @@ namespace Rift.Boss.Skills
         internal const int BannerEclipseOk = 18;
         internal const int BannerEclipseFail = 19;
         internal const int BannerP4Intro = 20;
+        // The purify and rune-ring skills name the banners above by their magma wording.
+        internal const int BannerMagmaBinding = BannerPurify;
+        internal const int BannerMagmaLifted = BannerPurifySuccess;
+        internal const int BannerMagmaOverflow = BannerPurifyFail;
+        internal const int BannerMagmaImpact = BannerShadow;
+        /// <summary>Index of the roar warning in AshSummit.BannerKeys (sent through AshSummit.Banner).</summary>
+        internal const int BannerMagmaRoar = 3;
         internal const int EvLongTaunt = 200;
+        // AshVFX codes: a heal zone (f = seconds), the guarded and hit rings over a player, and the
+        // purify altars (warn f = occupy radius, hold f = ratio or -1, dead = purified), shield and clear.
+        internal const int EvHealZone = 37;
+        internal const int EvWarn = 123;
+        internal const int EvHold = 124;
+        internal const int EvDead = 125;
+        internal const int EvShieldOn = 126;
+        internal const int EvShieldOff = 127;
+        internal const int EvClear = 128;
+        internal const int EvGuarded = 132;
+        internal const int EvHit = 133;
 
         /// <summary>
         /// Indexed by the Banner constants above, so the order must match them exactly (index 20 is
@@ -50,6 +68,7 @@ namespace Rift.Boss.Skills
         internal const int ShieldBeacon = 1;
         internal const int ShieldCore = 2;
         internal const int ShieldPurify = 3;
+        internal const int ShieldCleanse = ShieldPurify;
         /// <summary>
         /// Static, so it lasts for the whole session. Each banner is shown once per boss object,
         /// keyed by ZDO uid and index.
@@ -73,6 +92,8 @@ namespace Rift.Boss.Skills
             if (nview == null || !nview.IsValid()) return;
             nview.InvokeRPC(ZNetView.Everybody, "Rift_AshEvt", id, type, pos, f);
         }
+
+        internal static void Evt(ZNetView nview, int id, int type, Vector3 pos) => Evt(nview, id, type, pos, 0f);
 
         internal static void Ambient(Character boss, int mode)
         {

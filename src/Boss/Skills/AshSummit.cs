@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Rift.Arena;
-using Rift.Boss.Cycle;
-using Rift.Boss.Movement;
 using Rift.Config;
 using Rift.Session;
 using Rift.VFX;

@@ -9,7 +9,6 @@ using Jotunn.Configs;
 using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using Rift.Boss.Phase;
 using Rift.Config;
 using Rift.Session;
 using UnityEngine;
@@ -252,6 +251,19 @@ internal static class AshVanillaHazard
             point = p.transform.position; __result = true; return false;
         }
         __result = false; return false;
+    }
+    private static readonly HashSet<string> LoggedSpawners = new();
+    /// <summary>
+    /// Logs each boss spawner near the boss once per session by name, with its owner and target
+    /// type, for reading the hazard setup.
+    /// </summary>
+    internal static void LogSpawner(SpawnAbility s, Character owner)
+    {
+        Character boss = Boss();
+        if (boss == null || Vector3.Distance(boss.transform.position, s.transform.position) > Range) return;
+        string name = s.gameObject.name.Replace("(Clone)", "").Trim();
+        if (!LoggedSpawners.Add(name)) return;
+        Plugin.Log.LogInfo("[Rift] 바닐라 위험물: 소환기 " + name + " 준비, 주인=" + (owner != null ? owner.name : "없음") + ", 대상=" + s.m_targetType);
     }
     internal static void OnSpawner(SpawnAbility s)
     {

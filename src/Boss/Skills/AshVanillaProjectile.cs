@@ -9,7 +9,6 @@ using Jotunn.Configs;
 using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using Rift.Boss.Phase;
 using Rift.Config;
 using UnityEngine;
 
@@ -22,6 +21,8 @@ internal static class AshVanillaProjectile
     private static readonly FieldInfo OwnerField = AccessTools.Field(typeof(Projectile), "m_owner");
     private static readonly Dictionary<int, Info> Infos = new();
     private const float Range = 65f;
+    /// <summary>Name of the last projectile that spawned something on hit (diagnostics).</summary>
+    internal static string LastSpawnOnHit = "";
     private sealed class Info { public string Name; public bool NameHazard, Zeroed; }
     private static Info GetInfo(Projectile p)
     {

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Rift.Arena;
 using Rift.Config;
-using Rift.ObjectManagement;
-using Rift.Utility;
 using UnityEngine;
 
 namespace Rift.Boss.Skills;

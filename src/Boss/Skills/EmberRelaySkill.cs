@@ -1,7 +1,6 @@
 using System.Collections;
 using Rift.Arena;
 using Rift.Config;
-using Rift.Utility;
 using UnityEngine;
 
 namespace Rift.Boss.Skills;

@@ -241,6 +241,33 @@ namespace Rift.Boss.Skills
             SpawnSeekers(boss, nview, arena, arenaCheckRadius, count, min, max, level, center, floorRadius, floorY);
         }
 
+        // 추적자 보충 - 인원 비례 목표 수(상한 이내)까지 모자란 만큼만 다시 소환한다.
+        // 모두 잡혔다면 목표 수가 한 번에 다시 나온다.
+        internal static void SummonTopUp(Character boss, Dictionary<string, object> p, float arenaCheckRadius)
+        {
+            int per = Mathf.Max(0, RiftJson.GetInt(p, "cycleSummonSeekerCount", 2));
+            if (per <= 0 || boss == null) return;
+            float min = (float)RiftJson.GetNum(p, "cycleSummonMinDistance", 6);
+            float max = Mathf.Max(min, (float)RiftJson.GetNum(p, "cycleSummonMaxDistance", 10));
+            int level = RiftJson.GetInt(p, "cycleSummonMonsterLevel", 3);
+            int maxAlive = Mathf.Max(0, RiftJson.GetInt(p, "cycleSummonMaxAlive", 12));
+            var nview = boss.GetComponent<ZNetView>();
+            var arena = MountainSkillCommon.FindArena(boss.transform.position);
+            Vector3 center = arena != null ? arena.transform.position : boss.transform.position;
+            float floorRadius = arena != null ? arena.FloorRadius : 25f;
+            float floorY = PlainsSkillCommon.FloorY(arena, boss);
+            // The target is the per-player count times the arena players, capped by maxAlive: 2
+            // per player with 3 players and 4 alive tops up 2.
+            int target = Mathf.Min(per * ArenaPlayerCount.Get(boss, arena, arenaCheckRadius), maxAlive);
+            int alive = CountAliveSeekers(boss, arena);
+            int count = target - alive;
+            if (count <= 0) return;
+            Plugin.Log.LogInfo($"[Rift] 추적자 보충: 목표 {target}, 살아 있는 추적자 {alive} -> {count} 소환");
+            if (nview != null && nview.IsValid())
+                nview.InvokeRPC(ZNetView.Everybody, "Rift_MistEvt", 0, 60, boss.transform.position, 0f);
+            SpawnSeekers(boss, nview, arena, arenaCheckRadius, count, min, max, level, center, floorRadius, floorY);
+        }
+
         // 살아 있는 추적자 수 - 이름 + 아레나 바닥 안에 있는 것으로만 센다
         private static int CountAliveSeekers(Character boss, ArenaLifecycleComponent arena)
         {

@@ -138,6 +138,11 @@ namespace Rift.Boss.Skills
     /// </summary>
     internal static class MistAscentLayout
     {
+        // Piece kinds by name (5 is the deck tile, which only the views build; 7 to 11 are the fan
+        // maze's). Chests and portals count as no surface and are never built as pieces.
+        internal const int KindFloor = 0, KindStairs = 1, KindLedge = 4, KindBridge = 6, KindMazeFan = 9,
+            KindChest = 12, KindPortal = 13, KindMazeCap = AshFanPieces.KindDeck, KindLift = AshFanPieces.KindLift;
+
         // Spiral planning: θ(t) = sweep·t, r(t) = lerp(rFrom, rTo, t). Tiles are spaced by arc length
         // along the polyline of the spiral.
         private const float TwoPi = 2f * Mathf.PI;

@@ -14,6 +14,12 @@ namespace Rift.Boss.Skills {
         /// </summary>
         internal const int None = 0, Climbing = 1, Upper = 2, Deck = 3, Collapsing = 4;
         /// <summary>
+        /// Other names for the same states: the ash files read StOff and ArenaRaised (the arena is up
+        /// on the upper ledge), the ascent skill reads the S_ names.
+        /// </summary>
+        internal const int StOff = None, ArenaRaised = Upper;
+        internal const int S_IDLE = None, S_ASCEND = Climbing, S_CHASE = Upper, S_DET = Deck;
+        /// <summary>
         /// Save writes these keys only on the owner, and ClearZdo blanks them.
         /// </summary>
         internal const string KeyState = "Rift_AscentState";
@@ -206,7 +212,7 @@ namespace Rift.Boss.Skills {
         /// Once the deck is built, the deck centre is always returned. Otherwise it tries 40 points
         /// at minSep, then 40 at half of it, and falls back to the centre at BossTop.
         /// </summary>
-        internal Vector3 RandomHighPoint(AscentCfg c, float minSep, IList<Vector3> avoid) {
+        internal Vector3 RandomHighPoint(AscentCfg c, float minSep, IList<Vector3> avoid = null) {
             List<AscentPiece> cands = new List<AscentPiece>();
             long now = PlainsSkillCommon.NowMs();
             foreach (AscentPiece p in Pieces) {

@@ -1,3 +1,4 @@
+using Rift.Arena;
 using UnityEngine;
 
 namespace Rift.Boss.Skills

@@ -9,6 +9,9 @@ namespace Rift.Boss.Skills
     // and the role mechanics' numbers. Randomness only comes through an injected `rng`.
     internal static class MistRoleVote
     {
+        // Role codes as the battle and the coach name them.
+        internal const int Tank = MistRoleLogic.Tank, Dealer = MistRoleLogic.Dps, Healer = MistRoleLogic.Healer;
+
         internal static List<int> Candidates(RoleSlot[] slots)
         {
             List<int> list = new List<int>();

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using static System.Math;
 using Rift.Arena;
 using Rift.Config;
-using Rift.Nest;
 using Rift.Session;
 using Rift.VFX;
 using UnityEngine;

@@ -1,11 +1,9 @@
 using System.Collections;
 using System.Collections.Generic;
 using Rift.Arena;
-using Rift.Core;
 using Rift.Boss.Raid;
 using Rift.Config;
 using Rift.VFX;
-using Rift.VFX.Projectiles;
 using UnityEngine;
 
 namespace Rift.Boss.Skills
@@ -291,7 +289,7 @@ namespace Rift.Boss.Skills
                     MistBlockMath.PullOutcome outcome = MistBlockMath.ScreamPull(
                         airborne: !pl.IsOnGround(),
                         blockRecent: block != null && MistBlockWatch.Recent(pl, block.GraceMs),
-                        blockArmed: block != null);
+                        blockResists: block != null);
                     if (outcome == MistBlockMath.PullOutcome.Evade) continue;
                     if (outcome == MistBlockMath.PullOutcome.BlockedHit)
                     {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Rift.Arena;
 using Rift.Config;
-using Rift.Network;
 using Rift.VFX;
 using UnityEngine;
 

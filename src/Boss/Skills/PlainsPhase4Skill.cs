@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using Rift.Arena;
 using Rift.Config;
 using Rift.Util;
 using UnityEngine;
@@ -74,7 +75,7 @@ namespace Rift.Boss.Skills {
             boss != null && !boss.IsDead() && nview != null && nview.IsValid() && nview.IsOwner();
 
         // 메타가 한 사이클만 짓도록 본체 설정에 단발 표식과 무한대기 해제를 붙인 복사본.
-        private static Dictionary<string, object> Sub(BossPhaseController owner, string skillId,
+        internal static Dictionary<string, object> Sub(BossPhaseController owner, string skillId,
             double hpThreshold, float phaseWait) {
             var sub = new Dictionary<string, object>(owner.PhaseParams(skillId, hpThreshold));
             sub["singleCycle"] = true;
@@ -89,7 +90,7 @@ namespace Rift.Boss.Skills {
 
         // 빛기둥 걸음: volcano_field 단계를 얻을 때까지 기다린 뒤 안전원을 켜고, 예고 시간이
         // 지나면 분출을 보내고 분출이 끝날 때까지 기다린다. 끝나면 단계를 놓는다.
-        private static IEnumerator LightPillarStep(BossPhaseController owner, Character boss,
+        internal static IEnumerator LightPillarStep(BossPhaseController owner, Character boss,
             ZNetView nview, Dictionary<string, object> sp, float phaseWait) {
             PlainsHazardState hazards = owner.Hazards;
             // 앞선 걸음이 잡아 둔 BusyUntil 이 지날 때까지(최대 maxDefer) 미룬다.

@@ -23,14 +23,16 @@ namespace Rift.Boss.Skills
 			ZNetView nv = boss != null ? boss.GetComponent<ZNetView>() : null;
 			if (nv != null && nv.IsOwner()) RiftCenterBanner.ShowHead(boss.transform,Vector3.up*5f,RiftPlainsTexts.Get(key),5f);
 		}
-		internal static void Burn(Character boss, ZNetView nview, Player player, double percentOfMaxHealth, PlainsHazardState hazards)
+		// 화상 한 틱. 피해를 줬으면 true(같은 플레이어는 0.9초에 한 번만).
+		internal static bool Burn(Character boss, ZNetView nview, Player player, double percentOfMaxHealth, PlainsHazardState hazards)
 		{
-			if (boss == null || player == null || player.IsDead()) return;
-			if (!SwampSkillCommon.SameLevel(boss.transform.position, player.transform.position)) return;
-			if (!hazards.CanBurn(player.GetPlayerID(), Time.time, 0.9f)) return;
+			if (boss == null || player == null || player.IsDead()) return false;
+			if (!SwampSkillCommon.SameLevel(boss.transform.position, player.transform.position)) return false;
+			if (!hazards.CanBurn(player.GetPlayerID(), Time.time, 0.9f)) return false;
 			float dmg = DistanceDamageReduction.Apply(player.GetMaxHealth() * (float)percentOfMaxHealth, boss.transform.position, player.transform.position);
 			HitData h = new HitData(dmg); h.m_dodgeable = false; h.m_blockable = false; h.m_point = player.transform.position;
 			h.SetAttacker(boss); player.Damage(h);
+			return true;
 		}
 
 		/// <summary>바닥 판정: 아래로 쏜 레이캐스트 지점이 바닥 높이보다 safeHeight 미만으로 높으면 바닥 위로 본다. 맞은 곳이 없으면 아레나 바닥 높이로 판정한다.</summary>
@@ -102,7 +104,20 @@ namespace Rift.Boss.Skills
 		/// dropped along with "idle".
 		/// </summary>
 		static bool IsExcludedCast(string name) { string l = name.ToLowerInvariant(); foreach (string x in CastExclude) if (l.Contains(x)) return true; return false; }
-		internal static void Evt(ZNetView nview,int id,int type,Vector3 pos,float f)=>nview.InvokeRPC(ZNetView.Everybody,"Rift_PlainsEvt",id,type,pos,f);
+		/// <summary>Rift_PlainsEvt 용암 오르기 이벤트(PlainsLavaFloodVFX.Event 가 받는다)와 Rift_FrostEvt 안내 글.</summary>
+		internal enum Kind
+		{
+			LavaHintText = 15,      // Rift_FrostEvt: id = 글 번호(RiftPlainsTexts.FrostIndexOf)
+			LavaFloodStart = 111,   // 예고, f = 예고 초
+			LavaRiseStart = 112,    // 차오르기, id = 높이 x100, f = 오르는 초
+			LavaRecede = 113,       // 내려가기, id = 발판 잔류 x100, f = 내려가는 초
+			LavaFloodEnd = 114,     // 정리
+			LavaStepSpawn = 115,    // 발판, id = 반지름 x100 * 1000 + 높이 x100
+			LavaCrumble = 116,      // 발판 무너짐, f = 무너지는 초
+			LavaSummitSpawn = 117,  // 정상, id = 반지름 x100, f = 윗면 높이
+			LavaClimbSuccess = 118, // 성공, f = 보스 기절 초
+		}
+		internal static void Evt(ZNetView nview,int id,int type,Vector3 pos,float f=0f)=>nview.InvokeRPC(ZNetView.Everybody,"Rift_PlainsEvt",id,type,pos,f);
 		internal static void SendEruption(BossPhaseController owner, ZNetView nview, Character boss, ArenaLifecycleComponent arena, Dictionary<string, object> p)
 		{
 			if (arena == null || owner == null) return;

@@ -5,8 +5,6 @@ using Jotunn.Managers;
 using Rift.Arena;
 using Rift.Boss.Raid;
 using Rift.Config;
-using Rift.Net;
-using Rift.Villagers;
 using UnityEngine;
 
 namespace Rift.Boss.Skills

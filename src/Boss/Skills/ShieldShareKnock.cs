@@ -3,8 +3,6 @@ using HarmonyLib;
 using Rift.Arena;
 using Rift.Boss.Raid;
 using Rift.Config;
-using Rift.Net;
-using Rift.Villagers;
 using UnityEngine;
 
 namespace Rift.Boss.Skills

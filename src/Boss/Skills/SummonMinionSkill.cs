@@ -164,7 +164,7 @@ namespace Rift.Boss.Skills
         }
 
         internal static Character Spawn(GameObject prefab, Character boss, ZNetView nview, ArenaLifecycleComponent arena,
-            int level, float minDistance, float maxDistance, bool addWorldLevel = true)
+            int level, float minDistance, float maxDistance, bool addWorldLevel = true, bool cleanupOnDeath = false)
         {
             if (arena == null || arena.IsDestroyed) return null;
 
@@ -204,6 +204,13 @@ namespace Rift.Boss.Skills
             }
 
             nview.InvokeRPC(ZNetView.Everybody, "Rift_MtnEvt", new object[] { 0, 21, pos, 0f });
+            // 보스가 죽으면 살아 남은 소환물도 함께 치운다.
+            if (cleanupOnDeath)
+                boss.m_onDeath += () =>
+                {
+                    if (character != null && !character.IsDead())
+                        ArenaLifecycleComponent.DestroyNet(character.GetComponent<ZNetView>());
+                };
             return character;
         }
     }

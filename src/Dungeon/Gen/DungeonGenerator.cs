@@ -753,6 +753,7 @@ namespace Rift.Dungeon.Gen
     /// <summary>방향: 0=N(+z), 1=W(-x), 2=S(-z), 3=E(+x).</summary>
     internal static class GDir
     {
+        internal const int N = 0, W = 1, S = 2, E = 3;
         internal static readonly int[] Dx = { 0, -1, 0, 1 };
         internal static readonly int[] Dz = { 1, 0, -1, 0 };
         /// <summary>

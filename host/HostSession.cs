@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace RiftHost
+{
+    /// <summary>
+    /// One world per process: the stand-in game with the plug-in loaded. Typed lines go to the game's console;
+    /// a few verbs stand for the player's own hands and the world's content.
+    /// </summary>
+    public sealed class HostSession
+    {
+        private static HostSession s_session;
+
+        public static HostSession Boot(string configPath, bool loadMods)
+        {
+            if (s_session != null) return s_session;
+            Directory.CreateDirectory(configPath);
+            Paths.ConfigPath = configPath;
+            var assemblies = new List<Assembly> { typeof(Jotunn.Main).Assembly, typeof(Rift.Plugin).Assembly };
+            if (loadMods) assemblies.Add(Assembly.Load("Mods"));
+            Chainloader.LoadPlugins(assemblies);
+            GameWorld.Boot();
+            EngineLoop.RunFor(1f);
+            return s_session = new HostSession();
+        }
+
+        public static Player LocalPlayer => Player.m_localPlayer;
+
+        public void Run(string line)
+        {
+            string[] a = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0) return;
+            if (!Terminal.commands.ContainsKey(a[0].ToLowerInvariant()) && Verb(a)) return;
+            if (!global::Console.instance.TryRunCommand(line))
+                global::Console.instance.AddString("Unknown command: " + a[0]);
+        }
+
+        private bool Verb(string[] a)
+        {
+            Player me = LocalPlayer;
+            switch (a[0].ToLowerInvariant())
+            {
+                case "wait":
+                    EngineLoop.RunFor(a.Length > 1 ? F(a[1]) : 1f);
+                    return true;
+                case "goto":
+                    me.transform.position = new Vector3(F(a[1]), F(a[2]), F(a[3]));
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    return true;
+                case "key":
+                    foreach (string k in a[1].Split('+')) Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), k, true));
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    return true;
+                case "interact":
+                {
+                    var target = Nearest<Interactable>(me.transform.position);
+                    Say(target == null ? "nothing to interact with"
+                        : "interact " + Name(target) + ": " + target.Interact(me, false, a.Length > 1 && a[1] == "alt"));
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    return true;
+                }
+                case "use":
+                {
+                    var item = me.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == a[1]);
+                    var target = Nearest<Interactable>(me.transform.position);
+                    if (item == null) Say("no " + a[1] + " in the inventory");
+                    else if (target == null) Say("nothing to use it on");
+                    else Say("use " + a[1] + " on " + Name(target) + ": " + target.UseItem(me, item));
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    return true;
+                }
+                case "give":
+                {
+                    int n = a.Length > 2 ? int.Parse(a[2], CultureInfo.InvariantCulture) : 1;
+                    Say("give " + a[1] + " x" + n + ": " + (me.GetInventory().AddItem(a[1], n, 1, 0, 0L, "", false) != null));
+                    return true;
+                }
+                case "spawn":
+                {
+                    GameObject prefab = ZNetScene.instance.GetPrefab(a[1]);
+                    if (prefab == null) { Say("no prefab " + a[1]); return true; }
+                    Vector3 pos = a.Length > 4 ? new Vector3(F(a[2]), F(a[3]), F(a[4])) : me.transform.position + me.transform.forward * 3f;
+                    GameObject go = Object.Instantiate(prefab, pos, Quaternion.identity);
+                    Say("spawned " + go.name + " at " + pos);
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    return true;
+                }
+                case "hit":
+                {
+                    Character target = Character.GetAllCharacters().Where(c => c != me && c.name.IndexOf(a[1], StringComparison.OrdinalIgnoreCase) >= 0)
+                        .OrderBy(c => Vector3.Distance(c.transform.position, me.transform.position)).FirstOrDefault();
+                    if (target == null) { Say("no " + a[1] + " near"); return true; }
+                    var hit = new HitData { m_point = target.transform.position };
+                    hit.m_damage.m_damage = F(a[2]);
+                    hit.SetAttacker(me);
+                    target.Damage(hit);
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    Say("hit " + target.name + ": health " + target.GetHealth().ToString("0.#", CultureInfo.InvariantCulture));
+                    return true;
+                }
+                case "join":
+                    Say("joined " + GameWorld.AddPlayer(a[1]).GetPlayerName());
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    return true;
+                case "look":
+                    foreach (GameObject go in EngineLoop.AllGameObjects()
+                                 .Where(g => g.activeInHierarchy && g.transform.parent == null && g.GetComponent<ZNetView>() != null)
+                                 .OrderBy(g => Vector3.Distance(g.transform.position, me.transform.position)).Take(40))
+                    {
+                        Character c = go.GetComponent<Character>();
+                        Say(go.name + " at " + go.transform.position + (c != null ? " health " + c.GetHealth().ToString("0.#", CultureInfo.InvariantCulture) : ""));
+                    }
+                    return true;
+            }
+            return false;
+        }
+
+        private static T Nearest<T>(Vector3 from) where T : class =>
+            EngineLoop.AllGameObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<MonoBehaviour>()).OfType<T>()
+                .OrderBy(t => Vector3.Distance(((Component)(object)t).transform.position, from))
+                .FirstOrDefault(t => Vector3.Distance(((Component)(object)t).transform.position, from) < 5f);
+
+        private static string Name(object component) => ((Component)component).gameObject.name;
+        private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+        private static void Say(string text) => System.Console.Out.WriteLine("[host] " + text);
+    }
+}
