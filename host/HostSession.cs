@@ -24,8 +24,9 @@ namespace RiftHost
             if (s_session != null) return s_session;
             Directory.CreateDirectory(configPath);
             Paths.ConfigPath = configPath;
-            var assemblies = new List<Assembly> { typeof(Jotunn.Main).Assembly, typeof(Rift.Plugin).Assembly };
+            var assemblies = new List<Assembly> { typeof(Jotunn.Main).Assembly };
             if (loadMods) assemblies.Add(Assembly.Load("Mods"));
+            assemblies.Add(typeof(Rift.Plugin).Assembly);
             Chainloader.LoadPlugins(assemblies);
             GameWorld.Boot();
             EngineLoop.RunFor(1f);
@@ -104,6 +105,35 @@ namespace RiftHost
                     target.Damage(hit);
                     EngineLoop.Step(EngineLoop.FrameTime);
                     Say("hit " + target.name + ": health " + target.GetHealth().ToString("0.#", CultureInfo.InvariantCulture));
+                    return true;
+                }
+                case "hurt":
+                {
+                    var hit = new HitData { m_point = me.transform.position };
+                    hit.m_damage.m_damage = F(a[1]);
+                    me.Damage(hit);
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    Say("hurt " + me.GetPlayerName() + ": health " + me.GetHealth().ToString("0.#", CultureInfo.InvariantCulture) + (me.IsDead() ? " (dead)" : ""));
+                    return true;
+                }
+                case "place":
+                {
+                    Piece piece = ZNetScene.instance.GetPrefab(a[1])?.GetComponent<Piece>();
+                    bool ok = piece != null && me.PlacePieceAt(piece, new Vector3(F(a[2]), F(a[3]), F(a[4])), Quaternion.identity);
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    Say("place " + a[1] + ": " + ok);
+                    return true;
+                }
+                case "relog":
+                {
+                    Game.instance.SavePlayerProfile(true);
+                    Object.Destroy(me.gameObject);
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    PlayerProfile profile = Game.instance.GetPlayerProfile();
+                    Vector3 pos = profile.HaveLogoutPoint() ? profile.GetLogoutPoint() : profile.GetHomePoint();
+                    Game.instance.SpawnPlayer(pos);
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    Say("relog at " + pos);
                     return true;
                 }
                 case "join":

@@ -9,10 +9,10 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
     public string m_useItemText = "Use";
-    public string m_usedAltarText = "";
+    public string m_usedAltarText = "$msg_offerdone";
     public string m_cantOfferText = "";
-    public string m_wrongOfferText = "";
-    public string m_incompleteOfferText = "";
+    public string m_wrongOfferText = "$msg_offerwrong";
+    public string m_incompleteOfferText = "$msg_incompleteoffering";
     public ItemDrop m_bossItem;
     public int m_bossItems = 1;
     public GameObject m_bossPrefab;

@@ -59,7 +59,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_swimSpeed = 2f;
     public float m_health = 10f;
     public float m_staggerDamageFactor;
-    public float m_pushForce = 1f;
     public HitData.DamageModifiers m_damageModifiers;
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
@@ -88,6 +87,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected bool m_blocking;
     protected bool m_crouching;
     protected HitData m_lastHit;
+    private Vector3 m_pushForce;
 
     public static List<Character> GetAllCharacters() => s_characters;
 
@@ -123,6 +123,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         m_seman.Update(Time.fixedDeltaTime);
         if (m_moveDir.sqrMagnitude > 0f) transform.position += m_moveDir.normalized * (m_walkSpeed * Time.fixedDeltaTime);
+        if (m_pushForce != Vector3.zero)
+        {
+            transform.position += m_pushForce * Time.fixedDeltaTime;
+            m_pushForce = Vector3.MoveTowards(m_pushForce, Vector3.zero, 100f * Time.fixedDeltaTime);
+        }
         m_nview.GetZDO().SetPosition(transform.position);
     }
 
@@ -250,7 +255,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual bool IsEncumbered() => false;
     public bool IsStaggering() => false;
     public void Stagger(Vector3 forceDirection) { m_zanim?.SetTrigger("stagger"); }
-    public void ApplyPushback(Vector3 dir, float pushForce) { if (m_body != null) m_body.velocity += dir.normalized * pushForce; else transform.position += dir.normalized * (pushForce * 0.1f); }
+    public void ApplyPushback(Vector3 dir, float pushForce)
+    {
+        if (pushForce == 0f || dir == Vector3.zero) return;
+        Vector3 push = dir.normalized * pushForce / (m_body != null && m_body.mass > 0f ? m_body.mass : 1f);
+        push.y = 0f;
+        if (m_pushForce.magnitude < push.magnitude) m_pushForce = push;
+    }
     public void ApplyPushback(HitData hit) => ApplyPushback(hit.m_dir, hit.m_pushForce);
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0f) m_lookDir = dir.normalized; }
     public Vector3 GetLookDir() => m_lookDir;

@@ -175,15 +175,16 @@ public static class GameWorld
     public static Player AddPlayer(string name)
     {
         Vector3 pos = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position + new Vector3(2f, 0f, 0f) : SpawnPoint;
-        GameObject go = UnityEngine.Object.Instantiate(PlayerPrefab, pos, Quaternion.identity);
+        ZNetPeer peer = ZNet.instance.AddPeer(name, "peer_" + name);
+        GameObject go = null;
+        ZNet.RunAs(peer.m_uid, () => go = UnityEngine.Object.Instantiate(PlayerPrefab, pos, Quaternion.identity));
         go.name = "Player";
         Player player = go.GetComponent<Player>();
-        ZNetPeer peer = ZNet.instance.AddPeer(name, "peer_" + name);
         player.SetPlayerID(200000L + peer.m_uid, name);
         player.m_hostName = peer.m_socket.GetHostName();
         peer.m_characterID = go.GetComponent<ZNetView>().GetZDO().m_uid;
         peer.m_refPos = pos;
-        player.OnSpawned(false);
+        ZNet.RunAs(peer.m_uid, () => player.OnSpawned(false));
         return player;
     }
 
@@ -305,7 +306,11 @@ public static class GameWorld
                     go.AddComponent<DropOnDestroyed>();
                     TeleportWorld tw = go.AddComponent<TeleportWorld>();
                     tw.m_model = AddChild(go, "model").AddComponent<MeshRenderer>();
-                    AddChild(go, "TELEPORT").AddComponent<TeleportWorldTrigger>();
+                    GameObject tp = AddChild(go, "TELEPORT");
+                    tp.AddComponent<TeleportWorldTrigger>();
+                    BoxCollider trigger = tp.AddComponent<BoxCollider>();
+                    trigger.isTrigger = true;
+                    trigger.size = new Vector3(2f, 3f, 1f);
                     AddChild(go, "_target_found").AddComponent<EffectFade>();
                     break;
                 case "destructible":

@@ -86,6 +86,22 @@ public class Terminal : MonoBehaviour
         }
     }
 
+    private static bool m_terminalInitialized;
+
+    /// <summary>The console's own commands, registered once when the first console wakes.</summary>
+    protected static void InitTerminal()
+    {
+        if (m_terminalInitialized) return;
+        m_terminalInitialized = true;
+        new ConsoleCommand("help", "Shows a list of console commands", args =>
+        {
+            var names = new List<string>(commands.Keys);
+            names.Sort(StringComparer.Ordinal);
+            foreach (string name in names)
+                if (!commands[name].IsSecret) args.Context.AddString(name + " - " + commands[name].Description);
+        });
+    }
+
     public static Terminal Default => Console.instance != null ? Console.instance : (s_default ?? (s_default = new GameObject("Terminal").AddComponent<Terminal>()));
 
     /// <summary>Runs a typed line if its first word is a registered command; returns false when it is not one.</summary>
@@ -102,7 +118,7 @@ public class Terminal : MonoBehaviour
     public virtual void AddString(string text)
     {
         m_chatBuffer.Add(text);
-        System.Console.Out.WriteLine("[console] " + text);
+        System.Console.Out.WriteLine("[console" + ZNet.ActingTag + "] " + text);
     }
 
     public void AddString(string user, string text, Talker.Type type, bool timestamp = false) => AddString(user + ": " + text);
@@ -112,7 +128,7 @@ public class Console : Terminal
 {
     public static Console instance;
     private bool m_visible;
-    private void Awake() { instance = this; }
+    private void Awake() { instance = this; InitTerminal(); }
     public static bool IsVisible() => instance != null && instance.m_visible;
     public void Print(string text) => AddString(text);
     public void SetVisible(bool visible) => m_visible = visible;
@@ -134,7 +150,7 @@ public class Chat : Terminal
     public override void AddString(string text)
     {
         m_chatBuffer.Add(text);
-        System.Console.Out.WriteLine("[chat] " + text);
+        System.Console.Out.WriteLine("[chat" + ZNet.ActingTag + "] " + text);
     }
 
     public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
@@ -160,7 +176,7 @@ public class MessageHud : MonoBehaviour
     {
         string msg = Localization.instance.Localize(text) + (amount > 1 ? " x" + amount : "");
         m_shown.Add(msg);
-        System.Console.Out.WriteLine("[msg] " + msg);
+        System.Console.Out.WriteLine("[msg" + ZNet.ActingTag + "] " + msg);
     }
 
     public void ShowBiomeFoundMsg(string text, bool playStinger) => ShowMessage(MessageType.Center, text);

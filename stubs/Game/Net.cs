@@ -203,7 +203,8 @@ public class ZDO
     private bool Drop<T>(int hash) => m_values.TryGetValue(typeof(T), out var d) && d.Remove(hash);
 
     public bool IsValid() => m_valid;
-    public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
+    /// <summary>Owned here: by the acting session; outside a delivery this process also runs the added players' own objects.</summary>
+    public bool IsOwner() => m_owner == ZDOMan.GetSessionID() || (ZNet.s_actingPeer == null && ZNet.instance != null && ZNet.instance.GetPeer(m_owner) != null);
     public long GetOwner() => m_owner;
     public bool HasOwner() => m_owner != 0L;
     public void SetOwner(long uid) => m_owner = uid;
@@ -280,14 +281,14 @@ public class ZDOMan
 
     public ZDOMan(long sessionID) { s_sessionID = sessionID; instance = this; }
 
-    public static long GetSessionID() => s_sessionID;
+    public static long GetSessionID() => ZNet.s_actingPeer != null ? ZNet.s_actingPeer.m_uid : s_sessionID;
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
-        var zdo = new ZDO { m_uid = new ZDOID(s_sessionID, m_nextUid++) };
+        var zdo = new ZDO { m_uid = new ZDOID(GetSessionID(), m_nextUid++) };
         zdo.SetPosition(position);
         zdo.SetPrefab(prefabHash);
-        zdo.SetOwner(s_sessionID);
+        zdo.SetOwner(GetSessionID());
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
@@ -386,7 +387,7 @@ public class ZNetPeer
     public bool m_publicRefPos;
     public string m_playerName = "";
     public ZDOID m_characterID = ZDOID.None;
-    /// <summary>Routed RPC names sent to this (remote, simulated) peer: no process of its own runs them.</summary>
+    /// <summary>Routed RPC names sent to this (remote, simulated) peer; their handlers run as its client (ZNet.RunAs).</summary>
     public List<string> m_received = new List<string>();
 
     public ZNetPeer(ISocket socket, bool server)
@@ -426,6 +427,9 @@ public class ZNet : MonoBehaviour
     private bool m_isServer = true;
     internal ZNetPeer m_localPeer;
     internal static long s_localUid;
+    /// <summary>The added peer whose client is running a delivery right now (null: the server with the host's player).</summary>
+    internal static ZNetPeer s_actingPeer;
+    private static Player s_serverLocalPlayer;
 
     public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed, ErrorPassword, ErrorAlreadyConnected, ErrorBanned, ErrorFull }
 
@@ -463,9 +467,27 @@ public class ZNet : MonoBehaviour
     }
 
     public static ConnectionStatus GetConnectionStatus() => m_connectionStatus;
-    public bool IsServer() => m_isServer;
+    public bool IsServer() => m_isServer && s_actingPeer == null;
     public bool IsDedicated() => false;
-    public long GetUID() => s_localUid;
+    public long GetUID() => s_actingPeer != null ? s_actingPeer.m_uid : s_localUid;
+
+    /// <summary>Runs a delivery as the client of peer uid would: its uid and session, its player as the local player, not the server.
+    /// The server's uid (or an unknown one) runs it as the server with the host's player.</summary>
+    internal static void RunAs(long uid, Action action)
+    {
+        ZNetPeer peer = instance != null && uid != s_localUid ? instance.GetPeer(uid) : null;
+        ZNetPeer outerPeer = s_actingPeer;
+        Player outerLocal = Player.m_localPlayer;
+        if (outerPeer == null) s_serverLocalPlayer = outerLocal;
+        s_actingPeer = peer;
+        GameObject character = peer != null && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(peer.m_characterID) : null;
+        Player.m_localPlayer = peer == null ? s_serverLocalPlayer : character != null ? character.GetComponent<Player>() : null;
+        try { action(); }
+        finally { s_actingPeer = outerPeer; Player.m_localPlayer = outerLocal; }
+    }
+
+    /// <summary>" name" of the peer whose client is acting, for what its screen shows; "" for the host.</summary>
+    internal static string ActingTag => s_actingPeer != null ? " " + s_actingPeer.m_playerName : "";
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => new DateTime(2024, 1, 1).AddSeconds(m_netTime);
     public float GetWrappedDayTimeSeconds() => (float)(m_netTime % 1800.0);
@@ -566,17 +588,22 @@ public class ZRoutedRpc
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
 
-    /// <summary>All peers live in this process and share one handler table; a call to a peer runs the handler once per receiving peer.</summary>
+    /// <summary>All peers live in this process and share one handler table; a call to a peer runs the handler once per receiving peer,
+    /// as that peer's client would (ZNet.RunAs).</summary>
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         var pkg = new ZPackage();
         foreach (object o in parameters) pkg.WriteObject(o);
         byte[] data = pkg.GetArray();
-        long sender = ZNet.s_localUid;
+        long sender = ZNet.instance != null ? ZNet.instance.GetUID() : ZNet.s_localUid;
         m_functions.TryGetValue(methodName.GetStableHashCode(), out var f);
-        if (f != null && (targetPeerID == Everybody || targetPeerID == ZNet.s_localUid)) f(sender, new ZPackage(data));
-        foreach (ZNetPeer peer in m_peers)
-            if (!peer.m_server && (targetPeerID == Everybody || targetPeerID == peer.m_uid)) peer.m_received.Add(methodName);
+        if (f != null && (targetPeerID == Everybody || targetPeerID == ZNet.s_localUid)) ZNet.RunAs(ZNet.s_localUid, () => f(sender, new ZPackage(data)));
+        foreach (ZNetPeer peer in m_peers.ToArray())
+        {
+            if (peer.m_server || (targetPeerID != Everybody && targetPeerID != peer.m_uid)) continue;
+            peer.m_received.Add(methodName);
+            if (f != null) ZNet.RunAs(peer.m_uid, () => f(sender, new ZPackage(data)));
+        }
     }
 }
 

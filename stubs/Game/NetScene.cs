@@ -57,14 +57,16 @@ public class ZNetView : MonoBehaviour
     /// <summary>Call to the owner.</summary>
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo != null ? m_zdo.GetOwner() : Everybody, method, parameters);
 
-    /// <summary>Serializes the arguments and runs this object's handler (its single copy lives here).</summary>
+    /// <summary>Serializes the arguments and runs this object's handler (its single copy lives here) as the target's client
+    /// would; a call to everybody runs once, as the owner's.</summary>
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
         if (!IsValid() || !m_functions.TryGetValue(method.GetStableHashCode(), out var f)) return;
         var pkg = new ZPackage();
         foreach (object o in parameters) pkg.WriteObject(o);
         pkg.SetPos(0);
-        f(ZNet.s_localUid, pkg);
+        long sender = ZNet.instance != null ? ZNet.instance.GetUID() : ZNet.s_localUid;
+        ZNet.RunAs(targetID == Everybody ? m_zdo.GetOwner() : targetID, () => f(sender, pkg));
     }
 }
 

@@ -13,7 +13,8 @@ namespace UnityEngine
         static readonly Dictionary<Type, FieldInfo[]> s_fields = new Dictionary<Type, FieldInfo[]>();
         static readonly HashSet<string> s_skip = new HashSet<string>
         {
-            "m_go", "m_awoken", "m_onEnabled", "m_started", "m_parent", "m_children", "m_destroyed", "m_id", "m_name"
+            "m_go", "m_awoken", "m_onEnabled", "m_started", "m_parent", "m_par", "m_children", "m_destroyed", "m_id", "m_name", "m_stamp",
+            "m_cacheStamp", "m_cacheRb", "m_cacheRbKey"
         };
 
         public static Object Clone(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
@@ -46,6 +47,7 @@ namespace UnityEngine
                 t.rotation = wr;
             }
 
+            GameObject.HierarchyChanged();
             foreach (var v in new List<object>(map.Values))
                 if (v is Component pc) Physics.Register(pc);
             if (root.activeInHierarchy) EngineLoop.Activate(root);
@@ -57,6 +59,7 @@ namespace UnityEngine
             if (parent == null || parent.m_destroyed) return;
             t.m_parent = parent;
             parent.m_children.Add(t);
+            GameObject.HierarchyChanged();
         }
 
         static GameObject CloneTree(GameObject src, Dictionary<object, object> map)
@@ -77,6 +80,7 @@ namespace UnityEngine
                 var nc = (Component)Activator.CreateInstance(c.GetType(), true);
                 nc.m_go = go;
                 go.m_components.Add(nc);
+                GameObject.ComponentVersion++;
                 map[c] = nc;
             }
             foreach (var ch in st.m_children)
@@ -85,6 +89,7 @@ namespace UnityEngine
                 var ng = CloneTree(ch.m_go, map);
                 ng.m_transform.m_parent = go.m_transform;
                 go.m_transform.m_children.Add(ng.m_transform);
+                GameObject.HierarchyChanged();
             }
             return go;
         }

@@ -6,16 +6,30 @@ namespace UnityEngine
         internal bool m_enabled = true;
         internal bool m_isTrigger;
 
-        public bool enabled { get => m_enabled; set => m_enabled = value; }
+        public bool enabled { get => m_enabled; set { if (m_enabled != value) { m_enabled = value; Physics.CollidersChanged(); } } }
         public bool isTrigger { get => m_isTrigger; set => m_isTrigger = value; }
         public float contactOffset { get; set; } = 0.01f;
         public PhysicMaterial sharedMaterial { get; set; }
         public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Rigidbody attachedRigidbody => m_go?.GetComponentInParent<Rigidbody>(true);
+        long m_cacheRbKey = -1;
+        Rigidbody m_cacheRb;
+        public Rigidbody attachedRigidbody
+        {
+            get
+            {
+                if (m_go == null) return null;
+                long key = ((long)GameObject.HierarchyVersion << 32) | (uint)GameObject.ComponentVersion;
+                if (key != m_cacheRbKey) { m_cacheRb = m_go.GetComponentInParent<Rigidbody>(true); m_cacheRbKey = key; }
+                return m_cacheRb;
+            }
+        }
 
         // Shape in local space: center and full size of a box.
         internal virtual void LocalBox(out Vector3 center, out Vector3 size) { center = Vector3.zero; size = Vector3.one; }
 
+        long m_cacheStamp = -1;
+        Vector3 m_cacheC, m_cacheS;
+        Bounds m_cacheBounds;
         public Bounds bounds
         {
             get
@@ -23,16 +37,25 @@ namespace UnityEngine
                 if (m_go == null) return new Bounds();
                 LocalBox(out var c, out var s);
                 var t = transform;
-                var rot = t.rotation;
-                var h = Vector3.Scale(s * 0.5f, t.lossyScale);
-                var ax = rot * new Vector3(h.x, 0f, 0f);
-                var ay = rot * new Vector3(0f, h.y, 0f);
-                var az = rot * new Vector3(0f, 0f, h.z);
-                var ext = new Vector3(Mathf.Abs(ax.x) + Mathf.Abs(ay.x) + Mathf.Abs(az.x),
-                                      Mathf.Abs(ax.y) + Mathf.Abs(ay.y) + Mathf.Abs(az.y),
-                                      Mathf.Abs(ax.z) + Mathf.Abs(ay.z) + Mathf.Abs(az.z));
-                return new Bounds(t.TransformPoint(c), ext * 2f);
+                long stamp = t.ChainStamp();
+                if (stamp == m_cacheStamp && c.Equals(m_cacheC) && s.Equals(m_cacheS)) return m_cacheBounds;
+                m_cacheStamp = stamp; m_cacheC = c; m_cacheS = s;
+                m_cacheBounds = WorldBox(t, c, s);
+                return m_cacheBounds;
             }
+        }
+
+        static Bounds WorldBox(Transform t, Vector3 c, Vector3 s)
+        {
+            var rot = t.rotation;
+            var h = Vector3.Scale(s * 0.5f, t.lossyScale);
+            var ax = rot * new Vector3(h.x, 0f, 0f);
+            var ay = rot * new Vector3(0f, h.y, 0f);
+            var az = rot * new Vector3(0f, 0f, h.z);
+            var ext = new Vector3(Mathf.Abs(ax.x) + Mathf.Abs(ay.x) + Mathf.Abs(az.x),
+                                  Mathf.Abs(ax.y) + Mathf.Abs(ay.y) + Mathf.Abs(az.y),
+                                  Mathf.Abs(ax.z) + Mathf.Abs(ay.z) + Mathf.Abs(az.z));
+            return new Bounds(t.TransformPoint(c), ext * 2f);
         }
 
         internal bool Live => !m_destroyed && m_enabled && m_go != null && m_go.activeInHierarchy;

@@ -42,7 +42,9 @@ namespace UnityEngine
                     s_fixedAcc -= fdt;
                     Time.BeginFixed(fdt);
                     CallAll("FixedUpdate");
+                    var psw = System.Diagnostics.Stopwatch.StartNew();
                     Physics.Simulate(fdt);
+                    U1Prof["#physics"] = (U1Prof.TryGetValue("#physics", out var pv) ? pv : 0) + psw.Elapsed.TotalMilliseconds;
                     ResumeCoroutines(Phase.Fixed);
                     Time.EndFixed();
                     RunStarts();
@@ -159,12 +161,14 @@ namespace UnityEngine
                 DestroyTree(go);
                 if (go.m_transform.m_parent != null) RemoveRef(go.m_transform.m_parent.m_children, go.m_transform);
                 go.m_transform.m_parent = null;
+                GameObject.HierarchyChanged();
             }
             else if (obj is Transform) { }
             else if (obj is Component c)
             {
                 if (c is MonoBehaviour mb) KillBehaviour(mb);
                 RemoveRef(c.m_go.m_components, c);
+                GameObject.ComponentVersion++;
                 c.m_destroyed = true;
                 Physics.Unregister(c);
             }
@@ -181,6 +185,8 @@ namespace UnityEngine
                 c.m_destroyed = true;
             }
             go.m_destroyed = true;
+            GameObject.HierarchyChanged();
+            GameObject.ComponentVersion++;
             s_deadObjects++;
         }
 
@@ -263,7 +269,14 @@ namespace UnityEngine
             }
         }
 
+        public static readonly Dictionary<string, double> U1Prof = new Dictionary<string, double>();
         internal static object Call(Object mb, MethodInfo m, object[] args)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            try { return m.Invoke(mb, args); }
+            finally { var k = m.DeclaringType.Name + "." + m.Name; U1Prof[k] = (U1Prof.TryGetValue(k, out var v) ? v : 0) + sw.Elapsed.TotalMilliseconds; }
+        }
+        internal static object CallX(Object mb, MethodInfo m, object[] args)
         {
             try { return m.Invoke(mb, args); }
             catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }

@@ -31,13 +31,25 @@ namespace UnityEngine
         public string tag { get => m_tag; set => m_tag = value ?? "Untagged"; }
         public bool CompareTag(string tag) => m_tag == tag;
         public bool activeSelf => m_activeSelf;
+        // Cached per hierarchy change: any SetActive, re-parenting or destroy bumps s_hierarchyVersion.
+        static int s_hierarchyVersion;
+        int m_activeVersion = -1;
+        bool m_activeCached;
+        internal static void HierarchyChanged() => s_hierarchyVersion++;
+        internal static int HierarchyVersion => s_hierarchyVersion;
+        // Bumped whenever a component is added or removed anywhere (cached attached rigidbodies).
+        internal static int ComponentVersion;
+
         public bool activeInHierarchy
         {
             get
             {
-                for (var t = m_transform; t != null; t = t.m_parent)
-                    if (!t.m_go.m_activeSelf) return false;
-                return !m_destroyed;
+                if (m_activeVersion == s_hierarchyVersion) return m_activeCached;
+                var p = m_transform.m_parent;
+                bool a = m_activeSelf && !m_destroyed && (p == null || p.m_go.activeInHierarchy);
+                m_activeCached = a;
+                m_activeVersion = s_hierarchyVersion;
+                return a;
             }
         }
         public bool isStatic { get; set; }
@@ -48,6 +60,7 @@ namespace UnityEngine
             if (m_activeSelf == value) return;
             bool was = activeInHierarchy;
             m_activeSelf = value;
+            HierarchyChanged();
             bool now = activeInHierarchy;
             if (!was && now) EngineLoop.Activate(this);
             else if (was && !now) EngineLoop.Deactivate(this);
@@ -77,6 +90,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_go = this;
             m_components.Add(c);
+            ComponentVersion++;
             EngineLoop.ComponentAdded(c);
             return c;
         }

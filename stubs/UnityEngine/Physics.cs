@@ -24,13 +24,32 @@ namespace UnityEngine
         public static void IgnoreLayerCollision(int layer1, int layer2) { }
         public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore) { }
 
+        // Colliders that are enabled on active objects, rebuilt only after a hierarchy or collider change.
+        static readonly List<Collider> s_live = new List<Collider>();
+        static int s_colliderVersion, s_liveColliderVersion = -1, s_liveHierarchyVersion = -1;
+        internal static void CollidersChanged() => s_colliderVersion++;
+
+        static List<Collider> LiveColliders()
+        {
+            if (s_liveColliderVersion != s_colliderVersion || s_liveHierarchyVersion != GameObject.HierarchyVersion)
+            {
+                s_live.Clear();
+                foreach (var c in s_colliders) if (c.Live) s_live.Add(c);
+                s_liveColliderVersion = s_colliderVersion;
+                s_liveHierarchyVersion = GameObject.HierarchyVersion;
+            }
+            return s_live;
+        }
+
         internal static void Register(Component c)
         {
+            s_colliderVersion++;
             if (c is Collider col) s_colliders.Add(col);
             else if (c is Rigidbody rb) s_bodies.Add(rb);
         }
         internal static void Unregister(Component c)
         {
+            s_colliderVersion++;
             if (c is Collider col) EngineLoop.RemoveRef(s_colliders, col);
             else if (c is Rigidbody rb) EngineLoop.RemoveRef(s_bodies, rb);
         }
@@ -38,8 +57,12 @@ namespace UnityEngine
         static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            foreach (var c in s_colliders.ToArray())
+            var all = new List<Collider>(LiveColliders());
+            for (int i = 0; i < all.Count; i++)
+            {
+                var c = all[i];
                 if (c.Live && (layerMask & (1 << c.m_go.layer)) != 0 && (triggers || !c.m_isTrigger)) yield return c;
+            }
         }
 
         // ---- rays ----
@@ -162,7 +185,7 @@ namespace UnityEngine
 
             var now = new Dictionary<(Collider, Collider), bool>();
             var triggers = new List<Collider>();
-            foreach (var c in s_colliders) if (c.m_isTrigger && c.Live) triggers.Add(c);
+            foreach (var c in LiveColliders()) if (c.m_isTrigger && c.Live) triggers.Add(c);
             if (triggers.Count > 0)
             {
                 // colliders that move with a body; a trigger message needs a body on one side
@@ -182,7 +205,7 @@ namespace UnityEngine
                         if (all == null)
                         {
                             all = new List<(Collider, Rigidbody, Bounds)>();
-                            foreach (var c in s_colliders) if (c.Live) all.Add((c, c.attachedRigidbody, c.bounds));
+                            foreach (var c in LiveColliders()) if (c.Live) all.Add((c, c.attachedRigidbody, c.bounds));
                         }
                         cands = all;
                     }

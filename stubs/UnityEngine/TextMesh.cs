@@ -24,6 +24,7 @@ namespace UnityEngine
         public void RequestCharactersInTexture(string characters, int size) { }
     }
 
+    [RequireComponent(typeof(MeshRenderer))]
     public sealed class TextMesh : Component
     {
         public string text { get; set; } = "";

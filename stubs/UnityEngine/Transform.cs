@@ -7,11 +7,27 @@ namespace UnityEngine
 {
     public class Transform : Component, IEnumerable
     {
-        internal Transform m_parent;
         internal readonly List<Transform> m_children = new List<Transform>();
-        internal Vector3 m_localPosition = Vector3.zero;
-        internal Quaternion m_localRotation = Quaternion.identity;
-        internal Vector3 m_localScale = Vector3.one;
+        Transform m_par;
+        Vector3 m_lp = Vector3.zero;
+        Quaternion m_lr = Quaternion.identity;
+        Vector3 m_ls = Vector3.one;
+
+        // Change stamp: every change of the local values or the parent takes a new, larger stamp,
+        // so the largest stamp up the chain tells whether anything world-side moved (cached collider bounds).
+        static long s_stampCounter;
+        internal long m_stamp = ++s_stampCounter;
+        internal long ChainStamp()
+        {
+            long s = 0;
+            for (var t = this; t != null; t = t.m_par) if (t.m_stamp > s) s = t.m_stamp;
+            return s;
+        }
+
+        internal Transform m_parent { get => m_par; set { m_par = value; m_stamp = ++s_stampCounter; } }
+        internal Vector3 m_localPosition { get => m_lp; set { m_lp = value; m_stamp = ++s_stampCounter; } }
+        internal Quaternion m_localRotation { get => m_lr; set { m_lr = value; m_stamp = ++s_stampCounter; } }
+        internal Vector3 m_localScale { get => m_ls; set { m_ls = value; m_stamp = ++s_stampCounter; } }
 
         protected internal Transform() { }
 
@@ -140,6 +156,7 @@ namespace UnityEngine
             if (m_parent != null) EngineLoop.RemoveRef(m_parent.m_children, this);
             m_parent = p;
             p?.m_children.Add(this);
+            GameObject.HierarchyChanged();
             if (worldPositionStays)
             {
                 position = wp;
@@ -188,6 +205,7 @@ namespace UnityEngine
             m_children.Clear();
             m_parent = null;
             m_destroyed = true;
+            GameObject.HierarchyChanged();
         }
     }
 
