@@ -427,7 +427,7 @@ namespace Rift.Dungeon
         /// is never empty here, so the MaxValue/MinValue start is always replaced. MaxHeight is the
         /// tallest room.
         /// </summary>
-        private void ComputeOutline()
+        internal void ComputeOutline()
         {
             OutlineMinX = OutlineMinZ = float.MaxValue;
             OutlineMaxX = OutlineMaxZ = float.MinValue;

@@ -538,7 +538,7 @@ namespace Rift.Gateway
                 Object.Destroy(wear);
 
             var oldTp = portal.GetComponent<TeleportWorld>();
-            var oldTrigger = portal.GetComponentInChildren<TeleportWorldTrigger>();
+            var oldTrigger = portal.GetComponentInChildren<TeleportWorldTrigger>(true);
             var triggerGo = oldTrigger != null ? oldTrigger.gameObject : null;
 
             // The vanilla teleport is disabled and removed. The rift trigger goes on the old

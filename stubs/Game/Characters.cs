@@ -88,6 +88,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected bool m_crouching;
     protected HitData m_lastHit;
     private Vector3 m_pushForce;
+    private float m_groundCheckTimer;
 
     public static List<Character> GetAllCharacters() => s_characters;
 
@@ -122,13 +123,34 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         m_seman.Update(Time.fixedDeltaTime);
+        if (IsPlayer()) UpdateGroundContact(Time.fixedDeltaTime);
         if (m_moveDir.sqrMagnitude > 0f) transform.position += m_moveDir.normalized * (m_walkSpeed * Time.fixedDeltaTime);
         if (m_pushForce != Vector3.zero)
         {
             transform.position += m_pushForce * Time.fixedDeltaTime;
-            m_pushForce = Vector3.MoveTowards(m_pushForce, Vector3.zero, 100f * Time.fixedDeltaTime);
+            m_pushForce *= Mathf.Max(0f, 1f - 7f * Time.fixedDeltaTime);   // decays so a force F carries about F/7 m
+            if (m_pushForce.magnitude < 0.05f) m_pushForce = Vector3.zero;
         }
         m_nview.GetZDO().SetPosition(transform.position);
+    }
+
+    /// <summary>Ground under the feet: the highest solid collider (not this character's own) whose top is just at the feet (kept for players: only theirs is read).</summary>
+    private void UpdateGroundContact(float dt)
+    {
+        m_groundCheckTimer += dt;
+        if (m_groundCheckTimer < 0.1f) return;   // a query scans every collider: ten times a second is enough here
+        dt = m_groundCheckTimer;
+        m_groundCheckTimer = 0f;
+        Vector3 feet = transform.position;
+        m_lastGroundCollider = null;
+        foreach (Collider c in Physics.OverlapBox(feet + Vector3.down * 0.1f, new Vector3(0f, 0.2f, 0f), Quaternion.identity, Physics.AllLayers, QueryTriggerInteraction.Ignore))
+        {
+            float top = c.bounds.max.y;
+            if (c.transform.IsChildOf(transform) || top < feet.y - 0.3f || top > feet.y + 0.1f) continue;
+            if (m_lastGroundCollider == null || top > m_lastGroundCollider.bounds.max.y) m_lastGroundCollider = c;
+        }
+        if (m_lastGroundCollider != null) m_lastGroundTouch = 0f;
+        else m_lastGroundTouch += dt;
     }
 
     public ZNetView GetNView() => m_nview;

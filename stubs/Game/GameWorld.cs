@@ -256,7 +256,7 @@ public static class GameWorld
                     break;
                 case "creature":
                     go.AddComponent<Rigidbody>();
-                    go.AddComponent<CapsuleCollider>();
+                    go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);   // pivot at the feet, as the characters' points assume
                     go.AddComponent<ZSyncTransform>();
                     go.AddComponent<ZSyncAnimation>();
                     Humanoid h = go.AddComponent<Humanoid>();
@@ -301,6 +301,9 @@ public static class GameWorld
                     break;
                 case "portal":
                     go.AddComponent<BoxCollider>();
+                    BoxCollider rootTrigger = go.AddComponent<BoxCollider>();
+                    rootTrigger.isTrigger = true;
+                    rootTrigger.size = new Vector3(2f, 3f, 1f);
                     go.AddComponent<Piece>().m_name = "$piece_portal";
                     go.AddComponent<WearNTear>();
                     go.AddComponent<DropOnDestroyed>();
@@ -338,7 +341,7 @@ public static class GameWorld
         PlayerPrefab = NewPrefab("Player");
         s_prefabs.Remove("Player");
         PlayerPrefab.AddComponent<Rigidbody>();
-        PlayerPrefab.AddComponent<CapsuleCollider>();
+        PlayerPrefab.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
         PlayerPrefab.AddComponent<ZSyncTransform>();
         PlayerPrefab.AddComponent<ZSyncAnimation>();
         PlayerPrefab.AddComponent<Skills>();

@@ -188,14 +188,25 @@ public class DamageText : MonoBehaviour
     public enum TextType { Normal, Resistant, Weak, Immune, Heal, TooHard, Blocked, Bonus }
     public static DamageText instance;
     public bool m_showNumbers = true;
+    public float m_maxTextDistance = 30f;
     private void Awake() { instance = this; }
 
     public void ShowText(HitData.DamageModifier type, Vector3 pos, float dmg, bool player = false)
         => ShowText(type == HitData.DamageModifier.Immune ? TextType.Immune : TextType.Normal, pos, dmg, player);
-    public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false) => AddInworldText(type, pos, 0f, Mathf.RoundToInt(dmg).ToString(), player);
-    public void ShowText(TextType type, Vector3 pos, string text, bool player = false) => AddInworldText(type, pos, 0f, text, player);
+    public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false) => ShowText(type, pos, Mathf.RoundToInt(dmg).ToString(), player);
 
-    private void AddInworldText(TextType type, Vector3 pos, float distance, string text, bool mySelf) { }
+    /// <summary>Texts farther than m_maxTextDistance from the viewer (the local player) are not shown.</summary>
+    public void ShowText(TextType type, Vector3 pos, string text, bool player = false)
+    {
+        float distance = Player.m_localPlayer != null ? Vector3.Distance(Player.m_localPlayer.transform.position, pos) : 0f;
+        if (distance > m_maxTextDistance) return;
+        AddInworldText(type, pos, distance, text, player);
+    }
+
+    private void AddInworldText(TextType type, Vector3 pos, float distance, string text, bool mySelf)
+    {
+        System.Console.Out.WriteLine("[worldtext" + ZNet.ActingTag + "] " + Localization.instance.Localize(text));
+    }
 }
 
 public class Hud : MonoBehaviour

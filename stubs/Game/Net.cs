@@ -477,6 +477,7 @@ public class ZNet : MonoBehaviour
     {
         ZNetPeer peer = instance != null && uid != s_localUid ? instance.GetPeer(uid) : null;
         ZNetPeer outerPeer = s_actingPeer;
+        if (peer == outerPeer) { action(); return; }
         Player outerLocal = Player.m_localPlayer;
         if (outerPeer == null) s_serverLocalPlayer = outerLocal;
         s_actingPeer = peer;

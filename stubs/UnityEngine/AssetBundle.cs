@@ -133,18 +133,21 @@ namespace UnityEngine
             return t.gameObject;
         }
 
+        static readonly Dictionary<string, Type> s_types = new Dictionary<string, Type>();
         static Type FindType(string name)
         {
-            var t = typeof(Object).Assembly.GetType("UnityEngine." + name) ?? typeof(Object).Assembly.GetType(name);
-            if (t != null) return t;
-            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type[] types;
-                try { types = asm.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types; }
-                foreach (var x in types)
-                    if (x != null && (x.Name == name || x.FullName == name)) return x;
-            }
-            return null;
+            if (s_types.TryGetValue(name, out var t)) return t;
+            t = typeof(Object).Assembly.GetType("UnityEngine." + name) ?? typeof(Object).Assembly.GetType(name);
+            if (t == null)
+                foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    Type[] types;
+                    try { types = asm.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types; }
+                    foreach (var x in types)
+                        if (x != null && (x.Name == name || x.FullName == name)) { t = x; break; }
+                    if (t != null) break;
+                }
+            return s_types[name] = t;
         }
 
         // A blank asset of the given type (parameterless constructor where there is one).

@@ -7,7 +7,7 @@ namespace UnityEngine
         internal bool m_isTrigger;
 
         public bool enabled { get => m_enabled; set { if (m_enabled != value) { m_enabled = value; Physics.CollidersChanged(); } } }
-        public bool isTrigger { get => m_isTrigger; set => m_isTrigger = value; }
+        public bool isTrigger { get => m_isTrigger; set { if (m_isTrigger != value) { m_isTrigger = value; Physics.CollidersChanged(); } } }
         public float contactOffset { get; set; } = 0.01f;
         public PhysicMaterial sharedMaterial { get; set; }
         public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }

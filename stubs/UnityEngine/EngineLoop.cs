@@ -42,9 +42,7 @@ namespace UnityEngine
                     s_fixedAcc -= fdt;
                     Time.BeginFixed(fdt);
                     CallAll("FixedUpdate");
-                    var psw = System.Diagnostics.Stopwatch.StartNew();
                     Physics.Simulate(fdt);
-                    U1Prof["#physics"] = (U1Prof.TryGetValue("#physics", out var pv) ? pv : 0) + psw.Elapsed.TotalMilliseconds;
                     ResumeCoroutines(Phase.Fixed);
                     Time.EndFixed();
                     RunStarts();
@@ -269,14 +267,7 @@ namespace UnityEngine
             }
         }
 
-        public static readonly Dictionary<string, double> U1Prof = new Dictionary<string, double>();
         internal static object Call(Object mb, MethodInfo m, object[] args)
-        {
-            var sw = System.Diagnostics.Stopwatch.StartNew();
-            try { return m.Invoke(mb, args); }
-            finally { var k = m.DeclaringType.Name + "." + m.Name; U1Prof[k] = (U1Prof.TryGetValue(k, out var v) ? v : 0) + sw.Elapsed.TotalMilliseconds; }
-        }
-        internal static object CallX(Object mb, MethodInfo m, object[] args)
         {
             try { return m.Invoke(mb, args); }
             catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }

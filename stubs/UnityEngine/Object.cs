@@ -15,7 +15,7 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => m_id;
-        public override string ToString() => m_name + " (" + GetType().Name + ")";
+        public override string ToString() => name + " (" + GetType().FullName + ")";
         public override bool Equals(object other) => other is Object o ? this == o : (other == null && !IsAlive(this));
         public override int GetHashCode() => m_id;
 

@@ -26,6 +26,7 @@ namespace UnityEngine
 
         // Colliders that are enabled on active objects, rebuilt only after a hierarchy or collider change.
         static readonly List<Collider> s_live = new List<Collider>();
+        static readonly List<Collider> s_liveTriggers = new List<Collider>();
         static int s_colliderVersion, s_liveColliderVersion = -1, s_liveHierarchyVersion = -1;
         internal static void CollidersChanged() => s_colliderVersion++;
 
@@ -34,7 +35,9 @@ namespace UnityEngine
             if (s_liveColliderVersion != s_colliderVersion || s_liveHierarchyVersion != GameObject.HierarchyVersion)
             {
                 s_live.Clear();
-                foreach (var c in s_colliders) if (c.Live) s_live.Add(c);
+                s_liveTriggers.Clear();
+                foreach (var c in s_colliders)
+                    if (c.Live) { s_live.Add(c); if (c.m_isTrigger) s_liveTriggers.Add(c); }
                 s_liveColliderVersion = s_colliderVersion;
                 s_liveHierarchyVersion = GameObject.HierarchyVersion;
             }
@@ -57,7 +60,7 @@ namespace UnityEngine
         static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            var all = new List<Collider>(LiveColliders());
+            var all = LiveColliders();
             for (int i = 0; i < all.Count; i++)
             {
                 var c = all[i];
@@ -183,36 +186,27 @@ namespace UnityEngine
             foreach (var rb in s_bodies.ToArray())
                 if (!rb.m_destroyed) rb.Simulate(dt);
 
+            // Trigger pairs need a Rigidbody on the other collider (a body moving into the trigger);
+            // static colliders never report, even against a trigger that has a body of its own.
             var now = new Dictionary<(Collider, Collider), bool>();
-            var triggers = new List<Collider>();
-            foreach (var c in LiveColliders()) if (c.m_isTrigger && c.Live) triggers.Add(c);
+            LiveColliders();
+            var triggers = new List<Collider>(s_liveTriggers);
             if (triggers.Count > 0)
             {
-                // colliders that move with a body; a trigger message needs a body on one side
                 var moving = new List<(Collider col, Rigidbody rb, Bounds box)>();
                 foreach (var rb in s_bodies)
                     if (!rb.m_destroyed && rb.m_go.activeInHierarchy)
                         foreach (var c in rb.m_go.GetComponentsInChildren<Collider>())
-                            if (c.Live && c.attachedRigidbody == rb) moving.Add((c, rb, c.bounds));
-                List<(Collider col, Rigidbody rb, Bounds box)> all = null;
+                            if (c.Live && ReferenceEquals(c.attachedRigidbody, rb)) moving.Add((c, rb, c.bounds));
                 foreach (var trig in triggers)
                 {
+                    if (!trig.Live) continue;
                     var trb = trig.attachedRigidbody;
                     var tb = trig.bounds;
-                    var cands = moving;
-                    if (trb != null)
+                    foreach (var o in moving)
                     {
-                        if (all == null)
-                        {
-                            all = new List<(Collider, Rigidbody, Bounds)>();
-                            foreach (var c in LiveColliders()) if (c.Live) all.Add((c, c.attachedRigidbody, c.bounds));
-                        }
-                        cands = all;
-                    }
-                    foreach (var o in cands)
-                    {
-                        if (ReferenceEquals(o.col, trig) || ReferenceEquals(o.col.m_go, trig.m_go) || ((object)trb != null && ReferenceEquals(o.rb, trb))) continue;
-                        if (o.col.m_isTrigger && o.col.m_id < trig.m_id) continue;
+                        if (ReferenceEquals(o.col, trig) || ReferenceEquals(o.col.m_go, trig.m_go) || ReferenceEquals(o.rb, trb)) continue;
+                        if (o.col.m_isTrigger && trb != null && o.col.m_id < trig.m_id) continue;
                         if (!tb.Intersects(o.box)) continue;
                         now[(trig, o.col)] = true;
                     }

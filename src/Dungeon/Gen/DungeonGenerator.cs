@@ -195,8 +195,14 @@ namespace Rift.Dungeon.Gen
                 co.Rect = piece.R;
                 co.AlongZ = IsAlongZ(piece.From.R, piece.To.R, piece.Width);
                 g.Corridors.Add(co);
-                layout.Corridors.Add(new CorridorDef { Id = co.Id, From = co.From, To = co.To, Width = co.Width });
+                // The corridor's own rect is its footprint, so DungeonGeometry gets real boxes and
+                // wall openings; it is as tall as the lower of its two rooms.
+                RoomDef a = layout.Rooms[g.Rooms.IndexOf(piece.From.Room)], b = layout.Rooms[g.Rooms.IndexOf(piece.To.Room)];
+                layout.Corridors.Add(new CorridorDef { Id = co.Id, From = co.From, To = co.To, Width = co.Width,
+                    A = a, B = b, AlongZ = co.AlongZ, Height = Math.Min(a.Height, b.Height),
+                    MinX = co.Rect.X0, MaxX = co.Rect.X1, MinZ = co.Rect.Z0, MaxZ = co.Rect.Z1 });
             }
+            layout.ComputeOutline();
             g.Layout = layout;
 
             var m = g.Meta;
