@@ -125,6 +125,12 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_seman.Update(Time.fixedDeltaTime);
         if (IsPlayer()) UpdateGroundContact(Time.fixedDeltaTime);
         if (m_moveDir.sqrMagnitude > 0f) transform.position += m_moveDir.normalized * (m_walkSpeed * Time.fixedDeltaTime);
+        if (m_body != null && m_body.velocity != Vector3.zero)
+        {
+            // No ground or friction here: the body slows down by itself, as the game's controller stops a character.
+            m_body.velocity *= Mathf.Max(0f, 1f - 5f * Time.fixedDeltaTime);
+            if (m_body.velocity.magnitude < 0.01f) m_body.velocity = Vector3.zero;
+        }
         if (m_pushForce != Vector3.zero)
         {
             transform.position += m_pushForce * Time.fixedDeltaTime;

@@ -589,8 +589,9 @@ public class ZRoutedRpc
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
 
-    /// <summary>All peers live in this process and share one handler table; a call to a peer runs the handler once per receiving peer,
-    /// as that peer's client would (ZNet.RunAs).</summary>
+    /// <summary>All peers live in this process and share one handler table. A call to an added peer runs the handler as that peer's
+    /// client would (ZNet.RunAs); a call to everybody runs it once, as the server: this process holds one copy of the world's objects,
+    /// so a broadcast's host-side work must not run again per peer.</summary>
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         var pkg = new ZPackage();
@@ -603,7 +604,7 @@ public class ZRoutedRpc
         {
             if (peer.m_server || (targetPeerID != Everybody && targetPeerID != peer.m_uid)) continue;
             peer.m_received.Add(methodName);
-            if (f != null) ZNet.RunAs(peer.m_uid, () => f(sender, new ZPackage(data)));
+            if (f != null && targetPeerID == peer.m_uid) ZNet.RunAs(peer.m_uid, () => f(sender, new ZPackage(data)));
         }
     }
 }

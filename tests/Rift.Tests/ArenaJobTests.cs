@@ -12,6 +12,12 @@ namespace Rift.Tests
         private readonly World _w = World.Get();
         private static Player Me => Player.m_localPlayer;
 
+        public ArenaJobTests()
+        {
+            // Other tests may leave the player moving (knockbacks); every test here starts standing still.
+            if (Me.m_body != null) Me.m_body.velocity = Vector3.zero;
+        }
+
         private static GameObject Find(string prefix, float x) => EngineLoop.AllGameObjects()
             .FirstOrDefault(g => g.activeInHierarchy && g.name.StartsWith(prefix) && Mathf.Abs(g.transform.position.x - x) < 60f);
 
@@ -47,6 +53,7 @@ namespace Rift.Tests
             Assert.Contains("Someone else is already in a Rift here", log);
             Assert.Equal(1, Me.GetInventory().CountItems("$rift_key_meadows_1p"));
             Me.GetInventory().RemoveItem("$rift_key_meadows_1p", 1);
+            ZNetScene.instance.Destroy(Find("Rift_Gateway", 21000));
         }
 
         [Fact]
@@ -77,6 +84,7 @@ namespace Rift.Tests
         public void ArenaGuardsPlayerShowsGuideStartsRoundAndBlocksBuilding()
         {
             Enter(24000);
+            Assert.True(EnvMan.instance.m_debugTimeOfDay);
             _w.Run("goto 24070 1002.5 3", "wait 20");
             Assert.InRange(Me.transform.position.x, 24000f, 24030f);
             _w.Run("goto 24000 900 3", "wait 3");
@@ -85,7 +93,8 @@ namespace Rift.Tests
             Assert.Equal(1, Zdo(Find("Rift_Gateway", 24000)).GetInt("Rift_RunStarted", 0));
             Assert.Contains("Greyling", _w.Run("look"));
             Assert.Contains("place wood_floor: False", _w.Run("place wood_floor 24005 1002 3"));
-            Assert.Contains("[text] Meadows Rift", _w.Run("goto 24003 1002.5 8", "interact"));
+            Assert.Contains("Nothing needs repair.", _w.Run("goto 24003 1002.5 8", "interact alt"));
+            Assert.Contains("[text] Meadows Rift", _w.Run("interact"));
             TextViewer.instance.Hide();
             Leave();
         }
@@ -106,14 +115,15 @@ namespace Rift.Tests
         public void DeathInsideRiftCostsALifeAndRespawnsInArena()
         {
             Enter(29000);
-            string log = _w.Run("hurt 1000", "wait 21");
+            string log = _w.Run("hurt 1000000", "wait 21");
             Assert.Contains("목숨 1/5", log);
             Assert.False(Me.IsDead());
             Assert.True(Me.transform.position.y > 900f);
-            log = _w.Run("hurt 1000", "wait 21", "hurt 1000", "wait 21", "hurt 1000", "wait 21", "hurt 1000", "wait 6");
+            log = _w.Run("hurt 1000000", "wait 21", "hurt 1000000", "wait 21", "hurt 1000000", "wait 21", "hurt 1000000", "wait 6");
             Assert.Contains("The Rift has failed", log);
             Assert.True(Me.transform.position.y < 10f);
-            Leave();
+            _w.Run("wait 31");
+            Assert.Null(Find("Rift_Arena", 29000));
         }
 
         [Fact]
@@ -146,17 +156,19 @@ namespace Rift.Tests
         }
 
         [Fact]
-        public void ClearSavesRecordAndProgressThenCountdownReturnsPlayer()
+        public void ClearPaysRewardSavesRecordAndProgressThenCountdownReturnsPlayer()
         {
             Enter(36000);
+            int coins = Me.GetInventory().CountItems("$item_coins");
             string log = "";
-            for (int i = 0; i < 40 && !log.Contains("Returning to the Rift location"); i++)
+            for (int i = 0; i < 150 && !log.Contains("Returning to the Rift location"); i++)
             {
                 var foes = Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.IsDead() && Vector3.Distance(c.transform.position, Me.transform.position) < 80f).ToList();
-                foreach (Character foe in foes) _w.Run("hit " + foe.name.Replace("(Clone)", "") + " 100000");
+                foreach (Character foe in foes) log += _w.Run("hit " + foe.name.Replace("(Clone)", "") + " 100000");
                 log += foes.Count > 0 ? _w.Run("wait 0.5") : _w.Run("goto 36003 1002.5 7", "key LeftShift+F", "wait 2");
             }
             Assert.Contains("Returning to the Rift location", log);
+            Assert.Equal(coins + 50, Me.GetInventory().CountItems("$item_coins"));
             _w.Run("wait 31");
             Assert.True(Me.transform.position.y < 10f);
             Assert.Null(Find("Rift_Arena", 36000));

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -13,13 +12,6 @@ namespace Rift.Tests
         private readonly World _w = World.Get();
         private static Player Me => Player.m_localPlayer;
 
-        private static object Call(string type, string method, object[] args, object target = null)
-        {
-            MethodInfo m = typeof(Plugin).Assembly.GetType(type).GetMethods(BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
-                .First(x => x.Name == method && x.GetParameters().Length == args.Length && (x.IsStatic == (target == null)));
-            return m.Invoke(target, args);
-        }
-
         private static List<(string, int)> Gates(string csv) => csv.Split(',', System.StringSplitOptions.RemoveEmptyEntries)
             .Select(p => (p.Split(':')[0], int.Parse(p.Split(':')[1]))).ToList();
 
@@ -31,9 +23,8 @@ namespace Rift.Tests
         [InlineData("A:20,B:35,C:50", "", 36, 50, "C")]    // level past a gate skips it
         public void LevelCapIsLowestUnbrokenGate(string gates, string broken, int level, int cap, string gate)
         {
-            var args = new object[] { Gates(gates), new HashSet<string>(broken.Split(',', System.StringSplitOptions.RemoveEmptyEntries)), level, null };
-            Assert.Equal(cap, Call("Rift.Altar.LevelCapRules", "Compute", args));
-            Assert.Equal(gate, args[3]);
+            Assert.Equal(cap, Altar.LevelCapRules.Compute(Gates(gates), new HashSet<string>(broken.Split(',', System.StringSplitOptions.RemoveEmptyEntries)), level, out string applied));
+            Assert.Equal(gate, applied);
         }
 
         [Theory]
@@ -42,7 +33,7 @@ namespace Rift.Tests
         [InlineData(false, 20, 30, 0, false)]   // unknown level never breaks through
         [InlineData(true, 20, 0, 0, true)]      // no cap is always broken
         public void BreakthroughRule(bool duo, int min, int max, int level, bool expected) =>
-            Assert.Equal(expected, Call("Rift.Altar.LevelCapRules", "IsBreakthrough", new object[] { duo, min, max, level }));
+            Assert.Equal(expected, Altar.LevelCapRules.IsBreakthrough(duo, min, max, level));
 
         [Theory]
         [InlineData(false, 20f, 0f, 19f, 5f, 0f, true)]
@@ -52,10 +43,8 @@ namespace Rift.Tests
         [InlineData(true, 30f, 10f, -21f, 0f, 0f, false)]
         public void ArenaShapeContains(bool rect, float half, float centerX, float x, float z, float margin, bool inside)
         {
-            object shape = rect
-                ? Call("Rift.Arena.ArenaShape", "Rect", new object[] { half, 20f, new Vector2(centerX, 0f) })
-                : Call("Rift.Arena.ArenaShape", "Circle", new object[] { half });
-            Assert.Equal(inside, Call("Rift.Arena.ArenaShape", "Contains", new object[] { new Vector2(x, z), margin }, shape));
+            var shape = rect ? Arena.ArenaShape.Rect(half, 20f, new Vector2(centerX, 0f)) : Arena.ArenaShape.Circle(half);
+            Assert.Equal(inside, shape.Contains(new Vector2(x, z), margin));
         }
 
         [Theory]
@@ -64,22 +53,19 @@ namespace Rift.Tests
         [InlineData(260f, 5)]
         [InlineData(5000f, 6)]
         public void ArenaZoneRingsGrowWithRadiusUpToSix(float radius, int rings) =>
-            Assert.Equal(rings, Call("Rift.Arena.ArenaReach", "RingsFor", new object[] { radius }));
+            Assert.Equal(rings, Arena.ArenaReach.RingsFor(radius));
 
         [Theory]
         [InlineData(40f, 260f, 280f)]   // wide arena widens the clearance check
         [InlineData(40f, 50f, 40f)]     // legacy reach keeps the config radius
         public void ClearanceRadiusOnlyWidensForWideArenas(float config, float reach, float expected) =>
-            Assert.Equal(expected, Call("Rift.Arena.ArenaReach", "ClearanceRadius", new object[] { config, reach, 50f, 20f }));
+            Assert.Equal(expected, Arena.ArenaReach.ClearanceRadius(config, reach, 50f, 20f));
 
         [Theory]
         [InlineData("Rift_Eikthyr(Clone)", 4)]
         [InlineData("Eikthyr(Clone)", 0)]
-        public void BossBarSegmentsOnlyForRiftBosses(string name, int segments)
-        {
-            object layout = Call("Rift.UI.BossBarLayout", "Resolve", new object[] { name });
-            Assert.Equal(segments, layout == null ? 0 : (int)layout.GetType().GetField("SegCount", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(layout));
-        }
+        public void BossBarSegmentsOnlyForRiftBosses(string name, int segments) =>
+            Assert.Equal(segments, UI.BossBarLayout.Resolve(name)?.SegCount ?? 0);
 
         [Theory]
         [InlineData(null, true)]       // never used
@@ -93,7 +79,7 @@ namespace Rift.Tests
             Me.m_customData.Remove("RiftLastUseDay_rules");
             if (lastUse != null)
                 Me.m_customData["RiftLastUseDay_rules"] = lastUse == "today" ? today.ToString() : lastUse == "x" ? "x" : (today + int.Parse(lastUse)).ToString();
-            Assert.Equal(allowed, Call("Rift.Session.RiftDailyLimit", "CanUseToday", new object[] { Me, "rules", false }));
+            Assert.Equal(allowed, Session.RiftDailyLimit.CanUseToday(Me, "rules", false));
             Me.m_customData.Remove("RiftLastUseDay_rules");
         }
 

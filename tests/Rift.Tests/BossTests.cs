@@ -10,8 +10,9 @@ namespace Rift.Tests
     [Collection("world")]
     public class BossTests
     {
-        private static T Spawned<T>(string prefab) where T : Component =>
-            Object.FindObjectsOfType<T>().Last(c => c.name.StartsWith(prefab));
+        private static T Spawned<T>(string prefab, float x, float z) where T : Component =>
+            Object.FindObjectsOfType<T>().Where(c => c.name.StartsWith(prefab))
+                .OrderBy(c => Vector2.Distance(new Vector2(c.transform.position.x, c.transform.position.z), new Vector2(x, z))).First();
 
         private static void Remove(Component c)
         {
@@ -40,10 +41,12 @@ namespace Rift.Tests
         public void CrossedThresholdFiresSkillOnEveryPeerAndPassAdvances()
         {
             World world = World.Get();
-            world.Run("goto 1000 0 0", "spawn Rift_Eikthyr 1080 0 0", "wait 1");
-            var boss = Spawned<Character>("Rift_Eikthyr");
+            // The health config lands on the boss's first guard tick, so the hit waits for it.
+            world.Run("goto 1000 0 0", "spawn Rift_Eikthyr 1080 0 0", "wait 3");
+            var boss = Spawned<Character>("Rift_Eikthyr", 1080, 0);
             int waves = Object.FindObjectsOfType<Transform>().Count(t => t.name == "Rift_ProceduralWave");
-            world.Run("hit Rift_Eikthyr 130", "wait 1");
+            boss.Damage(new HitData(130f));
+            world.Run("wait 1");
             // floor_wave at 75%: its warning RPC reached this peer and drew the wave.
             Assert.True(Object.FindObjectsOfType<Transform>().Count(t => t.name == "Rift_ProceduralWave") > waves);
             string said = world.Run("rift pass", "wait 1");
@@ -61,13 +64,13 @@ namespace Rift.Tests
             File.WriteAllText(file, "{\"mobs\":[{\"prefab\":\"Greyling\",\"phases\":[{\"hpThreshold\":0.5,\"skillId\":\"floor_wave\"},{\"hpThreshold\":0.4,\"skillId\":\"blizzard\"}]}]}");
             cache.SetValue(null, null);
             world.Run("goto 2000 0 0", "spawn Greyling 2000 0 40", "spawn Greydwarf 2000 0 -40");
-            Assert.NotNull(Spawned<Character>("Greyling").GetComponent<BossPhaseController>());
-            Assert.NotNull(Spawned<Character>("Greyling").GetComponent<Rift.Boss.Skills.FieldStage>());
-            Assert.Null(Spawned<Character>("Greydwarf").GetComponent<BossPhaseController>());
+            Assert.NotNull(Spawned<Character>("Greyling", 2000, 40).GetComponent<BossPhaseController>());
+            Assert.NotNull(Spawned<Character>("Greyling", 2000, 40).GetComponent<Rift.Boss.Skills.FieldStage>());
+            Assert.Null(Spawned<Character>("Greydwarf", 2000, -40).GetComponent<BossPhaseController>());
             File.WriteAllText(file, "{\"mobs\":[]}");
             cache.SetValue(null, null);
-            Remove(Spawned<Character>("Greyling"));
-            Remove(Spawned<Character>("Greydwarf"));
+            Remove(Spawned<Character>("Greyling", 2000, 40));
+            Remove(Spawned<Character>("Greydwarf", 2000, -40));
         }
 
         [Fact]
@@ -83,7 +86,7 @@ namespace Rift.Tests
             Assert.True(Vector3.Distance(me.transform.position, new Vector3(4000f, 2f, 80f)) > 2f);
             Assert.True(me.GetHealth() < me.GetMaxHealth());
             Assert.True(me.m_maxAirAltitude > -1000f);
-            Remove(Spawned<Character>("Rift_GoblinKing"));
+            Remove(Spawned<Character>("Rift_GoblinKing", 4000, 80));
         }
 
         [Fact]
@@ -91,7 +94,7 @@ namespace Rift.Tests
         {
             World world = World.Get();
             world.Run("goto 3000 0 0", "spawn Rift_GoblinKing 3080 0 0");
-            var king = Spawned<Humanoid>("Rift_GoblinKing");
+            var king = Spawned<Humanoid>("Rift_GoblinKing", 3080, 0);
             var ctrl = king.GetComponent<BossPhaseController>();
             ctrl.Hazards.StartLull(30f);
             Assert.False(king.StartAttack(null, false));
@@ -119,18 +122,19 @@ namespace Rift.Tests
             try
             {
                 File.WriteAllText(global, orig.TrimEnd().TrimEnd('}') + ",\"raidGimmicks\":{\"minPlayers\":1,\"mode\":\"fixed\",\"fixedList\":[\"meteor_sacrifice\"]}}");
-                world.Run("goto 7000 0 0", "riftopen meadows", "wait 2");
-                Object.FindObjectsOfType<Rift.Gateway.RiftGatewayComponent>().Last().Enter(Player.m_localPlayer);
-                world.Run("wait 3", "spawn Rift_Eikthyr 7010 1001 4", "wait 1");
+                DungeonTests.Close(world, 7000, "meadows", "Rift_Arena");
+                world.Run("goto 7000 0 0", "riftopen meadows", "wait 2", "goto 7000 1 4", "wait 1");
+                world.Run("wait 3", "spawn Rift_Eikthyr 7010 1001 4", "wait 3");
                 said = world.Run("hit Rift_Eikthyr 130", "wait 15");
             }
             finally { File.WriteAllText(global, orig); }
-            var boss = Spawned<Character>("Rift_Eikthyr");
+            var boss = Spawned<Character>("Rift_Eikthyr", 7010, 4);
             Assert.Contains("Who will make the sacrifice!", said);
             Assert.Contains("희생의 운석 판정: 희생자 0명", said);
             Assert.Equal(1, boss.GetComponent<ZNetView>().GetZDO().GetInt("Rift_GimmickIdx", 0));
             Remove(boss);
-            world.Run("goto 7000 0 -40", "wait 4");
+            DungeonTests.Close(world, 7000, "meadows", "Rift_Arena");
+            world.Run("wait 4");
         }
 
         [Theory]

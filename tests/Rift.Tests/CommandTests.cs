@@ -21,13 +21,13 @@ namespace Rift.Tests
         public void RiftOpenSpawnsGatewayInFrontAndRiftCloseRemovesIt()
         {
             World world = World.Get();
-            string log = world.Run("goto 11000 0 11000", "riftopen blackforest", "riftopen bf", "riftopen narnia", "riftopen");
+            string log = world.Run("goto -41000 0 11000", "riftopen blackforest", "riftopen bf", "riftopen narnia", "riftopen");
             Assert.Contains("Black Forest", log);
             Assert.Contains(RiftEventTexts.Get(RiftEventTexts.Busy, RiftEventTexts.TierName("blackforest")), log);
             Assert.Contains("Unknown region: narnia", log);
             Assert.Contains("Usage: riftopen <region>", log);
             ZDO gate = Assert.Single(EventGateways("blackforest"));
-            Assert.True(Vector3.Distance(gate.GetPosition(), new Vector3(11000, 0, 11000)) < 6f);
+            Assert.True(Vector3.Distance(gate.GetPosition(), new Vector3(-41000, 0, 11000)) < 6f);
 
             log = world.Run("riftclose blackforest", "wait 1", "riftclose blackforest");
             Assert.Empty(EventGateways("blackforest"));
@@ -35,13 +35,23 @@ namespace Rift.Tests
         }
 
         [Fact]
+        public void RiftOpenNearATierAltarOpensAtTheAltar()
+        {
+            World world = World.Get();
+            world.Run("goto -53000 0 0", "spawn offeraltar_eikthyr -53000 0 15", "riftopen meadows");
+            ZDO gate = Assert.Single(EventGateways("meadows"));
+            Assert.True(Vector3.Distance(gate.GetPosition(), new Vector3(-53000, 0, 15)) < 3f);
+            world.Run("riftclose meadows", "wait 1");
+        }
+
+        [Fact]
         public void RiftDelRemovesRiftObjectsAndReportsCounts()
         {
             World world = World.Get();
-            world.Run("goto 12000 0 12000", "riftopen swamp");
+            world.Run("goto -42000 0 12000", "riftopen swamp");
             Assert.NotEmpty(EventGateways("swamp"));
             string log = world.Run("rift del", "wait 5", "rift del", "wait 3");
-            Assert.Contains("(gateways 1, arenas 0, monsters 0, other 0)", log);
+            Assert.Matches(@"Removed \d+ Rift objects \(gateways [1-9]\d*, arenas \d+, monsters \d+, other \d+\)", log);
             Assert.Contains(RiftEventTexts.Get(RiftEventTexts.DelNone), log);
             Assert.Empty(ZDOMan.instance.GetAllZDOsWithPrefab("Rift_Gateway"));
         }

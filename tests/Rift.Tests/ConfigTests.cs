@@ -46,6 +46,21 @@ namespace Rift.Tests
         }
 
         [Fact]
+        public void DisabledInTheGlobalFileItStopsAfterBinding()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "rift-off-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "Rift"));
+            string global = File.ReadAllText(Path.Combine(World.Get().ConfigPath, "Rift", "rift_global.json"));
+            int at = global.IndexOf("\"enabled\": true", StringComparison.Ordinal);
+            File.WriteAllText(Path.Combine(dir, "Rift", "rift_global.json"), global.Remove(at, 15).Insert(at, "\"enabled\": false"));
+            string output = IntegrationTests.RunHost("", dir, "riftopen meadows\n");
+            Assert.Contains("enabled=false", output);
+            Assert.DoesNotContain("Loaded!", output);
+            Assert.Contains("Unknown command: riftopen", output);
+            Assert.Contains("Rift = false", File.ReadAllText(Path.Combine(dir, "solmeLix.Rift.cfg")));
+        }
+
+        [Fact]
         public void BoundEntryLiveAppliesToGlobal()
         {
             World.Get();
@@ -60,7 +75,7 @@ namespace Rift.Tests
         public void JoiningPeerGetsConfigAndEditsAreDebouncedIntoOneBroadcast()
         {
             World world = World.Get();
-            string log = world.Run("goto 9000 0 9000", "join SyncBob", "wait 3");
+            string log = world.Run("goto -49000 0 9000", "join SyncBob", "wait 3");
             Assert.Contains("신규 접속자 Config 동기화", log);
             ZNetPeer bob = ZNet.instance.GetPeers().Last(p => p.m_playerName == "SyncBob");
             int Syncs() => bob.m_received.Count(n => n == "Rift.ConfigSync");

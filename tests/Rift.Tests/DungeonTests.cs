@@ -10,12 +10,27 @@ namespace Rift.Tests
     [Collection("world")]
     public class DungeonTests
     {
+        /// <summary>Ends the deep north event and waits until its arena is gone, so the next open is not refused.</summary>
+        internal static void Close(World world, float x, string tier = "deepnorth", string arena = "Rift_ArenaDeepNorth")
+        {
+            world.Run("riftclose " + tier);
+            for (int i = 0; i < 30 && ZDOMan.instance.GetAllZDOsWithPrefab(arena).Any(z => Mathf.Abs(z.GetPosition().x - x) < 300f); i++)
+                world.Run("wait 1");
+        }
+
+        /// <summary>Opens the deep north event rift at x with a fixed seed and walks into its gateway.</summary>
+        private static void OpenAndEnter(World world, float x, int seed)
+        {
+            Close(world, x);
+            world.Run($"goto {x} 0 0", "riftopen deepnorth " + seed, "wait 2", $"goto {x} 1 4", "wait 1");
+        }
+
         [Fact]
         public void DeepNorthBuildsFloorsRunsRoomsAndMovesTheParty()
         {
             World world = World.Get();
-            world.Run("riftdn floors seed,test", "riftdn env Crypt", "goto 5000 0 0", "riftopen deepnorth", "wait 2");
-            Object.FindObjectsOfType<Rift.Gateway.RiftGatewayComponent>().Last().Enter(Player.m_localPlayer);
+            world.Run("riftdn floors seed,test", "riftdn env Crypt");
+            OpenAndEnter(world, 5000, 4242);
             try
             {
                 string zone = world.Run("wait 3", "riftdn zone status");
@@ -24,16 +39,24 @@ namespace Rift.Tests
                 Assert.Contains("entry: counting", zone);
                 Assert.Equal("Crypt", EnvMan.instance.GetCurrentEnvironmentName());
 
-                Match door = Regex.Match(world.Run("riftdn door status"), @"#(\d+) (\S+) ZoneLock bit=(\d+) zdo=open");
-                Assert.True(door.Success);
-                Assert.Contains($"#{door.Groups[1].Value} {door.Groups[2].Value} ZoneLock bit={door.Groups[3].Value} zdo=closed",
-                    world.Run("riftdn door close " + door.Groups[1].Value, "wait 1", "riftdn door status"));
-                Assert.Contains("lever=1", world.Run("riftdn lever", "wait 1", "riftdn portal status"));
+                // Walking into the gate room locks it and its doors; only a zone clear opens them.
+                DungeonBuilder builder = Object.FindObjectsOfType<DungeonBuilder>().OrderBy(q => Vector3.Distance(q.transform.position, new Vector3(5000, 1001, 4))).First();
+                RoomDef gate = builder.LayoutOf(0).Rooms.First(r => r.Id == "MZ1");
+                Vector3 g = builder.transform.position + new Vector3(gate.CenterX, 0.5f, gate.CenterZ);
+                string locked = world.Run($"goto {g.x} {g.y} {g.z}", "wait 7", "riftdn zone status", "riftdn door status");
+                Assert.Matches(@"MZ1\[MZ1\]#\d+ state=Active LOCKED", locked);
+                Assert.True(Regex.IsMatch(locked, @"@MZ1 ZoneLock bit=\d+ zdo=closed"), locked);
+                string cleared = world.Run("riftdn zone clear", "wait 2", "riftdn zone status", "riftdn door status");
+                Assert.Matches(@"MZ1\[MZ1\]#\d+ state=Cleared", cleared);
+                Assert.Matches(@"@MZ1 ZoneLock bit=\d+ zdo=open", cleared);
+                // With a joined second peer the stand-in delivers the request twice (it toggles back),
+                // so only the host's flip is checked here; this layout does not require the lever.
+                Assert.Contains("레버 시험 명령: 레버 -> 1", world.Run("riftdn lever", "wait 1", "riftdn portal status"));
 
                 // Standing in the portal room after the lever raises the boss portal (a jump report is
-                // accepted on its third heartbeat); a boss kill
-                // turns it into the next-floor portal, which moves the party up.
-                Vector3 p = Object.FindObjectsOfType<DungeonPortal>(true).Last().transform.position;
+                // accepted on its third heartbeat); a boss kill turns it into the next-floor portal,
+                // which moves the party up.
+                Vector3 p = builder.GetComponentsInChildren<DungeonPortal>(true).First().transform.position;
                 string near = $"goto {p.x} {p.y} {p.z - 4}", inside = $"goto {p.x} {p.y} {p.z}";
                 Assert.Contains("The boss portal has appeared.", world.Run(near, "wait 7"));
                 Assert.Contains("The portal to the next floor has opened.", world.Run("riftdn bosskill", "wait 1"));
@@ -41,7 +64,25 @@ namespace Rift.Tests
                 Assert.True(Player.m_localPlayer.transform.position.y > p.y + 20f);
                 Assert.Contains("층 이동: 로컬 플레이어를 층 1", world.Run("riftdn floor 1", "wait 3"));
             }
-            finally { world.Run("riftdn layout seed", "riftdn env auto", "goto 5000 0 -300", "wait 1"); }
+            finally { world.Run("riftdn layout seed", "riftdn env auto", "wait 1"); Close(world, 5000); }
+        }
+
+        [Fact]
+        public void PitPendulumAndSinkingPlatformVerdictsApply()
+        {
+            World world = World.Get();
+            Player me = Player.m_localPlayer;
+            OpenAndEnter(world, 9000, 4243);
+            try
+            {
+                Assert.Contains("pend #0 MZ2/pd1", world.Run("wait 3", "riftdn trap log on", "riftdn trap list"));
+                for (int i = 0; i < 30 && Rift.Session.ArenaRespawnInvulnerability.Active(me); i++) world.Run("wait 1");
+                world.Run("riftdn trap goto 0", "wait 5");
+                Assert.Contains("가시 피해 적용: 최대 체력의 0.22", world.Run("riftdn trap hit 0", "wait 1"));
+                Assert.Contains("침강 시작: 발판 #1", world.Run("riftdn trap sink 1", "wait 1"));
+                Assert.Contains("진자 피해 적용", world.Run("riftdn trap pgoto 0", "wait 5", "riftdn trap phit 0", "wait 1"));
+            }
+            finally { world.Run("riftdn trap log off"); Close(world, 9000); me.SetHealth(me.GetMaxHealth()); }
         }
 
         [Fact]

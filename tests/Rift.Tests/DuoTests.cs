@@ -10,7 +10,7 @@ namespace Rift.Tests
         public void ChainedBondAcrossTheBossSucceeds()
         {
             World w = World.Get();
-            var f = SharedFight.Start(w, "Rift_ArenaMountain", "Rift_Dragon", 17000, duo: true);
+            var f = SharedFight.Start(w, "Rift_ArenaMountain", "Rift_Dragon", 107000, duo: true);
             string log = f.Wait(75f, () =>
             {
                 f.Boss.transform.position = f.Center;
@@ -29,7 +29,7 @@ namespace Rift.Tests
         public void EmberRelayLeftAloneExplodes()
         {
             World w = World.Get();
-            var f = SharedFight.Start(w, "Rift_ArenaPlains", "Rift_GoblinKing", 18000, duo: true);
+            var f = SharedFight.Start(w, "Rift_ArenaPlains", "Rift_GoblinKing", 108000, duo: true);
             float hp = f.Mate.GetMaxHealth();
             string log = f.Wait(60f);
             string fx = string.Join(",", f.Seen);

@@ -45,7 +45,7 @@ namespace Rift.Tests
             string reply = null;
             void OnList(string p) => reply = p;
             RiftEventListRpc.Received += OnList;
-            world.Run("goto 13000 0 13000", "riftopen plains");
+            world.Run("goto -43000 0 13000", "riftopen plains");
             RiftEventListRpc.SendRequest();
             RiftEventListRpc.Received -= OnList;
             world.Run("riftclose plains", "wait 1");

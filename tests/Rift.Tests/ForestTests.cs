@@ -11,7 +11,7 @@ namespace Rift.Tests
         public void VinesSurfaceUnderAFarPlayerThenOneMinionPerSlotForOnePlayer()
         {
             World w = World.Get();
-            var f = SharedFight.Start(w, "Rift_ArenaStone", "Rift_GDKing", 12000);
+            var f = SharedFight.Start(w, "Rift_ArenaStone", "Rift_GDKing", 102000);
             f.SetHp(0.98f);
             f.Wait(6f, () => f.Me.transform.position = f.Boss.transform.position + new Vector3(0f, 0f, -12f));
             string vines = string.Join(",", f.Seen);

@@ -28,7 +28,7 @@ namespace Rift.Tests
         public void DroppedKeySpinsBobsPlaysItsSoundAndShowsItsBeam()
         {
             World world = World.Get();
-            world.Run("goto 14000 0 14000", "spawn Rift_Key_Plains_1P 14000 1 14003", "wait 0.25");
+            world.Run("goto -44000 0 14000", "spawn Rift_Key_Plains_1P -44000 1 14003", "wait 0.25");
             GameObject drop = EngineLoop.AllGameObjects().Last(g => g.name == "Rift_Key_Plains_1P(Clone)");
             Assert.NotNull(drop.transform.Find("RiftKeyBeam_Meadows(Clone)"));
             Transform model = drop.transform.Find("RiftKeyModel_1P(Clone)");

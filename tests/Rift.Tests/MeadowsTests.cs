@@ -10,7 +10,7 @@ namespace Rift.Tests
         public void FloorWaveAtThreeQuartersHitsAndKnocksThePlayerBack()
         {
             World w = World.Get();
-            var f = SharedFight.Start(w, "Rift_Arena", "Rift_Eikthyr", 11000);
+            var f = SharedFight.Start(w, "Rift_Arena", "Rift_Eikthyr", 101000);
             float hp = f.Me.GetHealth();
             f.SetHp(0.74f);
             string log = f.Wait(6f, () => { f.Me.transform.position = f.Center + new Vector3(0f, 0f, -6f); }, heal: false);

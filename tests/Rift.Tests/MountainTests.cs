@@ -11,7 +11,7 @@ namespace Rift.Tests
         public void IcePlatformsRiseAndTheFrozenFloorFreezesThePlayer()
         {
             World w = World.Get();
-            var f = SharedFight.Start(w, "Rift_ArenaMountain", "Rift_Dragon", 14000);
+            var f = SharedFight.Start(w, "Rift_ArenaMountain", "Rift_Dragon", 104000);
             string log = f.Log + f.Wait(12f);
             string seen = string.Join(",", f.Seen);
             f.End();

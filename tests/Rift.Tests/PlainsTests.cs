@@ -11,7 +11,7 @@ namespace Rift.Tests
         public void FrostJarGateThenReleaseThenRageVolcanoPhase()
         {
             World w = World.Get();
-            var f = SharedFight.Start(w, "Rift_ArenaPlains", "Rift_GoblinKing", 16000);
+            var f = SharedFight.Start(w, "Rift_ArenaPlains", "Rift_GoblinKing", 106000);
             string jar = f.Log + f.Wait(40f, () =>
             {
                 GameObject pool = EngineLoop.AllGameObjects().Where(g => g.name == "Rift_FrostPool" && g.activeInHierarchy && Vector3.Distance(g.transform.position, f.Center) < 60f)

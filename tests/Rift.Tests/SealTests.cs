@@ -11,7 +11,7 @@ namespace Rift.Tests
         public void BothPlayersOnTheSealsBreakTheShield()
         {
             World w = World.Get();
-            var f = SharedFight.Start(w, "Rift_ArenaSwamp", "Rift_Bonemass", 15000, duo: true);
+            var f = SharedFight.Start(w, "Rift_ArenaSwamp", "Rift_Bonemass", 105000, duo: true);
             string log = f.Wait(35f, () =>
             {
                 GameObject a = GameObject.Find("Rift_Seal0"), b = GameObject.Find("Rift_Seal1");

@@ -11,7 +11,7 @@ namespace Rift.Tests
         public void InvulnerabilityCountAppearsOverTheBossWithABannerAndGoesAtZero()
         {
             World w = World.Get();
-            var f = SharedFight.Start(w, "Rift_Arena", "Rift_Eikthyr", 19000);
+            var f = SharedFight.Start(w, "Rift_Arena", "Rift_Eikthyr", 109000);
             ZDO z = f.Boss.GetComponent<ZNetView>().GetZDO();
             z.Set("Rift_InvLeft", 2);
             f.Wait(1f);
@@ -37,7 +37,7 @@ namespace Rift.Tests
         public void RaidGimmickEventsDrawTheirProceduralFallback(int type, string drawn)
         {
             World w = World.Get();
-            var f = SharedFight.Start(w, "Rift_Arena", "Rift_Eikthyr", 22000 + type * 10);
+            var f = SharedFight.Start(w, "Rift_Arena", "Rift_Eikthyr", 112000 + type * 10);
             f.Boss.GetComponent<ZNetView>().InvokeRPC(ZNetView.Everybody, "Rift_GimmickEvt", 0, type, f.Center + new Vector3(3f, 0f, 3f), 3f);
             f.Wait(0.5f);
             bool shown = GameObject.Find(drawn) != null;

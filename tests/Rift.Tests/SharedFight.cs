@@ -25,8 +25,9 @@ namespace Rift.Tests
             ZDO z = f.Arena.GetComponent<ZNetView>().GetZDO();
             if (duo)
             {
-                w.Run("join Mate" + x);
-                f.Mate = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Mate" + x);
+                // One mate serves every duo fight, so the world keeps a single extra peer.
+                if (!Player.GetAllPlayers().Any(p => p.GetPlayerName() == "Mate")) w.Run("join Mate");
+                f.Mate = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Mate");
                 f.Mate.transform.position = new Vector3(x + 3f, 0f, -6f);
                 Toughen(f.Mate);
                 z.Set("Rift_Peers", f.Me.GetOwner() + "," + f.Mate.GetOwner());

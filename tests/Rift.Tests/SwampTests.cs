@@ -11,7 +11,7 @@ namespace Rift.Tests
         public void PoisonJarRitualShieldsBonemassAndRaisesTheGiantJar()
         {
             World w = World.Get();
-            var f = SharedFight.Start(w, "Rift_ArenaSwamp", "Rift_Bonemass", 13000);
+            var f = SharedFight.Start(w, "Rift_ArenaSwamp", "Rift_Bonemass", 103000);
             f.SetHp(0.79f);
             string log = f.Wait(25f);
             string seen = string.Join(",", f.Seen);
