@@ -8,8 +8,6 @@ using Jotunn.Utils;
 using UnityEngine;
 using Rift.Config;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Rift.Tests")]
-
 namespace Rift
 {
     [BepInPlugin(Guid, Name, Version)]

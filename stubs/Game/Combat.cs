@@ -463,8 +463,12 @@ public class BaseAI : MonoBehaviour
         if (a.IsTamed() && b.IsTamed()) return false;
         if (a.GetFaction() == b.GetFaction()) return false;
         if (!string.IsNullOrEmpty(a.GetGroup()) && a.GetGroup() == b.GetGroup()) return false;
+        // A boss fights the players' side only, never other monsters (its own adds).
+        if (a.GetFaction() == Character.Faction.Boss && !PlayersSide(b) || b.GetFaction() == Character.Faction.Boss && !PlayersSide(a)) return false;
         return true;
     }
+
+    private static bool PlayersSide(Character c) => c.IsPlayer() || c.IsTamed() || c.GetFaction() == Character.Faction.PlayerSpawned;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool CanUseAttack(ItemDrop.ItemData item)
