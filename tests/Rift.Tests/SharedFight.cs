@@ -18,6 +18,8 @@ namespace Rift.Tests
 
         internal static SharedFight Start(World w, string arena, string boss, int x, bool duo = false)
         {
+            // A player left dead by an earlier test respawns at home mid-fight, which unloads everything here.
+            for (int i = 0; i < 80 && (Player.m_localPlayer == null || Player.m_localPlayer.IsDead()); i++) w.Run("wait 0.5");
             var f = new SharedFight { _w = w, Me = Player.m_localPlayer, Center = new Vector3(x, 0f, 0f) };
             Toughen(f.Me);
             f.Log = w.Run($"goto {x} 0 -6", $"spawn {arena} {x} 0 0");
