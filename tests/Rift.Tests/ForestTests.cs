@@ -15,7 +15,7 @@ namespace Rift.Tests
             f.SetHp(0.98f);
             f.Wait(6f, () => f.Me.transform.position = f.Boss.transform.position + new Vector3(0f, 0f, -12f));
             string vines = string.Join(",", f.Seen);
-            f.SetHp(0.59f);
+            f.SetHp(0.49f);
             string log = f.Wait(20f);
             f.End();
             Assert.Contains("Rift_GroundBurst", vines);
