@@ -46,12 +46,17 @@ namespace Rift.Tests
                 string locked = world.Run($"goto {g.x} {g.y} {g.z}", "wait 7", "riftdn zone status", "riftdn door status");
                 Assert.Matches(@"MZ1\[MZ1\]#\d+ state=Active LOCKED", locked);
                 Assert.True(Regex.IsMatch(locked, @"@MZ1 ZoneLock bit=\d+ zdo=closed"), locked);
-                string cleared = world.Run("riftdn zone clear", "wait 2", "riftdn zone status", "riftdn door status");
+                string cleared = world.Run("riftdn zone clear", "wait 2", "riftdn zone status", "riftdn door status", "riftdn portal status");
                 Assert.Matches(@"MZ1\[MZ1\]#\d+ state=Cleared", cleared);
                 Assert.Matches(@"@MZ1 ZoneLock bit=\d+ zdo=open", cleared);
-                // With a joined second peer the stand-in delivers the request twice (it toggles back),
-                // so only the host's flip is checked here; this layout does not require the lever.
-                Assert.Contains("레버 시험 명령: 레버 -> 1", world.Run("riftdn lever", "wait 1", "riftdn portal status"));
+                // The generated floor needs its lever: walking the branch to the lever room and pulling it
+                // is what lets the boss portal rise.
+                Assert.Contains("leverRequired=True", cleared);
+                Assert.Contains("host: lever=0 LeverPulled=False effective=False", cleared);
+                Vector3 l = builder.GetComponentsInChildren<DungeonLever>(true).Single().transform.position;
+                string pulled = world.Run($"goto {l.x} {l.y + 0.5f} {l.z - 2f}", "wait 7", "interact", "wait 2", "riftdn portal status");
+                Assert.Contains("interact Lever: True", pulled);
+                Assert.Contains("host: lever=1 LeverPulled=True effective=True", pulled);
 
                 // Standing in the portal room after the lever raises the boss portal (a jump report is
                 // accepted on its third heartbeat); a boss kill turns it into the next-floor portal,
