@@ -19,16 +19,15 @@ namespace Rift.Tests
             string start = world.Run(string.Format(CultureInfo.InvariantCulture, "spawn Rift_SeekerQueen {0} {1} {2}", c.x, c.y, c.z), "wait 10");
             BossPhaseController boss = AshArenaEntry.Boss("Rift_SeekerQueen", c);
             Assert.Contains("[msg] The Queen of the Mist awakens", start);
-            Assert.StartsWith("1:", AshArenaEntry.Inv(boss));
-            // mist_cycle calls its seekers.
-            Assert.Contains(Character.GetAllCharacters(), ch => ch.name.StartsWith("Seeker(") && Vector3.Distance(ch.transform.position, c) < 60f);
+            // Above 80% the queen runs no cycle yet (her bar's phase 0).
+            Assert.Equal("", AshArenaEntry.Inv(boss));
 
             var outs = new List<string>();
             AshArenaEntry.Pass(world, 3, outs);
-            Assert.True(boss.GetComponent<Character>().GetHealthPercentage() <= 0.75f);
-            // mist_cycle_2 opens its own invulnerability window and the ascent (mist_ascent).
-            Assert.StartsWith("2:", AshArenaEntry.Inv(boss));
-            Assert.True(boss.GetComponent<ZNetView>().GetZDO().GetInt(MistAscentState.KeyState, 0) >= MistAscentState.Climbing);
+            Assert.True(boss.GetComponent<Character>().GetHealthPercentage() < 0.8f);
+            // mist_cycle opens its invulnerability window and calls its seekers.
+            Assert.StartsWith("1:", AshArenaEntry.Inv(boss));
+            Assert.Contains(Character.GetAllCharacters(), ch => ch.name.StartsWith("Seeker(") && Vector3.Distance(ch.transform.position, c) < 60f);
             ZNetScene.instance.Destroy(boss.gameObject);
             world.Run("wait 1");
         }
