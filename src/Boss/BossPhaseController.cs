@@ -27,6 +27,8 @@ namespace Rift.Boss
         internal readonly PlainsHazardState Hazards = new PlainsHazardState();
         internal readonly MistLightState Lights = new MistLightState();
         internal readonly MistCloudState Clouds = new MistCloudState();
+        // 요정의 베일 구름이 Tick 하는 안개 상태 — Clouds 와 같은 것
+        internal MistCloudState Mist => Clouds;
         internal readonly MistAscentState Ascent = new MistAscentState();
         internal readonly MistRoleState Roles = new MistRoleState();
         internal readonly MistLanternState Lanterns = new MistLanternState();

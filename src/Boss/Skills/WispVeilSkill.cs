@@ -5,15 +5,11 @@ using UnityEngine;
 namespace Rift.Boss.Skills
 {
     /// <summary>
-    /// Witch lights followed by a drifting damaging cloud under the veil fog; lights can also be
-    /// run on their own. The lights are zones in owner.Lights that spore clouds claim.
+    /// Witch lights followed by a drifting damaging cloud; lights can also be run on their own.
     /// </summary>
     internal static class WispVeilSkill
     {
-        private const int EventLight = 1;
         private const int EventRemove = 2;
-        private const int EventFogBegin = 10;
-        private const int EventFogPeak = 11;
         private const int EventCloudEnd = 12;
 
         /// <summary>
@@ -32,9 +28,11 @@ namespace Rift.Boss.Skills
         {
             var lightDelay = (float)RiftJson.GetNum(p, "lightDelay", 5.0);
             var lightLife = (float)RiftJson.GetNum(p, "lightLifeSeconds", 10.0);
-            var lightCount = LightCount(p, cloudTotal);
+            var lightCount = ((IntRange)MountainSkillCommon.NumRange(p, "lightCount", 3.0)).Pick();
+            // At least one light per spore cloud of the batch, so every cloud can be bound.
+            if (cloudTotal > lightCount) lightCount = cloudTotal;
             var lightSpawnRadius = (float)RiftJson.GetNum(p, "lightSpawnRadiusFromBoss", 8.0);
-            var lightRadius = (float)RiftJson.GetNum(p, "lightRadius", 2.5);
+            var lightHeight = (float)RiftJson.GetNum(p, "lightHeightFromBoss", 3.0);
             var localHoldSeconds = (float)RiftJson.GetNum(p, "lightLocalHoldSeconds", 6.0);
             var localHoldMode = RiftJson.GetStr(p, "lightLocalHoldMode", "pin");
             var localHoldSnapDistance = (float)RiftJson.GetNum(p, "lightLocalHoldSnapDistance", 0.5);
@@ -54,22 +52,29 @@ namespace Rift.Boss.Skills
                 if (lightCount > 0)
                 {
                     PlainsSkillCommon.Taunt(boss, "rift_taunt_witchlight");
+                    var lightPrefabName = RiftJson.GetStr(p, "witchLightPrefab", "vfx_magicmissile_light");
+                    var lightRaw = RiftJson.GetMap(p, "witchLightStatus");
+                    var lightMap = lightRaw != null ? lightRaw : new Dictionary<string, object>();
+                    lightMap["name"] = RiftJson.GetStr(p, "witchLightStatusName", "RiftWitchLight");
+                    var lightStatus = MountainSkillCommon.BuildStatus(
+                        lightMap, "rift_temp_witchlight", lightPrefabName, null);
                     var arenaPos = MountainSkillCommon.FindArena(boss.transform.position);
                     var floorY = arenaPos != null ? arenaPos.transform.position.y : boss.transform.position.y;
                     var spawnCenter = new Vector3(
                         boss.transform.position.x, floorY, boss.transform.position.z);
                     var pos = new List<Vector3>();
+                    var rots = new List<Quaternion>();
                     for (var i = 0; i < lightCount; i++)
                     {
                         var angle = Random.value * Mathf.PI * 2f;
                         // Taking the square root of a uniform random value gives an even spread
                         // over the disk area, instead of points bunched near the center.
                         var radius = Mathf.Sqrt(Random.value) * lightSpawnRadius;
-                        // Lights stand on the floor, where the spore clouds move and claim them.
                         pos.Add(spawnCenter + new Vector3(
                             Mathf.Cos(angle) * radius,
-                            0f,
+                            lightHeight,
                             Mathf.Sin(angle) * radius));
+                        rots.Add(Quaternion.Euler(0f, Random.value * 360f, 0f));
                     }
                     // The hold is started on the owner rather than awaited here, so it runs in
                     // parallel with the light delay.
@@ -96,7 +101,8 @@ namespace Rift.Boss.Skills
                         || (keepLightsAlive != null && !keepLightsAlive()))
                         yield break;
                     for (int i = 0; i < pos.Count; i++)
-                        AddLight(owner, nview, pos[i], lightRadius, ids, lightLife);
+                        MountainSkillCommon.AddLight(owner, nview, lightPrefabName, lightStatus,
+                            pos[i], rots[i], ids, lightLife, 0f);
                     for (var lightEnd = Time.time + lightLife; Time.time < lightEnd;)
                     {
                         yield return null;
@@ -116,8 +122,6 @@ namespace Rift.Boss.Skills
                     if (boss == null || boss.IsDead() || boss.GetHealthPercentage() <= stopAtHpPercent)
                         yield break;
                 }
-                // The veil fog rises over the cloud delay and peaks when the cloud sets off.
-                MistSkillCommon.Evt(nview, 0, EventFogBegin, boss.transform.position, Mathf.Max(0.5f, cloudDelay));
                 if (cloudDelay > 0f)
                     yield return new WaitForSeconds(cloudDelay);
                 if (boss == null || boss.IsDead() || boss.GetHealthPercentage() <= stopAtHpPercent)
@@ -127,6 +131,12 @@ namespace Rift.Boss.Skills
                 if (dir.sqrMagnitude < 0.0001f)
                     dir = Vector3.forward;
                 dir.Normalize();
+                var cloudPrefabName = RiftJson.GetStr(p, "cloudPrefab", "vfx_sapspirit_blast");
+                var cloudRaw = RiftJson.GetMap(p, "cloudStatus");
+                var cloudMap = cloudRaw != null ? cloudRaw : new Dictionary<string, object>();
+                cloudMap["name"] = RiftJson.GetStr(p, "cloudStatusName", "RiftWitchLightCloud");
+                // Returns nothing that is used here; the cloud carries its own map and hash.
+                MountainSkillCommon.BuildStatus(cloudMap, "rift_temp_wisp_cloud", cloudPrefabName);
                 var bossPos = boss.transform.position;
                 var floorCenter = new Vector3(bossPos.x, bossPos.y, bossPos.z);
                 // The path starts half its length behind the boss, so the cloud passes through the
@@ -134,20 +144,31 @@ namespace Rift.Boss.Skills
                 // facing direction.
                 var cloudStart = floorCenter - dir * (pathLength / 2f);
                 var arenaCloud = MountainSkillCommon.FindArena(boss.transform.position);
-                MistSkillCommon.Evt(nview, 0, EventFogPeak, floorCenter, 0f);
-                // Travel time plus a 1 s margin. With the defaults that is 20 / 2 + 1 = 11 s. The
-                // speed is floored at 0.1 m/s so the loop always ends.
-                speed = Mathf.Max(0.1f, speed);
-                var duration = pathLength / speed + 1f;
-                var startTime = Time.time;
-                var end = startTime + duration;
-                var hit = new HashSet<long>();
+                var cloud = new MistCloudState.Cloud
+                {
+                    Boss = boss,
+                    StatusMap = cloudMap,
+                    StatusHash = "rift_temp_wisp_cloud".GetStableHashCode(),
+                    PrefabName = cloudPrefabName,
+                    Start = cloudStart,
+                    Forward = dir,
+                    ArenaCenterY = arenaCloud != null ? arenaCloud.transform.position.y : boss.transform.position.y,
+                    Length = pathLength,
+                    Speed = speed,
+                    Width = cloudWidthInner,
+                    OuterWidth = cloudWidthOuter,
+                    StartTime = Time.time,
+                    HitLimit = cloudHitLimit,
+                    Damage = cloudDamage
+                };
+                // Travel time plus a 1 s margin. With the defaults that is 20 / 2 + 1 = 11 s. A
+                // cloudSpeed of zero makes the duration infinite, so the cloud loop would end only
+                // when the boss dies.
+                var duration = cloud.Length / cloud.Speed + 1f;
+                var end = Time.time + duration;
                 while (Time.time < end)
                 {
-                    var front = cloudStart + dir * Mathf.Min(pathLength, speed * (Time.time - startTime));
-                    if (hit.Count < cloudHitLimit)
-                        HitCloud(boss, nview, MistSkillCommon.ArenaPlayers(boss, arenaCloud, arenaCheckRadius), front, dir,
-                            cloudWidthInner, cloudWidthOuter, cloudDamage, cloudHitLimit, hit);
+                    owner.Mist.Tick(cloud);
                     yield return null;
                     if (boss == null || boss.IsDead())
                         break;
@@ -182,14 +203,22 @@ namespace Rift.Boss.Skills
             int cloudTotal = 0)
         {
             var lightLife = (float)RiftJson.GetNum(p, "lightLifeSeconds", 10.0);
-            var lightCount = LightCount(p, cloudTotal);
+            var lightCount = ((IntRange)MountainSkillCommon.NumRange(p, "lightCount", 3.0)).Pick();
+            // At least one light per spore cloud of the batch, so every cloud can be bound.
+            if (cloudTotal > lightCount) lightCount = cloudTotal;
             var lightSpawnRadius = (float)RiftJson.GetNum(p, "lightSpawnRadiusFromBoss", 8.0);
-            var lightRadius = (float)RiftJson.GetNum(p, "lightRadius", 2.5);
+            var lightHeight = (float)RiftJson.GetNum(p, "lightHeightFromBoss", 3.0);
             if (lightCount <= 0 || boss == null || boss.IsDead()
                 || boss.GetHealthPercentage() <= stopAtHpPercent)
                 yield break;
             var nview = boss.GetComponent<ZNetView>();
             var ids = new List<int>();
+            var lightPrefabName = RiftJson.GetStr(p, "witchLightPrefab", "vfx_magicmissile_light");
+            var lightRaw = RiftJson.GetMap(p, "witchLightStatus");
+            var lightMap = lightRaw != null ? lightRaw : new Dictionary<string, object>();
+            lightMap["name"] = RiftJson.GetStr(p, "witchLightStatusName", "RiftWitchLight");
+            var lightStatus = MountainSkillCommon.BuildStatus(
+                lightMap, "rift_temp_witchlight", lightPrefabName, null);
             var arenaPos = MountainSkillCommon.FindArena(boss.transform.position);
             var floorY = arenaPos != null ? arenaPos.transform.position.y : boss.transform.position.y;
             var spawnCenter = new Vector3(
@@ -198,12 +227,12 @@ namespace Rift.Boss.Skills
             {
                 var angle = Random.value * Mathf.PI * 2f;
                 var radius = Mathf.Sqrt(Random.value) * lightSpawnRadius;
-                AddLight(owner, nview,
+                MountainSkillCommon.AddLight(owner, nview, lightPrefabName, lightStatus,
                     spawnCenter + new Vector3(
                         Mathf.Cos(angle) * radius,
-                        0f,
+                        lightHeight,
                         Mathf.Sin(angle) * radius),
-                    lightRadius, ids, lightLife);
+                    Quaternion.Euler(0f, Random.value * 360f, 0f), ids, lightLife, 0f);
             }
             // Lights are added before this try, so they can only be removed here once spawning has
             // finished.
@@ -232,47 +261,6 @@ namespace Rift.Boss.Skills
                     if (boss != null)
                         MistSkillCommon.Evt(boss.GetComponent<ZNetView>(), id, EventRemove, Vector3.zero, 0f);
                 }
-            }
-        }
-
-        /// <summary>
-        /// One light per spore cloud of the batch, so every cloud can be bound; lightCount when the
-        /// caller gives no total.
-        /// </summary>
-        private static int LightCount(Dictionary<string, object> p, int cloudTotal)
-            => cloudTotal > 0 ? cloudTotal : Mathf.Max(0, RiftJson.GetInt(p, "lightCount", 3));
-
-        /// <summary>
-        /// Registers a light zone (claimable by clouds until its life plus 1 s) and shows it on every
-        /// peer; the id goes into ids for removal.
-        /// </summary>
-        private static void AddLight(BossPhaseController owner, ZNetView nview, Vector3 pos, float radius,
-            List<int> ids, float life)
-        {
-            int id = MistSkillCommon.NextId();
-            ids.Add(id);
-            owner.Lights.Add(id, pos, radius, Time.time + life + 1f);
-            MistSkillCommon.Evt(nview, id, EventLight, pos, radius);
-        }
-
-        /// <summary>
-        /// The cloud is a band across the path at front: players within half the inner width of it
-        /// take the full hit, within half the outer width half of it. Each player is hit once per
-        /// cloud, and no more than hitLimit players in all.
-        /// </summary>
-        private static void HitCloud(Character boss, ZNetView nview, List<Player> players, Vector3 front, Vector3 dir,
-            float inner, float outer, double damage, int hitLimit, HashSet<long> hit)
-        {
-            foreach (var player in players)
-            {
-                if (hit.Count >= hitLimit) return;
-                if (player == null || player.IsDead() || hit.Contains(player.GetPlayerID())) continue;
-                var d = player.transform.position - front;
-                d.y = 0f;
-                float along = Mathf.Abs(Vector3.Dot(d, dir));
-                if (along > outer * 0.5f) continue;
-                hit.Add(player.GetPlayerID());
-                SwampSkillCommon.Hit(boss, nview, player, along <= inner * 0.5f ? damage : damage * 0.5);
             }
         }
     }
