@@ -1,4 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
+using Rift.Boss;
+using Rift.Boss.Skills;
 using UnityEngine;
 using Xunit;
 
@@ -26,6 +30,46 @@ namespace Rift.Tests
             Assert.Equal("RiftWitchLight", ObjectDB.instance.GetStatusEffect("rift_temp_witchlight".GetStableHashCode())?.m_name);
             Assert.True(lit, log);
             Assert.True(clouded, log);
+        }
+
+        [Fact]
+        public void FinalNovaHoldsTheBossWhereItMovesAndWarnsOfEachRing()
+        {
+            World w = World.Get();
+            w.Run("goto 132000 0 0", "spawn Rift_Fader 132000 0 12", "wait 1");
+            BossPhaseController owner = AshArenaEntry.Boss("Rift_Fader", new Vector3(132000f, 0f, 12f));
+            var vfx = Traverse.Create(owner).Field("_activeWaveVfx").GetValue<List<GameObject>>();
+            var seen = new HashSet<string>();
+            owner.GetComponent<Rigidbody>().velocity = new Vector3(2f, 0f, 0f);
+            owner.StartCoroutine(AshFinalNovaSkill.RunOnce(owner, owner.GetComponent<Character>(),
+                owner.PhaseParams("fader_final_nova"), 80f, 0d, false));
+            Vector3 kept = owner.GetComponent<Rigidbody>().velocity;
+            bool held = !owner.GetComponent<BaseAI>().enabled;
+            for (int i = 0; i < 8; i++) { w.Run("wait 0.5"); foreach (GameObject g in vfx) if (g != null) seen.Add(g.name); }
+            ZNetScene.instance.Destroy(owner.gameObject);
+            w.Run("goto 0 0 0", "wait 1");
+            Assert.Equal(2f, kept.x);
+            Assert.True(held);
+            Assert.True(seen.Count > 0, string.Join(",", seen));
+        }
+
+        [Fact]
+        public void RoleBattlePullWavesHitTheDealerRoundsPlayers()
+        {
+            World w = World.Get();
+            w.Run("goto 133000 0 0", "spawn Rift_SeekerQueen 133000 0 10", "wait 1");
+            BossPhaseController owner = AshArenaEntry.Boss("Rift_SeekerQueen", new Vector3(133000f, 0f, 10f));
+            Player me = Player.m_localPlayer;
+            me.SetMaxHealth(100000f); me.SetHealth(100000f);
+            owner.StartCoroutine(MistRoleBattleSkill.Run(owner, owner.GetComponent<Character>(), MistRoleVote.Dealer,
+                new Dictionary<string, object>(), 80f, 0d));
+            w.Run("wait 4");
+            float taken = owner.GetComponent<ZNetView>().GetZDO().GetFloat("Rift_TakenMult", 1f);
+            float hp = me.GetHealth();
+            ZNetScene.instance.Destroy(owner.gameObject);
+            w.Run("goto 0 0 0", "wait 1");
+            Assert.Equal(0.75f, taken);
+            Assert.True(hp < 100000f);
         }
     }
 }

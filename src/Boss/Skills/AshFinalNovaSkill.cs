@@ -47,7 +47,7 @@ namespace Rift.Boss.Skills
 
             // BeginCast comes before the try so that the finally also runs EndCast when a yield
             // break inside the loop ends the cast early.
-            BaseAI ai = SwampSkillCommon.BeginCast(boss, animTrigger, false);
+            BaseAI ai = SwampSkillCommon.BeginCast(boss, animTrigger, restoreIdle: false);
             try
             {
                 AshSkillCommon.TauntLong(boss, "rift_taunt_ash_horn");
@@ -62,8 +62,8 @@ namespace Rift.Boss.Skills
                     if (!MistSkillCommon.CanRun(boss, stopAtHp)) yield break;
                     AshSkillCommon.Evt(nview, pattern[i] ? 1 : 0, 129, origin, radius);
                     IEnumerator ring = pattern[i]
-                        ? AshRuneRingWaveSkill.RunOnceUp(boss, cfg, origin, radius, false)
-                        : AshRuneRingWaveSkill.RunOnce(boss, cfg, origin, radius, false);
+                        ? AshRuneRingWaveSkill.RunOnceUp(boss, cfg, origin, radius, isFinalNova: false)
+                        : AshRuneRingWaveSkill.RunOnce(boss, cfg, origin, radius, isFinalNova: false);
                     // Each ring runs as its own coroutine on the owner, so this loop only spaces
                     // the rings by gap and does not wait for them.
                     owner.StartCoroutine(ring);

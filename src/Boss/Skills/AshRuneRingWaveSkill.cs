@@ -11,8 +11,13 @@ namespace Rift.Boss.Skills
     /// </summary>
     internal static class AshRuneRingWaveSkill
     {
-        internal static IEnumerator RunOnce(Character boss, Cfg cfg, Vector3 center, float ringRadius, bool visual = true)
+        /// <summary>
+        /// isFinalNova: the ring belongs to the final nova, which draws it with its own event, so
+        /// the ring's own warning and impact are left out.
+        /// </summary>
+        internal static IEnumerator RunOnce(Character boss, Cfg cfg, Vector3 center, float ringRadius, bool visual = true, bool isFinalNova = false)
         {
+            if (isFinalNova) visual = false;
             if (!MistSkillCommon.CanRun(boss, 0)) yield break;
             var nview = boss.GetComponent<ZNetView>();
             // The warning goes out before the charge lead so clients can show the build-up.
@@ -50,8 +55,9 @@ namespace Rift.Boss.Skills
                 nview.InvokeRPC(ZNetView.Everybody, "Rift_AshRingWaveImpact", center, ringRadius);
         }
 
-        internal static IEnumerator RunOnceUp(Character boss, Cfg cfg, Vector3 center, float ringRadius, bool visual = true)
+        internal static IEnumerator RunOnceUp(Character boss, Cfg cfg, Vector3 center, float ringRadius, bool visual = true, bool isFinalNova = false)
         {
+            if (isFinalNova) visual = false;
             if (!MistSkillCommon.CanRun(boss, 0)) yield break;
             var nview = boss.GetComponent<ZNetView>();
             if (visual)

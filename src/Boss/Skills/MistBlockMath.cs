@@ -24,9 +24,9 @@ namespace Rift.Boss.Skills {
         /// <summary>
         /// Being airborne evades regardless of blocking.
         /// </summary>
-        internal static PullOutcome ScreamPull(bool airborne, bool blockRecent, bool blockResists) {
+        internal static PullOutcome ScreamPull(bool airborne, bool blockRecent, bool blockArmed) {
             if (airborne) return PullOutcome.Evade;
-            return (blockResists && blockRecent) ? PullOutcome.BlockedHit : PullOutcome.Pull;
+            return (blockArmed && blockRecent) ? PullOutcome.BlockedHit : PullOutcome.Pull;
         }
     }
 }

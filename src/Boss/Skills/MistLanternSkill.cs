@@ -36,7 +36,7 @@ namespace Rift.Boss.Skills
         }
 
         internal static void Begin(BossPhaseController owner, Character boss, double stopAtHp,
-            float arenaCheckRadius, bool restore)
+            float arenaCheckRadius, bool solo)
         {
             ZNetView nview = boss != null ? boss.GetComponent<ZNetView>() : null;
             if (nview == null || !nview.IsValid()) return;
@@ -52,9 +52,9 @@ namespace Rift.Boss.Skills
             List<Player> players = MistRolesSkill.Targets(boss, arena, arenaCheckRadius);
             bool restored = false;
             List<Lantern> snapshot;
-            // Restore happens only when requested and the stored string parses. An empty restored
-            // list falls through to fresh placement.
-            if (restore && MistLanternState.TryParse(nview.GetZDO().GetString(KeyLanterns, ""), out snapshot))
+            // Restore happens only for a lanterns-only (solo) rerun and when the stored string
+            // parses. An empty restored list falls through to fresh placement.
+            if (solo && MistLanternState.TryParse(nview.GetZDO().GetString(KeyLanterns, ""), out snapshot))
             {
                 state.Restore(snapshot, floorY);
                 restored = state.All.Count > 0;

@@ -121,8 +121,8 @@ internal static class MistRoleBattleSkill {
                     MistScreamSkill.LaunchWave(nview, boss, waves, targets, baseY, waveStartRadius, waveSpeed, now);
                 }
                 MistScreamSkill.StepWaves(nview, boss, waves, targets, waveStartRadius, waveSpeed,
-                    pullDistance, pullMinBossDistance, pullDamagePercent, now, null,
-                    explodePercent: explodePercent, explodeRadius: explodeRadius, shielded: excluded);
+                    pullDistance, pullMinBossDistance, pullDamagePercent, now, onRemove: null,
+                    explodePercent: explodePercent, explodeRadius: explodeRadius, exclude: excluded);
                 if (now >= nextTouch) {
                     // Touches are checked every 0.1s while the loop ticks every 0.05s.
                     nextTouch = now + TouchInterval;

@@ -255,8 +255,9 @@ namespace Rift.Boss.Skills
         /// </summary>
         internal static void StepWaves(ZNetView nview, Character boss, List<PullWave> waves,
             List<Player> players, float startRadius, float waveSpeed, float pullDistance,
-            float minBossDistance, float pullDamagePercent, float now, ScreamBlock block,
-            float explodePercent = 0f, float explodeRadius = 0f, System.Func<Player, bool> shielded = null)
+            float minBossDistance, float pullDamagePercent, float now, ScreamBlock block = null,
+            float explodePercent = 0f, float explodeRadius = 0f, System.Func<Player, bool> exclude = null,
+            System.Action<PullWave> onRemove = null)
         {
             foreach (PullWave wave in waves)
             {
@@ -271,7 +272,7 @@ namespace Rift.Boss.Skills
                     MistSkillCommon.Evt(nview, wave.Id, 83, wave.Center, 0f);
                     if (explodePercent > 0f)
                         Explode(nview, boss, players, explodePercent,
-                            Mathf.Max(1f, explodeRadius), shielded);
+                            Mathf.Max(1f, explodeRadius), exclude);
                     continue;
                 }
                 foreach (Player pl in players)
@@ -284,12 +285,12 @@ namespace Rift.Boss.Skills
                     // wave acts on a player at most once. Being airborne at that moment skips the
                     // whole wave.
                     wave.Resolved.Add(id);
-                    if (shielded != null && shielded(pl)) continue; // 보호받는 사람
+                    if (exclude != null && exclude(pl)) continue; // 보호받는 사람
                     // 공중이면 회피, 막 블록했으면 작은 피해만 받고 버틴다.
                     MistBlockMath.PullOutcome outcome = MistBlockMath.ScreamPull(
                         airborne: !pl.IsOnGround(),
                         blockRecent: block != null && MistBlockWatch.Recent(pl, block.GraceMs),
-                        blockResists: block != null);
+                        blockArmed: block != null);
                     if (outcome == MistBlockMath.PullOutcome.Evade) continue;
                     if (outcome == MistBlockMath.PullOutcome.BlockedHit)
                     {
@@ -303,8 +304,13 @@ namespace Rift.Boss.Skills
                 }
             }
             // A finished wave is dropped once it is older than its full travel time plus 1 s, for
-            // example 28 / 14 + 1 = 3 s.
-            waves.RemoveAll(w => w.Done && now - w.StartT > startRadius / waveSpeed + 1f);
+            // example 28 / 14 + 1 = 3 s. onRemove hears of each wave dropped.
+            waves.RemoveAll(w =>
+            {
+                bool drop = w.Done && now - w.StartT > startRadius / waveSpeed + 1f;
+                if (drop) onRemove?.Invoke(w);
+                return drop;
+            });
         }
 
         private static void Explode(ZNetView nview, Character boss, List<Player> players,

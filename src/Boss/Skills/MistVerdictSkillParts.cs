@@ -52,7 +52,7 @@ internal static class MistVerdictSkill
         if (nview.GetZDO().GetInt(KeyVerdict, 0) == 1)
         {
             // 이미 선고됨 — 등불만 다시 시작
-            MistLanternSkill.Begin(owner, boss, stopAtHp, arenaCheckRadius, true);
+            MistLanternSkill.Begin(owner, boss, stopAtHp, arenaCheckRadius, solo: true);
             yield break;
         }
         bool completed = false;
@@ -82,7 +82,7 @@ internal static class MistVerdictSkill
             for (float t = 0f; t < LanternDelay; t += Tick)
             { if (!MistSkillCommon.CanRun(boss, stopAtHp)) yield break; st.Guard.Refresh(boss); yield return new WaitForSeconds(Tick); }
             if (!MistSkillCommon.CanRun(boss, stopAtHp)) yield break;
-            MistLanternSkill.Begin(owner, boss, stopAtHp, arenaCheckRadius, false);
+            MistLanternSkill.Begin(owner, boss, stopAtHp, arenaCheckRadius, solo: false);
             List<Player> players = MistRolesSkill.Targets(boss, arena, arenaCheckRadius);
             if (MistRoleCoach.IsSolo(owner, players.Count)) MistRoleCoach.Announce(owner, boss, 1, players.Count);
             else

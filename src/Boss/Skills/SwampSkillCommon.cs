@@ -9,15 +9,16 @@ namespace Rift.Boss.Skills
     {
         private static readonly WaitForSeconds PausePoll = new WaitForSeconds(0.25f);
 
-        // 시전 시작: 보스를 멈추고 시전 모션을 튼다. holdHands 면 AI 를 꺼서 공격·추적까지 묶고
-        // (EndCast 가 되돌린다), 아니면 발만 멈추고 AI 는 켜 둔 채 제 공격을 계속하게 둔다.
-        internal static BaseAI BeginCast(Character boss, string animTriggerName, bool holdHands = true)
+        // 시전 시작: 시전 모션을 튼다. restoreIdle 이면 보스를 제자리에 세우고(이동·속도를 멈춘다),
+        // 아니면 움직이던 그대로 둔다. holdHands 면 AI 를 꺼서 공격·추적까지 묶고
+        // (EndCast 가 되돌린다), 아니면 AI 는 켜 둔 채 제 공격을 계속하게 둔다.
+        internal static BaseAI BeginCast(Character boss, string animTriggerName, bool holdHands = true, bool restoreIdle = true)
         {
             BaseAI baseAI = boss.GetComponent<BaseAI>();
             Rigidbody body = boss.GetComponent<Rigidbody>();
-            baseAI?.StopMoving();
+            if (restoreIdle) baseAI?.StopMoving();
             if (baseAI != null && holdHands) baseAI.enabled = false;
-            if (body != null) body.velocity = Vector3.zero;
+            if (body != null && restoreIdle) body.velocity = Vector3.zero;
             string trigger = GroundEruptionSkill.PickAnimatorTrigger(boss, GroundEruptionSkill.ResolveStompTrigger(boss, animTriggerName));
             if (trigger.Length > 0) boss.m_zanim?.SetTrigger(trigger);
             return baseAI;
