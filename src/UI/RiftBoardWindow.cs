@@ -1235,21 +1235,24 @@ namespace Rift.UI
         }
 
         /// <summary>
-        /// If SendSet refuses, nothing is locked. Otherwise _evSaving blocks more saves until a
-        /// reply arrives, or until EventSaveTimeout (8 s) passes and UpdateEvent calls FailSave.
+        /// The pending state is set before SendSet, since on the server's own client the reply
+        /// lands inside SendSet; if SendSet refuses, it is undone and nothing stays locked.
+        /// Otherwise _evSaving blocks more saves until a reply arrives, or until EventSaveTimeout
+        /// (8 s) passes and UpdateEvent calls FailSave.
         /// </summary>
         private void SendSettings(RiftEventSettings s, string okText, bool thenOpen)
         {
-            if (!RiftEventSettingsRpc.SendSet(s.ToJson()))
-            {
-                SetEventStatus(RiftBoardTexts.Get("rb_ev_senderr"), 2);
-                return;
-            }
             _evSaving = true;
             _evPendingOpen = thenOpen;
             _evOkText = okText;
             _evSaveDeadline = Time.unscaledTime + EventSaveTimeout;
             SetEventStatus(RiftBoardTexts.Get(thenOpen ? "rb_ev_open_saving" : "rb_ev_saving"), 0);
+            if (!RiftEventSettingsRpc.SendSet(s.ToJson()))
+            {
+                _evSaving = false;
+                _evPendingOpen = false;
+                SetEventStatus(RiftBoardTexts.Get("rb_ev_senderr"), 2);
+            }
         }
 
         /// <summary>

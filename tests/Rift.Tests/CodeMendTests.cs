@@ -71,5 +71,24 @@ namespace Rift.Tests
             Assert.Equal(0.75f, taken);
             Assert.True(hp < 100000f);
         }
+
+        [Fact]
+        public void BoardEventSaveOnTheServerClientLandsItsReply()
+        {
+            World w = World.Get();
+            w.Run("key F7", "wait 0.2");
+            var board = Traverse.Create(Object.FindObjectOfType<Rift.UI.RiftBoardWindow>());
+            board.Method("SwitchTab", 4).GetValue();
+            w.Run("wait 0.2");
+            board.Method("EventSave").GetValue();
+            string status = board.Field("_evStatusText").GetValue<string>();
+            bool saving = board.Field("_evSaving").GetValue<bool>();
+            w.Run("wait 9");
+            string later = board.Field("_evStatusText").GetValue<string>();
+            w.Run("key Escape", "wait 0.2");
+            Assert.Equal("Settings saved.", status);
+            Assert.False(saving);
+            Assert.Equal("Settings saved.", later);
+        }
     }
 }
