@@ -90,5 +90,23 @@ namespace Rift.Tests
             Assert.False(saving);
             Assert.Equal("Settings saved.", later);
         }
+
+        [Fact]
+        public void ClosingAnUnloadedEventArenaLetsItReopen()
+        {
+            World w = World.Get();
+            w.Run("goto -49000 0 13000", "riftopen plains", "wait 1", "goto -49000 1 13004", "wait 3", "goto 0 0 0", "wait 3");
+            var arenas = new List<ZDO>();
+            Rift.Command.RiftEventRpc.FindEvent("plains", new List<ZDO>(), arenas);
+            ZDO arena = Assert.Single(arenas);
+            Assert.Null(ZNetScene.instance.FindInstance(arena));
+            // The arena was made a minute ago, past the slot sweep's fresh guard.
+            arena.Set(Rift.Arena.StaleArenaSweeper.CreatedKey, arena.GetLong(Rift.Arena.StaleArenaSweeper.CreatedKey, 0) - 60000);
+            string closed = w.Run("riftclose plains", "wait 2");
+            string reopened = w.Run("riftopen plains");
+            w.Run("riftclose plains", "wait 1");
+            Assert.Contains("forcibly closed", closed);
+            Assert.Contains("event Rift opened", reopened);
+        }
     }
 }
