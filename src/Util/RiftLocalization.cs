@@ -610,6 +610,18 @@ internal static class RiftLocalization
             ["vi"] = "Khe nứt Rừng Đen",
             ["cz"] = "Trhlina Černého lesa",
         },
+        ["rift_tier_deepnorth"] = new Dictionary<string, string>
+        {
+            ["ko"] = "북부 균열",
+            ["en"] = "Deep North Rift",
+            ["ru"] = "Разлом Дальнего севера",
+            ["de"] = "Hoher-Norden-Riss",
+            ["pt_BR"] = "Fenda do Extremo Norte",
+            ["zh-cn"] = "极北裂隙",
+            ["ja"] = "極北の亀裂",
+            ["vi"] = "Khe nứt Cực Bắc",
+            ["cz"] = "Trhlina Hlubokého severu",
+        },
         ["rift_board_title_solo"] = new Dictionary<string, string>
         {
             ["ko"] = "도전자 기록 - 1인",

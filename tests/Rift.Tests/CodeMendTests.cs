@@ -108,5 +108,15 @@ namespace Rift.Tests
             Assert.Contains("forcibly closed", closed);
             Assert.Contains("event Rift opened", reopened);
         }
+
+        [Fact]
+        public void DeepNorthEventTextsNameTheRegion()
+        {
+            World w = World.Get();
+            string opened = w.Run("goto -49000 0 17000", "riftopen deepnorth", "wait 1");
+            string closed = w.Run("riftclose deepnorth", "wait 1", "goto 0 0 0");
+            Assert.Contains("[msg] Deep North Rift event Rift opened", opened);
+            Assert.Contains("[msg] The Deep North Rift is disappearing.", closed);
+        }
     }
 }
