@@ -9,6 +9,7 @@ namespace Rift.Gimmick
 {
     // 명중 감지 — 로컬 플레이어가 보호막(Rift_GuardMult<1)이 걸린 대상을 치면
     // 명중 지점에 파문 이펙트(0.15초 간격)를 띄우고 안내 메시지(8초 간격)를 보여 준다.
+    // 애쉬랜드 보호막(Rift_AshShieldKind 가 적힌 대상)의 명중은 AshVFX.ShieldHit 가 맡는다.
     [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
     internal static class Character_Damage_SwampGuardPatch
     {
@@ -34,6 +35,14 @@ namespace Rift.Gimmick
 
             // A zero hit point is treated as unset, so the target's position is used instead.
             Vector3 point = hit.m_point != Vector3.zero ? hit.m_point : __instance.transform.position;
+
+            // 애쉬랜드 보호막(종류가 적힌 대상)은 그쪽 명중 표시로 넘기고, 늪 안내는 나머지에만 띄운다.
+            int ashKind = zdo.GetInt(Rift.Boss.Skills.AshSkillCommon.ShieldKindKey, 0);
+            if (ashKind != 0)
+            {
+                AshVFX.ShieldHit(__instance, __instance, point, ashKind, zdo.GetFloat("Rift_GuardMult", 1f));
+                return;
+            }
 
             if (Time.time >= _nextRipple)
             {

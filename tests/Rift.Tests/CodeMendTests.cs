@@ -118,5 +118,19 @@ namespace Rift.Tests
             Assert.Contains("[msg] Deep North Rift event Rift opened", opened);
             Assert.Contains("[msg] The Deep North Rift is disappearing.", closed);
         }
+
+        [Fact]
+        public void HittingTheAshShieldShowsTheAshShieldHitNotTheSwampHint()
+        {
+            World w = World.Get();
+            w.Run("goto 134000 0 0", "spawn Rift_Fader 134000 0 4", "wait 1");
+            BossPhaseController owner = AshArenaEntry.Boss("Rift_Fader", new Vector3(134000f, 0f, 4f));
+            AshSkillCommon.SetShield(owner.GetComponent<ZNetView>(), 0.25f);
+            string log = w.Run("hit Rift_Fader 10");
+            ZNetScene.instance.Destroy(owner.gameObject);
+            w.Run("goto 0 0 0", "wait 1");
+            Assert.Contains("[msg] Fire shield: damage taken -75%", log);
+            Assert.DoesNotContain("poison shield", log);
+        }
     }
 }
