@@ -85,7 +85,8 @@ namespace Rift.Tests
             bool saving = board.Field("_evSaving").GetValue<bool>();
             w.Run("wait 9");
             string later = board.Field("_evStatusText").GetValue<string>();
-            w.Run("key Escape", "wait 0.2");
+            board.Method("SwitchTab", 0).GetValue();
+            w.Run("key F7", "wait 0.2");
             Assert.Equal("Settings saved.", status);
             Assert.False(saving);
             Assert.Equal("Settings saved.", later);
