@@ -1,8 +1,9 @@
 namespace Rift.Integration
 {
     /// <summary>
-    /// Skill block asked of the skill-tree plug-in while a silence lasts. The plug-in has no known
-    /// member for it, so the block is only held here.
+    /// Skill block asked of the skill-tree plug-in while a silence lasts. The block is held here
+    /// and handed on to the plug-in through SkillTreeBridge, which refuses its skill use with the
+    /// message until the block ends.
     /// </summary>
     internal static class SkillTreeSilence
     {
@@ -13,12 +14,14 @@ namespace Rift.Integration
         {
             Until = until;
             Message = message ?? "";
+            SkillTreeBridge.TryBlockSkills(Until, Message);
         }
 
         internal static void Clear()
         {
             Until = 0f;
             Message = "";
+            SkillTreeBridge.TryClearSkillBlock();
         }
     }
 }
