@@ -1,13 +1,79 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Text;
+using Rift.Util;
 using UnityEngine;
 using Xunit;
 
 namespace Rift.Tests
 {
-    /// <summary>The duo gimmicks' outcomes that DuoTests and SealTests leave out.</summary>
+    /// <summary>Duo rifts made by a party through the skill-tree plug-in (host runs with --mods), and the duo gimmicks'
+    /// outcomes that DuoTests and SealTests leave out.</summary>
     [Collection("world")]
     public class DuoRiftTests
     {
+        private const string Fight = "hit Greyling 1000\nhit Greyling 1000\nhit Neck 1000\nhit Neck 1000\nwait 1\n";
+
+        private static string Repeat(string lines, int n) => string.Concat(Enumerable.Repeat(lines, n));
+
+        /// <summary>Host lines that take a started meadows run at x through its floors and kill the boss.</summary>
+        private static string ClearMeadows(int x)
+        {
+            string press = $"goto {x} 1002 3\nkey LeftShift+F\n";
+            return Repeat(Fight, 22) + press + press + Repeat(Fight, 28) + press + press + Repeat(Fight, 5) + press +
+                "wait 3\nhit Rift_Eikthyr 100000\nwait 2\nhit Rift_Eikthyr 100000\nwait 8\n";
+        }
+
+        private static string Text(string key) => RiftLocalization.Get(key).Split('{')[0];
+
+        [Fact]
+        public void SoloAndDuoClearsGoThroughTheSkillTreePlugIn()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "rift-duo-" + Guid.NewGuid().ToString("N"));
+            string tiers = Directory.CreateDirectory(Path.Combine(dir, "Rift", "tiers")).FullName;
+            // The duo card coin carries a health bonus.
+            using (var r = new StreamReader(typeof(Plugin).Assembly.GetManifestResourceStream("Rift.config.tiers.01_meadows.json")))
+                File.WriteAllText(Path.Combine(tiers, "01_meadows.json"), r.ReadToEnd().Replace("\"duoSkillPoints\": 2", "\"duoSkillPoints\": 2, \"duoCardHp\": 5"));
+            var input = new StringBuilder("cst_job warrior\njoin Mate\n");
+            // Duo: the key wants a party; the builder cannot start alone; partners too close, then apart.
+            input.Append("goto 22000 0 0\nas Mate goto 22002 0 0\nspawn offeraltar_eikthyr 22000 0 3\ngive Rift_Key_Meadows_2P\n")
+                .Append("use Rift_Key_Meadows_2P\nparty Mate\nuse Rift_Key_Meadows_2P\nwait 1\ngoto 22000 2 3\nwait 3\n")
+                .Append("goto 22000 1002 3\nkey LeftShift+F\nas Mate goto 22000 2 3\nwait 3\n")
+                .Append("as Mate goto 22001 1002 3\nwait 11\nas Mate goto 22015 1002 3\nwait 11\n")
+                // The run, with the partner away when the boss falls; back through the gateway; the coins.
+                .Append("goto 22000 1002 3\nkey LeftShift+F\nas Mate goto 22005 0 0\n").Append(ClearMeadows(22000))
+                .Append("as Mate goto 22000 2 3\nwait 35\ngoto 21998.5 1002 3\ninteract\ngoto 22001.5 1002 3\ninteract\nwait 3\nlook\n");
+            // Solo, once the partner has gone: key, gateway, run, boss.
+            input.Append("leave Mate\ngoto 21000 0 0\nspawn offeraltar_eikthyr 21000 0 3\ngive Rift_Key_Meadows_1P\nuse Rift_Key_Meadows_1P\nwait 1\n")
+                .Append("goto 21000 2 3\nwait 5\ngoto 21000 1002 3\nkey LeftShift+F\n").Append(ClearMeadows(21000));
+            string output = IntegrationTests.RunHost("--mods", dir, input.ToString());
+
+            string[] row = File.ReadAllLines(Path.Combine(dir, "Rift", "progress.txt")).Single().Split('|');
+            Assert.Equal(("meadows", "1", "1", "1", "warrior"), (row[2], row[3], row[4], row[10], row[13]));
+            Assert.True(float.Parse(row[6], System.Globalization.CultureInfo.InvariantCulture) > 50f, string.Join("|", row));
+            Assert.StartsWith("Player|Warrior|", File.ReadAllText(Path.Combine(dir, "Rift", "records_meadows_solo.txt")));
+
+            string duo = output.Substring(0, output.IndexOf("Mate left", StringComparison.Ordinal));
+            int refused = duo.IndexOf(Text("rift_key_need_partner"), StringComparison.Ordinal);
+            Assert.True(refused >= 0 && refused < duo.IndexOf("party: Player, Mate", StringComparison.Ordinal), duo);
+            Assert.Contains("Rift Gateway opened.", duo);
+            Assert.Contains("[시작거부] 사유=2인 개설인데 입장 기록 2명 미만", duo);
+            Assert.Contains("isOwner=False isPartner=True", duo);
+            Assert.Contains("[worldtext] Stun in 1", duo);
+            Assert.Contains(Text("rift_friendship_stun"), duo);
+            Assert.Single(duo.Split('\n'), l => l.Contains("멀리한 우정 스턴: 피해 3.8"));
+
+            Assert.Contains(RiftReturnTexts.Get("rift_return_clear_hold").Split('(')[0], duo);
+            Assert.Contains("최종 클리어 확정 — 파티원 복귀/이탈 확인", duo);
+            Assert.StartsWith("Mate + Player|", File.ReadAllText(Path.Combine(dir, "Rift", "records_meadows_duo.txt")));
+            Assert.Equal(("1", "2", "5"), (row[21], row[20], row[28]));
+            string coins = duo.Substring(duo.IndexOf(Text("rift_return_coin_hint"), StringComparison.Ordinal));
+            Assert.Equal(2, coins.Split('\n').Count(l => l.Contains("+2 skill points")));
+            Assert.Contains("진입 전 위치로 자동 귀환", coins);
+            Assert.Contains("[host] Player at (22000.00, 2.00, 3.00)", coins);
+        }
+
         [Fact]
         public void ChainedBondSnapsWhenThePartnersStandTooFarApart()
         {
