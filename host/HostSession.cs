@@ -140,6 +140,34 @@ namespace RiftHost
                     Say("joined " + GameWorld.AddPlayer(a[1]).GetPlayerName());
                     EngineLoop.Step(EngineLoop.FrameTime);
                     return true;
+                case "party":
+                {
+                    ZNetPeer peer = ZNet.instance.GetPeerByPlayerName(a[1]);
+                    if (!Chainloader.PluginInfos.ContainsKey("standin.captainskilltree")) Say("the skill-tree plug-in is not loaded (start with --mods)");
+                    else if (peer == null) Say("no joined player " + a[1]);
+                    else
+                    {
+                        CaptainSkillTree.Party.PartyManager.Form(new Dictionary<long, string> { { ZNet.instance.GetUID(), me.GetPlayerName() }, { peer.m_uid, peer.m_playerName } });
+                        Say("party: " + me.GetPlayerName() + ", " + peer.m_playerName);
+                    }
+                    return true;
+                }
+                case "as":
+                {
+                    ZNetPeer peer = a.Length > 2 ? ZNet.instance.GetPeerByPlayerName(a[1]) : null;
+                    if (peer == null) { Say("no joined player " + a[1]); return true; }
+                    ZNet.RunAs(peer.m_uid, () => Run(string.Join(" ", a.Skip(2))));
+                    return true;
+                }
+                case "leave":
+                {
+                    ZNetPeer peer = ZNet.instance.GetPeerByPlayerName(a[1]);
+                    if (peer == null) { Say("no joined player " + a[1]); return true; }
+                    ZNet.instance.Disconnect(peer);
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    Say(a[1] + " left");
+                    return true;
+                }
                 case "look":
                     foreach (GameObject go in EngineLoop.AllGameObjects()
                                  .Where(g => g.activeInHierarchy && g.transform.parent == null && g.GetComponent<ZNetView>() != null)

@@ -114,6 +114,14 @@ public static class GameWorld
 
     public static Player Boot(string playerName)
     {
+        EngineLoop.CurrentClient = () => ZNet.s_actingPeer != null ? ZNet.s_actingPeer.m_uid : 0L;
+        // A trigger about a player's character runs on that player's own client.
+        EngineLoop.TriggerScope = (a, b, deliver) =>
+        {
+            Player p = b.GetComponentInParent<Player>() ?? a.GetComponentInParent<Player>();
+            if (p != null && p.GetOwner() != 0L) ZNet.RunAs(p.GetOwner(), deliver);
+            else deliver();
+        };
         s_holder = new GameObject("_GamePrefabs");
         s_holder.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(s_holder);

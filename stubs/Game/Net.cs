@@ -293,6 +293,13 @@ public class ZDOMan
         return zdo;
     }
 
+    /// <summary>A peer left: its non-persistent objects go, its persistent ones are left without owner.</summary>
+    internal void RemovePeer(long uid)
+    {
+        foreach (ZDO z in AllZDOs())
+            if (z.GetOwner() == uid) { if (z.Persistent) z.SetOwner(0L); else DestroyZDO(z); }
+    }
+
     public ZDO GetZDO(ZDOID id) => !id.IsNone() && m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -473,7 +480,7 @@ public class ZNet : MonoBehaviour
 
     /// <summary>Runs a delivery as the client of peer uid would: its uid and session, its player as the local player, not the server.
     /// The server's uid (or an unknown one) runs it as the server with the host's player.</summary>
-    internal static void RunAs(long uid, Action action)
+    public static void RunAs(long uid, Action action)
     {
         ZNetPeer peer = instance != null && uid != s_localUid ? instance.GetPeer(uid) : null;
         ZNetPeer outerPeer = s_actingPeer;
@@ -506,7 +513,8 @@ public class ZNet : MonoBehaviour
         foreach (ZNetPeer p in m_peers) if (p.m_playerName == name) return p;
         return null;
     }
-    public ZNetPeer GetServerPeer() => null;
+    /// <summary>A client's connection to the server (null on the server itself).</summary>
+    public ZNetPeer GetServerPeer() => s_actingPeer != null ? m_localPeer : null;
     public ZRpc GetServerRPC() => null;
     public int GetNrOfPlayers() => m_players.Count;
     public List<PlayerInfo> GetPlayerList() => m_players;
@@ -533,6 +541,18 @@ public class ZNet : MonoBehaviour
         pkg.Write(uid); pkg.Write(name);
         peer.m_rpc.Invoke("PeerInfo", pkg);
         return peer;
+    }
+
+    /// <summary>A remote player leaves: its peer goes, its character with it, its non-persistent objects are removed and the
+    /// rest it owned is left without owner; what its own client had added to shared objects goes with its client.</summary>
+    public void Disconnect(ZNetPeer peer)
+    {
+        if (!m_peers.Remove(peer)) return;
+        m_routedRpc.RemovePeer(peer);
+        ZDOMan.instance.DestroyZDO(ZDOMan.instance.GetZDO(peer.m_characterID));
+        ZDOMan.instance.RemovePeer(peer.m_uid);
+        EngineLoop.DestroyClientComponents(peer.m_uid);
+        UpdatePlayerList();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -574,6 +594,7 @@ public class ZRoutedRpc
     public ZRoutedRpc(bool server) { m_server = server; instance = this; }
 
     internal void AddPeer(ZNetPeer peer) { m_peers.Add(peer); if (!peer.m_server) m_onNewPeer?.Invoke(peer.m_uid); }
+    internal void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private long GetServerPeerID() => ZNet.s_localUid;

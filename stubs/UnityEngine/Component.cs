@@ -7,6 +7,7 @@ namespace UnityEngine
     public class Component : Object
     {
         internal GameObject m_go;
+        internal long m_client;
 
         public GameObject gameObject => m_go;
         public Transform transform => m_go?.transform;

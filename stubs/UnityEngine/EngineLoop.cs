@@ -94,8 +94,24 @@ namespace UnityEngine
         // ---- registration and activation ----
         internal static void Register(GameObject go) => s_objects.Add(go);
 
+        /// The client whose code runs right now (set by the game stand-in; 0: the server). A component that a client's
+        /// code adds outside an Instantiate is that client's own, and goes when the client leaves.
+        public static Func<long> CurrentClient;
+        /// Runs a trigger message between two colliders in the scope of the client they concern (set by the game stand-in).
+        public static Action<Collider, Collider, Action> TriggerScope;
+        internal static int s_instantiating;   // object set-up (waking an object's components) in progress
+
+        public static void DestroyClientComponents(long client)
+        {
+            foreach (var go in s_objects.ToArray())
+                if (!go.m_destroyed)
+                    foreach (var c in go.m_components.ToArray())
+                        if (c.m_client == client && !c.m_destroyed) QueueDestroy(c, 0f);
+        }
+
         internal static void ComponentAdded(Component c)
         {
+            if (s_instantiating == 0 && CurrentClient != null) c.m_client = CurrentClient();
             Physics.Register(c);
             if (c is MonoBehaviour mb && c.m_go.activeInHierarchy) Wake(mb);
         }
@@ -119,10 +135,15 @@ namespace UnityEngine
         internal static void Activate(GameObject go)
         {
             if (go.m_destroyed || !go.activeInHierarchy) return;
-            foreach (var c in go.m_components.ToArray())
-                if (c is MonoBehaviour mb) Wake(mb);
-            foreach (var ch in go.m_transform.m_children.ToArray())
-                if (ch.m_go.m_activeSelf) Activate(ch.m_go);
+            s_instantiating++;
+            try
+            {
+                foreach (var c in go.m_components.ToArray())
+                    if (c is MonoBehaviour mb) Wake(mb);
+                foreach (var ch in go.m_transform.m_children.ToArray())
+                    if (ch.m_go.m_activeSelf) Activate(ch.m_go);
+            }
+            finally { s_instantiating--; }
         }
 
         internal static void Deactivate(GameObject go)

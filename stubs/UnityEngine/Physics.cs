@@ -225,8 +225,8 @@ namespace UnityEngine
 
         static void Send(Collider a, Collider b, string msg)
         {
-            Deliver(a, b, msg);
-            Deliver(b, a, msg);
+            if (EngineLoop.TriggerScope == null) { Deliver(a, b, msg); Deliver(b, a, msg); return; }
+            EngineLoop.TriggerScope(a, b, () => { Deliver(a, b, msg); Deliver(b, a, msg); });
         }
 
         static void Deliver(Collider self, Collider other, string msg)
