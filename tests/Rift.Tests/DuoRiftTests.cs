@@ -75,6 +75,45 @@ namespace Rift.Tests
         }
 
         [Fact]
+        public void RoleSwapAlternatesAndTheRunOutlivesItsBuilder()
+        {
+            // The partner stands where the gateway opens, so it walks in and builds the arena.
+            var input = new StringBuilder("join Mate\nparty Mate\ngoto 23000 0 0\nas Mate goto 23000 2 3\nspawn offeraltar_gdking 23000 0 3\n")
+                .Append("give Rift_Key_Blackforest_2P\nuse Rift_Key_Blackforest_2P\nwait 3\ngoto 23000 2 3\nwait 3\n")
+                .Append("goto 22988 1002 3\nas Mate goto 23012 1002 3\nspawn Rift_GDKing 22988 1002 100\nwait 1\n")
+                .Append(Repeat("hit Rift_GDKing 1\nlook\nwait 3\n", 7)).Append("hit Rift_GDKing 1000000\nhit Rift_GDKing 1000000\nwait 3\n")
+                .Append("goto 23000 1002 3\nkey LeftShift+F\n").Append(Repeat("hit Greydwarf 1000\nwait 1\n", 3))
+                .Append("leave Mate\n").Append(Repeat("hit Greydwarf 1000\nwait 1\n", 30));
+            string output = IntegrationTests.RunHost("--mods", Path.Combine(Path.GetTempPath(), "rift-role-" + Guid.NewGuid().ToString("N")), input.ToString());
+
+            Assert.Contains("아레나 생성 시작: 플레이어=", output);
+            Assert.Contains(RiftLocalization.Get("rift_role_swapped"), output);
+            // My own health after each of my hits on the boss: a blue hit costs, a red one does not.
+            string role = "";
+            float last = 25f;
+            int blue = 0, red = 0;
+            foreach (string l in output.Split('\n').Where(l => !l.StartsWith("[msg Mate]")))
+            {
+                if (l.Contains(RiftLocalization.Get("rift_role_blue"))) role = "blue";
+                else if (l.Contains(RiftLocalization.Get("rift_role_red"))) role = "red";
+                else if (l.StartsWith("[host] Player at (22988.00"))
+                {
+                    float health = float.Parse(l.Substring(l.LastIndexOf(' ') + 1), System.Globalization.CultureInfo.InvariantCulture);
+                    if (role == "blue") { Assert.True(health < last, output); blue++; }
+                    else { Assert.Equal(last, health); red++; }
+                    last = health;
+                }
+            }
+            Assert.True(blue > 0 && red > 0, $"blue {blue} red {red}");
+
+            string after = output.Substring(output.IndexOf("Mate left", StringComparison.Ordinal));
+            int takeover = after.IndexOf("빌더 인수 시작", StringComparison.Ordinal);
+            Assert.True(takeover > 0, after);
+            Assert.Contains("인수자=Player", after);
+            Assert.Contains("웨이브 스폰: Greydwarf", after.Substring(takeover));
+        }
+
+        [Fact]
         public void ChainedBondSnapsWhenThePartnersStandTooFarApart()
         {
             World w = World.Get();

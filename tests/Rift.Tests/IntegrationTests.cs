@@ -23,7 +23,6 @@ namespace Rift.Tests
                 Assert.DoesNotContain(word, world.Log);
             Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => m.DeclaringType.Assembly.GetName().Name == "Mods");
             Assert.Contains("CaptainSkillTree", world.Run("riftreward Player meadows 2p"));
-            Assert.False(SkillTreeBridge.TryAddPermanentPoints(Player.m_localPlayer, 1));
         }
 
         [Fact]
@@ -65,7 +64,8 @@ namespace Rift.Tests
             Assert.Contains("Rift 1.0.28 Loaded!", output);
             Assert.Contains("1층 시작", output);
             Assert.Contains("Greyling(Clone)", output);
-            foreach (string word in new[] { "CLLC", "EpicMMO", "Harmony 패치 실패", "Exception" })
+            Assert.Contains("스킬트리 연동 감지: standin.captainskilltree", output);
+            foreach (string word in new[] { "CLLC", "EpicMMO", "Harmony 패치 실패", "Exception", "스킬트리 멤버를 찾지 못해" })
                 Assert.DoesNotContain(word, output);
         }
 
