@@ -16,6 +16,8 @@ namespace Rift.Tests
         {
             World w = World.Get();
             var f = SharedFight.Start(w, "Rift_ArenaMistlands", "Rift_SeekerQueen", 130000);
+            // mist_cycle begins below its threshold (0.8).
+            f.SetHp(0.79f);
             bool lit = false, clouded = false;
             string log = f.Wait(40f, () =>
             {

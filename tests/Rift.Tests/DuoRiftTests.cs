@@ -81,27 +81,32 @@ namespace Rift.Tests
             var input = new StringBuilder("join Mate\nparty Mate\ngoto 23000 0 0\nas Mate goto 23000 2 3\nspawn offeraltar_gdking 23000 0 3\n")
                 .Append("give Rift_Key_Blackforest_2P\nuse Rift_Key_Blackforest_2P\nwait 3\ngoto 23000 2 3\nwait 3\n")
                 .Append("goto 22988 1002 3\nas Mate goto 23012 1002 3\nspawn Rift_GDKing 22988 1002 100\nwait 1\n")
-                .Append(Repeat("hit Rift_GDKing 1\nlook\nwait 3\n", 7)).Append("hit Rift_GDKing 1000000\nhit Rift_GDKing 1000000\nwait 3\n")
+                .Append(Repeat("look\nhit Rift_GDKing 1\nlook\nwait 3\n", 7)).Append("hit Rift_GDKing 1000000\nhit Rift_GDKing 1000000\nwait 3\n")
                 .Append("goto 23000 1002 3\nkey LeftShift+F\n").Append(Repeat("hit Greydwarf 1000\nwait 1\n", 3))
                 .Append("leave Mate\n").Append(Repeat("hit Greydwarf 1000\nwait 1\n", 30));
             string output = IntegrationTests.RunHost("--mods", Path.Combine(Path.GetTempPath(), "rift-role-" + Guid.NewGuid().ToString("N")), input.ToString());
 
             Assert.Contains("아레나 생성 시작: 플레이어=", output);
             Assert.Contains(RiftLocalization.Get("rift_role_swapped"), output);
-            // My own health after each of my hits on the boss: a blue hit costs, a red one does not.
+            // My own health just before and just after each of my hits on the boss (the boss's own
+            // skills may hurt me between hits): a blue hit costs, a red one does not.
             string role = "";
-            float last = 25f;
+            float before = -1f;
+            bool hit = false;
             int blue = 0, red = 0;
             foreach (string l in output.Split('\n').Where(l => !l.StartsWith("[msg Mate]")))
             {
                 if (l.Contains(RiftLocalization.Get("rift_role_blue"))) role = "blue";
                 else if (l.Contains(RiftLocalization.Get("rift_role_red"))) role = "red";
+                else if (l.StartsWith("[host] hit Rift_GDKing")) hit = before > 0f;
                 else if (l.StartsWith("[host] Player at (22988.00"))
                 {
                     float health = float.Parse(l.Substring(l.LastIndexOf(' ') + 1), System.Globalization.CultureInfo.InvariantCulture);
-                    if (role == "blue") { Assert.True(health < last, output); blue++; }
-                    else { Assert.Equal(last, health); red++; }
-                    last = health;
+                    if (health <= 0f) break;
+                    if (hit && role == "blue") { Assert.True(health < before, output); blue++; }
+                    else if (hit) { Assert.Equal(before, health); red++; }
+                    before = hit ? -1f : health;
+                    hit = false;
                 }
             }
             Assert.True(blue > 0 && red > 0, $"blue {blue} red {red}");
