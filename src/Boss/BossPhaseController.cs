@@ -24,6 +24,8 @@ namespace Rift.Boss
         private List<PhaseConfig> _phases = new List<PhaseConfig>();
         private readonly HashSet<PhaseConfig> _fired = new HashSet<PhaseConfig>();
         private readonly List<GameObject> _activeWaveVfx = new List<GameObject>();
+        // Ring effects sent as held: Rift_PassClear leaves them to end on their own time.
+        private readonly HashSet<GameObject> _heldWaveVfx = new HashSet<GameObject>();
         internal readonly PlainsHazardState Hazards = new PlainsHazardState();
         internal readonly MistLightState Lights = new MistLightState();
         internal readonly MistCloudState Clouds = new MistCloudState();
@@ -216,8 +218,8 @@ namespace Rift.Boss
             {
                 _nview.Register<Vector3>("Rift_FloorWaveWarning", RPC_FloorWaveWarning);
                 _nview.Register<Vector3>("Rift_FloorWaveImpact", RPC_FloorWaveImpact);
-                _nview.Register<Vector3, float, float, float>("Rift_AshRingWaveWarning", RPC_AshRingWaveWarning);
-                _nview.Register<Vector3, float>("Rift_AshRingWaveImpact", RPC_AshRingWaveImpact);
+                _nview.Register<Vector3, float, float, float, bool>("Rift_AshRingWaveWarning", RPC_AshRingWaveWarning);
+                _nview.Register<Vector3, float, bool>("Rift_AshRingWaveImpact", RPC_AshRingWaveImpact);
                 _nview.Register<Vector3, float, float, float, float>("Rift_AshRingWaveWarningUp", RPC_AshRingWaveWarningUp);
                 _nview.Register<Vector3, float, float>("Rift_AshRingWaveImpactUp", RPC_AshRingWaveImpactUp);
                 _nview.Register<Vector3>("Rift_FloorWaveHitVfx", RPC_FloorWaveHitVfx);
@@ -422,6 +424,7 @@ namespace Rift.Boss
             // Unity reports destroyed objects as null, so entries for effects that have already
             // ended are dropped here.
             _activeWaveVfx.RemoveAll(delegate(GameObject go) { return go == null; });
+            _heldWaveVfx.RemoveWhere(delegate(GameObject go) { return go == null; });
             // On a peer that does not own the boss, any runs this peer started are cancelled and
             // its crossed thresholds are cleared. If ownership comes back, those phases fire again
             // from the current HP.
@@ -1129,6 +1132,7 @@ namespace Rift.Boss
             _activeWaveVfx.RemoveAll(delegate(GameObject go)
             {
                 if (go != null && go.GetComponent<AscentDriver>() != null) return false;   // 상승 연출은 유지
+                if (go != null && _heldWaveVfx.Contains(go)) return false;
                 if (go != null) Destroy(go);
                 return true;
             });
@@ -1136,16 +1140,18 @@ namespace Rift.Boss
 
         // --- RPC: 불꽃 링 웨이브 --------------------------------------------------
 
-        void RPC_AshRingWaveWarning(long sender, Vector3 pos, float ringRadius, float warningDuration, float chargeLead)
+        void RPC_AshRingWaveWarning(long sender, Vector3 pos, float ringRadius, float warningDuration, float chargeLead, bool held)
         {
             var go = FloorWaveSkill.PlayWarningEffect(this, FloorFx.Marker(pos), ringRadius, warningDuration, chargeLead);
             if (go != null) _activeWaveVfx.Add(go);
+            if (go != null && held) _heldWaveVfx.Add(go);
         }
 
-        void RPC_AshRingWaveImpact(long sender, Vector3 pos, float ringRadius)
+        void RPC_AshRingWaveImpact(long sender, Vector3 pos, float ringRadius, bool held)
         {
             var go = FloorWaveSkill.PlayImpactEffect(this, FloorFx.Marker(pos), ringRadius);
             if (go != null) _activeWaveVfx.Add(go);
+            if (go != null && held) _heldWaveVfx.Add(go);
         }
 
         void RPC_AshRingWaveWarningUp(long sender, Vector3 pos, float ringRadius, float warningDuration, float waveHeight, float chargeLead)

@@ -198,11 +198,11 @@ namespace Rift.Config
             return (int)GetNum(obj, key, fallback);
         }
 
-        internal static bool GetBool(Dictionary<string, object> obj, string key, bool fallback = false)
+        internal static bool GetBool(Dictionary<string, object> obj, string key, bool defaultValue = false)
         {
             // Only the literals true and false count, so 1 or "true" falls back.
             if (obj != null && obj.TryGetValue(key, out var v) && v is bool b) return b;
-            return fallback;
+            return defaultValue;
         }
     }
 }

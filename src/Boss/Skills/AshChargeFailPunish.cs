@@ -42,7 +42,7 @@ namespace Rift.Boss.Skills
                         ringCount, ringGap, ringRadius)
                     : string.Format("[Rift] 돌진 실패 징벌: 링 웨이브 {0}/{1}", i + 1, ringCount));
                 waves.Add(owner.StartCoroutine(AshRuneRingWaveSkill.RunOnce(boss, cfg, origin, ringRadius,
-                    true)));
+                    holdPersistent: true)));
                 // There is no wait after the last ring. For example, 3 rings with a 1.5 s gap
                 // start at 0, 1.5 and 3.0 s.
                 if (i < ringCount - 1) yield return MistSkillCommon.Wait(boss, ringGap, stopAtHp);
@@ -56,7 +56,7 @@ namespace Rift.Boss.Skills
 
             Plugin.Log.LogInfo(string.Format("[Rift] 돌진 실패 징벌: 거대 운석 시전 {0:0.#}초 + 접근 {1:0.#}초",
                 castSeconds, flightSeconds));
-            SwampSkillCommon.BeginCast(boss, castTrigger, false);
+            SwampSkillCommon.BeginCast(boss, castTrigger, holdHands: false);
             yield return MistSkillCommon.Wait(boss, castSeconds, stopAtHp);
             if (!MistSkillCommon.CanRun(boss, stopAtHp)) yield break;
 

@@ -14,14 +14,16 @@ namespace Rift.Boss.Skills
         /// <summary>
         /// isFinalNova: the ring belongs to the final nova, which draws it with its own event, so
         /// the ring's own warning and impact are left out.
+        /// holdPersistent: the ring's warning and impact effects are kept when the fight moves to
+        /// a new act (Rift_PassClear) and end on their own time.
         /// </summary>
-        internal static IEnumerator RunOnce(Character boss, Cfg cfg, Vector3 center, float ringRadius, bool visual = true, bool isFinalNova = false)
+        internal static IEnumerator RunOnce(Character boss, Cfg cfg, Vector3 center, float ringRadius, bool visual = true, bool isFinalNova = false, bool holdPersistent = false)
         {
             if (isFinalNova) visual = false;
             if (!MistSkillCommon.CanRun(boss, 0)) yield break;
             var nview = boss.GetComponent<ZNetView>();
             // The warning goes out before the charge lead so clients can show the build-up.
-            if (visual) nview.InvokeRPC(ZNetView.Everybody, "Rift_AshRingWaveWarning", new object[] { center, ringRadius, cfg.WarningDuration, cfg.ChargeLead });
+            if (visual) nview.InvokeRPC(ZNetView.Everybody, "Rift_AshRingWaveWarning", new object[] { center, ringRadius, cfg.WarningDuration, cfg.ChargeLead, holdPersistent });
             for (float lead = 0f; lead < cfg.ChargeLead; lead += Time.deltaTime)
             {
                 if (!MistSkillCommon.CanRun(boss, 0)) yield break;
@@ -52,7 +54,7 @@ namespace Rift.Boss.Skills
             }
             // No impact effect is sent if the boss stopped partway.
             if (visual && MistSkillCommon.CanRun(boss, 0))
-                nview.InvokeRPC(ZNetView.Everybody, "Rift_AshRingWaveImpact", center, ringRadius);
+                nview.InvokeRPC(ZNetView.Everybody, "Rift_AshRingWaveImpact", center, ringRadius, holdPersistent);
         }
 
         internal static IEnumerator RunOnceUp(Character boss, Cfg cfg, Vector3 center, float ringRadius, bool visual = true, bool isFinalNova = false)

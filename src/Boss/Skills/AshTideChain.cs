@@ -38,7 +38,7 @@ namespace Rift.Boss.Skills
             ZNetView nview = s.NView;
             Dictionary<string, object> p = Params(s.Owner.PhaseParams("fader_chain_sweep"), tide);
             UnityEngine.Vector3 center = s.TopCenter;
-            bool still = RiftJson.GetBool(tide, "tideChainStatic", false);
+            bool still = RiftJson.GetBool(tide, "tideChainStatic", defaultValue: false);
             // Holds the id of a disc whose start event went out but whose end event (23) has not;
             // it is 0 otherwise.
             int live = 0;

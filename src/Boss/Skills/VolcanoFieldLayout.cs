@@ -117,7 +117,7 @@ internal class VolcanoFieldLayout
 		int num6 = Mathf.Max(num5, RiftJson.GetInt(p, "safeRingMax", 4));
 		float num7 = (float)RiftJson.GetNum(p, "lavaChance", 0.6);
 		float num8 = (float)RiftJson.GetNum(p, "maxLavaFraction", 0.6);
-		bool flag = RiftJson.GetBool(p, "innerLavaRing", true);
+		bool flag = RiftJson.GetBool(p, "innerLavaRing", defaultValue: true);
 		int num9 = RiftJson.GetInt(p, "volcanoCount", 4);
 		// The ring count covers the floor as seen from a centre that may be off the arena centre.
 		// For example, floorRadius 30 and offset 4 with ringWidth 5 gives ceil(34/5) = 7, capped
