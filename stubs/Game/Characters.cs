@@ -89,6 +89,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected HitData m_lastHit;
     private Vector3 m_pushForce;
     private float m_groundCheckTimer;
+    private float m_fallSpeed;
 
     public static List<Character> GetAllCharacters() => s_characters;
 
@@ -123,7 +124,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         m_seman.Update(Time.fixedDeltaTime);
-        if (IsPlayer()) UpdateGroundContact(Time.fixedDeltaTime);
+        if (IsPlayer()) { UpdateGroundContact(Time.fixedDeltaTime); Fall(Time.fixedDeltaTime); }
         if (m_moveDir.sqrMagnitude > 0f) transform.position += m_moveDir.normalized * (m_walkSpeed * Time.fixedDeltaTime);
         if (m_body != null && m_body.velocity != Vector3.zero)
         {
@@ -149,14 +150,40 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_groundCheckTimer = 0f;
         Vector3 feet = transform.position;
         m_lastGroundCollider = null;
-        foreach (Collider c in Physics.OverlapBox(feet + Vector3.down * 0.1f, new Vector3(0f, 0.2f, 0f), Quaternion.identity, Physics.AllLayers, QueryTriggerInteraction.Ignore))
+        foreach (Collider c in Physics.OverlapBox(feet + Vector3.down * 0.1f, new Vector3(0.3f, 0.2f, 0.3f), Quaternion.identity, Physics.AllLayers, QueryTriggerInteraction.Ignore))
         {
             float top = c.bounds.max.y;
             if (c.transform.IsChildOf(transform) || top < feet.y - 0.3f || top > feet.y + 0.1f) continue;
             if (m_lastGroundCollider == null || top > m_lastGroundCollider.bounds.max.y) m_lastGroundCollider = c;
         }
-        if (m_lastGroundCollider != null) m_lastGroundTouch = 0f;
+        float terrain = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(feet) : 0f;
+        if (m_lastGroundCollider != null || (feet.y <= terrain + 0.1f && feet.y >= terrain - 0.3f)) m_lastGroundTouch = 0f;
         else m_lastGroundTouch += dt;
+    }
+
+    /// <summary>A player off the ground falls (the game's character controller) and lands on the highest solid top, or the terrain, below.</summary>
+    private void Fall(float dt)
+    {
+        if (m_flying || m_lastGroundTouch == 0f || (m_body != null && (m_body.isKinematic || m_body.velocity.y > 0f))) { m_fallSpeed = 0f; return; }
+        m_fallSpeed = Mathf.Min(m_fallSpeed + 9.81f * dt, 50f);
+        Vector3 feet = transform.position;
+        float to = feet.y - m_fallSpeed * dt;
+        float terrain = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(feet) : 0f;
+        float land = terrain <= feet.y + 0.01f ? terrain : float.MinValue;
+        Collider landed = null;
+        Vector3 middle = new Vector3(feet.x, (feet.y + to) * 0.5f, feet.z);
+        foreach (Collider c in Physics.OverlapBox(middle, new Vector3(0.3f, (feet.y - to) * 0.5f + 0.05f, 0.3f), Quaternion.identity, Physics.AllLayers, QueryTriggerInteraction.Ignore))
+        {
+            float top = c.bounds.max.y;
+            if (c.transform.IsChildOf(transform) || top > feet.y + 0.01f || top <= land) continue;
+            land = top;
+            landed = c;
+        }
+        if (land < to) { transform.position = new Vector3(feet.x, to, feet.z); return; }
+        transform.position = new Vector3(feet.x, land, feet.z);
+        m_fallSpeed = 0f;
+        m_lastGroundTouch = 0f;
+        m_lastGroundCollider = landed;
     }
 
     public ZNetView GetNView() => m_nview;
@@ -278,7 +305,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool IsCrouching() => m_crouching;
     public virtual bool InAttack() => false;
     public bool IsFlying() => m_flying;
-    public bool IsOnGround() => true;
+    public bool IsOnGround() => m_lastGroundTouch < 0.2f;
     public bool IsSwimming() => false;
     public virtual bool IsEncumbered() => false;
     public bool IsStaggering() => false;

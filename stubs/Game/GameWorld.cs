@@ -288,7 +288,8 @@ public static class GameWorld
                     if (f.Length > 6) h.m_defaultItems = Array.ConvertAll(f[6].Split(','), n => s_prefabs[n]);
                     break;
                 case "piece":
-                    go.AddComponent<BoxCollider>();
+                    BoxCollider box = go.AddComponent<BoxCollider>();
+                    if (f[0].Contains("floor")) { box.size = new Vector3(2f, 1f, 2f); box.center = new Vector3(0f, -0.5f, 0f); }   // a 2 x 2 m floor, walked on at its pivot
                     go.AddComponent<Piece>().m_name = "$piece_" + f[0].ToLower();
                     go.AddComponent<WearNTear>();
                     break;
