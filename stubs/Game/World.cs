@@ -213,7 +213,8 @@ public class PlayerProfile
     private bool m_haveCustomSpawnPoint;
     public readonly Dictionary<string, float> m_playerStats = new Dictionary<string, float>();
 
-    public PlayerProfile(string filename = null) { m_filename = filename ?? "player"; m_playerID = 100000L + new System.Random().Next(1, 1 << 28); }
+    /// <summary>One id per character: derived from the profile's name, so every run of that character has it.</summary>
+    public PlayerProfile(string filename = null) { m_filename = filename ?? "player"; m_playerID = 100000L + (m_filename.GetStableHashCode() & ((1 << 28) - 1)); }
 
     public string GetName() => m_playerName;
     public void SetName(string name) => m_playerName = name;
