@@ -401,7 +401,7 @@ public class RuneStone : MonoBehaviour, Hoverable, Interactable
         string topic = text != null ? text.m_topic : m_topic;
         string body = text != null ? text.m_text : m_text;
         (character as Player)?.AddKnownText(text != null ? text.m_label : m_label, body);
-        if (TextViewer.instance != null) TextViewer.instance.ShowText(TextViewer.Style.Rune, topic, body, true);
+        if (TextViewer.instance != null) TextViewer.instance.ShowText(TextViewer.Style.Normal, topic, body, true);
         return true;
     }
 

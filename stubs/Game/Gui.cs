@@ -371,20 +371,46 @@ public class TextViewer : MonoBehaviour
     public static TextViewer instance;
     public TMPro.TMP_Text m_text;
     public TMPro.TMP_Text m_topic;
+    private GameObject m_root;
     private bool m_visible;
-    private void Awake() { instance = this; }
+
+    /// <summary>The viewer's window: a panel with the topic above the text; the text's rect is the part that shows.</summary>
+    private void Awake()
+    {
+        instance = this;
+        gameObject.AddComponent<Canvas>();
+        m_root = new GameObject("TextViewerPanel", typeof(RectTransform));
+        m_root.transform.SetParent(transform, false);
+        ((RectTransform)m_root.transform).sizeDelta = new Vector2(800f, 600f);
+        m_topic = NewText("Topic", new Vector2(760f, 60f), 28f);
+        m_text = NewText("Text", new Vector2(760f, 440f), 18f);
+        m_root.SetActive(false);
+    }
+
+    private TMPro.TMP_Text NewText(string name, Vector2 size, float fontSize)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(m_root.transform, false);
+        ((RectTransform)go.transform).sizeDelta = size;
+        var text = go.AddComponent<TMPro.TextMeshProUGUI>();
+        text.fontSize = fontSize;
+        return text;
+    }
+
+    private void Update() { if (m_visible && Input.GetKeyDown(KeyCode.Escape)) Hide(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowText(Style style, string topic, string textId, bool autoHide)
     {
         m_visible = true;
+        m_root.SetActive(true);
         if (m_topic != null) m_topic.text = Localization.instance.Localize(topic);
         if (m_text != null) m_text.text = Localization.instance.Localize(textId);
         System.Console.Out.WriteLine("[text] " + Localization.instance.Localize(topic) + "\n" + Localization.instance.Localize(textId));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Hide() => m_visible = false;
+    public void Hide() { m_visible = false; m_root.SetActive(false); }
 
     public bool IsVisible() => m_visible;
     public static bool IsShowingIntro() => false;
