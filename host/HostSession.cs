@@ -7,6 +7,8 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 namespace RiftHost
@@ -19,9 +21,10 @@ namespace RiftHost
     {
         private static HostSession s_session;
 
-        public static HostSession Boot(string configPath, bool loadMods)
+        public static HostSession Boot(string configPath, bool loadMods, string language = null)
         {
             if (s_session != null) return s_session;
+            if (!string.IsNullOrEmpty(language)) Localization.instance.SetLanguage(language);
             Directory.CreateDirectory(configPath);
             Paths.ConfigPath = configPath;
             var assemblies = new List<Assembly> { typeof(Jotunn.Main).Assembly };
@@ -42,6 +45,7 @@ namespace RiftHost
             if (!Terminal.commands.ContainsKey(a[0].ToLowerInvariant()) && Verb(a)) return;
             if (!global::Console.instance.TryRunCommand(line))
                 global::Console.instance.AddString("Unknown command: " + a[0]);
+            ZRoutedRpc.instance.Flush();
         }
 
         private bool Verb(string[] a)
@@ -57,9 +61,20 @@ namespace RiftHost
                     EngineLoop.Step(EngineLoop.FrameTime);
                     return true;
                 case "key":
-                    foreach (string k in a[1].Split('+')) Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), k, true));
+                {
+                    KeyCode[] keys = a[1].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray();
+                    if (a.Length < 3)
+                    {
+                        foreach (KeyCode k in keys) Input.Press(k);
+                        EngineLoop.Step(EngineLoop.FrameTime);
+                        return true;
+                    }
+                    foreach (KeyCode k in keys) Input.SetKey(k, true);
+                    EngineLoop.RunFor(F(a[2]));
+                    foreach (KeyCode k in keys) Input.SetKey(k, false);
                     EngineLoop.Step(EngineLoop.FrameTime);
                     return true;
+                }
                 case "interact":
                 {
                     var target = Nearest<Interactable>(me.transform.position);
@@ -127,7 +142,7 @@ namespace RiftHost
                 case "relog":
                 {
                     Game.instance.SavePlayerProfile(true);
-                    Object.Destroy(me.gameObject);
+                    ZNetScene.instance.Destroy(me.gameObject);
                     EngineLoop.Step(EngineLoop.FrameTime);
                     PlayerProfile profile = Game.instance.GetPlayerProfile();
                     Vector3 pos = profile.HaveLogoutPoint() ? profile.GetLogoutPoint() : profile.GetHomePoint();
@@ -168,6 +183,30 @@ namespace RiftHost
                     Say(a[1] + " left");
                     return true;
                 }
+                case "click":
+                {
+                    Selectable control = Control(a[1]);
+                    if (control is Button button) button.onClick.Invoke();
+                    else if (control is Toggle toggle) toggle.isOn = !toggle.isOn;
+                    else { Say("no control " + a[1] + " on screen"); return true; }
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    Say("click " + a[1]);
+                    return true;
+                }
+                case "type":
+                {
+                    if (!(Control(a[1]) is InputField field)) { Say("no field " + a[1] + " on screen"); return true; }
+                    EventSystem.current?.SetSelectedGameObject(field.gameObject);
+                    field.text = string.Join(" ", a.Skip(2));
+                    EventSystem.current?.SetSelectedGameObject(null);
+                    field.onEndEdit.Invoke(field.text);
+                    EngineLoop.Step(EngineLoop.FrameTime);
+                    Say("type " + a[1] + ": " + field.text);
+                    return true;
+                }
+                case "screen":
+                    Screen(me);
+                    return true;
                 case "look":
                     foreach (GameObject go in EngineLoop.AllGameObjects()
                                  .Where(g => g.activeInHierarchy && g.transform.parent == null && g.GetComponent<ZNetView>() != null)
@@ -179,6 +218,35 @@ namespace RiftHost
                     return true;
             }
             return false;
+        }
+
+        /// <summary>An enabled control of that name on an open window.</summary>
+        private static Selectable Control(string name) =>
+            EngineLoop.AllGameObjects().Where(g => g.activeInHierarchy && g.name == name)
+                .Select(g => g.GetComponent<Selectable>()).FirstOrDefault(s => s != null && s.enabled && s.interactable);
+
+        /// <summary>What the player sees: every open window's texts and filled bars, and the texts of boards and guide stones near by.</summary>
+        private static void Screen(Player me)
+        {
+            foreach (Canvas canvas in Object.FindObjectsOfType<Canvas>().Where(c => c.transform.parent == null).OrderBy(c => c.sortingOrder))
+            {
+                var lines = new List<string>();
+                foreach (Graphic g in canvas.GetComponentsInChildren<Graphic>())
+                {
+                    string text = g is Text t ? t.text : g is TMPro.TMP_Text tmp ? tmp.text : null;
+                    string name = g.transform.parent != canvas.transform ? g.transform.parent.name + "/" + g.name : g.name;
+                    if (!string.IsNullOrEmpty(text)) lines.Add("  " + name + ": " + text.Replace("\n", " | "));
+                    else if (g is Image img && (img.type == Image.Type.Filled || img.fillAmount < 1f))
+                        lines.Add("  " + name + ": fill " + img.fillAmount.ToString("0.00", CultureInfo.InvariantCulture));
+                }
+                if (lines.Count == 0) continue;
+                Say(canvas.name);
+                foreach (string line in lines) Say(line);
+            }
+            foreach (TextMesh tm in Object.FindObjectsOfType<TextMesh>().Where(t => !string.IsNullOrEmpty(t.text) && Vector3.Distance(t.transform.position, me.transform.position) < 15f))
+                Say(tm.transform.root.name + "/" + tm.name + ": " + tm.text.Replace("\n", " | "));
+            foreach (RuneStone stone in Object.FindObjectsOfType<RuneStone>().Where(s => Vector3.Distance(s.transform.position, me.transform.position) < 5f))
+                Say(stone.transform.root.name + ": " + stone.GetHoverText().Replace("\n", " | "));
         }
 
         private static T Nearest<T>(Vector3 from) where T : class =>
