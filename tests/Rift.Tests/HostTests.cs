@@ -48,11 +48,10 @@ namespace Rift.Tests
                 }
                 _w.Run("click EventButton");
                 Assert.True(Shown("Page_Event"));
-                if (!Player.GetAllPlayers().Any(p => p.GetPlayerName() == "Mate")) _w.Run("join Mate");
-                _w.Run("click Tab_Ranking", "wait 0.3", "as Mate click EventButton");
+                _w.Run("join Nia", "click Tab_Ranking", "wait 0.3", "as Nia click EventButton");
                 Assert.False(Shown("Page_Event"));
             }
-            finally { _w.Run("key F7", "wait 1"); }
+            finally { _w.Run("key F7", "wait 1", "leave Nia"); }
             Assert.False(Shown("RiftBoard"));
         }
 
@@ -67,7 +66,7 @@ namespace Rift.Tests
                 Assert.Contains("Meadows: Rift open", _w.Run("click Event_Tier_meadows", "click Event_BtnOpen", "wait 3", "screen"));
                 Assert.Contains("No event is running.", _w.Run("click Event_BtnForceEnd", "wait 0.3", "click Event_BtnForceEnd", "wait 3", "screen"));
             }
-            finally { _w.Run("key F7", "wait 1"); RiftEventSettingsRpc.SendSet("{}"); _w.Run("wait 0.1"); }
+            finally { _w.Run("click Tab_Ranking", "key F7", "wait 1"); RiftEventSettingsRpc.SendSet("{}"); _w.Run("wait 0.1"); }
         }
 
         [Fact]
