@@ -10,31 +10,17 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
     public string m_name = "";
     public string m_useItemText = "Use";
     public string m_usedAltarText = "$msg_offerdone";
-    public string m_cantOfferText = "";
     public string m_wrongOfferText = "$msg_offerwrong";
     public string m_incompleteOfferText = "$msg_incompleteoffering";
     public ItemDrop m_bossItem;
     public int m_bossItems = 1;
     public GameObject m_bossPrefab;
     public ItemDrop m_itemPrefab;
-    public Transform m_itemSpawnPoint;
     public string m_setGlobalKey = "";
-    public bool m_renderSpawnAreaGizmos;
     public bool m_alertOnSpawn;
-    public float m_spawnBossDelay = 5f;
-    public float m_spawnBossMaxDistance = 40f;
     public float m_spawnBossMinDistance;
-    public float m_spawnBossMaxYDistance = 9999f;
-    public int m_getSolidHeightMargin = 1000;
-    public bool m_enableSolidHeightCheck = true;
-    public float m_spawnPointClearingRadius;
     public float m_spawnYOffset = 1f;
     public bool m_useItemStands;
-    public string m_itemStandPrefix = "";
-    public float m_itemstandMaxRange = 20f;
-    public EffectList m_fuelAddedEffects = new EffectList();
-    public EffectList m_spawnBossStartEffects = new EffectList();
-    public EffectList m_spawnBossDoneffects = new EffectList();
     private ZNetView m_nview;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -92,7 +78,6 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
 public class Aoe : MonoBehaviour
 {
     public string m_name = "";
-    public bool m_useAttackSettings = true;
     public HitData.DamageTypes m_damage;
     public HitData.DamageTypes m_damagePerLevel;
     public bool m_dodgeable;
@@ -102,21 +87,14 @@ public class Aoe : MonoBehaviour
     public float m_backstabBonus = 4f;
     public string m_statusEffect = "";
     public bool m_hitOwner;
-    public bool m_hitParent = true;
-    public bool m_hitSame;
     public bool m_hitFriendly = true;
     public bool m_hitEnemy = true;
     public bool m_hitCharacters = true;
-    public bool m_hitProps = true;
-    public bool m_hitTerrain;
     public bool m_ignorePVP;
     public bool m_useTriggers;
-    public bool m_triggerEnterOnly;
     public float m_radius = 4f;
     public float m_ttl = 4f;
     public float m_hitInterval = 1f;
-    public bool m_attachToCaster;
-    public EffectList m_hitEffects = new EffectList();
     private ZNetView m_nview;
     private Character m_owner;
     private int m_rayMask;
@@ -206,11 +184,8 @@ public class Projectile : MonoBehaviour
     public float m_rayRadius = 0.3f;
     public bool m_hitFriendly;
     public bool m_hitOwner;
-    public bool m_hitWater;
-    public bool m_stayAfterHitStatic;
     public GameObject m_spawnOnHit;
     public float m_spawnOnHitChance = 1f;
-    public EffectList m_hitEffects = new EffectList();
     private Character m_owner;
     private Vector3 m_vel;
     private float m_timer;
@@ -305,8 +280,6 @@ public class SpawnAbility : MonoBehaviour
     public TargetType m_targetType;
     public float m_maxTargetRange = 40f;
     public bool m_alertSpawnedCreature = true;
-    public bool m_copySkill;
-    public EffectList m_spawnEffects = new EffectList();
     private Character m_owner;
     private ItemDrop.ItemData m_weapon;
 
@@ -384,9 +357,6 @@ public class RuneStone : MonoBehaviour, Hoverable, Interactable
     public string m_label = "";
     public string m_text = "";
     public List<RandomRuneText> m_randomTexts = new List<RandomRuneText>();
-    public string m_locationName = "";
-    public string m_pinName = "";
-    public bool m_showMap;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_rune_read");

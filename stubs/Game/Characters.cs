@@ -36,35 +36,19 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public bool m_dontHideBossHud;
-    public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
-    public bool m_tolerateWater = true;
-    public bool m_tolerateFire;
-    public bool m_tolerateSmoke = true;
     public bool m_flying;
-    public float m_flySlowSpeed = 5f;
-    public float m_flyFastSpeed = 12f;
-    public float m_crouchSpeed = 2f;
     public float m_walkSpeed = 5f;
     public float m_speed = 10f;
-    public float m_turnSpeed = 300f;
     public float m_runSpeed = 20f;
-    public float m_runTurnSpeed = 300f;
-    public float m_flyTurnSpeed = 12f;
-    public float m_acceleration = 1f;
     public float m_jumpForce = 10f;
-    public float m_jumpForceForward;
     public float m_jumpStaminaUsage = 10f;
     public float m_swimSpeed = 2f;
     public float m_health = 10f;
-    public float m_staggerDamageFactor;
     public HitData.DamageModifiers m_damageModifiers;
-    public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
     public Action m_onDeath;
     public Action<float, Character> m_onDamaged;
-    public Transform m_eye;
     public Animator m_animator;
     public Rigidbody m_body;
     public ZSyncAnimation m_zanim;
@@ -195,10 +179,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual bool IsPlayer() => false;
     public bool IsBoss() => m_boss;
     public bool IsTamed() { Tameable t = GetComponent<Tameable>(); return t != null && m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("tamed"); }
-    public void SetTamed(bool tamed) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("tamed", tamed); }
     public Faction GetFaction() => m_faction;
     public string GetGroup() => m_group;
-    public BaseAI GetBaseAI() => m_baseAI;
     public SEMan GetSEMan() => m_seman;
     public virtual string GetHoverText() => Localization.instance.Localize(m_name);
     public virtual string GetHoverName() => Localization.instance.Localize(m_name);
@@ -232,11 +214,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual bool IsDead() => m_dead;
 
     public virtual float GetMaxStamina() => m_maxStamina;
-    public virtual float GetStamina() => m_stamina;
     public virtual void AddStamina(float v) => m_stamina = Mathf.Clamp(m_stamina + v, 0f, GetMaxStamina());
     public virtual void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
     public virtual float GetMaxEitr() => m_maxEitr;
-    public virtual float GetEitr() => m_eitr;
     public virtual void AddEitr(float v) => m_eitr = Mathf.Clamp(m_eitr + v, 0f, GetMaxEitr());
     public virtual void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
 
@@ -306,9 +286,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual bool InAttack() => false;
     public bool IsFlying() => m_flying;
     public bool IsOnGround() => m_lastGroundTouch < 0.2f;
-    public bool IsSwimming() => false;
-    public virtual bool IsEncumbered() => false;
-    public bool IsStaggering() => false;
     public void Stagger(Vector3 forceDirection) { m_zanim?.SetTrigger("stagger"); }
     public void ApplyPushback(Vector3 dir, float pushForce)
     {
@@ -319,10 +296,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
     public void ApplyPushback(HitData hit) => ApplyPushback(hit.m_dir, hit.m_pushForce);
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0f) m_lookDir = dir.normalized; }
-    public Vector3 GetLookDir() => m_lookDir;
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
-    public Vector3 GetMoveDir() => m_moveDir;
-    public Vector3 GetVelocity() => m_body != null ? m_body.velocity : Vector3.zero;
     public void TimeoutGroundForce(float time) { }
     public void ForceJump(Vector3 vel, bool effects = true) { if (m_body != null) m_body.velocity = vel; }
     public Collider GetLastGroundCollider() => m_lastGroundCollider;
@@ -331,7 +305,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * (GetHeight() * 0.5f);
     public Vector3 GetHeadPoint() => transform.position + Vector3.up * (GetHeight() * 0.9f);
     public Vector3 GetTopPoint() => transform.position + Vector3.up * GetHeight();
-    public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : GetHeadPoint();
     public HitData GetLastHit() => m_lastHit;
     public static bool InInterior(Transform me) => me != null && me.position.y > 4000f;
     public bool InInterior() => InInterior(transform);
@@ -366,7 +339,6 @@ public class Humanoid : Character
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
     public GameObject[] m_randomArmor = new GameObject[0];
-    public GameObject[] m_randomShield = new GameObject[0];
     public ItemDrop.ItemData m_unarmedWeapon;
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     protected ItemDrop.ItemData m_rightItem;
@@ -397,8 +369,6 @@ public class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_unarmedWeapon;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
     public override bool InAttack() => m_currentAttack != null;
 
@@ -508,7 +478,6 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
-    public static Player GetPlayer(long playerID) { foreach (Player p in s_players) if (p.GetPlayerID() == playerID) return p; return null; }
     public static Player GetClosestPlayer(Vector3 point, float maxRange)
     {
         Player best = null; float bestDist = float.MaxValue;
@@ -518,15 +487,6 @@ public class Player : Humanoid
             if (d < bestDist && d < maxRange) { best = p; bestDist = d; }
         }
         return best;
-    }
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
-    {
-        foreach (Player p in s_players) if (Vector3.Distance(p.transform.position, point) < range) players.Add(p);
-    }
-    public static bool IsPlayerInRange(Vector3 point, float range)
-    {
-        foreach (Player p in s_players) if (Vector3.Distance(p.transform.position, point) < range) return true;
-        return false;
     }
 
     public override bool IsPlayer() => true;
@@ -538,14 +498,9 @@ public class Player : Humanoid
     }
     public string GetPlayerName() => m_playerName;
     public override string GetHoverName() => m_playerName;
-    public Skills GetSkills() => m_skills;
     public override bool IsTeleporting() => m_teleporting;
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override bool InGodMode() => m_godMode;
-    public bool NoCostCheat() => false;
-    public bool IsKnownMaterial(string name) => true;
-    public bool HaveUniqueKey(string name) => m_uniques.Contains(name);
-    public void AddUniqueKey(string name) => m_uniques.Add(name);
     public void AddKnownText(string label, string text) => m_knownTexts.Add(label);
 
     /// <summary>Shows a message on the player's screen (here: standard output).</summary>
@@ -593,9 +548,6 @@ public class Player : Humanoid
         m_placementGhost.transform.rotation = rot;
         return TryPlacePiece(piece);
     }
-
-    public void SetGuardianPower(string name) { m_guardianPower = name; }
-    public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown) { se = ObjectDB.instance?.GetStatusEffect(m_guardianPower.GetStableHashCode()); cooldown = m_guardianPowerCooldown; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartGuardianPower()
@@ -651,6 +603,5 @@ public class Player : Humanoid
 
     public bool IsTeleportable() => m_inventory.IsTeleportable();
     public bool TakeInput() => !Chat.instance.HasFocus() && !Console.IsVisible() && !TextViewer.instance.IsVisible() && !InventoryGui.IsVisible() && !Menu.IsVisible();
-    public void SetCrouch(bool crouch) => m_crouching = crouch;
     public override float GetMaxStamina() => m_maxStamina;
 }

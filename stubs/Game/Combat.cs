@@ -19,7 +19,6 @@ public class HitData
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public DamageTypes Clone() => this;
         public void Modify(float multiplier)
         {
@@ -32,7 +31,6 @@ public class HitData
             m_chop += o.m_chop * multiplier; m_pickaxe += o.m_pickaxe * multiplier; m_fire += o.m_fire * multiplier; m_frost += o.m_frost * multiplier;
             m_lightning += o.m_lightning * multiplier; m_poison += o.m_poison * multiplier; m_spirit += o.m_spirit * multiplier;
         }
-        public bool HaveDamage() => GetTotalDamage() > 0f;
     }
 
 
@@ -61,23 +59,6 @@ public class HitData
                     case DamageType.Poison: m_poison = p.m_modifier; break;
                     case DamageType.Spirit: m_spirit = p.m_modifier; break;
                 }
-        }
-        public DamageModifier GetModifier(DamageType type)
-        {
-            switch (type)
-            {
-                case DamageType.Blunt: return m_blunt;
-                case DamageType.Slash: return m_slash;
-                case DamageType.Pierce: return m_pierce;
-                case DamageType.Chop: return m_chop;
-                case DamageType.Pickaxe: return m_pickaxe;
-                case DamageType.Fire: return m_fire;
-                case DamageType.Frost: return m_frost;
-                case DamageType.Lightning: return m_lightning;
-                case DamageType.Poison: return m_poison;
-                case DamageType.Spirit: return m_spirit;
-            }
-            return DamageModifier.Normal;
         }
         internal static float Factor(DamageModifier m)
         {
@@ -141,8 +122,6 @@ public class HitData
         return go != null ? go.GetComponent<Character>() : null;
     }
 
-    public bool HaveAttacker() => !m_attacker.IsNone();
-
     public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
     {
         m_damage.m_blunt *= DamageModifiers.Factor(modifiers.m_blunt);
@@ -186,14 +165,11 @@ public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
     public string m_category = "";
-    public string m_tooltip = "";
     public Sprite m_icon;
     public float m_ttl;
     public float m_cooldown;
     public string m_startMessage = "";
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
-    public string m_stopMessage = "";
-    public EffectList m_startEffects = new EffectList();
     public float m_time;
     protected Character m_character;
     private int m_nameHash;
@@ -208,33 +184,19 @@ public class StatusEffect : ScriptableObject
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public virtual void Stop() { }
     public virtual void ResetTime() => m_time = 0f;
-    public float GetRemaningTime() => m_ttl - m_time;
-    public float GetDuration() => m_time;
     public virtual bool CanAdd(Character character) => true;
     public virtual void OnDamaged(HitData hit, Character attacker) { }
     public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
     public virtual void SetLevel(int itemLevel, float skillLevel) { }
-    public Character GetCharacter() => m_character;
     public StatusEffect Clone() => Instantiate(this);
 }
 
 public class SE_Stats : StatusEffect
 {
-    public float m_healthOverTime;
-    public float m_healthOverTimeDuration;
-    public float m_healthOverTimeInterval = 5f;
-    public float m_healthRegenMultiplier = 1f;
     public float m_staminaRegenMultiplier = 1f;
     public float m_eitrRegenMultiplier = 1f;
     public float m_speedModifier;
-    public float m_addMaxCarryWeight;
     public float m_damageModifier = 1f;
-    public float m_fallDamageModifier;
-    public float m_jumpModifier;
-    public float m_stealthModifier;
-    public float m_noiseModifier;
-    public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
-    public HitData.DamageTypes m_percentigeDamageModifiers;
 
     public override void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { if (m_damageModifier != 1f) hitData.ApplyModifier(m_damageModifier); }
 }
@@ -243,10 +205,6 @@ public class SE_Stats : StatusEffect
 public class SEMan
 {
     public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
-    public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
-    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
-    public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
-    public static readonly int s_statusEffectFrost = "Frost".GetStableHashCode();
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     private readonly Character m_character;
     private readonly ZNetView m_nview;
@@ -285,9 +243,7 @@ public class SEMan
     public bool HaveStatusEffect(string name) => HaveStatusEffect(name.GetStableHashCode());
     public StatusEffect GetStatusEffect(int nameHash) { foreach (StatusEffect se in m_statusEffects) if (se.NameHash() == nameHash) return se; return null; }
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-    public void GetHUDStatusEffects(List<StatusEffect> effects) => effects.AddRange(m_statusEffects);
 
-    public void ModifySpeed(float baseSpeed, ref float speed) { foreach (StatusEffect se in m_statusEffects) if (se is SE_Stats s) speed += baseSpeed * s.m_speedModifier; }
     public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { foreach (StatusEffect se in m_statusEffects) se.ModifyAttack(skill, ref hitData); }
     public void OnDamaged(HitData hit, Character attacker) { foreach (StatusEffect se in m_statusEffects.ToArray()) se.OnDamaged(hit, attacker); }
 
@@ -306,20 +262,12 @@ public class Skills : MonoBehaviour
 {
     public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, Ride = 110, All = 999 }
     private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
-    public float GetSkillLevel(SkillType skill) => m_levels.TryGetValue(skill, out float l) ? l : 0f;
-    public float GetSkillFactor(SkillType skill) => GetSkillLevel(skill) / 100f;
-    public void RaiseSkill(SkillType skill, float factor = 1f) => m_levels[skill] = Mathf.Min(100f, GetSkillLevel(skill) + factor);
-    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
-    {
-        if (Enum.TryParse(name, true, out SkillType t)) m_levels[t] = Mathf.Clamp(GetSkillLevel(t) + value, 0f, 100f);
-    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDeath()
     {
         foreach (SkillType t in new List<SkillType>(m_levels.Keys)) m_levels[t] *= 0.95f;
     }
 
-    public void CheatResetSkill(string name) { if (Enum.TryParse(name, true, out SkillType t)) m_levels.Remove(t); }
 }
 
 /// <summary>Animation state sent over the net; here it just remembers the values.</summary>
@@ -328,10 +276,8 @@ public class ZSyncAnimation : MonoBehaviour
     private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
     public readonly List<string> m_triggers = new List<string>();
     public void SetTrigger(string name) => m_triggers.Add(name);
-    public void SetBool(string name, bool value) => m_values[name] = value;
     public void SetFloat(string name, float value) => m_values[name] = value;
     public void SetInt(string name, int value) => m_values[name] = value;
-    public void SetSpeed(float speed) => m_values["speed"] = speed;
     public bool GetBool(string name) => m_values.TryGetValue(name, out object v) && v is bool b && b;
 }
 
@@ -345,7 +291,6 @@ public class EffectList
         public GameObject m_prefab;
         public bool m_enabled = true;
         public bool m_attach;
-        public bool m_scale;
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
@@ -363,7 +308,6 @@ public class EffectList
         return made.ToArray();
     }
 
-    public bool HasEffects() { foreach (EffectData e in m_effectPrefabs) if (e.m_enabled && e.m_prefab != null) return true; return false; }
 }
 
 
@@ -373,18 +317,9 @@ public class Attack
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
     public AttackType m_attackType;
     public string m_attackAnimation = "";
-    public float m_attackStamina = 20f;
-    public float m_attackEitr;
-    public float m_attackHealth;
     public float m_attackRange = 1.5f;
-    public float m_attackHeight = 0.6f;
     public float m_damageMultiplier = 1f;
-    public float m_forceMultiplier = 1f;
     public float m_staggerMultiplier = 1f;
-    public GameObject m_attackProjectile;
-    public float m_projectileVel = 10f;
-    public EffectList m_hitEffect = new EffectList();
-    public EffectList m_triggerEffect = new EffectList();
     private Humanoid m_character;
     private ItemDrop.ItemData m_weapon;
 
@@ -410,8 +345,6 @@ public class Attack
         return true;
     }
 
-    public Humanoid GetCharacter() => m_character;
-    public ItemDrop.ItemData GetWeapon() => m_weapon;
 }
 
 public class BaseAI : MonoBehaviour
@@ -420,7 +353,6 @@ public class BaseAI : MonoBehaviour
     public float m_viewRange = 50f;
     public float m_hearRange = 9999f;
     public float m_randomMoveRange = 20f;
-    public float m_randomMoveInterval = 5f;
     public bool m_randomFly;
     public float m_flyAltitudeMin = 3f;
     public float m_flyAltitudeMax = 10f;
@@ -428,9 +360,6 @@ public class BaseAI : MonoBehaviour
     public float m_airDuration = 10f;
     public float m_groundDuration = 10f;
     public float m_maxLandAltitude = 5f;
-    public bool m_avoidFire;
-    public bool m_afraidOfFire;
-    public bool m_passiveAggresive;
     public Vector3 m_randomMoveTarget;
     public Vector3 m_lastKnownTargetPos;
     public Vector3 arroundPointTarget;
@@ -438,9 +367,6 @@ public class BaseAI : MonoBehaviour
     protected ZNetView m_nview;
     protected Vector3 m_spawnPoint;
     protected bool m_alerted;
-
-    public static List<BaseAI> GetAllInstances() => s_instances;
-    public static List<BaseAI> BaseAIInstances => s_instances;
 
     protected virtual void Awake()
     {
@@ -484,18 +410,12 @@ public class BaseAI : MonoBehaviour
     public float GetAltitude() => transform.position.y;
     public bool CanSeeTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) < m_viewRange;
     public bool CanHearTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) < m_hearRange;
-    public Vector3 GetSpawnPoint() => m_spawnPoint;
-    public void SetPatrolPoint() { }
     public virtual bool IsSleeping() => false;
-    public bool HuntPlayer() => false;
-    public void SetHuntPlayer(bool hunt) { }
 }
 
 public class MonsterAI : BaseAI
 {
-    public float m_alertRange = 9999f;
     public float m_circleTargetDistance = 10f;
-    public bool m_enableHuntPlayer;
     public Character m_targetCreature;
     public StaticTarget m_targetStatic;
     public float m_timeSinceSensedTargetCreature;
@@ -504,7 +424,6 @@ public class MonsterAI : BaseAI
 
     public override Character GetTargetCreature() => m_targetCreature;
     public override void SetTarget(Character target) { m_targetCreature = target; m_timeSinceSensedTargetCreature = 0f; }
-    public StaticTarget GetStaticTarget() => m_targetStatic;
     public void Wakeup() { m_isSleeping = false; m_sleeping = false; }
     public override bool IsSleeping() => m_isSleeping;
 
@@ -540,15 +459,10 @@ public class MonsterAI : BaseAI
 
 public class StaticTarget : MonoBehaviour
 {
-    public bool m_primaryTarget;
-    public bool m_randomTarget = true;
 }
 
 public class Tameable : MonoBehaviour
 {
-    public float m_tamingTime = 1800f;
-    public float m_fedDuration = 30f;
-    public bool m_commandable;
 }
 
 /// <summary>Drops items on death.</summary>
@@ -563,7 +477,6 @@ public class CharacterDrop : MonoBehaviour
         public float m_chance = 1f;
         public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
-        public bool m_dontScale;
     }
 
     public Vector3 m_spawnOffset = Vector3.zero;
@@ -619,7 +532,6 @@ public class CharacterDrop : MonoBehaviour
 public class Ragdoll : MonoBehaviour
 {
     public float m_ttl = 8f;
-    public EffectList m_removeEffect = new EffectList();
 }
 
 public class Tombstone : MonoBehaviour

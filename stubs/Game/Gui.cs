@@ -14,7 +14,6 @@ public class Terminal : MonoBehaviour
 
     public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
     private static Terminal s_default;
-    public bool m_cheat;
     public List<string> m_chatBuffer = new List<string>();
 
     public class ConsoleEventArgs
@@ -32,13 +31,6 @@ public class Terminal : MonoBehaviour
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
-        public int TryParameterInt(int parameterIndex, int defaultValue = 1) => Args.Length > parameterIndex && int.TryParse(Args[parameterIndex], out int v) ? v : defaultValue;
-        public float TryParameterFloat(int parameterIndex, float defaultValue = 1f) => Args.Length > parameterIndex && float.TryParse(Args[parameterIndex], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : defaultValue;
-        public bool HasArgumentAnywhere(string value, int firstIndexToCheck = 0, bool toLower = true)
-        {
-            for (int i = firstIndexToCheck; i < Args.Length; i++) if ((toLower ? Args[i].ToLower() : Args[i]) == value) return true;
-            return false;
-        }
     }
 
     public class ConsoleCommand
@@ -76,8 +68,6 @@ public class Terminal : MonoBehaviour
         {
             actionFailable = action;
         }
-
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke();
 
         public bool RunAction(ConsoleEventArgs args)
         {
@@ -145,7 +135,6 @@ public class Chat : Terminal
     private bool m_focus;
     private void Awake() { instance = this; }
     public bool HasFocus() => m_focus;
-    public bool IsChatDialogWindowVisible() => false;
 
     public override void AddString(string text)
     {
@@ -158,11 +147,6 @@ public class Chat : Terminal
         System.Console.Out.WriteLine("[npc] " + (talker != null ? Utils.GetPrefabName(talker.name) : "") + ": " + Localization.instance.Localize(topic) + " " + Localization.instance.Localize(text));
     }
 
-    public void SendText(Talker.Type type, string text)
-    {
-        string name = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "";
-        AddString(name + ": " + text);
-    }
 }
 
 public class MessageHud : MonoBehaviour
@@ -179,15 +163,12 @@ public class MessageHud : MonoBehaviour
         System.Console.Out.WriteLine("[msg" + ZNet.ActingTag + "] " + msg);
     }
 
-    public void ShowBiomeFoundMsg(string text, bool playStinger) => ShowMessage(MessageType.Center, text);
-    public void QueueUnlockMsg(Sprite icon, string topic, string description) => ShowMessage(MessageType.TopLeft, topic + " " + description);
 }
 
 public class DamageText : MonoBehaviour
 {
     public enum TextType { Normal, Resistant, Weak, Immune, Heal, TooHard, Blocked, Bonus }
     public static DamageText instance;
-    public bool m_showNumbers = true;
     public float m_maxTextDistance = 30f;
     private void Awake() { instance = this; }
 
@@ -216,7 +197,6 @@ public class Hud : MonoBehaviour
     public GameObject m_loadingProgress;
     public GameObject m_sleepingProgress;
     public GameObject m_teleportingProgress;
-    public RectTransform m_rootObject;
     private void Awake() { instance = this; }
     private void Update() { UpdateBlackScreen(Player.m_localPlayer, Time.deltaTime); }
 
@@ -229,23 +209,17 @@ public class Hud : MonoBehaviour
         m_loadingScreen.gameObject.SetActive(dark);
     }
 
-    public static bool IsPieceSelectionVisible() => false;
-    public static bool InRadial() => false;
 }
 
 public class EnemyHud : MonoBehaviour
 {
     public static EnemyHud instance;
-    public GameObject m_hudRoot;
-    public GameObject m_baseHud;
-    public GameObject m_baseHudBoss;
     private readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 
     private class HudData
     {
         public Character m_character;
         public GameObject m_gui;
-        public float m_hoverTimer = 99999f;
     }
 
     private void Awake() { instance = this; }
@@ -269,9 +243,6 @@ public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
     public float m_distance = 4f;
-    public float m_minDistance = 1f;
-    public float m_maxDistance = 6f;
-    public bool m_freeFly;
     private float m_shake;
     private void Awake() { instance = this; }
     private void LateUpdate() { UpdateCamera(Time.deltaTime, Time.unscaledDeltaTime); }
@@ -289,13 +260,11 @@ public class GameCamera : MonoBehaviour
         if (Vector3.Distance(point, transform.position) <= range) m_shake = Mathf.Max(m_shake, strength);
     }
 
-    public static bool InFreeFly() => instance != null && instance.m_freeFly;
 }
 
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
-    public KeyValuePair<Recipe, ItemDrop.ItemData> m_selectedRecipeKV;
     public RecipeDataPair m_selectedRecipe;
     public Recipe m_craftRecipe;
     private bool m_visible;
@@ -315,8 +284,6 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container, int activeGroup = 1) { m_visible = true; UpdateCraftingPanel(); }
     public void Hide() => m_visible = false;
 
-    public void SelectRecipe(Recipe recipe) => m_selectedRecipe = new RecipeDataPair(recipe, null, true);
-
     private void UpdateCraftingPanel()
     {
         m_recipeList.Clear();
@@ -334,8 +301,6 @@ public class InventoryGui : MonoBehaviour
     {
         if (canCraft) m_recipeList.Add(recipe);
     }
-
-    public List<Recipe> GetCraftableRecipes() => new List<Recipe>(m_recipeList);
 
     private static bool HaveRequirements(Player player, Recipe recipe)
     {
@@ -413,7 +378,6 @@ public class TextViewer : MonoBehaviour
     public void Hide() { m_visible = false; m_root.SetActive(false); }
 
     public bool IsVisible() => m_visible;
-    public static bool IsShowingIntro() => false;
 }
 
 public class TextInput : MonoBehaviour
@@ -443,8 +407,6 @@ public class Minimap : MonoBehaviour
 public class AudioMan : MonoBehaviour
 {
     public static AudioMan instance;
-    public UnityEngine.Audio.AudioMixerGroup m_ambientMixer;
-    public UnityEngine.Audio.AudioMixerGroup m_masterMixer;
     public UnityEngine.Audio.AudioMixerGroup m_guiMixer;
     private void Awake() { instance = this; }
 }
@@ -461,9 +423,7 @@ public class Localization
     public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) => m_language = language;
     public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word.TrimStart('$'), out translated);
     public string Translate(string word) => m_translations.TryGetValue(word.TrimStart('$'), out string t) ? t : "[" + word + "]";
-    public List<string> GetLanguages() => new List<string> { "English" };
 
     public string Localize(string text)
     {

@@ -15,28 +15,17 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public class SharedData
         {
             public string m_name = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
-            public int m_maxQuality = 1;
             public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
-            public bool m_questItem;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public float m_armor;
-            public float m_armorPerLevel = 1f;
             public float m_blockPower = 10f;
-            public float m_blockPowerPerLevel;
-            public float m_movementModifier;
-            public float m_food;
-            public float m_foodStamina;
-            public float m_foodBurnTime;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public float m_attackForce = 30f;
@@ -45,20 +34,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public float m_aiAttackRange = 2f;
-            public float m_aiAttackRangeMin;
             public float m_aiAttackInterval = 2f;
-            public float m_aiAttackMaxAngle = 5f;
-            public bool m_aiWhenFlying = true;
-            public bool m_aiWhenWalking = true;
-            public bool m_aiWhenSwiming = true;
-            public bool m_aiPrioritized;
             public PieceTable m_buildPieces;
             public StatusEffect m_equipStatusEffect;
-            public StatusEffect m_consumeStatusEffect;
-            public StatusEffect m_attackStatusEffect;
-            public string m_setName = "";
-            public int m_setSize;
-            public StatusEffect m_setStatusEffect;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
         }
 
@@ -94,20 +72,13 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
         public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.TwoHandedWeapon
             || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Torch || m_shared.m_itemType == ItemType.Tool;
-        public bool HavePrimaryAttack() => m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
-        public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null && !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
         public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetWeight() => m_shared.m_weight * m_stack;
-        public float GetArmor() => m_shared.m_armor + Mathf.Max(0, m_quality - 1) * m_shared.m_armorPerLevel;
         public HitData.DamageTypes GetDamage() { HitData.DamageTypes d = m_shared.m_damages; d.Add(m_shared.m_damagesPerLevel, Mathf.Max(0, m_quality - 1)); return d; }
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
-        public string GetTooltip() => m_shared.m_description;
     }
 
     private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     private ZNetView m_nview;
 
     private void Awake()
@@ -125,7 +96,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     private void OnDestroy() { s_instances.Remove(this); }
 
-    public static List<ItemDrop> GetInstances() => s_instances;
     public void Save()
     {
         if (m_nview == null || !m_nview.IsValid()) return;
@@ -142,7 +112,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_itemData.m_shared.m_name;
     public bool Interact(Humanoid character, bool repeat, bool alt) => Pickup(character);
     public bool UseItem(Humanoid user, ItemData item) => false;
-    public bool CanPickup(bool autoPickupDelay = true) => true;
 
     public bool Pickup(Humanoid character)
     {
@@ -165,8 +134,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return drop;
     }
 
-    public static void OnCreateNew(GameObject go) { }
-    public static void OnCreateNew(ItemDrop item) { }
 }
 
 public class Inventory
@@ -185,9 +152,7 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(i => i.m_equipped);
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
     public int NrOfItems() => m_inventory.Count;
-    public float GetTotalWeight() { float w = 0f; foreach (ItemDrop.ItemData i in m_inventory) w += i.GetWeight(); return w; }
     public bool IsTeleportable() => m_inventory.TrueForAll(i => i.m_shared.m_teleportable);
     private void Changed() => m_onChanged?.Invoke();
 
@@ -280,13 +245,6 @@ public class Inventory
         foreach (ItemDrop.ItemData i in m_inventory) if (Matches(i, name) && (quality < 0 || i.m_quality == quality)) n += i.m_stack;
         return n;
     }
-    public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name) > 0;
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
-    {
-        foreach (ItemDrop.ItemData i in m_inventory) if (Matches(i, name) && (quality < 0 || i.m_quality == quality)) return i;
-        return null;
-    }
-    public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
 
     /// <summary>An item matches by its shared name ($token) or by its prefab name.</summary>
     private static bool Matches(ItemDrop.ItemData i, string name)
@@ -298,12 +256,8 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
-    public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
@@ -316,15 +270,12 @@ public class PieceTable : MonoBehaviour
 public class StationExtension : MonoBehaviour
 {
     public CraftingStation m_craftingStation;
-    public float m_maxStationDistance = 5f;
     public GameObject m_connectionPrefab;
 }
 
 /// <summary>Settles an object onto the ground once.</summary>
 public class StaticPhysics : MonoBehaviour
 {
-    public bool m_pushUp = true;
-    public bool m_fall = true;
 }
 
 /// <summary>The portal's trigger volume.</summary>
@@ -335,7 +286,6 @@ public class TeleportWorldTrigger : MonoBehaviour
 /// <summary>An effect that fades in or out when switched.</summary>
 public class EffectFade : MonoBehaviour
 {
-    public float m_fadeDuration = 1f;
     private bool m_active;
     public void SetActive(bool active) => m_active = active;
     public bool IsActive() => m_active;
@@ -344,8 +294,6 @@ public class EffectFade : MonoBehaviour
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
-    public float m_rangeBuild = 10f;
-    public float m_useDistance = 2f;
     public int GetLevel() => 1;
 }
 
@@ -378,9 +326,7 @@ public class ObjectDB : MonoBehaviour
         foreach (GameObject it in m_items) if (it != null && it.name.GetStableHashCode() == hash) { m_itemByHash[hash] = it; return it; }
         return null;
     }
-    public int GetPrefabHash(GameObject prefab) => prefab.name.GetStableHashCode();
     public StatusEffect GetStatusEffect(int nameHash) { foreach (StatusEffect se in m_StatusEffects) if (se != null && se.NameHash() == nameHash) return se; return null; }
-    public Recipe GetRecipe(ItemDrop.ItemData item) { foreach (Recipe r in m_recipes) if (r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return r; return null; }
     public List<ItemDrop> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith)
     {
         var list = new List<ItemDrop>();
@@ -403,10 +349,8 @@ public class Piece : MonoBehaviour, Hoverable
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
     private static readonly List<Piece> s_allPieces = new List<Piece>();
@@ -415,21 +359,9 @@ public class Piece : MonoBehaviour, Hoverable
     public Sprite m_icon;
     public bool m_enabled = true;
     public PieceCategory m_category;
-    public bool m_canBeRemoved = true;
-    public bool m_allowedInDungeons;
-    public bool m_groundPiece;
-    public bool m_noInWater;
-    public bool m_notOnWood;
-    public bool m_waterPiece;
-    public bool m_onlyInTeleportArea;
     public Heightmap.Biome m_onlyInBiome;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
-    public EffectList m_placeEffect = new EffectList();
-    public int m_comfort;
-    public ComfortGroup m_comfortGroup;
-    public bool m_primaryTarget;
-    public bool m_randomTarget = true;
     private ZNetView m_nview;
     private long m_creator;
 
@@ -442,7 +374,6 @@ public class Piece : MonoBehaviour, Hoverable
 
     private void OnDestroy() { s_allPieces.Remove(this); }
 
-    public static List<Piece> GetAllInstances() => s_allPieces;
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
     {
         foreach (Piece piece in s_allPieces) if (Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
@@ -452,12 +383,8 @@ public class Piece : MonoBehaviour, Hoverable
         m_creator = uid;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("creator", uid);
     }
-    public long GetCreator() => m_creator;
-    public bool IsPlacedByPlayer() => m_creator != 0L;
-    public bool IsCreator() => Player.m_localPlayer != null && m_creator == Player.m_localPlayer.GetPlayerID();
     public string GetHoverText() => Localization.instance.Localize(m_name);
     public string GetHoverName() => m_name;
-    public bool CanBeRemoved() => m_canBeRemoved;
 }
 
 /// <summary>Structure health: takes damage and breaks.</summary>
@@ -465,17 +392,8 @@ public class WearNTear : MonoBehaviour, IDestructible
 {
     private static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
     public float m_health = 100f;
-    public bool m_noRoofWear = true;
-    public bool m_noSupportWear = true;
-    public bool m_supports = true;
-    public bool m_autoCreateFragments = true;
     public HitData.DamageModifiers m_damages;
     public EffectList m_destroyedEffect = new EffectList();
-    public EffectList m_hitEffect = new EffectList();
-    public GameObject m_new;
-    public GameObject m_worn;
-    public GameObject m_broken;
-    public GameObject m_wet;
     public Action m_onDestroyed;
     public Action m_onDamaged;
     private ZNetView m_nview;
@@ -491,7 +409,6 @@ public class WearNTear : MonoBehaviour, IDestructible
 
     private void OnDestroy() { s_allInstances.Remove(this); }
 
-    public static List<WearNTear> GetAllInstances() => s_allInstances;
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
     public float GetHealthPercentage() => m_nview != null && m_nview.IsValid() ? Mathf.Clamp01(m_nview.GetZDO().GetFloat("health", m_health) / m_health) : 1f;
     public void Damage(HitData hit) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit); }
@@ -525,17 +442,14 @@ public class DropTable
         public int m_stackMin;
         public int m_stackMax;
         public float m_weight;
-        public bool m_dontScale;
     }
 
     public List<DropData> m_drops = new List<DropData>();
     public int m_dropMin = 1;
     public int m_dropMax = 1;
     public float m_dropChance = 1f;
-    public bool m_oneOfEach;
 
     public DropTable Clone() { DropTable t = (DropTable)MemberwiseClone(); t.m_drops = new List<DropData>(m_drops); return t; }
-    public bool IsEmpty() => m_drops.Count == 0;
 
     public List<GameObject> GetDropList()
     {
@@ -569,7 +483,6 @@ public class Destructible : MonoBehaviour, IDestructible
     public DestructibleType m_destructibleType = DestructibleType.Default;
     public float m_health = 1f;
     public HitData.DamageModifiers m_damages;
-    public int m_minToolTier;
     public GameObject m_spawnWhenDestroyed;
     public EffectList m_destroyedEffect = new EffectList();
     public Action m_onDestroyed;
@@ -613,37 +526,22 @@ public class Container : MonoBehaviour
 public class Fireplace : MonoBehaviour
 {
     public string m_name = "Fire";
-    public float m_startFuel = 3f;
-    public float m_maxFuel = 10f;
-    public float m_secPerFuel = 3f;
-    public bool m_infiniteFuel;
-    public bool IsBurning() => true;
 }
 
 public class TerrainModifier : MonoBehaviour
 {
     public bool m_level;
-    public float m_levelRadius = 2f;
-    public bool m_smooth;
-    public bool m_paintCleared = true;
 }
 
 public class TeleportWorld : MonoBehaviour
 {
-    public float m_activationRange = 5f;
-    public float m_exitDistance = 1f;
-    public Transform m_proximityRoot;
     public MeshRenderer m_model;
-    public string GetText() { ZNetView nv = GetComponent<ZNetView>(); return nv != null && nv.IsValid() ? nv.GetZDO().GetString("tag") : ""; }
     public void SetText(string text) { ZNetView nv = GetComponent<ZNetView>(); if (nv != null && nv.IsValid()) nv.GetZDO().Set("tag", text); }
 }
 
 public class Door : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "door";
-    public bool m_canNotBeClosed;
-    public bool m_checkGuardStone = true;
-    public ItemDrop m_keyItem;
     private ZNetView m_nview;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public string GetHoverText() => Localization.instance.Localize(m_name);
@@ -670,8 +568,6 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
         m_nview.GetZDO().Set("owner", uid);
         m_nview.GetZDO().Set("ownerName", name);
     }
-    public string GetOwnerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("ownerName") : "";
-    public bool IsCurrent() => Player.m_localPlayer != null && GetOwner() == Player.m_localPlayer.GetPlayerID();
     public string GetHoverText() => Localization.instance.Localize("$piece_bed_sleep");
     public string GetHoverName() => "$piece_bed";
     public bool Interact(Humanoid human, bool repeat, bool alt)
@@ -688,5 +584,4 @@ public class Pickable : MonoBehaviour
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
-    public float m_respawnTimeMinutes;
 }

@@ -68,7 +68,6 @@ public class ZPackage
     public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) { m_writer.Flush(); m_stream.Position = pos; }
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 
     public void Write(int v) => m_writer.Write(v);
     public void Write(uint v) => m_writer.Write(v);
@@ -254,18 +253,6 @@ public class ZDO
     public Vector3 GetVec3(string name, Vector3 defaultValue) => Take(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Take(hash, defaultValue);
     public bool GetVec3(string name, out Vector3 value) { value = GetVec3(name, Vector3.zero); return Has<Vector3>(name.GetStableHashCode()); }
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => Take(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Take(hash, defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => Take(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Take(hash, defaultValue);
-    public ZDOID GetZDOID(string name) => Take(name.GetStableHashCode(), ZDOID.None);
-    public ZDOID GetZDOID(int hash) => Take(hash, ZDOID.None);
-
-    public bool RemoveInt(string name) => Drop<int>(name.GetStableHashCode());
-    public bool RemoveFloat(string name) => Drop<float>(name.GetStableHashCode());
-    public bool RemoveLong(string name) => Drop<long>(name.GetStableHashCode());
-    public bool RemoveVec3(string name) => Drop<Vector3>(name.GetStableHashCode());
-    public bool RemoveString(string name) => Drop<string>(name.GetStableHashCode());
 
     public override string ToString() => "ZDO " + m_uid + " prefab " + m_prefab;
 }
@@ -325,8 +312,6 @@ public class ZDOMan
 
     public void FindSectorObjects(Vector2s sector, SimulationDistance distance, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
         => FindSectorObjects(sector, distance.NearSimulationDistance, distance.FarSimulationDistance, sectorObjects, distantSectorObjects);
-
-    public void FindObjects(Vector2s sector, List<ZDO> objects) => FindSectorObjects(sector, 0, 0, objects);
 
     /// <summary>Collects every ZDO of the prefab; returns true when the scan is complete (one pass here).</summary>
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
@@ -391,7 +376,6 @@ public class ZNetPeer
     public long m_uid;
     public bool m_server;
     public Vector3 m_refPos;
-    public bool m_publicRefPos;
     public string m_playerName = "";
     public ZDOID m_characterID = ZDOID.None;
     /// <summary>Routed RPC names sent to this (remote, simulated) peer; their handlers run as its client (ZNet.RunAs).</summary>
@@ -410,7 +394,6 @@ public class ZNetPeer
 public class SyncedList
 {
     private readonly List<string> m_list = new List<string>();
-    public List<string> GetList() => new List<string>(m_list);
     public bool Contains(string s) => m_list.Contains(s);
     public void Add(string s) { if (!m_list.Contains(s)) m_list.Add(s); }
     public void Remove(string s) => m_list.Remove(s);
@@ -425,8 +408,6 @@ public class ZNet : MonoBehaviour
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private readonly List<PlayerInfo> m_players = new List<PlayerInfo>();
     public SyncedList m_adminList = new SyncedList();
-    public SyncedList m_bannedList = new SyncedList();
-    public SyncedList m_permittedList = new SyncedList();
     private ZDOMan m_zdoMan;
     private ZRoutedRpc m_routedRpc;
     private double m_netTime = 2040.0;
@@ -447,7 +428,6 @@ public class ZNet : MonoBehaviour
         public ZDOID m_characterID;
         public bool m_publicPosition;
         public Vector3 m_position;
-        public string m_userInfo;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -498,12 +478,9 @@ public class ZNet : MonoBehaviour
     /// <summary>" name" of the peer whose client is acting, for what its screen shows; "" for the host.</summary>
     internal static string ActingTag => s_actingPeer != null ? " " + s_actingPeer.m_playerName : "";
     public double GetTimeSeconds() => m_netTime;
-    public DateTime GetTime() => new DateTime(2024, 1, 1).AddSeconds(m_netTime);
-    public float GetWrappedDayTimeSeconds() => (float)(m_netTime % 1800.0);
 
     /// <summary>Remote peers; the local player is not a peer of its own server (as in the game).</summary>
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
-    public List<ZNetPeer> GetConnectedPeers() => GetPeers();
     public ZNetPeer GetPeer(long uid)
     {
         foreach (ZNetPeer p in m_peers) if (p.m_uid == uid) return p;
@@ -516,7 +493,6 @@ public class ZNet : MonoBehaviour
     }
     /// <summary>A client's connection to the server (null on the server itself).</summary>
     public ZNetPeer GetServerPeer() => s_actingPeer != null ? m_localPeer : null;
-    public ZRpc GetServerRPC() => null;
     public int GetNrOfPlayers() => m_players.Count;
     public List<PlayerInfo> GetPlayerList() => m_players;
 
@@ -524,12 +500,9 @@ public class ZNet : MonoBehaviour
     public bool ListContainsId(SyncedList list, string id) => list.Contains(id);
     /// <summary>The server's own client is the host; a joined client is admin only when its host name is on the admin list.</summary>
     public bool LocalPlayerIsAdminOrHost() => s_actingPeer == null || IsAdmin(s_actingPeer.m_socket.GetHostName());
-    public bool PlayerIsAdminOrHost() => true;
 
     public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : m_referencePosition;
-    public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
     public SimulationDistance GetSyncedSimulationDistance() => new SimulationDistance(ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2, ZoneSystem.instance != null ? ZoneSystem.instance.m_activeDistantArea : 2, true);
-    public bool IsWorldSaving() => false;
 
     /// <summary>Adds a remote player's peer (host's "join"): the game then exchanges its peer info.</summary>
     public ZNetPeer AddPeer(string name, string hostName)
@@ -664,13 +637,7 @@ public class ZRoutedRpc
 public static class ZDOVars
 {
     public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_maxHealth = "max_health".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
-    public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_attackers = "attackers".GetStableHashCode();
-    public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_dead = "dead".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
 }

@@ -41,7 +41,6 @@ public class ZNetView : MonoBehaviour
     public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() => m_zdo = null;
-    public void SetPersistent(bool persistent) { m_persistent = persistent; if (m_zdo != null) m_zdo.Persistent = persistent; }
     public void SetLocalScale(Vector3 scale) { transform.localScale = scale; if (IsValid() && m_syncInitialScale) m_zdo.Set("scale", scale); }
     public string GetPrefabName() => Utils.GetPrefabName(gameObject.name);
     public void Destroy() { ZNetScene.instance.Destroy(gameObject); }
@@ -75,9 +74,6 @@ public class ZSyncTransform : MonoBehaviour
 {
     public bool m_syncPosition = true;
     public bool m_syncRotation = true;
-    public bool m_syncScale;
-    public bool m_syncBodyVelocity;
-    public bool m_characterParentSync;
     private ZNetView m_nview;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
@@ -113,8 +109,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go.name).GetStableHashCode();
-    public List<string> GetPrefabNames() { var l = new List<string>(); foreach (GameObject go in m_namedPrefabs.Values) l.Add(go.name); return l; }
 
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) ? v : null;
     public GameObject FindInstance(ZDOID id)
@@ -126,7 +120,6 @@ public class ZNetScene : MonoBehaviour
 
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     internal void RemoveInstance(ZDO zdo, ZNetView view) { if (m_instances.TryGetValue(zdo, out ZNetView v) && v == view) m_instances.Remove(zdo); }
-    public bool HaveInstance(ZDO zdo) => m_instances.ContainsKey(zdo);
 
     public bool IsAreaReady(Vector3 point) => true;
     public static bool InActiveArea(Vector2s zone, Vector3 refPoint) => InActiveArea(zone, ZoneSystem.GetZone(refPoint));
@@ -136,7 +129,6 @@ public class ZNetScene : MonoBehaviour
         int area = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea - 1 : 1;
         return zone.x >= refCenterZone.x - area && zone.x <= refCenterZone.x + area && zone.y <= refCenterZone.y + area && zone.y >= refCenterZone.y - area;
     }
-    public bool OutsideActiveArea(Vector3 point) => !InActiveArea(ZoneSystem.GetZone(point), ZNet.instance.GetReferencePosition());
 
     /// <summary>The owner destroys the object and its ZDO.</summary>
     public void Destroy(GameObject go)

@@ -15,8 +15,6 @@ public static class Utils
     }
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
     public static float DistanceXZ(Vector3 v0, Vector3 v1) { float dx = v1.x - v0.x, dz = v1.z - v0.z; return Mathf.Sqrt(dx * dx + dz * dz); }
-    public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
-    public static Vector3 DirectionXZ(Vector3 dir) { dir.y = 0f; return dir.normalized; }
     public static double GetTimeSeconds() => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.timeAsDouble;
 }
 
@@ -70,11 +68,8 @@ public class SoftPrefabReference
 public class Location : MonoBehaviour
 {
     public static List<Location> s_allLocations = new List<Location>();
-    public float m_exteriorRadius = 20f;
-    public bool m_noBuild = true;
     private void Awake() { s_allLocations.Add(this); }
     private void OnDestroy() { s_allLocations.Remove(this); }
-    public static bool IsInsideNoBuildLocation(Vector3 point) => false;
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -83,18 +78,13 @@ public class ZoneSystem : MonoBehaviour
     public const float c_ZoneSize = 64f;
     public int m_activeArea = 2;
     public int m_activeDistantArea = 2;
-    public float m_waterLevel = 30f;
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
     private readonly HashSet<string> m_globalKeys = new HashSet<string>();
 
     public class ZoneLocation
     {
-        public bool m_enable = true;
         public SoftPrefabReference m_prefab;
         public Heightmap.Biome m_biome;
-        public int m_quantity;
-        public bool m_unique;
-        public string m_prefabName => m_prefab != null ? m_prefab.Name : "";
     }
 
     private void Awake() { instance = this; }
@@ -103,7 +93,6 @@ public class ZoneSystem : MonoBehaviour
     private void Start() { }
 
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
-    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
     public bool IsZoneLoaded(Vector3 point) => true;
     public bool IsZoneLoaded(Vector2s zoneID) => true;
     public float GetGroundHeight(Vector3 p) => 0f;
@@ -113,30 +102,13 @@ public class ZoneSystem : MonoBehaviour
     public bool IsBlocked(Vector3 p) => false;
 
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLower());
-    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLower());
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLower());
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 }
 
 public class EnvSetup
 {
     public string m_name = "";
     public bool m_default;
-    public bool m_isWet;
-    public bool m_isFreezing;
-    public bool m_alwaysDark;
-    public Color m_ambColorDay = Color.white;
-    public Color m_ambColorNight = Color.black;
-    public Color m_fogColorDay = Color.white;
-    public Color m_fogColorNight = Color.black;
-    public float m_fogDensityDay = 0.001f;
-    public float m_fogDensityNight = 0.001f;
-    public float m_lightIntensityDay = 1.2f;
-    public float m_lightIntensityNight;
-    public float m_windMin;
-    public float m_windMax = 1f;
     public GameObject[] m_psystems = new GameObject[0];
-    public bool m_psystemsOutsideOnly;
     public EnvSetup Clone() => (EnvSetup)MemberwiseClone();
 }
 
@@ -187,16 +159,9 @@ public class EnvMan : MonoBehaviour
     }
 
     public EnvSetup GetEnv(string name) => m_environments.Find(e => e.m_name == name);
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
     public string GetCurrentEnvironmentName() => m_currentEnv != null ? m_currentEnv.m_name : "";
     public void SetForceEnvironment(string env) => m_forceEnv = env ?? "";
     public int GetCurrentDay() => (int)((ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0) / m_dayLengthSec);
-    public float GetDayFraction() => m_smoothDayFraction;
-    public bool IsDay() => m_smoothDayFraction > 0.25f && m_smoothDayFraction < 0.75f;
-    public bool IsNight() => !IsDay();
-    public static bool IsWet() => false;
-    public static bool IsCold() => false;
-    public static bool IsFreezing() => false;
 }
 
 public class PlayerProfile
@@ -211,19 +176,16 @@ public class PlayerProfile
     private Vector3 m_homePoint = Vector3.zero;
     private Vector3 m_customSpawnPoint;
     private bool m_haveCustomSpawnPoint;
-    public readonly Dictionary<string, float> m_playerStats = new Dictionary<string, float>();
 
     /// <summary>One id per character: derived from the profile's name, so every run of that character has it.</summary>
     public PlayerProfile(string filename = null) { m_filename = filename ?? "player"; m_playerID = 100000L + (m_filename.GetStableHashCode() & ((1 << 28) - 1)); }
 
     public string GetName() => m_playerName;
     public void SetName(string name) => m_playerName = name;
-    public string GetFilename() => m_filename;
     public long GetPlayerID() => m_playerID;
     public bool HaveLogoutPoint() => m_haveLogoutPoint;
     public Vector3 GetLogoutPoint() => m_logoutPoint;
     public void SetLogoutPoint(Vector3 point) { m_logoutPoint = point; m_haveLogoutPoint = true; }
-    public void ClearLoguoutPoint() => m_haveLogoutPoint = false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveLogoutPoint()
@@ -231,16 +193,12 @@ public class PlayerProfile
         if (Player.m_localPlayer != null && !Player.m_localPlayer.IsDead() && !Player.m_localPlayer.InInterior()) SetLogoutPoint(Player.m_localPlayer.transform.position);
     }
 
-    public bool HaveDeathPoint() => m_haveDeathPoint;
-    public Vector3 GetDeathPoint() => m_deathPoint;
     public void SetDeathPoint(Vector3 point) { m_deathPoint = point; m_haveDeathPoint = true; }
     public Vector3 GetHomePoint() => m_homePoint;
-    public void SetHomePoint(Vector3 point) => m_homePoint = point;
     public bool HaveCustomSpawnPoint() => m_haveCustomSpawnPoint;
     public Vector3 GetCustomSpawnPoint() => m_customSpawnPoint;
     public void SetCustomSpawnPoint(Vector3 point) { m_customSpawnPoint = point; m_haveCustomSpawnPoint = true; }
     public void ClearCustomSpawnPoint() => m_haveCustomSpawnPoint = false;
-    public void SavePlayerData(Player player) { }
     public void LoadPlayerData(Player player) => player.SetPlayerID(m_playerID, m_playerName);
     public bool Save() => true;
 }
@@ -251,8 +209,6 @@ public class Game : MonoBehaviour
     public static Game instance;
     public static int m_worldLevel;
     public static float m_playerDamageRate = 1f;
-    public static float m_enemySpeedSize = 1f;
-    public static float m_localDamgeTakenRate = 1f;
     public float m_worldLevelEnemyHPMultiplier = 1f;
     public GameObject m_playerPrefab;
     private static PlayerProfile m_profile = new PlayerProfile();
@@ -270,8 +226,6 @@ public class Game : MonoBehaviour
     public void Shutdown() { m_profile.SaveLogoutPoint(); m_shuttingDown = true; }
     public float GetDifficultyDamageScaleEnemy(Vector3 pos) => 1f;
     public float GetDifficultyDamageScalePlayer(Vector3 pos) => 1f;
-    public int GetPlayerDifficulty(Vector3 pos) => Mathf.Max(1, Player.GetAllPlayers().Count);
-    public static bool IsPaused() => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RequestRespawn(float delay, bool afterDeath = false)
@@ -323,6 +277,5 @@ public class FejdStartup : MonoBehaviour
 
 public class Valkyrie : MonoBehaviour
 {
-    public float m_startAltitude = 100f;
     public float m_speed = 10f;
 }

@@ -27,8 +27,6 @@ namespace UnityEngine
         public AnimatorControllerParameter[] parameters => runtimeAnimatorController != null ? (AnimatorControllerParameter[])runtimeAnimatorController.parameters.Clone() : new AnimatorControllerParameter[0];
 
         public void SetInteger(string name, int value) => m_ints[name] = value;
-        public int GetInteger(string name) => m_ints.TryGetValue(name, out var v) ? v : 0;
         public void SetTrigger(string name) => m_triggers[name] = true;
-        public void ResetTrigger(string name) => m_triggers.Remove(name);
     }
 }

@@ -27,8 +27,6 @@ namespace UnityEngine
         readonly Dictionary<string, GameObject> m_prefabs = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, Object> m_assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
 
-        public bool isStreamedSceneAssetBundle => false;
-
         public static AssetBundle LoadFromFile(string path) => LoadFromFile(path, 0u, 0ul);
         public static AssetBundle LoadFromFile(string path, uint crc) => LoadFromFile(path, crc, 0ul);
         public static AssetBundle LoadFromFile(string path, uint crc, ulong offset)
@@ -56,11 +54,6 @@ namespace UnityEngine
             var ms = new MemoryStream();
             stream.CopyTo(ms);
             return Parse(ms.ToArray(), null, "stream");
-        }
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_loaded.ToArray();
-        public static void UnloadAllAssetBundles(bool unloadAllObjects)
-        {
-            foreach (var b in s_loaded.ToArray()) b.Unload(unloadAllObjects);
         }
 
         static AssetBundle Parse(byte[] data, string path, string name)
@@ -198,17 +191,6 @@ namespace UnityEngine
             return r.ToArray();
         }
         public bool Contains(string name) => m_prefabs.ContainsKey(Key(name)) || m_assets.ContainsKey(Key(name)) || m_prefabs.ContainsKey(name) || m_assets.ContainsKey(name);
-        public string[] GetAllAssetNames() => m_names.ToArray();
 
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            s_loaded.Remove(this);
-            if (unloadAllLoadedObjects)
-            {
-                if (m_holder != null) EngineLoop.DestroyNow(m_holder);
-                foreach (var a in m_assets.Values) EngineLoop.DestroyNow(a);
-            }
-            m_destroyed = true;
-        }
     }
 }

@@ -78,16 +78,6 @@ namespace UnityEngine
         public void UnPause() { if (m_paused) { m_paused = false; m_startTime += Time.time - m_pausedAt; } }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
 
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position)
-        {
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            var src = go.AddComponent<AudioSource>();
-            src.clip = clip;
-            src.spatialBlend = 1f;
-            src.Play();
-            Object.Destroy(go, clip != null ? clip.length * (Time.timeScale < 0.01f ? 0.01f : Time.timeScale) : 0f);
-        }
     }
 }
 

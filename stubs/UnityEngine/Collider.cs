@@ -8,7 +8,6 @@ namespace UnityEngine
 
         public bool enabled { get => m_enabled; set { if (m_enabled != value) { m_enabled = value; Physics.CollidersChanged(); } } }
         public bool isTrigger { get => m_isTrigger; set { if (m_isTrigger != value) { m_isTrigger = value; Physics.CollidersChanged(); } } }
-        public float contactOffset { get; set; } = 0.01f;
         public PhysicMaterial sharedMaterial { get; set; }
         public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
         long m_cacheRbKey = -1;
@@ -61,7 +60,6 @@ namespace UnityEngine
         internal bool Live => !m_destroyed && m_enabled && m_go != null && m_go.activeInHierarchy;
 
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -104,7 +102,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
-        public MeshColliderCookingOptions cookingOptions { get; set; }
         internal override void LocalBox(out Vector3 c, out Vector3 s)
         {
             if (sharedMesh != null) { var b = sharedMesh.bounds; c = b.center; s = b.size; }
@@ -117,9 +114,6 @@ namespace UnityEngine
 
     public class PhysicMaterial : Object
     {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
         public PhysicMaterial() { }
         public PhysicMaterial(string name) { this.name = name; }
     }
@@ -142,8 +136,6 @@ namespace UnityEngine
     {
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
-        public Collider thisCollider { get; internal set; }
-        public Collider otherCollider { get; internal set; }
         public float separation { get; internal set; }
     }
 
@@ -153,9 +145,6 @@ namespace UnityEngine
         public Transform transform => collider != null ? collider.transform : null;
         public GameObject gameObject => collider != null ? collider.gameObject : null;
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Vector3 relativeVelocity { get; internal set; }
         public ContactPoint[] contacts { get; internal set; } = new ContactPoint[0];
-        public int contactCount => contacts.Length;
-        public ContactPoint GetContact(int index) => contacts[index];
     }
 }

@@ -13,8 +13,6 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
 
         // ---- host side ----
         /// Presses a key for the next frame: down and held during that frame, released (key up) the frame after.
@@ -25,10 +23,6 @@ namespace UnityEngine
             if (held) { if (s_held.Add(key)) s_down.Add(key); s_release.Remove(key); }
             else if (s_held.Remove(key)) s_up.Add(key);
         }
-        public static void PressMouse(int button) => Press(KeyCode.Mouse0 + button);
-        public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
-        /// Clears everything the host set.
-        public static void ResetAll() { s_held.Clear(); s_down.Clear(); s_up.Clear(); s_release.Clear(); s_axes.Clear(); mouseScrollDelta = Vector2.zero; }
 
         internal static void EndFrame()
         {
@@ -50,7 +44,6 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out var v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
 
         static bool TryKey(string name, out KeyCode k) => System.Enum.TryParse(name, true, out k);
     }
@@ -67,7 +60,5 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi { get; set; } = 96f;
-        public static bool fullScreen { get; set; }
     }
 }

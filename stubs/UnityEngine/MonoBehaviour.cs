@@ -10,8 +10,6 @@ namespace UnityEngine
         // lifecycle state kept by EngineLoop
         internal bool m_awoken, m_onEnabled, m_started;
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
         public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
         public Coroutine StartCoroutine(string methodName, object value)

@@ -33,6 +33,5 @@ namespace UnityEngine
         }
         public static Object[] FindObjectsOfTypeAll(Type type) => EngineLoop.FindAll(type, true).ToArray();
 
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 }

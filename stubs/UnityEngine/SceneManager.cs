@@ -8,18 +8,8 @@ namespace UnityEngine.SceneManagement
         internal int m_Handle;
         public string name => "main";
         public string path => "Assets/main.unity";
-        public int buildIndex => 0;
-        public bool isLoaded => m_Handle != 0;
         public int handle => m_Handle;
         public bool IsValid() => m_Handle != 0;
-        public int rootCount => GetRootGameObjects().Length;
-        public GameObject[] GetRootGameObjects()
-        {
-            var r = new List<GameObject>();
-            foreach (var go in EngineLoop.AllGameObjects())
-                if (go.transform.parent == null) r.Add(go);
-            return r.ToArray();
-        }
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
         public override bool Equals(object other) => other is Scene s && s.m_Handle == m_Handle;
@@ -30,8 +20,6 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        public static int sceneCount => 1;
         public static Scene GetActiveScene() => new Scene { m_Handle = 1 };
-        public static Scene GetSceneAt(int index) => GetActiveScene();
     }
 }

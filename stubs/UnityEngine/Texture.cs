@@ -35,7 +35,6 @@ namespace UnityEngine
             if (colors.Length < m_pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, m_pixels, m_pixels.Length);
         }
-        public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         internal void SetDecoded(int w, int h, Color32[] px) { m_width = w; m_height = h; m_pixels = px; }

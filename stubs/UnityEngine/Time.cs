@@ -10,19 +10,12 @@ namespace UnityEngine
         public static double timeAsDouble => time;
         public static float deltaTime => s_inFixed ? fixedDeltaTime : s_frameDelta;
         public static float unscaledTime { get; private set; }
-        public static double unscaledTimeAsDouble => unscaledTime;
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime => s_frameDelta;
         public static float fixedTime { get; private set; }
-        public static float fixedUnscaledTime => fixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float realtimeSinceStartup { get; private set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static float timeSinceLevelLoad => time;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static bool inFixedTimeStep => s_inFixed;
 
         internal static void BeginFrame(float dt)
         {
