@@ -165,11 +165,13 @@ public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
     public string m_category = "";
+    public string m_tooltip = "";
     public Sprite m_icon;
     public float m_ttl;
     public float m_cooldown;
     public string m_startMessage = "";
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
+    public EffectList m_startEffects = new EffectList();
     public float m_time;
     protected Character m_character;
     private int m_nameHash;
