@@ -45,7 +45,6 @@ namespace RiftHost
             if (!Terminal.commands.ContainsKey(a[0].ToLowerInvariant()) && Verb(a)) return;
             if (!global::Console.instance.TryRunCommand(line))
                 global::Console.instance.AddString("Unknown command: " + a[0]);
-            ZRoutedRpc.instance.Flush();
         }
 
         private bool Verb(string[] a)
@@ -58,7 +57,7 @@ namespace RiftHost
                     return true;
                 case "goto":
                     me.transform.position = new Vector3(F(a[1]), F(a[2]), F(a[3]));
-                    EngineLoop.Step(EngineLoop.FrameTime);
+                    Frame();
                     return true;
                 case "key":
                 {
@@ -80,7 +79,7 @@ namespace RiftHost
                     var target = Nearest<Interactable>(me.transform.position);
                     Say(target == null ? "nothing to interact with"
                         : "interact " + Name(target) + ": " + target.Interact(me, false, a.Length > 1 && a[1] == "alt"));
-                    EngineLoop.Step(EngineLoop.FrameTime);
+                    Frame();
                     return true;
                 }
                 case "use":
@@ -90,7 +89,7 @@ namespace RiftHost
                     if (item == null) Say("no " + a[1] + " in the inventory");
                     else if (target == null) Say("nothing to use it on");
                     else Say("use " + a[1] + " on " + Name(target) + ": " + target.UseItem(me, item));
-                    EngineLoop.Step(EngineLoop.FrameTime);
+                    Frame();
                     return true;
                 }
                 case "give":
@@ -247,6 +246,18 @@ namespace RiftHost
                 Say(tm.transform.root.name + "/" + tm.name + ": " + tm.text.Replace("\n", " | "));
             foreach (RuneStone stone in Object.FindObjectsOfType<RuneStone>().Where(s => Vector3.Distance(s.transform.position, me.transform.position) < 5f))
                 Say(stone.transform.root.name + ": " + stone.GetHoverText().Replace("\n", " | "));
+        }
+
+        /// <summary>
+        /// The frame after a player's move, interaction or use. Under `as` the act itself is the joined player's
+        /// client's, but the frame runs as the server's, as every other frame does (a trigger still hands a contact
+        /// to its player's client), so what the frame starts is not that client's own.
+        /// </summary>
+        private static void Frame()
+        {
+            ZNetPeer server = ZNet.instance.GetServerPeer();
+            if (server == null) EngineLoop.Step(EngineLoop.FrameTime);
+            else ZNet.RunAs(server.m_uid, () => EngineLoop.Step(EngineLoop.FrameTime));
         }
 
         private static T Nearest<T>(Vector3 from) where T : class =>

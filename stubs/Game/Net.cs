@@ -444,7 +444,6 @@ public class ZNet : MonoBehaviour
 
     private void Update()
     {
-        m_routedRpc.Flush();
         m_netTime += Time.deltaTime;
         foreach (ZNetPeer peer in m_peers)
         {
@@ -594,34 +593,6 @@ public class ZRoutedRpc
         foreach (object o in parameters) pkg.WriteObject(o);
         byte[] data = pkg.GetArray();
         long sender = ZNet.instance != null ? ZNet.instance.GetUID() : ZNet.s_localUid;
-        // A call made while a delivery runs (e.g. a reply) travels on: it arrives after the sender's own code has run on.
-        if (s_delivering > 0) m_queue.Add(() => Deliver(sender, targetPeerID, methodName, data));
-        else Deliver(sender, targetPeerID, methodName, data);
-    }
-
-    private readonly List<Action> m_queue = new List<Action>();
-    private static int s_delivering;
-
-    /// <summary>Delivers the calls still travelling (the host runs this after each line; ZNet each frame).</summary>
-    public void Flush()
-    {
-        while (m_queue.Count > 0)
-        {
-            Action[] due = m_queue.ToArray();
-            m_queue.Clear();
-            foreach (Action a in due) a();
-        }
-    }
-
-    private void Deliver(long sender, long targetPeerID, string methodName, byte[] data)
-    {
-        s_delivering++;
-        try { DeliverNow(sender, targetPeerID, methodName, data); }
-        finally { s_delivering--; }
-    }
-
-    private void DeliverNow(long sender, long targetPeerID, string methodName, byte[] data)
-    {
         m_functions.TryGetValue(methodName.GetStableHashCode(), out var f);
         if (f != null && (targetPeerID == Everybody || targetPeerID == ZNet.s_localUid)) ZNet.RunAs(ZNet.s_localUid, () => f(sender, new ZPackage(data)));
         foreach (ZNetPeer peer in m_peers.ToArray())

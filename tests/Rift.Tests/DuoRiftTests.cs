@@ -62,7 +62,9 @@ namespace Rift.Tests
             Assert.Contains("isOwner=False isPartner=True", duo);
             Assert.Contains("[worldtext] Stun in 1", duo);
             Assert.Contains(Text("rift_friendship_stun"), duo);
-            Assert.Single(duo.Split('\n'), l => l.Contains("멀리한 우정 스턴: 피해 3.8"));
+            // One stun while close, none once apart (until the partner steps out of the arena for the run).
+            string beforeRun = duo.Substring(0, duo.IndexOf("경계 이탈 감지: 플레이어=Mate", StringComparison.Ordinal));
+            Assert.Single(beforeRun.Split('\n'), l => l.Contains("멀리한 우정 스턴: 피해 3.8"));
 
             Assert.Contains(RiftReturnTexts.Get("rift_return_clear_hold").Split('(')[0], duo);
             Assert.Contains("최종 클리어 확정 — 파티원 복귀/이탈 확인", duo);
@@ -71,7 +73,8 @@ namespace Rift.Tests
             string coins = duo.Substring(duo.IndexOf(Text("rift_return_coin_hint"), StringComparison.Ordinal));
             Assert.Equal(2, coins.Split('\n').Count(l => l.Contains("+2 skill points")));
             Assert.Contains("진입 전 위치로 자동 귀환", coins);
-            Assert.Contains("[host] Player at (22000.00, 2.00, 3.00)", coins);
+            // Back on the ground by the altar (the partner still stands in the arena, 1000 m up).
+            Assert.Matches(@"\[host\] Player at \(22000\.00, \d\.\d\d, 3\.00\)", coins);
         }
 
         [Fact]

@@ -30,11 +30,9 @@ namespace Rift.Tests
                 Assert.True(RiftEventSettingsRpc.LastSettings.Presets.ContainsKey("p1"));
 
                 RiftEventSettingsRpc.SendSet("{\"tiers\":{\"swamp\":{\"reward\":{\"items\":[{\"prefab\":\"NoSuchThing\"}]}}}}");
-                world.Run("wait 0.1");
                 Assert.Equal("invalid|prefab_missing:NoSuchThing", codes[^1]);
                 Assert.False(RiftEventSettingsRpc.SendSet(new string('x', 32769)));
                 RiftEventSettingsRpc.SendRequest();
-                world.Run("wait 0.1");
                 Assert.StartsWith("data|", codes[^1]);
             }
             finally { RiftEventSettingsRpc.Received -= OnReceived; RiftEventSettingsRpc.SendSet("{}"); }
@@ -49,7 +47,6 @@ namespace Rift.Tests
             RiftEventListRpc.Received += OnList;
             world.Run("goto -43000 0 13000", "riftopen plains");
             RiftEventListRpc.SendRequest();
-            world.Run("wait 0.1");
             RiftEventListRpc.Received -= OnList;
             world.Run("riftclose plains", "wait 1");
             Assert.Contains("plains,", reply);
