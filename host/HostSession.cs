@@ -208,7 +208,8 @@ namespace RiftHost
                     return true;
                 case "look":
                     foreach (GameObject go in EngineLoop.AllGameObjects()
-                                 .Where(g => g.activeInHierarchy && g.transform.parent == null && g.GetComponent<ZNetView>() != null)
+                                 .Where(g => g.activeInHierarchy && (g.transform.parent == null && g.GetComponent<ZNetView>() != null
+                                             || g.GetComponents<MonoBehaviour>().OfType<Interactable>().Any()))
                                  .OrderBy(g => Vector3.Distance(g.transform.position, me.transform.position)).Take(40))
                     {
                         Character c = go.GetComponent<Character>();
