@@ -164,10 +164,10 @@ namespace CaptainSkillTree.Rewards
             return true;
         }
 
-        public static int GetPoints(long playerId) => s_points.TryGetValue(playerId, out int p) ? p : 0;
+        private static int GetPoints(long playerId) => s_points.TryGetValue(playerId, out int p) ? p : 0;
 
         /// <summary>The card coins' hp / stamina / eitr bonus gathered by that player (x, y, z).</summary>
-        public static Vector3 GetCardBonus(long playerId) => s_cardBonus.TryGetValue(playerId, out Vector3 b) ? b : Vector3.zero;
+        private static Vector3 GetCardBonus(long playerId) => s_cardBonus.TryGetValue(playerId, out Vector3 b) ? b : Vector3.zero;
 
         private static bool Drop(Vector3 position, string rewardId, long playerId, int points, bool card, float hp, float stamina, float eitr)
         {
@@ -195,13 +195,10 @@ namespace CaptainSkillTree.Rewards
     }
 
     /// <summary>A reward coin on the ground: only the player it was dropped for picks it up.</summary>
-    public class RewardCoin : MonoBehaviour, Hoverable, Interactable
+    public class RewardCoin : MonoBehaviour, Interactable
     {
         private ZNetView m_nview;
         private void Awake() { m_nview = GetComponent<ZNetView>(); }
-
-        public string GetHoverText() => GetHoverName() + " [E]";
-        public string GetHoverName() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("cst_card") ? "Card coin" : "Skill point coin";
 
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
