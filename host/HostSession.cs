@@ -261,8 +261,9 @@ namespace RiftHost
             else ZNet.RunAs(server.m_uid, () => EngineLoop.Step(EngineLoop.FrameTime));
         }
 
+        /// <summary>The nearest within 5 m that the game's hover can find: it hovers a collider and takes what sits on its object or a parent.</summary>
         private static T Nearest<T>(Vector3 from) where T : class =>
-            EngineLoop.AllGameObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<MonoBehaviour>()).OfType<T>()
+            Object.FindObjectsOfType<Collider>().Where(c => c.enabled).Select(c => c.GetComponentInParent<T>()).Where(t => t != null).Distinct()
                 .OrderBy(t => Vector3.Distance(((Component)(object)t).transform.position, from))
                 .FirstOrDefault(t => Vector3.Distance(((Component)(object)t).transform.position, from) < 5f);
 
