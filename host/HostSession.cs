@@ -228,10 +228,10 @@ namespace RiftHost
         /// <summary>What the player sees: every open window's texts and filled bars, and the texts of boards and guide stones near by.</summary>
         private static void Screen(Player me)
         {
-            foreach (Canvas canvas in Object.FindObjectsOfType<Canvas>().Where(c => c.transform.parent == null).OrderBy(c => c.sortingOrder))
+            foreach (Canvas canvas in Object.FindObjectsOfType<Canvas>().OrderBy(c => c.sortingOrder))
             {
                 var lines = new List<string>();
-                foreach (Graphic g in canvas.GetComponentsInChildren<Graphic>())
+                foreach (Graphic g in canvas.GetComponentsInChildren<Graphic>().Where(g => g.canvas == canvas))
                 {
                     string text = g is Text t ? t.text : g is TMPro.TMP_Text tmp ? tmp.text : null;
                     string name = g.transform.parent != canvas.transform ? g.transform.parent.name + "/" + g.name : g.name;
