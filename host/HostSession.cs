@@ -208,7 +208,7 @@ namespace RiftHost
                     return true;
                 case "look":
                     foreach (GameObject go in EngineLoop.AllGameObjects()
-                                 .Where(g => g.activeInHierarchy && (g.transform.parent == null && g.GetComponent<ZNetView>() != null
+                                 .Where(g => g.activeInHierarchy && (g.transform.parent == null && (g.GetComponent<ZNetView>() != null || Seen(g))
                                              || g.GetComponents<MonoBehaviour>().OfType<Interactable>().Any()))
                                  .OrderBy(g => Vector3.Distance(g.transform.position, me.transform.position)).Take(40))
                     {
@@ -219,6 +219,9 @@ namespace RiftHost
             }
             return false;
         }
+
+        /// <summary>A local object that shows or stands in the world: something drawn or solid in its hierarchy.</summary>
+        private static bool Seen(GameObject g) => g.GetComponentInChildren<Renderer>() != null || g.GetComponentInChildren<Collider>() != null;
 
         /// <summary>An enabled control of that name on an open window.</summary>
         private static Selectable Control(string name) =>
