@@ -113,12 +113,15 @@ namespace RiftHost
                     Character target = Character.GetAllCharacters().Where(c => c != me && c.name.IndexOf(a[1], StringComparison.OrdinalIgnoreCase) >= 0)
                         .OrderBy(c => Vector3.Distance(c.transform.position, me.transform.position)).FirstOrDefault();
                     if (target == null) { Say("no " + a[1] + " near"); return true; }
+                    string name = target.name;
                     var hit = new HitData { m_point = target.transform.position };
                     hit.m_damage.m_damage = F(a[2]);
                     hit.SetAttacker(me);
                     target.Damage(hit);
                     EngineLoop.Step(EngineLoop.FrameTime);
-                    Say("hit " + target.name + ": health " + target.GetHealth().ToString("0.#", CultureInfo.InvariantCulture));
+                    // A killed target is gone with its health record; its health ended at 0.
+                    bool dead = target.IsDead();
+                    Say("hit " + name + ": health " + (dead ? 0f : target.GetHealth()).ToString("0.#", CultureInfo.InvariantCulture) + (dead ? " (dead)" : ""));
                     return true;
                 }
                 case "hurt":
