@@ -126,8 +126,8 @@ namespace Rift.Altar
                 if (sep < 0) return;
                 string scope = payload.Substring(0, sep);
                 string body = payload.Substring(sep + 1);
-                // 캐릭터 행과 바닐라 마일스톤(#<id>:<킬목록>;...)은 # 앞뒤로 갈린다. 예전 발신자는 섹션이 없다.
-                int hash = body.IndexOf('#');
+                // 캐릭터 행과 바닐라 마일스톤(#<id>:<킬목록>;...)은 마지막 # 앞뒤로 갈린다(#event 행은 그 앞). 예전 발신자는 섹션이 없다.
+                int hash = body.LastIndexOf('#');
                 List<CharData> parsed = ParseChars(hash < 0 ? body : body.Substring(0, hash));
                 if (hash >= 0) ApplyVanillaKills(parsed, body.Substring(hash + 1));
                 if (scope == "me")

@@ -113,6 +113,17 @@ namespace Rift.Tests
         }
 
         [Fact]
+        public void MyRecordShowsTheEventEntriesAndAPlainBossKill()
+        {
+            World w = World.Get();
+            w.Run("goto -49000 0 21000", "riftopen swamp", "wait 1", "goto -49000 1 21004", "wait 3", "riftclose swamp", "wait 6",
+                "goto -49000 0 21000", "spawn Eikthyr -49000 0 21005", "hit Eikthyr 100000", "wait 3");
+            string mine = w.Run("key F7", "wait 1", "click Tab_Mine", "wait 1", "screen", "click Tab_Ranking", "key F7", "wait 1", "goto 0 0 0");
+            Assert.Matches(@"MyEventJoin: [1-9]\d*x", mine);
+            Assert.Contains("Page_Mine/Cell_0_vanilla: Defeated", mine);
+        }
+
+        [Fact]
         public void DeepNorthEventTextsNameTheRegion()
         {
             World w = World.Get();
