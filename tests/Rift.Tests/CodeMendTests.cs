@@ -124,6 +124,19 @@ namespace Rift.Tests
         }
 
         [Fact]
+        public void TheEventTabAddsAnItemWithTheTypedCount()
+        {
+            World w = World.Get();
+            w.Run("key F7", "wait 1", "click EventButton", "wait 1");
+            try
+            {
+                string added = w.Run("type Event_InItemName Coins", "type Event_InItemCount 3", "click Event_BtnAddItem", "wait 0.3", "screen");
+                Assert.Contains("Event_ItemRowItem/Count: x3", added);
+            }
+            finally { w.Run("click Tab_Ranking", "key F7", "wait 1"); }
+        }
+
+        [Fact]
         public void DeepNorthEventTextsNameTheRegion()
         {
             World w = World.Get();
