@@ -61,7 +61,7 @@ internal class StaleArenaSweeper : MonoBehaviour
     private static StaleArenaSweeper _instance;
 
     /// <summary>
-    /// 슬롯 정리 요청에서 보호하는 생성 직후 시간 (초).
+    /// 슬롯 정리 요청에서 보호하는 생성 직후 시간 (초). 강제 종료(forced)는 나이와 상관없이 정리한다.
     /// </summary>
     private const double FreshArenaSeconds = 30.0;
 
@@ -283,14 +283,14 @@ internal class StaleArenaSweeper : MonoBehaviour
         return deleted;
     }
 
-    internal static void ClearSlotRemnants(Vector3 slotPosition)
+    internal static void ClearSlotRemnants(Vector3 slotPosition, bool forced = false)
     {
         if (ZNet.instance == null || !ZNet.instance.IsServer() || ZDOMan.instance == null) return;
         if (_instance == null) return;
-        _instance.StartCoroutine(ClearSlotRemnantsRoutine(slotPosition));
+        _instance.StartCoroutine(ClearSlotRemnantsRoutine(slotPosition, forced));
     }
 
-    private static IEnumerator ClearSlotRemnantsRoutine(Vector3 slotPosition)
+    private static IEnumerator ClearSlotRemnantsRoutine(Vector3 slotPosition, bool forced)
     {
         const float clearRange = 1f;
         int cleared = 0;
@@ -325,7 +325,7 @@ internal class StaleArenaSweeper : MonoBehaviour
             if (arena == null || !arena.IsValid()) continue;
             if (Vector3.Distance(arena.GetPosition(), slotPosition) > clearRange) continue;
             long created = arena.GetLong(CreatedKey, 0);
-            if (created != 0 && now - (created / 1000.0) < StaleArenaSweeper.FreshArenaSeconds) continue;
+            if (!forced && created != 0 && now - (created / 1000.0) < StaleArenaSweeper.FreshArenaSeconds) continue;
             if (IsAnyPlayerNear(arena.GetPosition(), clearRadius + PlayerMargin))
             {
                 Plugin.Log.LogInfo($"[Rift] 슬롯 정리 요청 무시 — 아레나 근처에 플레이어가 있음: {slotPosition} (생성 후 {(created != 0 ? ((now - created / 1000.0)).ToString("F0") : "?")}초)");

@@ -273,7 +273,7 @@ namespace Rift.Command
             // 서버에 로드되지 않은 전장은 그 슬롯의 잔재(전장 기록과 주변)를 정리한다.
             foreach (var zdo in arenas)
                 if (ZNetScene.instance == null || ZNetScene.instance.FindInstance(zdo) == null)
-                    StaleArenaSweeper.ClearSlotRemnants(zdo.GetPosition());
+                    StaleArenaSweeper.ClearSlotRemnants(zdo.GetPosition(), forced: true);
 
             // 모든 peer가 자기 쪽 대상 플레이어와 전장을 정리하도록 알린다.
             // Tell every peer; each evicts its locally held player.

@@ -103,8 +103,6 @@ namespace Rift.Tests
             Rift.Command.RiftEventRpc.FindEvent("plains", new List<ZDO>(), arenas);
             ZDO arena = Assert.Single(arenas);
             Assert.Null(ZNetScene.instance.FindInstance(arena));
-            // The arena was made a minute ago, past the slot sweep's fresh guard.
-            arena.Set(Rift.Arena.StaleArenaSweeper.CreatedKey, arena.GetLong(Rift.Arena.StaleArenaSweeper.CreatedKey, 0) - 60000);
             string closed = w.Run("riftclose plains", "wait 2");
             string reopened = w.Run("riftopen plains");
             w.Run("riftclose plains", "wait 1");
