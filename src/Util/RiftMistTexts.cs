@@ -8,7 +8,7 @@ namespace Rift.Util;
 internal static class RiftMistTexts
 {
     // Taunts (boss speech bubbles)
-    internal const string TauntWispVeil = "rift_taunt_wisp_veil";
+    internal const string TauntWispVeil = "rift_taunt_witchlight";
     /// <summary>
     /// The spore and ambush keys share one cloud mechanic in their text: lights bind clouds, skulls
     /// grow them, and finding the phantom stops new ones.

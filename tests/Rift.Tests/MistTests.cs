@@ -50,6 +50,22 @@ namespace Rift.Tests
             ZNetScene.instance.Destroy(boss.gameObject);
             world.Run("wait 1");
         }
+
+        [Fact]
+        public void TheWitchLightsTauntShowsItsTextOverTheBoss()
+        {
+            World w = World.Get();
+            var f = SharedFight.Start(w, "Rift_ArenaMistlands", "Rift_SeekerQueen", 137000);
+            f.SetHp(0.79f);
+            var shown = new HashSet<string>();
+            f.Wait(15f, () =>
+            {
+                GameObject head = EngineLoop.AllGameObjects().FirstOrDefault(g => g.name == "Head" && g.transform.parent?.name == "RiftCenterBannerCanvas");
+                if (head != null) shown.Add(head.GetComponent<UnityEngine.UI.Text>().text);
+            });
+            f.End();
+            Assert.Contains("Lead my clouds into the lights of the mist and trap them, if you can!", shown);
+        }
     }
 
     public class MistRuleTests

@@ -21,7 +21,8 @@ namespace Rift.Boss.Skills
 		internal static void Taunt(Character boss, string key)
 		{
 			ZNetView nv = boss != null ? boss.GetComponent<ZNetView>() : null;
-			if (nv != null && nv.IsOwner()) RiftCenterBanner.ShowHead(boss.transform,Vector3.up*5f,RiftPlainsTexts.Get(key),5f);
+			string text = RiftPlainsTexts.Get(key); // 평원 표에 없는 키(요정의 베일 빛기둥)는 안개 표에서 찾는다
+			if (nv != null && nv.IsOwner()) RiftCenterBanner.ShowHead(boss.transform,Vector3.up*5f,text != key ? text : RiftMistTexts.Get(key),5f);
 		}
 		// 화상 한 틱. 피해를 줬으면 true(같은 플레이어는 0.9초에 한 번만).
 		internal static bool Burn(Character boss, ZNetView nview, Player player, double percentOfMaxHealth, PlainsHazardState hazards)
