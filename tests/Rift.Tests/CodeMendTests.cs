@@ -103,13 +103,35 @@ namespace Rift.Tests
             Rift.Command.RiftEventRpc.FindEvent("plains", new List<ZDO>(), arenas);
             ZDO arena = Assert.Single(arenas);
             Assert.Null(ZNetScene.instance.FindInstance(arena));
-            // The arena was made a minute ago, past the slot sweep's fresh guard.
-            arena.Set(Rift.Arena.StaleArenaSweeper.CreatedKey, arena.GetLong(Rift.Arena.StaleArenaSweeper.CreatedKey, 0) - 60000);
             string closed = w.Run("riftclose plains", "wait 2");
             string reopened = w.Run("riftopen plains");
             w.Run("riftclose plains", "wait 1");
             Assert.Contains("forcibly closed", closed);
             Assert.Contains("event Rift opened", reopened);
+        }
+
+        [Fact]
+        public void MyRecordShowsTheEventEntriesAndAPlainBossKill()
+        {
+            World w = World.Get();
+            w.Run("goto -49000 0 21000", "riftopen swamp", "wait 1", "goto -49000 1 21004", "wait 3", "riftclose swamp", "wait 6",
+                "goto -49000 0 21000", "spawn Eikthyr -49000 0 21005", "hit Eikthyr 100000", "wait 3");
+            string mine = w.Run("key F7", "wait 1", "click Tab_Mine", "wait 1", "screen", "click Tab_Ranking", "key F7", "wait 1", "goto 0 0 0");
+            Assert.Matches(@"MyEventJoin: [1-9]\d*x", mine);
+            Assert.Contains("Page_Mine/Cell_0_vanilla: Defeated", mine);
+        }
+
+        [Fact]
+        public void TheEventTabAddsAnItemWithTheTypedCount()
+        {
+            World w = World.Get();
+            w.Run("key F7", "wait 1", "click EventButton", "wait 1");
+            try
+            {
+                string added = w.Run("type Event_InItemName Coins", "type Event_InItemCount 3", "click Event_BtnAddItem", "wait 0.3", "screen");
+                Assert.Contains("Event_ItemRowItem/Count: x3", added);
+            }
+            finally { w.Run("click Tab_Ranking", "key F7", "wait 1"); }
         }
 
         [Fact]
