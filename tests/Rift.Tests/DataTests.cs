@@ -60,6 +60,28 @@ namespace Rift.Tests
             Player.m_localPlayer.m_customData.Remove("RiftLastUseDay_" + biome.ToLowerInvariant());
         }
 
+        [Theory]
+        [InlineData("Rift_Dragon", 124000, "Moder shakes you off her back!")]
+        [InlineData("Rift_Fader", 124500, "Fader shakes you off his back!")]
+        public void PlayerOnTheBossIsThrownOffWithItsOwnText(string boss, int x, string text)
+        {
+            World w = World.Get();
+            Player me = Player.m_localPlayer;
+            me.SetMaxHealth(100000f);
+            me.SetHealth(100000f);
+            w.Run($"goto {x} 0 0", $"spawn {boss} {x} 0 80", "wait 2");
+            Character c = Character.GetAllCharacters().First(ch => ch.name.StartsWith(boss) && Mathf.Abs(ch.transform.position.x - x) < 50f);
+            string said = "";
+            for (int i = 0; i < 10 && !said.Contains(text); i++)
+            {
+                Vector3 top = c.transform.position;
+                said += w.Run(string.Format(CultureInfo.InvariantCulture, "goto {0} {1} {2}", top.x, top.y + 2f, top.z), "wait 0.5");
+            }
+            ZNetScene.instance.Destroy(c.gameObject);
+            w.Run("wait 1", "goto 0 0 0");
+            Assert.Contains(text, said);
+        }
+
         [Fact]
         public void FrostJarFreezeShowsTheStunMarkerOverTheBoss()
         {
