@@ -193,6 +193,7 @@ namespace Rift.Config
                     string text = File.ReadAllText(path);
                     Dictionary<string, object> root = (Dictionary<string, object>)RiftJson.Parse(text);
                     tiers.Add(TierConfig.FromJson(root));
+                    TierValidator.Validate(name, tiers[tiers.Count - 1]);
                 }
                 catch (Exception ex)
                 {

@@ -46,6 +46,17 @@ namespace Rift.Tests
         }
 
         [Fact]
+        public void MisspeltRingKindInATierFileIsWarnedAtBoot()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "rift-ring-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "Rift", "tiers"));
+            using (var shipped = new StreamReader(typeof(Plugin).Assembly.GetManifestResourceStream("Rift.config.tiers.01_meadows.json")))
+                File.WriteAllText(Path.Combine(dir, "Rift", "tiers", "01_meadows.json"), shipped.ReadToEnd().Replace("\"kind\": \"low\"", "\"kind\": \"hihg\""));
+            string output = IntegrationTests.RunHost("", dir, "");
+            Assert.Contains("01_meadows.json difficulties.normal 2층 ringWave: kind가 알 수 없는 값이라 링웨이브가 꺼집니다", output);
+        }
+
+        [Fact]
         public void DisabledInTheGlobalFileItStopsAfterBinding()
         {
             string dir = Path.Combine(Path.GetTempPath(), "rift-off-" + Guid.NewGuid().ToString("N"));
