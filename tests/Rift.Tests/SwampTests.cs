@@ -22,6 +22,27 @@ namespace Rift.Tests
         }
 
         [Fact]
+        public void BoneSpikesAfterTheRopeHurtAPlayerInTheirLanes()
+        {
+            World w = World.Get();
+            var f = SharedFight.Start(w, "Rift_ArenaSwamp", "Rift_Bonemass", 125000);
+            f.SetHp(0.59f);
+            float worst = 0f;
+            string log = "";
+            // Right beside the boss every lane covers the player; the rope's own hits all come before the lanes show.
+            for (int i = 0; i < 240 && !log.Contains("Bonemass is exhausted"); i++)
+                log += f.Wait(0.5f, () =>
+                {
+                    if (f.Seen.Contains("Rift_BoneLanes")) worst = Mathf.Max(worst, 1f - f.Me.GetHealth() / f.Me.GetMaxHealth());
+                    f.Me.SetHealth(f.Me.GetMaxHealth());
+                    f.Me.transform.position = f.Boss.transform.position + new Vector3(0f, 0f, -1.5f);
+                }, heal: false);
+            f.End();
+            Assert.Contains("Bone spikes!", log);
+            Assert.True(worst > 0.05f, "worst hit in the lanes: " + worst + " of max health");
+        }
+
+        [Fact]
         public void SporeOrbsFlyAtAFarPlayerFromTheStart()
         {
             World w = World.Get();
