@@ -96,6 +96,9 @@ namespace UnityEngine
                         if (t != null && typeof(Component).IsAssignableFrom(t) && go.GetComponent(t) == null) go.AddComponent(t);
                     }
             }
+            // An input field shows its value in its child "Text" (the engine's default field), the field's text component.
+            foreach (var field in bundle.m_holder.GetComponentsInChildren<UI.InputField>(true))
+                field.textComponent = field.transform.Find("Text")?.GetComponent<UI.Text>();
             s_loaded.Add(bundle);
             return bundle;
         }
