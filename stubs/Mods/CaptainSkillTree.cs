@@ -102,7 +102,8 @@ namespace CaptainSkillTree.Jobs
     {
         private static readonly Dictionary<string, string> s_table = new Dictionary<string, string>
         {
-            { "warrior", "Warrior" }, { "archer", "Archer" }, { "mage", "Mage" }, { "guardian", "Guardian" }
+            { "Paladin", "Paladin" }, { "Tanker", "Tanker" }, { "Berserker", "Berserker" }, { "Rogue", "Rogue" }, { "Mage", "Mage" },
+            { "Archer", "Archer" }, { "Producer", "Producer" }
         };
         private static readonly Dictionary<long, string> s_jobs = new Dictionary<long, string>();
         private static readonly Dictionary<string, Sprite> s_icons = new Dictionary<string, Sprite>();

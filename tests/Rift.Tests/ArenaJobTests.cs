@@ -207,6 +207,14 @@ namespace Rift.Tests
         }
 
         [Fact]
+        public void BoardShowsTheSkillTreeJobByItsName()
+        {
+            string output = IntegrationTests.RunHost("--mods", Path.Combine(Path.GetTempPath(), "rift-job-" + System.Guid.NewGuid().ToString("N")),
+                "cst_job Tanker\nkey F7\nwait 1\nclick Tab_Mine\nwait 0.5\nscreen\n");
+            Assert.Contains("MyLevelJob: Lv 1  Tank\n", output);
+        }
+
+        [Fact]
         public void BoardHotkeyOpensTabsAndAdminEventTabOpensAndEndsEventRift()
         {
             _w.Run("goto 35000 0 0", "spawn offeraltar_eikthyr 35000 0 4", "key F7", "wait 1");

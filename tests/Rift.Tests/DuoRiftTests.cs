@@ -35,7 +35,7 @@ namespace Rift.Tests
             // The duo card coin carries a health bonus.
             using (var r = new StreamReader(typeof(Plugin).Assembly.GetManifestResourceStream("Rift.config.tiers.01_meadows.json")))
                 File.WriteAllText(Path.Combine(tiers, "01_meadows.json"), r.ReadToEnd().Replace("\"duoSkillPoints\": 2", "\"duoSkillPoints\": 2, \"duoCardHp\": 5"));
-            var input = new StringBuilder("cst_job warrior\njoin Mate\n");
+            var input = new StringBuilder("cst_job Archer\njoin Mate\n");
             // Duo: the key wants a party; the builder cannot start alone; partners too close, then apart.
             input.Append("goto 22000 0 0\nas Mate goto 22002 0 0\nspawn offeraltar_eikthyr 22000 0 3\ngive Rift_Key_Meadows_2P\n")
                 .Append("use Rift_Key_Meadows_2P\nparty Mate\nuse Rift_Key_Meadows_2P\nwait 1\ngoto 22000 2 3\nwait 3\n")
@@ -50,9 +50,9 @@ namespace Rift.Tests
             string output = IntegrationTests.RunHost("--mods", dir, input.ToString());
 
             string[] row = File.ReadAllLines(Path.Combine(dir, "Rift", "progress.txt")).Single().Split('|');
-            Assert.Equal(("meadows", "1", "1", "1", "warrior"), (row[2], row[3], row[4], row[10], row[13]));
+            Assert.Equal(("meadows", "1", "1", "1", "Archer"), (row[2], row[3], row[4], row[10], row[13]));
             Assert.True(float.Parse(row[6], System.Globalization.CultureInfo.InvariantCulture) > 50f, string.Join("|", row));
-            Assert.StartsWith("Player|Warrior|", File.ReadAllText(Path.Combine(dir, "Rift", "records_meadows_solo.txt")));
+            Assert.StartsWith("Player|Archer|", File.ReadAllText(Path.Combine(dir, "Rift", "records_meadows_solo.txt")));
 
             string duo = output.Substring(0, output.IndexOf("Mate left", StringComparison.Ordinal));
             int refused = duo.IndexOf(Text("rift_key_need_partner"), StringComparison.Ordinal);
