@@ -101,6 +101,18 @@ public static class GameWorld
     /// <summary>Locations (name | altar prefab inside): the game's location table that plug-ins copy parts from.</summary>
     private static readonly string[] s_locationTable = { "GDKing|offeraltar_gdking" };
 
+    /// <summary>The game's own words (token | English text) for what of its prefabs and messages the plug-in shows: boss names on the
+    /// boss bar, trophies and coins, the death message, the use key and the altar's and rune stone's texts.</summary>
+    private static readonly string[] s_words =
+    {
+        "enemy_eikthyr|Eikthyr", "enemy_gd_king|The Elder", "enemy_bonemass|Bonemass", "enemy_dragon|Dragon Queen", "enemy_goblinking|Goblin King",
+        "enemy_seekerqueen|Seeker Queen", "enemy_fader|Fader", "item_trophyeikthyr|Eikthyr trophy", "item_trophytheelder|The Elder trophy",
+        "item_trophybonemass|Bonemass trophy", "item_trophydragonqueen|Dragon Queen trophy", "item_trophygoblinking|Goblin King trophy",
+        "item_trophyseekerqueen|Seeker Queen trophy", "item_trophyfader|Fader trophy", "item_coins|Coins", "msg_youdied|You died", "KEY_Use|E",
+        "piece_rune_read|Read", "piece_offerbowl|Offering bowl", "msg_offerdone|The offering is accepted", "msg_offerwrong|That is the wrong offering",
+        "msg_incompleteoffering|Not enough to offer",
+    };
+
     private static readonly string[] s_statusEffects = { "Poison", "Burning", "Frost", "Wet", "Rested", "Smoked", "Lightning", "Spirit" };
 
     private static GameObject s_holder;
@@ -122,6 +134,7 @@ public static class GameWorld
             if (p != null && p.GetOwner() != 0L) ZNet.RunAs(p.GetOwner(), deliver);
             else deliver();
         };
+        foreach (string w in s_words) Localization.instance.AddWord(w.Split('|')[0], w.Split('|')[1]);
         s_holder = new GameObject("_GamePrefabs");
         s_holder.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(s_holder);
