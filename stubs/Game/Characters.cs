@@ -573,7 +573,7 @@ public class Player : Humanoid
         Game.instance?.GetPlayerProfile()?.SetDeathPoint(transform.position);
         m_onDeath?.Invoke();
         Message(MessageHud.MessageType.Center, "$msg_youdied");
-        if (this == m_localPlayer && Game.instance != null) Game.instance.RequestRespawn(10f, true);
+        if (IsOwner() && Game.instance != null) ZNet.RunAs(GetOwner(), () => Game.instance.RequestRespawn(10f, true));   // its own client asks
     }
 
     /// <summary>Moves the carried items into a grave at the place of death.</summary>

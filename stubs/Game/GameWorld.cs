@@ -192,20 +192,13 @@ public static class GameWorld
         return Game.instance.SpawnPlayer(SpawnPoint);
     }
 
-    /// <summary>A second player on its own peer: an object in this world, a peer the server knows, RPCs delivered to it.</summary>
+    /// <summary>A second player on its own peer: an object in this world, a peer the server knows, RPCs delivered to it; its client spawns its player.</summary>
     public static Player AddPlayer(string name)
     {
         Vector3 pos = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position + new Vector3(2f, 0f, 0f) : SpawnPoint;
         ZNetPeer peer = ZNet.instance.AddPeer(name, "peer_" + name);
-        GameObject go = null;
-        ZNet.RunAs(peer.m_uid, () => go = UnityEngine.Object.Instantiate(PlayerPrefab, pos, Quaternion.identity));
-        go.name = "Player";
-        Player player = go.GetComponent<Player>();
-        player.SetPlayerID(200000L + peer.m_uid, name);
-        player.m_hostName = peer.m_socket.GetHostName();
-        peer.m_characterID = go.GetComponent<ZNetView>().GetZDO().m_uid;
-        peer.m_refPos = pos;
-        ZNet.RunAs(peer.m_uid, () => player.OnSpawned(false));
+        Player player = null;
+        ZNet.RunAs(peer.m_uid, () => player = Game.instance.SpawnPlayer(pos));
         return player;
     }
 

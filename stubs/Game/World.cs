@@ -177,8 +177,8 @@ public class PlayerProfile
     private Vector3 m_customSpawnPoint;
     private bool m_haveCustomSpawnPoint;
 
-    /// <summary>One id per character: derived from the profile's name, so every run of that character has it.</summary>
-    public PlayerProfile(string filename = null) { m_filename = filename ?? "player"; m_playerID = 100000L + (m_filename.GetStableHashCode() & ((1 << 28) - 1)); }
+    /// <summary>One id per character: derived from the profile's name, so every run of that character has it (or the one given).</summary>
+    public PlayerProfile(string filename = null, long playerID = 0L) { m_filename = filename ?? "player"; m_playerID = playerID != 0L ? playerID : 100000L + (m_filename.GetStableHashCode() & ((1 << 28) - 1)); }
 
     public string GetName() => m_playerName;
     public void SetName(string name) => m_playerName = name;
@@ -203,7 +203,7 @@ public class PlayerProfile
     public bool Save() => true;
 }
 
-/// <summary>The play session: the local profile, spawning and respawning the player.</summary>
+/// <summary>The play session: each client's profile (the host's, and one per joined peer), spawning and respawning that client's player.</summary>
 public class Game : MonoBehaviour
 {
     public static Game instance;
@@ -212,38 +212,56 @@ public class Game : MonoBehaviour
     public float m_worldLevelEnemyHPMultiplier = 1f;
     public GameObject m_playerPrefab;
     private static PlayerProfile m_profile = new PlayerProfile();
+    private static readonly Dictionary<long, PlayerProfile> s_peerProfiles = new Dictionary<long, PlayerProfile>();
     private bool m_shuttingDown;
-    private bool m_requestRespawn;
-    private float m_respawnWait;
+    private readonly Dictionary<long, float> m_respawnWaits = new Dictionary<long, float>();   // client uid: seconds until its player respawns
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static void SetProfile(string name) { m_profile = new PlayerProfile(name); m_profile.SetName(name); }
-    public PlayerProfile GetPlayerProfile() => m_profile;
-    public void SavePlayerProfile(bool setLogoutPoint, bool blocking = false) { if (setLogoutPoint) m_profile.SaveLogoutPoint(); m_profile.Save(); }
+
+    /// <summary>The acting client's profile: a joined peer's keeps its name and the id its player was given on joining.</summary>
+    public PlayerProfile GetPlayerProfile()
+    {
+        ZNetPeer peer = ZNet.s_actingPeer;
+        if (peer == null) return m_profile;
+        if (!s_peerProfiles.TryGetValue(peer.m_uid, out PlayerProfile profile))
+        {
+            s_peerProfiles[peer.m_uid] = profile = new PlayerProfile(peer.m_playerName, 200000L + peer.m_uid);
+            profile.SetName(peer.m_playerName);
+        }
+        return profile;
+    }
+    public void SavePlayerProfile(bool setLogoutPoint, bool blocking = false) { PlayerProfile profile = GetPlayerProfile(); if (setLogoutPoint) profile.SaveLogoutPoint(); profile.Save(); }
     public bool IsShuttingDown() => m_shuttingDown;
     public void Shutdown() { m_profile.SaveLogoutPoint(); m_shuttingDown = true; }
     public float GetDifficultyDamageScaleEnemy(Vector3 pos) => 1f;
     public float GetDifficultyDamageScalePlayer(Vector3 pos) => 1f;
 
+    /// <summary>The acting client asks to respawn its own player after a delay (a later request replaces its earlier one).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RequestRespawn(float delay, bool afterDeath = false)
     {
-        m_requestRespawn = true;
-        m_respawnWait = delay;
+        m_respawnWaits[ZNet.instance.GetUID()] = delay;
     }
 
     private void Update()
     {
-        if (!m_requestRespawn) return;
-        m_respawnWait -= Time.deltaTime;
-        if (m_respawnWait > 0f) return;
-        m_requestRespawn = false;
-        SpawnPlayer(m_profile.HaveCustomSpawnPoint() ? m_profile.GetCustomSpawnPoint() : m_profile.GetHomePoint());
+        foreach (long uid in new List<long>(m_respawnWaits.Keys))
+        {
+            if ((m_respawnWaits[uid] -= Time.deltaTime) > 0f) continue;
+            m_respawnWaits.Remove(uid);
+            if (uid != ZNet.s_localUid && ZNet.instance.GetPeer(uid) == null) continue;   // that client has left
+            ZNet.RunAs(uid, () =>
+            {
+                PlayerProfile profile = GetPlayerProfile();
+                SpawnPlayer(profile.HaveCustomSpawnPoint() ? profile.GetCustomSpawnPoint() : profile.GetHomePoint());
+            });
+        }
     }
 
-    /// <summary>Spawns (or revives) the local player at a point.</summary>
+    /// <summary>Spawns (or revives) the acting client's player at a point; a joined peer's new player becomes its character.</summary>
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
         Player player = Player.m_localPlayer;
@@ -253,8 +271,10 @@ public class Game : MonoBehaviour
             go.name = "Player";
             player = go.GetComponent<Player>();
             Player.m_localPlayer = player;
-            m_profile.LoadPlayerData(player);
-            player.m_hostName = "local";
+            GetPlayerProfile().LoadPlayerData(player);
+            ZNetPeer peer = ZNet.s_actingPeer;
+            player.m_hostName = peer != null ? peer.m_socket.GetHostName() : "local";
+            if (peer != null) { peer.m_characterID = go.GetComponent<ZNetView>().GetZDO().m_uid; peer.m_refPos = spawnPoint; }
         }
         else
         {

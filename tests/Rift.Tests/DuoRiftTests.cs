@@ -122,6 +122,22 @@ namespace Rift.Tests
         }
 
         [Fact]
+        public void AJoinedPlayerWhoDiesRespawnsOnItsOwnClient()
+        {
+            World w = World.Get();
+            if (!Player.GetAllPlayers().Any(p => p.GetPlayerName() == "Mate")) w.Run("join Mate");
+            Player mate = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Mate");
+            Vector3 mine = Player.m_localPlayer.transform.position;
+            Assert.Contains("[msg Mate] You died", w.Run("as Mate hurt 100000000"));
+            Assert.True(mate.IsDead());
+            w.Run("wait 11");
+            Assert.False(mate.IsDead());
+            Assert.Equal(mate.GetMaxHealth(), mate.GetHealth());
+            // The host's own player stays where it was.
+            Assert.Equal(mine, Player.m_localPlayer.transform.position);
+        }
+
+        [Fact]
         public void ChainedBondSnapsWhenThePartnersStandTooFarApart()
         {
             World w = World.Get();
