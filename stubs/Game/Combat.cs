@@ -327,7 +327,7 @@ public class Attack
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
-    /// <summary>A melee swing: hits characters in front of the attacker within range.</summary>
+    /// <summary>A melee swing: hits characters in front of the attacker within range; a player's weapon that uses durability wears with each hit.</summary>
     public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {
         m_character = character; m_weapon = weapon;
@@ -343,6 +343,7 @@ public class Attack
             hit.m_hitType = character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
             hit.SetAttacker(character);
             c.Damage(hit);
+            if (weapon.m_shared.m_useDurability && character.IsPlayer()) weapon.m_durability = Mathf.Max(0f, weapon.m_durability - weapon.m_shared.m_useDurabilityDrain);
         }
         return true;
     }

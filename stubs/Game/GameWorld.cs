@@ -7,7 +7,7 @@ public static class GameWorld
 {
     /// <summary>
     /// The game's own prefabs that the plug-in clones or looks up by name, one per line:
-    /// name | kind | values. Kinds: item (type, stack), weapon (attack animation), creature (health, faction[, boss key, trophy[, default items]]),
+    /// name | kind | values. Kinds: item (type, stack), weapon (attack animation[, durability: it wears]), creature (health, faction[, boss key, trophy[, default items]]),
     /// piece, station, portal, altar (boss, offered item), runestone, destructible, tool (piece table), location and fx (no ZNetView).
     /// </summary>
     private static readonly string[] s_prefabTable =
@@ -22,6 +22,7 @@ public static class GameWorld
         "TrophyGoblinKing|item|Trophy|20",
         "TrophySeekerQueen|item|Trophy|20",
         "TrophyFader|item|Trophy|20",
+        "SwordIron|weapon|swing_longsword|200",
         "Eikthyr_Stomp|weapon|attack_stomp",
         "GoblinKing_Beam|weapon|beam",
         "GoblinKing_Meteor|weapon|cast_meteor",
@@ -256,6 +257,8 @@ public static class GameWorld
                     weapon.m_itemData.m_shared.m_damages.m_blunt = 20f;
                     weapon.m_itemData.m_shared.m_attack.m_attackAnimation = f[2];
                     weapon.m_itemData.m_shared.m_attack.m_attackRange = 3f;
+                    weapon.m_itemData.m_shared.m_useDurability = f.Length > 3;
+                    if (f.Length > 3) weapon.m_itemData.m_durability = weapon.m_itemData.m_shared.m_maxDurability = float.Parse(f[3], System.Globalization.CultureInfo.InvariantCulture);
                     weapon.m_itemData.m_dropPrefab = go;
                     break;
                 case "tool":

@@ -25,6 +25,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
+            public float m_useDurabilityDrain = 1f;
             public float m_blockPower = 10f;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;

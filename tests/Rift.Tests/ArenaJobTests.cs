@@ -93,7 +93,15 @@ namespace Rift.Tests
             Assert.Equal(1, Zdo(Find("Rift_Gateway", 24000)).GetInt("Rift_RunStarted", 0));
             Assert.Contains("Greyling", _w.Run("look"));
             Assert.Contains("place wood_floor: False", _w.Run("place wood_floor 24005 1002 3"));
-            Assert.Contains("Nothing needs repair.", _w.Run("goto 24003 1002.5 8", "interact alt"));
+            // A sword worn by the hit it lands is repaired at the stone (alt: Shift+E); then nothing needs repair.
+            _w.Run("give SwordIron", "riftitem SwordIron", "spawn Greyling 24003 1002 9", "goto 24003 1002.5 8", "key Mouse0");
+            ItemDrop.ItemData sword = Me.GetCurrentWeapon();
+            Assert.True(sword.m_durability < sword.GetMaxDurability());
+            Assert.Contains("All equipment repaired.", _w.Run("interact alt"));
+            Assert.Equal(sword.GetMaxDurability(), sword.m_durability);
+            Me.UnequipItem(sword);
+            Me.GetInventory().RemoveItem(sword);
+            Assert.Contains("Nothing needs repair.", _w.Run("interact alt"));
             Assert.Contains("[text] Meadows Rift", _w.Run("interact"));
             TextViewer.instance.Hide();
             Leave();
