@@ -149,7 +149,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     private void Fall(float dt)
     {
         if (m_flying || m_lastGroundTouch == 0f || (m_body != null && (m_body.isKinematic || m_body.velocity.y > 0f))) { m_fallSpeed = 0f; return; }
-        m_fallSpeed = Mathf.Min(m_fallSpeed + 9.81f * dt, 50f);
+        float maxFallSpeed = 50f;
+        m_seman.ModifyMaxFallSpeed(50f, ref maxFallSpeed);
+        m_fallSpeed = Mathf.Min(m_fallSpeed + 9.81f * dt, maxFallSpeed);
         Vector3 feet = transform.position;
         float to = feet.y - m_fallSpeed * dt;
         float terrain = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(feet) : 0f;

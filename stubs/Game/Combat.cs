@@ -199,6 +199,7 @@ public class SE_Stats : StatusEffect
     public float m_eitrRegenMultiplier = 1f;
     public float m_speedModifier;
     public float m_damageModifier = 1f;
+    public float m_maxMaxFallSpeed;   // above 0: the most a falling character reaches (slow fall)
 
     public override void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { if (m_damageModifier != 1f) hitData.ApplyModifier(m_damageModifier); }
 }
@@ -246,6 +247,11 @@ public class SEMan
     public StatusEffect GetStatusEffect(int nameHash) { foreach (StatusEffect se in m_statusEffects) if (se.NameHash() == nameHash) return se; return null; }
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
+    public void ModifyMaxFallSpeed(float baseMaxFallSpeed, ref float maxFallSpeed)
+    {
+        foreach (StatusEffect se in m_statusEffects)
+            if (se is SE_Stats stats && stats.m_maxMaxFallSpeed > 0f) maxFallSpeed = Mathf.Min(maxFallSpeed, stats.m_maxMaxFallSpeed);
+    }
     public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { foreach (StatusEffect se in m_statusEffects) se.ModifyAttack(skill, ref hitData); }
     public void OnDamaged(HitData hit, Character attacker) { foreach (StatusEffect se in m_statusEffects.ToArray()) se.OnDamaged(hit, attacker); }
 

@@ -356,6 +356,11 @@ public static class GameWorld
             }
         }
 
+        // The feather cape's equip status: slow fall.
+        var slowFall = ScriptableObject.CreateInstance<SE_Stats>();
+        slowFall.name = "SlowFall"; slowFall.m_name = "$se_slowfall_name"; slowFall.m_maxMaxFallSpeed = 5f;
+        s_prefabs["CapeFeather"].GetComponent<ItemDrop>().m_itemData.m_shared.m_equipStatusEffect = slowFall;
+
         PlayerPrefab = NewPrefab("Player");
         s_prefabs.Remove("Player");
         PlayerPrefab.AddComponent<Rigidbody>();

@@ -28,12 +28,12 @@ namespace Rift.Tests
             foreach (string k in Me.m_customData.Keys.Where(k => k.StartsWith("RiftLastUseDay")).ToList()) Me.m_customData.Remove(k);
         }
 
-        /// <summary>Opens a solo meadows rift at x with a key and walks into its gateway.</summary>
+        /// <summary>Opens a solo meadows rift at x with a key, walks into its gateway and lands (the entry's slow fall takes some 3 s).</summary>
         private string Enter(float x)
         {
             ClearDailyLimits();
             return _w.Run($"goto {x} 0 0", $"spawn offeraltar_eikthyr {x} 0 3", "give Rift_Key_Meadows_1P", "use Rift_Key_Meadows_1P",
-                "wait 1", $"goto {x} 2 3", "wait 2");
+                "wait 1", $"goto {x} 2 3", "wait 4");
         }
 
         private string Leave() => _w.Run("key LeftAlt+X", "wait 3");
@@ -59,7 +59,8 @@ namespace Rift.Tests
         [Fact]
         public void WalkingIntoGatewayBuildsArenaAndMovesPlayerIn()
         {
-            Enter(22000);
+            // The entry protection finds the feather cape's slow fall.
+            Assert.DoesNotContain("상태이상을 찾지 못해", Enter(22000));
             GameObject arena = Find("Rift_Arena", 22000);
             Assert.NotNull(arena);
             Assert.True(Me.transform.position.y > arena.transform.position.y - 1f);
