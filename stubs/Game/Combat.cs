@@ -416,7 +416,15 @@ public class BaseAI : MonoBehaviour
     public void SetAlerted(bool alert) { m_alerted = alert; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("alert", alert); }
     public bool IsAlerted() => m_alerted;
     public void StopMoving() { m_character?.SetMoveDir(Vector3.zero); }
-    public float GetAltitude() => transform.position.y;
+    /// <summary>Height above the ground below: the highest solid top under the creature (not a character's), or the terrain.</summary>
+    public float GetAltitude()
+    {
+        Vector3 p = transform.position;
+        float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(p) : 0f;
+        foreach (RaycastHit hit in Physics.RaycastAll(p + Vector3.up * 0.1f, Vector3.down, 1000f, Physics.AllLayers, QueryTriggerInteraction.Ignore))
+            if (hit.collider.GetComponentInParent<Character>() == null) ground = Mathf.Max(ground, hit.point.y);
+        return p.y - ground;
+    }
     public bool CanSeeTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) < m_viewRange;
     public bool CanHearTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) < m_hearRange;
     public virtual bool IsSleeping() => false;
@@ -440,6 +448,7 @@ public class MonsterAI : BaseAI
     {
         if (m_character == null || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_character.IsDead()) return;
         m_timeSinceSensedTargetCreature += Time.deltaTime;
+        if (m_randomFly || m_character.IsFlying()) UpdateTakeoffLanding(Time.deltaTime);
         if (m_targetCreature == null || m_targetCreature.IsDead())
         {
             m_targetCreature = null;
@@ -461,6 +470,25 @@ public class MonsterAI : BaseAI
     }
 
     private float m_attackTimer;
+    private float m_stateTime;   // seconds in the air or on the ground, whichever the creature is in now
+    private bool m_wasFlying;
+
+    /// <summary>A random flyer keeps to the ground for m_groundDuration seconds, then takes off; after m_airDuration seconds in the air
+    /// it lands. Flying, it climbs to m_flyAltitudeMin (in m_takeoffTime seconds); landed, it comes down the same way.</summary>
+    private void UpdateTakeoffLanding(float dt)
+    {
+        bool flying = m_character.IsFlying();
+        m_stateTime = flying == m_wasFlying ? m_stateTime + dt : 0f;
+        m_wasFlying = flying;
+        if (m_randomFly && m_stateTime >= (flying ? m_airDuration : m_groundDuration))
+        {
+            if (flying) m_character.Land(); else m_character.TakeOff();
+            return;
+        }
+        float altitude = GetAltitude(), step = m_flyAltitudeMin / Mathf.Max(0.1f, m_takeoffTime) * dt;
+        float climb = flying ? Mathf.Clamp(m_flyAltitudeMin - altitude, 0f, step) : -Mathf.Clamp(altitude, 0f, step);
+        if (climb != 0f) transform.position += Vector3.up * climb;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void OnDestroy() { base.OnDestroy(); }

@@ -356,6 +356,7 @@ public static class GameWorld
             }
         }
 
+        s_prefabs["Dragon"].GetComponent<MonsterAI>().m_randomFly = true;   // the mountain boss flies, and lands now and then
         // The feather cape's equip status: slow fall.
         var slowFall = ScriptableObject.CreateInstance<SE_Stats>();
         slowFall.name = "SlowFall"; slowFall.m_name = "$se_slowfall_name"; slowFall.m_maxMaxFallSpeed = 5f;
