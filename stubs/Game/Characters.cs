@@ -149,7 +149,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     private void Fall(float dt)
     {
         if (m_flying || m_lastGroundTouch == 0f || (m_body != null && (m_body.isKinematic || m_body.velocity.y > 0f))) { m_fallSpeed = 0f; return; }
-        m_fallSpeed = Mathf.Min(m_fallSpeed + 9.81f * dt, 50f);
+        float maxFallSpeed = 50f;
+        m_seman.ModifyMaxFallSpeed(50f, ref maxFallSpeed);
+        m_fallSpeed = Mathf.Min(m_fallSpeed + 9.81f * dt, maxFallSpeed);
         Vector3 feet = transform.position;
         float to = feet.y - m_fallSpeed * dt;
         float terrain = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(feet) : 0f;
@@ -573,7 +575,7 @@ public class Player : Humanoid
         Game.instance?.GetPlayerProfile()?.SetDeathPoint(transform.position);
         m_onDeath?.Invoke();
         Message(MessageHud.MessageType.Center, "$msg_youdied");
-        if (this == m_localPlayer && Game.instance != null) Game.instance.RequestRespawn(10f, true);
+        if (IsOwner() && Game.instance != null) ZNet.RunAs(GetOwner(), () => Game.instance.RequestRespawn(10f, true));   // its own client asks
     }
 
     /// <summary>Moves the carried items into a grave at the place of death.</summary>

@@ -7,7 +7,7 @@ public static class GameWorld
 {
     /// <summary>
     /// The game's own prefabs that the plug-in clones or looks up by name, one per line:
-    /// name | kind | values. Kinds: item (type, stack), weapon (attack animation), creature (health, faction[, boss key, trophy[, default items]]),
+    /// name | kind | values. Kinds: item (type, stack), weapon (attack animation[, durability: it wears]), creature (health, faction[, boss key, trophy[, default items]]),
     /// piece, station, portal, altar (boss, offered item), runestone, destructible, tool (piece table), location and fx (no ZNetView).
     /// </summary>
     private static readonly string[] s_prefabTable =
@@ -22,6 +22,7 @@ public static class GameWorld
         "TrophyGoblinKing|item|Trophy|20",
         "TrophySeekerQueen|item|Trophy|20",
         "TrophyFader|item|Trophy|20",
+        "SwordIron|weapon|swing_longsword|200",
         "Eikthyr_Stomp|weapon|attack_stomp",
         "GoblinKing_Beam|weapon|beam",
         "GoblinKing_Meteor|weapon|cast_meteor",
@@ -101,6 +102,18 @@ public static class GameWorld
     /// <summary>Locations (name | altar prefab inside): the game's location table that plug-ins copy parts from.</summary>
     private static readonly string[] s_locationTable = { "GDKing|offeraltar_gdking" };
 
+    /// <summary>The game's own words (token | English text) for what of its prefabs and messages the plug-in shows: boss names on the
+    /// boss bar, trophies and coins, the death message, the use key and the altar's and rune stone's texts.</summary>
+    private static readonly string[] s_words =
+    {
+        "enemy_eikthyr|Eikthyr", "enemy_gd_king|The Elder", "enemy_bonemass|Bonemass", "enemy_dragon|Dragon Queen", "enemy_goblinking|Goblin King",
+        "enemy_seekerqueen|Seeker Queen", "enemy_fader|Fader", "item_trophyeikthyr|Eikthyr trophy", "item_trophytheelder|The Elder trophy",
+        "item_trophybonemass|Bonemass trophy", "item_trophydragonqueen|Dragon Queen trophy", "item_trophygoblinking|Goblin King trophy",
+        "item_trophyseekerqueen|Seeker Queen trophy", "item_trophyfader|Fader trophy", "item_coins|Coins", "msg_youdied|You died", "KEY_Use|E",
+        "piece_rune_read|Read", "piece_offerbowl|Offering bowl", "msg_offerdone|The offering is accepted", "msg_offerwrong|That is the wrong offering",
+        "msg_incompleteoffering|Not enough to offer",
+    };
+
     private static readonly string[] s_statusEffects = { "Poison", "Burning", "Frost", "Wet", "Rested", "Smoked", "Lightning", "Spirit" };
 
     private static GameObject s_holder;
@@ -122,6 +135,7 @@ public static class GameWorld
             if (p != null && p.GetOwner() != 0L) ZNet.RunAs(p.GetOwner(), deliver);
             else deliver();
         };
+        foreach (string w in s_words) Localization.instance.AddWord(w.Split('|')[0], w.Split('|')[1]);
         s_holder = new GameObject("_GamePrefabs");
         s_holder.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(s_holder);
@@ -179,20 +193,13 @@ public static class GameWorld
         return Game.instance.SpawnPlayer(SpawnPoint);
     }
 
-    /// <summary>A second player on its own peer: an object in this world, a peer the server knows, RPCs delivered to it.</summary>
+    /// <summary>A second player on its own peer: an object in this world, a peer the server knows, RPCs delivered to it; its client spawns its player.</summary>
     public static Player AddPlayer(string name)
     {
         Vector3 pos = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position + new Vector3(2f, 0f, 0f) : SpawnPoint;
         ZNetPeer peer = ZNet.instance.AddPeer(name, "peer_" + name);
-        GameObject go = null;
-        ZNet.RunAs(peer.m_uid, () => go = UnityEngine.Object.Instantiate(PlayerPrefab, pos, Quaternion.identity));
-        go.name = "Player";
-        Player player = go.GetComponent<Player>();
-        player.SetPlayerID(200000L + peer.m_uid, name);
-        player.m_hostName = peer.m_socket.GetHostName();
-        peer.m_characterID = go.GetComponent<ZNetView>().GetZDO().m_uid;
-        peer.m_refPos = pos;
-        ZNet.RunAs(peer.m_uid, () => player.OnSpawned(false));
+        Player player = null;
+        ZNet.RunAs(peer.m_uid, () => player = Game.instance.SpawnPlayer(pos));
         return player;
     }
 
@@ -250,6 +257,8 @@ public static class GameWorld
                     weapon.m_itemData.m_shared.m_damages.m_blunt = 20f;
                     weapon.m_itemData.m_shared.m_attack.m_attackAnimation = f[2];
                     weapon.m_itemData.m_shared.m_attack.m_attackRange = 3f;
+                    weapon.m_itemData.m_shared.m_useDurability = f.Length > 3;
+                    if (f.Length > 3) weapon.m_itemData.m_durability = weapon.m_itemData.m_shared.m_maxDurability = float.Parse(f[3], System.Globalization.CultureInfo.InvariantCulture);
                     weapon.m_itemData.m_dropPrefab = go;
                     break;
                 case "tool":
@@ -346,6 +355,12 @@ public static class GameWorld
                     break;
             }
         }
+
+        s_prefabs["Dragon"].GetComponent<MonsterAI>().m_randomFly = true;   // the mountain boss flies, and lands now and then
+        // The feather cape's equip status: slow fall.
+        var slowFall = ScriptableObject.CreateInstance<SE_Stats>();
+        slowFall.name = "SlowFall"; slowFall.m_name = "$se_slowfall_name"; slowFall.m_maxMaxFallSpeed = 5f;
+        s_prefabs["CapeFeather"].GetComponent<ItemDrop>().m_itemData.m_shared.m_equipStatusEffect = slowFall;
 
         PlayerPrefab = NewPrefab("Player");
         s_prefabs.Remove("Player");

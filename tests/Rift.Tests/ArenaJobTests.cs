@@ -28,12 +28,12 @@ namespace Rift.Tests
             foreach (string k in Me.m_customData.Keys.Where(k => k.StartsWith("RiftLastUseDay")).ToList()) Me.m_customData.Remove(k);
         }
 
-        /// <summary>Opens a solo meadows rift at x with a key and walks into its gateway.</summary>
+        /// <summary>Opens a solo meadows rift at x with a key, walks into its gateway and lands (the entry's slow fall takes some 3 s).</summary>
         private string Enter(float x)
         {
             ClearDailyLimits();
             return _w.Run($"goto {x} 0 0", $"spawn offeraltar_eikthyr {x} 0 3", "give Rift_Key_Meadows_1P", "use Rift_Key_Meadows_1P",
-                "wait 1", $"goto {x} 2 3", "wait 2");
+                "wait 1", $"goto {x} 2 3", "wait 4");
         }
 
         private string Leave() => _w.Run("key LeftAlt+X", "wait 3");
@@ -59,7 +59,8 @@ namespace Rift.Tests
         [Fact]
         public void WalkingIntoGatewayBuildsArenaAndMovesPlayerIn()
         {
-            Enter(22000);
+            // The entry protection finds the feather cape's slow fall.
+            Assert.DoesNotContain("상태이상을 찾지 못해", Enter(22000));
             GameObject arena = Find("Rift_Arena", 22000);
             Assert.NotNull(arena);
             Assert.True(Me.transform.position.y > arena.transform.position.y - 1f);
@@ -93,7 +94,15 @@ namespace Rift.Tests
             Assert.Equal(1, Zdo(Find("Rift_Gateway", 24000)).GetInt("Rift_RunStarted", 0));
             Assert.Contains("Greyling", _w.Run("look"));
             Assert.Contains("place wood_floor: False", _w.Run("place wood_floor 24005 1002 3"));
-            Assert.Contains("Nothing needs repair.", _w.Run("goto 24003 1002.5 8", "interact alt"));
+            // A sword worn by the hit it lands is repaired at the stone (alt: Shift+E); then nothing needs repair.
+            _w.Run("give SwordIron", "riftitem SwordIron", "spawn Greyling 24003 1002 9", "goto 24003 1002.5 8", "key Mouse0");
+            ItemDrop.ItemData sword = Me.GetCurrentWeapon();
+            Assert.True(sword.m_durability < sword.GetMaxDurability());
+            Assert.Contains("All equipment repaired.", _w.Run("interact alt"));
+            Assert.Equal(sword.GetMaxDurability(), sword.m_durability);
+            Me.UnequipItem(sword);
+            Me.GetInventory().RemoveItem(sword);
+            Assert.Contains("Nothing needs repair.", _w.Run("interact alt"));
             Assert.Contains("[text] Meadows Rift", _w.Run("interact"));
             TextViewer.instance.Hide();
             Leave();
@@ -204,6 +213,14 @@ namespace Rift.Tests
             Leave();
             _w.Run("wait 1");
             Assert.False(canvas.activeInHierarchy);
+        }
+
+        [Fact]
+        public void BoardShowsTheSkillTreeJobByItsName()
+        {
+            string output = IntegrationTests.RunHost("--mods", Path.Combine(Path.GetTempPath(), "rift-job-" + System.Guid.NewGuid().ToString("N")),
+                "cst_job Tanker\nkey F7\nwait 1\nclick Tab_Mine\nwait 0.5\nscreen\n");
+            Assert.Contains("MyLevelJob: Lv 1  Tank\n", output);
         }
 
         [Fact]
