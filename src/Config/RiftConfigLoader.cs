@@ -90,7 +90,7 @@ namespace Rift.Config
                     (!(onDisk.Contains("\"extraLevelPerPlayer\"") && onDisk.Contains("\"poison_jar\"") && onDisk.Contains("\"giantJarKeepoutRadius\"") &&
                     onDisk.Contains("\"bone_cycle\"") && onDisk.Contains("\"pourHealPercent\"") && onDisk.Contains("\"floorMarkLift\"") &&
                     onDisk.Contains("\"repeatRitualHpFloor\"") && !onDisk.Contains("\"enableBeam\": true") && onDisk.Contains("\"requiredSolo\"") &&
-                    onDisk.Contains("\"bombFirstRitualOnly\"") && onDisk.Contains("\"rockCount\"") && onDisk.Contains("\"ropeBarCount\"")) ||
+                    onDisk.Contains("\"bombFirstRitualOnly\"") && onDisk.Contains("\"rockCount\"") && onDisk.Contains("\"ropeBarCount\"") && onDisk.Contains("\"bone_spike\"")) ||
                     onDisk.Contains("\"beamSpeed2\": -25.6"));
                 bool staleBlackforest = destPath.EndsWith("02_blackforest.json", StringComparison.OrdinalIgnoreCase) &&
                     !onDisk.Contains("\"summon_minion\"");

@@ -187,7 +187,7 @@ public static class GameWorld
         Create<TextInput>("TextInput");
         Create<Minimap>("Minimap");
         Create<AudioMan>("AudioMan");
-        Create<GameCamera>("GameCamera");
+        Create<GameCamera>("GameCamera", c => { c.gameObject.tag = "MainCamera"; c.gameObject.AddComponent<Camera>(); });   // the main camera
 
         Game.SetProfile(playerName);
         return Game.instance.SpawnPlayer(SpawnPoint);

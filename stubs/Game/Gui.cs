@@ -251,7 +251,7 @@ public class GameCamera : MonoBehaviour
     private void UpdateCamera(float dt, float unscaledDt)
     {
         Player p = Player.m_localPlayer;
-        if (p != null) transform.position = p.transform.position - p.transform.forward * m_distance + Vector3.up * 2f;
+        if (p != null) transform.SetPositionAndRotation(p.transform.position - p.transform.forward * m_distance + Vector3.up * 2f, p.transform.rotation);
         m_shake = Mathf.Max(0f, m_shake - dt);
     }
 

@@ -82,7 +82,7 @@ namespace Rift.Tests
             for (int i = 0; i < 30 && Rift.Session.ArenaRespawnInvulnerability.Active(me); i++) world.Run("wait 1");
             me.m_maxAirAltitude = -10000f;
             string said = world.Run("goto 4000 2 80", "wait 1");
-            Assert.Contains("Moder shakes you off her back!", said);
+            Assert.Contains("Yagluth shakes you off his body!", said);
             Assert.True(Vector3.Distance(me.transform.position, new Vector3(4000f, 2f, 80f)) > 2f);
             Assert.True(me.GetHealth() < me.GetMaxHealth());
             Assert.True(me.m_maxAirAltitude > -1000f);

@@ -63,6 +63,7 @@ namespace Rift.Tests
             {
                 Assert.Contains("Skill Points: enter a number from 0 to 20.", _w.Run("type Event_InSkillPoints 99", "screen"));
                 Assert.Contains("Event_Status: Settings saved.", _w.Run("type Event_InSkillPoints 5", "click Event_BtnSave", "wait 1", "screen"));
+                Assert.Contains("Event_InSkillPoints/Text: 5", _w.Run("click Tab_Ranking", "click EventButton", "wait 0.3", "screen"));
                 Assert.Contains("Meadows: Rift open", _w.Run("click Event_Tier_meadows", "click Event_BtnOpen", "wait 3", "screen"));
                 Assert.Contains("No event is running.", _w.Run("click Event_BtnForceEnd", "wait 0.3", "click Event_BtnForceEnd", "wait 3", "screen"));
             }
@@ -80,6 +81,7 @@ namespace Rift.Tests
                 int max = Mathf.CeilToInt(f.Boss.GetMaxHealth());
                 Assert.Contains(Mathf.CeilToInt(f.Boss.GetHealth()).ToString("N0") + " / " + max.ToString("N0"), screen);
                 Assert.Contains("Seg0: fill 0.00", screen);
+                Assert.Contains("NameText: Eikthyr", screen);
             }
             finally { f.End(); }
         }
