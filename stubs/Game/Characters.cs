@@ -150,7 +150,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         if (m_flying || m_lastGroundTouch == 0f || (m_body != null && (m_body.isKinematic || m_body.velocity.y > 0f))) { m_fallSpeed = 0f; return; }
         float maxFallSpeed = 50f;
-        m_seman.ModifyMaxFallSpeed(50f, ref maxFallSpeed);
+        m_seman.ModifyMaxFallSpeed(ref maxFallSpeed);
         m_fallSpeed = Mathf.Min(m_fallSpeed + 9.81f * dt, maxFallSpeed);
         Vector3 feet = transform.position;
         float to = feet.y - m_fallSpeed * dt;

@@ -247,7 +247,7 @@ public class SEMan
     public StatusEffect GetStatusEffect(int nameHash) { foreach (StatusEffect se in m_statusEffects) if (se.NameHash() == nameHash) return se; return null; }
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
-    public void ModifyMaxFallSpeed(float baseMaxFallSpeed, ref float maxFallSpeed)
+    public void ModifyMaxFallSpeed(ref float maxFallSpeed)
     {
         foreach (StatusEffect se in m_statusEffects)
             if (se is SE_Stats stats && stats.m_maxMaxFallSpeed > 0f) maxFallSpeed = Mathf.Min(maxFallSpeed, stats.m_maxMaxFallSpeed);

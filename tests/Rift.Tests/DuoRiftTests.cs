@@ -44,9 +44,9 @@ namespace Rift.Tests
                 // The run, with the partner away when the boss falls; back through the gateway; the coins.
                 .Append("goto 22000 1002 3\nkey LeftShift+F\nas Mate goto 22005 0 0\n").Append(ClearMeadows(22000))
                 .Append("as Mate goto 22000 2 3\nwait 35\ngoto 21998.5 1002 3\ninteract\ngoto 22001.5 1002 3\ninteract\nwait 3\nlook\n");
-            // Solo, once the partner has gone: key, gateway, run, boss.
+            // Solo, once the partner has gone: key, gateway, run, boss; the coin, at the centre where the bed stands, is picked up and the return follows.
             input.Append("leave Mate\ngoto 21000 0 0\nspawn offeraltar_eikthyr 21000 0 3\ngive Rift_Key_Meadows_1P\nuse Rift_Key_Meadows_1P\nwait 1\n")
-                .Append("goto 21000 2 3\nwait 5\ngoto 21000 1002 3\nkey LeftShift+F\n").Append(ClearMeadows(21000));
+                .Append("goto 21000 2 3\nwait 5\ngoto 21000 1002 3\nkey LeftShift+F\n").Append(ClearMeadows(21000)).Append("interact\nwait 40\nlook\n");
             string output = IntegrationTests.RunHost("--mods", dir, input.ToString());
 
             string[] row = File.ReadAllLines(Path.Combine(dir, "Rift", "progress.txt")).Single().Split('|');
@@ -75,6 +75,12 @@ namespace Rift.Tests
             Assert.Contains("진입 전 위치로 자동 귀환", coins);
             // Back on the ground by the altar (the partner still stands in the arena, 1000 m up).
             Assert.Matches(@"\[host\] Player at \(22000\.00, \d\.\d\d, 3\.00\)", coins);
+
+            Assert.Contains("[host] hit Rift_Eikthyr(Clone): health 0 (dead)", output);
+            string solo = output.Substring(output.LastIndexOf("[host] interact", StringComparison.Ordinal));
+            Assert.StartsWith("[host] interact CST_RewardCoin: True", solo);
+            Assert.Contains("진입 전 위치로 자동 귀환", solo);
+            Assert.Matches(@"\[host\] Player at \(21000\.00, \d\.\d\d, 3\.00\)", solo);
         }
 
         [Fact]

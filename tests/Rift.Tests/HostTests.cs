@@ -122,23 +122,6 @@ namespace Rift.Tests
         }
 
         [Fact]
-        public void WithTheSkillTreePlugInASoloClearsCoinIsPickedUpByInteractAndTheReturnFollows()
-        {
-            // A solo meadows run at 24000 through its floors to the boss; the coin drops at the centre, where the bed stands.
-            string fight = "hit Greyling 1000\nhit Greyling 1000\nhit Neck 1000\nhit Neck 1000\nwait 1\n", press = "goto 24000 1002 3\nkey LeftShift+F\n";
-            string input = "goto 24000 0 0\nspawn offeraltar_eikthyr 24000 0 3\ngive Rift_Key_Meadows_1P\nuse Rift_Key_Meadows_1P\nwait 1\ngoto 24000 2 3\nwait 5\n" +
-                press + string.Concat(Enumerable.Repeat(fight, 22)) + press + press + string.Concat(Enumerable.Repeat(fight, 28)) + press + press +
-                string.Concat(Enumerable.Repeat(fight, 5)) + press + "wait 3\nhit Rift_Eikthyr 100000\nwait 2\nhit Rift_Eikthyr 100000\nwait 8\ninteract\nwait 40\nlook\n";
-            string output = IntegrationTests.RunHost("--mods", Path.Combine(Path.GetTempPath(), "rift-coin-" + Guid.NewGuid().ToString("N")), input);
-
-            Assert.Contains("[host] hit Rift_Eikthyr(Clone): health 0 (dead)", output);
-            string after = output.Substring(output.IndexOf("[host] interact", StringComparison.Ordinal));
-            Assert.StartsWith("[host] interact CST_RewardCoin: True", after);
-            Assert.Contains("진입 전 위치로 자동 귀환", after);
-            Assert.Matches(@"\[host\] Player at \(24000\.00, \d\.\d\d, 3\.00\)", after);
-        }
-
-        [Fact]
         public void AnotherLanguageAndASecondRunOnTheSameConfigRecogniseTheCharacter()
         {
             string dir = Path.Combine(Path.GetTempPath(), "rift-lang-" + Guid.NewGuid().ToString("N"));
