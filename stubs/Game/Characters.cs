@@ -465,7 +465,7 @@ public class Player : Humanoid
         base.OnDestroy();
     }
 
-    /// <summary>The local player's hands: keys and mouse of this frame become controls.</summary>
+    /// <summary>The local player's hands: keys and mouse of this frame become controls (left button attacks, right blocks, middle is the secondary attack).</summary>
     private void Update()
     {
         if (this != m_localPlayer || IsDead() || !TakeInput()) return;
@@ -474,8 +474,8 @@ public class Player : Humanoid
         if (Input.GetKey(KeyCode.S)) dir -= transform.forward;
         if (Input.GetKey(KeyCode.D)) dir += transform.right;
         if (Input.GetKey(KeyCode.A)) dir -= transform.right;
-        SetControls(dir, Input.GetMouseButtonDown(0), Input.GetMouseButton(0), Input.GetMouseButtonDown(1), Input.GetMouseButton(1),
-            Input.GetMouseButtonDown(2), Input.GetMouseButton(2), Input.GetKeyDown(KeyCode.Space), Input.GetKey(KeyCode.LeftControl),
+        SetControls(dir, Input.GetMouseButtonDown(0), Input.GetMouseButton(0), Input.GetMouseButtonDown(2), Input.GetMouseButton(2),
+            Input.GetMouseButtonDown(1), Input.GetMouseButton(1), Input.GetKeyDown(KeyCode.Space), Input.GetKey(KeyCode.LeftControl),
             Input.GetKey(KeyCode.LeftShift), false, false);
     }
 

@@ -15,6 +15,7 @@ public static class GameWorld
         "Coins|item|Material|999",
         "CapeFeather|item|Shoulder|1",
         "ArrowWood|item|Ammo|100",
+        "ShieldWood|item|Shield|1",
         "TrophyEikthyr|item|Trophy|20",
         "TrophyTheElder|item|Trophy|20",
         "TrophyBonemass|item|Trophy|20",

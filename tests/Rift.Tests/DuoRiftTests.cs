@@ -86,14 +86,24 @@ namespace Rift.Tests
         [Fact]
         public void RoleSwapAlternatesAndTheRunOutlivesItsBuilder()
         {
+            string dir = Path.Combine(Path.GetTempPath(), "rift-role-" + Guid.NewGuid().ToString("N"));
+            string tiers = Directory.CreateDirectory(Path.Combine(dir, "Rift", "tiers")).FullName;
+            // A red block costs 4 % of health instead of 10 %, so the player outlives the blocks below.
+            using (var r = new StreamReader(typeof(Plugin).Assembly.GetManifestResourceStream("Rift.config.tiers.02_blackforest.json")))
+                File.WriteAllText(Path.Combine(tiers, "02_blackforest.json"), r.ReadToEnd().Replace("\"roleSwap\": {", "\"roleSwap\": { \"penaltyPercent\": 4,"));
             // The partner stands where the gateway opens, so it walks in and builds the arena.
             var input = new StringBuilder("join Mate\nparty Mate\ngoto 23000 0 0\nas Mate goto 23000 2 3\nspawn offeraltar_gdking 23000 0 3\n")
                 .Append("give Rift_Key_Blackforest_2P\nuse Rift_Key_Blackforest_2P\nwait 3\ngoto 23000 2 3\nwait 3\n")
                 .Append("goto 22988 1002 3\nas Mate goto 23012 1002 3\nspawn Rift_GDKing 22988 1002 100\nwait 1\n")
-                .Append(Repeat("look\nhit Rift_GDKing 1\nlook\nwait 3\n", 7)).Append("hit Rift_GDKing 1000000\nhit Rift_GDKing 1000000\nwait 3\n")
+                .Append(Repeat("look\nhit Rift_GDKing 1\nlook\nwait 3\n", 7))
+                // Back from a death, both partners more than 100 m from the boss (out of its ground bursts), I hold my shield up
+                // against a greydwarf's hits.
+                .Append("hurt 1000\nas Mate goto 23012 1002 -3\nwait 11\ngoto 22988 1002 -2\ngive ShieldWood\nriftitem ShieldWood\n")
+                .Append("spawn Greydwarf 22988 1002 -0.5\n").Append(Repeat("look\nkey Mouse1 2.4\n", 10)).Append("look\nhit Greydwarf 1000\n")
+                .Append("hit Rift_GDKing 1000000\nhit Rift_GDKing 1000000\nwait 3\n")
                 .Append("goto 23000 1002 3\nkey LeftShift+F\n").Append(Repeat("hit Greydwarf 1000\nwait 1\n", 3))
                 .Append("leave Mate\n").Append(Repeat("hit Greydwarf 1000\nwait 1\n", 30));
-            string output = IntegrationTests.RunHost("--mods", Path.Combine(Path.GetTempPath(), "rift-role-" + Guid.NewGuid().ToString("N")), input.ToString());
+            string output = IntegrationTests.RunHost("--mods", dir, input.ToString());
 
             Assert.Contains("아레나 생성 시작: 플레이어=", output);
             Assert.Contains(RiftLocalization.Get("rift_role_swapped"), output);
@@ -119,6 +129,23 @@ namespace Rift.Tests
                 }
             }
             Assert.True(blue > 0 && red > 0, $"blue {blue} red {red}");
+
+            // My health over each stretch of holding the block (a greydwarf hit lands in each): a blue block heals, a red one costs.
+            float last = -1f;
+            int healed = 0, paid = 0;
+            foreach (string l in output.Substring(output.IndexOf("[host] hurt Player", StringComparison.Ordinal)).Split('\n').Where(l => !l.StartsWith("[msg Mate]")))
+            {
+                if (l.Contains(RiftLocalization.Get("rift_role_blue"))) (role, last) = ("blue", -1f);
+                else if (l.Contains(RiftLocalization.Get("rift_role_red"))) (role, last) = ("red", -1f);
+                else if (l.StartsWith("[host] Player at (22988.00, 1002.00, -2.00)"))
+                {
+                    float health = float.Parse(l.Substring(l.LastIndexOf(' ') + 1), System.Globalization.CultureInfo.InvariantCulture);
+                    if (last > 0f && role == "blue") { Assert.True(health >= last, output); healed += health > last ? 1 : 0; }
+                    else if (last > 0f) { Assert.True(health < last, output); paid++; }
+                    last = health;
+                }
+            }
+            Assert.True(healed > 0 && paid > 0, $"healed {healed} paid {paid}");
 
             string after = output.Substring(output.IndexOf("Mate left", StringComparison.Ordinal));
             int takeover = after.IndexOf("빌더 인수 시작", StringComparison.Ordinal);
