@@ -104,13 +104,14 @@ public static class GameWorld
     private static readonly string[] s_locationTable = { "GDKing|offeraltar_gdking" };
 
     /// <summary>The game's own words (token | English text) for what of its prefabs and messages the plug-in shows: boss names on the
-    /// boss bar, trophies and coins, the death message, the use key and the altar's and rune stone's texts.</summary>
+    /// boss bar, trophies, coins and the player's items, the death message, the use key and the altar's and rune stone's texts.</summary>
     private static readonly string[] s_words =
     {
         "enemy_eikthyr|Eikthyr", "enemy_gd_king|The Elder", "enemy_bonemass|Bonemass", "enemy_dragon|Dragon Queen", "enemy_goblinking|Goblin King",
         "enemy_seekerqueen|Seeker Queen", "enemy_fader|Fader", "item_trophyeikthyr|Eikthyr trophy", "item_trophytheelder|The Elder trophy",
         "item_trophybonemass|Bonemass trophy", "item_trophydragonqueen|Dragon Queen trophy", "item_trophygoblinking|Goblin King trophy",
-        "item_trophyseekerqueen|Seeker Queen trophy", "item_trophyfader|Fader trophy", "item_coins|Coins", "msg_youdied|You died", "KEY_Use|E",
+        "item_trophyseekerqueen|Seeker Queen trophy", "item_trophyfader|Fader trophy", "item_coins|Coins", "item_arrowwood|Wood arrow",
+        "item_capefeather|Feather cape", "item_swordiron|Iron sword", "item_hammer|Hammer", "item_shieldwood|Wood shield", "msg_youdied|You died", "KEY_Use|E",
         "piece_rune_read|Read", "piece_offerbowl|Offering bowl", "msg_offerdone|The offering is accepted", "msg_offerwrong|That is the wrong offering",
         "msg_incompleteoffering|Not enough to offer",
     };

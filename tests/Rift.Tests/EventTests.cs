@@ -57,11 +57,12 @@ namespace Rift.Tests
         {
             World world = World.Get();
             Player me = Player.m_localPlayer;
-            int before = me.GetInventory().CountItems("$item_coins");
-            RewardSnapshot.TryParse("sp=1;gold=0;items=Coins:4", out RewardSnapshot snap);
+            int before = me.GetInventory().CountItems("$item_coins"), start = world.Log.Length;
+            RewardSnapshot.TryParse("sp=1;gold=0;items=Coins:4,ArrowWood:2", out RewardSnapshot snap);
             EventRewardGrant.Grant(me, "swamp", "evtest1", snap);
             EventRewardGrant.Grant(me, "swamp", "evtest1", snap);
             Assert.Equal(before + 4, me.GetInventory().CountItems("$item_coins"));
+            Assert.Single(world.Log.Substring(start).Split('\n'), l => l.StartsWith("[msg] Wood arrow x2"));
         }
 
         [Theory]
