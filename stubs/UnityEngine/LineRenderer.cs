@@ -17,6 +17,19 @@ namespace UnityEngine
         public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
         public Vector3 GetPosition(int index) => m_positions[index];
 
+        // A line's bounds cover its points: as they are in world space, else through its transform.
+        public override Bounds bounds
+        {
+            get
+            {
+                if (m_positions.Length == 0) return base.bounds;
+                Matrix4x4 m = transform.localToWorldMatrix;
+                Bounds b = new Bounds(useWorldSpace ? m_positions[0] : m.MultiplyPoint3x4(m_positions[0]), Vector3.zero);
+                foreach (Vector3 p in m_positions) b.Encapsulate(useWorldSpace ? p : m.MultiplyPoint3x4(p));
+                return b;
+            }
+        }
+
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;

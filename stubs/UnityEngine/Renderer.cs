@@ -65,7 +65,7 @@ namespace UnityEngine
             var mf = gameObject != null ? gameObject.GetComponent<MeshFilter>() : null;
             return mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
         }
-        public Bounds bounds
+        public virtual Bounds bounds
         {
             get
             {
