@@ -213,10 +213,10 @@ namespace RiftHost
                     foreach (GameObject go in EngineLoop.AllGameObjects()
                                  .Where(g => g.activeInHierarchy && (g.transform.parent == null && (g.GetComponent<ZNetView>() != null || Seen(g))
                                              || g.GetComponents<MonoBehaviour>().OfType<Interactable>().Any()))
-                                 .OrderBy(g => Vector3.Distance(g.transform.position, me.transform.position)).Take(40))
+                                 .OrderBy(g => Vector3.Distance(SeenAt(g), me.transform.position)).Take(40))
                     {
                         Character c = go.GetComponent<Character>();
-                        Say(go.name + " at " + go.transform.position + (c != null ? " health " + c.GetHealth().ToString("0.#", CultureInfo.InvariantCulture) : ""));
+                        Say(go.name + " at " + SeenAt(go) + (c != null ? " health " + c.GetHealth().ToString("0.#", CultureInfo.InvariantCulture) : ""));
                     }
                     return true;
             }
@@ -225,6 +225,20 @@ namespace RiftHost
 
         /// <summary>A local object that shows or stands in the world: something drawn or solid in its hierarchy.</summary>
         private static bool Seen(GameObject g) => g.GetComponentInChildren<Renderer>() != null || g.GetComponentInChildren<Collider>() != null;
+
+        /// <summary>
+        /// Where an object is seen: a networked object or a character where it stands; a local one at the middle of its
+        /// drawn parts (many effects keep their root at the origin and draw children in the world), else at its root.
+        /// </summary>
+        private static Vector3 SeenAt(GameObject g)
+        {
+            if (g.GetComponent<ZNetView>() != null || g.GetComponent<Character>() != null) return g.transform.position;
+            Renderer[] drawn = g.GetComponentsInChildren<Renderer>().Where(r => r.enabled).ToArray();
+            if (drawn.Length == 0) return g.transform.position;
+            Bounds b = drawn[0].bounds;
+            foreach (Renderer r in drawn) b.Encapsulate(r.bounds);
+            return b.center;
+        }
 
         /// <summary>An enabled control of that name on an open window.</summary>
         private static Selectable Control(string name) =>
