@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -15,10 +16,19 @@ namespace Rift.Tests
             f.SetHp(0.79f);
             string log = f.Wait(25f);
             string seen = string.Join(",", f.Seen);
+            // The player walks to the nearest purple pool where `look` shows it and stands in it until the jar is full.
+            string fill = "";
+            for (int i = 0; i < 30 && !fill.Contains("Your jar is full"); i++)
+            {
+                Match pool = Regex.Match(w.Run("look"), @"Rift_PurpleMire at \((\S+), (\S+), (\S+)\)");
+                if (pool.Success) w.Run($"goto {pool.Groups[1]} {pool.Groups[2]} {pool.Groups[3]}");
+                fill += f.Wait(0.5f);
+            }
             f.End();
             Assert.Contains("shield of poison", log);
             Assert.Contains("Rift_GiantJar", seen + log);
-            Assert.DoesNotContain("Exception", log);
+            Assert.Contains("Your jar is full", fill);
+            Assert.DoesNotContain("Exception", log + fill);
         }
 
         [Fact]
