@@ -227,12 +227,12 @@ namespace RiftHost
         private static bool Seen(GameObject g) => g.GetComponentInChildren<Renderer>() != null || g.GetComponentInChildren<Collider>() != null;
 
         /// <summary>
-        /// Where an object is seen: a networked object or a character where it stands; a local one at the middle of its
+        /// Where an object is seen: a networked object (characters too) where it stands; a local one at the middle of its
         /// drawn parts (many effects keep their root at the origin and draw children in the world), else at its root.
         /// </summary>
         private static Vector3 SeenAt(GameObject g)
         {
-            if (g.GetComponent<ZNetView>() != null || g.GetComponent<Character>() != null) return g.transform.position;
+            if (g.GetComponent<ZNetView>() != null) return g.transform.position;
             Renderer[] drawn = g.GetComponentsInChildren<Renderer>().Where(r => r.enabled).ToArray();
             if (drawn.Length == 0) return g.transform.position;
             Bounds b = drawn[0].bounds;
