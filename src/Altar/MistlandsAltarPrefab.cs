@@ -35,6 +35,18 @@ namespace Rift.Altar
         /// </summary>
         private static bool _done;
         private static GameObject _building;
+        private static GameObject _container;
+
+        private static Transform GetContainer()
+        {
+            if (_container == null)
+            {
+                _container = new GameObject(PrefabName + "_Container");
+                _container.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(_container);
+            }
+            return _container.transform;
+        }
 
         internal static void Register()
         {
@@ -85,6 +97,7 @@ namespace Rift.Altar
 
             GameObject root = new GameObject(PrefabName);
             _building = root;
+            root.transform.SetParent(GetContainer(), false);
             // 복사 트리를 채우는 동안 자식들의 Awake/OnEnable 이 돌지 않도록 root 를 비활성으로 둔다.
             root.SetActive(false);
 
