@@ -156,18 +156,19 @@ namespace Rift.Altar
         private static void LoadServer()
         {
             if (_serverLoaded) return;
-            _serverLoaded = true;
             try
             {
                 if (File.Exists(FilePath))
                     foreach (var line in File.ReadAllLines(FilePath, new UTF8Encoding(false)))
                         ParseRow(line, Server);
+                _serverLoaded = true;
             }
             catch (System.Exception e) { Plugin.Log.LogWarning($"[Rift] 진행도 파일 읽기 실패: {e.Message}"); }
         }
 
         private static void SaveServer()
         {
+            if (!_serverLoaded) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
@@ -323,7 +324,7 @@ namespace Rift.Altar
                 string scope = payload.Substring(0, bar);
                 string body = payload.Substring(bar + 1);
                 string extensions = null;
-                int hash = body.IndexOf('#');
+                int hash = body.LastIndexOf('#');
                 if (hash >= 0) { extensions = body.Substring(hash + 1); body = body.Substring(0, hash); }
                 var chars = ParseChars(body);
                 if (extensions != null) ApplyVanillaKills(chars, extensions);

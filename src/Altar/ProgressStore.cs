@@ -295,18 +295,19 @@ namespace Rift.Altar
         private static void LoadServer()
         {
             if (_serverLoaded) return;
-            _serverLoaded = true;
             try
             {
-                if (!File.Exists(FilePath)) return;
-                foreach (string line in File.ReadAllLines(FilePath, new UTF8Encoding(false)))
-                    ParseRow(line, Server);
+                if (File.Exists(FilePath))
+                    foreach (string line in File.ReadAllLines(FilePath, new UTF8Encoding(false)))
+                        ParseRow(line, Server);
+                _serverLoaded = true;
             }
             catch (Exception e) { Plugin.Log.LogWarning("[Rift] 진행도 파일 읽기 실패: " + e.Message); }
         }
 
         private static void SaveServer()
         {
+            if (!_serverLoaded) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));

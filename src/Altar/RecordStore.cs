@@ -135,6 +135,7 @@ namespace Rift.Altar
             catch (Exception e)
             {
                 Plugin.Log.LogWarning("[Rift] 기록 파일 읽기 실패(" + tierId + "): " + e.Message);
+                return list;
             }
             Cache[tierId] = list;
             return list;
@@ -187,6 +188,7 @@ namespace Rift.Altar
                 }
 
                 List<Entry> list = LoadServer(tierId);
+                if (!Cache.ContainsKey(tierId)) return;              // 읽지 못한 파일을 덮어쓰지 않는다
                 int idx = list.FindIndex(e => string.Equals(e.Name, f[1], StringComparison.OrdinalIgnoreCase));
                 if (idx >= 0)
                 {
