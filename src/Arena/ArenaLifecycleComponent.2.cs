@@ -414,7 +414,9 @@ internal class ArenaLifecycleComponent : MonoBehaviour
                         // really started, because BeginRejoinGrace can exit the member instead.
                         if (kick && HasPendingRejoin(pid))
                             ArenaReturnRescue.ShowReenterHint(p);
-                        return;
+                        if (HasPendingRejoin(pid) || _destroyed)
+                            return;
+                        continue;
                     }
                     _boundaryViolationStreaks[pid] = streak;
                     othersInside = true;

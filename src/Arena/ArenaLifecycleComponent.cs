@@ -516,9 +516,11 @@ namespace Rift.Arena
                             BeginRejoinGrace(player);
                             if (ruleBlocked && HasPendingRejoin(playerId))
                                 ArenaReturnRescue.ShowReenterHint(player);
-                            // Grace takes over from here. The arena is neither destroyed nor
-                            // cleaned up on this path.
-                            return; // 유예 대기로 전환 — 파기/로컬 정리 안 함
+                            // When grace started, it takes over from here. The arena is neither
+                            // destroyed nor cleaned up on this path.
+                            if (HasPendingRejoin(playerId) || _destroyed)
+                                return; // 유예 대기로 전환 — 파기/로컬 정리 안 함
+                            continue;
                         }
 
                         _boundaryViolationStreaks[playerId] = streak;
