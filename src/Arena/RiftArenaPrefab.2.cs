@@ -72,6 +72,21 @@ namespace Rift.Arena
         /// <summary>너비로 간주할 최소 X 길이(m).</summary>
         private const float MinMeasuredWidth = 1f;
 
+        /// <summary>등록된 아레나 프리팹을 담는 비활성 컨테이너.</summary>
+        private static GameObject prefabContainer;
+
+        /// <summary>비활성 컨테이너를 (처음 한 번) 만들어 돌려준다.</summary>
+        private static Transform PrefabContainer()
+        {
+            if (prefabContainer == null)
+            {
+                prefabContainer = new GameObject("Rift_ArenaPrefabs");
+                prefabContainer.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(prefabContainer);
+            }
+            return prefabContainer.transform;
+        }
+
         /// <summary>조각 템플릿에서 떼어낼 건축 시스템 컴포넌트.</summary>
         private static readonly Type[] BuildingSystemComponents =
         {
@@ -192,6 +207,7 @@ namespace Rift.Arena
             // OnEnable from running on a half-built arena.
             parent.SetActive(false); // 조각·컴포넌트가 전부 준비된 뒤에 켠다
             UnityEngine.Object.DontDestroyOnLoad(parent);
+            parent.transform.SetParent(PrefabContainer(), false);
             ZNetView zView = parent.AddComponent<ZNetView>();
             // The single persistent ZNetView on the parent makes the whole arena save and sync as
             // one object.
@@ -210,8 +226,8 @@ namespace Rift.Arena
 
             CustomPrefab custom = new CustomPrefab(parent, false);
             PrefabManager.Instance.AddPrefab(custom);
-            // The registered object is also active in the scene under DontDestroyOnLoad, so it
-            // stays alive across scene loads.
+            // The registered object sits under an inactive container kept by DontDestroyOnLoad, so it
+            // stays alive across scene loads without waking up in the scene.
             parent.SetActive(true);
         }
 
