@@ -18,7 +18,9 @@ namespace Rift.Audio
                 Play(pos, AudioFileLoader.WaveBlastClip, 2f, volumeScale);
                 return;
             }
-            Play(pos, BuildHornBlast(4f, 100f), 2f, volumeScale);
+            AudioClip horn = BuildHornBlast(4f, 100f);
+            Play(pos, horn, 2f, volumeScale);
+            UnityEngine.Object.Destroy(horn, horn.length + 0.2f);
         }
 
         private static AudioClip BuildHornBlast(float duration, float baseFreq)
@@ -113,7 +115,9 @@ namespace Rift.Audio
                 float env = Mathf.Lerp(0.15f, 1f, t * t) * Mathf.Min(1f, i / (0.1f * SampleRate));
                 data[i] = (Mathf.Sin(phase) + 0.4f * Mathf.Sin(phase * 2f) + 1.5f * rn) * wob * env * 0.3f;
             }
-            Play(pos, MakeClip("Rift_GroundCharge", data), 2f, volumeScale);
+            AudioClip chargeClip = MakeClip("Rift_GroundCharge", data);
+            Play(pos, chargeClip, 2f, volumeScale);
+            UnityEngine.Object.Destroy(chargeClip, chargeClip.length + 0.2f);
         }
 
         internal static void PlayGroundBurstSynth(Vector3 pos, float volumeScale = 1f)
@@ -148,7 +152,9 @@ namespace Rift.Audio
                 // tanh soft-clips the sum, so the output never exceeds ±0.9.
                 data[i] = (float)Math.Tanh(s * 1.3f) * 0.9f;
             }
-            Play(pos, MakeClip("Rift_GroundBurst", data), 3f, volumeScale);
+            AudioClip burstClip = MakeClip("Rift_GroundBurst", data);
+            Play(pos, burstClip, 3f, volumeScale);
+            UnityEngine.Object.Destroy(burstClip, burstClip.length + 0.2f);
         }
 
         internal static void PlayCountdownBeep()
