@@ -481,7 +481,8 @@ namespace Rift.Boss
                         Plugin.Log.LogWarning("[Rift] 이벤트 경계 슬롯 기믹 감독자가 시작되지 못해 페이즈 보류를 포기합니다(" + gameObject.name + ")");
                     }
                 }
-                else RaidActive = true;
+                else if (_raidRunning) RaidActive = true;
+                else { DiagPhaseTick(); return; }
             }
             else if (!RaidActive) _holdSince = -1f;
             // This runs before the RaidActive return so stalls caused by a raid hold are still
