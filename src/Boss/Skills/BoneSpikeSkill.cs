@@ -83,7 +83,7 @@ namespace Rift.Boss.Skills
                     if ((Object)(object)boss == (Object)null || boss.IsDead()) yield break;
                     // Only the part the spike front has already reached can hit, so a player ahead
                     // of the front can still step out.
-                    float len = spikeSpeed * elapsed;
+                    float len = Mathf.Min(spikeSpeed * elapsed, laneLength);
                     foreach (Player alivePlayer in Player.GetAllPlayers())
                     {
                         if ((Object)(object)alivePlayer == (Object)null || alivePlayer.IsDead() || hit.Contains(alivePlayer.GetPlayerID()))
