@@ -430,7 +430,6 @@ namespace Rift.Boss.Skills
         private static IEnumerator Watch(Character boss, Inst watchInst)
         {
             var poll = new WaitForSeconds(0.25f);
-            int ticks = 0;
             while (boss != null && !boss.IsDead() && watchInst.Owner != null)
             {
                 ZDO zdo = OwnedZdo(boss);
@@ -455,9 +454,9 @@ namespace Rift.Boss.Skills
                 else if ((st == InvulnBonusMath.Stage.Start || st == InvulnBonusMath.Stage.Mid) && watchInst.Tracked
                     && !watchInst.Owner.RaidActive)
                 {
-                    // Elapsed is the stored value plus 250 ms, and it is written back only on
-                    // every fourth counted tick, so the limit is checked against what was last
-                    // saved plus one tick.
+                    // Elapsed is the stored value plus 250 ms, and it is written back on every
+                    // counted tick, so the limit is checked against what was last saved plus one
+                    // tick.
                     elapsed += 250;
                     if (InvulnBonusMath.TimedOut(elapsed, watchInst.MaxSeconds))
                     {
@@ -466,10 +465,7 @@ namespace Rift.Boss.Skills
                     }
                     else
                     {
-                        int t = ticks + 1;
-                        ticks = t;
-                        // ticks is kept per coroutine and is not stored.
-                        if (t % 4 == 0) Save(zdo, p, st, left, beginMs, elapsed, skip);
+                        Save(zdo, p, st, left, beginMs, elapsed, skip);
                     }
                 }
                 yield return poll;
