@@ -271,7 +271,7 @@ namespace Rift.Boss.Skills {
             }
             float rr = Mathf.Sqrt(UnityEngine.Random.value) * Mathf.Max(0.1f, p.Radius - 1f);
             float ang = UnityEngine.Random.value * Mathf.PI * 2f;
-            return new Vector3(p.X + rr * Mathf.Cos(ang), Y0 + p.Top, p.Z + rr * Mathf.Sin(ang));
+            return new Vector3(p.X + rr * Mathf.Cos(ang), Y0 + PieceTop(p, PlainsSkillCommon.NowMs()), p.Z + rr * Mathf.Sin(ang));
         }
 
         /// <summary>
