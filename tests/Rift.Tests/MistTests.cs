@@ -66,6 +66,25 @@ namespace Rift.Tests
             f.End();
             Assert.Contains("Lead my clouds into the lights of the mist and trap them, if you can!", shown);
         }
+
+        [Fact]
+        public void RoleSelectionResumedAfterItsWindowStillGivesThePartyRoles()
+        {
+            World w = World.Get();
+            var f = SharedFight.Start(w, "Rift_ArenaMistlands", "Rift_SeekerQueen", 139000, duo: true);
+            BossPhaseController owner = f.Boss.GetComponent<BossPhaseController>();
+            // A selection saved a minute ago: its 15 s window has passed when it is resumed.
+            f.Boss.GetComponent<ZNetView>().GetZDO().Set(MistRolesSkill.KeyRoles, "v1|3|1|" + (PlainsSkillCommon.NowMs() - 60000) + "|0|");
+            owner.StartCoroutine(MistRolesSkill.Run(owner, f.Boss, 0, 80f));
+            string log = f.Wait(4f);
+            int state = owner.Roles.State;
+            var ids = owner.Roles.Roles.Keys.ToList();
+            f.End();
+            Assert.Equal(2, state);
+            Assert.Contains(f.Me.GetPlayerID(), ids);
+            Assert.Contains(f.Mate.GetPlayerID(), ids);
+            Assert.DoesNotContain("Exception", log);
+        }
     }
 
     public class MistRuleTests

@@ -353,7 +353,8 @@ namespace Rift.Boss.Skills
 
                 MistRoleOccupancy occ = new MistRoleOccupancy();
                 HashSet<long> notified = new HashSet<long>();
-                List<RolePlayer> current = new List<RolePlayer>();
+                players = Targets(boss, arena, arenaCheckRadius);
+                List<RolePlayer> current = occ.Evaluate(Probes(players), slots, floorY, cfg.ZoneRadius, cfg.ZoneHeight, PlainsSkillCommon.NowMs());
                 float t0 = Time.time;
                 // The loop ends once selectLeft has passed, even if nobody is ready.
                 while (Time.time - t0 < selectLeft)
