@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -45,6 +47,21 @@ namespace Rift.Tests
             Assert.Contains("Rift_RageVolcano", phase2Fx);
             Assert.Contains("Rift_RotaryWave", phase2Fx);
             Assert.DoesNotContain("Exception", jar + release + phase2);
+        }
+
+        [Fact]
+        public void Phase3SequenceWithNothingToRunEndsInsteadOfSpinning()
+        {
+            World w = World.Get();
+            var f = SharedFight.Start(w, "Rift_ArenaPlains", "Rift_GoblinKing", 138000);
+            var run = Rift.Boss.Skills.PlainsPhase3Skill.Run(f.Boss.GetComponent<Rift.Boss.BossPhaseController>(), f.Boss,
+                new Dictionary<string, object> { ["sequence"] = new List<object> { "" } });
+            // The boss's removal in End stops a run that never yields.
+            var step = new Thread(() => run.MoveNext()) { IsBackground = true };
+            step.Start();
+            bool ended = step.Join(5000);
+            f.End();
+            Assert.True(ended);
         }
     }
 }

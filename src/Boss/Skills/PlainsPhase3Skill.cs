@@ -32,6 +32,7 @@ namespace Rift.Boss.Skills {
             float lastShieldEnd = -1000f;
 
             while (true) {
+                bool ran = false;
                 foreach (object entry in sequence) {
                     if (!Running(boss, stopAt)) yield break;
                     string skillId = entry as string;
@@ -62,11 +63,16 @@ namespace Rift.Boss.Skills {
                     }
 
                     if (!Running(boss, stopAt)) yield break;
+                    ran = true;
                     // BusyUntil is only extended, never shortened, which keeps other skills idle
                     // through the gap plus one second.
                     owner.Hazards.BusyUntil = Mathf.Max(owner.Hazards.BusyUntil,
                         Time.time + gap + 1f);
                     yield return new WaitForSeconds(gap);
+                }
+                if (!ran) {
+                    Plugin.Log.LogWarning("[Rift] plains_phase3: 실행할 수 있는 단계가 없어 건너뜀");
+                    yield break;
                 }
             }
         }
