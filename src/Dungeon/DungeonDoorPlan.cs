@@ -54,7 +54,7 @@ namespace Rift.Dungeon
                     // match the opening's Dir, which Validate compares.
                     int dir = g.CAlongZ[ci]
                         ? (n.Z1 <= cr.Z0 ? 0 : 2)          // 북 / 남
-                        : (n.X1 <= cr.X0 ? 3 : 1);         // 서 / 동
+                        : (n.X1 <= cr.X0 ? 3 : 1);         // 동 / 서
                     string role = RoleAt(room, x2, z2);
                     var d = new DoorDef
                     {
