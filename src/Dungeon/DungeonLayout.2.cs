@@ -112,6 +112,8 @@ namespace Rift.Dungeon
         {
             var errors = new List<string>();
             layout.Validate(errors);
+            if (errors.Count == 0)
+                layout.ValidateTraps(errors);
             error = errors.Count > 0 ? string.Join("\n", errors) : null;
             return errors.Count == 0;
         }
