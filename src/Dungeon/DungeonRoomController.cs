@@ -1006,11 +1006,11 @@ namespace Rift.Dungeon
             {
                 bool xAxis = (pd.SwingDir & 1) == 1;
                 roomLo = xAxis
-                    ? room.MinX - pd.XDm / 10.0
-                    : room.MinZ - pd.ZDm / 10.0;
+                    ? room.MinX - (pd.XDm / 10.0 - _layout.OriginX)
+                    : room.MinZ - (pd.ZDm / 10.0 - _layout.OriginZ);
                 roomHi = xAxis
-                    ? room.MaxX - pd.XDm / 10.0
-                    : room.MaxZ - pd.ZDm / 10.0;
+                    ? room.MaxX - (pd.XDm / 10.0 - _layout.OriginX)
+                    : room.MaxZ - (pd.ZDm / 10.0 - _layout.OriginZ);
             }
             return PendulumMath.ReportConsistent(tn, PendEpoch(),
                 pd.PeriodMs, pd.PhaseMs, now, tHit, uCm, wCm, yCm,
