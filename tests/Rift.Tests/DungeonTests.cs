@@ -84,6 +84,9 @@ namespace Rift.Tests
                 for (int i = 0; i < 30 && Rift.Session.ArenaRespawnInvulnerability.Active(me); i++) world.Run("wait 1");
                 world.Run("riftdn trap goto 0", "wait 5");
                 Assert.Contains("가시 피해 적용: 최대 체력의 0.22", world.Run("riftdn trap hit 0", "wait 1"));
+                // The risen spikes face outward, so they show from outside: the apex normal points up.
+                Mesh spike = Object.FindObjectsOfType<MeshFilter>().First(f => f.name == "Spike").sharedMesh;
+                Assert.True(spike.normals[0].y > 0f, spike.name);
                 Assert.Contains("침강 시작: 발판 #1", world.Run("riftdn trap sink 1", "wait 1"));
                 Assert.Contains("진자 피해 적용", world.Run("riftdn trap pgoto 0", "wait 5", "riftdn trap phit 0", "wait 1"));
             }

@@ -64,7 +64,7 @@ namespace Rift.Dungeon.Traps
             var verts = new List<Vector3> { new Vector3(0, 1, 0), new Vector3(-0.25f, 0, -0.25f), new Vector3(-0.25f, 0, SpikeHalf), new Vector3(SpikeHalf, 0, SpikeHalf), new Vector3(SpikeHalf, 0, -0.25f) };
             _pyramid = new Mesh { name = "Rift_DN_SpikePyramid" };
             _pyramid.SetVertices(verts);
-            _pyramid.SetTriangles(new List<int> { 0, 2, 1, 0, 3, 2, 0, 4, 3, 0, 1, 4 }, 0);
+            _pyramid.SetTriangles(new List<int> { 0, 1, 2, 0, 2, 3, 0, 3, 4, 0, 4, 1 }, 0);
             _pyramid.RecalculateNormals();
             _pyramid.RecalculateBounds();
             return _pyramid;
