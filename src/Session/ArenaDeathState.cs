@@ -218,7 +218,19 @@ namespace Rift.Session
             Party2Players.Remove(playerId);
             EventPlayers.Remove(playerId);
             TierIds.Remove(playerId);
+            bool hadPos = ArenaPositions.TryGetValue(playerId, out Vector3 pos);
+            bool sharedKeyOwner = hadPos && !(Plugin.Global?.Lives?.PerPlayer ?? true) && CountKey(playerId) == playerId;
             ArenaPositions.Remove(playerId);
+            // 공유 목숨의 키였다면 남은 멤버의 새 키로 사망 횟수를 옮긴다.
+            if (sharedKeyOwner && DeathCounts.TryGetValue(playerId, out int shared))
+                foreach (KeyValuePair<long, Vector3> kv in ArenaPositions)
+                    if ((kv.Value - pos).sqrMagnitude < 1f)
+                    {
+                        long next = CountKey(kv.Key);
+                        DeathCounts.TryGetValue(next, out int cur);
+                        if (shared > cur) DeathCounts[next] = shared;
+                        break;
+                    }
             DeathCounts.Remove(playerId);
             DeathTimes.Remove(playerId);
             LifeCostTimes.Remove(playerId);

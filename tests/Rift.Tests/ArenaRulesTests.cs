@@ -113,6 +113,22 @@ namespace Rift.Tests
         }
 
         [Fact]
+        public void SharedLivesStayWhenTheLowestIdMemberLeaves()
+        {
+            if (!Player.GetAllPlayers().Any(p => p.GetPlayerName() == "Mate")) _w.Run("join Mate");
+            Player mate = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Mate");
+            _w.Run("goto 36000 0 0", "riftopen meadows", "wait 2", "goto 36000 1 4", "as Mate goto 36000 1 4", "wait 3");
+            // The member with the smaller id keys the shared lives; it dies once and leaves.
+            string As(string line) => mate.GetPlayerID() < Me.GetPlayerID() ? "as Mate " + line : line;
+            long stays = System.Math.Max(mate.GetPlayerID(), Me.GetPlayerID());
+            _w.Run(As("hurt 1000000"), "wait 12", As("key LeftAlt+X"));
+            bool counted = Session.ArenaDeathState.TryGetDeathCount(stays, out int deaths);
+            _w.Run("goto 36000 0 0", "riftclose meadows", "as Mate goto 36000 0 -20", "wait 8", "goto 0 0 0", "wait 1");
+            Assert.True(counted);
+            Assert.Equal(1, deaths);
+        }
+
+        [Fact]
         public void BuildingIsAllowedOutsideARift() =>
             Assert.Contains("place wood_floor: True", _w.Run("goto 34000 0 0", "place wood_floor 34002 0 2"));
     }
