@@ -296,7 +296,7 @@ namespace Rift.UI
         /// itself.
         /// </summary>
         private string CurrentRecordKey(string tierId)
-            => _recOver ? RecordStore.OverKey(tierId, _recDuo)
+            => _recOver && _tiers.Exists(t => t.TierId == tierId && t.MaxPlayerLevel > 0) ? RecordStore.OverKey(tierId, _recDuo)
             : _recDuo ? RecordStore.DuoKey(tierId)
             : tierId;
 
