@@ -40,6 +40,12 @@ namespace Rift.VFX
             // and lapses within a second if re-adding stops.
             _se.m_ttl = 1f; // refreshed each tick
 
+            if (_active != null)
+            {
+                // The old state's scheduled backstop cannot be cancelled, so it is replaced.
+                Object.Destroy(_active.gameObject);
+                _active = null;
+            }
             if (_active == null)
             {
                 var go = new GameObject("Rift_AshRoarSilenceState");
@@ -97,7 +103,8 @@ namespace Rift.VFX
 
         private void OnDestroy()
         {
-            if (_active == this) _active = null;
+            if (_active != this) return;
+            _active = null;
             // However the state ends, the effect is removed and the skill-tree block cleared.
             if (_player != null && _se != null)
                 _player.GetSEMan()?.RemoveStatusEffect(_se.NameHash(), true);
