@@ -23,6 +23,7 @@ namespace Rift.VFX
         private float _total;
         private float _nextCheck;
         private float _fadeStart = -1f;
+        private float _cap;
         private Renderer[] _bundle;
         private const float Height = 2.3f;
         private const float FadeSeconds = 0.2f;
@@ -32,7 +33,8 @@ namespace Rift.VFX
             var player = AshP2Props.FindPlayer(packId);
             if (player == null) return;
 
-            if (Marks.TryGetValue(packId, out var existing) && existing != null)
+            if (Marks.TryGetValue(packId, out var existing) && existing != null
+                && Time.time + seconds + FadeSeconds <= existing._cap)
             {
                 existing._end = Time.time + seconds; // re-silenced: just extend
                 // _total is reset too, so the countdown fill restarts from full on re-silence.
@@ -40,6 +42,8 @@ namespace Rift.VFX
                 existing._fadeStart = -1f;
                 return;
             }
+            // A silence that outlasts the current mark's cap gets a fresh mark.
+            if (existing != null) Destroy(existing.gameObject);
 
             // The bundle carries its own spellseal wisps + a radial fill shader for the countdown.
             var go = AshBundle.Spawn("Rift_FxSilence", Vector3.one);
@@ -67,6 +71,7 @@ namespace Rift.VFX
             mark.Follow();
             Marks[packId] = mark;
             // Wall-time cap: the mark goes seconds + 2 after spawn even if it never fades.
+            mark._cap = Time.time + seconds + 2f;
             Object.Destroy(go, seconds + 2f);
         }
 

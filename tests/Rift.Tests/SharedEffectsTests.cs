@@ -29,6 +29,27 @@ namespace Rift.Tests
             Assert.True(gone);
         }
 
+        [Fact]
+        public void ASecondRoarSilenceKeepsTheBlockAndTheMarkPastTheFirstOnesEnd()
+        {
+            World w = World.Get();
+            var f = SharedFight.Start(w, "Rift_Arena", "Rift_Eikthyr", 111000);
+            ZNetView nv = f.Boss.GetComponent<ZNetView>();
+            int pack = Rift.Boss.Skills.AshDeck.PackId(f.Me.GetPlayerID());
+            nv.InvokeRPC(ZNetView.Everybody, "Rift_AshEvt", pack, 142, f.Me.transform.position, 4f);
+            f.Wait(3f);
+            nv.InvokeRPC(ZNetView.Everybody, "Rift_AshEvt", pack, 142, f.Me.transform.position, 4f);
+            f.Wait(3.5f);
+            bool blocking = Rift.VFX.AshRoarSilence.Blocking;
+            bool marked = GameObject.Find("Rift_AshSilenceRing") != null;
+            f.Wait(2f);
+            bool ended = !Rift.VFX.AshRoarSilence.Blocking;
+            f.End();
+            Assert.True(blocking);
+            Assert.True(marked);
+            Assert.True(ended);
+        }
+
         [Theory]
         [InlineData(10, "Rift_RaidFallback_Raid_CurseSkyCircle")]
         [InlineData(20, "Rift_RaidFallback_Raid_BrandMark")]
