@@ -44,6 +44,9 @@ namespace Rift.VFX
 
             GameObject go = Object.Instantiate(prefab, pos, Quaternion.identity);
             go.name = "Rift_ForestGroundVfx";
+            // Backstop three seconds past the charge and the 2.2 s tail, in case the host stops the
+            // routine.
+            Object.Destroy(go, Mathf.Max(0f, duration) + 2.2f + 3f);
             host.StartCoroutine(GroundRoutine(go, pos, radius, duration));
             return go;
         }
