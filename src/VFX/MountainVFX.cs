@@ -421,6 +421,8 @@ internal static class MountainVFX
         GameObject root = new("Rift_IcePlatform");
         root.transform.position = floorPos;
         host.StartCoroutine(PlatformRoutine(host, root, floorPos, radius, height, lifetime));
+        // Backstop three seconds past the full routine, in case the host stops the coroutine early.
+        Object.Destroy(root, PlatformWarnSeconds + Mathf.Max(lifetime, PlatformRiseSeconds + PlatformSinkSeconds) + 3f);
         return root;
     }
 
