@@ -46,7 +46,12 @@ private static GameObject Begin(Boss.BossPhaseController owner,int seed,Vector3 
  PlainsNovaVFX.Charge(owner,st.Root.transform,at,st.Charge,(float)RiftJson.GetNum(p,"chargeOrbHeight",7),"rift_pillars_warn");
  // The timed destroy outlives both legs plus the hold by eight seconds, so the root is cleared
  // even if End never arrives; Prune later drops its entry.
- Active[seed]=st;owner.StartCoroutine(Routine(st));Object.Destroy(st.Root,st.Charge+st.Grow+2*st.Rotate+st.Hold+8);return st.Root;
+ Active[seed]=st;owner.StartCoroutine(Routine(st));owner.StartCoroutine(DestroyAfter(st,Time.time));return st.Root;
+}
+
+private static IEnumerator DestroyAfter(State st,float start){
+ while(st.Root!=null&&Time.time<start+st.Charge+st.Grow+2*st.Rotate+st.Hold+8)yield return null;
+ if(st.Root!=null)Object.Destroy(st.Root);
 }
 
 private static void Grow(Boss.BossPhaseController owner,int seed,Vector3 pos,float growSeconds){
