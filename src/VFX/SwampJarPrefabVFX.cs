@@ -32,7 +32,8 @@ namespace Rift.VFX
         {
             // Lazily adds one tracker per root, so every material made for a hierarchy is
             // registered on the same component however many builders touch it.
-            var track = root.GetComponent<SwampMaterialTrack>() ?? root.AddComponent<SwampMaterialTrack>();
+            var track = root.GetComponent<SwampMaterialTrack>();
+            if (track == null) track = root.AddComponent<SwampMaterialTrack>();
             track.Materials.Add(m);
             return m;
         }
