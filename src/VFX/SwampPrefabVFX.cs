@@ -299,10 +299,10 @@ namespace Rift.VFX
                     });
                 }
             }
-            // Travel is length over the same clamped speed. The farthest spike sits at segments *
-            // 3, which is never more than length. So travel is always at least the last spawn
-            // time.
-            host.StartCoroutine(SpikeRoutine(root, spikes, width, length / Mathf.Max(1f, speed)));
+            // Travel is the larger of length and segments * 3 over the same clamped speed. The
+            // farthest spike sits at segments * 3, which exceeds length when length is under 3.
+            // So travel is always at least the last spawn time.
+            host.StartCoroutine(SpikeRoutine(root, spikes, width, Mathf.Max(length, segments * 3f) / Mathf.Max(1f, speed)));
             return root;
         }
 

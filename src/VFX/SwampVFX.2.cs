@@ -388,7 +388,7 @@ internal static class SwampVFX
         // Runs until the farthest front point plus the full 0.2 + 1.2 + 0.4 s spike cycle; e.g.
         // length 10, speed 5 gives 2 + 1.8 = 3.8 s. Speed below 1 is treated as 1 so a zero speed
         // cannot divide by zero.
-        float total = (length / Mathf.Max(1f, speed)) + 0.2f + 1.2f + 0.4f;
+        float total = (Mathf.Max(length, perLane * 3f) / Mathf.Max(1f, speed)) + 0.2f + 1.2f + 0.4f;
         var dust = new bool[spikes.Length];
         // Each spike appears at dist / speed seconds; e.g. length 10 and speed 5 give 3 spikes at
         // 3, 6 and 9 m, rising at 0.6, 1.2 and 1.8 s.
