@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Rift.Tests
 {
-    /// <summary>Issue 4 jobs (altars, gateway, arena, session, board window, HUDs), one test each, through the host.</summary>
+    /// <summary>Jobs of the altars, gateway, arena, session, board window and HUDs, one test each, through the host.</summary>
     [Collection("world")]
     public class ArenaJobTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Rift.Tests
 {
-    /// <summary>Issue 4 jobs (spectating, party failure notice, Mistlands altar refund) and issue 6's raid gimmick failure, through the host.</summary>
+    /// <summary>Jobs of spectating, the party failure notice and the Mistlands altar refund, and a raid gimmick's failure, through the host.</summary>
     [Collection("world")]
     public class ArenaMoreTests
     {

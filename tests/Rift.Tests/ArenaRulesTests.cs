@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Rift.Tests
 {
-    /// <summary>Rules and error paths under the issue 4 jobs: altar refusals, daily limit, caps, arena shape and reach, boss bar layout.</summary>
+    /// <summary>Rules and error paths under the altar and arena jobs: altar refusals, daily limit, caps, arena shape and reach, boss bar layout.</summary>
     [Collection("world")]
     public class ArenaRulesTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Rift.Tests
 {
-    /// <summary>Jobs that run on the shipped data files and placeholder bundles (issue 16).</summary>
+    /// <summary>Jobs that run on the shipped data files and placeholder bundles.</summary>
     [Collection("world")]
     public class DataTests
     {
