@@ -9,7 +9,7 @@ using Xunit;
 namespace Rift.Tests
 {
     [Collection("world")]
-    public class CodeMendTests
+    public class BossSkillAndEventTests
     {
         [Fact]
         public void MistCycleRunsTheWispVeilLightsThenItsCloud()
