@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using BepInEx;
 using BepInEx.Bootstrap;
 using Rift.Audio;
 using UnityEngine;
@@ -22,7 +21,7 @@ namespace Rift.Tests
             Assert.True(names.Length > 50);
             Assert.All(names, n => Assert.True(SealAudio.Clip(n)?.samples > 0, n));
 
-            var volume = ((BaseUnityPlugin)Chainloader.PluginInfos[Plugin.Guid].Instance).Config.Bind("General", "masterVolumePercent", 100d);
+            var volume = Chainloader.PluginInfos[Plugin.Guid].Instance.Config.Bind("General", "masterVolumePercent", 100d);
             double old = volume.Value;
             volume.Value = 50d;
             try

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Bootstrap;
 using Rift.Config;
@@ -15,7 +14,7 @@ namespace Rift.Tests
     [Collection("world")]
     public class ConfigTests
     {
-        private static ConfigFile Cfg => ((BaseUnityPlugin)Chainloader.PluginInfos[Plugin.Guid].Instance).Config;
+        private static ConfigFile Cfg => Chainloader.PluginInfos[Plugin.Guid].Instance.Config;
 
         [Fact]
         public void StaleTierFileIsBackedUpAndReplacedCurrentOneLeftAlone()

@@ -142,7 +142,7 @@ namespace Rift.Tests
         {
             World world = World.Get();
             Character grey = SpawnAt(world, "Greyling", x);
-            ZDO marked = (onAttacker ? (Character)Player.m_localPlayer : grey).GetComponent<ZNetView>().GetZDO();
+            ZDO marked = (onAttacker ? Player.m_localPlayer : grey).GetComponent<ZNetView>().GetZDO();
             marked.Set(key, value);
             try
             {
