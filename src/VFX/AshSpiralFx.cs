@@ -56,7 +56,7 @@ namespace Rift.VFX
             Root = new GameObject("Rift_AshSpiral");
             Root.transform.position = center;
             // 바닥 테두리(전조 동안 서서히 붉어진다)
-            var ring = AshFx.Ring(Root.transform, "ring", maxR, PillarRadius,
+            var ring = AshFx.Ring(Root.transform, "ring", maxR, 0.3f,
                 AshFx.WithAlpha(AshFx.Red, 0.6f), 0.02f);
             _spin = new GameObject("spin").transform;
             _spin.SetParent(Root.transform, false);
@@ -143,7 +143,7 @@ namespace Rift.VFX
             }
 
             // 도달 반지름을 넘은 조각부터 차례로 나타나고, 끝(또는 Stop) 뒤 0.5초 동안 페이드한다
-            AshView.Attach(Root, warn + seconds + BundleHalf, (age, _) =>
+            AshView.Attach(Root, warn + seconds + 0.8f, (age, _) =>
             {
                 // Progress freezes at the earlier of the Stop age and warn + seconds, then fades 1
                 // → 0 over 0.5 s. For example, with warn 2 and seconds 10, a Stop at age 5 reaches
@@ -153,7 +153,7 @@ namespace Rift.VFX
                 {
                     // The warning alpha pulses between 0.15 and 0.75 at 6 rad/s, scaled by the
                     // fade.
-                    ring.endColor = ring.startColor = AshFx.WithAlpha(AshFx.Red, (0.45f + PillarRadius * Mathf.Sin(age * 6f)) * fade);
+                    ring.endColor = ring.startColor = AshFx.WithAlpha(AshFx.Red, (0.45f + 0.3f * Mathf.Sin(age * 6f)) * fade);
                 }
                 else
                 {
@@ -234,13 +234,13 @@ namespace Rift.VFX
                 SetArm(i, 0f, innerB, 1f, 1f, holeW); // 불 상태로 시작
             }
 
-            AshView.Attach(Root, _warn + _seconds + BundleHalf, (age, _) =>
+            AshView.Attach(Root, _warn + _seconds + 0.8f, (age, _) =>
             {
                 float frozenAt = _stopAge >= 0f ? Mathf.Min(_stopAge, _warn + _seconds) : _warn + _seconds;
                 float k = Mathf.Clamp01(1f - (age - frozenAt) / 0.5f); // 기둥 경로 전체 공용 페이드
                 if (age < _warn) // 전조: 테두리가 맥동하며 붉어진다
                 {
-                    ring.endColor = ring.startColor = AshFx.WithAlpha(AshFx.Red, (0.45f + PillarRadius * Mathf.Sin(age * 6f)) * k);
+                    ring.endColor = ring.startColor = AshFx.WithAlpha(AshFx.Red, (0.45f + 0.3f * Mathf.Sin(age * 6f)) * k);
                 }
                 else
                 {

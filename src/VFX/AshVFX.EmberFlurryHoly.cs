@@ -272,7 +272,7 @@ namespace Rift.VFX
 			}
 			Renderer[] fillArr = fillList.ToArray();
 			bool landed = false;
-			AshView.Attach(dash, seconds + BrandPrefabRadius, delegate (float age, float total)
+			AshView.Attach(dash, seconds + 2.5f, delegate (float age, float total)
 			{
 				if (dash == null)
 					return;
@@ -439,7 +439,7 @@ namespace Rift.VFX
 			{
 				// Procedural bite: a warm burst straight ahead of the maw
 				Vector3 spot = FloorFx.Marker(pos + look * 6f);
-				FlurryTrack(ProceduralVFX.CreateGroundBurst(owner, spot, BrandPrefabRadius,
+				FlurryTrack(ProceduralVFX.CreateGroundBurst(owner, spot, 2.5f,
 					AshFx.WithAlpha(color, 0.6f), new Color(1f, 0.8f, 0.5f, 1f), 0.8f));
 				FlurryTrack(ProceduralVFX.CreateExpandingRing(owner, spot, 0.5f, 4f, color, 0.4f, 0.1f, 0f));
 			}
@@ -458,7 +458,7 @@ namespace Rift.VFX
 				}, mesh);
 				FlurryTrack(root);
 				FlurryTrack(ProceduralVFX.CreateExpandingRing(owner, marker + (look * radius * 0.5f),
-					0.5f, BrandPrefabRadius, color, 0.3f, 0.1f, 0f));
+					0.5f, 2.5f, color, 0.3f, 0.1f, 0f));
 			}
 			if (PlainsVFX.NearLocal(pos, bite ? 60f : 50f))
 			{

@@ -41,7 +41,7 @@ namespace Rift.VFX {
             // Lifetime of one hour, so the floor stays until the next rebuild or a clear destroys
             // it.
             AshView.Attach(go, 3600f, (age, life) => {
-                float pulse = 0.5f + 0.5f * Mathf.Sin(age * BrandPrefabRadius);
+                float pulse = 0.5f + 0.5f * Mathf.Sin(age * 2.5f);
                 // The floor keeps a small nonzero scale even when from is 0.
                 float ease = Mathf.Max(0.001f, Mathf.Lerp(from, 1f, Mathf.SmoothStep(0f, 1f, age / 0.8f)));
                 go.transform.localScale = new Vector3(ease, 1f, ease);
@@ -93,9 +93,9 @@ namespace Rift.VFX {
                 // The slab grows from prev to radius along a smoothstep over 0.8 s. The floor of
                 // 0.05 keeps the scale nonzero.
                 float intent = Mathf.Max(0.05f, Mathf.Lerp(prev, radius, Mathf.SmoothStep(0f, 1f, age / 0.8f)));
-                // Brightness starts at 1 + BrandPrefabRadius and decays exponentially toward 1.
+                // Brightness starts at 1 + 2.5 and decays exponentially toward 1.
                 // Values above 1 overbrighten the edge and the newest band.
-                float flare = animate ? 1f + BrandPrefabRadius * Mathf.Exp(-age * BrandPrefabRadius) : 1f;
+                float flare = animate ? 1f + 2.5f * Mathf.Exp(-age * 2.5f) : 1f;
                 slab.localScale = new Vector3(intent, 1f, intent);
                 HolyBand(edge, intent + 0.9f, intent - 0.3f, intent + 0.15f, 0.14f, 1.5f,
                     new Color(flare, flare, flare, 1f));

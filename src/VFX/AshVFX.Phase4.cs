@@ -33,7 +33,7 @@ namespace Rift.VFX
             else
             {
                 Track(ProceduralVFX.CreateExpandingRing(owner, FloorFx.Marker(pos), 2f,
-                    MeteorSkyHeight, new Color(1f, 0.3f, 0.05f, 0.9f), seconds, 0.1f, 0f));
+                    22f, new Color(1f, 0.3f, 0.05f, 0.9f), seconds, 0.1f, 0f));
             }
             owner.StartCoroutine(Countdown(pos, seconds, gen));
         }
