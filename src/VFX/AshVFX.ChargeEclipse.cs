@@ -401,7 +401,7 @@ internal static partial class AshVFX
         sanct.transform.position = FloorFx.Marker(center) + Vector3.up * 0.07f;
         // Prefab scale is radius / 6, so a radius of 6 gives unit scale. The code fill disc is
         // used only without the prefab. The edge rings are always drawn.
-        bool sanctuaryPrefab = EclipsePrefab("Rift_FxEclipseSanctuary", sanct.transform, radius / 6f);
+        bool sanctuaryPrefab = EclipsePrefab("Rift_FxEclipseSanctuary", sanct.transform, radius / SanctuaryPrefabRadius);
         MeshRenderer? fill = sanctuaryPrefab ? null : AshFx.Disc(sanct.transform, "fill", radius, 0f);
         LineRenderer edge = AshFx.Ring(sanct.transform, "edge", radius, 0.35f, EclipseSafe, 0.04f);
         LineRenderer high = AshFx.Ring(sanct.transform, "edgeHigh", radius, 0.12f, EclipseSafe, 0.55f);

@@ -264,7 +264,7 @@ namespace Rift.VFX {
             if (owner != null) owner.MazeTraps.Clear();
         }
 
-        private static Vector3 DeckMarker(Vector3 pos) => new Vector3(pos.x, pos.y + 0.25f, pos.z);
+        private static Vector3 DeckMarker(Vector3 pos) => new Vector3(pos.x, pos.y + DeckLift, pos.z);
 
         /// <summary>
         /// The meaning of id depends on type: bridge yaw, breath angle code, pillar or core index,

@@ -22,7 +22,7 @@ internal static partial class AshVFX
             MeshFilter filter = top != null ? top.GetComponent<MeshFilter>() : null;
             if (filter == null) return;
             if (_mesh == null) _mesh = new Mesh { name = "Rift_AshLavaCarved" };
-            Annulus(_mesh, Mathf.Max(0.9f, kept / ring), 4f);
+            Annulus(_mesh, Mathf.Max(0.9f, kept / ring), OuterRadius);
             filter.sharedMesh = _mesh;
             // Records the inputs the current mesh was built from.
             _builtKept = kept;

@@ -353,7 +353,7 @@ namespace Rift.VFX
             if (mode != 0) return;
             var cam = Camera.main;
             var sky = cam != null
-                ? AshBundle.Spawn("Rift_FxSkyTint", Vector3.one * 0.00125f)
+                ? AshBundle.Spawn("Rift_FxSkyTint", Vector3.one * (SkyDomeOnCamera / SkyDomeRadius))
                 : null;
             if (sky == null) return;
             sky.transform.SetParent(cam.transform, false);
@@ -604,7 +604,7 @@ namespace Rift.VFX
             if (!P3bFractures.TryGetValue(fi, out f) || f.Root == null) return;
             // The flag is true only while fewer than five fractures have reported HasFx since the
             // last ClearFractures. That counter is reset there.
-            f.Erupt(seconds, _p3bFractureFx < 5);
+            f.Erupt(seconds, _p3bFractureFx < FractureFxMax);
             if (f.HasFx) _p3bFractureFx++;
             if (fi == 0 && PlainsVFX.NearLocal(pos, 80f))
             {

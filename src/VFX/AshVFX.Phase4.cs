@@ -502,7 +502,7 @@ namespace Rift.VFX
             // their landing point and sink as usual.
             int gen = ++_debrisGen;
             float baseAngle = UnityEngine.Random.value * Mathf.PI * 2f;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < DebrisCount; i++)
             {
                 GameObject fx = AshBundle.Spawn("Rift_FxCollapseDebris",
                     Vector3.one * UnityEngine.Random.Range(1f, 1.8f));
@@ -618,7 +618,7 @@ namespace Rift.VFX
             // With no local player the distance is 0, so such a ring always wins a slot.
             float myDist = lp != null ? Vector3.Distance(lp.transform.position, pos) : 0f;
             RingSlot victim = null;
-            if (RingSlots.Count >= 2)
+            if (RingSlots.Count >= RingFxMax)
             {
                 // With both slots taken, the farthest ring is the eviction candidate. A new ring
                 // at an equal or greater distance is dropped; a closer one replaces it.
