@@ -237,7 +237,7 @@ namespace Rift.VFX
             float dist = Vector3.Distance(cam.transform.position, pos);
             _root.transform.position = pos;
             // 거리 비례 스케일 — 카메라에서 멀수록 커지게, 너무 멀거나 가까우면 클램프
-            _root.transform.localScale = Vector3.one * Mathf.Clamp(BaseScale * (dist / 2.5f) * (0.045f / 0.113f), 0.25f, 3f);
+            _root.transform.localScale = Vector3.one * Mathf.Clamp(BaseScale * (dist / RefDistance) * (TargetWidth / RefWidth), MinScale, MaxScale);
             SwampJarPrefabVFX.Billboard(_root.transform);
         }
 
