@@ -375,7 +375,7 @@ namespace Rift.VFX
             // ---- 회전 장식
             if (v.Rotor != null && (kind == 'P' || stage == 2) && fade > 0f)
             {
-                v.RotorAngle += (kind == 'P' ? 360f : 300f) * Time.deltaTime;
+                v.RotorAngle += (kind == 'P' ? AshMazeTrapViewMath.PillarRotorDegPerSec : AshMazeTrapViewMath.DoorRotorDegPerSec) * Time.deltaTime;
                 v.Rotor.localRotation = Quaternion.AngleAxis(v.RotorAngle, kind == 'P' ? Vector3.up : Vector3.forward);
             }
             // ---- FX — 상시 루프는 예산이 허락할 때만, 단발은 발화 에지에서 한 번
