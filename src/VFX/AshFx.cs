@@ -143,7 +143,7 @@ namespace Rift.VFX
         private float _radius;
         private bool _lit;
         private float _ratio = -1f; // -1=대기, 0~1=충전
-        private AshBrazier _brz;   // P3 지역 화로 묶음 — 있으면 아래 도형 대신 이 묶음이 그린다
+        private AshBrazier _brazier;   // P3 지역 화로 묶음 — 있으면 아래 도형 대신 이 묶음이 그린다
 
         internal static AshBeaconView Create(Vector3 pos, float occupyRadius)
         {
@@ -154,8 +154,8 @@ namespace Rift.VFX
             b._radius = Mathf.Max(0.5f, occupyRadius);
             Transform t = go.transform;
             // P3 지역 화로 — 묶음이 있으면 그 묶음이 그린다. 못 만들면 아래 도형으로 간다.
-            b._brz = AshBrazier.Spawn(t, b._radius);
-            if (b._brz != null)
+            b._brazier = AshBrazier.Spawn(t, b._radius);
+            if (b._brazier != null)
             {
                 b.Refresh(0f);
                 // The marker is removed after 150 s whatever its state.
@@ -179,7 +179,7 @@ namespace Rift.VFX
         internal void SetLit()
         {
             // Ignite runs only on the first SetLit, and repeat calls change nothing.
-            if (!_lit && _brz != null) _brz.Ignite();
+            if (!_lit && _brazier != null) _brazier.Ignite();
             _lit = true;
             // Clearing the ratio means a lit beacon never shows capture progress again.
             _ratio = -1f;
@@ -189,9 +189,9 @@ namespace Rift.VFX
 
         private void Refresh(float time)
         {
-            if (_brz != null)
+            if (_brazier != null)
             {
-                _brz.Apply(_lit ? -1f : _ratio, _lit, 1f, time);
+                _brazier.Apply(_lit ? -1f : _ratio, _lit, 1f, time);
                 return;
             }
             // The fill shows only while capture is in progress and the beacon is not yet lit.

@@ -304,15 +304,15 @@ namespace Rift.VFX
         private int _cores;
         private int _coreMax = 2;
         private float _flash;
-        private AshBrazier _brz;
+        private AshBrazier _brazier;
 
         internal static AshStatueView Create(Vector3 islandPos, float radius, int coreMax)
         {
             var go = new GameObject("Rift_AshStatue");
             go.transform.position = islandPos;
             var view = go.AddComponent<AshStatueView>();
-            view._brz = AshBrazier.Spawn(go.transform, 0f);
-            if (view._brz == null)
+            view._brazier = AshBrazier.Spawn(go.transform, 0f);
+            if (view._brazier == null)
             {
                 view._pillar = AshFx.Shape(go.transform, "pillar", PlainsVFX.PrimMesh(PrimitiveType.Cylinder),
                     new Vector3(0f, 1.1f, 0f), new Vector3(0.9f, 1.1f, 0.9f));
@@ -334,7 +334,7 @@ namespace Rift.VFX
         {
             _cores++;
             _flash = 1f;
-            _brz?.Ignite();
+            _brazier?.Ignite();
         }
 
         private void Update()
@@ -342,7 +342,7 @@ namespace Rift.VFX
             _flash = Mathf.Max(0f, _flash - Time.deltaTime * 1.5f);
 
             // Intensity goes from 0.7 with no cores to 1.0 at coreMax. Example: 1 of 2 gives 0.85.
-            if (_brz != null) _brz.Apply(-1f, _cores > 0, 0.7f + 0.3f * Mathf.Clamp01((float)_cores / _coreMax), Time.time);
+            if (_brazier != null) _brazier.Apply(-1f, _cores > 0, 0.7f + 0.3f * Mathf.Clamp01((float)_cores / _coreMax), Time.time);
             else
             {
                 // Fully ember at two cores, whatever coreMax is. The flash adds up to half.
