@@ -153,8 +153,8 @@ internal static partial class AshVFX
             // Pre-increment gives this countdown a new generation, which ends any earlier
             // countdown still running.
             owner.StartCoroutine(ChargeCountdown(pos, f, (float)RiftJson.GetNum(p, "lockSeconds", 0.3), ++_chargeCountGen));
-            var casterPlayer = Player.m_localPlayer;
-            if (casterPlayer != null && AshDeck.PackId(casterPlayer.GetPlayerID()) == id)
+            var localPlayer = Player.m_localPlayer;
+            if (localPlayer != null && AshDeck.PackId(localPlayer.GetPlayerID()) == id)
             {
                 RiftCenterBanner.Show(RiftLocalization.Get("rift_ash_charge_targeted"), 3f, true);   // only the targeted player sees the banner and ring
                 return Track(ProceduralVFX.CreateExpandingRing(owner, FloorFx.Marker(pos), 0.5f, 3f,
@@ -507,10 +507,10 @@ internal static partial class AshVFX
     private static void EclipseBlast(BossPhaseController owner, Vector3 center)
     {
         if (_eclipseSky != null) Object.Destroy(_eclipseSky);
-        float rageLinger = (float)RiftJson.GetNum(owner.PhaseParams("fader_eclipse"), "eclipseSearLingerSeconds", 2.0);
+        float searLinger = (float)RiftJson.GetNum(owner.PhaseParams("fader_eclipse"), "eclipseSearLingerSeconds", 2.0);
         // Patches linger eclipseSearLingerSeconds (2 s by default) after the blast. The list is
         // emptied now, but EclipseObjects still holds them until ClearEclipse.
-        foreach (GameObject g in SearPatches) if (g != null) Object.Destroy(g, rageLinger);
+        foreach (GameObject g in SearPatches) if (g != null) Object.Destroy(g, searLinger);
         SearPatches.Clear();
         Vector3 c = FloorFx.Marker(center);
         var blast = new GameObject("Rift_AshEclipseBlast");
