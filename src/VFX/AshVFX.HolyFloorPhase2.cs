@@ -92,12 +92,12 @@ namespace Rift.VFX {
             System.Action<float> paint = age => {
                 // The slab grows from prev to radius along a smoothstep over 0.8 s. The floor of
                 // 0.05 keeps the scale nonzero.
-                float intent = Mathf.Max(0.05f, Mathf.Lerp(prev, radius, Mathf.SmoothStep(0f, 1f, age / 0.8f)));
+                float slabRadius = Mathf.Max(0.05f, Mathf.Lerp(prev, radius, Mathf.SmoothStep(0f, 1f, age / 0.8f)));
                 // Brightness starts at 1 + 2.5 and decays exponentially toward 1.
                 // Values above 1 overbrighten the edge and the newest band.
                 float flare = animate ? 1f + 2.5f * Mathf.Exp(-age * 2.5f) : 1f;
-                slab.localScale = new Vector3(intent, 1f, intent);
-                HolyBand(edge, intent + 0.9f, intent - 0.3f, intent + 0.15f, 0.14f, 1.5f,
+                slab.localScale = new Vector3(slabRadius, 1f, slabRadius);
+                HolyBand(edge, slabRadius + 0.9f, slabRadius - 0.3f, slabRadius + 0.15f, 0.14f, 1.5f,
                     new Color(flare, flare, flare, 1f));
                 // The newest band fades in between 0.3 s and 0.9 s of age.
                 if (animate) HolyBand(newest, radius, radius - 1.05f, radius - 0.35f, 0.035f, 0.8f,
@@ -145,18 +145,18 @@ namespace Rift.VFX {
             foreach (var p in root.GetComponentsInChildren<ParticleSystem>(true)) {
                 var shape = p.shape;
                 if (!shape.enabled || shape.shapeType != ParticleSystemShapeType.Circle) continue;
-                float intended = radius / 12f;
-                if (p.name == "Motes") intended *= intended;
+                float rateScale = radius / 12f;
+                if (p.name == "Motes") rateScale *= rateScale;
                 shape.radius = radius;
                 // With an inner limit, emission is confined to the outer band. Curtain keeps its
                 // authored thickness.
                 if (inner > 0f && p.name != "Curtain") shape.radiusThickness = Mathf.Clamp01(1f - inner / radius);
                 var emission = p.emission;
-                emission.rateOverTimeMultiplier *= intended;
+                emission.rateOverTimeMultiplier *= rateScale;
                 for (int i = 0; i < emission.burstCount; i++) {
                     var burst = emission.GetBurst(i);
                     // Every burst keeps at least one particle after scaling down.
-                    burst.count = Mathf.Max(1f, Mathf.Round(burst.count.constant * intended));
+                    burst.count = Mathf.Max(1f, Mathf.Round(burst.count.constant * rateScale));
                     emission.SetBurst(i, burst);
                 }
             }
@@ -408,9 +408,9 @@ namespace Rift.VFX {
         private static void BreathFire(Rift.Boss.BossPhaseController owner, int angleCode, Vector3 pos) {
             if (_breath != null) _breath.Fire();
             // The bundle is authored for a fan length of 20, so the default 40 gives scale 2.
-            float kFlameScale = (float)Config.RiftJson.GetNum(owner.PhaseParams("fader_flame_breath"),
+            float flameScale = (float)Config.RiftJson.GetNum(owner.PhaseParams("fader_flame_breath"),
                 "fanLength", 40d) / 20f;
-            var go = AshBundle.Spawn("Rift_FxFlameBreath", Vector3.one * kFlameScale);
+            var go = AshBundle.Spawn("Rift_FxFlameBreath", Vector3.one * flameScale);
             if (go != null) {
                 go.transform.position = DeckMarker(pos);
                 go.transform.rotation = Quaternion.Euler(0f, 90f - angleCode * 0.1f, 0f);
