@@ -77,7 +77,7 @@ internal sealed class AshRubbleView : MonoBehaviour
 
         var prefab = AshBundle.Spawn("Rift_AshRubble" + (index % 3), new Vector3(scale, scale * heightScale, scale));
         var mesh = PlainsVFX.PrimMesh(PrimitiveType.Cylinder);
-        GameObject sink;
+        GameObject colliderObject;
         MeshCollider col;
         if (prefab != null)
         {
@@ -98,18 +98,18 @@ internal sealed class AshRubbleView : MonoBehaviour
         }
         // The collider matches the fallback shape's transform: half the height as y scale, centred
         // at half the height.
-        sink = new GameObject("collider");
-        sink.transform.SetParent(go.transform, false);
-        sink.transform.localPosition = new Vector3(0f, height * 0.5f, 0f);
-        sink.transform.localScale = new Vector3(radius * 1.6f, height * 0.5f, radius * 1.6f);
-        col = sink.AddComponent<MeshCollider>();
+        colliderObject = new GameObject("collider");
+        colliderObject.transform.SetParent(go.transform, false);
+        colliderObject.transform.localPosition = new Vector3(0f, height * 0.5f, 0f);
+        colliderObject.transform.localScale = new Vector3(radius * 1.6f, height * 0.5f, radius * 1.6f);
+        col = colliderObject.AddComponent<MeshCollider>();
         col.sharedMesh = mesh;
         // The rock and its collider go on the static_solid layer when it exists.
-        var rock = LayerMask.NameToLayer("static_solid");
-        if (rock >= 0)
+        var solidLayer = LayerMask.NameToLayer("static_solid");
+        if (solidLayer >= 0)
         {
-            go.layer = rock;
-            sink.layer = rock;
+            go.layer = solidLayer;
+            colliderObject.layer = solidLayer;
         }
         view._collider = col;
         // This is a backstop; a rock that never sinks is still destroyed after SafeLife seconds.
