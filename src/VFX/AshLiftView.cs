@@ -79,19 +79,19 @@ internal sealed class AshLiftView : MonoBehaviour
         _rune = AshFx.Ring(_root, "Rune", _radius * 0.8f, 0.12f, AshFx.Flame, 0f);
 
         // Slab collider: a kinematic rigidbody.
-        GameObject caster = new GameObject("LiftCollider");
-        caster.transform.SetParent(transform, false);
-        caster.layer = LayerMask.NameToLayer("static_solid");
+        GameObject slabGo = new GameObject("LiftCollider");
+        slabGo.transform.SetParent(transform, false);
+        slabGo.layer = LayerMask.NameToLayer("static_solid");
         // The halved Y scale gives a cylinder mesh two units tall a height of SlabThickness. Body
         // and plate scaling assume the same mesh.
-        caster.transform.localScale = new Vector3(_radius * 2f, SlabThickness * 0.5f, _radius * 2f);
-        caster.AddComponent<MeshCollider>().sharedMesh = PlainsVFX.PrimMesh(PrimitiveType.Cylinder);
-        _slab = caster.AddComponent<Rigidbody>();
+        slabGo.transform.localScale = new Vector3(_radius * 2f, SlabThickness * 0.5f, _radius * 2f);
+        slabGo.AddComponent<MeshCollider>().sharedMesh = PlainsVFX.PrimMesh(PrimitiveType.Cylinder);
+        _slab = slabGo.AddComponent<Rigidbody>();
         // Moved with MovePosition so the physics step carries riders rather than teleporting under
         // them.
         _slab.isKinematic = true;
         _slab.interpolation = RigidbodyInterpolation.Interpolate;
-        _colliderTf = caster.transform;
+        _colliderTf = slabGo.transform;
 
         GameObject fenceGo = new GameObject("LiftFence");
         fenceGo.transform.SetParent(transform, false);
@@ -99,7 +99,7 @@ internal sealed class AshLiftView : MonoBehaviour
         float fenceR = _radius + FenceGap;
         // Each box covers its share of the circumference plus a 0.1 overlap. Radius 5 gives
         // 2π·5.2/24 + 0.1 ≈ 1.46.
-        float yawStep = Mathf.PI * 2f * fenceR / FenceBoxes + 0.1f;
+        float boxWidth = Mathf.PI * 2f * fenceR / FenceBoxes + 0.1f;
         float height = FenceAbove + FenceBelow;
         for (int i = 0; i < FenceBoxes; i++)
         {
@@ -114,7 +114,7 @@ internal sealed class AshLiftView : MonoBehaviour
                 fenceR * Mathf.Sin(angle));
             // Turns local X radial, so depth lies across the wall and width along it.
             box.transform.localRotation = Quaternion.Euler(0f, -angle * Mathf.Rad2Deg, 0f);
-            box.AddComponent<BoxCollider>().size = new Vector3(FenceDepth, height, yawStep);
+            box.AddComponent<BoxCollider>().size = new Vector3(FenceDepth, height, boxWidth);
         }
         // One kinematic body on the parent moves all 24 boxes as a compound collider.
         _fence = fenceGo.AddComponent<Rigidbody>();
