@@ -98,7 +98,7 @@ namespace Rift.VFX
         internal static void Outline(char kind, List<float> lx, List<float> lz)
         {
             lx.Clear(); lz.Clear();
-            float x, z, xend;
+            float x, z, zEnd;
             if (IsCircle(kind))
             {
                 float r = kind == 'L' ? 1.35f : 1.30f; float step = Mathf.PI * 2f / CircleSegments;
@@ -109,12 +109,12 @@ namespace Rift.VFX
                 }
                 return;
             }
-            // Rectangles span -x..x across and z..xend forward. The flame jet runs 0.3 to 6.3 in
+            // Rectangles span -x..x across and z..zEnd forward. The flame jet runs 0.3 to 6.3 in
             // front.
-            x = 1.18f; z = -1.18f; xend = 1.18f;
-            if (kind == 'F') { x = 1.20f; z = 0.30f; xend = 6.30f; }
-            else if (kind == 'D') { x = 1.25f; z = -1.60f; xend = 1.60f; }
-            lx.Add(-x); lz.Add(z); lx.Add(x); lz.Add(z); lx.Add(x); lz.Add(xend); lx.Add(-x); lz.Add(xend);
+            x = 1.18f; z = -1.18f; zEnd = 1.18f;
+            if (kind == 'F') { x = 1.20f; z = 0.30f; zEnd = 6.30f; }
+            else if (kind == 'D') { x = 1.25f; z = -1.60f; zEnd = 1.60f; }
+            lx.Add(-x); lz.Add(z); lx.Add(x); lz.Add(z); lx.Add(x); lz.Add(zEnd); lx.Add(-x); lz.Add(zEnd);
         }
 
         /// <summary>가시 로컬 Y: 발화 중에만 올라왔다가 끝날 무렵 다시 내려간다.</summary>
