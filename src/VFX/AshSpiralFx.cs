@@ -219,19 +219,19 @@ namespace Rift.VFX
                 for (int j = 0; j < 16; j++) _armSeg[i][j] = t.Find("Seg" + j.ToString("00"))?.GetComponent<ParticleSystem>();
                 _armRim[i] = new[] { t.Find("HoleRimA"), t.Find("HoleRimB") }.Select(x => x?.GetComponent<ParticleSystem>()).ToArray();
                 _armEmbers[i] = t.Find("Embers")?.GetComponent<ParticleSystem>();
-                float innerB = Rift.Boss.Skills.AshP3Math.SpiralHoleRadius(angleCode, i, minHoleR, maxHoleR, holeW, maxStep);
-                _armHole[i] = innerB;
-                float innerA = innerB - holeW * 0.5f, outerA = innerB + holeW * 0.5f; // 구멍 안쪽/바깥 경계
+                float hCenter = Rift.Boss.Skills.AshP3Math.SpiralHoleRadius(angleCode, i, minHoleR, maxHoleR, holeW, maxStep);
+                _armHole[i] = hCenter;
+                float hIn = hCenter - holeW * 0.5f, hOut = hCenter + holeW * 0.5f; // 구멍 안쪽/바깥 경계
                 // 50 / 16 gives 3.125 m per segment.
                 float spanF = BundleR / 16f; // 조각 하나의 길이
-                if (_armRim[i][0] != null) _armRim[i][0].transform.localPosition = BundleCenter(innerA);
-                if (_armRim[i][1] != null) _armRim[i][1].transform.localPosition = BundleCenter(outerA);
+                if (_armRim[i][0] != null) _armRim[i][0].transform.localPosition = BundleCenter(hIn);
+                if (_armRim[i][1] != null) _armRim[i][1].transform.localPosition = BundleCenter(hOut);
                 // 구멍이나 니어뷰 복도와 겹치는 조각은 끈다
                 for (int j = 0; j < 16; j++)
-                    if (_armSeg[i][j] != null && (spanF * (j + 1) > innerA && spanF * j < outerA
+                    if (_armSeg[i][j] != null && (spanF * (j + 1) > hIn && spanF * j < hOut
                         || (_near != null && spanF * (j + 1) > _near[i] - _nearW * 0.5f && spanF * j < _near[i] + _nearW * 0.5f)))
                         _armSeg[i][j].gameObject.SetActive(false);
-                SetArm(i, 0f, innerB, 1f, 1f, holeW); // 불 상태로 시작
+                SetArm(i, 0f, hCenter, 1f, 1f, holeW); // 불 상태로 시작
             }
 
             AshView.Attach(Root, _warn + _seconds + 0.8f, (age, _) =>
@@ -250,7 +250,7 @@ namespace Rift.VFX
                     {
                         // Fill is reach as a fraction of the asset's 50 m length.
                         SetArm(i, Mathf.Clamp01(r / BundleR), _armHole[i], k, k, holeW);
-                        float innerA = _armHole[i] - holeW * 0.5f, spanF = BundleR / 16f; // 조각 길이
+                        float hIn = _armHole[i] - holeW * 0.5f, spanF = BundleR / 16f; // 조각 길이
                         for (int j = 0; j < 16; j++)
                         {
                             var seg = _armSeg[i][j];
@@ -258,8 +258,8 @@ namespace Rift.VFX
                             if (seg == null || !seg.gameObject.activeSelf) continue; // 꺼 둔 조각
                             PlayPs(seg, r >= spanF * j, k); // 도달한 조각부터 차례로 발화, 끝은 페이드
                         }
-                        PlayPs(_armRim[i][0], r >= innerA, k); // 구멍 테두리 두 겹도 도달하면 발화
-                        PlayPs(_armRim[i][1], r >= innerA, k);
+                        PlayPs(_armRim[i][0], r >= hIn, k); // 구멍 테두리 두 겹도 도달하면 발화
+                        PlayPs(_armRim[i][1], r >= hIn, k);
                         PlayPs(_armEmbers[i], true, k);     // 끝 불똥 — 계속 발화(페이드만)
                     }
                     ring.endColor = ring.startColor = AshFx.WithAlpha(AshFx.Red, 0.35f * k);
