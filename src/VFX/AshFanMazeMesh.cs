@@ -107,7 +107,7 @@ internal static class AshFanMazeMesh
         }
 
         // 출구 표시와 입구 링
-        float eps = l.FloorTop + 0.15f + 0.02f;
+        float markY = l.FloorTop + 0.15f + 0.02f;
         for (int e = 0; e < 4; e++)
         {
             // A negative door cell means that side has no exit.
@@ -125,20 +125,20 @@ internal static class AshFanMazeMesh
                 if (door != null)
                 {
                     door.transform.SetParent(root.transform, false);
-                    door.transform.localPosition = new Vector3(ix, eps, iz);
+                    door.transform.localPosition = new Vector3(ix, markY, iz);
                     door.transform.localRotation = Quaternion.Euler(0f, yaw, 0f);
                     door.AddComponent<AshMazeExitFx>();
                 }
                 else
-                    AshFx.Ring(root.transform, "ExitMark" + e, 1.3f, 0.18f, AshFx.Flame, eps)
-                        .transform.localPosition = new Vector3(ix, eps, iz);
+                    AshFx.Ring(root.transform, "ExitMark" + e, 1.3f, 0.18f, AshFx.Flame, markY)
+                        .transform.localPosition = new Vector3(ix, markY, iz);
             }
             // Bit e of ActiveMask marks quadrant e as active.
             if ((l.ActiveMask & (1 << e)) != 0)
             {
                 AshFanMaze.EntrancePoint(l, e, 0, 1, out float ex, out float ez);
-                AshFx.Ring(root.transform, "EntryMark" + e, 1.5f, 0.18f, AshFx.Green, eps)
-                    .transform.localPosition = new Vector3(ex, eps, ez);
+                AshFx.Ring(root.transform, "EntryMark" + e, 1.5f, 0.18f, AshFx.Green, markY)
+                    .transform.localPosition = new Vector3(ex, markY, ez);
             }
         }
         return root.transform;
