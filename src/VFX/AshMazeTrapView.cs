@@ -290,15 +290,15 @@ namespace Rift.VFX
             var cam = p == null ? Camera.main : null;
             // With neither player nor camera, every trap is shown and every distance is 0, so all
             // fall inside the FX radius.
-            bool has = p != null || cam != null;
+            bool hasAnchor = p != null || cam != null;
             var anchor = p != null ? p.transform.position
                        : cam != null ? cam.transform.position
                        : Vector3.zero;
             _dist.Clear(); _loop.Clear();
             foreach (var v in _vis)
             {
-                v.Root.SetActive(!has || AshFanTraps.ShouldRender(_fan, _fanCfg, v.T, anchor.x - _center.x, anchor.z - _center.z));
-                _dist.Add(has ? Vector3.Distance(anchor, v.Root.transform.position) : 0f);
+                v.Root.SetActive(!hasAnchor || AshFanTraps.ShouldRender(_fan, _fanCfg, v.T, anchor.x - _center.x, anchor.z - _center.z));
+                _dist.Add(hasAnchor ? Vector3.Distance(anchor, v.Root.transform.position) : 0f);
                 // Outlines cost no loop budget. SelectFx then marks them allowed, and the loop
                 // below clears that.
                 _loop.Add(v.Outline ? 0 : AshMazeTrapViewMath.LoopParticles(v.T.Kind));
