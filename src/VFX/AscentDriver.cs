@@ -421,7 +421,7 @@ namespace Rift.VFX
                 if (Poison != null) Poison.Set(-1f, speed);
                 return;
             }
-            ZNetView zn = (UnityEngine.Object)Owner != (UnityEngine.Object)null ? Owner.GetComponent<ZNetView>() : null;
+            ZNetView zn = Owner != null ? Owner.GetComponent<ZNetView>() : null;
             float hostLevel, lavaFrom, lavaTop;
             bool have = MistAscentVFX.HostPoisonLevelNow(zn != null && zn.IsValid() ? zn.GetZDO() : null,
                 out hostLevel, out lavaFrom, out lavaTop);
