@@ -106,10 +106,10 @@ internal static partial class AshVFX
                 PlayAll(loopP, true);
                 PlayAll(laneP, true);
             }
-            float cmp = age - judgeStart;
+            float sinceJudge = age - judgeStart;
             // Direction is 0 before judgeStart, -1 for the first rotate seconds, +1 for the next
             // rotate seconds, and 0 after 2 * rotate. It is also 0 when rotate is infinite.
-            float dir = float.IsInfinity(rotate) || cmp <= 0f || cmp >= 2f * rotate ? 0f : (cmp < rotate ? -1f : 1f);
+            float dir = float.IsInfinity(rotate) || sinceJudge <= 0f || sinceJudge >= 2f * rotate ? 0f : (sinceJudge < rotate ? -1f : 1f);
             // Lead eases toward dir at 4 units per second, so swinging from 0 to 1 takes 0.25 s of
             // age.
             lead = Mathf.MoveTowards(lead, dir, deltaAge / 0.25f);
@@ -212,8 +212,7 @@ internal static partial class AshVFX
         // target sound plays only once per line.
         bool fresh = _chargeLine == null;
         if (fresh) _chargeLine = AshChargeLineView.Create();
-        Vector3 pred = FloorFx.Marker(pos);
-        _chargeLine!.Place(pred, angle, Mathf.Max(0.1f, length), halfWidth * 2f);
+        _chargeLine!.Place(FloorFx.Marker(pos), angle, Mathf.Max(0.1f, length), halfWidth * 2f);
         _chargeLine.SetWall(IsWallEnd(pos, angle, length, (float)RiftJson.GetNum(p, "wallMargin", 3.0)), halfWidth);
         if (type == 135)
         {
