@@ -161,12 +161,12 @@ internal static partial class AshVFX
                 new Vector3(0f, 12f, 0f), new Vector3(0.7f, 12f, 0.7f));
 
             // The particle prefab scales with radius / 4, so radius 8 gives scale 2.
-            GameObject gift = AshBundle.Spawn("Rift_FxCoolZone", Vector3.one * (v._radius / 4f));
-            if (gift != null)
+            GameObject coolFx = AshBundle.Spawn("Rift_FxCoolZone", Vector3.one * (v._radius / 4f));
+            if (coolFx != null)
             {
-                gift.transform.SetParent(tf, false);
-                gift.transform.localPosition = Vector3.zero;
-                ParticleSystem[] motes = gift.GetComponentsInChildren<ParticleSystem>(true);
+                coolFx.transform.SetParent(tf, false);
+                coolFx.transform.localPosition = Vector3.zero;
+                ParticleSystem[] motes = coolFx.GetComponentsInChildren<ParticleSystem>(true);
                 for (int i = 0; i < motes.Length; i++) motes[i].Play(true);
             }
 
