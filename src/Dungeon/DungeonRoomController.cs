@@ -83,8 +83,8 @@ namespace Rift.Dungeon
         private int _wLever;
         private int _wPortal;
         private bool _wValid;
-        private long _wM0;
-        private long _wM1;
+        private long _wDoorMask0;
+        private long _wDoorMask1;
         private long _wState;
         private long _wEntry;
 
@@ -1430,8 +1430,8 @@ namespace Rift.Dungeon
             // lever events.
             if (_wValid) EmitChangeEvents(m0, m1, state, entryMs);
             _wValid = true;
-            _wM0 = m0;
-            _wM1 = m1;
+            _wDoorMask0 = m0;
+            _wDoorMask1 = m1;
             _wState = state;
             _wEntry = entryMs;
             // This must follow EmitChangeEvents, which compares the lever and portal against these
@@ -1496,8 +1496,8 @@ namespace Rift.Dungeon
         private void EmitChangeEvents(long m0, long m1, long state, long entryAt)
         {
             // XOR leaves a set bit for every door that flipped since the last sync.
-            long toggled0 = m0 ^ _wM0;
-            long toggled1 = m1 ^ _wM1;
+            long toggled0 = m0 ^ _wDoorMask0;
+            long toggled1 = m1 ^ _wDoorMask1;
             if (toggled0 != 0L || toggled1 != 0L)
             {
                 for (int bit = 0; bit < 128; bit++)
