@@ -10,7 +10,7 @@ namespace Rift.Dungeon.Gen
     {
         private readonly DungeonGenData _d;
         private readonly GenParams _p;
-        private readonly ulong _sF;
+        private readonly ulong _floorSeed;
         private readonly int _effSeed;
 
         private static readonly List<GPiece> NoPieces = new List<GPiece>();
@@ -153,7 +153,7 @@ namespace Rift.Dungeon.Gen
             _effSeed = effSeed;
             // Floor seed. Every random stream is split from it with a string salt, so each
             // decision draws independently.
-            _sF = DungeonRng.Mix((uint)effSeed, (uint)p.GenVer, (uint)p.FloorIndex);
+            _floorSeed = DungeonRng.Mix((uint)effSeed, (uint)p.GenVer, (uint)p.FloorIndex);
         }
 
         internal bool Run()
@@ -228,7 +228,7 @@ namespace Rift.Dungeon.Gen
             {
                 // Slots listed in ShuffleSlots take the picked order's ids one by one, in
                 // main-slot order.
-                var pick = ords[new DungeonRng(DungeonRng.Mix(_sF, DungeonRng.Fnv1a64("trap_order"))).Next(ords.Count)];
+                var pick = ords[new DungeonRng(DungeonRng.Mix(_floorSeed, DungeonRng.Fnv1a64("trap_order"))).Next(ords.Count)];
                 int k = 0;
                 for (int i = 0; i < n; i++)
                     if (_d.ShuffleSlots.Contains(slots[i].Id)) slots[i] = _d.FindSlot(pick[k++]);
@@ -236,7 +236,7 @@ namespace Rift.Dungeon.Gen
             SlotOrder = new List<string>();
             foreach (var s in slots) SlotOrder.Add(s.Id);
 
-            var rng = new DungeonRng(DungeonRng.Mix(_sF, DungeonRng.Fnv1a64("plan")));
+            var rng = new DungeonRng(DungeonRng.Mix(_floorSeed, DungeonRng.Fnv1a64("plan")));
             var seg = new int[Math.Max(0, n - 1)];
             int gate = 0;
             // seg[j] is the segment of gap j, between slot j and j+1. A gate at slot j starts a
@@ -301,7 +301,7 @@ namespace Rift.Dungeon.Gen
                 it.AvgTrav = Avg(it.Cands, i < n - 1, i > 0);
                 // Seeds depend on the id rather than the index, so inserted beats do not shift
                 // other items' draws.
-                it.Seed = DungeonRng.Mix(_sF, DungeonRng.Fnv1a64(it.Id));
+                it.Seed = DungeonRng.Mix(_floorSeed, DungeonRng.Fnv1a64(it.Id));
                 _items.Add(it);
                 if (i >= n - 1) continue;
                 int bi = 0;
@@ -315,7 +315,7 @@ namespace Rift.Dungeon.Gen
                         Cands = _d.Beats[kind],
                     };
                     be.AvgTrav = Avg(be.Cands, true, true);
-                    be.Seed = DungeonRng.Mix(_sF, DungeonRng.Fnv1a64(be.Id));
+                    be.Seed = DungeonRng.Mix(_floorSeed, DungeonRng.Fnv1a64(be.Id));
                     _items.Add(be);
                 }
             }
@@ -463,7 +463,7 @@ namespace Rift.Dungeon.Gen
             // No branch is built when its parent slot is not on the main path.
             if (parent < 0) return;
 
-            var rng = new DungeonRng(DungeonRng.Mix(_sF, DungeonRng.Fnv1a64("branch_plan")));
+            var rng = new DungeonRng(DungeonRng.Mix(_floorSeed, DungeonRng.Fnv1a64("branch_plan")));
             _branchTarget = rng.NextInt(b.TargetMin, b.TargetMax);
             var leverCands = new List<RoomTemplate>();
             foreach (var id in bs.Candidates) leverCands.Add(_d.Templates[id]);
@@ -537,13 +537,13 @@ namespace Rift.Dungeon.Gen
                     ParentRole = k == 0 ? b.Opening : "",
                 };
                 it.AvgTrav = Avg(it.Cands, true, true);
-                it.Seed = DungeonRng.Mix(_sF, DungeonRng.Fnv1a64(it.Id));
+                it.Seed = DungeonRng.Mix(_floorSeed, DungeonRng.Fnv1a64(it.Id));
                 _items.Add(it);
             }
             // The lever closes the chain and has no out opening.
             var lever = new Item { Id = bs.Id, Slot = bs, StretchGap = gap, Cands = leverCands, IsBranch = true, IsLever = true, ParentIndex = _items.Count - 1 };
             lever.AvgTrav = Avg(leverCands, false, true);
-            lever.Seed = DungeonRng.Mix(_sF, DungeonRng.Fnv1a64(lever.Id));
+            lever.Seed = DungeonRng.Mix(_floorSeed, DungeonRng.Fnv1a64(lever.Id));
             _items.Add(lever);
 
             _brSuffix = new int[_items.Count + 1];

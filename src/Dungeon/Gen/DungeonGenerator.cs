@@ -276,7 +276,7 @@ namespace Rift.Dungeon.Gen
         /// 분기 마무리: 대기실(I_wait)~레버 방 경로를 확인하고, 레버 단계 앵커를 배정한 뒤
         /// 분기 지표(경로 길이, 레버~포탈 거리, 분기 방·바꾸기 방·함정 앵커 수)를 채운다.
         /// </summary>
-        static bool FinishBranch(GenResult r, GenGraph graph, DungeonGenData data, BranchSpec b, ulong sF, int portal, out string fail)
+        static bool FinishBranch(GenResult r, GenGraph graph, DungeonGenData data, BranchSpec b, ulong floorSeed, int portal, out string fail)
         {
             fail = null;
             int wait = -1, lever = -1;
@@ -289,7 +289,7 @@ namespace Rift.Dungeon.Gen
             var path = DungeonGenMetrics.PathFrom(graph, wait, lever);
             if (!path.Found) { fail = "대기실에서 레버 방까지 경로가 없음"; return false; }
 
-            AssignLeverPhases(r, b, sF);
+            AssignLeverPhases(r, b, floorSeed);
 
             var m = r.Meta;
             m.BranchLength = path.Length;
@@ -312,7 +312,7 @@ namespace Rift.Dungeon.Gen
         static long Sq(long v) { return v * v; }
 
         /// <summary>결정성: 분기 앵커 배정(md/DEEPNORTH_GENERATOR.md §1.10.2).</summary>
-        internal static void AssignLeverPhases(GenResult r, BranchSpec b, ulong sF)
+        internal static void AssignLeverPhases(GenResult r, BranchSpec b, ulong floorSeed)
         {
             var afterCand = new List<GenRoom>();
             GenRoom leverRoom = null;
@@ -329,7 +329,7 @@ namespace Rift.Dungeon.Gen
             // Sorting by ordinal Id before the shuffle makes the chosen set depend only on the
             // seed, not on list order or culture.
             afterCand.Sort(delegate (GenRoom x, GenRoom y) { return string.CompareOrdinal(x.Id, y.Id); });
-            var rr = new DungeonRng(DungeonRng.Mix(sF, DungeonRng.Fnv1a64("afterLever")));
+            var rr = new DungeonRng(DungeonRng.Mix(floorSeed, DungeonRng.Fnv1a64("afterLever")));
             int pct = rr.NextInt(b.PctMin, b.PctMax);
             // Rounds half up. For example, 7 candidates at 50% give (350+50)/100 = 4, and at 35%
             // give (245+50)/100 = 2.
