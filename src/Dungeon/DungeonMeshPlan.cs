@@ -165,13 +165,13 @@ namespace Rift.Dungeon
             // Each side grows by half a cell so the floor reaches under the 1 m wall. Example: a 4
             // m room gets a 5 m floor quad.
             float px = 0.5f, pz = 0.5f;      // 바닥 풋프린트 반-셀 확장(벽과 겹침)
-            float tymn = 0.5f, mnn = 0.5f;   // 천장 풋프린트 확장
+            float ceilPadX = 0.5f, ceilPadZ = 0.5f;   // 천장 풋프린트 확장
             if (b.IsCorridor)
             {
                 // Corridors skip the ceiling extension along their length; the flag flips which
                 // axis keeps it.
-                if (b.AlongZ) mnn = 0f;      // 남북 복도: 천장 남/북 확장 없음
-                else tymn = 0f;              // 동서 복도: 천장 동/서 확장 없음
+                if (b.AlongZ) ceilPadZ = 0f; // 남북 복도: 천장 남/북 확장 없음
+                else ceilPadX = 0f;          // 동서 복도: 천장 동/서 확장 없음
             }
             // UVs use world coordinates so the texture continues across room seams, while vertices
             // stay room-local.
@@ -188,11 +188,11 @@ namespace Rift.Dungeon
                     new P3(0f, 1f, 0f),
                     new[] { fx0 / tm, fz0 / tm, fx1 / tm, fz0 / tm, fx1 / tm, fz1 / tm, fx0 / tm, fz1 / tm });
             // 천장(아랫면 Y=H, 안쪽)
-            float cx0 = b.CenterX - hx - tymn, cx1 = b.CenterX + hx + tymn;
-            float cz0 = b.CenterZ - hz - mnn, cz1 = b.CenterZ + hz + mnn;
+            float cx0 = b.CenterX - hx - ceilPadX, cx1 = b.CenterX + hx + ceilPadX;
+            float cz0 = b.CenterZ - hz - ceilPadZ, cz1 = b.CenterZ + hz + ceilPadZ;
             r.Buf.AddQuad(MeshBuffers.SubCeiling,
-                new P3(-hx - tymn, b.Height, -hz - mnn), new P3(hx + tymn, b.Height, -hz - mnn),
-                new P3(hx + tymn, b.Height, hz + mnn), new P3(-hx - tymn, b.Height, hz + mnn),
+                new P3(-hx - ceilPadX, b.Height, -hz - ceilPadZ), new P3(hx + ceilPadX, b.Height, -hz - ceilPadZ),
+                new P3(hx + ceilPadX, b.Height, hz + ceilPadZ), new P3(-hx - ceilPadX, b.Height, hz + ceilPadZ),
                 new P3(0f, -1f, 0f),
                 new[] { cx0 / tm, cz0 / tm, cx1 / tm, cz0 / tm, cx1 / tm, cz1 / tm, cx0 / tm, cz1 / tm });
             // Collider slabs use the unpadded room size. The floor slab's top is at Y=0 and the
