@@ -480,7 +480,7 @@ namespace Rift.Dungeon
             bool eastFacing = (swingDir & 1) == 1;
             int px = eastFacing ? pivotXDm : pivotZDm, perp = eastFacing ? pivotZDm : pivotXDm;
             int n0 = eastFacing ? roomDm[0] : roomDm[1], n1 = eastFacing ? roomDm[2] : roomDm[3];
-            var baf = new int[4][];
+            var baffles = new int[4][];
             for (int side = 0; side < 2; side++)
             {
                 // Each side is a 4 dm strip from 3 to 7 dm off the pivot line, leaving a 6 dm slit
@@ -488,10 +488,10 @@ namespace Rift.Dungeon
                 int lo = side == 0 ? perp - PieceOuterDm : perp + SlitHalfDm;
                 int hi = side == 0 ? perp - SlitHalfDm : perp + PieceOuterDm;
                 // Rects are [x0, z0, x1, z1] in room dm: room edge to gate, then gate to far edge.
-                baf[side * 2] = eastFacing ? new[] { n0, lo, px - gate, hi } : new[] { lo, n0, hi, px - gate };
-                baf[side * 2 + 1] = eastFacing ? new[] { px + gate, lo, n1, hi } : new[] { lo, px + gate, hi, n1 };
+                baffles[side * 2] = eastFacing ? new[] { n0, lo, px - gate, hi } : new[] { lo, n0, hi, px - gate };
+                baffles[side * 2 + 1] = eastFacing ? new[] { px + gate, lo, n1, hi } : new[] { lo, px + gate, hi, n1 };
             }
-            return baf;
+            return baffles;
         }
 
         /// <summary>Blade band swept rect in decimetres across the room.</summary>

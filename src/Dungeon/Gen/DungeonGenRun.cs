@@ -690,14 +690,14 @@ namespace Rift.Dungeon.Gen
             int run = D;
             switch (dir)
             {
-                case 0: threeCheck(news, new IRect(x - h, z, x + h, z + D)); break;
-                case 1: threeCheck(news, new IRect(x - D, z - h, x, z + h)); break;
-                case 2: threeCheck(news, new IRect(x - h, z - D, x + h, z)); break;
-                default: threeCheck(news, new IRect(x, z - h, x + D, z + h)); break;
+                case 0: scanStrip(news, new IRect(x - h, z, x + h, z + D)); break;
+                case 1: scanStrip(news, new IRect(x - D, z - h, x, z + h)); break;
+                case 2: scanStrip(news, new IRect(x - h, z - D, x + h, z)); break;
+                default: scanStrip(news, new IRect(x, z - h, x + D, z + h)); break;
             }
             return run;
 
-            void threeCheck(List<GPiece> ps, IRect hr)
+            void scanStrip(List<GPiece> ps, IRect hr)
             {
                 for (int src = 0; src < 2; src++)
                 {

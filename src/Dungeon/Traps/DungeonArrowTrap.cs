@@ -93,17 +93,17 @@ namespace Rift.Dungeon.Traps
         {
             long now = DungeonTrapBase.NowMs(), el = now - _startMs;
 
-            Player lp0 = Player.m_localPlayer;
-            Vector3 pl = lp0 != null ? transform.InverseTransformPoint(lp0.transform.position) : Vector3.zero;
+            Player localPlayer = Player.m_localPlayer;
+            Vector3 pl = localPlayer != null ? transform.InverseTransformPoint(localPlayer.transform.position) : Vector3.zero;
             // Only the first emitter's origin is measured, so all arrows of one trap show or hide
             // together.
-            bool visible = lp0 != null && (pl - _origin[0]).sqrMagnitude <= VisibleRange * VisibleRange;
+            bool visible = localPlayer != null && (pl - _origin[0]).sqrMagnitude <= VisibleRange * VisibleRange;
 
             // During the cue window the plates shake and redden as k goes from 0 to 1; after it,
             // -1 returns them to rest.
             Cue(visible && el < _tn.ArrowCueMs ? Mathf.Clamp01((float)el / _tn.ArrowCueMs) : -1f, el);
 
-            bool watch = Armed && lp0 != null && !lp0.IsDead() && _set != null;
+            bool watch = Armed && localPlayer != null && !localPlayer.IsDead() && _set != null;
             float range = _def.RangeDm / 10f;
             for (int j = 0; j < _origin.Length; j++)
             {
