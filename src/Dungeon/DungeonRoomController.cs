@@ -1308,7 +1308,7 @@ namespace Rift.Dungeon
         {
             // Without ZNet this falls back to local Unity time. Milliseconds from the two sources
             // are not comparable.
-            return ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : (double)Time.timeAsDouble;
+            return ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.timeAsDouble;
         }
 
         private static long NowMs()

@@ -89,7 +89,7 @@ namespace Rift.Dungeon.Traps
             else
             {
                 float s = 0.3f;
-                p.Box(p._arm, "Chain", new Vector3(0, (float)(-tn.PendArmM / 2f), 0), new Vector3(s, (float)tn.PendArmM, s), mats, 1, layer);
+                p.Box(p._arm, "Chain", new Vector3(0, -tn.PendArmM / 2f, 0), new Vector3(s, (float)tn.PendArmM, s), mats, 1, layer);
                 p.Box(p._arm, "Blade", new Vector3(0, (float)(-tn.PendArmM), 0), new Vector3(3.44f, 2f, 0.35f), mats, 1, layer);
             }
 
@@ -117,7 +117,7 @@ namespace Rift.Dungeon.Traps
                 // Baffles are children of the set, not the pendulum, so they keep the set's axes
                 // and stay still.
                 bf.transform.SetParent(parent, false);
-                bf.transform.localPosition = new Vector3((d[0] + d[2]) / 2 - layout.OriginX, (float)(tn.PendBaffleH / 2f),
+                bf.transform.localPosition = new Vector3((d[0] + d[2]) / 2 - layout.OriginX, tn.PendBaffleH / 2f,
                     (d[1] + d[3]) / 2 - layout.OriginZ);
                 var bsz = new Vector3(d[2] - d[0], (float)tn.PendBaffleH, d[3] - d[1]);
                 // The collider is made even when no baffle material is given.
