@@ -225,10 +225,10 @@ namespace Rift.Dungeon
                 int arenaDoorVer = zdo.GetInt("Rift_DungeonDoorVer", 0);
                 int arenaTrapVer = zdo.GetInt("Rift_DungeonTrapVer", 0);
                 bool verMismatch = DungeonSeedRules.IsMismatch(
-                    arenaVer, arenaHash, 4, DungeonGenResource.TplHashText);
+                    arenaVer, arenaHash, DungeonGenerator.GenVersion, DungeonGenResource.TplHashText);
                 // 문·함정 계획 버전이 이 클라이언트와 다르면 차단한다.
-                bool doorMismatch = DungeonSeedRules.IsDoorVerMismatch(arenaDoorVer, 1);
-                bool trapMismatch = DungeonSeedRules.IsTrapVerMismatch(arenaTrapVer, 8);
+                bool doorMismatch = DungeonSeedRules.IsDoorVerMismatch(arenaDoorVer, DungeonDoorPlan.DoorPlanVersion);
+                bool trapMismatch = DungeonSeedRules.IsTrapVerMismatch(arenaTrapVer, DungeonTrapPlan.TrapPlanVersion);
                 if (verMismatch || doorMismatch || trapMismatch)
                 {
                     _blocked = true;

@@ -63,7 +63,7 @@ namespace Rift.Dungeon
         internal static GenResult Generate(int seed, int floorIndex)
         {
             foreach (CacheEntry e in Cache)
-                if (e.Seed == seed && e.Floor == floorIndex && e.GenVer == 4) return e.Result;
+                if (e.Seed == seed && e.Floor == floorIndex && e.GenVer == DungeonGenerator.GenVersion) return e.Result;
             DungeonGenerator g = Generator;
             if (g == null) return null;
             GenResult r = g.Generate(seed, new GenParams { FloorIndex = floorIndex });
@@ -74,7 +74,7 @@ namespace Rift.Dungeon
             // Eviction is first-in, first-out. A cache hit does not move its entry, so the oldest
             // insert is dropped at 4 entries.
             if (Cache.Count >= CacheSize) Cache.RemoveAt(0);
-            Cache.Add(new CacheEntry { Seed = seed, Floor = floorIndex, GenVer = 4, Result = r });
+            Cache.Add(new CacheEntry { Seed = seed, Floor = floorIndex, GenVer = DungeonGenerator.GenVersion, Result = r });
             return r;
         }
 

@@ -170,7 +170,7 @@ namespace Rift.Dungeon.Gen
     internal sealed class GenParams
     {
         internal int FloorIndex = 0;
-        internal int GenVer = 4;
+        internal int GenVer = DungeonGenerator.GenVersion;
         internal List<GenCircle> Forbidden = new List<GenCircle>();
         internal int BossDiameter = 60;
     }
