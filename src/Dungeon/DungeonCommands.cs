@@ -505,7 +505,7 @@ namespace Rift.Dungeon
             {
                 // 모드 2=epoch 재기록.
                 DungeonReqRpc.SendTrapSet(ctl.SlotIndex, hostPlayer.GetPlayerID(), ctl.Floor, 0,
-                    2);
+                    DungeonTrapRules.TrapSetEpoch);
                 t.AddString("trap epoch rewrite requested (the host rewrites it: every moving platform jumps back to phase 0 on all clients).");
                 return;
             }
@@ -545,7 +545,7 @@ namespace Rift.Dungeon
                 { t.AddString($"Usage: riftdn trap sink <platform 0..{ctl.PlatformCount - 1}> (see riftdn trap list, sinking platforms only)"); return; }
                 // 모드 1=강제 침하.
                 DungeonReqRpc.SendTrapSet(ctl.SlotIndex, hostPlayer.GetPlayerID(), ctl.Floor, platform,
-                    1);
+                    DungeonTrapRules.TrapSetSink);
                 t.AddString($"forced sink of platform #{platform} requested (the host ignores non-sinking or already sinking platforms; see riftdn trap status).");
                 return;
             }

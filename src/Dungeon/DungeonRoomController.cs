@@ -1195,7 +1195,7 @@ namespace Rift.Dungeon
         internal void HandleTrapSet(int platIndex, int floor, int code)
         {
             if (!IsHost || _rooms.Count == 0 || _layout == null || floor != _floor) return;
-            if (code == 2)
+            if (code == DungeonTrapRules.TrapSetEpoch)
             {
                 ZDO zdo = _builder.ArenaZdo;
                 // Needs a matching tag so the epoch is never written over another floor's state.
@@ -1209,7 +1209,7 @@ namespace Rift.Dungeon
                 Plugin.Log.LogInfo("[Rift][던전] 시험 명령: 함정 에포크 재기록(움직이는 발판 위상이 한꺼번에 0으로 점프)");
                 return;
             }
-            if (code != 1)
+            if (code != DungeonTrapRules.TrapSetSink)
             {
                 Plugin.Log.LogWarning($"[Rift][던전] trapset 무시: 알 수 없는 동작 코드 {code}");
                 return;
