@@ -40,8 +40,8 @@ namespace Rift.Dungeon
         internal static readonly List<DungeonRoomController> Instances = new List<DungeonRoomController>();
         internal static bool ReportLog;        // logs accepted room changes
         // Zone gather time and entry countdown, in seconds.
-        internal static double GatherSeconds = 10.0;
-        internal static double EntryHoldSeconds = 20.0;
+        internal static double GatherSeconds = DungeonRoomRules.DefaultGatherSeconds;
+        internal static double EntryHoldSeconds = DungeonRoomRules.DefaultEntryHoldSeconds;
         private const float TickSeconds = 0.25f;
         /// <summary>
         /// An unchanged room is re-sent this often as a heartbeat. The host drops a player after 6
@@ -618,7 +618,7 @@ namespace Rift.Dungeon
                     PullAheadMembers(room);
                 }
                 if ((ev & ZoneEvent.Reset) != 0) Plugin.Log.LogInfo(
-                    $"[Rift][던전] 구역 초기화: {RoomName(room.Index)} Active -> Idle (방이 {Fmt(5.0)}초 비어 있음)");
+                    $"[Rift][던전] 구역 초기화: {RoomName(room.Index)} Active -> Idle (방이 {Fmt(DungeonRoomRules.ResetEmptySeconds)}초 비어 있음)");
             }
 
             // Once opened, the entry countdown is never stepped again.
@@ -664,7 +664,7 @@ namespace Rift.Dungeon
             // throws. 6 s is three heartbeat periods.
             List<long> stale = null;
             foreach (KeyValuePair<long, Report> kv in _reports)
-                if (now - kv.Value.LastHeard > 6.0)
+                if (now - kv.Value.LastHeard > DungeonRoomRules.ReportStaleSeconds)
                     (stale ??= new List<long>()).Add(kv.Key);
             if (stale == null) return;
             foreach (long id in stale)
