@@ -15,8 +15,8 @@ namespace Rift.Dungeon
 {
     internal sealed class DungeonBuilder : MonoBehaviour
     {
-        internal static float FloorBrightness = 0.08f;
-        internal static float WallBrightness = 0.07f;
+        internal static float FloorBrightness = DefaultFloorBrightness;
+        internal static float WallBrightness = DefaultWallBrightness;
         internal const float DefaultFloorBrightness = 0.08f;
         internal const float DefaultWallBrightness = 0.07f;
         internal const float CeilingDarken = 0.85f;

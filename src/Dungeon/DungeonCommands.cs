@@ -182,8 +182,8 @@ namespace Rift.Dungeon
                     }
                     // 천장 밝기는 벽 밝기의 0.85배로 따라간다.
                     t.AddString($"tint: floor={DungeonBuilder.FloorBrightness:0.###} wall={DungeonBuilder.WallBrightness:0.###} " +
-                        $"ceiling={(DungeonBuilder.WallBrightness * 0.85f):0.###} (defaults " +
-                        $"{0.08f}/{0.07f}). " +
+                        $"ceiling={(DungeonBuilder.WallBrightness * DungeonBuilder.CeilingDarken):0.###} (defaults " +
+                        $"{DungeonBuilder.DefaultFloorBrightness}/{DungeonBuilder.DefaultWallBrightness}). " +
                         "Mesh mode only; changing values also repaints an already built dungeon "
                         + "immediately. " + Warning);
                     break;
