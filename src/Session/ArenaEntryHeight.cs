@@ -85,7 +85,7 @@ namespace Rift.Session
             }
             // Offsets are taken from the layout origin. With origin (100,100), room centre
             // (112,96) and BaseY 20, the result is root + (12, 21.5, -4).
-            spot = root + new Vector3(cx - layout.OriginX, 1.5f + Dungeon.DungeonFloorStack.BaseY(floor), cz - layout.OriginZ);
+            spot = root + new Vector3(cx - layout.OriginX, DungeonHeight + Dungeon.DungeonFloorStack.BaseY(floor), cz - layout.OriginZ);
             return true;
         }
     }
