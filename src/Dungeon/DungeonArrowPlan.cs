@@ -161,7 +161,7 @@ namespace Rift.Dungeon
                 int dist = Dist(i);
                 // Only main-path rooms must be at least 30 m from the entry. Branch rooms are
                 // measured from I_wait with no minimum.
-                if (excluded[i] || dist < 0 || (!room.IsBranch && dist < 30)) continue;
+                if (excluded[i] || dist < 0 || (!room.IsBranch && dist < MinPathM)) continue;
                 if (room.Kind == GenKind.Hub) { AddCand(cand, r, i, "h0", HubOptions(r, g, i, tn), dist); continue; }
                 if (room.Template == null) continue;
                 foreach (GenAnchor a in room.Anchors)
@@ -449,7 +449,7 @@ namespace Rift.Dungeon
             {
                 // lz runs from ceil(D/4), at least 8, up to floor(3D/4). D = 40 gives 10..30. With
                 // D below 11, the range is empty and there are no spots.
-                for (int lz = Math.Max(8, (tpl.D + 3) / 4); lz <= 3 * tpl.D / 4; lz++)
+                for (int lz = Math.Max(MinSpotZ, (tpl.D + 3) / 4); lz <= 3 * tpl.D / 4; lz++)
                 {
                     room.Xf.Apply(side == 0 ? 0 : tpl.W, lz, out int x, out int z);
                     ArrowTrapDef d = Single(room, room.Rect.X0 + x, room.Rect.Z0 + z,
