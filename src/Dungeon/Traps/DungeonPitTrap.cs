@@ -38,7 +38,7 @@ namespace Rift.Dungeon.Traps
             spikes.transform.SetParent(go.transform, false);
             t._root = spikes.transform;
             // Five spikes: one at the centre and one 0.7 m out along each axis.
-            var positions = new[] { Vector2.zero, new Vector2(SpikeSpread, 0), new Vector2(-0.7f, 0), new Vector2(0, SpikeSpread), new Vector2(0, -0.7f) };
+            var positions = new[] { Vector2.zero, new Vector2(SpikeSpread, 0), new Vector2(-SpikeSpread, 0), new Vector2(0, SpikeSpread), new Vector2(0, -SpikeSpread) };
             foreach (var p in positions)
             {
                 var spike = new GameObject("Spike");
@@ -61,7 +61,7 @@ namespace Rift.Dungeon.Traps
         private static Mesh Pyramid()
         {
             if (_pyramid != null) return _pyramid;
-            var verts = new List<Vector3> { new Vector3(0, 1, 0), new Vector3(-0.25f, 0, -0.25f), new Vector3(-0.25f, 0, SpikeHalf), new Vector3(SpikeHalf, 0, SpikeHalf), new Vector3(SpikeHalf, 0, -0.25f) };
+            var verts = new List<Vector3> { new Vector3(0, 1, 0), new Vector3(-SpikeHalf, 0, -SpikeHalf), new Vector3(-SpikeHalf, 0, SpikeHalf), new Vector3(SpikeHalf, 0, SpikeHalf), new Vector3(SpikeHalf, 0, -SpikeHalf) };
             _pyramid = new Mesh { name = "Rift_DN_SpikePyramid" };
             _pyramid.SetVertices(verts);
             _pyramid.SetTriangles(new List<int> { 0, 1, 2, 0, 2, 3, 0, 3, 4, 0, 4, 1 }, 0);
