@@ -651,10 +651,10 @@ namespace Rift.Dungeon.Gen
                 // exit.
                 if (nOut != 1) errors.Add(at + "out 개구부가 " + nOut + "개(정확히 1개여야 함)");
                 else if (mainOut.Side == GDir.W) errors.Add(at + "W 출구는 템플릿 전체를 반전해 E로 저장");
-                else if (mainOut.Width != 10 || (mainOut.Side != GDir.N || mainOut.Offset != tpl.W / 2)
-                    && (mainOut.Side != GDir.E || mainOut.Offset != tpl.D - 6))
+                else if (mainOut.Width != SocketWidth || (mainOut.Side != GDir.N || mainOut.Offset != tpl.W / 2)
+                    && (mainOut.Side != GDir.E || mainOut.Offset != tpl.D - TurnExitInset))
                     errors.Add(string.Format("{0}out은 N@{1} 또는 E@{2} w{3}여야 함(현재 {4}@{5} w{6})",
-                        at, tpl.W / 2, tpl.D - 6, 10, GDirName(mainOut.Side), mainOut.Offset, mainOut.Width));
+                        at, tpl.W / 2, tpl.D - TurnExitInset, SocketWidth, GDirName(mainOut.Side), mainOut.Offset, mainOut.Width));
                 // Trap rooms must allow all four rotations and mirroring.
                 if (tpl.AllowRotate != 15 || !tpl.AllowMirror) errors.Add(at + "함정 방은 allowRotate 15·allowMirror true");
                 if (tpl.Height != 16 && tpl.Height != 20) errors.Add(at + "함정 방 높이는 16 또는 20(현재 " + tpl.Height + ")");
