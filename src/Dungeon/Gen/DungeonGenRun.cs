@@ -106,7 +106,7 @@ namespace Rift.Dungeon.Gen
         private List<Cand> GenerateCands(int i)
         {
             var kept = new List<Cand>();
-            for (int a = 0; a < 32; a++)
+            for (int a = 0; a < DungeonGenerator.PerSlotTries; a++)
             {
                 Tries++;
                 var c = BuildCand(i, a);
@@ -173,7 +173,7 @@ namespace Rift.Dungeon.Gen
                 {
                     // GenerateCands spends 32 tries, so a batch is refused if it would pass 3000
                     // tries in total, or 1000 since the first branch item started.
-                    if (Tries + 32 > 3000 || (_branchStartTries > 0 && Tries - _branchStartTries + 32 > 1000))
+                    if (Tries + DungeonGenerator.PerSlotTries > DungeonGenerator.TotalTries || (_branchStartTries > 0 && Tries - _branchStartTries + DungeonGenerator.PerSlotTries > DungeonGenerator.BranchTries))
                     {
                         FailReason = Diag("총 배치 시도 상한 초과", furthest);
                         return false;
@@ -201,7 +201,7 @@ namespace Rift.Dungeon.Gen
                     // Item 0 is the fixed entry and is never undone, so backing up to it fails.
                     // Backing up more than 6 items behind the furthest item ever placed also
                     // fails.
-                    if (i < 1 || furthest - i > 6)
+                    if (i < 1 || furthest - i > DungeonGenerator.MaxBackDepth)
                     {
                         FailReason = Diag("백트래킹 깊이 초과", furthest);
                         return false;
@@ -786,7 +786,7 @@ namespace Rift.Dungeon.Gen
                 int s0 = i > 0 || endsAreHubs ? h : 0;
                 int s1 = i + 1 < n - 1 || endsAreHubs ? h : 0;
                 // Each corridor keeps at least 4 cells after trimming.
-                if (len - s0 - s1 < 4) return false;
+                if (len - s0 - s1 < DungeonGenerator.MinCorridor) return false;
                 int sx = Math.Sign(dx);
                 int sz = Math.Sign(dz);
                 int ax = px[i] + sx * s0;
@@ -899,7 +899,7 @@ namespace Rift.Dungeon.Gen
                 default: minLen = 8 + cw; break;
             }
             // Lengths are capped at 40, so a cw above 14 rules out Jog and Loop.
-            if (minLen > 40) return null;
+            if (minLen > DungeonGenerator.StretchMax) return null;
 
             int prevCum = it.IsBranch ? BranchPrevCum(parent, pr, ex, ez) : _placed[i - 1].Cum;
             // Budget left for this item. The main path aims at 1330 traversal in total, and
@@ -910,9 +910,9 @@ namespace Rift.Dungeon.Gen
             // Spreads the budget evenly over the remaining items, jittered 75–125%. Example: left
             // 430 over 10 items gives share 43, then 32..53, clamped to at most 40. A negative
             // share clamps to minLen.
-            int len = Clamp(share * (75 + rng.Next(51)) / 100, minLen, 40);
+            int len = Clamp(share * (75 + rng.Next(51)) / 100, minLen, DungeonGenerator.StretchMax);
             // 40% of main items ignore the budget and take any length in range.
-            if (!it.IsBranch && rng.Next(100) < 40) len = rng.NextInt(minLen, 40);
+            if (!it.IsBranch && rng.Next(100) < DungeonGenerator.UniformStretchPct) len = rng.NextInt(minLen, DungeonGenerator.StretchMax);
             // Rejects branch rooms that break the branch length window or leave too little for the
             // rooms after them.
             if (it.IsBranch && !BranchCumOk(it, i, prevCum + len + trav)) return null;
