@@ -130,7 +130,7 @@ namespace Rift.Dungeon
             // Up to 200 ms in the future and up to 1500 ms in the past are accepted.
             if (since < -ReportFutureMs || since > ReportPastMs) return false; // outside report window
             // Reported centimetres are divided by 100 to get metres.
-            double pu = uCm / TunnelMaxY, pw = wCm / TunnelMaxY, py = yCm / TunnelMaxY;
+            double pu = uCm / 100.0, pw = wCm / 100.0, py = yCm / 100.0;
             bool hit = OverheadHit(tn, pu, pw, py, uLo, uHi);
             // The blade is tried at 10 ms steps across ±40 ms of the reported time, with 0.1 m of
             // tolerance over the body radius; the loop stops at the first match.
@@ -348,7 +348,7 @@ namespace Rift.Dungeon
             int c = offsetsDm.Length;
             long L = ChainLcm(periodsMs);
             if (tn.PendRunCmps <= 0 || c == 0 || L <= 0 || L > ChainLcmMaxMs) return 0;
-            double v = tn.PendRunCmps / TunnelMaxY;            // run speed in m/s
+            double v = tn.PendRunCmps / 100.0;                 // run speed in m/s
             double halfDu = 1.5;                               // half of the crossed span
             // Lanes span the gate minus 0.4 m on each side: a 6 m gate gives ±2.6, ±1.3 and 0.
             double gate = tn.PendGateM / 2.0 - 0.4;
@@ -417,7 +417,7 @@ namespace Rift.Dungeon
                     bool ok = true;
                     for (int m = 0; ok; m++)
                     {
-                        double ptU = -half + v * m * ReportNearM / 1000.0;
+                        double ptU = -half + v * m * SimStepMs / 1000.0;
                         if (ptU > half) break;
                         // Time advances 20 ms per step together with the position, wrapped into
                         // the period.
@@ -441,7 +441,7 @@ namespace Rift.Dungeon
             if (tn.PendRunCmps <= 0 || periodMs <= 0) return 0;
             int n = (periodMs + SimStepMs - 1) / SimStepMs;
             bool[] safe = new bool[n];
-            double v = tn.PendRunCmps / TunnelMaxY;          // run speed in m/s
+            double v = tn.PendRunCmps / 100.0;               // run speed in m/s
             double half = 1.5;                                // crossing across ±1.5 m
             int hitCount = 0;
             for (int k = 0; k < n; k++)
@@ -449,7 +449,7 @@ namespace Rift.Dungeon
                 bool hit = false;
                 for (int m = 0; !hit; m++)
                 {
-                    double ptU = -half + v * m * ReportNearM / 1000.0;
+                    double ptU = -half + v * m * SimStepMs / 1000.0;
                     if (ptU > half) break;
                     long t = ((long)k * SimStepMs + m * (long)SimStepMs) % periodMs;
                     hit = Hits(AngleAt(t, periodMs, tn.PendAmpDeg), tn, laneU, ptU, 0);
