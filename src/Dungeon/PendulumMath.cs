@@ -351,7 +351,7 @@ namespace Rift.Dungeon
             double v = tn.PendRunCmps / 100.0;                 // run speed in m/s
             double halfDu = 1.5;                               // half of the crossed span
             // Lanes span the gate minus 0.4 m on each side: a 6 m gate gives ±2.6, ±1.3 and 0.
-            double gate = tn.PendGateM / 2.0 - 0.4;
+            double gate = tn.PendGateM / 2.0 - ChainLaneInset;
             double[] lanes = { -gate, -gate / 2, 0.0, gate / 2, gate };
             // Time from the start edge to the centre: 1.5 m at 5 m/s is 300 ms.
             long halfMs = (long)Math.Round(halfDu / v * 1000);
