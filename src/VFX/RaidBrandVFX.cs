@@ -24,7 +24,7 @@ internal static class RaidBrandVFX {
 
     internal static GameObject Event(BossPhaseController owner, int id, int type,
         Vector3 pos, float f) {
-        if ((Object)owner == (Object)null) return null;
+        if (owner == null) return null;
         Dictionary<int, Mark> marks = RaidVfxUtil.StateFor(States, owner);
         switch (type) {
             case 20: {
@@ -61,7 +61,7 @@ internal static class RaidBrandVFX {
         GameObject root = RaidVfxUtil.SpawnOrFallback(
             RaidBundle.BrandMark, ground, Quaternion.identity, radius,
             new Color(1f, 0.35f, 0.1f, 1f), -1f);
-        if ((Object)root == (Object)null) return null;
+        if (root == null) return null;
 
         RaidVfxUtil.ScaleDisc(root, radius, "Disc");
 
@@ -86,7 +86,7 @@ internal static class RaidBrandVFX {
         Mark m;
         // A move for an unknown or destroyed mark recreates it at the target, so a lost create
         // still leaves a visible mark.
-        if (!marks.TryGetValue(id, out m) || (Object)m.Root == (Object)null)
+        if (!marks.TryGetValue(id, out m) || m.Root == null)
             return Create(owner, marks, id, ground, f > 0f ? f : DefaultRadius);
         // The glide starts from the current drawn position, so a new move halfway through goes on
         // from there and never jumps back.
@@ -98,7 +98,7 @@ internal static class RaidBrandVFX {
 
     private static IEnumerator Drive(Mark m, Renderer[] disc) {
         // The loop ends when the root is destroyed, and that is the only way it stops.
-        while ((Object)m.Root != (Object)null) {
+        while (m.Root != null) {
             // The mark glides to its target over UpdateInterval (0.25 s). For example, 0.1 s after
             // a move k is 0.4.
             float k = Mathf.Clamp01((Time.time - m.T0) / UpdateInterval);
@@ -114,7 +114,7 @@ internal static class RaidBrandVFX {
         Remove(owner, marks, id, 0f);
         GameObject root = RaidVfxUtil.Spawn(RaidBundle.BrandBlast, ground, Quaternion.identity, BlastLife);
         // The prefab is made for a radius of 6, so a radius of 9 scales it by 1.5.
-        if ((Object)root != (Object)null) root.transform.localScale = Vector3.one * (radius / BlastBaseRadius);
+        if (root != null) root.transform.localScale = Vector3.one * (radius / BlastBaseRadius);
         RaidVfxUtil.Shake(ground, 1.2f, 30f);
         return root;
     }

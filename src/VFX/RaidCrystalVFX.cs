@@ -36,7 +36,7 @@ internal static class RaidCrystalVFX {
 
     internal static GameObject Event(BossPhaseController owner, int id, int type,
         Vector3 pos, float f) {
-        if ((Object)owner == (Object)null) return null;
+        if (owner == null) return null;
         State st = RaidVfxUtil.StateFor(States, owner);
         switch (type) {
             case 40: {
@@ -77,7 +77,7 @@ internal static class RaidCrystalVFX {
         GameObject root = RaidVfxUtil.SpawnCrystalOrFallback(
             RaidBundle.Crystal, ground, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f),
             radius, new Color(1f, 0.45f, 0.1f, 1f), RaidVfxUtil.LoopLife(CrystalLife));
-        if ((Object)root == (Object)null) return null;
+        if (root == null) return null;
 
         RaidVfxUtil.ScaleDisc(root, radius, "Disc");
         st.Crystals[id] = root;
@@ -90,7 +90,7 @@ internal static class RaidCrystalVFX {
         if (st.Crystals.TryGetValue(id, out cr)) {
             // The shatter plays where the crystal really is, and the sent position is used only
             // when the crystal is gone.
-            if ((Object)cr != (Object)null) at = cr.transform.position;
+            if (cr != null) at = cr.transform.position;
             RaidVfxUtil.Kill(cr);
             st.Crystals.Remove(id);
         }
@@ -112,7 +112,7 @@ internal static class RaidCrystalVFX {
         GameObject prefab = RaidBundle.Get(RaidBundle.BossShieldBeam);
         // BeamUntil is set before this early return, so the timing state is kept even when no
         // beams are drawn.
-        if ((Object)prefab == (Object)null || st.Crystals.Count == 0) return null;
+        if (prefab == null || st.Crystals.Count == 0) return null;
 
         var root = new GameObject("Rift_RaidShieldBeams");
         // This is a backstop that destroys the root at least 60 s later, in case the coroutine
@@ -123,7 +123,7 @@ internal static class RaidCrystalVFX {
         // Beams are made only for crystals that exist now. A crystal added later gets no beam
         // until the next start.
         foreach (KeyValuePair<int, GameObject> kv in st.Crystals) {
-            if ((Object)kv.Value == (Object)null) continue;
+            if (kv.Value == null) continue;
             GameObject b = Object.Instantiate(prefab,
                 kv.Value.transform.position + Vector3.up * BeamStartHeight,
                 Quaternion.identity, root.transform);
@@ -138,15 +138,15 @@ internal static class RaidCrystalVFX {
     private static IEnumerator BeamRoutine(BossPhaseController owner, State st, GameObject root) {
         // A newer StartBeams replaces BeamRoot, which makes this older routine stop without
         // touching the new beams.
-        while ((Object)root != (Object)null && st.BeamRoot == root) {
-            Character boss = (Object)owner != (Object)null ? owner.Boss : null;
-            if ((Object)boss == (Object)null || boss.IsDead() || Time.time > st.BeamUntil) {
+        while (root != null && st.BeamRoot == root) {
+            Character boss = owner != null ? owner.Boss : null;
+            if (boss == null || boss.IsDead() || Time.time > st.BeamUntil) {
                 KillBeams(st);
                 yield break;
             }
             Vector3 target = boss.GetCenterPoint();
             foreach (Transform b in st.Beams.Values) {
-                if ((Object)b == (Object)null) continue;
+                if (b == null) continue;
                 Vector3 d = target - b.position;
                 float len = d.magnitude;
                 // Below 0.1 m the direction is too short to use, so that beam keeps its last pose.
@@ -164,7 +164,7 @@ internal static class RaidCrystalVFX {
         Transform b;
         if (!st.Beams.TryGetValue(id, out b)) return;
         st.Beams.Remove(id);
-        if ((Object)b != (Object)null) Object.Destroy(b.gameObject);
+        if (b != null) Object.Destroy(b.gameObject);
     }
 
     private static void KillBeams(State st) {
@@ -177,7 +177,7 @@ internal static class RaidCrystalVFX {
     // 실패 폭발: 크리스탈 전부 파괴 + 보스 위치 충격.
     private static GameObject FailBlast(BossPhaseController owner, State st, Vector3 bossPos) {
         foreach (GameObject cr in st.Crystals.Values) {
-            if ((Object)cr == (Object)null) continue;
+            if (cr == null) continue;
             RaidVfxUtil.Spawn(RaidBundle.CrystalShatter, cr.transform.position, Quaternion.identity, ShatterLife);
             Object.Destroy(cr);
         }
@@ -188,7 +188,7 @@ internal static class RaidCrystalVFX {
         Vector3 ground = RaidVfxUtil.Ground(owner.Boss != null ? owner.Boss.transform.position : bossPos);
         RaidVfxUtil.Shake(ground, DefaultRadius, 60f);
         GameObject imp = RaidVfxUtil.Spawn(RaidBundle.MeteorImpact, ground, Quaternion.identity, FailImpactLife);
-        if ((Object)imp != (Object)null) imp.transform.localScale = Vector3.one * FailImpactScale;
+        if (imp != null) imp.transform.localScale = Vector3.one * FailImpactScale;
         return imp;
     }
 
@@ -199,7 +199,7 @@ internal static class RaidCrystalVFX {
         RaidVfxUtil.FadeAll(owner, st.Crystals, fade);
         // When clearing at once, or when there is no root, the beams are destroyed right away.
         // Otherwise the whole root fades.
-        if (immediate || (Object)st.BeamRoot == (Object)null) {
+        if (immediate || st.BeamRoot == null) {
             KillBeams(st);
             return;
         }

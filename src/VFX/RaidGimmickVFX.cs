@@ -24,7 +24,7 @@ internal static class RaidGimmickVFX {
 
     internal static GameObject Event(BossPhaseController owner, int id, int type,
         Vector3 pos, float f) {
-        if ((Object)owner == (Object)null) return null;
+        if (owner == null) return null;
 
         // 연출 재료는 외침 시 미리 받아 전투 도중 첫 사용의 끊김을 없앤다.
         switch (type) {
@@ -86,7 +86,7 @@ internal static class RaidGimmickVFX {
     // 보스 외침을 보스 머리 위 텍스트로 띄운다. 키 인덱스 = 기믹 인덱스(0~3).
     private static void ShoutName(BossPhaseController owner, int gimmickIndex) {
         Character boss = owner.Boss;
-        if ((Object)boss == (Object)null || gimmickIndex < 0 || gimmickIndex > 3) return;
+        if (boss == null || gimmickIndex < 0 || gimmickIndex > 3) return;
         DamageText.instance?.ShowText(DamageText.TextType.Bonus,
             boss.transform.position + Vector3.up * 5f,
             Rift.Util.RiftGimmickTexts.GetByIndex(gimmickIndex), false);
@@ -146,10 +146,10 @@ internal static class RaidGimmickVFX {
     // 아레나 밖의 플레이어에게는 들리거나 보이지 않게 한다.
     private static bool LocalInArena(BossPhaseController owner) {
         Player local = Player.m_localPlayer;
-        if ((Object)local == (Object)null || local.IsDead()) return false;
+        if (local == null || local.IsDead()) return false;
         Rift.Arena.ArenaLifecycleComponent arena =
             Rift.Boss.Skills.MountainSkillCommon.FindArena(owner.transform.position);
-        return (Object)arena != (Object)null
+        return arena != null
             && Rift.Boss.Skills.SwampSkillCommon.Horizontal(
                 local.transform.position, arena.transform.position) <= arena.FloorRadius + 2f;
     }
@@ -169,11 +169,11 @@ internal static class RaidGimmickVFX {
         int last = 0;
         bool pending = false;    // 표시 대기 중인 숫자가 있음
         bool captionDone = false;
-        while (gen == _countGen && (Object)owner != (Object)null && Time.time < endTime) {
+        while (gen == _countGen && owner != null && Time.time < endTime) {
             Player local = Player.m_localPlayer;
-            if ((Object)local == (Object)null || local.IsDead()) yield break;
+            if (local == null || local.IsDead()) yield break;
             Character boss = owner.Boss;
-            if ((Object)boss == (Object)null || boss.IsDead()) yield break;
+            if (boss == null || boss.IsDead()) yield break;
             // A ceiling count shows 3 for 2.1 s left and never shows 0. The loop ends when the
             // time runs out.
             int n = Mathf.CeilToInt(endTime - Time.time);
