@@ -307,7 +307,7 @@ namespace Rift.VFX
             LineRenderer markRim = PlainsVFX.NewRing(mark.transform, "rim", 0.3f, PlainsVFX.Orange);
             markRim.transform.localPosition = Vector3.up * 0.03f;
             markRim.transform.localScale = new Vector3(markRadius, 1f, markRadius);
-            MaterialPropertyBlock vmbm = new MaterialPropertyBlock();
+            MaterialPropertyBlock markBlock = new MaterialPropertyBlock();
 
             // The bomb: a fiery ball with a trail, arcing to an apex.
             GameObject meteor = null;
@@ -355,14 +355,14 @@ namespace Rift.VFX
                 Color col = Color.Lerp(PlainsVFX.DeepRed, PlainsVFX.Orange, pulse);
                 // The property block is shared by the base and the fill, so each color is set
                 // right before its own SetPropertyBlock call.
-                vmbm.SetColor("_Color", new Color(col.r, col.g, col.b, 0.20f + 0.15f * pulse));
-                markBase.SetPropertyBlock(vmbm);
+                markBlock.SetColor("_Color", new Color(col.r, col.g, col.b, 0.20f + 0.15f * pulse));
+                markBase.SetPropertyBlock(markBlock);
                 // The core never reaches zero scale and grows linearly; with markRadius 3, it is
                 // 1.5 at halfway through the flight.
                 float core = Mathf.Max(0.01f, markRadius * u);
                 markFill.transform.localScale = new Vector3(core, 1f, core);
-                vmbm.SetColor("_Color", new Color(col.r, col.g, col.b, 0.35f + 0.45f * u));
-                markFill.SetPropertyBlock(vmbm);
+                markBlock.SetColor("_Color", new Color(col.r, col.g, col.b, 0.35f + 0.45f * u));
+                markFill.SetPropertyBlock(markBlock);
                 markRim.widthMultiplier = 0.7f + 0.8f * u;
                 markRim.startColor = markRim.endColor = new Color(1f, 0.3f + 0.3f * pulse,
                     0.08f, 0.65f + 0.35f * u);
@@ -401,7 +401,7 @@ namespace Rift.VFX
             fillR.sharedMaterial = PlainsVFX.LineMat();
             LineRenderer rim = PlainsVFX.NewRing(fire.transform, "rim", 0.3f, PlainsVFX.Orange);
             rim.transform.localScale = new Vector3(burnRadius, 1f, burnRadius);
-            MaterialPropertyBlock vmb = new MaterialPropertyBlock();
+            MaterialPropertyBlock fireBlock = new MaterialPropertyBlock();
 
             for (float t = 0f; t < burnSecs + 0.5f && root != null; t += Time.deltaTime)
             {
@@ -410,8 +410,8 @@ namespace Rift.VFX
                 // 3 it is at half alpha at 3.25 s.
                 float fade = t < burnSecs ? 1f : 1f - (t - burnSecs) / 0.5f;
                 Color col = Color.Lerp(PlainsVFX.Orange, PlainsVFX.DeepRed, flicker);
-                vmb.SetColor("_Color", new Color(col.r, col.g, col.b, (0.3f + 0.2f * flicker) * fade));
-                fillR.SetPropertyBlock(vmb);
+                fireBlock.SetColor("_Color", new Color(col.r, col.g, col.b, (0.3f + 0.2f * flicker) * fade));
+                fillR.SetPropertyBlock(fireBlock);
                 rim.startColor = rim.endColor = new Color(1f, 0.55f, 0.15f, 0.9f * fade);
                 yield return null;
             }
