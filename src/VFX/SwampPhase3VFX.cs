@@ -260,7 +260,7 @@ namespace Rift.VFX
             Rocks.Clear();
             // The fade to 0 and the 0.6s destroy delay let shadows fade out instead of vanishing;
             // ClearRocks removes them at once.
-            foreach (SwampPhase3Gimmicks.ShadowFade sh in Shadows) if (sh != null) { sh.Target = 0f; Destroy2(sh.gameObject, 0.6f); }
+            foreach (SwampPhase3Gimmicks.ShadowFade sh in Shadows) if (sh != null) { sh.Target = 0f; DestroyLater(sh.gameObject, 0.6f); }
             Shadows.Clear();
             _suppressUntil = 0f;
             GimmickEnd(owner);
@@ -272,7 +272,7 @@ namespace Rift.VFX
             foreach (SwampPhase3Gimmicks.ShadowFade sh in Shadows) if (sh != null) Object.Destroy(sh.gameObject);
             Shadows.Clear();
         }
-        static void Destroy2(GameObject go, float t) { Object.Destroy(go, t); }
+        static void DestroyLater(GameObject go, float t) { Object.Destroy(go, t); }
 
         static GameObject Step(BossPhaseController owner, int id, Vector3 pos, Vector3 data)
         {
