@@ -43,14 +43,14 @@ namespace Rift.VFX
                 // This is the outward radial direction at the segment's middle, used as the outer
                 // wall's normal and negated for the inner wall.
                 var tan = new Vector3(Mathf.Cos(am), 0f, Mathf.Sin(am));
-                Quad(verts, cols, tris, ahw(inner, a0, top), ahw(outer, a0, top),
-                    ahw(outer, a1, top), ahw(inner, a1, top), Vector3.up, TopColor);
-                Quad(verts, cols, tris, ahw(inner, a0, bottom), ahw(outer, a0, bottom),
-                    ahw(outer, a1, bottom), ahw(inner, a1, bottom), Vector3.down, SideColor);
-                Quad(verts, cols, tris, ahw(outer, a0, bottom), ahw(outer, a1, bottom),
-                    ahw(outer, a1, top), ahw(outer, a0, top), tan, SideColor);
-                Quad(verts, cols, tris, ahw(inner, a0, bottom), ahw(inner, a1, bottom),
-                    ahw(inner, a1, top), ahw(inner, a0, top), -tan, SideColor);
+                Quad(verts, cols, tris, PolarPoint(inner, a0, top), PolarPoint(outer, a0, top),
+                    PolarPoint(outer, a1, top), PolarPoint(inner, a1, top), Vector3.up, TopColor);
+                Quad(verts, cols, tris, PolarPoint(inner, a0, bottom), PolarPoint(outer, a0, bottom),
+                    PolarPoint(outer, a1, bottom), PolarPoint(inner, a1, bottom), Vector3.down, SideColor);
+                Quad(verts, cols, tris, PolarPoint(outer, a0, bottom), PolarPoint(outer, a1, bottom),
+                    PolarPoint(outer, a1, top), PolarPoint(outer, a0, top), tan, SideColor);
+                Quad(verts, cols, tris, PolarPoint(inner, a0, bottom), PolarPoint(inner, a1, bottom),
+                    PolarPoint(inner, a1, top), PolarPoint(inner, a0, top), -tan, SideColor);
             }
             if (!full)
             {
@@ -59,10 +59,10 @@ namespace Rift.VFX
                 // on each side.
                 var na = new Vector3(Mathf.Sin(ea), 0f, -Mathf.Cos(ea));
                 var nb = new Vector3(-Mathf.Sin(eb), 0f, Mathf.Cos(eb));
-                Quad(verts, cols, tris, ahw(inner, ea, bottom), ahw(outer, ea, bottom),
-                    ahw(outer, ea, top), ahw(inner, ea, top), na, SideColor);
-                Quad(verts, cols, tris, ahw(inner, eb, bottom), ahw(outer, eb, bottom),
-                    ahw(outer, eb, top), ahw(inner, eb, top), nb, SideColor);
+                Quad(verts, cols, tris, PolarPoint(inner, ea, bottom), PolarPoint(outer, ea, bottom),
+                    PolarPoint(outer, ea, top), PolarPoint(inner, ea, top), na, SideColor);
+                Quad(verts, cols, tris, PolarPoint(inner, eb, bottom), PolarPoint(outer, eb, bottom),
+                    PolarPoint(outer, eb, top), PolarPoint(inner, eb, top), nb, SideColor);
             }
             var mesh = new Mesh { name = "Rift_MistSector" };
             mesh.SetVertices(verts);
@@ -91,7 +91,7 @@ namespace Rift.VFX
         /// <summary>
         /// Gives the point at radius r and angle ang (radians, from +X toward +Z), at height y.
         /// </summary>
-        internal static Vector3 ahw(float r, float ang, float y)
+        internal static Vector3 PolarPoint(float r, float ang, float y)
             => new Vector3(r * Mathf.Cos(ang), y, r * Mathf.Sin(ang));
     }
 }
