@@ -344,9 +344,9 @@ internal static class MountainVFX
         List<Vector3> starts = new();
         for (int i = 0; i < count; i++)
         {
-            GameObject seG = new("Shard");
-            seG.transform.SetParent(go.transform, false);
-            LineRenderer line = seG.AddComponent<LineRenderer>();
+            GameObject shard = new("Shard");
+            shard.transform.SetParent(go.transform, false);
+            LineRenderer line = shard.AddComponent<LineRenderer>();
             line.positionCount = 2;
             line.useWorldSpace = true;
             line.startWidth = 0.22f;
@@ -391,24 +391,24 @@ internal static class MountainVFX
             Object.Destroy(imported, life + 3f);
             return imported;
         }
-        GameObject seG = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+        GameObject shard = GameObject.CreatePrimitive(PrimitiveType.Sphere);
         // The collider is removed so the visual orb never blocks players or projectiles.
-        Object.Destroy(seG.GetComponent<Collider>());
-        seG.name = "Rift_FrostSeeker";
-        seG.transform.position = pos;
-        seG.transform.localScale = Vector3.one * 0.7f;
-        MeshRenderer mr = seG.GetComponent<MeshRenderer>();
+        Object.Destroy(shard.GetComponent<Collider>());
+        shard.name = "Rift_FrostSeeker";
+        shard.transform.position = pos;
+        shard.transform.localScale = Vector3.one * 0.7f;
+        MeshRenderer mr = shard.GetComponent<MeshRenderer>();
         mr.sharedMaterial = _orbMat ??= NewMat(new Color(0.75f, 0.95f, 1f, 0.9f));
-        TrailRenderer trail = seG.AddComponent<TrailRenderer>();
+        TrailRenderer trail = shard.AddComponent<TrailRenderer>();
         trail.time = 0.6f;
         trail.startWidth = 0.5f;
         trail.endWidth = 0f;
         trail.sharedMaterial = LineMat();
         trail.startColor = IceColor;
         trail.endColor = new Color(IceColor.r, IceColor.g, IceColor.b, 0f);
-        seG.AddComponent<SmoothFollow>().Target = pos;
-        Object.Destroy(seG, life + 3f);
-        return seG;
+        shard.AddComponent<SmoothFollow>().Target = pos;
+        Object.Destroy(shard, life + 3f);
+        return shard;
     }
 
     // ---- 서리 기둥 ----
