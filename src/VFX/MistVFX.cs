@@ -188,7 +188,7 @@ namespace Rift.VFX
                     // Removing from Live first hands ownership to the dissolve. With f > 0.5 the
                     // cloud bursts at its current radius and plays the disperse sound, otherwise
                     // it dissolves quietly.
-                    if (Live.TryGetValue(id, out GameObject ew)) { Live.Remove(id); if (ew) { var s=ew.GetComponent<SporeView>(); if (s) { if (f>0.5f) MistPrefabVFX.Burst(ew.transform.position,s.Radius); s.Dissolve(f>0.5f);} else Object.Destroy(ew); } }
+                    if (Live.TryGetValue(id, out GameObject cloud)) { Live.Remove(id); if (cloud) { var s=cloud.GetComponent<SporeView>(); if (s) { if (f>0.5f) MistPrefabVFX.Burst(cloud.transform.position,s.Radius); s.Dissolve(f>0.5f);} else Object.Destroy(cloud); } }
                     if (f>0.5f) Audio.MistAudio.PlaySporeDisperse(pos);
                     return null;
             }
