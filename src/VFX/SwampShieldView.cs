@@ -148,11 +148,11 @@ namespace Rift.VFX
                 // The appear child plays only when the shield is shown explicitly, not when it is
                 // restored by polling.
                 if (!appear) SwampJarPrefabVFX.SetChildActive(_shield, "Appear", false);
-                Color det = _shellMat != null && _shellMat.HasProperty(SwampJarPrefabVFX.Color_)
+                Color shellColor = _shellMat != null && _shellMat.HasProperty(SwampJarPrefabVFX.Color_)
                     ? _shellMat.GetColor(SwampJarPrefabVFX.Color_) : ShieldPurple;
                 // The bundle material's own colour drives the pulse, so its tint and alpha replace
                 // the built-in green and purple.
-                _baseAlpha = det.a; _bundleRgb = det;
+                _baseAlpha = shellColor.a; _bundleRgb = shellColor;
             }
             else
             {
