@@ -214,7 +214,7 @@ namespace Rift.VFX
             if (v == null) yield break;
             LimitedPlay("swamp_p3_rock_rise", pos);
             Player local = Player.m_localPlayer;
-            if (local != null && SwampSkillCommon_Horizontal(local.transform.position, pos) <= 5f)
+            if (local != null && Horizontal(local.transform.position, pos) <= 5f)
                 GameCamera.instance?.AddShake(pos, 8f, 0.8f);
             yield return new WaitForSeconds(1.2f);
             if (v == null || owner == null) yield break;
@@ -227,7 +227,7 @@ namespace Rift.VFX
             SwampPhase3Gimmicks.ShadowFade sh = SwampPhase3Gimmicks.Shadow(s, pos, radius + 0.15f, pos.y, 12f);
             if (sh != null) { sh.Target = 0.35f; Shadows.Add(sh); }
         }
-        static float SwampSkillCommon_Horizontal(Vector3 a, Vector3 b)
+        static float Horizontal(Vector3 a, Vector3 b)
         { return Rift.Boss.Skills.SwampSkillCommon.Horizontal(a, b); }
 
         static void BreathCharge(BossPhaseController owner, int seed, Vector3 pos, Vector3 data)
