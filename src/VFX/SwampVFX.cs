@@ -506,7 +506,7 @@ internal static class SwampVFX
     private static IEnumerator SporeBurstRoutine(GameObject go, Vector3 center, float startRadius, float endRadius, float ringDuration)
     {
         var ring = NewRing(go.transform, 0.9f);
-        var ring2 = NewRing(go.transform, 0.5f);
+        var innerRing = NewRing(go.transform, 0.5f);
         var cloud = NewDisc(go.transform, "cloud", new Color(0.55f, 0.35f, 0.75f, 0.4f), center + (Vector3.up * 0.15f));
         var cloudMat = cloud.GetComponent<MeshRenderer>().material;
 
@@ -523,7 +523,7 @@ internal static class SwampVFX
             float alpha = t < ringDuration ? 1f : 0f;
             SetRing(ring, center, r, 0.2f, new Color(0.5f, 1f, 0.4f, alpha));
             // The inner ring trails 1.2 m behind the outer one but never gets smaller than 0.1 m.
-            SetRing(ring2, center, Mathf.Max(0.1f, r - 1.2f), 0.2f, new Color(0.7f, 0.3f, 0.95f, alpha * 0.8f));
+            SetRing(innerRing, center, Mathf.Max(0.1f, r - 1.2f), 0.2f, new Color(0.7f, 0.3f, 0.95f, alpha * 0.8f));
             // The cloud grows over the whole 2 s while fading out.
             float cr = Mathf.Lerp(startRadius, endRadius * 0.9f, Mathf.Clamp01(t / 2f));
             cloud.transform.localScale = new Vector3(cr, 1f, cr);
