@@ -76,8 +76,7 @@ namespace Rift.VFX
             }
             go = new GameObject("Rift_BreathWarn");
             go.transform.position = pos;
-            GameObject ring2 = ProceduralVFX.CreateExpandingRing(owner, pos, 12f, 2f, new Color(Toxic.r, Toxic.g, Toxic.b, 0.8f), charge, 0.12f, 0f);
-            Parent(go, ring2);
+            Parent(go, ProceduralVFX.CreateExpandingRing(owner, pos, 12f, 2f, new Color(Toxic.r, Toxic.g, Toxic.b, 0.8f), charge, 0.12f, 0f));
             // The negative value pulls particles inward, so the sphere reads as an inhale toward
             // the mouth.
             ParticleSystem inhale = MistVFX.NewParticles(go.transform, "Inhale", Vector3.up * 1f, Vector3.zero, new Color(Toxic.r, Toxic.g, Toxic.b, 0.6f), 0.3f, 0.7f, 1.2f, 30f, -3f, ParticleSystemShapeType.Sphere, 8f, 0f, true, 120);
