@@ -131,10 +131,10 @@ namespace Rift.VFX
             {
                 Zone zone = z;
                 // Distance is measured horizontally only, so height is ignored.
-                float yard = new Vector2(pos.x - zone.Center.x, pos.z - zone.Center.z).magnitude;
+                float distance = new Vector2(pos.x - zone.Center.x, pos.z - zone.Center.z).magnitude;
                 // With radius 5, margin 1 and distance 4, the depth is 2. A point exactly on the
                 // enlarged edge has depth 0 and does not count.
-                float depth = zone.Radius + margin - yard;
+                float depth = zone.Radius + margin - distance;
                 // If two zones have equal depth, the first one visited is kept.
                 if (depth <= 0f || depth <= best)
                 {
