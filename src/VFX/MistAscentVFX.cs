@@ -107,11 +107,11 @@ namespace Rift.VFX
             // Only one driver exists at a time, and another boss's driver is shut down before a
             // new one is made.
             if (_driver != null && _driver.Owner == owner) return _driver;
-            bool prevWasMine = _driver != null;
+            bool hadPrevious = _driver != null;
             if (_driver != null) _driver.Shutdown();
             _driver = new GameObject("Rift_MistAscent").AddComponent<AscentDriver>();
             _driver.Init(owner, centerWithY0);
-            Plugin.Log.LogInfo($"[Rift] 미로 뷰: 새 드라이버 id={_driver.GetInstanceID()} center={_driver.Center} 이전드라이버={prevWasMine}");
+            Plugin.Log.LogInfo($"[Rift] 미로 뷰: 새 드라이버 id={_driver.GetInstanceID()} center={_driver.Center} 이전드라이버={hadPrevious}");
             ZDO z = OwnerZdo(owner);
             int state = z != null ? z.GetInt("Rift_AscentState", 0) : 0;
             // Only states 1–3 get the full restore. Any other state restores just the maze.
