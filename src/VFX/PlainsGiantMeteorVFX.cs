@@ -163,7 +163,7 @@ namespace Rift.VFX
         }
 
         // 子の演出を親から切り離し、生存時間を持たせて再生する
-        internal static void PlayDetached(Transform fx, float life = 6f)
+        internal static void PlayDetached(Transform fx, float life = EffectLifeSeconds)
         {
             if (fx == null) return;
             // World position is kept, so the effect stays where it was placed when its parent
@@ -201,7 +201,7 @@ namespace Rift.VFX
             private Vector3 _start, _target, _ground, _fallFrom;
             private float _born, _duration, _fallBorn, _fallScaleFrom;
             private bool _falling;
-            private float _scaleFar = 0.4f, _scaleNear = 1.0f, _scaleImpact = 1.2f;
+            private float _scaleFar = ScaleFar, _scaleNear = ScaleNear, _scaleImpact = ScaleImpact;
             private TrailRenderer _trail;
 
             internal void Init(Vector3 start, Vector3 target, Vector3 ground, float duration, float scaleFar, float scaleNear, float scaleImpact, bool procedural)
@@ -243,7 +243,7 @@ namespace Rift.VFX
                     // This widens the procedural trail with growth. For example, 2.5 to 4.5 gives
                     // a multiplier from 1 to 1.8.
                     if (_trail != null) _trail.widthMultiplier = transform.localScale.x / _scaleFar;
-                    if (now - _born > _duration + 8f) Destroy(gameObject); // 安全網（8秒上限）
+                    if (now - _born > _duration + SafetySeconds) Destroy(gameObject); // 安全網（8秒上限）
                 }
                 else
                 {
