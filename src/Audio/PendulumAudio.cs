@@ -110,7 +110,7 @@ namespace Rift.Audio
                 // instead of a burst of missed cues.
                 if (e - le > 0 && e - le <= MaxGapMs)
                 {
-                    if (DungeonTrapRules.PendulumSoundAt(le, e, p.PeriodMs, WindLeadMs, out long t)) src.PlayOneShot(_wind, RiftVolume.Scale(0.5f));
+                    if (DungeonTrapRules.PendulumSoundAt(le, e, p.PeriodMs, WindLeadMs, out long t)) src.PlayOneShot(_wind, RiftVolume.Scale(WindVol));
                     // The metal cue reuses t from the wind check above. A negative t means no cue
                     // point was found.
                     if (t >= 0 && DungeonTrapRules.IsMetalTurn(t)) src.PlayOneShot(_metal, RiftVolume.Scale(MetalVol));
@@ -127,7 +127,7 @@ namespace Rift.Audio
                 _loop = NewSource("PendChainLoop");
                 _loop.clip = _chain; _loop.loop = true;
             }
-            _loop.volume = RiftVolume.Scale(0.5f);
+            _loop.volume = RiftVolume.Scale(ChainVol);
             Transform tr = _loop.transform;
             // The first start snaps to the pendulum. After that the loop glides at 6 m/s, so a
             // change of nearest pendulum doesn't jump.
