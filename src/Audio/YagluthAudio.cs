@@ -475,7 +475,7 @@ namespace Rift.Audio
                 if (_near <= 0f || now < _nextBurn) return;                   // 가까울 때만, 1초 쿨다운
                 if (!p.IsOnGround() || Mathf.Abs(local.y) > LavaSurfaceTolerance) return; // 머리위 통과로 울리지 않게
                 if (!lay.IsLava(pp)) return;                            // 빨간 조각 위에 설 때만
-                _nextBurn = now + 1f;
+                _nextBurn = now + LavaBurnGap;
                 Spawn(LavaBurn, pp, UnityEngine.Random.Range(0.95f, 1.05f), 0f);
             }
         }
