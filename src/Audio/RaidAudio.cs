@@ -51,25 +51,25 @@ namespace Rift.Audio
         // per-cue volume and audible range (50 / 80 / 120 m)
         private static readonly Dictionary<string, Spec> Specs = new Dictionary<string, Spec>
         {
-            [Shout] = new Spec(1.0f, 80f),
-            [Success] = new Spec(1.0f, 120f),
-            [Fail] = new Spec(1.0f, 120f),
-            [CountTick] = new Spec(0.6f, 50f),
-            [MeteorSummon] = new Spec(1.0f, 120f),
-            [MeteorFall] = new Spec(0.8f, 120f),
-            [MeteorImpact] = new Spec(1.0f, 120f),
-            [MeteorShockwave] = new Spec(0.9f, 120f),
-            [ShieldBlock] = new Spec(1.0f, 120f),
-            [LightHeal] = new Spec(0.8f, 80f),
-            [BrandMark] = new Spec(0.9f, 50f),
-            [BrandBlast] = new Spec(1.0f, 120f),
-            [AltarIgnite] = new Spec(0.9f, 80f),
-            [AltarDouse] = new Spec(0.9f, 50f),
-            [AltarBlast] = new Spec(1.0f, 120f),
-            [CrystalSpawn] = new Spec(0.9f, 80f),
-            [CrystalBeam] = new Spec(0.7f, 80f),
-            [CrystalShatter] = new Spec(0.9f, 50f),
-            [CrystalBlast] = new Spec(1.0f, 120f)
+            [Shout] = new Spec(1.0f, MidMaxDistance),
+            [Success] = new Spec(1.0f, FarMaxDistance),
+            [Fail] = new Spec(1.0f, FarMaxDistance),
+            [CountTick] = new Spec(0.6f, NearMaxDistance),
+            [MeteorSummon] = new Spec(1.0f, FarMaxDistance),
+            [MeteorFall] = new Spec(0.8f, FarMaxDistance),
+            [MeteorImpact] = new Spec(1.0f, FarMaxDistance),
+            [MeteorShockwave] = new Spec(0.9f, FarMaxDistance),
+            [ShieldBlock] = new Spec(1.0f, FarMaxDistance),
+            [LightHeal] = new Spec(0.8f, MidMaxDistance),
+            [BrandMark] = new Spec(0.9f, NearMaxDistance),
+            [BrandBlast] = new Spec(1.0f, FarMaxDistance),
+            [AltarIgnite] = new Spec(0.9f, MidMaxDistance),
+            [AltarDouse] = new Spec(0.9f, NearMaxDistance),
+            [AltarBlast] = new Spec(1.0f, FarMaxDistance),
+            [CrystalSpawn] = new Spec(0.9f, MidMaxDistance),
+            [CrystalBeam] = new Spec(0.7f, MidMaxDistance),
+            [CrystalShatter] = new Spec(0.9f, NearMaxDistance),
+            [CrystalBlast] = new Spec(1.0f, FarMaxDistance)
         };
 
         private static readonly Dictionary<string, AudioClip> Cache = new Dictionary<string, AudioClip>();
