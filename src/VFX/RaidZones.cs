@@ -127,9 +127,8 @@ namespace Rift.VFX
             Prune(zones);
             float best = 0f;
             bool hit = false;
-            foreach (Zone z in zones.Values)
+            foreach (Zone zone in zones.Values)
             {
-                Zone zone = z;
                 // Distance is measured horizontally only, so height is ignored.
                 float distance = new Vector2(pos.x - zone.Center.x, pos.z - zone.Center.z).magnitude;
                 // With radius 5, margin 1 and distance 4, the depth is 2. A point exactly on the
