@@ -210,8 +210,8 @@ namespace Rift.Boss
             // when a skill id repeats.
             _phases.Sort(delegate(PhaseConfig a, PhaseConfig b) { return b.HpThreshold.CompareTo(a.HpThreshold); });
             // 관리형(managed) 슬롯은 HP 임계로 발동하지 않는다.
-            foreach (var dl in _phases)
-                if (dl.Params != null && RiftJson.GetBool(dl.Params, "managed", false)) _fired.Add(dl);
+            foreach (var ph in _phases)
+                if (ph.Params != null && RiftJson.GetBool(ph.Params, "managed", false)) _fired.Add(ph);
             // Every peer registers these handlers, not only the owner. The names and parameter
             // types must match the InvokeRPC calls exactly, or the message is not delivered.
             if (_nview != null)
@@ -433,11 +433,11 @@ namespace Rift.Boss
             // Bonemass 방패가 기대되지 않으면 남은 가드 값을 초기화.
             if (_isBonemass && !Jars.ShieldExpected)
             {
-                var ds3 = _nview.GetZDO();
-                if (ds3 != null && (ds3.GetFloat("Rift_GuardMult", 1f) != 1f || ds3.GetFloat("Rift_GuardHpFloor", 0f) != 0f))
+                var zdo = _nview.GetZDO();
+                if (zdo != null && (zdo.GetFloat("Rift_GuardMult", 1f) != 1f || zdo.GetFloat("Rift_GuardHpFloor", 0f) != 0f))
                 {
-                    ds3.Set("Rift_GuardMult", 1f);
-                    ds3.Set("Rift_GuardHpFloor", 0f);
+                    zdo.Set("Rift_GuardMult", 1f);
+                    zdo.Set("Rift_GuardHpFloor", 0f);
                 }
             }
 

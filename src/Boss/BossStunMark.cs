@@ -8,11 +8,11 @@ namespace Rift.Boss
 
         internal static void Begin(Character boss, float seconds)
         {
-            var zdo = boss != null ? boss.GetComponent<ZNetView>() : null;
+            var nview = boss != null ? boss.GetComponent<ZNetView>() : null;
             // Only the owner of the boss's network object writes the stun end. Other clients and
             // non-positive durations leave it unchanged.
-            if (zdo == null || !zdo.IsValid() || !zdo.IsOwner() || seconds <= 0f) return;
-            var z = zdo.GetZDO();
+            if (nview == null || !nview.IsValid() || !nview.IsOwner() || seconds <= 0f) return;
+            var z = nview.GetZDO();
             // Passing the stored end time in means a shorter new stun never cuts short a longer
             // one already running.
             z.Set(UntilKey, BossStunMath.UntilFor(PlainsSkillCommon.NowMs(), seconds, z.GetLong(UntilKey, 0L)));
@@ -20,9 +20,9 @@ namespace Rift.Boss
 
         internal static void End(Character boss)
         {
-            var zdo = boss != null ? boss.GetComponent<ZNetView>() : null;
-            if (zdo == null || !zdo.IsValid() || !zdo.IsOwner()) return;
-            zdo.GetZDO().Set(UntilKey, 0L);
+            var nview = boss != null ? boss.GetComponent<ZNetView>() : null;
+            if (nview == null || !nview.IsValid() || !nview.IsOwner()) return;
+            nview.GetZDO().Set(UntilKey, 0L);
         }
     }
 }
