@@ -57,7 +57,7 @@ namespace Rift.Boss.Raid
                 for (int i = 0; i < count; i++)
                 {
                     float a = (start + 360f * i / Mathf.Max(1, count)) * Mathf.Deg2Rad;
-                    var pos = center + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * Random.Range(8f, MaxDist);
+                    var pos = center + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * Random.Range(MinDist, MaxDist);
                     pos = RaidGimmickCommon.ClampInside(ctx.Arena, ctx.Boss, pos, 2f);
                     var body = MiniVolcanoBody.Spawn(bodyParams, pos);
                     // A failed spawn is skipped, so ids can have gaps; each crystal keeps its loop
