@@ -39,12 +39,11 @@ namespace Rift.Boss.Raid
             if (boss == null || p == null || p.IsDead()) return;
             // 데미지는 같은 평면에만 — 용암 사망(Kill)과 같은 가드.
             if (!SwampSkillCommon.SameLevel(boss.transform.position, p.transform.position)) return;
-            // Despite the name, this reads current health, so the hit scales with what the player
-            // has left.
-            float maxHp = p.GetHealth();
+            // This reads current health, so the hit scales with what the player has left.
+            float hp = p.GetHealth();
             // Capped at health minus 1 so this hit alone never kills. Example: 200 HP at pct 0.6
             // gives 120, and pct 1.0 gives 199.
-            float dmg = Mathf.Min(maxHp * pct, maxHp - 1f);
+            float dmg = Mathf.Min(hp * pct, hp - 1f);
             // At 1 HP or below the cap is zero or less and nothing is sent.
             if (dmg <= 0f) return;
             // The boss's attack multiplier divides the damage, and values below 1 are treated as
