@@ -48,8 +48,7 @@ namespace Rift.Boss.Raid
             if (dmg <= 0f) return;
             // The boss's attack multiplier divides the damage, and values below 1 are treated as
             // 1, so it only ever lowers it. Example: 120 with mult 2 sends 60.
-            float mult = AttackMult(nview);
-            dmg /= Mathf.Max(1f, mult);
+            dmg /= Mathf.Max(1f, AttackMult(nview));
             SendHit(boss, nview, p, dmg);
         }
 

@@ -67,7 +67,6 @@ namespace Rift.Boss.Raid
 
             // 이벤트가 아니면 시도 전에 인덱스를 소비한다. 이벤트는 기믹이 실제로 시작될 때 소비하고,
             // 시작하지 못하면 잠시 뒤 재시도하다가 반복 실패 시 트리거를 소비한다.
-            const int maxStartAttempts = MaxStartAttempts;
             bool lateConsume = arena.IsEvent();
             int failIdx = -1; int fails = 0;
             while (true)
@@ -88,7 +87,7 @@ namespace Rift.Boss.Raid
                     if (idx != failIdx) { failIdx = idx; fails = 0; }
                     // Failures count per trigger, so with 2 attempts the second failure at the
                     // same index moves past it.
-                    if (++fails >= maxStartAttempts) { Plugin.Log.LogWarning($"[Rift] 레이드 기믹 {fails}회 시작 실패로 트리거 {idx + 1} 소비"); zdo.Set(IdxKey, idx + 1); }
+                    if (++fails >= MaxStartAttempts) { Plugin.Log.LogWarning($"[Rift] 레이드 기믹 {fails}회 시작 실패로 트리거 {idx + 1} 소비"); zdo.Set(IdxKey, idx + 1); }
                     else yield return new WaitForSeconds(0.5f);
                 }
             }
