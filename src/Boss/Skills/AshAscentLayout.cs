@@ -106,10 +106,10 @@ namespace Rift.Boss.Skills
             for (int i = 0; i < tiles.Count; i++)
             {
                 var t = tiles[i];
-                float center2 = new Vector2(t.X - center.x, t.Z - center.z).magnitude;
-                if (center2 - t.Radius < ringOuter + OverlapMargin - boundaryEps) n++;       // ringOuter = LedgeOuter.
-                if (center2 - t.Radius < islandRadius + OverlapMargin) n++;
-                if (center2 + t.Radius > floorR) n++;                                        // v0.3.5: 바닥 판 안
+                float dist = new Vector2(t.X - center.x, t.Z - center.z).magnitude;
+                if (dist - t.Radius < ringOuter + OverlapMargin - boundaryEps) n++;       // ringOuter = LedgeOuter.
+                if (dist - t.Radius < islandRadius + OverlapMargin) n++;
+                if (dist + t.Radius > floorR) n++;                                        // v0.3.5: 바닥 판 안
                 // Tiles of different stairs are compared too, so stairs that spiral into each
                 // other are counted.
                 for (int j = i + 1; j < tiles.Count; j++)                                   // 발판 겹침
@@ -165,8 +165,8 @@ namespace Rift.Boss.Skills
             // The ring is centred on the arena, so this gap works out to band - ledgeOuter -
             // StepRadius, which is StepRadius. StepRadius must therefore lie within the step gap
             // limits.
-            float g2 = new Vector2(last.X - ring.X, last.Z - ring.Z).magnitude - ring.Radius - last.Radius;
-            if (g2 < c.StepGapMin - 0.05f || g2 > c.StepGapMax + 0.05f || Mathf.Abs(ring.Top - last.Top) > c.MaxRise + 0.001f) v++;
+            float ringGap = new Vector2(last.X - ring.X, last.Z - ring.Z).magnitude - ring.Radius - last.Radius;
+            if (ringGap < c.StepGapMin - 0.05f || ringGap > c.StepGapMax + 0.05f || Mathf.Abs(ring.Top - last.Top) > c.MaxRise + 0.001f) v++;
             return v;
         }
 
