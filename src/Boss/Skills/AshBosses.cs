@@ -190,13 +190,13 @@ namespace Rift.Boss.Skills
         }
         private static void Sear(Character boss, ZNetView nview, List<Player> players, List<AshPoint> patches, float radius, float floorY, float heightRange, double percent)
         {
-            foreach (Player b in players)
+            foreach (Player pl in players)
             {
-                Vector3 c = b.transform.position;
+                Vector3 pos = pl.transform.position;
                 // Only players within heightRange of the floor are seared. Being higher up avoids
                 // the patches.
-                if (Mathf.Abs(c.y - floorY) <= heightRange && AshP4Math.EclipseCover(patches, c.x, c.z, radius) > 0)
-                    BoneCycleCommon.HitFlat(boss, nview, b, percent);
+                if (Mathf.Abs(pos.y - floorY) <= heightRange && AshP4Math.EclipseCover(patches, pos.x, pos.z, radius) > 0)
+                    BoneCycleCommon.HitFlat(boss, nview, pl, percent);
             }
         }
     }
@@ -334,6 +334,6 @@ namespace Rift.Boss.Skills
         /// A player also has to be on the same level as the boss to count.
         /// </summary>
         private static bool Alive(Character boss, Player player) => player != null && !player.IsDead() && SwampSkillCommon.SameLevel(boss.transform.position, player.transform.position);
-        private static bool AnyTouching(Character boss, Vector3 pos, float touch) { foreach (Player b in Player.GetAllPlayers()) if (Alive(boss, b) && AshP1Math.Touched(SwampSkillCommon.Horizontal(b.transform.position, pos), touch)) return true; return false; }
+        private static bool AnyTouching(Character boss, Vector3 pos, float touch) { foreach (Player pl in Player.GetAllPlayers()) if (Alive(boss, pl) && AshP1Math.Touched(SwampSkillCommon.Horizontal(pl.transform.position, pos), touch)) return true; return false; }
     }
 }
