@@ -288,9 +288,9 @@ namespace Rift.Boss.Skills
                             holySkillsSince++;
                             // Read before NextSkill advances step, so the rest matches the skill
                             // about to run. Kind 1 is the flurry.
-                            int due2 = step % 3;
+                            int nextKind = step % 3;
                             yield return InvulnBonusWindow.Track(boss, NextSkill());
-                            float rest = due2 == 1 ? restAfterFlurry : restSeconds;
+                            float rest = nextKind == 1 ? restAfterFlurry : restSeconds;
                             // With rest 8 and the default multiplier 0.6, berserk shortens the
                             // pause to 4.8 seconds.
                             nextActionAt = Time.time + (fury.AtMin ? rest * berserkRestMult : rest);
@@ -321,9 +321,9 @@ namespace Rift.Boss.Skills
                 // Shuts the ascent down unless the phase is handing over to it.
                 if (owner != null && owner.Ascent.State != MistAscentState.None && !MistAscentState.IsHandover(boss, stopAtHp))
                 {
-                    ZNetView guard = boss != null ? boss.GetComponent<ZNetView>() : null;
+                    ZNetView bossView = boss != null ? boss.GetComponent<ZNetView>() : null;
                     owner.Ascent.Guard.Unpin(owner, boss);
-                    owner.Ascent.Shutdown(guard, boss, false);
+                    owner.Ascent.Shutdown(bossView, boss, false);
                 }
             }
         }
