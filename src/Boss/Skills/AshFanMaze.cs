@@ -17,7 +17,7 @@ namespace Rift.Boss.Skills
         /// Cell bits (low four, sent as one hex digit): 1 = the cell is open (a clear bit means
         /// closed), 2 = passage to the next sector, 4 = passage outward, 8 = passage outward to the
         /// odd (right) child across the split row.
-        internal const int BitClosed = 1, BitNorth = 2, BitUp = 4, BitUpRight = 8;
+        internal const int BitOpen = 1, BitNorth = 2, BitUp = 4, BitUpRight = 8;
 
         private const string Version = "M2";
 

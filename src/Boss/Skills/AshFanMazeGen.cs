@@ -101,7 +101,7 @@ internal static class AshFanMazeGen
             var keep = Prune(rng, cfg, g, adj, path, out var branches);
             if (keep == null) continue;
             // open cells
-            foreach (int c in keep) l.Bits[l.Key(g.Row[c], q * g.Per[g.Row[c]] + g.Sec[c])] |= AshFanMaze.BitClosed;
+            foreach (int c in keep) l.Bits[l.Key(g.Row[c], q * g.Per[g.Row[c]] + g.Sec[c])] |= AshFanMaze.BitOpen;
             for (int i = 1; i < path.Count; i++) Link(l, g, q, path[i - 1], path[i]);
             // branch rooms
             foreach (var b in branches)
@@ -358,7 +358,7 @@ internal static class AshFanMazeGen
             for (int s = 0; s < l.SectorsAt(r); s++)
             {
                 byte b = l.Bits[l.Key(r, s)];
-                if ((b & AshFanMaze.BitClosed) == 0 && (b & (AshFanMaze.BitNorth | AshFanMaze.BitUp | AshFanMaze.BitUpRight)) != 0)
+                if ((b & AshFanMaze.BitOpen) == 0 && (b & (AshFanMaze.BitNorth | AshFanMaze.BitUp | AshFanMaze.BitUpRight)) != 0)
                     Fail($"closed cell has passage ({r},{s})");
                 if ((b & AshFanMaze.BitNorth) != 0)
                 {
