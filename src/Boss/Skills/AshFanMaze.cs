@@ -224,13 +224,13 @@ namespace Rift.Boss.Skills
         internal static void EntrancePoint(Layout l, int q, int slot, int count, out float dx, out float dz)
         {
             float r = l.RowInner(l.Rings) + l.RingWidth * 0.5f;
-            float r2 = (l.BaseYaw + (l.Entrance[q] + 0.5f) * l.SectorDeg(l.Rings)) * Mathf.Deg2Rad;
+            float theta = (l.BaseYaw + (l.Entrance[q] + 0.5f) * l.SectorDeg(l.Rings)) * Mathf.Deg2Rad;
             // This spreads count players over 1.8 m along the tangent (-sin, cos). For example,
             // count 3 gives offsets -0.9, 0 and +0.9 m, and a single player stands on the
             // centerline.
             float along = count > 1 ? -0.9f + 1.8f * slot / (count - 1) : 0f;
-            dx = r * Mathf.Cos(r2) - along * Mathf.Sin(r2);
-            dz = r * Mathf.Sin(r2) + along * Mathf.Cos(r2);
+            dx = r * Mathf.Cos(theta) - along * Mathf.Sin(theta);
+            dz = r * Mathf.Sin(theta) + along * Mathf.Cos(theta);
         }
 
         internal static void DoorPoint(Layout l, int q, out float dx, out float dz)
