@@ -223,7 +223,7 @@ internal static class AshFanMazeGen
         // Every kept branch becomes a room of BranchMin..BranchMax cells.
         foreach (var b in kept) Trim(rng, b, cfg.BranchMin + rng.Next(cfg.BranchMax - cfg.BranchMin + 1));
         // Cell cap: shrink random rooms until the quadrant fits OpenMax.
-        var pruneCells = new List<int>(path);
+        var keepCells = new List<int>(path);
         // Each pass removes one leaf, so the total strictly falls and the loop ends.
         for (; ; )
         {
@@ -235,8 +235,8 @@ internal static class AshFanMazeGen
             Trim(rng, shrinkable[rng.Next(shrinkable.Count)], int.MaxValue);
         }
         // Path cells come first, then the branch cells.
-        foreach (var b in kept) pruneCells.AddRange(b.Cells);
-        return pruneCells;
+        foreach (var b in kept) keepCells.AddRange(b.Cells);
+        return keepCells;
     }
 
     /// <summary>Shrink a branch room to <paramref name="target"/> cells by removing random leaf
@@ -245,7 +245,7 @@ internal static class AshFanMazeGen
     {
         // int.MaxValue means "remove one cell".
         int want = target == int.MaxValue ? b.Cells.Count - 1 : target;
-        var critical = new List<int>();
+        var leaves = new List<int>();
         // The root is never removed, and a room stops at one cell.
         while (b.Cells.Count > want && b.Cells.Count > 1)
         {
@@ -254,12 +254,12 @@ internal static class AshFanMazeGen
             // hanging from its junction. The root's parent is a path cell and never matches a room
             // cell.
             foreach (int c in b.Cells) parents.Add(b.Parent[c]);
-            critical.Clear();
+            leaves.Clear();
             foreach (int c in b.Cells)
-                if (c != b.Root && !parents.Contains(c)) critical.Add(c);
+                if (c != b.Root && !parents.Contains(c)) leaves.Add(c);
             // A tree of two or more cells always has a leaf other than the root, so this list is
             // never empty here.
-            int drop = critical[rng.Next(critical.Count)];
+            int drop = leaves[rng.Next(leaves.Count)];
             b.Cells.Remove(drop);
             b.Parent.Remove(drop);
         }
