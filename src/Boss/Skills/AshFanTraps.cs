@@ -33,7 +33,7 @@ namespace Rift.Boss.Skills
         /// other kind its single cell.</summary>
         internal static int[] Cells(AshFanMaze.Layout l, AshMazeTraps.Trap t)
         {
-            int outer = l.Key(t.Row, t.Sector);
+            int home = l.Key(t.Row, t.Sector);
             int perShell = l.SectorsAt(t.Row);
             if (t.Kind == AshMazeTraps.KindF)
             {
@@ -42,15 +42,15 @@ namespace Rift.Boss.Skills
                     // Adding perShell keeps the index non-negative when Dir 1 steps back from
                     // sector 0. Example: 8 sectors, sector 0 gives (0 - 1 + 8) % 8 = 7.
                     int nxt = (t.Sector + (t.Dir == 0 ? 1 : -1) + perShell) % perShell;
-                    return new[] { outer, l.Key(t.Row, nxt) };
+                    return new[] { home, l.Key(t.Row, nxt) };
                 }
                 int other = t.Row + (t.Dir == 2 ? 1 : -1);
                 // -1 marks a second cell beyond the rings; DimensionError rejects it.
-                return new[] { outer, (other < 1 || other > l.Rings) ? -1 : l.Key(other, t.Sector) };
+                return new[] { home, (other < 1 || other > l.Rings) ? -1 : l.Key(other, t.Sector) };
             }
             if (t.Kind == AshMazeTraps.KindD)
-                return new[] { outer, l.Key(t.Row, (t.Sector + 1) % perShell) };
-            return new[] { outer };
+                return new[] { home, l.Key(t.Row, (t.Sector + 1) % perShell) };
+            return new[] { home };
         }
 
         /// <summary>The trap's centre and forward direction in metres, walk
@@ -903,7 +903,7 @@ namespace Rift.Boss.Skills
             internal Cfg(Dictionary<string, object> p, bool safe = false)
             {
                 // A copy, so the fan defaults never enter the caller's dictionary.
-                Dictionary<string, object> b2 = new Dictionary<string, object>(p);
+                Dictionary<string, object> baseParams = new Dictionary<string, object>(p);
                 var extra = new Dictionary<string, double>();
                 extra["mazeTrapPathMax"] = 7;
                 extra["mazeTrapBranchMax"] = 1;
@@ -912,8 +912,8 @@ namespace Rift.Boss.Skills
                 extra["mazeTrapPathDelayMax"] = 6;
                 // Defaults apply only to keys the caller left out.
                 foreach (KeyValuePair<string, double> kv in extra)
-                    if (!b2.ContainsKey(kv.Key)) b2[kv.Key] = kv.Value;
-                Base = safe ? AshMazeTraps.Cfg.FromJson(b2) : new AshMazeTraps.Cfg(b2);
+                    if (!baseParams.ContainsKey(kv.Key)) baseParams[kv.Key] = kv.Value;
+                Base = safe ? AshMazeTraps.Cfg.FromJson(baseParams) : new AshMazeTraps.Cfg(baseParams);
                 PathEvery = Mathf.Max(1, RiftJson.GetInt(p, "mazeTrapPathEvery", 4));
                 ChainCount = Mathf.Max(0, RiftJson.GetInt(p, "mazeTrapChainCount", 2));
                 // A chain has at least two traps.
