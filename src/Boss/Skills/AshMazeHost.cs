@@ -77,8 +77,8 @@ namespace Rift.Boss.Skills
                 {
                     // A player found in a cell or the hall keeps their position, and no entrance
                     // is sent.
-                    if (AshFanMaze.CellAt(_fan, dx, dz, out var column, out var lane))
-                        q = AshFanMaze.QuadrantOf(_fan, column, lane);
+                    if (AshFanMaze.CellAt(_fan, dx, dz, out var row, out var sector))
+                        q = AshFanMaze.QuadrantOf(_fan, row, sector);
                     else if (AshFanMaze.InHall(_fan, _c.MazeWallThickness, dx, dz))
                         q = AshMazeFlowMath.AngleQuadrant(_fan.BaseYaw, dx, dz);
                     else
@@ -293,11 +293,11 @@ namespace Rift.Boss.Skills
 
         internal int Solidify(out int violations)
         {
-            var trim = AshFanPieces.SolidifyPieces(_c, _st.Center, _st.FloorR, PlainsSkillCommon.NowMs(), out violations);
-            _st.Pieces.AddRange(trim);
+            var pieces = AshFanPieces.SolidifyPieces(_c, _st.Center, _st.FloorR, PlainsSkillCommon.NowMs(), out violations);
+            _st.Pieces.AddRange(pieces);
             _st.Save(_nview);
-            MistAscentSkill.SendPieces(_nview, _st, trim);
-            return trim.Count;
+            MistAscentSkill.SendPieces(_nview, _st, pieces);
+            return pieces.Count;
         }
 
         // 撤掉迷宮與旗子並清空迷宮狀態。
