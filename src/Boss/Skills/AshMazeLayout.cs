@@ -198,14 +198,14 @@ internal static class AshMazeLayout
         float half = Mathf.Asin(Mathf.Min(1f, (cfg.StepRadius + cfg.WallThickness * 0.5f + WallClearance) / band))
                      * Mathf.Rad2Deg;
         float span = (cfg.StairTiles - 1) * pitch;
-        for (int q = 0; q < per; q++)
+        for (int s = 0; s < per; s++)
         {
-            float mid = (q + 0.5f) * sector;
+            float mid = (s + 0.5f) * sector;
             float far = mid + dir * span;
             // The 0.0001° tolerance accepts arcs that touch a quadrant edge exactly.
             if (Mathf.Min(mid, far) - half < -0.0001f
                 || Mathf.Max(mid, far) + half > per * sector + 0.0001f) continue;
-            doors.Add(q);
+            doors.Add(s);
         }
         return doors;
     }
