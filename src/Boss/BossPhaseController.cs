@@ -1011,8 +1011,8 @@ namespace Rift.Boss
 
         internal void OnMazeTrapEvent(int id, int type, float f)
         {
-            if (type == 170) MazeTraps.Stop(f >= 0.5f);
-            else if (type == 171)
+            if (type == AshMazeTrapHost.EvStop) MazeTraps.Stop(f >= 0.5f);
+            else if (type == AshMazeTrapHost.EvHit)
             {
                 var player = Player.m_localPlayer;
                 // Only the player whose pack id matches the event id sees the hit message.

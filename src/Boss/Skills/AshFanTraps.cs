@@ -639,7 +639,7 @@ namespace Rift.Boss.Skills
         private static string DimensionError(AshFanMaze.Layout l, Cfg fc, AshMazeTraps.Trap t)
         {
             AshMazeTraps.Cfg cfg = fc.Base;
-            if ("SFDLP".IndexOf(t.Kind) < 0) return "unknown kind";
+            if (AshMazeTraps.Kinds.IndexOf(t.Kind) < 0) return "unknown kind";
             if (!cfg.Has(t.Kind)) return "kind disabled";
             if (t.Row < 1 || t.Row > l.Rings || t.Sector < 0 || t.Sector >= l.SectorsAt(t.Row)) return "cell outside the maze rings";
             if (t.Kind == AshMazeTraps.KindF ? (t.Dir < 0 || t.Dir > 3) : t.Dir != 0) return "bad dir";
@@ -880,7 +880,7 @@ namespace Rift.Boss.Skills
         internal static AshMazeTraps.TrapSet Decode(string text)
         {
             if (string.IsNullOrEmpty(text) || !text.StartsWith(Version + "|", StringComparison.Ordinal)) return null;
-            AshMazeTraps.TrapSet s = AshMazeTraps.Decode("T1" + text.Substring(2));
+            AshMazeTraps.TrapSet s = AshMazeTraps.Decode(AshMazeTraps.Version + text.Substring(2));
             if (s == null) return null;
             // Fan rings start at 1.
             foreach (AshMazeTraps.Trap t in s.Traps) if (t.Row < 1) return null;

@@ -20,15 +20,15 @@ namespace Rift.Boss.Skills
         {
             // Non-pillar traps hit once per trap cycle. Pillars are not keyed by cycle but take
             // the longer PillarCooldown when the same pillar hits again.
-            if (t.Kind != 'P' && _keys.Contains(AshMazeTraps.DamageKey(trapIndex, AshMazeTraps.CycleOf(set, t, nowMs)))) return 0f;
-            var cooldown = t.Kind == 'P' && _lastTrap == trapIndex ? cfg.PillarCooldown : cfg.HitCooldown;
+            if (t.Kind != AshMazeTraps.KindP && _keys.Contains(AshMazeTraps.DamageKey(trapIndex, AshMazeTraps.CycleOf(set, t, nowMs)))) return 0f;
+            var cooldown = t.Kind == AshMazeTraps.KindP && _lastTrap == trapIndex ? cfg.PillarCooldown : cfg.HitCooldown;
             if (!AshMazeTraps.GapOk(_lastMs, nowMs, cooldown)) return 0f;
             return AshMazeTraps.ApplyCap(cfg, _taken, cfg.Damage(t.Kind));
         }
 
         internal void Commit(AshMazeTraps.TrapSet set, int trapIndex, AshMazeTraps.Trap t, long nowMs, float applied)
         {
-            if (t.Kind != 'P') _keys.Add(AshMazeTraps.DamageKey(trapIndex, AshMazeTraps.CycleOf(set, t, nowMs)));
+            if (t.Kind != AshMazeTraps.KindP) _keys.Add(AshMazeTraps.DamageKey(trapIndex, AshMazeTraps.CycleOf(set, t, nowMs)));
             _lastMs = nowMs; _lastTrap = trapIndex; _taken += applied;
         }
     }
