@@ -592,8 +592,8 @@ namespace Rift.Boss.Skills
         {
             double deg = angle * 180.0 / System.Math.PI;
             deg -= System.Math.Floor(deg / 360.0) * 360.0;
-            int sixth = (int)(System.Math.Round(deg * 10.0) % 3600.0);
-            return Math.Max(0, Math.Min(3, kind)) + 4 * sixth;
+            int tenths = (int)(System.Math.Round(deg * 10.0) % 3600.0);
+            return Math.Max(0, Math.Min(3, kind)) + 4 * tenths;
         }
 
         /// <summary>
