@@ -30,7 +30,7 @@ namespace Rift.Boss.Skills
             try
             {
                 for (int i = 0; i < beaconCount; i++) AshSkillCommon.Evt(nview, i, 31, beacons[i], occupyRadius);
-                AshSkillCommon.TauntLong(boss, "rift_taunt_ash_horn"); AshSkillCommon.Evt(nview, 0, 38, boss.transform.position, hornSeconds); AshSkillCommon.Banner(nview, 3, boss.transform.position); AshSkillCommon.SetShield(nview, shieldMult, 1);
+                AshSkillCommon.TauntLong(boss, "rift_taunt_ash_horn"); AshSkillCommon.Evt(nview, 0, 38, boss.transform.position, hornSeconds); AshSkillCommon.Banner(nview, AshSkillCommon.BannerBeacon, boss.transform.position); AshSkillCommon.SetShield(nview, shieldMult, 1);
                 // This duration covers the horn, the time limit and 6 s of slack.
                 AshSkillCommon.Evt(nview, 0, 33, boss.transform.position, hornSeconds + limitSeconds + 6f);
                 // EndCast sits in its own finally so the cast ends even when the wait stops early.
@@ -69,14 +69,14 @@ namespace Rift.Boss.Skills
                 success = litCount >= beaconCount; AshSkillCommon.ClearShield(nview);
                 if (success)
                 {
-                    AshSkillCommon.Evt(nview, 0, 34, boss.transform.position, 0f); AshSkillCommon.Banner(nview, 4, boss.transform.position);
+                    AshSkillCommon.Evt(nview, 0, 34, boss.transform.position, 0f); AshSkillCommon.Banner(nview, AshSkillCommon.BannerBeaconSuccess, boss.transform.position);
                     for (int i = 0; i < beaconCount; i++) AshSkillCommon.Evt(nview, i, 37, beacons[i], healSeconds);
                     // The stagger runs inside the try, so the closing event follows it.
                     yield return PlainsSkillCommon.StaggerBoss(boss, staggerSeconds);
                 }
                 else
                 {
-                    AshSkillCommon.Evt(nview, 0, 34, boss.transform.position, 1f); AshSkillCommon.Banner(nview, 5, boss.transform.position);
+                    AshSkillCommon.Evt(nview, 0, 34, boss.transform.position, 1f); AshSkillCommon.Banner(nview, AshSkillCommon.BannerBeaconFail, boss.transform.position);
                     AshSkillCommon.Taunt(boss, "rift_taunt_ash_beacon_fail");
                     foreach (var player in MistSkillCommon.ArenaPlayers(boss, arena, arenaCheckRadius)) BoneCycleCommon.HitFlat(boss, nview, player, failDamage);
                     // failHeal is a fraction of max health; 0.006 heals 0.6%.

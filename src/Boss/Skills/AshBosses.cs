@@ -75,7 +75,7 @@ namespace Rift.Boss.Skills
                 float t0 = Time.time;
                 Plugin.Log.LogInfo($"[Rift] 일식: 시작, 성역 반경 {sanct:0.#}, 아레나 중심 ({center.x:0.#}, {center.z:0.#})");
                 AshSkillCommon.Evt(nview, 0, EvStart, floorCenter, sanct);
-                AshSkillCommon.Banner(nview, 17, boss.transform.position);
+                AshSkillCommon.Banner(nview, AshSkillCommon.BannerEclipse, boss.transform.position);
                 yield return leash.Check(owner, boss, stopAtHp, true);
                 // The leash check yields, so the boss and ownership are checked again before
                 // casting.
@@ -147,7 +147,7 @@ namespace Rift.Boss.Skills
                 AshSkillCommon.Evt(nview, 0, EvBlast, floorCenter, sanct);
                 foreach (Player pl in exposed) BoneCycleCommon.HitFlat(boss, nview, pl, blastDamage);
                 AshSkillCommon.Evt(nview, 0, EvResult, floorCenter, success ? 0f : 1f);
-                AshSkillCommon.Banner(nview, success ? 18 : 19, boss.transform.position);
+                AshSkillCommon.Banner(nview, success ? AshSkillCommon.BannerEclipseOk : AshSkillCommon.BannerEclipseFail, boss.transform.position);
                 Plugin.Log.LogInfo($"[Rift] 일식: 폭발, {(success ? "성공" : "실패")}, 생존 {alive.Count}명, 노출 {exposed.Count}명");
                 SwampSkillCommon.EndCast(baseAI); baseAI = null;
                 // Clearing sweep here tells the finally block that the holy block was already
@@ -241,7 +241,7 @@ namespace Rift.Boss.Skills
             string animTrigger = RiftJson.GetStr(p, "animTriggerName", "");
             System.Random rng = new System.Random(UnityEngine.Random.Range(1, int.MaxValue));
             AshSkillCommon.Taunt(boss, "rift_taunt_ash_ember");
-            AshSkillCommon.Banner(nview, 0, boss.transform.position);
+            AshSkillCommon.Banner(nview, AshSkillCommon.BannerEmber, boss.transform.position);
             animTrigger = PlainsSkillCommon.ResolveCastTrigger(boss, animTrigger);
             BaseAI baseAI = SwampSkillCommon.BeginCast(boss, animTrigger, false);
             // The finally block ends the cast animation even if the coroutine is stopped during

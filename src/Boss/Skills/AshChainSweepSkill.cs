@@ -65,7 +65,7 @@ namespace Rift.Boss.Skills
             {
                 float t0 = Time.time;
                 AshSkillCommon.Evt(nview, disc.Id, EvDisc, center, disc.ChargeSeconds);
-                AshSkillCommon.Banner(nview, 1, center);
+                AshSkillCommon.Banner(nview, AshSkillCommon.BannerChain, center);
 
                 // Rock placement stops one second before the disc's total time, so no new rocks
                 // appear as the disc ends.

@@ -81,7 +81,7 @@ internal static class AshChargeSlashSkill
         try
         {
             AshSkillCommon.Taunt(boss, "rift_taunt_ash_charge");
-            AshSkillCommon.Banner(nview, 10, boss.transform.position);
+            AshSkillCommon.Banner(nview, AshSkillCommon.BannerChargeWarn, boss.transform.position);
             baseAI = SwampSkillCommon.BeginCast(boss, castTrigger, false);
             // Blocks are recorded during every wait, so a block raised before the dash can still
             // count through the grace window.
@@ -172,7 +172,7 @@ internal static class AshChargeSlashSkill
                 {
                     Plugin.Log.LogInfo($"[Rift] 돌진 기절: 바위 {rockStagger:0.#}초");
                     AshSkillCommon.Evt(nview, stop, 138, boss.transform.position, rockStagger);
-                    AshSkillCommon.Banner(nview, 11, boss.transform.position);
+                    AshSkillCommon.Banner(nview, AshSkillCommon.BannerChargeWall, boss.transform.position);
                     staggered = true;
                     yield return PlainsSkillCommon.StaggerBoss(boss, rockStagger);
                     break;

@@ -108,7 +108,7 @@ namespace Rift.Boss.Skills
             try
             {
                 AshSkillCommon.TauntLong(boss, "rift_taunt_ash_flurry");
-                AshSkillCommon.Banner(nview, 12, boss.transform.position);
+                AshSkillCommon.Banner(nview, AshSkillCommon.BannerFlurry, boss.transform.position);
                 AshSkillCommon.Evt(nview, combos, EvCast, boss.transform.position, expected + 2f);
                 baseAI = SwampSkillCommon.BeginCast(boss, castTrigger, false);
                 // A NaN facing leaves the boss rotation alone during the wind-up.

@@ -11,7 +11,7 @@ namespace Rift.Boss.Skills {
             // The flag is set before the banner, so later calls on any peer return false.
             if(z==null||z.GetBool(IntroKey,false))return false; z.Set(IntroKey,true);
             // Stamping the taunt time makes shrink taunts wait the minimum gap after the intro.
-            AshSkillCommon.Banner(nview,20,boss.transform.position); AshSkillCommon.LastTauntAt=Time.time; return true;
+            AshSkillCommon.Banner(nview,AshSkillCommon.BannerP4Intro,boss.transform.position); AshSkillCommon.LastTauntAt=Time.time; return true;
         }
         /// <summary>발판이 tauntStepMeters 만큼 줄어든 단계마다 한 번씩 조롱 — 직전 조롱과 tauntMinGapSeconds 이상 떨어져야 한다.</summary>
         internal static void Shrink(ZNetView nview, Character boss, System.Collections.Generic.Dictionary<string,object> p, float start, float min, float safe) {

@@ -331,7 +331,7 @@ namespace Rift.Boss.Skills
                     zdo.Set(ZoneRadiusKey, lavaImmune ? zoneRadius : 0f);
                     string zoneLog = $"({zpos.x:0.#}, {zpos.z:0.#}) 중심 거리 {SwampSkillCommon.Horizontal(zpos, center):0.#}(최대 {maxR:0.#}, 바닥 반경 {safe:0.#}), 보스 거리 {SwampSkillCommon.Horizontal(zpos, bpos):0.#}";
                     Plugin.Log.LogInfo($"[Rift] 정화 지역: 라운드 {round + 1}/{roundCount} 시작, 지역 {zoneLog}");
-                    AshSkillCommon.Banner(nview, 14, boss.transform.position);
+                    AshSkillCommon.Banner(nview, AshSkillCommon.BannerHolyStart, boss.transform.position);
                     // Warning time goes out in tenths of a second as an integer, e.g. 2.5 s
                     // becomes 25.
                     AshSkillCommon.Evt(nview, Mathf.RoundToInt(warnSeconds * 10f), EvZone, zpos, zoneRadius);
@@ -400,13 +400,13 @@ namespace Rift.Boss.Skills
                         float kept = KeptRadius(owner, stage);
                         // 성공하면 바닥을 되찾는다. 값은 되찾은 뒤 남는 바닥 반경이다.
                         AshSkillCommon.Evt(nview, stage, EvRestore, floorCenter, kept);
-                        AshSkillCommon.Banner(nview, 15, boss.transform.position);
+                        AshSkillCommon.Banner(nview, AshSkillCommon.BannerHolyOk, boss.transform.position);
                         Plugin.Log.LogInfo($"[Rift] 정화 지역: 성공, 겹 {stage}, 남는 바닥 반경 {kept:0.#}m");
                     }
                     else
                     {
                         AshSkillCommon.Evt(nview, 0, EvFail, zpos, 0f);
-                        AshSkillCommon.Banner(nview, 16, boss.transform.position);
+                        AshSkillCommon.Banner(nview, AshSkillCommon.BannerHolyFail, boss.transform.position);
                         Plugin.Log.LogInfo($"[Rift] 정화 지역: 실패, 겹 {zdo.GetInt(StageKey, 0)} 유지");
                     }
                     // The round counts as done whether it was won or lost.
