@@ -178,7 +178,7 @@ namespace Rift.Boss.Skills
             var broke = new List<int>();
             try
             {
-                AshSkillCommon.TauntLong(boss, "rift_taunt_ash_bridge"); deck.Banner(0);
+                AshSkillCommon.TauntLong(boss, "rift_taunt_ash_bridge"); deck.Banner(AshDeck.BannerBridge);
                 foreach (var idx in picked) AshSkillCommon.Evt(nview, Mathf.RoundToInt(bridges[idx].Yaw), 51, BridgeCenter(deck, bridges[idx]), warnSeconds);
                 Plugin.Log.LogInfo($"[Rift] 다리 불태움: 지정 {string.Join(",", picked)} (인원 {players.Count}, 다리별 {string.Join("/", occupied)})");
                 yield return MistSkillCommon.Wait(boss, warnSeconds, stopAtHp);

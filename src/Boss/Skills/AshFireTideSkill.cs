@@ -85,7 +85,7 @@ namespace Rift.Boss.Skills
                 AshHolyBlock.Set(nview, PlainsSkillCommon.NowMs() + (long)((total + 2f) * 1000f));
                 sweep = s.Owner.StartCoroutine(AshHolyZoneSkill.SweepMinions(boss, nview, s.Arena, "불파도"));
                 AshSkillCommon.Taunt(boss, "rift_taunt_ash_tide");
-                s.Banner(4);                                        // 방송
+                s.Banner(AshSummit.BannerTide);                                        // 방송
                 AshSkillCommon.Evt(nview, seed, 104, center, c.Warn);
                 baseAI = SwampSkillCommon.BeginCast(boss, animTrigger, false);
                 // A knock radius of 0 turns the opening knockback off.
@@ -293,7 +293,7 @@ namespace Rift.Boss.Skills
                 for (int i = 0; i < pillars.Count; i++)
                     AshSkillCommon.Evt(nview, i, 56, deck.DeckPoint(pillars[i]), pillarRadius);
                 AshSkillCommon.Taunt(boss, "rift_taunt_ash_breath");
-                deck.Banner(1);                                        // 방송
+                deck.Banner(AshDeck.BannerBreath);                                        // 방송
                 AshSkillCommon.Evt(nview, angleCode, 54, origin, warn);
                 baseAI = SwampSkillCommon.BeginCast(boss, animTrigger, false);
                 Face(boss, angle);

@@ -63,7 +63,7 @@ namespace Rift.Boss.Skills
             try
             {
                 AshSkillCommon.Taunt(boss, "rift_taunt_ash_fracture");
-                s.Banner(2);
+                s.Banner(AshSummit.BannerFracture);
                 // PackId carries each zone's radius in the payload. Index 3 with radius 4.5 packs
                 // to 3 + 256 × 45 = 11523. The index must stay below 256 to be recovered.
                 for (int i = 0; i < zones.Count; i++)

@@ -71,7 +71,7 @@ namespace Rift.Boss.Skills
             try
             {
                 AshSkillCommon.TauntLong(boss, "rift_taunt_ash_heat");
-                s.Banner(0);
+                s.Banner(AshSummit.BannerHeat);
 
                 // 반경 100배 정수.
                 AshSkillCommon.Evt(nview, Mathf.RoundToInt(s.Radius * 100f), 91,

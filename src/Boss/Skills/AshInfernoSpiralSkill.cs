@@ -84,7 +84,7 @@ namespace Rift.Boss.Skills
                 AshHolyBlock.Set(nview, PlainsSkillCommon.NowMs() + (long)((warn + seconds + 2f) * 1000f));
                 sweep = s.Owner.StartCoroutine(AshHolyZoneSkill.SweepMinions(boss, nview, s.Arena, "지옥 나선"));
                 AshSkillCommon.Taunt(boss, "rift_taunt_ash_spiral");
-                s.Banner(1);
+                s.Banner(AshSummit.BannerSpiral);
                 AshSkillCommon.Evt(nview, AshP3Math.SpiralPackId(angleCode, maxR), 101, s.TopCenter, warn);
                 baseAI = SwampSkillCommon.BeginCast(boss, animTrigger, false);
                 pin = s.Owner.StartCoroutine(PinAtCenter(boss, nview, baseAI, bossSpot));
