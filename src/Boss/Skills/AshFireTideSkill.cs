@@ -86,7 +86,7 @@ namespace Rift.Boss.Skills
                 sweep = s.Owner.StartCoroutine(AshHolyZoneSkill.SweepMinions(boss, nview, s.Arena, "불파도"));
                 AshSkillCommon.Taunt(boss, "rift_taunt_ash_tide");
                 s.Banner(AshSummit.BannerTide);                                        // 방송
-                AshSkillCommon.Evt(nview, seed, 104, center, c.Warn);
+                AshSkillCommon.Evt(nview, seed, AshSummit.EvTideStart, center, c.Warn);
                 baseAI = SwampSkillCommon.BeginCast(boss, animTrigger, false);
                 // A knock radius of 0 turns the opening knockback off.
                 if (c.KnockRadius > 0f) KnockAway(s, center, c.KnockRadius);
@@ -104,7 +104,7 @@ namespace Rift.Boss.Skills
                     // Wave k launches at Warn + k × Interval, at most one per frame. With the
                     // defaults the waves start at 4 s, 7 s, and so on up to 31 s.
                     if (launched < c.Waves && t >= c.Warn + launched * c.Interval)
-                        AshSkillCommon.Evt(nview, launched++, 108, center, 0f);
+                        AshSkillCommon.Evt(nview, launched++, AshSummit.EvTideWave, center, 0f);
                     List<Player> players = null;
                     for (int k = 0; k < launched; k++)
                     {
@@ -134,7 +134,7 @@ namespace Rift.Boss.Skills
                                 continue;
                             }
                             BoneCycleCommon.HitFlat(boss, nview, player, c.Damage);
-                            AshSkillCommon.Evt(nview, AshDeck.PackId(player.GetPlayerID()), 180, pos, c.BurnSeconds);
+                            AshSkillCommon.Evt(nview, AshDeck.PackId(player.GetPlayerID()), AshSummit.EvBurnBlue, pos, c.BurnSeconds);
                             hit[k]++;
                         }
                         // Front is clamped to Reach, so this frame still judges players at the rim
@@ -148,7 +148,7 @@ namespace Rift.Boss.Skills
                     }
                 }
                 ended = true;
-                AshSkillCommon.Evt(nview, 0, 109, center, 0f);
+                AshSkillCommon.Evt(nview, 0, AshSummit.EvTideEnd, center, 0f);
             }
             finally
             {
@@ -160,7 +160,7 @@ namespace Rift.Boss.Skills
                 AshHolyBlock.Set(nview, 0);
                 // The ended flag tells a normal finish (109 with 0) apart from an interrupted one
                 // (109 with 1). Any yield break inside the try lands here with ended still false.
-                if (!ended) AshSkillCommon.Evt(nview, 0, 109, center, 1f);   // 중단 - 비주얼 정리
+                if (!ended) AshSkillCommon.Evt(nview, 0, AshSummit.EvTideEnd, center, 1f);   // 중단 - 비주얼 정리
             }
         }
 

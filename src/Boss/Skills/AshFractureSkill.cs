@@ -67,12 +67,12 @@ namespace Rift.Boss.Skills
                 // PackId carries each zone's radius in the payload. Index 3 with radius 4.5 packs
                 // to 3 + 256 × 45 = 11523. The index must stay below 256 to be recovered.
                 for (int i = 0; i < zones.Count; i++)
-                    AshSkillCommon.Evt(nview, PackId(i, zones[i].R), 105,
+                    AshSkillCommon.Evt(nview, PackId(i, zones[i].R), AshSummit.EvFractureWarn,
                         s.Point(zones[i].X, zones[i].Z), warn);
                 yield return MistSkillCommon.Wait(boss, warn, stopAtHp);
                 if (!MistSkillCommon.CanRun(boss, stopAtHp)) yield break;
                 for (int i = 0; i < zones.Count; i++)
-                    AshSkillCommon.Evt(nview, PackId(i, zones[i].R), 106,
+                    AshSkillCommon.Evt(nview, PackId(i, zones[i].R), AshSummit.EvFractureErupt,
                         s.Point(zones[i].X, zones[i].Z), active);
 
                 float t0 = Time.time;
@@ -104,11 +104,11 @@ namespace Rift.Boss.Skills
                 ended = true;
                 // A normal end sends 0. The finally block sends 1 only when the run was cut short,
                 // so the end event is never sent twice.
-                AshSkillCommon.Evt(nview, 0, 107, s.TopCenter, 0f);
+                AshSkillCommon.Evt(nview, 0, AshSummit.EvFractureEnd, s.TopCenter, 0f);
             }
             finally
             {
-                if (!ended) AshSkillCommon.Evt(nview, 0, 107, s.TopCenter, 1f);
+                if (!ended) AshSkillCommon.Evt(nview, 0, AshSummit.EvFractureEnd, s.TopCenter, 1f);
             }
         }
     }

@@ -74,13 +74,13 @@ namespace Rift.Boss.Skills
                 s.Banner(AshSummit.BannerHeat);
 
                 // 반경 100배 정수.
-                AshSkillCommon.Evt(nview, Mathf.RoundToInt(s.Radius * 100f), 91,
+                AshSkillCommon.Evt(nview, Mathf.RoundToInt(s.Radius * 100f), AshSummit.EvHeatWarn,
                                    s.TopCenter, warn);
                 for (int i = 0; i < zones.Count; i++)
                 {
                     // Each zone goes out with its index and the shared omega, at its position
                     // before any rotation.
-                    AshSkillCommon.Evt(nview, i, 93, s.Point(zones[i].X, zones[i].Z), omega);
+                    AshSkillCommon.Evt(nview, i, AshSummit.EvCoolZone, s.Point(zones[i].X, zones[i].Z), omega);
                 }
 
                 baseAI = SwampSkillCommon.BeginCast(boss, animTrigger, false);
@@ -92,7 +92,7 @@ namespace Rift.Boss.Skills
                     yield break;
                 }
 
-                AshSkillCommon.Evt(nview, 0, 92, s.TopCenter, heatSeconds);
+                AshSkillCommon.Evt(nview, 0, AshSummit.EvHeatStart, s.TopCenter, heatSeconds);
                 // The first tick comes one interval after the heat starts, not at once.
                 float t0 = Time.time;
                 float next = t0 + interval;
@@ -138,7 +138,7 @@ namespace Rift.Boss.Skills
                 }
                 // Set before the end event so the finally block does not send a second one.
                 ended = true;
-                AshSkillCommon.Evt(nview, 0, 94, s.TopCenter, 0f);
+                AshSkillCommon.Evt(nview, 0, AshSummit.EvHeatEnd, s.TopCenter, 0f);
             }
             finally
             {
@@ -146,7 +146,7 @@ namespace Rift.Boss.Skills
                 if (!ended)
                 {
                     // 시전이 끊겨도 플레이어 쪽 화면 효과는 꺼져야 한다.
-                    AshSkillCommon.Evt(nview, 0, 94, s.TopCenter, 1f);
+                    AshSkillCommon.Evt(nview, 0, AshSummit.EvHeatEnd, s.TopCenter, 1f);
                 }
             }
         }

@@ -85,7 +85,7 @@ namespace Rift.Boss.Skills
                 sweep = s.Owner.StartCoroutine(AshHolyZoneSkill.SweepMinions(boss, nview, s.Arena, "지옥 나선"));
                 AshSkillCommon.Taunt(boss, "rift_taunt_ash_spiral");
                 s.Banner(AshSummit.BannerSpiral);
-                AshSkillCommon.Evt(nview, AshP3Math.SpiralPackId(angleCode, maxR), 101, s.TopCenter, warn);
+                AshSkillCommon.Evt(nview, AshP3Math.SpiralPackId(angleCode, maxR), AshSummit.EvSpiralStart, s.TopCenter, warn);
                 baseAI = SwampSkillCommon.BeginCast(boss, animTrigger, false);
                 pin = s.Owner.StartCoroutine(PinAtCenter(boss, nview, baseAI, bossSpot));
                 yield return MistSkillCommon.Wait(boss, warn, stopAtHp);
@@ -117,7 +117,7 @@ namespace Rift.Boss.Skills
                         // tested again on the next tick.
                         nextHit[id] = Time.time + tickInterval;
                         BoneCycleCommon.HitFlat(boss, nview, player, tickPercent);
-                        AshSkillCommon.Evt(nview, AshDeck.PackId(id), 181, pos, burn);
+                        AshSkillCommon.Evt(nview, AshDeck.PackId(id), AshSummit.EvBurnSpiral, pos, burn);
                         hit++;
                     }
                     // prevT advances only after all players are checked, so every player in one
@@ -131,7 +131,7 @@ namespace Rift.Boss.Skills
                 // This is set before the normal end event so that finally does not also send the
                 // forced end event.
                 ended = true;
-                AshSkillCommon.Evt(nview, 0, 102, s.TopCenter, 0f); // 정상 종료(선형 fade-out)
+                AshSkillCommon.Evt(nview, 0, AshSummit.EvSpiralEnd, s.TopCenter, 0f); // 정상 종료(선형 fade-out)
             }
             finally
             {
@@ -141,7 +141,7 @@ namespace Rift.Boss.Skills
                 SwampSkillCommon.EndCast(baseAI);
                 if (sweep != null && s.Owner != null) { s.Owner.StopCoroutine(sweep); }
                 AshHolyBlock.Set(nview, 0);
-                if (!ended) { AshSkillCommon.Evt(nview, 0, 102, s.TopCenter, 1f); } // 강제 차단 종료
+                if (!ended) { AshSkillCommon.Evt(nview, 0, AshSummit.EvSpiralEnd, s.TopCenter, 1f); } // 강제 차단 종료
             }
         }
         private static IEnumerator PinAtCenter(Character boss, ZNetView nview, BaseAI baseAI, Vector3 spot)

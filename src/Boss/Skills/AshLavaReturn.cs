@@ -185,7 +185,7 @@ namespace Rift.Boss.Skills
                             // cooldown.
                             lastHinted[id] = Time.time + pathHintCd;
                             AscentPiece first = starts[AshP3Math.NearestPathStart(pos.x, pos.z, ToPoints(starts))];
-                            AshSkillCommon.Evt(nview, AshDeck.PackId(id), 103, new Vector3(first.X, deck.St.Y0 + first.Top, first.Z),
+                            AshSkillCommon.Evt(nview, AshDeck.PackId(id), AshSummit.EvPathHint, new Vector3(first.X, deck.St.Y0 + first.Top, first.Z),
                                 outerMode ? -pathHint : pathHint);
                         }
                         wasSupported[id] = supported;
