@@ -70,7 +70,7 @@ namespace Rift.Boss.Skills
                 if (success)
                 {
                     AshSkillCommon.Evt(nview, 0, 34, boss.transform.position, 0f); AshSkillCommon.Banner(nview, AshSkillCommon.BannerBeaconSuccess, boss.transform.position);
-                    for (int i = 0; i < beaconCount; i++) AshSkillCommon.Evt(nview, i, 37, beacons[i], healSeconds);
+                    for (int i = 0; i < beaconCount; i++) AshSkillCommon.Evt(nview, i, AshSkillCommon.EvHealZone, beacons[i], healSeconds);
                     // The stagger runs inside the try, so the closing event follows it.
                     yield return PlainsSkillCommon.StaggerBoss(boss, staggerSeconds);
                 }

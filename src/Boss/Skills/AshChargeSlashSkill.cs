@@ -274,8 +274,8 @@ internal static class AshChargeSlashSkill
             if (hitCritVfx)
                 nview.InvokeRPC(ZNetView.Everybody, "Rift_FloorWaveHitVfx", tp + Vector3.up * 1.2f);
             // A multiplier below 1 means the reduction applied, which selects the blocked effect.
-            if (mult < 1f) AshSkillCommon.Evt(nview, 0, 132, tp, 3f);
-            else AshSkillCommon.Evt(nview, 0, 133, tp + Vector3.up * 1.1f, 3f);
+            if (mult < 1f) AshSkillCommon.Evt(nview, 0, AshSkillCommon.EvGuarded, tp, 3f);
+            else AshSkillCommon.Evt(nview, 0, AshSkillCommon.EvHit, tp + Vector3.up * 1.1f, 3f);
         }
     }
 }

@@ -292,8 +292,8 @@ namespace Rift.Boss.Skills
             fxList.Sort((a, b) => a.isTarget != b.isTarget ? (a.isTarget ? -1 : 1) : a.dist.CompareTo(b.dist));
             for (int i = 0; i < fxList.Count && i < fxMax; i++)
             {
-                if (fxList[i].evaded) AshSkillCommon.Evt(nview, 0, 132, fxList[i].pos, 3f);
-                else AshSkillCommon.Evt(nview, 0, 133, fxList[i].pos + Vector3.up * 1.1f, 3f);
+                if (fxList[i].evaded) AshSkillCommon.Evt(nview, 0, AshSkillCommon.EvGuarded, fxList[i].pos, 3f);
+                else AshSkillCommon.Evt(nview, 0, AshSkillCommon.EvHit, fxList[i].pos + Vector3.up * 1.1f, 3f);
             }
         }
 
