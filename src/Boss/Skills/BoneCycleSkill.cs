@@ -73,7 +73,7 @@ namespace Rift.Boss.Skills
                 Center = (arena != null) ? arena.transform.position : boss.transform.position,
                 Radius = (arena != null) ? arena.FloorRadius : 30f
             };
-            Plugin.Log.LogInfo((object)string.Format(
+            Plugin.Log.LogInfo(string.Format(
                 "[Rift] 본매스 3페이즈 시작: 체력={0:0.000}, 아레나 {1}, 반경={2:0.#}",
                 (double)boss.GetHealthPercentage(), (arena != null) ? "있음" : "없음", (double)c.Radius));
             // The finally block releases the hold and sends the end event even when the coroutine
@@ -84,7 +84,7 @@ namespace Rift.Boss.Skills
                 if (c.CanRun)
                 {
                     float num = c.Num("introSeconds", 3.0);
-                    BoneCycleCommon.Evt(nview, 0, 1, ((Component)boss).transform.position, new Vector3(num, 0f, 0f));
+                    BoneCycleCommon.Evt(nview, 0, 1, boss.transform.position, new Vector3(num, 0f, 0f));
                     BoneCycleCommon.Taunt(boss, "rift_taunt_p3_start");
                     // The hold runs half a second past the intro wait so other skills stay paused
                     // until the wait is surely over.
@@ -106,13 +106,13 @@ namespace Rift.Boss.Skills
 
                         if (enabled.Count == 0)
                         {
-                            Plugin.Log.LogWarning((object)"[Rift] 본매스 3페이즈: 켜진 기믹이 없어 코디네이터를 종료합니다(enableBreath/Flood/Rope/Beam 모두 false)");
+                            Plugin.Log.LogWarning("[Rift] 본매스 3페이즈: 켜진 기믹이 없어 코디네이터를 종료합니다(enableBreath/Flood/Rope/Beam 모두 false)");
                             break;
                         }
 
                         List<string> order = BuildOrder(c.Round, enabled, lastOfPrev,
                             RiftJson.GetBool(p, "firstRoundFixed", true));
-                        Plugin.Log.LogInfo((object)string.Format(
+                        Plugin.Log.LogInfo(string.Format(
                             "[Rift] 본매스 3페이즈 라운드 {0} 시작: 순서={1}", c.Round, string.Join(" → ", order)));
                         for (int i = 0; i < order.Count && c.CanRun; i++)
                         {
@@ -157,7 +157,7 @@ namespace Rift.Boss.Skills
                 // The end event is only sent while the view is valid and the boss is alive, so a
                 // dead or despawned boss gets no extra network call.
                 if (nview != null && nview.IsValid() && boss != null && !boss.IsDead())
-                    BoneCycleCommon.Evt(nview, 1, 6, ((Component)boss).transform.position, Vector3.zero);
+                    BoneCycleCommon.Evt(nview, 1, 6, boss.transform.position, Vector3.zero);
                 LogEnd(c);
             }
         }
@@ -181,7 +181,7 @@ namespace Rift.Boss.Skills
             o.StunGen++;
             float limit = Time.time + c.Num("entryCleanupWaitSeconds", 2.0);
             while (c.CanRun && Time.time < limit && (o.Jars.Current != 0 || o.StunActive))
-                yield return (object)new WaitForSeconds(0.1f);
+                yield return new WaitForSeconds(0.1f);
             ZDO zdo = c.NView.GetZDO();
             if (zdo != null)
             {
@@ -192,11 +192,11 @@ namespace Rift.Boss.Skills
             }
 
             o.Jars.Clear();
-            if (hadRitual) PoisonJarState.Evt(c.NView, 0, 15, ((Component)c.Boss).transform.position, 1f);
+            if (hadRitual) PoisonJarState.Evt(c.NView, 0, 15, c.Boss.transform.position, 1f);
             o.SkillsPausedUntil = 0f;
-            BaseAI ai = ((Component)c.Boss).GetComponent<BaseAI>();
+            BaseAI ai = c.Boss.GetComponent<BaseAI>();
             if (ai != null) ai.enabled = true;
-            Plugin.Log.LogInfo((object)string.Format("[Rift] 본매스 3페이즈 진입 정리: 의식 이력={0}, 의식 상태={1}, 기절 진행={2}",
+            Plugin.Log.LogInfo(string.Format("[Rift] 본매스 3페이즈 진입 정리: 의식 이력={0}, 의식 상태={1}, 기절 진행={2}",
                     hadRitual, o.Jars.Current, o.StunActive));
         }
 
@@ -218,8 +218,8 @@ namespace Rift.Boss.Skills
             c.Enraged = IsEnraged(c);
             if (c.Enraged & allowEnrageNotice)
             {
-                BoneCycleCommon.Evt(c.NView, 0, 4, ((Component)c.Boss).transform.position, Vector3.zero);
-                Plugin.Log.LogInfo((object)"[Rift] 본매스 3페이즈: 광폭 진입(체력 25% 이하)");
+                BoneCycleCommon.Evt(c.NView, 0, 4, c.Boss.transform.position, Vector3.zero);
+                Plugin.Log.LogInfo("[Rift] 본매스 3페이즈: 광폭 진입(체력 25% 이하)");
                 yield return c.Wait(1.5f);
                 if (!c.CanRun) yield break;
             }
@@ -230,16 +230,16 @@ namespace Rift.Boss.Skills
             c.Players = players;
             float rootY = PlainsSkillCommon.FloorY(c.Arena, c.Boss);
             c.FloorY = SwampSkillCommon.SurfaceY(c.Center, c.Radius, c.Arena, rootY, false);
-            Plugin.Log.LogInfo((object)string.Format("[Rift] 3페이즈 바닥 높이: 루트 y={0:0.##}, 실제 윗면 y={1:0.##} ({2})",
+            Plugin.Log.LogInfo(string.Format("[Rift] 3페이즈 바닥 높이: 루트 y={0:0.##}, 실제 윗면 y={1:0.##} ({2})",
                     rootY, c.FloorY, id));
             if (id == "bone_rope" || id == "poison_beam_sweep") TeleportBossToCenter(c, id);
-            Vector3 position = ((Component)c.Boss).transform.position;
+            Vector3 position = c.Boss.transform.position;
             c.S = new Vector3(position.x, c.FloorY, position.z);
             // IndexOf plus one makes the event value 1..4. A value of 0 would mean an unknown id,
             // and no case below would run for it.
             int value = System.Array.IndexOf(Ids, id) + 1;
             BoneCycleCommon.Evt(c.NView, value, 5, c.S, new Vector3(c.Enraged ? 1f : 0f, 0f, 0f));
-            Plugin.Log.LogInfo((object)string.Format("[Rift] 본매스 3페이즈 기믹 시작: {0}(라운드 {1}), 인원 n={2}, 광폭={3}, 체력={4:0.000}",
+            Plugin.Log.LogInfo(string.Format("[Rift] 본매스 3페이즈 기믹 시작: {0}(라운드 {1}), 인원 n={2}, 광폭={3}, 체력={4:0.000}",
                     id, c.Round, players.Count, c.Enraged, c.Boss.GetHealthPercentage()));
             BaseAI ai = SwampSkillCommon.BeginCast(c.Boss, c.AnimTrigger);
             // Runs in parallel and sets Abort after about 3 s with no live players. The skill
@@ -262,24 +262,24 @@ namespace Rift.Boss.Skills
             }
             c.GimmickDone = true;
             SwampSkillCommon.EndCast(ai);
-            if (c.Abort) Plugin.Log.LogWarning((object)("[Rift] 본매스 3페이즈: " + id + " 중단(아레나 플레이어 0명 3초) — 같은 기믹을 다시 시작합니다"));
+            if (c.Abort) Plugin.Log.LogWarning("[Rift] 본매스 3페이즈: " + id + " 중단(아레나 플레이어 0명 3초) — 같은 기믹을 다시 시작합니다");
         }
 
         private static void TeleportBossToCenter(BoneCycleCtx c, string gimmick)
         {
             Character boss = c.Boss;
             if (boss == null || !c.NView.IsOwner()) return;
-            Vector3 position = ((Component)boss).transform.position;
+            Vector3 position = boss.transform.position;
             Vector3 vector = new Vector3(c.Center.x, c.FloorY, c.Center.z);
             // Skips the move when the boss is within 0.5 m of the centre, which avoids a pointless
             // teleport effect.
             if (SwampSkillCommon.Horizontal(position, vector) < 0.5f) return;
             BoneCycleCommon.Evt(c.NView, 0, 8, position, Vector3.zero);
-            ((Component)boss).GetComponent<BaseAI>()?.StopMoving();
-            ((Component)boss).transform.position = vector;
+            boss.GetComponent<BaseAI>()?.StopMoving();
+            boss.transform.position = vector;
             // The Rigidbody is moved and its velocity zeroed as well, so physics does not pull the
             // boss back or carry old momentum.
-            Rigidbody component = ((Component)boss).GetComponent<Rigidbody>();
+            Rigidbody component = boss.GetComponent<Rigidbody>();
             if (component != null)
             {
                 component.position = vector;
@@ -288,12 +288,12 @@ namespace Rift.Boss.Skills
             BoneCycleCommon.Evt(c.NView, 0, 8, vector, Vector3.zero);
             foreach (var pl in c.LivePlayers())
             {
-                float num = SwampSkillCommon.Horizontal(((Component)pl).transform.position, vector);
+                float num = SwampSkillCommon.Horizontal(pl.transform.position, vector);
                 // Players within 2 m of the landing point are pushed harder the closer they stand:
                 // 3 minus the distance, e.g. 0.5 m gives a push of 2.5.
                 if (num < 2f) WaveKnockback.Send(pl, vector, 3f - num);
             }
-            Plugin.Log.LogInfo((object)string.Format("[Rift] {0}: 보스를 아레나 중앙으로 순간이동 ({1:0.#},{2:0.#}) -> ({3:0.#},{4:0.#})",
+            Plugin.Log.LogInfo(string.Format("[Rift] {0}: 보스를 아레나 중앙으로 순간이동 ({1:0.#},{2:0.#}) -> ({3:0.#},{4:0.#})",
                     gimmick, position.x, position.z, vector.x, vector.z));
         }
 
@@ -305,7 +305,7 @@ namespace Rift.Boss.Skills
             int gen = ++c.WatchGen;
             while (c.WatchGen == gen && !c.GimmickDone && c.CanRun)
             {
-                yield return (object)new WaitForSeconds(0.5f);
+                yield return new WaitForSeconds(0.5f);
                 if (c.LivePlayers().Count == 0)
                 {
                     // since < 0 means no empty period is running. Any live player resets it, so
@@ -329,14 +329,14 @@ namespace Rift.Boss.Skills
             float rest = c.Num(enr ? "enrageRestSeconds" : "restSeconds", enr ? 10.0 : 15.0);
             // vuln is only written to the log; this code does not use it any other way.
             float vuln = c.Num("restVulnPercent", 0.0);
-            BoneCycleCommon.Evt(c.NView, c.Round, 2, ((Component)c.Boss).transform.position, new Vector3(rest, 0f, 0f));
+            BoneCycleCommon.Evt(c.NView, c.Round, 2, c.Boss.transform.position, new Vector3(rest, 0f, 0f));
             c.Hold(Time.time + rest + 0.5f);
-            Plugin.Log.LogInfo((object)string.Format("[Rift] 본매스 3페이즈 휴식 시작: 라운드 {0}, {1:0.#}초, 광폭={2}, restVulnPercent={3:0.#}(0 초과 값은 아직 미구현), 체력={4:0.000}",
+            Plugin.Log.LogInfo(string.Format("[Rift] 본매스 3페이즈 휴식 시작: 라운드 {0}, {1:0.#}초, 광폭={2}, restVulnPercent={3:0.#}(0 초과 값은 아직 미구현), 체력={4:0.000}",
                     c.Round, rest, enr, vuln, c.Boss.GetHealthPercentage()));
             yield return c.Wait(rest);
-            BoneCycleCommon.Evt(c.NView, c.Round, 3, ((Component)c.Boss).transform.position, Vector3.zero);
+            BoneCycleCommon.Evt(c.NView, c.Round, 3, c.Boss.transform.position, Vector3.zero);
             c.Release();
-            Plugin.Log.LogInfo((object)string.Format("[Rift] 본매스 3페이즈 휴식 종료: 라운드 {0}", c.Round));
+            Plugin.Log.LogInfo(string.Format("[Rift] 본매스 3페이즈 휴식 종료: 라운드 {0}", c.Round));
         }
 
         private static IEnumerator RepeatRitual(BoneCycleCtx c)
@@ -353,12 +353,12 @@ namespace Rift.Boss.Skills
             yield return WaitPlayers(c);
             if (!c.CanRun) yield break;
             c.Release();
-            Plugin.Log.LogInfo((object)string.Format("[Rift] 본매스 순회: 라운드 {0} 종료 → 독 항아리 의식 재시작 (체력={1:0.000}, 광폭={2})",
+            Plugin.Log.LogInfo(string.Format("[Rift] 본매스 순회: 라운드 {0} 종료 → 독 항아리 의식 재시작 (체력={1:0.000}, 광폭={2})",
                     c.Round, c.Boss.GetHealthPercentage(), IsEnraged(c)));
             yield return PoisonJarSkill.RunRepeat(c.Owner, c.Boss, jp);
             c.Release();
             if (c.CanRun)
-                Plugin.Log.LogInfo((object)string.Format("[Rift] 본매스 순회: 의식 종료 → 3페이즈 라운드 시작 (다음 라운드 {0}, 체력={1:0.000})",
+                Plugin.Log.LogInfo(string.Format("[Rift] 본매스 순회: 의식 종료 → 3페이즈 라운드 시작 (다음 라운드 {0}, 체력={1:0.000})",
                         c.Round + 1, c.Boss.GetHealthPercentage()));
         }
 
@@ -372,10 +372,10 @@ namespace Rift.Boss.Skills
                 : "-";
             string arg3 = "-";
             ZNetView val = (c.Boss != null)
-                ? ((Component)c.Boss).GetComponent<ZNetView>()
+                ? c.Boss.GetComponent<ZNetView>()
                 : null;
             if (val != null) arg3 = val.IsOwner().ToString();
-            Plugin.Log.LogWarning((object)string.Format("[Rift] 본매스 3페이즈 코디네이터 종료: 보스={0}, 체력={1}, 라운드={2}, IsOwner={3}",
+            Plugin.Log.LogWarning(string.Format("[Rift] 본매스 3페이즈 코디네이터 종료: 보스={0}, 체력={1}, 라운드={2}, IsOwner={3}",
                     arg, arg2, c.Round, arg3));
         }
     }

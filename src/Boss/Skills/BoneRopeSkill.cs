@@ -31,7 +31,7 @@ namespace Rift.Boss.Skills
             int seed = Random.Range(1, 2147483647);
             ZNetView nv = c.NView;
             bool ended = false;
-            Plugin.Log.LogInfo((object)string.Format(
+            Plugin.Log.LogInfo(string.Format(
                     "[Rift] 뼈 줄넘기: 광폭={0}, 회전 {1:0.#}초, 길이 {2:0.#}m, 막대 시작각 seed={3} (줄넘기 판정은 각 클라이언트 로그 '뼈 줄넘기: 통과 #k'로 확인)",
                     enr, rotation, length, seed));
             try
@@ -51,7 +51,7 @@ namespace Rift.Boss.Skills
                 if (!c.Alive) yield break;
                 BoneCycleCommon.Evt(nv,
                     Rift.Util.RiftSwampPhase3Texts.IndexOf("rift_p3_rope_spikes"),
-                    7, ((Component)c.Boss).transform.position, new Vector3(-1f, 0f, 0f));
+                    7, c.Boss.transform.position, new Vector3(-1f, 0f, 0f));
                 // A copy is made so the enrage volley count does not change the shared bone_spike
                 // params.
                 Dictionary<string, object> spike = new Dictionary<string, object>(c.Owner.PhaseParams("bone_spike"));

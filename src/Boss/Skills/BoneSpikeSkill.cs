@@ -41,20 +41,20 @@ namespace Rift.Boss.Skills
             int volleys = RiftJson.GetInt(p, "volleys", 2);
             float volleyGap = (float)RiftJson.GetNum(p, "volleyGap", 1.0);
             string animTriggerName = RiftJson.GetStr(p, "animTriggerName");
-            ZNetView nview = (((Object)(object)boss != (Object)null) ? ((Component)boss).GetComponent<ZNetView>() : null);
+            ZNetView nview = ((boss != null) ? boss.GetComponent<ZNetView>() : null);
             if (nview == null || !nview.IsOwner()) yield break;
             SwampSkillCommon.Taunt(boss, "rift_taunt_spike");
             if (mireCount > 0)
                 owner.StartCoroutine(PoisonMireSkill.Pools(owner, boss, mireCount, mireUnderPlayer, false, ""));
-            Vector3 origin = ((Component)boss).transform.position;
+            Vector3 origin = boss.transform.position;
             // A random offset within one lane spacing, e.g. 8 lanes gives 0 to 45 degrees.
-            float baseAngle = Random.Range(0f, 360f / (float)laneCount);
+            float baseAngle = Random.Range(0f, 360f / laneCount);
             BaseAI ai = SwampSkillCommon.BeginCast(boss, animTriggerName);
             nview.InvokeRPC(ZNetView.Everybody, "Rift_SpikeWarn",
                 new object[4] { origin, baseAngle, laneCount, warningDuration });
             yield return new WaitForSeconds(warningDuration);
             SwampSkillCommon.EndCast(ai);
-            if ((Object)(object)boss == (Object)null || boss.IsDead()) yield break;
+            if (boss == null || boss.IsDead()) yield break;
             // Each player is hit at most once per volley; the set is cleared before each later
             // volley.
             var hit = new HashSet<long>();
@@ -62,13 +62,13 @@ namespace Rift.Boss.Skills
             {
                 // Each later volley turns by half a lane spacing: with 8 lanes that is 22.5
                 // degrees, so its lanes cover the gaps left by the previous one.
-                float angle = baseAngle + ((float)v * (360f / (float)laneCount) * 0.5f);
+                float angle = baseAngle + (v * (360f / laneCount) * 0.5f);
                 if (v > 0)
                 {
                     nview.InvokeRPC(ZNetView.Everybody, "Rift_SpikeWarn",
                         new object[4] { origin, angle, laneCount, volleyGap });
                     yield return new WaitForSeconds(volleyGap);
-                    if ((Object)(object)boss == (Object)null || boss.IsDead()) yield break;
+                    if (boss == null || boss.IsDead()) yield break;
                     hit.Clear();
                 }
                 nview.InvokeRPC(ZNetView.Everybody, "Rift_SpikeBurst",
@@ -80,13 +80,13 @@ namespace Rift.Boss.Skills
                 float elapsed = 0f;
                 while (elapsed < num + 0.3f)
                 {
-                    if ((Object)(object)boss == (Object)null || boss.IsDead()) yield break;
+                    if (boss == null || boss.IsDead()) yield break;
                     // Only the part the spike front has already reached can hit, so a player ahead
                     // of the front can still step out.
                     float len = Mathf.Min(spikeSpeed * elapsed, laneLength);
                     foreach (Player alivePlayer in Player.GetAllPlayers())
                     {
-                        if ((Object)(object)alivePlayer == (Object)null || alivePlayer.IsDead() || hit.Contains(alivePlayer.GetPlayerID()))
+                        if (alivePlayer == null || alivePlayer.IsDead() || hit.Contains(alivePlayer.GetPlayerID()))
                             continue;
                         if (!InAnyLane(alivePlayer.transform.position, origin, angle, laneCount, laneWidth, len)) continue;
                         hit.Add(alivePlayer.GetPlayerID());
