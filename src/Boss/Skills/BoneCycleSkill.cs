@@ -30,14 +30,14 @@ namespace Rift.Boss.Skills
             List<string> result = new List<string>(enabled);
             // The non-short-circuit & is harmless here because both operands are plain values.
             if (round == 1 & firstFixed) return result;
-            // Fisher-Yates shuffle: the int Random.Range upper bound is exclusive, so num2 falls
+            // Fisher-Yates shuffle: the int Random.Range upper bound is exclusive, so j falls
             // in 0..i and every permutation is equally likely.
             for (int i = result.Count - 1; i > 0; i--)
             {
-                int num2 = Random.Range(0, i + 1);
-                string value = result[i];
-                result[i] = result[num2];
-                result[num2] = value;
+                int j = Random.Range(0, i + 1);
+                string tmp = result[i];
+                result[i] = result[j];
+                result[j] = tmp;
             }
             // With a single enabled gimmick no swap is possible, so back-to-back repeats are
             // accepted.
@@ -45,10 +45,10 @@ namespace Rift.Boss.Skills
             {
                 // Picks from 1..Count-1, so the old first element moves somewhere later and a
                 // different gimmick opens the round.
-                int num3 = Random.Range(1, result.Count);
-                string value2 = result[0];
-                result[0] = result[num3];
-                result[num3] = value2;
+                int j = Random.Range(1, result.Count);
+                string tmp = result[0];
+                result[0] = result[j];
+                result[j] = tmp;
             }
 
             return result;
@@ -83,13 +83,13 @@ namespace Rift.Boss.Skills
                 yield return Entry(c);
                 if (c.CanRun)
                 {
-                    float num = c.Num("introSeconds", 3.0);
-                    BoneCycleCommon.Evt(nview, 0, 1, boss.transform.position, new Vector3(num, 0f, 0f));
+                    float intro = c.Num("introSeconds", 3.0);
+                    BoneCycleCommon.Evt(nview, 0, 1, boss.transform.position, new Vector3(intro, 0f, 0f));
                     BoneCycleCommon.Taunt(boss, "rift_taunt_p3_start");
                     // The hold runs half a second past the intro wait so other skills stay paused
                     // until the wait is surely over.
-                    c.Hold(Time.time + num + 0.5f);
-                    yield return c.Wait(num);
+                    c.Hold(Time.time + intro + 0.5f);
+                    yield return c.Wait(intro);
                     c.Release();
                     string lastOfPrev = null;
                     bool enrageShown = false;
@@ -137,10 +137,10 @@ namespace Rift.Boss.Skills
                             // No gap after the last gimmick of a round; Rest covers that pause.
                             if (i < order.Count - 1 && c.CanRun)
                             {
-                                float num2 = c.Num(IsEnraged(c) ? "enrageGapSeconds" : "gimmickGapSeconds",
+                                float gap = c.Num(IsEnraged(c) ? "enrageGapSeconds" : "gimmickGapSeconds",
                                     IsEnraged(c) ? 3.0 : 4.0);
                                 c.Release();
-                                yield return c.Wait(num2);
+                                yield return c.Wait(gap);
                             }
                         }
 
@@ -164,10 +164,10 @@ namespace Rift.Boss.Skills
 
         private static bool IsEnraged(BoneCycleCtx c)
         {
-            double num = RiftJson.GetNum(c.P, "enrageBelowHp", 0.25);
+            double threshold = RiftJson.GetNum(c.P, "enrageBelowHp", 0.25);
             // A threshold of 0 or below disables enrage. With the default 0.25, health at or under
             // 25% counts as enraged.
-            return num > 0.0 && c.Boss != null && (double)c.Boss.GetHealthPercentage() <= num;
+            return threshold > 0.0 && c.Boss != null && (double)c.Boss.GetHealthPercentage() <= threshold;
         }
 
         private static IEnumerator Entry(BoneCycleCtx c)
@@ -237,8 +237,8 @@ namespace Rift.Boss.Skills
             c.S = new Vector3(position.x, c.FloorY, position.z);
             // IndexOf plus one makes the event value 1..4. A value of 0 would mean an unknown id,
             // and no case below would run for it.
-            int value = System.Array.IndexOf(Ids, id) + 1;
-            BoneCycleCommon.Evt(c.NView, value, 5, c.S, new Vector3(c.Enraged ? 1f : 0f, 0f, 0f));
+            int code = System.Array.IndexOf(Ids, id) + 1;
+            BoneCycleCommon.Evt(c.NView, code, 5, c.S, new Vector3(c.Enraged ? 1f : 0f, 0f, 0f));
             Plugin.Log.LogInfo(string.Format("[Rift] 본매스 3페이즈 기믹 시작: {0}(라운드 {1}), 인원 n={2}, 광폭={3}, 체력={4:0.000}",
                     id, c.Round, players.Count, c.Enraged, c.Boss.GetHealthPercentage()));
             BaseAI ai = SwampSkillCommon.BeginCast(c.Boss, c.AnimTrigger);
@@ -270,31 +270,31 @@ namespace Rift.Boss.Skills
             Character boss = c.Boss;
             if (boss == null || !c.NView.IsOwner()) return;
             Vector3 position = boss.transform.position;
-            Vector3 vector = new Vector3(c.Center.x, c.FloorY, c.Center.z);
+            Vector3 target = new Vector3(c.Center.x, c.FloorY, c.Center.z);
             // Skips the move when the boss is within 0.5 m of the centre, which avoids a pointless
             // teleport effect.
-            if (SwampSkillCommon.Horizontal(position, vector) < 0.5f) return;
+            if (SwampSkillCommon.Horizontal(position, target) < 0.5f) return;
             BoneCycleCommon.Evt(c.NView, 0, 8, position, Vector3.zero);
             boss.GetComponent<BaseAI>()?.StopMoving();
-            boss.transform.position = vector;
+            boss.transform.position = target;
             // The Rigidbody is moved and its velocity zeroed as well, so physics does not pull the
             // boss back or carry old momentum.
-            Rigidbody component = boss.GetComponent<Rigidbody>();
-            if (component != null)
+            Rigidbody body = boss.GetComponent<Rigidbody>();
+            if (body != null)
             {
-                component.position = vector;
-                component.velocity = Vector3.zero;
+                body.position = target;
+                body.velocity = Vector3.zero;
             }
-            BoneCycleCommon.Evt(c.NView, 0, 8, vector, Vector3.zero);
+            BoneCycleCommon.Evt(c.NView, 0, 8, target, Vector3.zero);
             foreach (var pl in c.LivePlayers())
             {
-                float num = SwampSkillCommon.Horizontal(pl.transform.position, vector);
+                float dist = SwampSkillCommon.Horizontal(pl.transform.position, target);
                 // Players within 2 m of the landing point are pushed harder the closer they stand:
                 // 3 minus the distance, e.g. 0.5 m gives a push of 2.5.
-                if (num < 2f) WaveKnockback.Send(pl, vector, 3f - num);
+                if (dist < 2f) WaveKnockback.Send(pl, target, 3f - dist);
             }
             Plugin.Log.LogInfo(string.Format("[Rift] {0}: 보스를 아레나 중앙으로 순간이동 ({1:0.#},{2:0.#}) -> ({3:0.#},{4:0.#})",
-                    gimmick, position.x, position.z, vector.x, vector.z));
+                    gimmick, position.x, position.z, target.x, target.z));
         }
 
         private static IEnumerator NoPlayerWatch(BoneCycleCtx c)
@@ -364,19 +364,19 @@ namespace Rift.Boss.Skills
 
         private static void LogEnd(BoneCycleCtx c)
         {
-            string arg = (c.Boss == null)
+            string state = (c.Boss == null)
                 ? "null"
                 : (c.Boss.IsDead() ? "사망" : "생존");
-            string arg2 = (c.Boss != null)
+            string health = (c.Boss != null)
                 ? c.Boss.GetHealthPercentage().ToString("0.000")
                 : "-";
-            string arg3 = "-";
-            ZNetView val = (c.Boss != null)
+            string isOwner = "-";
+            ZNetView nview = (c.Boss != null)
                 ? c.Boss.GetComponent<ZNetView>()
                 : null;
-            if (val != null) arg3 = val.IsOwner().ToString();
+            if (nview != null) isOwner = nview.IsOwner().ToString();
             Plugin.Log.LogWarning(string.Format("[Rift] 본매스 3페이즈 코디네이터 종료: 보스={0}, 체력={1}, 라운드={2}, IsOwner={3}",
-                    arg, arg2, c.Round, arg3));
+                    state, health, c.Round, isOwner));
         }
     }
 }

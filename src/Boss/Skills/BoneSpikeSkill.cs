@@ -76,9 +76,9 @@ namespace Rift.Boss.Skills
                 // The time for spikes to reach full length; Max(1) avoids dividing by zero or a
                 // negative speed. For example, 25 m at 20 m/s takes 1.25 s. The extra 0.3 s lets
                 // the tip finish its travel.
-                float num = laneLength / Mathf.Max(1f, spikeSpeed);
+                float travel = laneLength / Mathf.Max(1f, spikeSpeed);
                 float elapsed = 0f;
-                while (elapsed < num + 0.3f)
+                while (elapsed < travel + 0.3f)
                 {
                     if (boss == null || boss.IsDead()) yield break;
                     // Only the part the spike front has already reached can hit, so a player ahead
@@ -101,17 +101,17 @@ namespace Rift.Boss.Skills
         // origin 에서 각 줄 방향으로 front 까지, 폭 width 안에 있으면 true.
         private static bool InAnyLane(Vector3 pos, Vector3 origin, float baseAngleDeg, int count, float width, float front)
         {
-            Vector3 pos2 = pos - origin;
-            pos2.y = 0f;
+            Vector3 rel = pos - origin;
+            rel.y = 0f;
             for (int i = 0; i < count; i++)
             {
                 Vector3 dir = Quaternion.Euler(0f, baseAngleDeg + i * (360f / count), 0f) * Vector3.forward;
-                float num = Vector3.Dot(pos2, dir);
+                float along = Vector3.Dot(rel, dir);
                 // A negative projection means the player is behind the origin, so that lane cannot
                 // hit.
-                if (num < 0f || num > front) continue;
-                float num2 = (pos2 - dir * num).magnitude;
-                if (num2 <= width * 0.5f) return true;
+                if (along < 0f || along > front) continue;
+                float side = (rel - dir * along).magnitude;
+                if (side <= width * 0.5f) return true;
             }
             return false;
         }
