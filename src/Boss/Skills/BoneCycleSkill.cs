@@ -124,8 +124,7 @@ namespace Rift.Boss.Skills
                                 yield return MistSkillCommon.WaitRaid(owner, boss, c.StopAt);
                                 yield return WaitPlayers(c);
                                 if (!c.CanRun) break;
-                                bool flag = !enrageShown;
-                                yield return RunGimmick(c, order[i], flag);
+                                yield return RunGimmick(c, order[i], !enrageShown);
                                 // The enrage notice is shown at most once per phase, and only once
                                 // a gimmick actually ran enraged.
                                 if (c.Enraged) enrageShown = true;
