@@ -28,7 +28,7 @@ namespace Rift.Boss.Skills
             // plus radius plus 1 m.
             float length = SwampSkillCommon.Horizontal(c.S, c.Center) + c.Radius + 1f;
             // One shared seed lets every client derive the same start angle for the rope bar.
-            int seed = Random.Range(1, 2147483647);
+            int seed = Random.Range(1, int.MaxValue);
             ZNetView nv = c.NView;
             bool ended = false;
             Plugin.Log.LogInfo(string.Format(
