@@ -81,7 +81,7 @@ namespace Rift.Boss.Skills
                     // 남은 석판을 거둔다.
                     AshDeckStone.Remove(st, stoneCfg);
                     AshSkillCommon.Evt(nview, 0, EvMistDown, top, 0f);
-                    AshSkillCommon.Evt(nview, 0, EvWarn, top, (float)cfg.Warn);
+                    AshSkillCommon.Evt(nview, 0, EvWarn, top, cfg.Warn);
                     bool featherSent = false;
                     // t advances 0.25 per Poll, so Warn = 5 gives 20 ticks. With FeatherLead = 1.5
                     // the feather fires at t = 3.5, and its duration 1.5 + 3 + 6 + 1 = 11.5 s
@@ -93,7 +93,7 @@ namespace Rift.Boss.Skills
                         if (!featherSent && t >= cfg.Warn - cfg.FeatherLead)
                         {
                             featherSent = true;
-                            MistSkillCommon.Evt(nview, 0, EvFeatherTarget, top, (float)(cfg.FeatherLead + cfg.FallSeconds + cfg.LandTimeout + 1f));
+                            MistSkillCommon.Evt(nview, 0, EvFeatherTarget, top, cfg.FeatherLead + cfg.FallSeconds + cfg.LandTimeout + 1f);
                         }
                         yield return Poll;
                     }
@@ -101,7 +101,7 @@ namespace Rift.Boss.Skills
                     // Fallback if the loop never reached the lead point: the feather is sent with
                     // no lead time.
                     if (!featherSent)
-                        MistSkillCommon.Evt(nview, 0, EvFeatherTarget, top, (float)(cfg.FallSeconds + cfg.LandTimeout + 1f));
+                        MistSkillCommon.Evt(nview, 0, EvFeatherTarget, top, cfg.FallSeconds + cfg.LandTimeout + 1f);
 
                     // The collapse is committed and saved to the ZDO before the fall starts. A
                     // host handover from here on resumes at landing instead of repeating the
@@ -117,9 +117,9 @@ namespace Rift.Boss.Skills
                     MistSkillCommon.Evt(nview, -100, EvMistDescend, st.Center, 40f);
                     // Random id in 1..int.MaxValue-1, so each fall event gets a distinct nonzero
                     // id.
-                    MistSkillCommon.Evt(nview, Random.Range(1, int.MaxValue), EvStoneFall, top, (float)cfg.FallSeconds);
+                    MistSkillCommon.Evt(nview, Random.Range(1, int.MaxValue), EvStoneFall, top, cfg.FallSeconds);
                     // Fall height is sent in tenths: a 14.4 drop becomes 144.
-                    AshSkillCommon.Evt(nview, Mathf.RoundToInt((top.y - st.Y0) * 10f), EvFallHeight, top, (float)cfg.FallSeconds);
+                    AshSkillCommon.Evt(nview, Mathf.RoundToInt((top.y - st.Y0) * 10f), EvFallHeight, top, cfg.FallSeconds);
                     Hold(owner, boss, st);
 
                     yield return Fast; // 숨김이 클라이언트에 반영된 다음에 옮긴다
@@ -159,7 +159,7 @@ namespace Rift.Boss.Skills
                 if (cfg.Stagger > 0f)
                 {
                     stagger = owner.StartCoroutine(PlainsSkillCommon.StaggerBoss(boss, cfg.Stagger));
-                    AshSkillCommon.Evt(nview, 0, EvStagger, ground, (float)cfg.Stagger);
+                    AshSkillCommon.Evt(nview, 0, EvStagger, ground, cfg.Stagger);
                 }
 
                 // 잔불 샘 — 이전 호스트가 이미 만들었으면 만들지 않는다.
@@ -173,7 +173,7 @@ namespace Rift.Boss.Skills
                         new AshPoint(ground.x, ground.z), cfg.SpringMin, cfg.SpringMax, cfg.SpringCount, cfg.SpringGap);
                     SetString(nview, SpringKey, AshCollapseMath.SerializeSprings(springs, PlainsSkillCommon.NowMs()));
                     for (int i = 0; i < springs.Count; i++)
-                        AshSkillCommon.Evt(nview, i, EvSpring, new Vector3(springs[i].X, ground.y, springs[i].Z), (float)cfg.SpringSeconds);
+                        AshSkillCommon.Evt(nview, i, EvSpring, new Vector3(springs[i].X, ground.y, springs[i].Z), cfg.SpringSeconds);
                 }
                 // Recovery stops only if the boss is gone or dead. Reaching stopAtHp does not cut
                 // it short.

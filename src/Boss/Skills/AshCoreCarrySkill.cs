@@ -91,15 +91,15 @@ namespace Rift.Boss.Skills
             {
                 AshSkillCommon.TauntLong(boss, "rift_taunt_ash_core");
                 deck.Banner(BannerStart);
-                AshSkillCommon.Evt(nview, 0, EvCarryStatue, new Vector3(statue.X, deck.IslandY, statue.Z), (float)statueRadius);
+                AshSkillCommon.Evt(nview, 0, EvCarryStatue, new Vector3(statue.X, deck.IslandY, statue.Z), statueRadius);
                 for (int i = 0; i < springs.Count; i++)
-                    AshSkillCommon.Evt(nview, i, EvSpringOpen, deck.DeckPoint(springs[i]), (float)springRadius);
+                    AshSkillCommon.Evt(nview, i, EvSpringOpen, deck.DeckPoint(springs[i]), springRadius);
                 for (int i = 0; i < count; i++)
-                    AshSkillCommon.Evt(nview, i, EvCoreSpawn, deck.DeckPoint(home[i]), (float)pickup);
+                    AshSkillCommon.Evt(nview, i, EvCoreSpawn, deck.DeckPoint(home[i]), pickup);
                 // 운반 중 보스 보호막.
                 AshSkillCommon.SetShield(nview, shieldMult, ShieldClass);
                 // The bar runs 6 s past the limit.
-                AshSkillCommon.Evt(nview, 0, EvLimitBar, boss.transform.position, (float)(limit + 6f));
+                AshSkillCommon.Evt(nview, 0, EvLimitBar, boss.transform.position, limit + 6f);
                 Plugin.Log.LogInfo(string.Format("[Rift] 코어 운반: 코어 {0}개, 샘 {1}곳, 인원 {2}",
                     count, springs.Count, start.Count));
 
@@ -175,7 +175,7 @@ namespace Rift.Boss.Skills
                         dropAt[i] = 0f;
                         pos[i] = home[i];
                         AshSkillCommon.Evt(nview, i, EvCoreReturn, deck.DeckPoint(home[i]), 0f);
-                        AshSkillCommon.Evt(nview, i, EvCoreSpawn, deck.DeckPoint(home[i]), (float)pickup);
+                        AshSkillCommon.Evt(nview, i, EvCoreSpawn, deck.DeckPoint(home[i]), pickup);
                     }
 
                     // Heat ticks at most once per HeatInterval. With 0.015 per tick, a carrier
@@ -201,7 +201,7 @@ namespace Rift.Boss.Skills
                 {
                     AshSkillCommon.Evt(nview, 0, EvCaptureEnd, boss.transform.position, 0f);
                     deck.Banner(BannerDone);
-                    AshSkillCommon.Evt(nview, 0, EvStagger, boss.transform.position, (float)stagger);
+                    AshSkillCommon.Evt(nview, 0, EvStagger, boss.transform.position, stagger);
                     yield return PlainsSkillCommon.StaggerBoss(boss, stagger);
                 }
                 else
@@ -243,7 +243,7 @@ namespace Rift.Boss.Skills
             // The dropped core returns home life seconds later, 15 by default, unless someone
             // picks it up first.
             dropAt[index] = now + life;
-            AshSkillCommon.Evt(deck.NView, index, EvCoreDrop, deck.DeckPoint(at), (float)life);
+            AshSkillCommon.Evt(deck.NView, index, EvCoreDrop, deck.DeckPoint(at), life);
             deck.Banner(BannerDrop);
         }
     }

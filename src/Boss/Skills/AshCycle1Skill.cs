@@ -75,7 +75,7 @@ namespace Rift.Boss.Skills
                     // by another host does not replay it.
                     zdo.Set(PrologueKey, true);
                     AshSkillCommon.Taunt(boss, "rift_taunt_ash_prologue");
-                    AshSkillCommon.Evt(nview, 0, EvBossEvent, AshSkillCommon.ArenaCenter(arena, boss), (float)prologueSeconds);
+                    AshSkillCommon.Evt(nview, 0, EvBossEvent, AshSkillCommon.ArenaCenter(arena, boss), prologueSeconds);
                     yield return MistSkillCommon.Wait(boss, prologueSeconds, stopAtHp);
                     // 소환 링 웨이브 — 대사 뒤에 한 번 낸다.
                     if (RiftJson.GetBool(p, "spawnRingEnabled", true) && MistSkillCommon.CanRun(boss, stopAtHp)

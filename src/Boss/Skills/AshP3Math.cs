@@ -382,7 +382,7 @@ namespace Rift.Boss.Skills
                 bool near = i < foot;
                 AshZone chosen;
                 if (!TryPlaceOne(rng, center, summitR, edgeMargin, boss, bossExclude,
-                        near ? (AshPlayerPos?)players[i] : null, radii[i], gap, placed,
+                        near ? players[i] : null, radii[i], gap, placed,
                         shrinks, gapScales, innerR, out chosen))
                 {
                     // A foot zone that can't sit near its player is tried anywhere. Any other

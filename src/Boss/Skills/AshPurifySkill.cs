@@ -59,7 +59,7 @@ namespace Rift.Boss.Skills
                 + "), 아레나 중심 (" + center.x.ToString("0.#") + ", " + center.z.ToString("0.#")
                 + "), 보스 거리 " + bossDist.ToString("0.#") + ", 제단 좌표 "
                 + string.Join(" ", System.Array.ConvertAll(altars,
-                    (System.Converter<Vector3, string>)(a => "(" + a.x.ToString("0.#") + ", " + a.z.ToString("0.#") + ")"))));
+                    a => "(" + a.x.ToString("0.#") + ", " + a.z.ToString("0.#") + ")")));
 
             // These values are declared outside the try so the finally block can log them even
             // when the coroutine is stopped partway.

@@ -177,7 +177,7 @@ internal static class AshVanillaHazard
         // The hit still goes through. Without zeroing or a boss view, only the vanilla damage
         // applies.
         if (!info.Zeroed || _bossView == null) return false;
-        Apply(a.GetInstanceID(), player, info.Kind, (double)a.m_hitInterval, info.Name);
+        Apply(a.GetInstanceID(), player, info.Kind, a.m_hitInterval, info.Name);
         return false;
     }
     internal static void Apply(int instanceId, Player player, VanillaHazardKind kind, double hitInterval, string name)
@@ -187,7 +187,7 @@ internal static class AshVanillaHazard
         // and player 7 give (5 << 32) | 7. The uint cast stops a negative player ID from
         // sign-extending into the high half. All breath shares instance 0, so it has one cooldown
         // per player.
-        long key = ((breath ? 0L : (long)instanceId) << 32) | (uint)player.GetInstanceID();
+        long key = ((breath ? 0L : instanceId) << 32) | (uint)player.GetInstanceID();
         Entry entry;
         Hits.TryGetValue(key, out entry);
         // An unseen key reads as (0, 0). Moving Last back keeps the first hit clear of the
