@@ -99,16 +99,16 @@ namespace Rift.Boss.Skills
         {
             // Returns every piece tied for the highest kind-0 top (within 0.01). The list is empty
             // when there are none.
-            List<AscentPiece> transparent = new List<AscentPiece>();
+            List<AscentPiece> outer = new List<AscentPiece>();
             float topmost = float.MinValue;
             foreach (AscentPiece p in pieces)
                 if (!p.Removed && p.Kind == 0 && p.Top <= ledgeTop + 0.01f)
                 {
-                    transparent.Add(p);
+                    outer.Add(p);
                     topmost = Mathf.Max(topmost, p.Top);
                 }
             List<float> thetas = new List<float>();
-            foreach (AscentPiece p in transparent)
+            foreach (AscentPiece p in outer)
                 if (p.Top >= topmost - 0.01f) thetas.Add(Mathf.Atan2(p.Z - center.z, p.X - center.x));
             return thetas;
         }
@@ -116,29 +116,29 @@ namespace Rift.Boss.Skills
         internal static List<AscentPiece> ReturnStones(AscentCfg c, Vector3 center, float floorR, IList<AscentPiece> pieces, int count, float radius, float pitch,
             float baseTop, float bobAmp, float bobWave, long nowMs, out int violations)
         {
-            List<AshSpireTile> transparent = new List<AshSpireTile>();
+            List<AshSpireTile> spire = new List<AshSpireTile>();
             float low = float.MaxValue;
             foreach (AscentPiece p in pieces)
                 if (!p.Removed && p.Kind == 1 && p.Top > c.LedgeTop + 0.01f)
                 {
-                    transparent.Add(new AshSpireTile(p.X, p.Z, p.Top));
+                    spire.Add(new AshSpireTile(p.X, p.Z, p.Top));
                     low = Mathf.Min(low, p.Top);
                 }
             // Return lines start from the lowest stair tiles above the ledge; tiles within 0.01 of
             // that height all count.
-            List<AshSpireTile> candidates = transparent.FindAll(delegate(AshSpireTile t) { return t.Top <= low + 0.01f; });
+            List<AshSpireTile> candidates = spire.FindAll(delegate(AshSpireTile t) { return t.Top <= low + 0.01f; });
             List<List<AshSpireTile>> lines = AshStepPathMath.Lines(center.x, center.z, candidates, c.StepRadius, radius, pitch, 0.8f, count, baseTop);
             // When no lines are made, the result is zero violations and no pieces.
-            violations = lines.Count == 0 ? 0 : AshStepPathMath.Check(center.x, center.z, lines, candidates, transparent, c.StepRadius, radius,
+            violations = lines.Count == 0 ? 0 : AshStepPathMath.Check(center.x, center.z, lines, candidates, spire, c.StepRadius, radius,
                 c.StepGapMin, c.StepGapMax, c.MaxRise, c.BossR, c.LedgeTop, c.LedgeOuter(floorR), bobAmp, bobWave);
-            List<AscentPiece> pieces0 = new List<AscentPiece>();
+            List<AscentPiece> stones = new List<AscentPiece>();
             foreach (List<AshSpireTile> line in lines) foreach (AshSpireTile p in line)
-                pieces0.Add(new AscentPiece
+                stones.Add(new AscentPiece
                 {
                     Kind = 0, X = p.X, Z = p.Z, Radius = radius, Top = p.Top, SpawnMs = nowMs, Yaw = Random.value * 360f,
                     Variant = Variant(p.X, p.Z)
                 });
-            return pieces0;
+            return stones;
         }
 
         // Gap and rise checks along a stair: first tile from the ring, last tile into the summit
