@@ -127,7 +127,7 @@ namespace Rift.Boss.Skills
             // Return lines start from the lowest stair tiles above the ledge; tiles within 0.01 of
             // that height all count.
             List<AshSpireTile> candidates = spire.FindAll(delegate(AshSpireTile t) { return t.Top <= low + 0.01f; });
-            List<List<AshSpireTile>> lines = AshStepPathMath.Lines(center.x, center.z, candidates, c.StepRadius, radius, pitch, 0.8f, count, baseTop);
+            List<List<AshSpireTile>> lines = AshStepPathMath.Lines(center.x, center.z, candidates, c.StepRadius, radius, pitch, AshStepPathMath.FirstGap, count, baseTop);
             // When no lines are made, the result is zero violations and no pieces.
             violations = lines.Count == 0 ? 0 : AshStepPathMath.Check(center.x, center.z, lines, candidates, spire, c.StepRadius, radius,
                 c.StepGapMin, c.StepGapMax, c.MaxRise, c.BossR, c.LedgeTop, c.LedgeOuter(floorR), bobAmp, bobWave);
