@@ -107,7 +107,7 @@ namespace Rift.Boss.Skills
 
             ZDO zdo = nview.GetZDO();
             List<ChainSlot> slots = new List<ChainSlot>();
-            BaseAI castFeet = null;
+            BaseAI castAi = null;
             int released = 0;
             int beamHits = 0;
             int cancelled = 0;
@@ -119,7 +119,7 @@ namespace Rift.Boss.Skills
 
                 // 보스는 시전 구간과 구속 구간 내내 그 자리에 고정된다.
                 owner.StartCoroutine(BossAnchor.Hold(owner, boss, castAnchor, castSeconds + bindSeconds + beamWindup + 1f, "pin", 0.5f));
-                castFeet = SwampSkillCommon.BeginCast(boss,
+                castAi = SwampSkillCommon.BeginCast(boss,
                     PlainsSkillCommon.ResolveCastTrigger(boss, RiftJson.GetStr(p, "animTriggerName", "")), true);
                 PlainsSkillCommon.Taunt(boss, "rift_chains_taunt");
                 long nowMs = PlainsSkillCommon.NowMs();
@@ -147,8 +147,8 @@ namespace Rift.Boss.Skills
                     yield return new WaitForSeconds(0.1f);
                 }
                 // Nulling it keeps the finally block from ending the cast a second time.
-                SwampSkillCommon.EndCast(castFeet);
-                castFeet = null;
+                SwampSkillCommon.EndCast(castAi);
+                castAi = null;
                 if (!Running(boss, nview)) yield break;
 
                 // ---- 대상 위치와 연결선 고정점을 정한다 ----
@@ -208,7 +208,7 @@ namespace Rift.Boss.Skills
                 {
                     if (!Running(boss, nview)) yield break;
 
-                    bool hazarded = false;
+                    bool changed = false;
                     bool anyPending = false;
                     List<Player> arenaPlayers = MistSkillCommon.ArenaPlayers(boss, arena, 80f);
                     for (int i = 0; i < slots.Count; i++)
@@ -222,7 +222,7 @@ namespace Rift.Boss.Skills
                         {
                             s.State = 3;
                             cancelled++;
-                            hazarded = true;
+                            changed = true;
                             PlainsSkillCommon.Evt(nview, s.Slot, EvtEnd, point, -1f);
                         }
                         else
@@ -235,7 +235,7 @@ namespace Rift.Boss.Skills
                             {
                                 s.State = 1; // 해제
                                 released++;
-                                hazarded = true;
+                                changed = true;
                                 PlainsSkillCommon.Evt(nview, s.Slot, EvtEnd, point, 0f);
                                 SendGuide(nview, boss, "rift_chains_released", -1f);
                             }
@@ -259,7 +259,7 @@ namespace Rift.Boss.Skills
                         slots[i] = s;
                     }
                     // The ZDO is rewritten only when some slot changed state, not on every tick.
-                    if (hazarded) WriteZdo(zdo, slots);
+                    if (changed) WriteZdo(zdo, slots);
                     // The loop ends early once no slot is waiting, whether the slots were released
                     // or cancelled.
                     if (!anyPending) break;
@@ -323,7 +323,7 @@ namespace Rift.Boss.Skills
             }
             finally
             {
-                SwampSkillCommon.EndCast(castFeet);
+                SwampSkillCommon.EndCast(castAi);
                 // Only the owner writes the ZDO and sends the clear event. This block also runs
                 // after any yield break.
                 if (nview != null && nview.IsValid() && nview.IsOwner())
