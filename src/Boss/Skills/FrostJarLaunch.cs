@@ -21,14 +21,14 @@ namespace Rift.Boss.Skills
 			if (c.LaunchState != 0 || !c.Alive) return;
 			c.LaunchState = 1;
 			// Covers delay+flight+stun plus 1 s. With defaults that is 1+1.5+20+1 = 23.5 s.
-			c.Owner.SkillsPausedUntil = Time.time + Mathf.Max(0f, (float)c.Num("autoLaunchDelaySeconds", 1))
-				+ (float)c.Num("flightSeconds", 1.5) + (float)c.Num("stunSeconds", 20) + 1f;
+			c.Owner.SkillsPausedUntil = Time.time + Mathf.Max(0f, c.Num("autoLaunchDelaySeconds", 1))
+				+ c.Num("flightSeconds", 1.5) + c.Num("stunSeconds", 20) + 1f;
 			c.Owner.StartCoroutine(AutoLaunch(c));
 		}
 
 		private static IEnumerator AutoLaunch(FrostCtx c)
 		{
-			float delay = Mathf.Max(0f, (float)c.Num("autoLaunchDelaySeconds", 1));
+			float delay = Mathf.Max(0f, c.Num("autoLaunchDelaySeconds", 1));
 			if (delay > 0f) yield return new WaitForSeconds(delay);
 			if (c.Alive) yield return Launch(c);
 			// Also clears the pause when the boss died before launch.
@@ -38,8 +38,8 @@ namespace Rift.Boss.Skills
 
 		private static IEnumerator Launch(FrostCtx c)
 		{
-			float flight = (float)c.Num("flightSeconds", 1.5);
-			float stun = (float)c.Num("stunSeconds", 20);
+			float flight = c.Num("flightSeconds", 1.5);
+			float stun = c.Num("stunSeconds", 20);
 			Vector3 mouth = c.JarPos + Vector3.up * 2.6f;
 			PlainsSkillCommon.Taunt(c.Boss, "rift_frost_taunt_launch");
 			c.Evt(c.JarId, 12, mouth, flight);
@@ -64,7 +64,7 @@ namespace Rift.Boss.Skills
 			var ai = boss.GetComponent<BaseAI>();
 			var body = boss.GetComponent<Rigidbody>();
 
-			float minGap = (float)c.Num("shatterMinInterval", 0.35);
+			float minGap = c.Num("shatterMinInterval", 0.35);
 			// Restarts the pause from the moment the freeze begins.
 			c.Owner.SkillsPausedUntil = Time.time + seconds;
 			PoisonJarStun.Freeze(boss, ai, body);
