@@ -185,9 +185,9 @@ namespace Rift.Boss.Skills
             FlamePillarsSkill.HeldSeed = 0;
 
             int total = PoolTotal(c);
-            float total2 = FlamePillarsSkill.TotalSeconds(c.FlameP, FlamePillarsSkill.NextSpeedScale(c.Hazards));
-            Plugin.Log.LogInfo($"[Rift] 냉기 항아리 화염 기둥 구간: 얼음 기둥 {total}개, 한 주기 {total2:0.#}초");
-            c.Owner.StartCoroutine(ZonePools(c, total, total2));
+            float cycleSeconds = FlamePillarsSkill.TotalSeconds(c.FlameP, FlamePillarsSkill.NextSpeedScale(c.Hazards));
+            Plugin.Log.LogInfo($"[Rift] 냉기 항아리 화염 기둥 구간: 얼음 기둥 {total}개, 한 주기 {cycleSeconds:0.#}초");
+            c.Owner.StartCoroutine(ZonePools(c, total, cycleSeconds));
             // The flames stop as soon as the jar is full or the skill is no longer alive.
             yield return FlamePillarsSkill.RunHeld(c.Owner, c.Boss, c.FlameP, () => c.Full || !c.Alive);
         }
