@@ -412,16 +412,15 @@ namespace Rift.Boss.Skills
 
         private static void Close(ZDO zdo, Inst i, int p, InvulnBonusMath.Stage st, long b, bool s, double hp)
         {
-            var en = st;
             // The skip flag latches: once set it stays set. Closing Start checks health against
             // Mid again, so a drop past Mid during Start also skips the second window.
-            bool skip = s || (en == InvulnBonusMath.Stage.Start && InvulnBonusMath.SkipMid(hp, i.Mid));
-            InvulnBonusMath.Stage next = InvulnBonusMath.NextAfterOpen(en, skip, i.MidCasts);
+            bool skip = s || (st == InvulnBonusMath.Stage.Start && InvulnBonusMath.SkipMid(hp, i.Mid));
+            InvulnBonusMath.Stage next = InvulnBonusMath.NextAfterOpen(st, skip, i.MidCasts);
             zdo.Set(LeftKey, 0);
             // 다음 단계가 MidArmed면 바닥을 Mid에 고정하고, 그 외에는 바닥을 푼다(0).
             zdo.Set(FloorKey, next == InvulnBonusMath.Stage.MidArmed ? (float)i.Mid : 0f);
             Save(zdo, p, next, 0, b, 0, skip);
-            Plugin.Log.LogInfo("[Rift] 무적 시전 규칙 해제: 페이즈 " + p + ", " + en + " 창 종료, 다음 " + next);
+            Plugin.Log.LogInfo("[Rift] 무적 시전 규칙 해제: 페이즈 " + p + ", " + st + " 창 종료, 다음 " + next);
         }
 
         /// <summary>
