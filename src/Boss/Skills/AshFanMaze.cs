@@ -50,7 +50,7 @@ namespace Rift.Boss.Skills
                 && row <= l.Rings
                 && sector >= 0
                 && sector < l.SectorsAt(row)
-                && (l.Bits[l.Key(row, sector)] & 1) != 0;
+                && (l.Bits[l.Key(row, sector)] & BitOpen) != 0;
         }
 
         /// Same as Open.
@@ -115,7 +115,7 @@ namespace Rift.Boss.Skills
                 // whole closed cell as solid.
                 if (!Open(l, row - 1, inner))
                     return false;
-                return (l.Bits[l.Key(row - 1, inner)] & (coarseInner && (s & 1) == 1 ? 8 : 4)) == 0;
+                return (l.Bits[l.Key(row - 1, inner)] & (coarseInner && (s & 1) == 1 ? BitUpRight : BitUp)) == 0;
             }
             if (dRow > 0)
             {
@@ -125,7 +125,7 @@ namespace Rift.Boss.Skills
                 int outer = coarseOuter ? 2 * s + child : s;
                 if (!Open(l, row + 1, outer))
                     return false;
-                return (l.Bits[l.Key(row, s)] & (coarseOuter && child == 1 ? 8 : 4)) == 0;
+                return (l.Bits[l.Key(row, s)] & (coarseOuter && child == 1 ? BitUpRight : BitUp)) == 0;
             }
             int per = l.PerQuadrant(row);
             int n = s + dSec;
@@ -134,7 +134,7 @@ namespace Rift.Boss.Skills
             if (n < 0 || n >= l.SectorsAt(row) || n / per != s / per) return true;
             if (!Open(l, row, n))
                 return false;
-            return (l.Bits[l.Key(row, dSec > 0 ? s : n)] & 2) == 0; // the sector link lives on the lower-indexed cell
+            return (l.Bits[l.Key(row, dSec > 0 ? s : n)] & BitNorth) == 0; // the sector link lives on the lower-indexed cell
         }
 
         /// Straight rings only. t = wall thickness, deckTop = the deck's top, foot in world metres.
@@ -193,14 +193,14 @@ namespace Rift.Boss.Skills
             int b = l.Bits[key];
             // The modulo guards keep links inside the quadrant. Quadrant edges include the row's
             // first and last sector, so key + 1 and key - 1 always stay in the same row.
-            if (s % per != per - 1 && (b & 2) != 0 && Open(l, row, s + 1)) into.Add(key + 1);
-            if (s % per != 0 && (l.Bits[key - 1] & 2) != 0 && Open(l, row, s - 1)) into.Add(key - 1);
+            if (s % per != per - 1 && (b & BitNorth) != 0 && Open(l, row, s + 1)) into.Add(key + 1);
+            if (s % per != 0 && (l.Bits[key - 1] & BitNorth) != 0 && Open(l, row, s - 1)) into.Add(key - 1);
             if (row < l.Rings)
             {
                 bool inner = row + 1 == l.SplitRow;
                 int outer = inner ? 2 * s : s;
-                if ((b & 4) != 0 && Open(l, row + 1, outer)) into.Add(l.Key(row + 1, outer));
-                if (inner && (b & 8) != 0 && Open(l, row + 1, outer + 1)) into.Add(l.Key(row + 1, outer + 1));
+                if ((b & BitUp) != 0 && Open(l, row + 1, outer)) into.Add(l.Key(row + 1, outer));
+                if (inner && (b & BitUpRight) != 0 && Open(l, row + 1, outer + 1)) into.Add(l.Key(row + 1, outer + 1));
             }
             if (row > 1)
             {
@@ -208,7 +208,7 @@ namespace Rift.Boss.Skills
                 int inner = outerSplit ? s / 2 : s;
                 // This uses the same bit choice as HasWall's inward case, so walkability and walls
                 // agree.
-                if ((l.Bits[l.Key(row - 1, inner)] & (outerSplit && (s & 1) == 1 ? 8 : 4)) != 0
+                if ((l.Bits[l.Key(row - 1, inner)] & (outerSplit && (s & 1) == 1 ? BitUpRight : BitUp)) != 0
                     && Open(l, row - 1, inner)) into.Add(l.Key(row - 1, inner));
             }
         }
