@@ -339,8 +339,8 @@ namespace Rift.Altar
                 return false;
             }
 
-            var partyLimitIds = SkillTreeBridge.GetOtherPartyPeerIds();
-            if (player != null && partyLimitIds.Count >= 2)
+            var partyPeerIds = SkillTreeBridge.GetOtherPartyPeerIds();
+            if (player != null && partyPeerIds.Count >= 2)
             {
                 Chat.instance?.SetNpcText(player.gameObject, Vector3.up * 2f, 20f, 5f,
                     "", RiftLocalization.Get("rift_party_limit"), false);
@@ -350,7 +350,7 @@ namespace Rift.Altar
 
             // 2인 열쇠는 파티원이 정확히 한 명일 때만 사용 가능
             var chosenKey = FindKey(tier, prefabName);
-            if (player != null && chosenKey != null && chosenKey.Players == 2 && partyLimitIds.Count != 1)
+            if (player != null && chosenKey != null && chosenKey.Players == 2 && partyPeerIds.Count != 1)
             {
                 player.Message(MessageHud.MessageType.Center,
                     RiftLocalization.Get("rift_key_need_partner"));
@@ -400,7 +400,7 @@ namespace Rift.Altar
 
             // Daily rift limit per tier.
             if (player != null && !Session.RiftDailyLimit.CanUseToday(player, tier.TierId,
-                    chosenKey != null ? chosenKey.Players == 2 && partyLimitIds.Count == 1 : partyLimitIds.Count == 1))
+                    chosenKey != null ? chosenKey.Players == 2 && partyPeerIds.Count == 1 : partyPeerIds.Count == 1))
             {
                 string limitMsg = RiftLocalization.Get("rift_altar_limit");
                 user.Message(MessageHud.MessageType.Center, limitMsg);
@@ -448,10 +448,10 @@ namespace Rift.Altar
             }
             } // bypass 아님
 
-            bool isTwo = chosenKey != null ? chosenKey.Players == 2 && partyLimitIds.Count == 1 : partyLimitIds.Count == 1;
-            Plugin.Log.LogInfo($"[RiftAltarPatch] 파티원 {partyLimitIds.Count}명, 열쇠={chosenKey?.Prefab ?? "없음"} → {(isTwo ? "2인" : "1인")} 균열 (tier={tier.TierId})");
+            bool isTwo = chosenKey != null ? chosenKey.Players == 2 && partyPeerIds.Count == 1 : partyPeerIds.Count == 1;
+            Plugin.Log.LogInfo($"[RiftAltarPatch] 파티원 {partyPeerIds.Count}명, 열쇠={chosenKey?.Prefab ?? "없음"} → {(isTwo ? "2인" : "1인")} 균열 (tier={tier.TierId})");
             Gateway.RiftGatewaySpawner.SpawnAbove(__instance, user.transform.position, tier.TierId,
-                player != null ? player.GetPlayerID() : 0L, isTwo ? partyLimitIds[0] : 0L);
+                player != null ? player.GetPlayerID() : 0L, isTwo ? partyPeerIds[0] : 0L);
             user.Message(MessageHud.MessageType.Center, "Rift Gateway opened.");
             Plugin.Log.LogInfo($"[RiftAltarPatch] 균열 게이트웨이 생성 완료");
             __result = true;

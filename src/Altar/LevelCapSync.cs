@@ -168,11 +168,11 @@ internal static class LevelCapSync
             var gates = new List<(string, int)>();
             foreach (var pair in parts[1].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                var idx = pair.Split(':');
+                var tierAndMax = pair.Split(':');
                 // Malformed pairs are skipped one by one; the rest of the payload still applies.
-                if (idx.Length == 2 && int.TryParse(idx[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var max))
+                if (tierAndMax.Length == 2 && int.TryParse(tierAndMax[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var max))
                 {
-                    gates.Add((idx[0], max));
+                    gates.Add((tierAndMax[0], max));
                 }
             }
 

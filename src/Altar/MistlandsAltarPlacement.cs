@@ -129,9 +129,9 @@ internal static class MistlandsAltarPlacement
         }
 
         // 제단 앞쪽 지면이 제단 자리와 크게 다르면 막는다.
-        var back = pos + rot * Vector3.forward * ReturnProbeDistance;
+        var front = pos + rot * Vector3.forward * ReturnProbeDistance;
         // The probe lies 3.5 m along the ghost's facing direction.
-        if (Mathf.Abs(Ground(back) - baseHeight) > cfg.MaxHeightDifference)
+        if (Mathf.Abs(Ground(front) - baseHeight) > cfg.MaxHeightDifference)
         {
             return "rift_altar_place_uneven";
         }

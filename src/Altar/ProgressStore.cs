@@ -495,11 +495,11 @@ namespace Rift.Altar
                 }
                 foreach (RecordStore.Entry e in RecordStore.ServerGet(RecordStore.DuoKey(t.TierId)))
                 {
-                    string[] m = e.Name.Split(new[] { " + " }, StringSplitOptions.None);
-                    if (m.Length != 2 || e.Seconds <= 0f) continue;
-                    foreach (string m0 in m)
+                    string[] members = e.Name.Split(new[] { " + " }, StringSplitOptions.None);
+                    if (members.Length != 2 || e.Seconds <= 0f) continue;
+                    foreach (string member in members)
                     {
-                        string name = Clean(m0);
+                        string name = Clean(member);
                         if (name.Length == 0) continue;
                         if (!byName.TryGetValue(name, out CharData c)) { c = new CharData { Id = SyntheticId(name), Name = name }; byName[name] = c; result.Add(c); }
                         TierRec rec = c.Tier(t.TierId);

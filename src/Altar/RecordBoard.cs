@@ -356,10 +356,10 @@ namespace Rift.Altar
         private void Refresh()
         {
             if (_front == null) return;
-            string tileKey = "rift_tier_" + _tierId;
-            string tileName = RiftLocalization.Get(tileKey);
+            string tierKey = "rift_tier_" + _tierId;
+            string tierName = RiftLocalization.Get(tierKey);
             // If the lookup returns the key unchanged, the raw tier id is shown.
-            if (tileName == tileKey) tileName = _tierId;
+            if (tierName == tierKey) tierName = _tierId;
             string[] head = RiftLocalization.Get("rift_board_columns").Split('|'); // 순위|이름|직업|기록
 
             TierConfig tier = Plugin.Tiers?.Find(t => t.TierId == _tierId);
@@ -368,8 +368,8 @@ namespace Rift.Altar
             string range = tier == null || (tier.MinPlayerLevel <= 0 && tier.MaxPlayerLevel <= 0)
                 ? "" : " (" + RiftLocalization.Get("rift_board_level_range", tier.MinPlayerLevel, tier.MaxPlayerLevel) + ")";
 
-            RefreshFace(_front, tileName + "\n" + RiftLocalization.Get("rift_board_title_solo") + range, head);
-            RefreshFace(_back, tileName + "\n" + RiftLocalization.Get("rift_board_title_duo") + range, head);
+            RefreshFace(_front, tierName + "\n" + RiftLocalization.Get("rift_board_title_solo") + range, head);
+            RefreshFace(_back, tierName + "\n" + RiftLocalization.Get("rift_board_title_duo") + range, head);
         }
 
         // 열 순서 [0]순위 [1]이름 [(2)직업] [마지막]시간 — 듀오 면은 직업 열이 빠진다.
