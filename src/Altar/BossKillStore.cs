@@ -402,8 +402,7 @@ namespace Rift.Altar
             if (player != null && !Session.RiftDailyLimit.CanUseToday(player, tier.TierId,
                     chosenKey != null ? chosenKey.Players == 2 && partyPeerIds.Count == 1 : partyPeerIds.Count == 1))
             {
-                string limitMsg = RiftLocalization.Get("rift_altar_limit");
-                user.Message(MessageHud.MessageType.Center, limitMsg);
+                user.Message(MessageHud.MessageType.Center, RiftLocalization.Get("rift_altar_limit"));
                 __result = true;
                 return false;
             }
