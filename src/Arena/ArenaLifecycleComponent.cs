@@ -225,13 +225,13 @@ namespace Rift.Arena
                 return;
             }
 
-            Player localReader = Player.m_localPlayer;
+            Player localPlayer = Player.m_localPlayer;
             SpectateController.EndForSlot(SlotIndex, "아레나 인스턴스 소멸");
             {
                 bool restoredSpawn = false;
-                if (localReader != null && ArenaDeathState.TryGetSlotIndex(localReader.GetPlayerID(), out var localSlot) && localSlot == SlotIndex)
+                if (localPlayer != null && ArenaDeathState.TryGetSlotIndex(localPlayer.GetPlayerID(), out var localSlot) && localSlot == SlotIndex)
                 {
-                    long lid = localReader.GetPlayerID();
+                    long lid = localPlayer.GetPlayerID();
                     ArenaDeathState.RestoreOriginalSpawnPoint(lid);
                     ArenaDeathState.Clear(lid);
                     restoredSpawn = true;
@@ -240,21 +240,21 @@ namespace Rift.Arena
 
                 /* 아레나가 로컬에서 사라졌는데 살아 있는 로컬 플레이어가 균열 고도에 남아 있으면
                    귀환 위치로 돌려보낸다. */
-                if (localReader != null && ZNetScene.instance != null && !localReader.IsDead()
-                    && RiftSessionPersistence.InRiftBand(localReader.transform.position)
-                    && ReturnPositionRegistry.TryGet(localReader.GetPlayerID(), out var rescuePos))
+                if (localPlayer != null && ZNetScene.instance != null && !localPlayer.IsDead()
+                    && RiftSessionPersistence.InRiftBand(localPlayer.transform.position)
+                    && ReturnPositionRegistry.TryGet(localPlayer.GetPlayerID(), out var rescuePos))
                 {
                     // This avoids restoring the spawn point a second time when the block above
                     // already did it.
                     if (!restoredSpawn)
                     {
-                        ArenaDeathState.RestoreOriginalSpawnPoint(localReader.GetPlayerID());
-                        ArenaDeathState.Clear(localReader.GetPlayerID());
+                        ArenaDeathState.RestoreOriginalSpawnPoint(localPlayer.GetPlayerID());
+                        ArenaDeathState.Clear(localPlayer.GetPlayerID());
                     }
                     Plugin.Log.LogWarning(string.Format(
                         "[Rift] 아레나가 사라졌는데 로컬 플레이어가 균열 고도에 있음 — 귀환 위치로 안전 귀환: 위치={0} 귀환={1}",
-                        localReader.transform.position, rescuePos));
-                    localReader.StartCoroutine(Player_OnSpawned_RiftReconnectPatch.Evict(localReader, rescuePos));
+                        localPlayer.transform.position, rescuePos));
+                    localPlayer.StartCoroutine(Player_OnSpawned_RiftReconnectPatch.Evict(localPlayer, rescuePos));
                 }
 
                 var spawner = GetComponent<Rift.Wave.FloorWaveSpawner>();
@@ -412,9 +412,9 @@ namespace Rift.Arena
             if (IsEvent())
                 return Vector3.Distance(player.transform.position, transform.position) <= Radius;
 
-            long playerId = player.GetOwner();
+            long ownerId = player.GetOwner();
             // A zero owner id never matches, even when a peer field is still 0.
-            if (playerId != 0 && (playerId == OwnerPeerId || playerId == PartnerPeerId))
+            if (ownerId != 0 && (ownerId == OwnerPeerId || ownerId == PartnerPeerId))
                 return true;
 
             var zdo = _nview != null ? _nview.GetZDO() : null;
@@ -456,8 +456,8 @@ namespace Rift.Arena
                 // or eviction happens.
                 if (cleared && IsMember(player))
                 {
-                    var leave = player.transform.position - transform.position;
-                    if (Shape.Contains(new Vector2(leave.x, leave.z), (float)Plugin.Global.Arena.BoundaryMargin) && Mathf.Abs(leave.y) <= BoundaryHeight)
+                    var offset = player.transform.position - transform.position;
+                    if (Shape.Contains(new Vector2(offset.x, offset.z), (float)Plugin.Global.Arena.BoundaryMargin) && Mathf.Abs(offset.y) <= BoundaryHeight)
                         memberInside = true;
                     continue;
                 }

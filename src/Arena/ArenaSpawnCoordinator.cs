@@ -101,13 +101,13 @@ namespace Rift.Arena
                 }
                 // The slot is registered even when the ZDO was missing, so it will not be rebuilt.
                 BuiltSlots[slotIndex] = lifecycle;
-                FloorWaveSpawner doneChecker = arenaObj.AddComponent<FloorWaveSpawner>();
-                doneChecker.ArenaRadius = lifecycle.FloorRadius;
-                doneChecker.Shape = lifecycle.Shape;
-                doneChecker.TierId = tierId;
-                doneChecker.OwnerPlayerId = ownerId;
-                doneChecker.PartnerPeerId = partnerPeerId;
-                doneChecker.IsEvent = isEvent;
+                FloorWaveSpawner spawner = arenaObj.AddComponent<FloorWaveSpawner>();
+                spawner.ArenaRadius = lifecycle.FloorRadius;
+                spawner.Shape = lifecycle.Shape;
+                spawner.TierId = tierId;
+                spawner.OwnerPlayerId = ownerId;
+                spawner.PartnerPeerId = partnerPeerId;
+                spawner.IsEvent = isEvent;
                 arenaObj.AddComponent<FloorRingWaveRunner>();
                 GameObject stone = SpawnAbandonStone(position, tierId);
                 if (stone != null)

@@ -64,8 +64,8 @@ namespace Rift.Arena
         /// The default wall is 10 tiers of 2m, which makes it 20m tall.
         /// </summary>
         private const int WallTiers = 10;
-        private const string SwampFloorPiece = "stone_floor_2x2";
-        private const string SwampWallPiece = "stone_wall_4x2";
+        private const string StoneFloorPiece = "stone_floor_2x2";
+        private const string StoneWallPiece = "stone_wall_4x2";
         // Fraction of the measured wall width used as the spacing between wall pieces.
         private const float WallJoinOverlap = 0.9f;
         private const float MinMeasuredWidth = 1f;
@@ -142,37 +142,37 @@ namespace Rift.Arena
         private static void RegisterStone()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= RegisterStone;
-            CreateAndRegister(StonePrefabName, SwampFloorPiece, SwampWallPiece, DefaultDiameter, 1f, null, null, WallTiers);
+            CreateAndRegister(StonePrefabName, StoneFloorPiece, StoneWallPiece, DefaultDiameter, 1f, null, null, WallTiers);
         }
 
         private static void RegisterSwamp()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= RegisterSwamp;
-            CreateAndRegister(SwampPrefabName, SwampFloorPiece, SwampWallPiece, DefaultDiameter, 1f, null, null, WallTiers);
+            CreateAndRegister(SwampPrefabName, StoneFloorPiece, StoneWallPiece, DefaultDiameter, 1f, null, null, WallTiers);
         }
 
         private static void RegisterMountain()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= RegisterMountain;
-            CreateAndRegister(MountainPrefabName, SwampFloorPiece, SwampWallPiece, MountainDiameter, 2f, SnowFloorTint, SnowWallTint, WallTiers);
+            CreateAndRegister(MountainPrefabName, StoneFloorPiece, StoneWallPiece, MountainDiameter, 2f, SnowFloorTint, SnowWallTint, WallTiers);
         }
 
         private static void RegisterPlains()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= RegisterPlains;
-            CreateAndRegister(PlainsPrefabName, SwampFloorPiece, SwampWallPiece, PlainsDiameter, 1f, SandFloorTint, SandWallTint, WallTiers);
+            CreateAndRegister(PlainsPrefabName, StoneFloorPiece, StoneWallPiece, PlainsDiameter, 1f, SandFloorTint, SandWallTint, WallTiers);
         }
 
         private static void RegisterMistlands()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= RegisterMistlands;
-            CreateAndRegister(MistlandsPrefabName, SwampFloorPiece, SwampWallPiece, MistlandsDiameter, 1f, MistFloorTint, MistWallTint, MistlandsWallTiers);
+            CreateAndRegister(MistlandsPrefabName, StoneFloorPiece, StoneWallPiece, MistlandsDiameter, 1f, MistFloorTint, MistWallTint, MistlandsWallTiers);
         }
 
         private static void RegisterAshlands()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= RegisterAshlands;
-            CreateAndRegister(AshlandsPrefabName, SwampFloorPiece, SwampWallPiece, AshlandsDiameter, 1f, AshFloorTint, AshWallTint, AshlandsWallTiers);
+            CreateAndRegister(AshlandsPrefabName, StoneFloorPiece, StoneWallPiece, AshlandsDiameter, 1f, AshFloorTint, AshWallTint, AshlandsWallTiers);
         }
 
         private static void RegisterDeepNorth()

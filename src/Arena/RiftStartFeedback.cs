@@ -264,8 +264,8 @@ internal class RiftGuideStone : MonoBehaviour
     {
         // The stone is parented to the bowl under this name, so this check allows one per bowl.
         if (bowl.transform.Find("Rift_AltarGuideStone") != null) return;
-        GameObject ruinsStoneGo = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Rift_AbandonStone") : null;
-        if (ruinsStoneGo == null)
+        GameObject stonePrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Rift_AbandonStone") : null;
+        if (stonePrefab == null)
         {
             Plugin.Log.LogWarning("[Rift] 제단 공략 비석 생성 생략: " + "Rift_AbandonStone" + " 프리팹을 찾지 못함(티어=" + tierId + ", ZNetScene=" + (ZNetScene.instance != null) + ")");
             return;
@@ -273,7 +273,7 @@ internal class RiftGuideStone : MonoBehaviour
 
         Vector3 altarPos = bowl.transform.position;
         float altarY = altarPos.y;
-        Vector3[] tierCandidates = { -bowl.transform.right, -bowl.transform.forward, bowl.transform.forward };
+        Vector3[] candidateDirs = { -bowl.transform.right, -bowl.transform.forward, bowl.transform.forward };
         Vector3 spot = altarPos;
         bool found = false;
         // On the ledge path, the spot is used even when the search fails; the log marks that as
@@ -289,10 +289,10 @@ internal class RiftGuideStone : MonoBehaviour
         }
         // Tries left, behind, then in front at 5.5 m. A candidate with solid geometry in a 0.9 m
         // sphere 1.4 m up is skipped, but the last one is always taken.
-        for (int i = 0; i < tierCandidates.Length && !found; i++)
+        for (int i = 0; i < candidateDirs.Length && !found; i++)
         {
-            spot = PlaceSurface(altarPos + tierCandidates[i] * 5.5f, altarY);
-            found = i == tierCandidates.Length - 1 || !Physics.CheckSphere(spot + Vector3.up * 1.4f, 0.9f, SolidMask);
+            spot = PlaceSurface(altarPos + candidateDirs[i] * 5.5f, altarY);
+            found = i == candidateDirs.Length - 1 || !Physics.CheckSphere(spot + Vector3.up * 1.4f, 0.9f, SolidMask);
         }
         float groundY = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(spot) : spot.y;
         Plugin.Log.LogWarning("[Rift] 제단 공략 비석 배치: 티어=" + tierId + " 제단=" + altarPos + " 비석=" + spot + " 지형높이=" + groundY.ToString("0.##") + " 구조물높이차=" + (spot.y - groundY).ToString("0.##"));
@@ -306,7 +306,7 @@ internal class RiftGuideStone : MonoBehaviour
         try
         {
             // Mistlands stones face away from the bowl; all others face it.
-            go = Object.Instantiate(ruinsStoneGo, spot, Quaternion.LookRotation(tierId == "mistlands" ? -toBowl.normalized : toBowl.normalized, Vector3.up));
+            go = Object.Instantiate(stonePrefab, spot, Quaternion.LookRotation(tierId == "mistlands" ? -toBowl.normalized : toBowl.normalized, Vector3.up));
         }
         finally
         {
