@@ -115,8 +115,7 @@ internal class StaleArenaSweeper : MonoBehaviour
         string[] allNames = RiftArenaPrefab.AllPrefabNames;
         for (int i = 0; i < allNames.Length; i++)
         {
-            string prefabName = allNames[i];
-            yield return ScanSpread(prefabName, Buffer);
+            yield return ScanSpread(allNames[i], Buffer);
         }
 
         var beds = new List<ZDO>();
