@@ -218,7 +218,7 @@ namespace Rift.Command
             if (sites.Count == 0 || ZDOMan.instance == null || ZNetScene.instance == null) yield break;
 
             // Unmarked objects below this height are left alone. Example: Altitude 1000 gives 950.
-            float floorRadius = (float)Plugin.Global.Arena.Altitude - AltitudeMargin;
+            float minHeight = (float)Plugin.Global.Arena.Altitude - AltitudeMargin;
             HashSet<int> visited = new HashSet<int>();
             List<ZDO> scanOut = new List<ZDO>();
             for (int i = 0; i < sites.Count; i++)
@@ -247,7 +247,7 @@ namespace Rift.Command
                     if (ch != null && (prefab.GetComponent<Player>() != null || zdo.GetBool(ZDOVars.s_tamed, false))) continue;
                     // 표식 있는 몬스터는 높이와 무관하게 잡는다.
                     if (ch != null && IsMarked(zdo)) { t.Add(t.Monsters, zdo); continue; }
-                    if (pos.y < floorRadius) continue;
+                    if (pos.y < minHeight) continue;
                     if (ch != null) t.Add(t.Monsters, zdo);
                     else if (prefab.GetComponent<ItemDrop>() != null || prefab.GetComponent<Destructible>() != null)
                         t.Add(t.Others, zdo);

@@ -221,12 +221,12 @@ namespace Rift.Command
                 return;
             }
 
-            var open = new List<ZDO>();
+            var gateways = new List<ZDO>();
             var arenas = new List<ZDO>();
-            FindEvent(tierId, open, arenas);
+            FindEvent(tierId, gateways, arenas);
             // Either a gateway or an arena alone counts as busy. An event whose gateway has closed
             // but whose fight is still running blocks a new open.
-            if (open.Count > 0 || arenas.Count > 0)
+            if (gateways.Count > 0 || arenas.Count > 0)
             {
                 Reply(sender, "busy", tierId);
                 return;
@@ -247,18 +247,18 @@ namespace Rift.Command
         {
             if (!ServerGuard(sender, tierId)) return;
 
-            var open = new List<ZDO>();
+            var gateways = new List<ZDO>();
             var arenas = new List<ZDO>();
-            FindEvent(tierId, open, arenas);
+            FindEvent(tierId, gateways, arenas);
             // "none" is sent only when both lists are empty. An arena left without a gateway still
             // gets closed.
-            if (open.Count == 0 && arenas.Count == 0)
+            if (gateways.Count == 0 && arenas.Count == 0)
             {
                 Reply(sender, "none", tierId);
                 return;
             }
 
-            foreach (var zdo in open)
+            foreach (var zdo in gateways)
             {
                 // 서버에 로드된 입구는 정상 종료 경로를 쓴다.
                 if (RiftGatewayRegistry.CloseByZdo(zdo.m_uid, "riftclose"))

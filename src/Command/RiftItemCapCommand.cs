@@ -40,7 +40,7 @@ namespace Rift.Command
             string prefab = args[1];
             // An id not registered in ObjectDB, or a prefab without ItemDrop, leaves drop null. It
             // is then reported as unknown.
-            GameObjectInfo(prefab, out ItemDrop drop);
+            FindItemDrop(prefab, out ItemDrop drop);
             if (drop == null)
             {
                 terminal.AddString("Unknown item prefab: " + prefab);
@@ -50,14 +50,14 @@ namespace Rift.Command
             string gate = LevelCapSync.GateTierId;
             // A negative value means no cap. Otherwise it is an index into Plugin.ItemTiers.Order,
             // which is read only when ItemTiers is loaded.
-            int sentinel = ItemCapRules.AllowedTopRank();
+            int allowedTop = ItemCapRules.AllowedTopRank();
             bool equipCap = Plugin.Global != null && Plugin.Global.General.EquipCapEnabled;
             bool craftCap = Plugin.Global != null && Plugin.Global.General.CraftCapEnabled;
             terminal.AddString($"equipCapEnabled={equipCap}, craftCapEnabled={craftCap}, " +
                 $"synced={LevelCapSync.Synced}, adminBypass={LevelCapSync.AdminBypass}");
             terminal.AddString("gate: " + (LevelCapSync.Synced ? Tier(gate) : "(not synced)")
-                + ", allowed top: " + (sentinel >= 0 && Plugin.ItemTiers != null
-                    ? Tier(Plugin.ItemTiers.Order[sentinel]) : "no limit"));
+                + ", allowed top: " + (allowedTop >= 0 && Plugin.ItemTiers != null
+                    ? Tier(Plugin.ItemTiers.Order[allowedTop]) : "no limit"));
 
             // The verdict is printed whether or not the item is in the inventory and before any
             // equip attempt. It can therefore differ from what EquipItem does below.
@@ -86,7 +86,7 @@ namespace Rift.Command
             terminal.AddString("Not in your inventory, EquipItem not tried.");
         }
 
-        private static void GameObjectInfo(string prefab, out ItemDrop drop)
+        private static void FindItemDrop(string prefab, out ItemDrop drop)
         {
             drop = null;
             if (ObjectDB.instance == null) return;
