@@ -116,10 +116,9 @@ namespace Rift.Command
                 // Tier ids come from gateway tags and ArenaTier values.
                 foreach (string tierId in t.Tiers) RiftEventRpc.AnnounceEnded(tierId);
 
-                int monsters = t.Monsters.Count;
                 if (ZRoutedRpc.instance != null)
                     ZRoutedRpc.instance.InvokeRoutedRPC(requester, ReplyRpc,
-                        string.Format("ok|{0}|{1}|{2}|{3}|{4}", t.Total, t.Gateways.Count, t.Arenas.Count, monsters, t.Others.Count));
+                        string.Format("ok|{0}|{1}|{2}|{3}|{4}", t.Total, t.Gateways.Count, t.Arenas.Count, t.Monsters.Count, t.Others.Count));
             }
             finally
             {

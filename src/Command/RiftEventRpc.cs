@@ -387,9 +387,8 @@ namespace Rift.Command
                 return false;
             }
 
-            var reply = RiftGatewaySpawner.SpawnEvent(altar, player.transform.position, tierId, player.GetPlayerID(),
-                gimmickCsv, gimmickHpCsv, gimmickCfg, eventReward, gimmickHold, dungeonSeed);
-            return reply != null;
+            return RiftGatewaySpawner.SpawnEvent(altar, player.transform.position, tierId, player.GetPlayerID(),
+                gimmickCsv, gimmickHpCsv, gimmickCfg, eventReward, gimmickHold, dungeonSeed) != null;
         }
 
         /// <summary>
