@@ -4,7 +4,7 @@ using Rift.Wave;
 
 namespace Rift.Config
 {
-    /// <summary>b2-skill-5 이스터 에그(불씨 전달) 파라미터 — boss_taunt.json5 "emberRelay".</summary>
+    /// <summary>이스터 에그(불씨 전달) 파라미터 — boss_taunt.json5 "emberRelay".</summary>
     internal class EmberRelayConfig
     {
         /// <summary>
@@ -57,7 +57,7 @@ namespace Rift.Config
         public string TotemPrefab = "goblin_totempole";
     }
 
-    /// <summary>b2-skill-6 체이닝 족쇄 파라미터 — boss_taunt.json5 "chainedBond".</summary>
+    /// <summary>체이닝 족쇄 파라미터 — boss_taunt.json5 "chainedBond".</summary>
     internal class ChainedBondConfig
     {
         /// <summary>

@@ -12,7 +12,7 @@ namespace Rift.Config
         // 초과 파티원 1인당 추가 몹 마릿수.
         public int ExtraPerPlayer;
 
-        // 층 인원 퍼센트 스케일(계약 #29 후속).
+        // 층 인원 퍼센트 스케일.
         public bool PartyScale;
         /// <summary>
         /// An absent countMult means 1.0, and the integer fields default to 0.

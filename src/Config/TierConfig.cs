@@ -13,26 +13,26 @@ namespace Rift.Config
         public string DisplayName;
         public int Order;
         public bool Enabled;
-        public double BossHealthPercent;   // 계약 #10
+        public double BossHealthPercent;
         public double BossDamagePercent;
-        public double BossDamageReducePercent; // 계약 #15 보스 피해 감소(%)
-        public int BossLevel;            // 계약 #38
+        public double BossDamageReducePercent; // 보스 피해 감소(%)
+        public int BossLevel;
         public int MinPlayerLevel;
         public int MaxPlayerLevel;
         /// <summary>
         /// Non-numeric entries become 0 instead of being dropped, so positions hold: [50, "x", 80]
         /// gives {50, 0, 80}.
         /// </summary>
-        public double[] WaveDamagePercents = new double[0]; // 계약 #14
+        public double[] WaveDamagePercents = new double[0];
         public int ClearReturnDelaySeconds;
-        public DistantFriendshipConfig DistantFriendship; // 계약 #18
-        public RoleSwapConfig RoleSwap;                   // 계약 #19
-        public TwinSealsConfig TwinSeals;                 // 계약 #20
-        public EmberRelayConfig EmberRelay;               // 계약 #21
-        public ChainedBondConfig ChainedBond;             // 계약 #22
+        public DistantFriendshipConfig DistantFriendship;
+        public RoleSwapConfig RoleSwap;
+        public TwinSealsConfig TwinSeals;
+        public EmberRelayConfig EmberRelay;
+        public ChainedBondConfig ChainedBond;
         public ClearRewardConfig ClearReward;
-        public AltarConfig Altar;            // 계약 #32 보스 제단
-        public TierArenaConfig Arena;        // 계약 #33 꾸미기
+        public AltarConfig Altar;            // 보스 제단
+        public TierArenaConfig Arena;        // 꾸미기
         /// <summary>
         /// This is never null after FromJson, and is empty when "difficulties" is absent.
         /// </summary>
@@ -176,7 +176,7 @@ namespace Rift.Config
         public int SoloSkillPoints = 2;
         public int DuoSkillPoints = 2;
 
-        // 계약 #31: 함께 깬 사람에게 주는 듀오 보상. CardHp/Stamina/Eitr 중 하나라도 양수면
+        // 함께 깬 사람에게 주는 듀오 보상. CardHp/Stamina/Eitr 중 하나라도 양수면
         // 카드 값이 있는 것으로 본다.
         public int DuoCoins = 0;
         public double DuoCardHp = 0;
@@ -205,7 +205,7 @@ namespace Rift.Config
         }
     }
 
-    // 계약 #32 — 보스 제단.
+    // 보스 제단.
     internal class AltarConfig
     {
         public string BossPrefab;
@@ -223,7 +223,7 @@ namespace Rift.Config
         };
     }
 
-    // 계약 #33 — 꾸미기. decoSet·environment·gatewayColor·diameter, 전부 선택.
+    // 꾸미기. decoSet·environment·gatewayColor·diameter, 전부 선택.
     internal class TierArenaConfig
     {
         public double Diameter;
