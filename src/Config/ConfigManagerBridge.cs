@@ -288,7 +288,7 @@ namespace Rift.Config
         /// Read-only row above bossHealthMultiplier with the boss's real max HP for each party size,
         /// recomputed whenever the multiplier changes.
         /// </summary>
-        private static Action BindBossHealthDisplay(ConfigFile config, TierConfig t, RiftGlobalConfig global, ConfigEntry<double> healthPercent)
+        private static Action BindBossHealthDisplay(ConfigFile config, TierConfig t, RiftGlobalConfig global, ConfigEntry<double> healthMultiplier)
         {
             // Without a known vanilla health there is nothing to compute. No row is added, and
             // null tells the caller to skip the level hook.
@@ -311,7 +311,7 @@ namespace Rift.Config
             // This is subscribed after BindLive's own handler, and events call handlers in
             // subscription order. So by the time refresh runs, the new multiplier is already
             // written to BossHealthPercent.
-            healthPercent.SettingChanged += (_, __) => refresh();
+            healthMultiplier.SettingChanged += (_, __) => refresh();
             return refresh;
         }
 
