@@ -15,8 +15,7 @@ namespace Rift.Config
         {
             int i = 0;
             SkipWhitespace(json, ref i);
-            object val = ParseValue(json, ref i);
-            return val;
+            return ParseValue(json, ref i);
         }
 
         private static object ParseValue(string s, ref int i)
@@ -76,8 +75,7 @@ namespace Rift.Config
             }
             while (true)
             {
-                object val = ParseValue(s, ref i);
-                list.Add(val);
+                list.Add(ParseValue(s, ref i));
                 SkipWhitespace(s, ref i);
                 if (i >= s.Length) throw new FormatException("Unexpected end of JSON array");
                 if (s[i] == ',') { i++; continue; }
