@@ -48,11 +48,11 @@ namespace Rift.Event
         // "<tierId>,<state>,<elapsedSec|-1>,<participants>" を ';' 区切りで並べる。
         private static string Build()
         {
-            // An example reply is "t1,a,65,2;t2,g,-1,0". State a comes from a ticket and carries
-            // elapsed seconds. State g is a zone with no ticket.
-            List<ZDO> zones = new List<ZDO>();
-            List<ZDO> tickets = new List<ZDO>();
-            RiftEventRpc.FindEvent(null, zones, tickets);
+            // An example reply is "t1,a,65,2;t2,g,-1,0". State a comes from an arena and carries
+            // elapsed seconds. State g is a gateway with no arena.
+            List<ZDO> gateways = new List<ZDO>();
+            List<ZDO> arenas = new List<ZDO>();
+            RiftEventRpc.FindEvent(null, gateways, arenas);
             List<Vector3> others = new List<Vector3>();
             foreach (ZNetPeer peer in ZNet.instance.GetPeers()) { if (peer != null) others.Add(peer.m_refPos); }
             // On a non-dedicated host the local player is counted as well as the peers' reference
@@ -61,25 +61,25 @@ namespace Rift.Event
             double nowSec = ZNet.instance.GetTimeSeconds();
             Dictionary<string, string> entries = new Dictionary<string, string>();
             // CreatedMs から経過秒を出し、範囲内のプレイヤー数を数える。
-            foreach (ZDO t in tickets)
+            foreach (ZDO arena in arenas)
             {
-                string tierId = t.GetString("Rift_TierId", "");
+                string tierId = arena.GetString("Rift_TierId", "");
                 if (tierId.Length == 0) continue;
-                long createdMs = t.GetLong("Rift_CreatedMs", 0L);
+                long createdMs = arena.GetLong("Rift_CreatedMs", 0L);
                 // CreatedMs is read as milliseconds against GetTimeSeconds, so 120000 ms at 185.5
                 // s gives 65. Zero gives -1, and a stamp later than now is clamped to 0.
                 long elapsed = createdMs > 0L ? (long)Math.Max(0d, nowSec - createdMs / 1000.0) : -1L;
-                Vector3 pos = t.GetPosition();
+                Vector3 pos = arena.GetPosition();
                 int nearby = 0;
                 // Only horizontal distance counts, height is ignored, and exactly 80 is in range.
                 foreach (Vector3 op in others) { if (new Vector2(op.x - pos.x, op.z - pos.z).magnitude <= ParticipantRange) nearby++; }
-                // When several tickets share a tier, only the last one is kept.
+                // When several arenas share a tier, only the last one is kept.
                 entries[tierId] = "a," + elapsed.ToString(CultureInfo.InvariantCulture) + "," + nearby.ToString(CultureInfo.InvariantCulture);
             }
             // まだ挙がっていない開催も概観だけ挙げる。
-            foreach (ZDO z in zones)
+            foreach (ZDO gateway in gateways)
             {
-                string tierId = z.GetString("Rift_TierId", "");
+                string tierId = gateway.GetString("Rift_TierId", "");
                 if (tierId.Length > 0 && !entries.ContainsKey(tierId)) entries[tierId] = "g,-1,0";
             }
             // ティアの設定順で並べる。
