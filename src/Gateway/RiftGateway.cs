@@ -182,7 +182,7 @@ namespace Rift.Gateway
                 return;
             }
 
-            var sharedZdo2 = _nview != null ? _nview.GetZDO() : null;
+            var zdo = _nview != null ? _nview.GetZDO() : null;
             int slot = SlotIndex;
 
             // The death-rescue rejoin runs before the run-started, owner, capacity and daily-limit
@@ -194,7 +194,7 @@ namespace Rift.Gateway
                 ArenaLifecycleComponent lifecycle;
                 bool hasLifecycle = ArenaSpawnCoordinator.TryGetLifecycle(slot, out lifecycle) && lifecycle != null;
                 Vector3 live = hasLifecycle ? lifecycle.transform.position
-                    : sharedZdo2 != null ? sharedZdo2.GetVec3("Rift_SlotPos", Vector3.zero) : Vector3.zero;
+                    : zdo != null ? zdo.GetVec3("Rift_SlotPos", Vector3.zero) : Vector3.zero;
                 // Vector3.zero means no position was shared. With no live arena and no stored
                 // position, the player falls through to the normal entry checks.
                 if (hasLifecycle || live != Vector3.zero)
@@ -211,24 +211,24 @@ namespace Rift.Gateway
                         $"[Rift] 균열 재입장: slot={slot} pos={live} 아레나인스턴스={(hasLifecycle ? "있음" : "없음(게이트웨이 좌표)")}");
 
                     ArenaEntryProtection.Begin(player, live, 0f);
-                    Dungeon.DungeonSeedRegistry.Remember(sharedZdo2, live);
+                    Dungeon.DungeonSeedRegistry.Remember(zdo, live);
                     player.TeleportTo(ArenaEntryHeight.EntryPoint(live,
-                        sharedZdo2 != null ? sharedZdo2.GetString("Rift_TierId", "") : ""), player.transform.rotation, true);
+                        zdo != null ? zdo.GetString("Rift_TierId", "") : ""), player.transform.rotation, true);
                     return;
                 }
             }
             // The reconnect path only runs for players not already registered as in an arena.
             // Recorded members skip every check below.
             if (slot >= 0 && !ArenaDeathState.IsInArena(player.GetPlayerID()) &&
-                TryReconnectRejoin(player, sharedZdo2, slot))
+                TryReconnectRejoin(player, zdo, slot))
                 return;
 
-            long ownerId = sharedZdo2 != null ? sharedZdo2.GetLong("Rift_OwnerId", 0L) : 0L;
-            long partyPeer = sharedZdo2 != null ? sharedZdo2.GetLong("Rift_PartyPeer", 0L) : 0L;
-            int maxPlayers = sharedZdo2 != null ? Mathf.Max(1, sharedZdo2.GetInt("Rift_MaxPlayers", 1)) : 1;
-            bool isEvent = sharedZdo2 != null && sharedZdo2.GetInt("Rift_Event", 0) == 1;
+            long ownerId = zdo != null ? zdo.GetLong("Rift_OwnerId", 0L) : 0L;
+            long partyPeer = zdo != null ? zdo.GetLong("Rift_PartyPeer", 0L) : 0L;
+            int maxPlayers = zdo != null ? Mathf.Max(1, zdo.GetInt("Rift_MaxPlayers", 1)) : 1;
+            bool isEvent = zdo != null && zdo.GetInt("Rift_Event", 0) == 1;
 
-            if (!isEvent && RiftRunStartFlag.IsStarted(sharedZdo2))
+            if (!isEvent && RiftRunStartFlag.IsStarted(zdo))
             {
                 LogDeny(player, "이미 시작된 균열(신규 입장 차단)");
                 player.Message(MessageHud.MessageType.Center, RiftReturnTexts.Get("rift_return_run_started"), 0, null);
@@ -279,11 +279,11 @@ namespace Rift.Gateway
             bool joiningExisting = false;
             // Another client has already acquired and shared a slot, so it is reused and the arena
             // is not built again below.
-            if (_slotIndex < 0 && sharedZdo2 != null && sharedZdo2.GetInt("Rift_SlotIndex", -1) >= 0)
+            if (_slotIndex < 0 && zdo != null && zdo.GetInt("Rift_SlotIndex", -1) >= 0)
             {
 
-                _slotIndex = sharedZdo2.GetInt("Rift_SlotIndex", -1);
-                _slotPos = sharedZdo2.GetVec3("Rift_SlotPos", Vector3.zero);
+                _slotIndex = zdo.GetInt("Rift_SlotIndex", -1);
+                _slotPos = zdo.GetVec3("Rift_SlotPos", Vector3.zero);
                 joiningExisting = true;
                 Plugin.Log.LogInfo($"[Rift] 파티원 합류 — 상대가 확정한 슬롯 사용: slot={_slotIndex} pos={_slotPos}");
             }
@@ -291,7 +291,7 @@ namespace Rift.Gateway
             {
 
                 float clearanceRadius = (float)Plugin.Global.Arena.ClearanceCheckRadius;
-                ZDOID creatorId = sharedZdo2 != null ? sharedZdo2.m_uid : ZDOID.None;
+                ZDOID creatorId = zdo != null ? zdo.m_uid : ZDOID.None;
                 if (!ArenaSlotManager.TryAcquireSlot(
                         creatorId, transform.position, clearanceRadius, out _slotIndex, out _slotPos, out float nudgedBy, ArenaReach.ReachRadiusForTier(TierId)))
                 {
@@ -322,21 +322,21 @@ namespace Rift.Gateway
 
             if (!joiningExisting)
             {
-                long ownerPeer = sharedZdo2 != null ? sharedZdo2.GetLong("Rift_OwnerPeer", 0L) : 0L;
-                string tierGuid = sharedZdo2 != null ? sharedZdo2.GetString("Rift_TierId", "") : "";
-                string gimmicks = sharedZdo2 != null ? sharedZdo2.GetString("Rift_Gimmicks", "") : "";
-                string gimmickHp = sharedZdo2 != null ? sharedZdo2.GetString("Rift_GimmickHp", "") : "";
-                string gimmickCfg = sharedZdo2 != null ? sharedZdo2.GetString("Rift_GimmickCfg", "") : "";
-                string eventReward = sharedZdo2 != null ? sharedZdo2.GetString("Rift_EventReward", "") : "";
-                string gimmickHold = sharedZdo2 != null ? sharedZdo2.GetString("Rift_GimmickHold", "") : "";
-                int dungeonSeed = sharedZdo2 != null ? sharedZdo2.GetInt("Rift_DungeonSeed", 0) : 0;
+                long ownerPeer = zdo != null ? zdo.GetLong("Rift_OwnerPeer", 0L) : 0L;
+                string tierId = zdo != null ? zdo.GetString("Rift_TierId", "") : "";
+                string gimmicks = zdo != null ? zdo.GetString("Rift_Gimmicks", "") : "";
+                string gimmickHp = zdo != null ? zdo.GetString("Rift_GimmickHp", "") : "";
+                string gimmickCfg = zdo != null ? zdo.GetString("Rift_GimmickCfg", "") : "";
+                string eventReward = zdo != null ? zdo.GetString("Rift_EventReward", "") : "";
+                string gimmickHold = zdo != null ? zdo.GetString("Rift_GimmickHold", "") : "";
+                int dungeonSeed = zdo != null ? zdo.GetInt("Rift_DungeonSeed", 0) : 0;
                 ArenaSpawnCoordinator.EnsureArenaBuilt(
-                    _slotIndex, _slotPos, player.GetPlayerID(), tierGuid, ownerId, partyPeer, ownerPeer, isEvent,
+                    _slotIndex, _slotPos, player.GetPlayerID(), tierId, ownerId, partyPeer, ownerPeer, isEvent,
                     gimmicks, gimmickHp, gimmickCfg, eventReward, gimmickHold, dungeonSeed);
             }
             // The return spot is computed before the teleport, while the player still stands at
             // the gateway.
-            ReturnPositionRegistry.Set(player.GetPlayerID(), ReturnSpot(player, sharedZdo2 != null ? sharedZdo2.GetString("Rift_TierId", "") : ""));
+            ReturnPositionRegistry.Set(player.GetPlayerID(), ReturnSpot(player, zdo != null ? zdo.GetString("Rift_TierId", "") : ""));
 
             var profile = Game.instance.GetPlayerProfile();
             // The custom spawn point is read before the bed below is spawned. It is passed to
@@ -345,11 +345,11 @@ namespace Rift.Gateway
             var originalSpawn = hadSpawn ? profile.GetCustomSpawnPoint() : Vector3.zero;
             ArenaReturnRescue.ForgetGround(player.GetPlayerID());
             ArenaDeathState.Register(player.GetPlayerID(), _slotPos, _slotIndex, hadSpawn, originalSpawn,
-                maxPlayers >= 2 && !isEvent, sharedZdo2 != null ? sharedZdo2.GetString("Rift_TierId", "") : "", isEvent);
-            if (sharedZdo2 != null) ArenaDeathState.BindRift(player.GetPlayerID(), sharedZdo2.m_uid.ToString(), false);
+                maxPlayers >= 2 && !isEvent, zdo != null ? zdo.GetString("Rift_TierId", "") : "", isEvent);
+            if (zdo != null) ArenaDeathState.BindRift(player.GetPlayerID(), zdo.m_uid.ToString(), false);
             if (isEvent)
                 ProgressStore.ReportEventJoin(
-                    sharedZdo2 != null ? sharedZdo2.GetString("Rift_TierId", "") : "");
+                    zdo != null ? zdo.GetString("Rift_TierId", "") : "");
 
             {
                 var bedObj = RiftBedPrefab.SpawnFor(player, _slotPos);
@@ -363,9 +363,9 @@ namespace Rift.Gateway
             // Protection and the seed record are set up before the teleport so they already apply
             // on arrival.
             ArenaEntryProtection.Begin(player, _slotPos, 0f);
-            Dungeon.DungeonSeedRegistry.Remember(sharedZdo2, _slotPos);
+            Dungeon.DungeonSeedRegistry.Remember(zdo, _slotPos);
             player.TeleportTo(ArenaEntryHeight.EntryPoint(_slotPos,
-                sharedZdo2 != null ? sharedZdo2.GetString("Rift_TierId", "") : ""), player.transform.rotation, true);
+                zdo != null ? zdo.GetString("Rift_TierId", "") : ""), player.transform.rotation, true);
 
             // EnteredCount() takes the larger of the local and shared counts, so with local 0 and
             // shared 1 this writes 2. It is stored locally first, so the count holds even if the
@@ -376,7 +376,7 @@ namespace Rift.Gateway
 
             RecordMember(player.GetPlayerID());
             if (!testBypass && !isEvent)
-                RiftDailyLimit.MarkUsedToday(player, sharedZdo2 != null ? sharedZdo2.GetString("Rift_TierId", "") : "", maxPlayers >= 2);
+                RiftDailyLimit.MarkUsedToday(player, zdo != null ? zdo.GetString("Rift_TierId", "") : "", maxPlayers >= 2);
         }
 
         private static bool ZdoHasMember(ZDO zdo, long playerId)
@@ -415,23 +415,23 @@ namespace Rift.Gateway
 
             bool isEvent = zdo.GetInt("Rift_Event", 0) == 1;
             int maxPlayers = Mathf.Max(1, zdo.GetInt("Rift_MaxPlayers", 1));
-            string tierGuid = zdo.GetString("Rift_TierId", "");
+            string tierId = zdo.GetString("Rift_TierId", "");
             ArenaReturnRescue.ForgetGround(id);
-            ReturnPositionRegistry.Set(id, ReturnSpot(player, tierGuid));
+            ReturnPositionRegistry.Set(id, ReturnSpot(player, tierId));
             var profile = Game.instance.GetPlayerProfile();
             bool hadSpawn = profile.HaveCustomSpawnPoint();
             var originalSpawn = hadSpawn ? profile.GetCustomSpawnPoint() : Vector3.zero;
-            ArenaDeathState.Register(id, pos, slot, hadSpawn, originalSpawn, maxPlayers >= 2 && !isEvent, tierGuid, isEvent);
+            ArenaDeathState.Register(id, pos, slot, hadSpawn, originalSpawn, maxPlayers >= 2 && !isEvent, tierId, isEvent);
             ArenaDeathState.BindRift(id, zdo.m_uid.ToString(), true);
 
             var bedObj = RiftBedPrefab.SpawnFor(player, pos);
             if (bedObj != null && ArenaSpawnCoordinator.TryGetLifecycle(slot, out var bedLifecycle) && bedLifecycle != null)
                 bedLifecycle.RegisterAuxObject(bedObj);
 
-            Plugin.Log.LogInfo($"[Rift] 재접속 멤버 포탈 복귀: 플레이어={id} slot={slot} pos={pos} 티어={tierGuid}");
+            Plugin.Log.LogInfo($"[Rift] 재접속 멤버 포탈 복귀: 플레이어={id} slot={slot} pos={pos} 티어={tierId}");
             ArenaEntryProtection.Begin(player, pos, 0f);
             Dungeon.DungeonSeedRegistry.Remember(zdo, pos);
-            player.TeleportTo(ArenaEntryHeight.EntryPoint(pos, tierGuid), player.transform.rotation, true);
+            player.TeleportTo(ArenaEntryHeight.EntryPoint(pos, tierId), player.transform.rotation, true);
             return true;
         }
 
