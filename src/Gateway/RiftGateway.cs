@@ -243,8 +243,7 @@ namespace Rift.Gateway
             if (!isEvent && !isOwner && !isPartner)
             {
                 LogDeny(player, $"소유자/파티원 아님(ownerId={ownerId} partyPeer={partyPeer} 내세션={ZDOMan.GetSessionID()})");
-                string denied = RiftLocalization.Get("rift_gate_denied");
-                player.Message(MessageHud.MessageType.Center, denied, 0, null);
+                player.Message(MessageHud.MessageType.Center, RiftLocalization.Get("rift_gate_denied"), 0, null);
                 return;
             }
 
@@ -259,8 +258,7 @@ namespace Rift.Gateway
             if (!isEvent && EnteredCount() >= maxPlayers)
             {
                 LogDeny(player, $"정원 초과(로컬 EnteredCount={EnteredCount()})");
-                string full = RiftLocalization.Get("rift_gate_full");
-                player.Message(MessageHud.MessageType.Center, full, 0, null);
+                player.Message(MessageHud.MessageType.Center, RiftLocalization.Get("rift_gate_full"), 0, null);
                 return;
             }
 
@@ -271,8 +269,7 @@ namespace Rift.Gateway
                 && !RiftDailyLimit.CanUseToday(player, TierId, maxPlayers >= 2))
             {
                 LogDeny(player, "일일 제한");
-                string limitMsg = RiftLocalization.Get(maxPlayers >= 2 ? "rift_gate_limit_duo" : "rift_gate_limit");
-                player.Message(MessageHud.MessageType.Center, limitMsg, 0, null);
+                player.Message(MessageHud.MessageType.Center, RiftLocalization.Get(maxPlayers >= 2 ? "rift_gate_limit_duo" : "rift_gate_limit"), 0, null);
                 return;
             }
 
@@ -301,8 +298,7 @@ namespace Rift.Gateway
                     _slotIndex = -1;
                     Plugin.Log.LogInfo("[Rift] 균열 진입 실패 — 아레나 자리에 장애물이 있음");
                     LogDeny(player, "아레나 자리 확보 실패(장애물)");
-                    string waitMsg = RiftLocalization.Get("rift_gate_wait");
-                    player.Message(MessageHud.MessageType.Center, waitMsg, 0, null);
+                    player.Message(MessageHud.MessageType.Center, RiftLocalization.Get("rift_gate_wait"), 0, null);
                     return;
                 }
                 Plugin.Log.LogInfo($"[Rift] 아레나 자리 확정: slot={_slotIndex} pos={_slotPos}{(nudgedBy > 0f ? $" (겹침 회피로 +{nudgedBy}m)" : "")}");
