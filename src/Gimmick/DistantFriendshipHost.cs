@@ -109,9 +109,9 @@ internal class DistantFriendshipHost : MonoBehaviour
         // Every arena lookup is keyed by the local player's ID; without a slot, a position and a
         // live lifecycle for that slot, the challenge stays off.
         if (me == null) return false;
-        long peerId = me.GetPlayerID();
-        if (!ArenaDeathState.TryGetSlotIndex(peerId, out int slot)
-            || !ArenaDeathState.TryGetArenaPosition(peerId, out Vector3 arenaPos))
+        long localId = me.GetPlayerID();
+        if (!ArenaDeathState.TryGetSlotIndex(localId, out int slot)
+            || !ArenaDeathState.TryGetArenaPosition(localId, out Vector3 arenaPos))
             return false;
 
         return ArenaSpawnCoordinator.TryGetLifecycle(slot, out ArenaLifecycleComponent _)
@@ -133,9 +133,9 @@ internal class DistantFriendshipHost : MonoBehaviour
     private Player FindPartner(Player me)
     {
         if (me == null || me.IsDead()) return null;
-        long localPeer = me.GetPlayerID();
-        if (!ArenaDeathState.IsInArena(localPeer) || !ArenaDeathState.IsParty2(localPeer)) return null;
-        if (!ArenaDeathState.TryGetArenaPosition(localPeer, out Vector3 arenaPos)) return null;
+        long localId = me.GetPlayerID();
+        if (!ArenaDeathState.IsInArena(localId) || !ArenaDeathState.IsParty2(localId)) return null;
+        if (!ArenaDeathState.TryGetArenaPosition(localId, out Vector3 arenaPos)) return null;
 
         // The party list is fetched at most once every 2 seconds; between fetches the cached peer
         // ID is reused, even if the party changed.

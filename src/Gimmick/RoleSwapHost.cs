@@ -103,9 +103,9 @@ internal class RoleSwapHost : MonoBehaviour
     private Player FindPartner(Player me)
     {
         if (me == null || me.IsDead()) return null;
-        long localPeer = me.GetPlayerID();
-        if (!ArenaDeathState.IsInArena(localPeer) || !ArenaDeathState.IsParty2(localPeer)) return null;
-        if (!ArenaDeathState.TryGetArenaPosition(localPeer, out Vector3 arenaPos)) return null;
+        long localId = me.GetPlayerID();
+        if (!ArenaDeathState.IsInArena(localId) || !ArenaDeathState.IsParty2(localId)) return null;
+        if (!ArenaDeathState.TryGetArenaPosition(localId, out Vector3 arenaPos)) return null;
 
         if (Time.time >= _nextPartyRefresh)
         {
