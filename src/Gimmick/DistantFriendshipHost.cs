@@ -293,8 +293,7 @@ internal class DistantFriendshipHost : MonoBehaviour
         if (final <= 0f) return;
         // Not dodgeable and not blockable, so the penalty cannot be avoided by rolling or
         // blocking.
-        HitData hit2 = new HitData(final) { m_dodgeable = false, m_blockable = false, m_point = _me.transform.position };
-        _me.Damage(hit2);
+        _me.Damage(new HitData(final) { m_dodgeable = false, m_blockable = false, m_point = _me.transform.position });
     }
 
     /// <summary>로컬 플레이어와 가장 가까운 살아있는 보스 위치</summary>
