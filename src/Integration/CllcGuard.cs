@@ -76,7 +76,7 @@ namespace Rift.Integration
             // Players and tamed creatures keep their CLLC size even inside the arena. Every other
             // creature inside an active arena gets size 1.
             if (character == null || character.IsPlayer() || character.IsTamed()) return;
-            if (!Rift.Util.RiftZone.IsInsideActiveArena(((Component)character).transform.position)) return;
+            if (!Rift.Util.RiftZone.IsInsideActiveArena(character.transform.position)) return;
             __result = 1f;
         }
 

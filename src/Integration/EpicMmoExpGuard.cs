@@ -237,7 +237,7 @@ namespace Rift.Integration
             if (!noxpMulti)
                 mult = Convert.ToDouble(_entryValue.GetValue(_rateExp.GetValue(null), null))
                        + Convert.ToDouble(_singleRate.GetValue(levelSystem));
-            SEMan seman = ((Character)Player.m_localPlayer).m_seman;
+            SEMan seman = Player.m_localPlayer.m_seman;
             // Only the first effect found counts, checked in the order Greater, Medium, Minor.
             FieldInfo potion = seman.HaveStatusEffect("Potion_MMO_Greater".GetStableHashCode()) ? _potionGreater
                 : seman.HaveStatusEffect("Potion_MMO_Medium".GetStableHashCode()) ? _potionMedium
