@@ -29,8 +29,8 @@ namespace Rift.Items
             var recipe = __instance.m_selectedRecipe.Recipe;
             if (recipe == null || recipe.m_item == null) return true;
             // A denial shows the notice and stops crafting. Recipes without an item pass through.
-            string reason, need; if (ItemCapRules.IsCraftAllowed(recipe, out reason, out need)) return true;  // (v4: need은 등급id)
-            ItemCapNotice.CraftDenied(reason, need);
+            string needTierId, gateTierId; if (ItemCapRules.IsCraftAllowed(recipe, out needTierId, out gateTierId)) return true;  // (v4: need은 등급id)
+            ItemCapNotice.CraftDenied(needTierId, gateTierId);
             return false;
         }
 
@@ -44,7 +44,7 @@ namespace Rift.Items
             // default-priority prefixes.
             var recipe = __instance.m_craftRecipe;
             if (recipe == null || recipe.m_item == null) return true;
-            string _, need; return ItemCapRules.IsCraftAllowed(recipe, out _, out need);
+            string _, gateTierId; return ItemCapRules.IsCraftAllowed(recipe, out _, out gateTierId);
         }
 
         [HarmonyPatch(typeof(InventoryGui), "AddRecipeToList")]
@@ -54,7 +54,7 @@ namespace Rift.Items
             // Only recipes that are craftable so far are re-checked, and a cap only turns canCraft
             // off.
             if (!canCraft || recipe == null || recipe.m_item == null) return;
-            string _, need; if (!ItemCapRules.IsCraftAllowed(recipe, out _, out need)) canCraft = false;  // 비활성 전 홍경고 버튼 생성 방지
+            string _, gateTierId; if (!ItemCapRules.IsCraftAllowed(recipe, out _, out gateTierId)) canCraft = false;  // 비활성 전 홍경고 버튼 생성 방지
         }
     }
 
@@ -106,18 +106,18 @@ namespace Rift.Items
             var inv = p.GetInventory();
             if (inv == null) return;
             int removed = 0;
-            string remName = "";
+            string lastNeedTierId = "";
             // Iterates over a copy because UnequipItem changes the equipped set.
             foreach (var item in new List<ItemDrop.ItemData>(inv.GetEquippedItems()))
             {
-                string reason;
-                if (ItemCapRules.IsEquipAllowed(item, out reason, out _)) continue;
+                string needTierId;
+                if (ItemCapRules.IsEquipAllowed(item, out needTierId, out _)) continue;
                 p.UnequipItem(item);
                 removed++;
                 // Only the last reason is passed to the notice.
-                remName = reason;
+                lastNeedTierId = needTierId;
             }
-            if (removed > 0) ItemCapNotice.Unequipped(removed, remName);
+            if (removed > 0) ItemCapNotice.Unequipped(removed, lastNeedTierId);
         }
 
         /// <summary>
@@ -141,10 +141,10 @@ namespace Rift.Items
             if (!__runOriginal) return false;
             // Non-players and remote players pass through, so only the local player is capped.
             if (item == null || !(__instance is Player p) || p != Player.m_localPlayer) return true;
-            string reason, need; if (ItemCapRules.IsEquipAllowed(item, out reason, out need)) return true;
-            ItemCapNotice.EquipDenied(reason, need);  // 장착 시도 시 1회(팁) / 교환 직후 감사 경고 1회
+            string needTierId, gateTierId; if (ItemCapRules.IsEquipAllowed(item, out needTierId, out gateTierId)) return true;
+            ItemCapNotice.EquipDenied(needTierId, gateTierId);  // 장착 시도 시 1회(팁) / 교환 직후 감사 경고 1회
             ItemCapEquipGuard.LogOnce(item.m_dropPrefab != null ? item.m_dropPrefab.name : "?",
-                reason, need);
+                needTierId, gateTierId);
             // Reports failure to the caller while the original is skipped.
             __result = false;
             return false;
