@@ -7,7 +7,7 @@ using UnityEngine;
 namespace Rift.Items
 {
     /// <summary>
-    /// 아이템 관문제 장비 제한(Max 지정) 집행(v3 시트 아이템제한).
+    /// 아이템 관문제 장비 제한(Max 지정) 집행.
     ///
     /// 등급 = ItemDrop.m_itemData.m_quality, 관문 = LevelCapSync.Highest. 환수 CaptureItem은 완제품 장착만
     /// 매칭(Torva는 Dvergr Belt에 안 걸림). 클라 제작이 서버와 독립이므로 UI/클라 훅으로 거부:
@@ -29,7 +29,7 @@ namespace Rift.Items
             var recipe = __instance.m_selectedRecipe.Recipe;
             if (recipe == null || recipe.m_item == null) return true;
             // A denial shows the notice and stops crafting. Recipes without an item pass through.
-            string needTierId, gateTierId; if (ItemCapRules.IsCraftAllowed(recipe, out needTierId, out gateTierId)) return true;  // (v4: need은 등급id)
+            string needTierId, gateTierId; if (ItemCapRules.IsCraftAllowed(recipe, out needTierId, out gateTierId)) return true;
             ItemCapNotice.CraftDenied(needTierId, gateTierId);
             return false;
         }
@@ -91,7 +91,7 @@ namespace Rift.Items
             _prevTop = top;
         }
 
-        /// <summary>테이블 갱신 시: 자동 해제 + 기준만 갱신(돌파 배지는 InventoryPanel이 자체 폴링, iter34).</summary>
+        /// <summary>테이블 갱신 시: 자동 해제 + 기준만 갱신(돌파 배지는 InventoryPanel이 자체 폴링).</summary>
         private static void OnTableUpdated()
         {
             RecheckEquipped();
@@ -125,7 +125,7 @@ namespace Rift.Items
         /// </summary>
         private static readonly HashSet<string> LoggedPrefabs = new HashSet<string>();
 
-        /// <summary>(v7) Equip Prefix 차단 로그 - 프리팹별 1회.</summary>
+        /// <summary>Equip Prefix 차단 로그 - 프리팹별 1회.</summary>
         internal static void LogOnce(string prefabName, string needTierId, string gateTierId)
             { if (LoggedPrefabs.Add(prefabName)) Plugin.Log.LogInfo($"[Rift] 아이템 제한으로 장착 차단: {prefabName} (필요 돌파={needTierId}, 현재 관문={gateTierId})"); }
     }
