@@ -132,7 +132,7 @@ namespace Rift.Command
             int index = 0;
             // index keeps the scan position between frames. The call returns true when finished,
             // and guard caps the scan at 100000 frames.
-            for (int guard = 0; guard < 100000 && ZDOMan.instance != null; guard++)
+            for (int guard = 0; guard < RiftEventRpc.ScanGuard && ZDOMan.instance != null; guard++)
             {
                 if (ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefabName, into, ref index)) yield break;
                 yield return null;
