@@ -50,21 +50,21 @@ internal class VolcanoFieldLayout
 
 	internal Vector3 CellCenter(int ring, int sector)
 	{
-		float num = ((float)ring + 0.5f) * RingWidth;
-		float num2 = (AngleOffset + ((float)sector + 0.5f) * SectorDeg) * ((float)Math.PI / 180f);
-		return new Vector3(Center.x + Mathf.Cos(num2) * num, Center.y, Center.z + Mathf.Sin(num2) * num);
+		float radius = ((float)ring + 0.5f) * RingWidth;
+		float angle = (AngleOffset + ((float)sector + 0.5f) * SectorDeg) * ((float)Math.PI / 180f);
+		return new Vector3(Center.x + Mathf.Cos(angle) * radius, Center.y, Center.z + Mathf.Sin(angle) * radius);
 	}
 
 	internal bool TryCell(Vector3 pos, out int ring, out int sector)
 	{
-		Vector2 vector = new Vector2(pos.x - Center.x, pos.z - Center.z);
+		Vector2 offset = new Vector2(pos.x - Center.x, pos.z - Center.z);
 		// The ring can equal or exceed Rings past the outer edge, and TryCell then returns false;
 		// the sector is still filled in.
-		ring = Mathf.FloorToInt(vector.magnitude / RingWidth);
-		float num = Mathf.Atan2(vector.y, vector.x) * 57.29578f;
+		ring = Mathf.FloorToInt(offset.magnitude / RingWidth);
+		float angleDeg = Mathf.Atan2(offset.y, offset.x) * 57.29578f;
 		// Repeat wraps the angle into [0, 360). The Min guards against float rounding producing a
 		// sector equal to Sectors.
-		sector = Mathf.Min(Sectors - 1, Mathf.FloorToInt(Mathf.Repeat(num - AngleOffset, 360f) / SectorDeg));
+		sector = Mathf.Min(Sectors - 1, Mathf.FloorToInt(Mathf.Repeat(angleDeg - AngleOffset, 360f) / SectorDeg));
 		return ring >= 0 && ring < Rings;
 	}
 
@@ -99,253 +99,253 @@ internal class VolcanoFieldLayout
 	{
 		// A hash over size and mask, used to compare layouts. Overflow wraps silently, since C# is
 		// unchecked by default.
-		int num = 17 + Rings * 31 + Sectors;
+		int hash = 17 + Rings * 31 + Sectors;
 		for (int i = 0; i < Mask.Length; i++)
 		{
-			num = num * 31 + (Mask[i] ? 1 : 0);
+			hash = hash * 31 + (Mask[i] ? 1 : 0);
 		}
-		return num;
+		return hash;
 	}
 
 	internal static VolcanoFieldLayout Generate(Dictionary<string, object> p, Vector3 center, Vector3 arenaCenter, float floorRadius, IList<Vector3> players, float warn, float active)
 	{
-		float num = Mathf.Max(1f, (float)RiftJson.GetNum(p, "ringWidth", 5.0));
-		int num2 = Mathf.Max(1, RiftJson.GetInt(p, "maxRings", 9));
-		int num3 = Mathf.Max(3, RiftJson.GetInt(p, "sectors", 12));
-		int num4 = Mathf.Clamp(RiftJson.GetInt(p, "safeSpokes", 3), 1, num3);
-		int num5 = RiftJson.GetInt(p, "safeRingMin", 2);
-		int num6 = Mathf.Max(num5, RiftJson.GetInt(p, "safeRingMax", 4));
-		float num7 = (float)RiftJson.GetNum(p, "lavaChance", 0.6);
-		float num8 = (float)RiftJson.GetNum(p, "maxLavaFraction", 0.6);
-		bool flag = RiftJson.GetBool(p, "innerLavaRing", defaultValue: true);
-		int num9 = RiftJson.GetInt(p, "volcanoCount", 4);
+		float ringWidth = Mathf.Max(1f, (float)RiftJson.GetNum(p, "ringWidth", 5.0));
+		int maxRings = Mathf.Max(1, RiftJson.GetInt(p, "maxRings", 9));
+		int sectors = Mathf.Max(3, RiftJson.GetInt(p, "sectors", 12));
+		int safeSpokes = Mathf.Clamp(RiftJson.GetInt(p, "safeSpokes", 3), 1, sectors);
+		int safeRingMin = RiftJson.GetInt(p, "safeRingMin", 2);
+		int safeRingMax = Mathf.Max(safeRingMin, RiftJson.GetInt(p, "safeRingMax", 4));
+		float lavaChance = (float)RiftJson.GetNum(p, "lavaChance", 0.6);
+		float maxLavaFraction = (float)RiftJson.GetNum(p, "maxLavaFraction", 0.6);
+		bool innerLavaRing = RiftJson.GetBool(p, "innerLavaRing", defaultValue: true);
+		int volcanoCount = RiftJson.GetInt(p, "volcanoCount", 4);
 		// The ring count covers the floor as seen from a centre that may be off the arena centre.
 		// For example, floorRadius 30 and offset 4 with ringWidth 5 gives ceil(34/5) = 7, capped
 		// at maxRings.
-		int num10 = Mathf.Max(1, Mathf.Min(num2, Mathf.CeilToInt((floorRadius + SwampSkillCommon.Horizontal(center, arenaCenter)) / num)));
+		int rings = Mathf.Max(1, Mathf.Min(maxRings, Mathf.CeilToInt((floorRadius + SwampSkillCommon.Horizontal(center, arenaCenter)) / ringWidth)));
 		VolcanoFieldLayout volcanoFieldLayout = new VolcanoFieldLayout
 		{
 			Center = center,
-			RingWidth = num,
-			Rings = num10,
-			Sectors = num3,
-			AngleOffset = UnityEngine.Random.Range(0f, 360f / (float)num3),
+			RingWidth = ringWidth,
+			Rings = rings,
+			Sectors = sectors,
+			AngleOffset = UnityEngine.Random.Range(0f, 360f / (float)sectors),
 			Warn = warn,
 			Active = active,
 			EruptSpeed = Mathf.Max(0.1f, (float)RiftJson.GetNum(p, "eruptSpeed", 9.0)),
-			Mask = new bool[num10 * num3]
+			Mask = new bool[rings * sectors]
 		};
-		bool[] array = new bool[num10 * num3];
-		for (int i = 0; i < num10; i++)
+		bool[] onFloor = new bool[rings * sectors];
+		for (int i = 0; i < rings; i++)
 		{
-			for (int j = 0; j < num3; j++)
+			for (int j = 0; j < sectors; j++)
 			{
-				int num11 = i * num3 + j;
+				int idx = i * sectors + j;
 				// Cells whose centre falls off the arena floor can never become lava.
-				array[num11] = SwampSkillCommon.Horizontal(volcanoFieldLayout.CellCenter(i, j), arenaCenter) <= floorRadius;
-				volcanoFieldLayout.Mask[num11] = array[num11] && UnityEngine.Random.value < num7;
+				onFloor[idx] = SwampSkillCommon.Horizontal(volcanoFieldLayout.CellCenter(i, j), arenaCenter) <= floorRadius;
+				volcanoFieldLayout.Mask[idx] = onFloor[idx] && UnityEngine.Random.value < lavaChance;
 			}
 		}
-		int num12 = UnityEngine.Random.Range(0, num3);
-		for (int k = 0; k < num4; k++)
+		int spokeStart = UnityEngine.Random.Range(0, sectors);
+		for (int k = 0; k < safeSpokes; k++)
 		{
 			// Safe spokes are spread evenly. For example, 12 sectors with 3 spokes gives the start
 			// sector plus 0, 4 and 8.
-			int num13 = (num12 + k * num3 / num4) % num3;
-			volcanoFieldLayout.SafeSpokes.Add(num13);
+			int spoke = (spokeStart + k * sectors / safeSpokes) % sectors;
+			volcanoFieldLayout.SafeSpokes.Add(spoke);
 			// Ring 0 is left out of the spoke clearing, so the inner ring is controlled only by
 			// innerLavaRing.
-			for (int l = 1; l < num10; l++)
+			for (int l = 1; l < rings; l++)
 			{
-				volcanoFieldLayout.Mask[l * num3 + num13] = false;
+				volcanoFieldLayout.Mask[l * sectors + spoke] = false;
 			}
 		}
 		// The ring draw is clamped into the grid, so a small arena may force the safe ring down to
 		// ring 0.
-		volcanoFieldLayout.SafeRing = Mathf.Clamp(UnityEngine.Random.Range(num5, num6 + 1), 0, num10 - 1);
-		for (int m = 0; m < num3; m++)
+		volcanoFieldLayout.SafeRing = Mathf.Clamp(UnityEngine.Random.Range(safeRingMin, safeRingMax + 1), 0, rings - 1);
+		for (int m = 0; m < sectors; m++)
 		{
-			volcanoFieldLayout.Mask[volcanoFieldLayout.SafeRing * num3 + m] = false;
+			volcanoFieldLayout.Mask[volcanoFieldLayout.SafeRing * sectors + m] = false;
 		}
-		if (flag)
+		if (innerLavaRing)
 		{
-			for (int n = 0; n < num3; n++)
+			for (int n = 0; n < sectors; n++)
 			{
 				// This runs after the safe spokes and safe ring are cleared, so it can make ring 0
 				// lava again even when ring 0 is the safe ring.
-				volcanoFieldLayout.Mask[n] = array[n];
+				volcanoFieldLayout.Mask[n] = onFloor[n];
 			}
 		}
 		foreach (Vector3 player in players)
 		{
 			// A player standing on lava with no non-lava neighbour gets the cell beside it in the
 			// same sector cleared, so every player has an escape next to them.
-			if (!volcanoFieldLayout.TryCell(player, out var ring, out var sector) || !array[ring * num3 + sector] || !volcanoFieldLayout.Mask[ring * num3 + sector])
+			if (!volcanoFieldLayout.TryCell(player, out var ring, out var sector) || !onFloor[ring * sectors + sector] || !volcanoFieldLayout.Mask[ring * sectors + sector])
 			{
 				continue;
 			}
-			int[][] array2 = new int[4][]
+			int[][] neighbours = new int[4][]
 			{
-				new int[2] { ring, (sector + 1) % num3 },
-				new int[2] { ring, (sector - 1 + num3) % num3 },
+				new int[2] { ring, (sector + 1) % sectors },
+				new int[2] { ring, (sector - 1 + sectors) % sectors },
 				new int[2] { ring - 1, sector },
 				new int[2] { ring + 1, sector }
 			};
-			bool flag2 = false;
-			int[][] array3 = array2;
-			foreach (int[] array4 in array3)
+			bool hasSafeNeighbour = false;
+			int[][] array3 = neighbours;
+			foreach (int[] neighbour in array3)
 			{
-				if (array4[0] >= 0 && array4[0] < num10 && array[array4[0] * num3 + array4[1]] && !volcanoFieldLayout.Mask[array4[0] * num3 + array4[1]])
+				if (neighbour[0] >= 0 && neighbour[0] < rings && onFloor[neighbour[0] * sectors + neighbour[1]] && !volcanoFieldLayout.Mask[neighbour[0] * sectors + neighbour[1]])
 				{
-					flag2 = true;
+					hasSafeNeighbour = true;
 					break;
 				}
 			}
-			if (!flag2)
+			if (!hasSafeNeighbour)
 			{
-				int num14 = ((ring > 0 && array[(ring - 1) * num3 + sector]) ? (ring - 1) : ((ring + 1 < num10 && array[(ring + 1) * num3 + sector]) ? (ring + 1) : (-1)));
-				if (num14 >= 0)
+				int clearRing = ((ring > 0 && onFloor[(ring - 1) * sectors + sector]) ? (ring - 1) : ((ring + 1 < rings && onFloor[(ring + 1) * sectors + sector]) ? (ring + 1) : (-1)));
+				if (clearRing >= 0)
 				{
-					volcanoFieldLayout.Mask[num14 * num3 + sector] = false;
+					volcanoFieldLayout.Mask[clearRing * sectors + sector] = false;
 				}
 			}
 		}
-		int num15 = 0;
-		int num16 = 0;
-		for (int num17 = 0; num17 < array.Length; num17++)
+		int floorCells = 0;
+		int lavaCells = 0;
+		for (int i = 0; i < onFloor.Length; i++)
 		{
-			if (array[num17])
+			if (onFloor[i])
 			{
-				num15++;
+				floorCells++;
 			}
-			if (volcanoFieldLayout.Mask[num17])
+			if (volcanoFieldLayout.Mask[i])
 			{
-				num16++;
+				lavaCells++;
 			}
 		}
 		// Above maxLavaFraction of the floor cells, lava is removed from the cells farthest from
 		// any safe spoke first, with a 0.5 random jitter to break ties.
-		if (num15 > 0 && (float)num16 > num8 * (float)num15)
+		if (floorCells > 0 && (float)lavaCells > maxLavaFraction * (float)floorCells)
 		{
-			List<KeyValuePair<float, int>> list = new List<KeyValuePair<float, int>>();
+			List<KeyValuePair<float, int>> candidates = new List<KeyValuePair<float, int>>();
 			// Ring 0 is skipped when the inner ring is forced to lava, so the cap cannot remove
 			// it.
-			for (int num18 = (flag ? 1 : 0); num18 < num10; num18++)
+			for (int ring = (innerLavaRing ? 1 : 0); ring < rings; ring++)
 			{
-				for (int num19 = 0; num19 < num3; num19++)
+				for (int sector = 0; sector < sectors; sector++)
 				{
-					if (volcanoFieldLayout.Mask[num18 * num3 + num19])
+					if (volcanoFieldLayout.Mask[ring * sectors + sector])
 					{
-						list.Add(new KeyValuePair<float, int>(volcanoFieldLayout.SpokeDistance(num19) + UnityEngine.Random.value * 0.5f, num18 * num3 + num19));
+						candidates.Add(new KeyValuePair<float, int>(volcanoFieldLayout.SpokeDistance(sector) + UnityEngine.Random.value * 0.5f, ring * sectors + sector));
 					}
 				}
 			}
-			list.Sort((KeyValuePair<float, int> a, KeyValuePair<float, int> b) => b.Key.CompareTo(a.Key));
-			foreach (KeyValuePair<float, int> item in list)
+			candidates.Sort((KeyValuePair<float, int> a, KeyValuePair<float, int> b) => b.Key.CompareTo(a.Key));
+			foreach (KeyValuePair<float, int> item in candidates)
 			{
-				if ((float)num16 <= num8 * (float)num15)
+				if ((float)lavaCells <= maxLavaFraction * (float)floorCells)
 				{
 					break;
 				}
 				volcanoFieldLayout.Mask[item.Value] = false;
-				num16--;
+				lavaCells--;
 			}
 		}
-		List<Vector2Int> list2 = new List<Vector2Int>();
+		List<Vector2Int> volcanoCells = new List<Vector2Int>();
 		// Volcanoes sit only on lava cells in ring 2 or further out, and never within 3 m of a
 		// player.
-		for (int num20 = 2; num20 < num10; num20++)
+		for (int ring = 2; ring < rings; ring++)
 		{
-			for (int num21 = 0; num21 < num3; num21++)
+			for (int sector = 0; sector < sectors; sector++)
 			{
-				if (!volcanoFieldLayout.Mask[num20 * num3 + num21])
+				if (!volcanoFieldLayout.Mask[ring * sectors + sector])
 				{
 					continue;
 				}
-				Vector3 b2 = volcanoFieldLayout.CellCenter(num20, num21);
-				bool flag3 = false;
-				foreach (Vector3 player2 in players)
+				Vector3 cellCenter = volcanoFieldLayout.CellCenter(ring, sector);
+				bool nearPlayer = false;
+				foreach (Vector3 player in players)
 				{
-					if (SwampSkillCommon.Horizontal(player2, b2) < 3f)
+					if (SwampSkillCommon.Horizontal(player, cellCenter) < 3f)
 					{
-						flag3 = true;
+						nearPlayer = true;
 						break;
 					}
 				}
-				if (!flag3)
+				if (!nearPlayer)
 				{
-					list2.Add(new Vector2Int(num20, num21));
+					volcanoCells.Add(new Vector2Int(ring, sector));
 				}
 			}
 		}
 		// A Fisher–Yates shuffle; after it, at most one volcano is placed per sector.
-		for (int num22 = list2.Count - 1; num22 > 0; num22--)
+		for (int i = volcanoCells.Count - 1; i > 0; i--)
 		{
-			int index = UnityEngine.Random.Range(0, num22 + 1);
-			Vector2Int vector2Int = list2[num22];
-			list2[num22] = list2[index];
-			list2[index] = vector2Int;
+			int index = UnityEngine.Random.Range(0, i + 1);
+			Vector2Int swap = volcanoCells[i];
+			volcanoCells[i] = volcanoCells[index];
+			volcanoCells[index] = swap;
 		}
-		HashSet<int> hashSet = new HashSet<int>();
-		foreach (Vector2Int item2 in list2)
+		HashSet<int> usedSectors = new HashSet<int>();
+		foreach (Vector2Int cell in volcanoCells)
 		{
-			if (volcanoFieldLayout.Volcanoes.Count >= num9)
+			if (volcanoFieldLayout.Volcanoes.Count >= volcanoCount)
 			{
 				break;
 			}
-			if (hashSet.Add(item2.y))
+			if (usedSectors.Add(cell.y))
 			{
-				volcanoFieldLayout.Volcanoes.Add(item2);
+				volcanoFieldLayout.Volcanoes.Add(cell);
 			}
 		}
-		Plugin.Log.LogInfo((object)$"[Rift] 용암 격자 생성: 용암 칸 {num16}/{num15}, 안전 바큇살 시작 섹터 {num12}, 안전 고리 {volcanoFieldLayout.SafeRing}, 화산 {volcanoFieldLayout.Volcanoes.Count}");
+		Plugin.Log.LogInfo((object)$"[Rift] 용암 격자 생성: 용암 칸 {lavaCells}/{floorCells}, 안전 바큇살 시작 섹터 {spokeStart}, 안전 고리 {volcanoFieldLayout.SafeRing}, 화산 {volcanoFieldLayout.Volcanoes.Count}");
 		return volcanoFieldLayout;
 	}
 
 	private float SpokeDistance(int sector)
 	{
-		int num = Sectors;
+		int nearest = Sectors;
 		foreach (int safeSpoke in SafeSpokes)
 		{
-			int num2 = Mathf.Abs(sector - safeSpoke);
-			num = Mathf.Min(num, Mathf.Min(num2, Sectors - num2));
+			int diff = Mathf.Abs(sector - safeSpoke);
+			nearest = Mathf.Min(nearest, Mathf.Min(diff, Sectors - diff));
 		}
-		return num;
+		return nearest;
 	}
 
 	internal string Encode()
 	{
 		CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-		byte[] array = new byte[(Mask.Length + 7) / 8];
+		byte[] bytes = new byte[(Mask.Length + 7) / 8];
 		for (int i = 0; i < Mask.Length; i++)
 		{
 			if (Mask[i])
 			{
 				// The bits are packed least-significant first, eight cells per byte, and written
 				// as two-digit hex.
-				array[i >> 3] |= (byte)(1 << (i & 7));
+				bytes[i >> 3] |= (byte)(1 << (i & 7));
 			}
 		}
-		StringBuilder stringBuilder = new StringBuilder(array.Length * 2);
-		byte[] array2 = array;
+		StringBuilder maskHex = new StringBuilder(bytes.Length * 2);
+		byte[] array2 = bytes;
 		foreach (byte b in array2)
 		{
-			stringBuilder.Append(b.ToString("X2", invariantCulture));
+			maskHex.Append(b.ToString("X2", invariantCulture));
 		}
-		StringBuilder stringBuilder2 = new StringBuilder();
+		StringBuilder volcanoText = new StringBuilder();
 		for (int j = 0; j < Volcanoes.Count; j++)
 		{
 			if (j > 0)
 			{
-				stringBuilder2.Append(';');
+				volcanoText.Append(';');
 			}
-			stringBuilder2.Append(Volcanoes[j].x.ToString(invariantCulture)).Append(',').Append(Volcanoes[j].y.ToString(invariantCulture));
+			volcanoText.Append(Volcanoes[j].x.ToString(invariantCulture)).Append(',').Append(Volcanoes[j].y.ToString(invariantCulture));
 		}
 		// Version 2 format:
 		// RingWidth|Rings|Sectors|AngleOffset|Warn|Active|EruptSpeed|maskHex|volcanoes, with
 		// volcanoes written as "ring,sector" pairs joined by ';'. The floats use F2, so a decoded
 		// value may differ slightly from the generated one.
-		return string.Join("|", "2", RingWidth.ToString("F2", invariantCulture), Rings.ToString(invariantCulture), Sectors.ToString(invariantCulture), AngleOffset.ToString("F2", invariantCulture), Warn.ToString("F2", invariantCulture), Active.ToString("F2", invariantCulture), EruptSpeed.ToString("F2", invariantCulture), stringBuilder.ToString(), stringBuilder2.ToString());
+		return string.Join("|", "2", RingWidth.ToString("F2", invariantCulture), Rings.ToString(invariantCulture), Sectors.ToString(invariantCulture), AngleOffset.ToString("F2", invariantCulture), Warn.ToString("F2", invariantCulture), Active.ToString("F2", invariantCulture), EruptSpeed.ToString("F2", invariantCulture), maskHex.ToString(), volcanoText.ToString());
 	}
 
 	internal static VolcanoFieldLayout Decode(string text, Vector3 center)
@@ -353,54 +353,54 @@ internal class VolcanoFieldLayout
 		try
 		{
 			CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-			string[] array = text.Split('|');
-			bool flag = array.Length != 0 && array[0] == "2";
-			// Version 1 has no EruptSpeed field; num shifts the later field indices to match.
-			if ((!flag || array.Length < 10) && (array.Length < 9 || !(array[0] == "1")))
+			string[] fields = text.Split('|');
+			bool isV2 = fields.Length != 0 && fields[0] == "2";
+			// Version 1 has no EruptSpeed field; shift moves the later field indices to match.
+			if ((!isV2 || fields.Length < 10) && (fields.Length < 9 || !(fields[0] == "1")))
 			{
 				throw new FormatException("형식 버전/필드 수");
 			}
-			int num = (flag ? 1 : 0);
+			int shift = (isV2 ? 1 : 0);
 			VolcanoFieldLayout volcanoFieldLayout = new VolcanoFieldLayout
 			{
 				Center = center,
-				RingWidth = float.Parse(array[1], invariantCulture),
-				Rings = int.Parse(array[2], invariantCulture),
-				Sectors = int.Parse(array[3], invariantCulture),
-				AngleOffset = float.Parse(array[4], invariantCulture),
-				Warn = float.Parse(array[5], invariantCulture),
-				Active = float.Parse(array[6], invariantCulture),
-				EruptSpeed = (flag ? Mathf.Max(0.1f, float.Parse(array[7], invariantCulture)) : 9f)
+				RingWidth = float.Parse(fields[1], invariantCulture),
+				Rings = int.Parse(fields[2], invariantCulture),
+				Sectors = int.Parse(fields[3], invariantCulture),
+				AngleOffset = float.Parse(fields[4], invariantCulture),
+				Warn = float.Parse(fields[5], invariantCulture),
+				Active = float.Parse(fields[6], invariantCulture),
+				EruptSpeed = (isV2 ? Mathf.Max(0.1f, float.Parse(fields[7], invariantCulture)) : 9f)
 			};
 			if (volcanoFieldLayout.Rings < 1 || volcanoFieldLayout.Sectors < 3 || volcanoFieldLayout.RingWidth <= 0f)
 			{
 				throw new FormatException("격자 크기");
 			}
 			volcanoFieldLayout.Mask = new bool[volcanoFieldLayout.Rings * volcanoFieldLayout.Sectors];
-			string text2 = array[7 + num];
+			string maskHex = fields[7 + shift];
 			// The mask length must match the grid exactly: 2 hex characters per 8 cells, rounded
 			// up.
-			if (text2.Length != (volcanoFieldLayout.Mask.Length + 7) / 8 * 2)
+			if (maskHex.Length != (volcanoFieldLayout.Mask.Length + 7) / 8 * 2)
 			{
 				throw new FormatException("마스크 길이");
 			}
 			for (int i = 0; i < volcanoFieldLayout.Mask.Length; i++)
 			{
-				int num2 = int.Parse(text2.Substring((i >> 3) * 2, 2), NumberStyles.HexNumber, invariantCulture);
-				volcanoFieldLayout.Mask[i] = (num2 & (1 << (i & 7))) != 0;
+				int maskByte = int.Parse(maskHex.Substring((i >> 3) * 2, 2), NumberStyles.HexNumber, invariantCulture);
+				volcanoFieldLayout.Mask[i] = (maskByte & (1 << (i & 7))) != 0;
 			}
-			if (array[8 + num].Length > 0)
+			if (fields[8 + shift].Length > 0)
 			{
-				string[] array2 = array[8 + num].Split(';');
-				foreach (string text3 in array2)
+				string[] pairs = fields[8 + shift].Split(';');
+				foreach (string pair in pairs)
 				{
-					string[] array3 = text3.Split(',');
-					int num3 = int.Parse(array3[0], invariantCulture);
-					int num4 = int.Parse(array3[1], invariantCulture);
+					string[] parts = pair.Split(',');
+					int ring = int.Parse(parts[0], invariantCulture);
+					int sector = int.Parse(parts[1], invariantCulture);
 					// Volcanoes outside the grid are skipped rather than failing the whole decode.
-					if (num3 >= 0 && num3 < volcanoFieldLayout.Rings && num4 >= 0 && num4 < volcanoFieldLayout.Sectors)
+					if (ring >= 0 && ring < volcanoFieldLayout.Rings && sector >= 0 && sector < volcanoFieldLayout.Sectors)
 					{
-						volcanoFieldLayout.Volcanoes.Add(new Vector2Int(num3, num4));
+						volcanoFieldLayout.Volcanoes.Add(new Vector2Int(ring, sector));
 					}
 				}
 			}
