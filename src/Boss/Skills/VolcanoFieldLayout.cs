@@ -51,7 +51,7 @@ internal class VolcanoFieldLayout
 	internal Vector3 CellCenter(int ring, int sector)
 	{
 		float radius = ((float)ring + 0.5f) * RingWidth;
-		float angle = (AngleOffset + ((float)sector + 0.5f) * SectorDeg) * ((float)Math.PI / 180f);
+		float angle = (AngleOffset + ((float)sector + 0.5f) * SectorDeg) * Mathf.Deg2Rad;
 		return new Vector3(Center.x + Mathf.Cos(angle) * radius, Center.y, Center.z + Mathf.Sin(angle) * radius);
 	}
 
@@ -192,8 +192,7 @@ internal class VolcanoFieldLayout
 				new int[2] { ring + 1, sector }
 			};
 			bool hasSafeNeighbour = false;
-			int[][] array3 = neighbours;
-			foreach (int[] neighbour in array3)
+			foreach (int[] neighbour in neighbours)
 			{
 				if (neighbour[0] >= 0 && neighbour[0] < rings && onFloor[neighbour[0] * sectors + neighbour[1]] && !volcanoFieldLayout.Mask[neighbour[0] * sectors + neighbour[1]])
 				{
@@ -298,7 +297,7 @@ internal class VolcanoFieldLayout
 				volcanoFieldLayout.Volcanoes.Add(cell);
 			}
 		}
-		Plugin.Log.LogInfo((object)$"[Rift] 용암 격자 생성: 용암 칸 {lavaCells}/{floorCells}, 안전 바큇살 시작 섹터 {spokeStart}, 안전 고리 {volcanoFieldLayout.SafeRing}, 화산 {volcanoFieldLayout.Volcanoes.Count}");
+		Plugin.Log.LogInfo($"[Rift] 용암 격자 생성: 용암 칸 {lavaCells}/{floorCells}, 안전 바큇살 시작 섹터 {spokeStart}, 안전 고리 {volcanoFieldLayout.SafeRing}, 화산 {volcanoFieldLayout.Volcanoes.Count}");
 		return volcanoFieldLayout;
 	}
 
@@ -327,8 +326,7 @@ internal class VolcanoFieldLayout
 			}
 		}
 		StringBuilder maskHex = new StringBuilder(bytes.Length * 2);
-		byte[] array2 = bytes;
-		foreach (byte b in array2)
+		foreach (byte b in bytes)
 		{
 			maskHex.Append(b.ToString("X2", invariantCulture));
 		}
@@ -408,7 +406,7 @@ internal class VolcanoFieldLayout
 		}
 		catch (Exception ex)
 		{
-			Plugin.Log.LogWarning((object)("[Rift] 용암 격자 해석 실패 - 표시를 생략합니다: " + ex.Message));
+			Plugin.Log.LogWarning("[Rift] 용암 격자 해석 실패 - 표시를 생략합니다: " + ex.Message);
 			// Any parse error returns null, and the caller must handle that.
 			return null;
 		}
