@@ -70,13 +70,13 @@ internal static class TwinSealsSkill
 	private static List<Player> Pair(ArenaLifecycleComponent arena)
 	{
 		List<Player> list = new List<Player>();
-		foreach (Player allPlayer in Player.GetAllPlayers())
+		foreach (Player player in Player.GetAllPlayers())
 		{
 			// Members up to 2 m past the floor edge still count, so a player standing at the rim
 			// is not dropped.
-			if (!((Object)allPlayer == (Object)null) && !((Character)allPlayer).IsDead() && arena.IsMember(allPlayer) && !(SwampSkillCommon.Horizontal(((Component)allPlayer).transform.position, ((Component)arena).transform.position) > arena.FloorRadius + 2f))
+			if (!((Object)player == (Object)null) && !((Character)player).IsDead() && arena.IsMember(player) && !(SwampSkillCommon.Horizontal(((Component)player).transform.position, ((Component)arena).transform.position) > arena.FloorRadius + 2f))
 			{
-				list.Add(allPlayer);
+				list.Add(player);
 			}
 		}
 		// With anything other than exactly two eligible players, the cycle is skipped this time.
@@ -207,31 +207,31 @@ internal static class TwinSealsSkill
 			// Stored as a multiplier: a VulnPercent of 25 gives 1.25.
 			z.Set("Rift_VulnMult", 1f + (float)cfg.VulnPercent / 100f);
 		}
-		foreach (Player item in pair)
+		foreach (Player player in pair)
 		{
-			if ((Object)item != (Object)null && !((Character)item).IsDead())
+			if ((Object)player != (Object)null && !((Character)player).IsDead())
 			{
-				((Character)item).Heal(((Character)item).GetMaxHealth() * (float)cfg.HealPercent / 100f);
+				((Character)player).Heal(((Character)player).GetMaxHealth() * (float)cfg.HealPercent / 100f);
 			}
 		}
-		BaseAI component = ((Component)boss).GetComponent<BaseAI>();
-		Rigidbody component2 = ((Component)boss).GetComponent<Rigidbody>();
-		component?.StopMoving();
+		BaseAI ai = ((Component)boss).GetComponent<BaseAI>();
+		Rigidbody body = ((Component)boss).GetComponent<Rigidbody>();
+		ai?.StopMoving();
 		// The AI is switched off for StaggerSeconds and switched on again after the wait. If the
 		// coroutine is stopped during the wait, the AI stays off.
-		if ((Object)component != (Object)null)
+		if ((Object)ai != (Object)null)
 		{
-			((Behaviour)component).enabled = false;
+			((Behaviour)ai).enabled = false;
 		}
-		if ((Object)component2 != (Object)null)
+		if ((Object)body != (Object)null)
 		{
-			component2.velocity = Vector3.zero;
+			body.velocity = Vector3.zero;
 		}
 		boss.Stagger(Vector3.zero);
 		yield return new WaitForSeconds((float)cfg.StaggerSeconds);
-		if ((Object)component != (Object)null)
+		if ((Object)ai != (Object)null)
 		{
-			((Behaviour)component).enabled = true;
+			((Behaviour)ai).enabled = true;
 		}
 	}
 
@@ -239,11 +239,11 @@ internal static class TwinSealsSkill
 	{
 		Plugin.Log.LogInfo((object)"[Rift] 쌍둥이 봉인 실패 — 봉인 폭발");
 		nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 4, ((Component)boss).transform.position, 0f);
-		foreach (Player item in pair)
+		foreach (Player player in pair)
 		{
-			if ((Object)item != (Object)null && !((Character)item).IsDead())
+			if ((Object)player != (Object)null && !((Character)player).IsDead())
 			{
-				SwampSkillCommon.Hit(boss, nview, item, (double)cfg.FailDamagePercent / 100.0);
+				SwampSkillCommon.Hit(boss, nview, player, (double)cfg.FailDamagePercent / 100.0);
 			}
 		}
 	}
@@ -251,16 +251,16 @@ internal static class TwinSealsSkill
 	private static List<Player> On(List<Player> pair, Vector3 seal, float floorY, float radius)
 	{
 		List<Player> list = new List<Player>();
-		foreach (Player item in pair)
+		foreach (Player player in pair)
 		{
-			if ((Object)item != (Object)null && !((Character)item).IsDead())
+			if ((Object)player != (Object)null && !((Character)player).IsDead())
 			{
-				Vector3 position = ((Component)item).transform.position;
+				Vector3 position = ((Component)player).transform.position;
 				// A player more than 5 m above the arena floor does not count as standing on a
 				// seal, even when directly over it.
 				if (position.y - floorY <= 5f && SwampSkillCommon.Horizontal(position, seal) <= radius)
 				{
-					list.Add(item);
+					list.Add(player);
 				}
 			}
 		}
@@ -286,22 +286,22 @@ internal static class TwinSealsSkill
 
 	private static void PlaceSeals(ArenaLifecycleComponent arena, List<Player> pair, TwinSealsConfig cfg, out Vector3 a, out Vector3 b)
 	{
-		Vector3 position = ((Component)arena).transform.position;
+		Vector3 center = ((Component)arena).transform.position;
 		// Seal centres stay this far inside the floor, so the whole seal disc plus a 4 m margin
 		// fits on the floor.
-		float num = arena.FloorRadius - (float)cfg.SealRadius - 4f;
-		float num2 = (float)cfg.SeparationMin;
+		float limit = arena.FloorRadius - (float)cfg.SealRadius - 4f;
+		float sepMin = (float)cfg.SeparationMin;
 		// The upper bound gets 4 m of slack because clamping to the floor can move the seals after
 		// placement.
-		float num3 = (float)cfg.SeparationMax + 4f;
+		float sepMax = (float)cfg.SeparationMax + 4f;
 		// First, up to 60 tries place each seal near its own player; the spacing between the two
 		// seals must land inside the band.
 		for (int i = 0; i < 60; i++)
 		{
-			a = Near(((Component)pair[0]).transform.position, cfg, position, num);
-			b = Near(((Component)pair[1]).transform.position, cfg, position, num);
-			float num4 = SwampSkillCommon.Horizontal(a, b);
-			if (num4 >= num2 && num4 <= num3)
+			a = Near(((Component)pair[0]).transform.position, cfg, center, limit);
+			b = Near(((Component)pair[1]).transform.position, cfg, center, limit);
+			float sep = SwampSkillCommon.Horizontal(a, b);
+			if (sep >= sepMin && sep <= sepMax)
 			{
 				return;
 			}
@@ -310,20 +310,20 @@ internal static class TwinSealsSkill
 		// accepts 80% of the minimum separation.
 		for (int j = 0; j < 30; j++)
 		{
-			Vector2 vector = UnityEngine.Random.insideUnitCircle * num * 0.8f;
-			a = new Vector3(position.x + vector.x, position.y, position.z + vector.y);
+			Vector2 offset = UnityEngine.Random.insideUnitCircle * limit * 0.8f;
+			a = new Vector3(center.x + offset.x, center.y, center.z + offset.y);
 			float f = UnityEngine.Random.value * ((float)Math.PI * 2f);
-			b = MountainSkillCommon.ClampInside(a + new Vector3(Mathf.Cos(f), 0f, Mathf.Sin(f)) * UnityEngine.Random.Range(num2, (float)cfg.SeparationMax), position, num);
-			b.y = position.y;
-			if (SwampSkillCommon.Horizontal(a, b) >= num2 * 0.8f)
+			b = MountainSkillCommon.ClampInside(a + new Vector3(Mathf.Cos(f), 0f, Mathf.Sin(f)) * UnityEngine.Random.Range(sepMin, (float)cfg.SeparationMax), center, limit);
+			b.y = center.y;
+			if (SwampSkillCommon.Horizontal(a, b) >= sepMin * 0.8f)
 			{
 				return;
 			}
 		}
 		// As a final fallback, the seals are placed on either side of the centre at exactly
 		// SeparationMin apart.
-		a = position + Vector3.left * (num2 * 0.5f);
-		b = position + Vector3.right * (num2 * 0.5f);
+		a = center + Vector3.left * (sepMin * 0.5f);
+		b = center + Vector3.right * (sepMin * 0.5f);
 	}
 
 	private static Vector3 Near(Vector3 playerPos, TwinSealsConfig cfg, Vector3 center, float limit)
@@ -348,24 +348,24 @@ internal static class TwinSealsSkill
 
 	private static void SetShield(Character boss, ZNetView nview, bool on)
 	{
-		ZDO zDO = nview.GetZDO();
-		if (zDO != null && !((Object)boss == (Object)null))
+		ZDO zdo = nview.GetZDO();
+		if (zdo != null && !((Object)boss == (Object)null))
 		{
 			// The same expiry goes into both keys, so invulnerability and the shield marker end
 			// together.
-			long num = (on ? (NowMs() + 2500) : 0);
-			zDO.Set("Rift_InvulnUntil", num);
-			zDO.Set("Rift_SealShield", num);
+			long until = (on ? (NowMs() + 2500) : 0);
+			zdo.Set("Rift_InvulnUntil", until);
+			zdo.Set("Rift_SealShield", until);
 		}
 	}
 
 	private static void ClearShield(Character boss, ZNetView nview)
 	{
-		ZDO zDO = nview.GetZDO();
-		if (zDO != null)
+		ZDO zdo = nview.GetZDO();
+		if (zdo != null)
 		{
-			zDO.Set("Rift_InvulnUntil", 0L);
-			zDO.Set("Rift_SealShield", 0L);
+			zdo.Set("Rift_InvulnUntil", 0L);
+			zdo.Set("Rift_SealShield", 0L);
 		}
 	}
 }
