@@ -22,13 +22,13 @@ internal static class TwinSealsSkill
 
 	internal static IEnumerator Run(BossPhaseController owner, Character boss, TwinSealsConfig cfg)
 	{
-		ZNetView nview = ((Component)boss).GetComponent<ZNetView>();
+		ZNetView nview = boss.GetComponent<ZNetView>();
 		float next = Time.time + (float)cfg.FirstDelay;
 		try
 		{
 			// Only the ZNetView owner drives the cycle; losing ownership ends the loop, and the
 			// finally block clears the shield.
-			while (!((Object)boss == (Object)null) && !boss.IsDead() && !((Object)nview == (Object)null) && nview.IsOwner())
+			while (!(boss == null) && !boss.IsDead() && !(nview == null) && nview.IsOwner())
 			{
 				if (!cfg.Enabled)
 				{
@@ -43,9 +43,9 @@ internal static class TwinSealsSkill
 				}
 				else
 				{
-					ArenaLifecycleComponent arena = MountainSkillCommon.FindArena(((Component)boss).transform.position);
+					ArenaLifecycleComponent arena = MountainSkillCommon.FindArena(boss.transform.position);
 					// Only two-player arenas qualify; Pair returns null for any other headcount.
-					List<Player> pair = (((Object)arena != (Object)null && arena.IsParty2()) ? Pair(arena) : null);
+					List<Player> pair = ((arena != null && arena.IsParty2()) ? Pair(arena) : null);
 					if (pair == null)
 					{
 						yield return new WaitForSeconds(1f);
@@ -60,7 +60,7 @@ internal static class TwinSealsSkill
 		{
 			// The shield lives in the ZDO with an expiry, so it is cleared here when the coroutine
 			// stops early.
-			if ((Object)boss != (Object)null && (Object)nview != (Object)null && nview.IsValid() && nview.IsOwner())
+			if (boss != null && nview != null && nview.IsValid() && nview.IsOwner())
 			{
 				ClearShield(boss, nview);
 			}
@@ -74,7 +74,7 @@ internal static class TwinSealsSkill
 		{
 			// Members up to 2 m past the floor edge still count, so a player standing at the rim
 			// is not dropped.
-			if (!((Object)player == (Object)null) && !((Character)player).IsDead() && arena.IsMember(player) && !(SwampSkillCommon.Horizontal(((Component)player).transform.position, ((Component)arena).transform.position) > arena.FloorRadius + 2f))
+			if (!(player == null) && !player.IsDead() && arena.IsMember(player) && !(SwampSkillCommon.Horizontal(player.transform.position, arena.transform.position) > arena.FloorRadius + 2f))
 			{
 				list.Add(player);
 			}
@@ -89,7 +89,7 @@ internal static class TwinSealsSkill
 
 	private static IEnumerator Cycle(BossPhaseController owner, Character boss, ZNetView nview, ArenaLifecycleComponent arena, List<Player> pair, TwinSealsConfig cfg)
 	{
-		float floorY = ((Component)arena).transform.position.y;
+		float floorY = arena.transform.position.y;
 		float radius = (float)cfg.SealRadius;
 		PlaceSeals(arena, pair, cfg, out var seal, out var other);
 		try
@@ -99,8 +99,8 @@ internal static class TwinSealsSkill
 			// with its radius as the value.
 			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 0, seal, radius);
 			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 1, 0, other, radius);
-			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 5, ((Component)boss).transform.position, 1f);
-			Plugin.Log.LogInfo((object)$"[Rift] 쌍둥이 봉인 시작: 봉인 간격 {SwampSkillCommon.Horizontal(seal, other):F1}m, 제한 {cfg.TimeoutSeconds}s, 공명 {cfg.ChannelSeconds}s");
+			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 5, boss.transform.position, 1f);
+			Plugin.Log.LogInfo($"[Rift] 쌍둥이 봉인 시작: 봉인 간격 {SwampSkillCommon.Horizontal(seal, other):F1}m, 제한 {cfg.TimeoutSeconds}s, 공명 {cfg.ChannelSeconds}s");
 			float elapsed = 0f;
 			float progress = 0f;
 			float refreshT = 0f;
@@ -115,7 +115,7 @@ internal static class TwinSealsSkill
 			{
 				// The cycle is abandoned without success or failure when either player dies or
 				// ownership moves; the finally block still tidies up.
-				if ((Object)boss == (Object)null || boss.IsDead() || !nview.IsOwner() || (Object)arena == (Object)null || pair.Exists((Player p) => (Object)p == (Object)null || ((Character)p).IsDead()))
+				if (boss == null || boss.IsDead() || !nview.IsOwner() || arena == null || pair.Exists((Player p) => p == null || p.IsDead()))
 				{
 					yield break;
 				}
@@ -168,7 +168,7 @@ internal static class TwinSealsSkill
 			// The shield is cleared before the outcome, so the boss can already be hit during the
 			// success stagger.
 			ClearShield(boss, nview);
-			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 5, ((Component)boss).transform.position, 0f);
+			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 5, boss.transform.position, 0f);
 			if (success)
 			{
 				yield return Success(boss, nview, pair, cfg);
@@ -180,12 +180,12 @@ internal static class TwinSealsSkill
 		}
 		finally
 		{
-			if ((Object)nview != (Object)null && nview.IsValid())
+			if (nview != null && nview.IsValid())
 			{
 				// Event code 6 tells every client to remove the seal visuals, whatever the
 				// outcome.
 				nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 6, Vector3.zero, 0f);
-				if ((Object)boss != (Object)null && nview.IsOwner())
+				if (boss != null && nview.IsOwner())
 				{
 					ClearShield(boss, nview);
 				}
@@ -195,55 +195,55 @@ internal static class TwinSealsSkill
 
 	private static IEnumerator Success(Character boss, ZNetView nview, List<Player> pair, TwinSealsConfig cfg)
 	{
-		Plugin.Log.LogInfo((object)"[Rift] 쌍둥이 봉인 성공");
-		nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 3, ((Component)boss).transform.position, 0f);
+		Plugin.Log.LogInfo("[Rift] 쌍둥이 봉인 성공");
+		nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 3, boss.transform.position, 0f);
 		ZDO z = nview.GetZDO();
 		long now = NowMs();
 		if (z != null)
 		{
 			// Vulnerability is stored as an absolute ZNet time in milliseconds. For example,
 			// VulnSeconds 8 at a time of 100000 ms gives 108000.
-			z.Set("Rift_VulnUntil", now + (long)((double)cfg.VulnSeconds * 1000.0));
+			z.Set("Rift_VulnUntil", now + (long)(cfg.VulnSeconds * 1000.0));
 			// Stored as a multiplier: a VulnPercent of 25 gives 1.25.
 			z.Set("Rift_VulnMult", 1f + (float)cfg.VulnPercent / 100f);
 		}
 		foreach (Player player in pair)
 		{
-			if ((Object)player != (Object)null && !((Character)player).IsDead())
+			if (player != null && !player.IsDead())
 			{
-				((Character)player).Heal(((Character)player).GetMaxHealth() * (float)cfg.HealPercent / 100f);
+				player.Heal(player.GetMaxHealth() * (float)cfg.HealPercent / 100f);
 			}
 		}
-		BaseAI ai = ((Component)boss).GetComponent<BaseAI>();
-		Rigidbody body = ((Component)boss).GetComponent<Rigidbody>();
+		BaseAI ai = boss.GetComponent<BaseAI>();
+		Rigidbody body = boss.GetComponent<Rigidbody>();
 		ai?.StopMoving();
 		// The AI is switched off for StaggerSeconds and switched on again after the wait. If the
 		// coroutine is stopped during the wait, the AI stays off.
-		if ((Object)ai != (Object)null)
+		if (ai != null)
 		{
-			((Behaviour)ai).enabled = false;
+			ai.enabled = false;
 		}
-		if ((Object)body != (Object)null)
+		if (body != null)
 		{
 			body.velocity = Vector3.zero;
 		}
 		boss.Stagger(Vector3.zero);
 		yield return new WaitForSeconds((float)cfg.StaggerSeconds);
-		if ((Object)ai != (Object)null)
+		if (ai != null)
 		{
-			((Behaviour)ai).enabled = true;
+			ai.enabled = true;
 		}
 	}
 
 	private static void Fail(Character boss, ZNetView nview, List<Player> pair, TwinSealsConfig cfg)
 	{
-		Plugin.Log.LogInfo((object)"[Rift] 쌍둥이 봉인 실패 — 봉인 폭발");
-		nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 4, ((Component)boss).transform.position, 0f);
+		Plugin.Log.LogInfo("[Rift] 쌍둥이 봉인 실패 — 봉인 폭발");
+		nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 4, boss.transform.position, 0f);
 		foreach (Player player in pair)
 		{
-			if ((Object)player != (Object)null && !((Character)player).IsDead())
+			if (player != null && !player.IsDead())
 			{
-				SwampSkillCommon.Hit(boss, nview, player, (double)cfg.FailDamagePercent / 100.0);
+				SwampSkillCommon.Hit(boss, nview, player, cfg.FailDamagePercent / 100.0);
 			}
 		}
 	}
@@ -253,9 +253,9 @@ internal static class TwinSealsSkill
 		List<Player> list = new List<Player>();
 		foreach (Player player in pair)
 		{
-			if ((Object)player != (Object)null && !((Character)player).IsDead())
+			if (player != null && !player.IsDead())
 			{
-				Vector3 position = ((Component)player).transform.position;
+				Vector3 position = player.transform.position;
 				// A player more than 5 m above the arena floor does not count as standing on a
 				// seal, even when directly over it.
 				if (position.y - floorY <= 5f && SwampSkillCommon.Horizontal(position, seal) <= radius)
@@ -275,7 +275,7 @@ internal static class TwinSealsSkill
 			{
 				// True as soon as any pair across the two lists are different players, so with
 				// only two candidates a lone player on both seals yields false.
-				if ((Object)a != (Object)b)
+				if (a != b)
 				{
 					return true;
 				}
@@ -286,7 +286,7 @@ internal static class TwinSealsSkill
 
 	private static void PlaceSeals(ArenaLifecycleComponent arena, List<Player> pair, TwinSealsConfig cfg, out Vector3 a, out Vector3 b)
 	{
-		Vector3 center = ((Component)arena).transform.position;
+		Vector3 center = arena.transform.position;
 		// Seal centres stay this far inside the floor, so the whole seal disc plus a 4 m margin
 		// fits on the floor.
 		float limit = arena.FloorRadius - (float)cfg.SealRadius - 4f;
@@ -298,8 +298,8 @@ internal static class TwinSealsSkill
 		// seals must land inside the band.
 		for (int i = 0; i < 60; i++)
 		{
-			a = Near(((Component)pair[0]).transform.position, cfg, center, limit);
-			b = Near(((Component)pair[1]).transform.position, cfg, center, limit);
+			a = Near(pair[0].transform.position, cfg, center, limit);
+			b = Near(pair[1].transform.position, cfg, center, limit);
 			float sep = SwampSkillCommon.Horizontal(a, b);
 			if (sep >= sepMin && sep <= sepMax)
 			{
@@ -337,7 +337,7 @@ internal static class TwinSealsSkill
 
 	private static long NowMs()
 	{
-		if ((Object)ZNet.instance != (Object)null)
+		if (ZNet.instance != null)
 		{
 			return (long)(ZNet.instance.GetTimeSeconds() * 1000.0);
 		}
@@ -349,7 +349,7 @@ internal static class TwinSealsSkill
 	private static void SetShield(Character boss, ZNetView nview, bool on)
 	{
 		ZDO zdo = nview.GetZDO();
-		if (zdo != null && !((Object)boss == (Object)null))
+		if (zdo != null && !(boss == null))
 		{
 			// The same expiry goes into both keys, so invulnerability and the shield marker end
 			// together.
