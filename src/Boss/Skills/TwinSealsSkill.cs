@@ -97,9 +97,9 @@ internal static class TwinSealsSkill
 			SetShield(boss, nview, on: true);
 			// RPC arguments are seal index, event code, position and value; code 0 spawns a seal
 			// with its radius as the value.
-			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 0, seal, radius);
-			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 1, 0, other, radius);
-			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 5, boss.transform.position, 1f);
+			nview.InvokeRPC(ZNetView.Everybody, Rpc, 0, 0, seal, radius);
+			nview.InvokeRPC(ZNetView.Everybody, Rpc, 1, 0, other, radius);
+			nview.InvokeRPC(ZNetView.Everybody, Rpc, 0, 5, boss.transform.position, 1f);
 			Plugin.Log.LogInfo($"[Rift] 쌍둥이 봉인 시작: 봉인 간격 {SwampSkillCommon.Horizontal(seal, other):F1}m, 제한 {cfg.TimeoutSeconds}s, 공명 {cfg.ChannelSeconds}s");
 			float elapsed = 0f;
 			float progress = 0f;
@@ -126,12 +126,12 @@ internal static class TwinSealsSkill
 				if (nowSeal != litSeal)
 				{
 					litSeal = nowSeal;
-					nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 1, seal, litSeal ? 1f : 0f);
+					nview.InvokeRPC(ZNetView.Everybody, Rpc, 0, 1, seal, litSeal ? 1f : 0f);
 				}
 				if (nowOther != litOther)
 				{
 					litOther = nowOther;
-					nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 1, 1, other, litOther ? 1f : 0f);
+					nview.InvokeRPC(ZNetView.Everybody, Rpc, 1, 1, other, litOther ? 1f : 0f);
 				}
 				// Progress counts only while two different players occupy the two seals; one
 				// player standing on both never counts.
@@ -145,7 +145,7 @@ internal static class TwinSealsSkill
 				if (sendT >= 0.2f)
 				{
 					sendT = 0f;
-					nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 2, Vector3.zero, Mathf.Clamp01(progress / channel));
+					nview.InvokeRPC(ZNetView.Everybody, Rpc, 0, 2, Vector3.zero, Mathf.Clamp01(progress / channel));
 				}
 				if (progress >= channel)
 				{
@@ -155,7 +155,7 @@ internal static class TwinSealsSkill
 				refreshT += Time.deltaTime;
 				// The shield expires 2.5 s after its last write, so it is renewed every 0.5 s. If
 				// this owner stalls or vanishes, the boss loses the shield within 2.5 s.
-				if (refreshT >= 0.5f)
+				if (refreshT >= Refresh)
 				{
 					refreshT = 0f;
 					SetShield(boss, nview, on: true);
@@ -168,7 +168,7 @@ internal static class TwinSealsSkill
 			// The shield is cleared before the outcome, so the boss can already be hit during the
 			// success stagger.
 			ClearShield(boss, nview);
-			nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 5, boss.transform.position, 0f);
+			nview.InvokeRPC(ZNetView.Everybody, Rpc, 0, 5, boss.transform.position, 0f);
 			if (success)
 			{
 				yield return Success(boss, nview, pair, cfg);
@@ -184,7 +184,7 @@ internal static class TwinSealsSkill
 			{
 				// Event code 6 tells every client to remove the seal visuals, whatever the
 				// outcome.
-				nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 6, Vector3.zero, 0f);
+				nview.InvokeRPC(ZNetView.Everybody, Rpc, 0, 6, Vector3.zero, 0f);
 				if (boss != null && nview.IsOwner())
 				{
 					ClearShield(boss, nview);
@@ -196,7 +196,7 @@ internal static class TwinSealsSkill
 	private static IEnumerator Success(Character boss, ZNetView nview, List<Player> pair, TwinSealsConfig cfg)
 	{
 		Plugin.Log.LogInfo("[Rift] 쌍둥이 봉인 성공");
-		nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 3, boss.transform.position, 0f);
+		nview.InvokeRPC(ZNetView.Everybody, Rpc, 0, 3, boss.transform.position, 0f);
 		ZDO z = nview.GetZDO();
 		long now = NowMs();
 		if (z != null)
@@ -238,7 +238,7 @@ internal static class TwinSealsSkill
 	private static void Fail(Character boss, ZNetView nview, List<Player> pair, TwinSealsConfig cfg)
 	{
 		Plugin.Log.LogInfo("[Rift] 쌍둥이 봉인 실패 — 봉인 폭발");
-		nview.InvokeRPC(ZNetView.Everybody, "Rift_SealEvt", 0, 4, boss.transform.position, 0f);
+		nview.InvokeRPC(ZNetView.Everybody, Rpc, 0, 4, boss.transform.position, 0f);
 		foreach (Player player in pair)
 		{
 			if (player != null && !player.IsDead())
@@ -353,9 +353,9 @@ internal static class TwinSealsSkill
 		{
 			// The same expiry goes into both keys, so invulnerability and the shield marker end
 			// together.
-			long until = (on ? (NowMs() + 2500) : 0);
+			long until = (on ? (NowMs() + ShieldWindowMs) : 0);
 			zdo.Set("Rift_InvulnUntil", until);
-			zdo.Set("Rift_SealShield", until);
+			zdo.Set(ShieldKey, until);
 		}
 	}
 
@@ -365,7 +365,7 @@ internal static class TwinSealsSkill
 		if (zdo != null)
 		{
 			zdo.Set("Rift_InvulnUntil", 0L);
-			zdo.Set("Rift_SealShield", 0L);
+			zdo.Set(ShieldKey, 0L);
 		}
 	}
 }
