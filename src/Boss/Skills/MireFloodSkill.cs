@@ -31,8 +31,8 @@ internal static class MireFloodSkill
         yield return c.Wait(delay); if(!c.Alive) yield break;
         // Damage runs until rise+hold after the flood starts, minus the delay already waited. With
         // 4, 6 and 1 that is 9 s more, clamped to zero if the delay is longer.
-        var last=new Dictionary<long,float>(); float hold0=Time.time+Mathf.Max(0,rise+hold-delay);
-        while(Time.time<hold0 && c.Alive)
+        var last=new Dictionary<long,float>(); float holdEnd=Time.time+Mathf.Max(0,rise+hold-delay);
+        while(Time.time<holdEnd && c.Alive)
         {
             yield return new WaitForSeconds(.1f);
             // Each player is hit at most once per tickInterval. The timestamp is recorded only on

@@ -65,9 +65,9 @@ namespace Rift.Boss.Skills
             Coroutine seekerRespawn = owner.StartCoroutine(
                 SeekerRespawnLoop(owner, boss, p, arenaCheckRadius, stopAtHp));
             // The demo gate begins at most once per phase: it ends after the first full loop, and
-            // secondLedgeBarrier then blocks a restart.
+            // demoGateDone then blocks a restart.
             bool demoGateBegun = false;
-            bool secondLedgeBarrier = false;
+            bool demoGateDone = false;
             try
             {
                 for (; MistSkillCommon.CanRun(boss, stopAtHp);)
@@ -82,7 +82,7 @@ namespace Rift.Boss.Skills
                         continue;
                     }
                     noPlayer.Reset();
-                    if (!demoGateBegun && !secondLedgeBarrier && !InvulnBonusWindow.Enabled(p))
+                    if (!demoGateBegun && !demoGateDone && !InvulnBonusWindow.Enabled(p))
                     {
                         demoGateBegun = true;
                         MistDemoGate.Begin(owner, boss, p, 1);
@@ -120,7 +120,7 @@ namespace Rift.Boss.Skills
                     if (demoGateBegun)
                     {
                         demoGateBegun = false;
-                        secondLedgeBarrier = true;
+                        demoGateDone = true;
                         MistDemoGate.End(boss, 0f);
                     }
                     concreteArena = null;

@@ -90,8 +90,8 @@ namespace Rift.Boss.Skills
                 float yaw = Random.Range(0f, 360f);
                 _roleYaw = yaw;
                 RoleCfg rc = new RoleCfg(owner.PhaseParams("mist_roles"));
-                RoleSlot[] ss = MistRoleLayout.Slots(rc, yaw * Math.PI / 180.0, center.x, center.z);
-                foreach (RoleSlot s in ss) Avoid.Add(new EggSpot(s.X, s.Z));
+                RoleSlot[] slots = MistRoleLayout.Slots(rc, yaw * Math.PI / 180.0, center.x, center.z);
+                foreach (RoleSlot s in slots) Avoid.Add(new EggSpot(s.X, s.Z));
             }
             // Set before the prefab check. Run checks the prefab again and resets this flag when
             // the prefab is missing.
@@ -166,7 +166,7 @@ namespace Rift.Boss.Skills
             Vector3 pos = new Vector3((float)pick.Value.X, floorY, (float)pick.Value.Z);
             GameObject go = BroodSacSkill.SpawnEgg(prefab, pos, health);
             if (go == null) { return null; }
-            FieldEgg f2 = new FieldEgg
+            FieldEgg egg = new FieldEgg
             {
                 Go = go,
                 Pos = pos,
@@ -175,12 +175,12 @@ namespace Rift.Boss.Skills
                 Armed = armed,
                 BruteOnly = armed,
             };
-            Field.Add(f2);
+            Field.Add(egg);
             if (armed)
             {
-                MistSkillCommon.Evt(nview, f2.Id, 40, pos, hatchDelay);
+                MistSkillCommon.Evt(nview, egg.Id, 40, pos, hatchDelay);
             }
-            return f2;
+            return egg;
         }
 
         internal static IEnumerator Run(BossPhaseController owner, Character boss,

@@ -56,9 +56,9 @@ namespace Rift.Boss.Skills
                 double r = lo + (hi - lo) * rng.Invoke();
                 double cx = prevX + System.Math.Cos(a) * r;
                 double cz = prevZ + System.Math.Sin(a) * r;
-                double out0 = Dist(cx, cz, centerX, centerZ);
-                double boss = Dist(cx, cz, bossX, bossZ);
-                if (out0 <= limit && boss >= bossMin)
+                double centerDist = Dist(cx, cz, centerX, centerZ);
+                double bossDist = Dist(cx, cz, bossX, bossZ);
+                if (centerDist <= limit && bossDist >= bossMin)
                 {
                     x = cx;
                     z = cz;
@@ -66,7 +66,7 @@ namespace Rift.Boss.Skills
                 }
                 // The size of each violation is added up, and the sample with the smallest total
                 // wins.
-                double over = System.Math.Max(0.0, out0 - limit) + System.Math.Max(0.0, bossMin - boss);
+                double over = System.Math.Max(0.0, centerDist - limit) + System.Math.Max(0.0, bossMin - bossDist);
                 if (over < bestOver)
                 {
                     bestOver = over;
@@ -76,17 +76,17 @@ namespace Rift.Boss.Skills
             }
             double fx = bestX;
             double fz = bestZ;
-            double out1 = Dist(fx, fz, centerX, centerZ);
+            double pickedCenterDist = Dist(fx, fz, centerX, centerZ);
             // The 1e-9 check avoids dividing by zero when the point sits on the center.
-            if (out1 > limit && out1 > 1e-9)
+            if (pickedCenterDist > limit && pickedCenterDist > 1e-9)
             {
-                fx = centerX + (fx - centerX) * limit / out1;
-                fz = centerZ + (fz - centerZ) * limit / out1;
+                fx = centerX + (fx - centerX) * limit / pickedCenterDist;
+                fz = centerZ + (fz - centerZ) * limit / pickedCenterDist;
             }
             // The boss push runs after the limit clamp, so the boss distance holds even if the
             // push moves the point past limit again.
-            double boss1 = Dist(fx, fz, bossX, bossZ);
-            if (boss1 < bossMin)
+            double pickedBossDist = Dist(fx, fz, bossX, bossZ);
+            if (pickedBossDist < bossMin)
             {
                 double dx = fx - bossX;
                 double dz = fz - bossZ;

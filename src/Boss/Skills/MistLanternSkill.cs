@@ -147,12 +147,12 @@ namespace Rift.Boss.Skills
         {
             MistLanternState state = owner.Lanterns; ZNetView nview = boss.GetComponent<ZNetView>(); MistAscentState ascent = owner.Ascent;
             var roleP = owner.PhaseParams("mist_roles");
-            var healP0 = owner.PhaseParams("mist_toxic3", 0.4);
+            var healParams = owner.PhaseParams("mist_toxic3", 0.4);
             var heal = new ToxicMistSkill.HostHeal(
-                (float)RiftJson.GetNum(healP0, "healInstantPercent", 0.1),
-                (float)RiftJson.GetNum(healP0, "healDotPercentPerSecond", 0.02),
-                Mathf.Max(1f, (float)RiftJson.GetNum(healP0, "healDotSeconds", 10)),
-                Mathf.Max(0f, (float)RiftJson.GetNum(healP0, "healInstantCooldownSeconds", 10)));
+                (float)RiftJson.GetNum(healParams, "healInstantPercent", 0.1),
+                (float)RiftJson.GetNum(healParams, "healDotPercentPerSecond", 0.02),
+                Mathf.Max(1f, (float)RiftJson.GetNum(healParams, "healDotSeconds", 10)),
+                Mathf.Max(0f, (float)RiftJson.GetNum(healParams, "healInstantCooldownSeconds", 10)));
             float fxInterval = Mathf.Max(0f, (float)RiftJson.GetNum(roleP, "fxHealTickMinInterval", 1));
             var wait = new WaitForSeconds(TickSeconds);
             var probes = new List<LanternProbe>(); var activeLanterns = new List<Lantern>();

@@ -47,7 +47,7 @@ internal static class MistMilestoneSummon
         int lvl = RiftJson.GetInt(p, "cycleSummonMonsterLevel", 3) + levelBonus;
         var center = arena != null ? arena.transform.position : boss.transform.position;
         // Without an arena, spawns are kept within 25 of the boss.
-        float maxDist2 = arena != null ? arena.FloorRadius : 25f;
+        float floorRadius = arena != null ? arena.FloorRadius : 25f;
         // Base surface plane for the spawns: the finished upper deck, else the arena floor;
         // AdjustSpawn refines it per monster.
         float floorY = MistLevel.BaseY(boss.GetComponent<BossPhaseController>(), arena, boss);
@@ -79,7 +79,7 @@ internal static class MistMilestoneSummon
                           + new Vector3(Mathf.Cos(ang), 0, Mathf.Sin(ang)) * Random.Range(minDist, maxDist);
                 // Keeps the point 4 units inside the floor edge, e.g. 21 out of the 25 fallback
                 // radius.
-                pos = MountainSkillCommon.ClampInside(pos, center, maxDist2 - 4f);
+                pos = MountainSkillCommon.ClampInside(pos, center, floorRadius - 4f);
                 // Per monster: a point on the upper deck while climbing, else the base plane,
                 // plus the entry's height offset.
                 float spawnY = MistLevel.AdjustSpawn(boss, player.transform.position, ref pos, floorY, minDist, maxDist)
@@ -90,11 +90,11 @@ internal static class MistMilestoneSummon
                 monster.gameObject.AddComponent<MistHatchHunter>().Init(arena);
                 if (atkMult != 1f)
                 {
-                    var mnv = monster.GetComponent<ZNetView>();
-                    var mzdo = mnv != null && mnv.IsValid() ? mnv.GetZDO() : null;
+                    var monsterView = monster.GetComponent<ZNetView>();
+                    var monsterZdo = monsterView != null && monsterView.IsValid() ? monsterView.GetZDO() : null;
                     // Multiplies any existing value rather than replacing it, so repeated buffs
                     // stack.
-                    if (mzdo != null) mzdo.Set("Rift_AtkMult", mzdo.GetFloat("Rift_AtkMult", 1f) * atkMult);
+                    if (monsterZdo != null) monsterZdo.Set("Rift_AtkMult", monsterZdo.GetFloat("Rift_AtkMult", 1f) * atkMult);
                 }
                 // Height-given monsters are bound to the arena.
                 if (e.Height > 0f && arena != null)

@@ -22,8 +22,8 @@ internal static class MistMinionSpawn
     /// <summary>Max health a monster of this prefab gets at the given level.</summary>
     internal static float MaxHealthOf(GameObject prefab, int level)
     {
-        var mch = prefab != null ? prefab.GetComponent<Character>() : null;
-        return mch != null ? MaxHealthOf(mch.m_health, level) : 0f;
+        var character = prefab != null ? prefab.GetComponent<Character>() : null;
+        return character != null ? MaxHealthOf(character.m_health, level) : 0f;
     }
 
     internal static float MaxHealthOf(float baseHealth, int level)

@@ -173,16 +173,16 @@ namespace Rift.Boss.Skills
                 while (Time.time - fightStart < ceiling)
                 {
                     if (!MistSkillCommon.CanRun(boss, stopAtHpPercent) || !nview.IsValid()) yield break;
-                    var nowgt = Time.time;
-                    var t = nowgt - fightStart;
+                    var now = Time.time;
+                    var t = now - fightStart;
                     var arenaPlayers = MistSkillCommon.ArenaPlayers(boss, arena, arenaCheckRadius);
                     // 불씨 접촉을 0.1초마다 확인하고, 전부 닿았거나 제한 시간이 지나면 판정 종료
                     if (!judged)
                     {
-                        if (nowgt >= nextTouchAt)
+                        if (now >= nextTouchAt)
                         {
                             // Touch checks are throttled to once every 0.1 s.
-                            nextTouchAt = nowgt + 0.1f;
+                            nextTouchAt = now + 0.1f;
                             cleared += MistScreamSkill.TouchLights(nview, screamLights, arenaPlayers, lightTouch);
                         }
                         // If Place returned no orbs, this is true at once and the phase counts as
@@ -248,8 +248,8 @@ namespace Rift.Boss.Skills
                     }
                     // The disc keeps stepping after judgement. The delta is the real time since
                     // the previous step.
-                    presenter.Step(t, nowgt, nowgt - lastStepAt);
-                    lastStepAt = nowgt;
+                    presenter.Step(t, now, now - lastStepAt);
+                    lastStepAt = now;
                     StepRings(boss, nview, rings, t, center, waveSpeed, endRadius, tiers, knockbackDistance, shadow);
                     yield return new WaitForSeconds(Mathf.Min(Step, Mathf.Max(0.02f, fightStart + ceiling - Time.time)));
                 }

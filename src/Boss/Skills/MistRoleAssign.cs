@@ -135,12 +135,12 @@ namespace Rift.Boss.Skills
             foreach (var o in occ.Overflow)
             {
                 // Overflow is handled before unselected players, so it claims role-2 slots first.
-                var hi = -1;
+                var freeSlot = -1;
                 for (var i = 0; i < slots.Length; i++)
-                    if (usable[i] && !taken[i] && slots[i].Role == 2) { hi = i; break; }
-                if (hi >= 0) taken[hi] = true;
+                    if (usable[i] && !taken[i] && slots[i].Role == 2) { freeSlot = i; break; }
+                if (freeSlot >= 0) taken[freeSlot] = true;
                 result.Roles[o.Id] = 2;
-                result.Zones[o.Id] = hi;
+                result.Zones[o.Id] = freeSlot;
             }
 
             // 미선택 → 남은 사용 가능 슬롯에 역할 순서대로 가장 가까운 플레이어를 배정

@@ -55,12 +55,12 @@ internal static class MistRoleBattleSkill {
             RiftJson.GetInt(p, "roleBattleLightPerPlayer", 2));
         var lights = new List<MistScreamSkill.ScreamLight>();
         var waves = new List<MistScreamSkill.PullWave>();
-        ZDO nzdo = nview.GetZDO();
+        ZDO bossZdo = nview.GetZDO();
         // Priors are read before any change so Cleanup can put back the exact values. The new
         // multipliers are products of these priors, so they stack on whatever was already set.
-        float priorAtk = nzdo != null ? nzdo.GetFloat("Rift_AtkMult", 1f) : 1f;
+        float priorAtk = bossZdo != null ? bossZdo.GetFloat("Rift_AtkMult", 1f) : 1f;
         bool atkSet = false;
-        float priorTaken = nzdo != null ? nzdo.GetFloat("Rift_TakenMult", 1f) : 1f;
+        float priorTaken = bossZdo != null ? bossZdo.GetFloat("Rift_TakenMult", 1f) : 1f;
         bool takenSet = false;
         // Tank round only: players standing in a tank shield are skipped by the waves.
         System.Func<Player, bool> excluded = role == MistRoleVote.Tank
@@ -73,14 +73,14 @@ internal static class MistRoleBattleSkill {
         try {
             MistRoleAnnounce.Send(boss, 2, role);
             baseAI = SwampSkillCommon.BeginCast(boss, PlainsSkillCommon.ResolveCastTrigger(boss, ""), false);
-            if (role == MistRoleVote.Tank && nzdo != null) {
-                nzdo.Set("Rift_AtkMult", priorAtk * (float)RiftJson.GetNum(p, "tankBossAtkMult", 1.5d));
+            if (role == MistRoleVote.Tank && bossZdo != null) {
+                bossZdo.Set("Rift_AtkMult", priorAtk * (float)RiftJson.GetNum(p, "tankBossAtkMult", 1.5d));
                 atkSet = true;
             }
             if (role == MistRoleVote.Tank || role == MistRoleVote.Dealer)
                 owner.StartCoroutine(MistRoleZoneSkill.Run(owner, boss, role, p, arenaCheckRadius, stopAtHp));
-            if (role == MistRoleVote.Dealer && nzdo != null) {
-                nzdo.Set("Rift_TakenMult", priorTaken * (float)RiftJson.GetNum(p, "dealerBossDamageMult", 0.75d));
+            if (role == MistRoleVote.Dealer && bossZdo != null) {
+                bossZdo.Set("Rift_TakenMult", priorTaken * (float)RiftJson.GetNum(p, "dealerBossDamageMult", 0.75d));
                 takenSet = true;
             }
             if (role == MistRoleVote.Healer) {
@@ -94,7 +94,7 @@ internal static class MistRoleBattleSkill {
             var avoid = new List<Vector3>();
             // Player positions at the start are passed to Place as spots to avoid, with touch
             // radius plus 2 as spacing, so no ember spawns under someone.
-            foreach (Player param in arenaPlayers) avoid.Add(param.transform.position);
+            foreach (Player player in arenaPlayers) avoid.Add(player.transform.position);
             foreach (Vector3 position in MistSkillCommon.Place(center,
                 Mathf.Max(1f, floorRadius - lightWallMargin), litCount, lightMinSeparation,
                 boss.transform.position, lightMinBossDistance, avoid, lightTouchRadius + 2f)) {

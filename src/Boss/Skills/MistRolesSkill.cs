@@ -172,7 +172,7 @@ namespace Rift.Boss.Skills
 
         internal List<RolePlayer> Evaluate(IList<RoleProbe> probes, RoleSlot[] slots, double floorY, float radius, float height, long nowMs)
         {
-            List<RolePlayer> outl = new List<RolePlayer>(probes.Count);
+            List<RolePlayer> result = new List<RolePlayer>(probes.Count);
             HashSet<long> seen = new HashSet<long>();
             foreach (RoleProbe p in probes)
             {
@@ -184,7 +184,7 @@ namespace Rift.Boss.Skills
                 float dwell = 0f; long enter = 0;
                 // Dwell is in seconds: entering at 10000 ms with now at 11500 ms gives 1.5.
                 if (s >= 0) { enter = _track[p.Id].EnterMs; dwell = (nowMs - enter) / 1000f; }
-                outl.Add(new RolePlayer(p.Id, s, dwell, enter, p.X, p.Z));
+                result.Add(new RolePlayer(p.Id, s, dwell, enter, p.X, p.Z));
             }
             // Ids missing from this probe set lose their tracking, so a player who leaves and
             // returns starts over. They are collected first because the dictionary can't be
@@ -192,7 +192,7 @@ namespace Rift.Boss.Skills
             List<long> stale = new List<long>();
             foreach (long id in _track.Keys) if (!seen.Contains(id)) stale.Add(id);
             foreach (long id in stale) _track.Remove(id);
-            return outl;
+            return result;
         }
 
         internal static int SlotAt(RoleProbe p, RoleSlot[] slots, double floorY, float radius, float height)
@@ -223,8 +223,8 @@ namespace Rift.Boss.Skills
             Dictionary<int, int> count = new Dictionary<int, int>();
             for (int s = 0; s < slots.Length; s++)
             {
-                int now; count.TryGetValue(slots[s].Role, out now);
-                if (now < cfg.Cap(slots[s].Role)) { vacant[s] = true; count[slots[s].Role] = now + 1; }
+                int filled; count.TryGetValue(slots[s].Role, out filled);
+                if (filled < cfg.Cap(slots[s].Role)) { vacant[s] = true; count[slots[s].Role] = filled + 1; }
             }
             List<RolePlayer> sorted = new List<RolePlayer>(players);
             // Earliest EnterMs keeps the slot and ties go to the lower Id, so the result does not
@@ -442,9 +442,9 @@ namespace Rift.Boss.Skills
 
         private static List<RoleProbe> Probes(List<Player> players)
         {
-            List<RoleProbe> outp = new List<RoleProbe>(players.Count);
-            foreach (Player pl in players) { Vector3 v = pl.transform.position; outp.Add(new RoleProbe(pl.GetPlayerID(), v.x, v.y, v.z)); }
-            return outp;
+            List<RoleProbe> probes = new List<RoleProbe>(players.Count);
+            foreach (Player pl in players) { Vector3 v = pl.transform.position; probes.Add(new RoleProbe(pl.GetPlayerID(), v.x, v.y, v.z)); }
+            return probes;
         }
 
         private static List<long> LiveIds()

@@ -187,8 +187,8 @@ internal static class MistSkillCommon
 
             Vector3 fallback = arenaCenter;
             float fallbackGap = -1f;
-            Vector3 whiteFallback = arenaCenter;
-            float whiteFallbackHead = -1f;
+            Vector3 farthestSpaced = arenaCenter;
+            float farthestSpacedGap = -1f;
             for (int t = 0; t < PlaceTries; t++)
             {
                 Vector3 raw = anchor.transform.position + dir * UnityEngine.Random.Range(dMin, dMax);
@@ -203,13 +203,13 @@ internal static class MistSkillCommon
                 {
                     // 충분히 떨어진 후보 중 앵커 플레이어에게서 가장 먼 곳
                     float headGap = SwampSkillCommon.Horizontal(pos, anchor.transform.position);
-                    if (headGap > whiteFallbackHead) { whiteFallback = pos; whiteFallbackHead = headGap; }
+                    if (headGap > farthestSpacedGap) { farthestSpaced = pos; farthestSpacedGap = headGap; }
                 }
                 if (minGap > fallbackGap) { fallback = pos; fallbackGap = minGap; }
             }
             // Prefers the spaced candidate farthest from the anchor; if none is spaced, takes the
             // one with the largest gap.
-            result.Add(whiteFallbackHead >= 0f ? whiteFallback : fallback);
+            result.Add(farthestSpacedGap >= 0f ? farthestSpaced : fallback);
         }
         return result;
     }

@@ -296,7 +296,7 @@ namespace Rift.Boss.Skills
         private float _blueSeconds;
         private float _purpleSeconds;
         private float _bossTimer;
-        private readonly float _a0;
+        private readonly float _startAngle;
         private readonly Dictionary<long, float> _lastHit = new Dictionary<long, float>();
         internal readonly int Id;
         internal readonly Vector3 Center;
@@ -330,7 +330,7 @@ namespace Rift.Boss.Skills
             FloorY = floorY;
             Center = center;
             Id = id;
-            _a0 = StartAngle(id);
+            _startAngle = StartAngle(id);
             // The sector count is forced even and at least 2, so 7 becomes 8 and 1 becomes 2.
             int s = Mathf.Max(2, RiftJson.GetInt(p, "sectorCount", 8));
             if ((s & 1) == 1)
@@ -390,7 +390,7 @@ namespace Rift.Boss.Skills
             {
                 return;
             }
-            float angle = _a0 + (float)Math.PI * Progress(t);
+            float angle = _startAngle + (float)Math.PI * Progress(t);
             int blue = 0;
             int purple = 0;
             foreach (Player player in Player.GetAllPlayers())
