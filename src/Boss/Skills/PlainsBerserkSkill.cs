@@ -26,7 +26,7 @@ internal static class PlainsBerserkSkill
         // Only the ZDO owner drives the phase; other peers exit at once.
         if (nview == null || !nview.IsOwner()) yield break;
 
-        var pt = RiftJson.GetNum(p, "paramsHpThreshold", 0.35);
+        var paramsHp = RiftJson.GetNum(p, "paramsHpThreshold", 0.35);
         var stepGap = Mathf.Max(0f, (float)RiftJson.GetNum(p, "stepGapSeconds", 3));
         var entryWait = (float)RiftJson.GetNum(p, "entryWaitSeconds", 60);
         var pendingWait = (float)RiftJson.GetNum(p, "pendingWaitSeconds", 20);
@@ -92,12 +92,12 @@ internal static class PlainsBerserkSkill
                         new object[] { 0, 20, Vector3.zero, 0f });
 
                     yield return RageNovaSkill.Run(owner, boss,
-                        PlainsPhase4Skill.Sub(owner, "rage_nova", pt, phaseWait));
+                        PlainsPhase4Skill.Sub(owner, "rage_nova", paramsHp, phaseWait));
                     if (!Running(boss, nview)) break;
                     yield return new WaitForSeconds(stepGap);
 
                     yield return PlainsPhase4Skill.LightPillarStep(owner, boss, nview,
-                        PlainsPhase4Skill.Sub(owner, "volcano_field", pt, phaseWait), phaseWait);
+                        PlainsPhase4Skill.Sub(owner, "volcano_field", paramsHp, phaseWait), phaseWait);
                     if (!Running(boss, nview)) break;
                     yield return new WaitForSeconds(stepGap);
                 }
@@ -138,10 +138,10 @@ internal static class PlainsBerserkSkill
         // 도발은 진입 시 한 번만 낸다.
         PlainsSkillCommon.Taunt(boss, "rift_berserk_taunt");
         // 도발은 보스 머리 위에만 짧게 묻히므로 전원에게 채팅으로도 밝힌다.
-        var heard = RiftPlainsTexts.FrostIndexOf("rift_berserk_hint");
-        if (heard >= 0)
+        var hintIndex = RiftPlainsTexts.FrostIndexOf("rift_berserk_hint");
+        if (hintIndex >= 0)
             nview.InvokeRPC(ZNetView.Everybody, "Rift_FrostEvt",
-                new object[] { heard, 15, boss.transform.position, -1f });
+                new object[] { hintIndex, 15, boss.transform.position, -1f });
         PlainsSkillCommon.Evt(nview, 0, 110, boss.transform.position, 0f);
         var health = Mathf.Clamp01(boss.GetHealthPercentage());
         // Lower health gives a stronger reduction: health 0.35 with 0.5 gives 0.35/0.85 = x0.412.

@@ -77,7 +77,7 @@ internal static class PlainsChainSummonSkill
         };
         // Indexed like prefabs: 0 brute, 1 shaman, 2 lox. Shamans use the brute level.
         var levels = new[] { bruteLevel, bruteLevel, loxLevel };
-        var ceremonies = new[] { "브루트", "주술사", "록스" };
+        var kindNames = new[] { "브루트", "주술사", "록스" };
 
         for (var wave = 1; wave <= waves; wave++)
         {
@@ -88,13 +88,13 @@ internal static class PlainsChainSummonSkill
             if (arena != null && !owner.Hazards.GroundMinionsHalted)
             {
                 var count = ArenaPlayerCount.Get(boss, arena, 100f);
-                ChainsMath.SummonCounts(count, out var nB, out var nS, out var nO);
+                ChainsMath.SummonCounts(count, out var bruteCount, out var shamanCount, out var loxCount);
                 var cap = ChainsMath.MaxAlive(count, maxBase, maxPerExtra);
                 var alive = CountAlive(arena);
                 // Zero or negative when the arena is at the cap, and then nothing spawns. Example:
                 // cap 8 with 6 alive spawns at most the first 2 entries of order.
                 var budget = cap - alive;
-                var order = ChainsMath.WaveOrder(nB, nS, nO);
+                var order = ChainsMath.WaveOrder(bruteCount, shamanCount, loxCount);
                 var spawned = new int[3];
                 for (var i = 0; i < order.Length && i < budget; i++)
                 {
@@ -105,17 +105,17 @@ internal static class PlainsChainSummonSkill
                         levels[which], minDistance, maxDistance, cleanupOnDeath: true);
                     if (minion == null) continue;
                     // 일반 소환 분류 라벨도 같이 건다.
-                    var mv = minion.GetComponent<ZNetView>();
-                    var mz = mv != null ? mv.GetZDO() : null;
+                    var minionView = minion.GetComponent<ZNetView>();
+                    var minionZdo = minionView != null ? minionView.GetZDO() : null;
                     // The first tag is the general minion label; SummonKey drives CountAlive and
                     // DestroyAll.
-                    if (mz != null) { mz.Set("Rift_PlainsMinion", 1); mz.Set(SummonKey, 1); }
+                    if (minionZdo != null) { minionZdo.Set("Rift_PlainsMinion", 1); minionZdo.Set(SummonKey, 1); }
                     spawned[which]++;
                 }
                 state.Waves++;
                 Plugin.Log.LogInfo($"[Rift] 구속 소환 {wave}/{waves}: N={count} " +
-                                   $"{ceremonies[0]} {spawned[0]}/{ceremonies[1]} {spawned[1]}/{ceremonies[2]} {spawned[2]} " +
-                                   $"(요청 {nB}/{nS}/{nO}, 살아 있음 {alive}/{cap})");
+                                   $"{kindNames[0]} {spawned[0]}/{kindNames[1]} {spawned[1]}/{kindNames[2]} {spawned[2]} " +
+                                   $"(요청 {bruteCount}/{shamanCount}/{loxCount}, 살아 있음 {alive}/{cap})");
             }
             // Polled so that death or lost ownership ends the call within 0.25s. The wait also
             // follows the last wave.

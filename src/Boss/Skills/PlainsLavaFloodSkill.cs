@@ -142,7 +142,7 @@ namespace Rift.Boss.Skills
         }
 
         // 용암 오르기 정상의 겹침·보스·경기장 점검, 실제 경로 생성
-        static bool StairOk(Flood st, Vector3 summit, float spiralStart, List<Player> players,
+        static bool StairOk(Flood st, Vector3 summit, float startDeg, List<Player> players,
             List<Vector3> others, bool strict, out Vector3[] path)
         {
             var c = st.C;
@@ -152,7 +152,7 @@ namespace Rift.Boss.Skills
             foreach (var o in others)
                 if (SwampSkillCommon.Horizontal(summit, o) < sep) return false;
             if (!strict) return true;      // 겹침만 막은 완화 뽑기
-            path = BuildPath(st, summit, spiralStart);
+            path = BuildPath(st, summit, startDeg);
             for (int k = 0; k < c.StepCount; k++)
             {
                 Vector3 sp = k == 0 ? summit : path[k - 1];
@@ -292,7 +292,7 @@ namespace Rift.Boss.Skills
                 // 정상 기준 목표 거리 tD에 가까운 위치를 뽑는다
                 bool found = false;
                 float turn = 0f;
-                Vector3 nx = default;
+                Vector3 next = default;
                 for (int t = 0; t < PathTries && !found; t++)
                 {
                     // The first 25 of the PathTries draws must land within 1.6 of the target
@@ -301,7 +301,7 @@ namespace Rift.Boss.Skills
                     if (k == 1)
                     {
                         float th = (startDeg + (t == 0 ? 0f : UnityEngine.Random.Range(-30f, 30f))) * Mathf.Deg2Rad;
-                        nx = new Vector3(summit.x + Mathf.Cos(th) * tD, st.FloorY, summit.z + Mathf.Sin(th) * tD);
+                        next = new Vector3(summit.x + Mathf.Cos(th) * tD, st.FloorY, summit.z + Mathf.Sin(th) * tD);
                     }
                     else
                     {
@@ -312,13 +312,13 @@ namespace Rift.Boss.Skills
                         if (prevTurn != 0f && UnityEngine.Random.value < PathZigzagChance)
                             turn = -Mathf.Sign(prevTurn) * Mathf.Abs(turn);
                         float th = (prevDeg + turn) * Mathf.Deg2Rad;
-                        nx = new Vector3(prev.x + Mathf.Cos(th) * d, st.FloorY, prev.z + Mathf.Sin(th) * d);
+                        next = new Vector3(prev.x + Mathf.Cos(th) * d, st.FloorY, prev.z + Mathf.Sin(th) * d);
                     }
-                    float rN = SwampSkillCommon.Horizontal(nx, summit);
+                    float rN = SwampSkillCommon.Horizontal(next, summit);
                     if (rN < c.PathInner - 0.5f || rN > c.PathOuter + 0.5f) continue;
                     if (Mathf.Abs(rN - tD) > tStrict) continue;
                     if (rN < lastMin) continue;
-                    if (SwampSkillCommon.Horizontal(nx, st.BossPos) < c.BossMinDist) continue;
+                    if (SwampSkillCommon.Horizontal(next, st.BossPos) < c.BossMinDist) continue;
                     // The last step is the highest, at (StepCount-1)*StepRise. It must sit within
                     // jumping range of the summit. With defaults, that is between 1.3+1.6+2 = 4.9
                     // and 1.3+1.6+2.9 = 5.8.
@@ -327,7 +327,7 @@ namespace Rift.Boss.Skills
                     // The loop stops before path[k-2], the step just placed. Its distance is
                     // already d, which is at least minStep.
                     for (int j = 1; j < k - 1 && sepOk; j++)   // 앞서 놓인 발판과 겹치지 않게
-                        if (SwampSkillCommon.Horizontal(nx, path[j - 1]) < stepGap) sepOk = false;
+                        if (SwampSkillCommon.Horizontal(next, path[j - 1]) < stepGap) sepOk = false;
                     if (!sepOk) continue;
                     found = true;
                 }
@@ -335,40 +335,40 @@ namespace Rift.Boss.Skills
                 {
                     // 뽑기 실패: 나선 위치로 폴백
                     fallbacks++;
-                    Vector3 fbp = SpiralPos(st, summit, startDeg, k);
+                    Vector3 fallbackPos = SpiralPos(st, summit, startDeg, k);
                     // 직전 발판과 최소 간격을 지킨다
                     if (k > 1)
                     {
-                        float dp = SwampSkillCommon.Horizontal(fbp, prev);
+                        float dp = SwampSkillCommon.Horizontal(fallbackPos, prev);
                         if (dp < minStep)
                         {
                             // If the points coincide, a fixed direction avoids dividing by zero.
-                            Vector3 dir = dp > 0.01f ? (fbp - prev) / dp : Vector3.right;
-                            fbp = prev + dir * minStep;
+                            Vector3 dir = dp > 0.01f ? (fallbackPos - prev) / dp : Vector3.right;
+                            fallbackPos = prev + dir * minStep;
                         }
                     }
                     // 보스와의 최소 거리를 지킨다
-                    float rB = SwampSkillCommon.Horizontal(fbp, st.BossPos);
+                    float rB = SwampSkillCommon.Horizontal(fallbackPos, st.BossPos);
                     if (rB < c.BossMinDist)
                     {
-                        Vector3 dir = rB > 0.01f ? (fbp - st.BossPos) / rB : Vector3.right;
+                        Vector3 dir = rB > 0.01f ? (fallbackPos - st.BossPos) / rB : Vector3.right;
                         // rB is horizontal, so once y is dropped, x and z of dir already form a
                         // unit vector.
                         dir.y = 0f;
-                        fbp = new Vector3(st.BossPos.x + dir.x * c.BossMinDist, st.FloorY,
+                        fallbackPos = new Vector3(st.BossPos.x + dir.x * c.BossMinDist, st.FloorY,
                             st.BossPos.z + dir.z * c.BossMinDist);
                     }
-                    nx = fbp;
+                    next = fallbackPos;
                     turn = 0f;
                 }
-                path[k - 1] = nx;
+                path[k - 1] = next;
                 // For the first step, the heading is the radial angle plus 90°, so the next step
                 // sets off sideways around the summit instead of straight toward or away from it.
                 prevDeg = k == 1
-                    ? Mathf.Atan2(nx.z - summit.z, nx.x - summit.x) * Mathf.Rad2Deg + 90f
-                    : Mathf.Atan2(nx.z - prev.z, nx.x - prev.x) * Mathf.Rad2Deg;
+                    ? Mathf.Atan2(next.z - summit.z, next.x - summit.x) * Mathf.Rad2Deg + 90f
+                    : Mathf.Atan2(next.z - prev.z, next.x - prev.x) * Mathf.Rad2Deg;
                 prevTurn = turn;
-                prev = nx;
+                prev = next;
             }
             st.LastPathFallbacks = fallbacks;
             return path;

@@ -58,7 +58,7 @@ namespace Rift.Boss.Skills
             float nextAt = Time.time + firstDelay;
             // When the hazard window serial changes, nextAt is reset, so a wave spawns on that
             // same poll.
-            int wherePhase = owner.Hazards.WindowSerial;
+            int seenWindow = owner.Hazards.WindowSerial;
             while (true)
             {
                 if (boss == null || boss.IsDead())
@@ -85,9 +85,9 @@ namespace Rift.Boss.Skills
                     if (minions[i] == null || minions[i].IsDead()) minions.RemoveAt(i);
 
                 int serial = owner.Hazards.WindowSerial;
-                if (serial != wherePhase)
+                if (serial != seenWindow)
                 {
-                    wherePhase = serial;
+                    seenWindow = serial;
                     nextAt = Time.time;
                 }
 

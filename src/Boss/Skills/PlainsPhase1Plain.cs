@@ -92,9 +92,9 @@ namespace Rift.Boss.Skills
         internal static void JarGoneHint(ZNetView nview, Character boss)
         {
             // A negative index means the text was not found, and then no event is sent.
-            int kind = RiftPlainsTexts.FrostIndexOf("rift_frost_hint_jar_gone");
-            if (kind >= 0 && nview != null && nview.IsValid() && boss != null)
-                nview.InvokeRPC(ZNetView.Everybody, "Rift_FrostEvt", kind, 15,
+            int hintIndex = RiftPlainsTexts.FrostIndexOf("rift_frost_hint_jar_gone");
+            if (hintIndex >= 0 && nview != null && nview.IsValid() && boss != null)
+                nview.InvokeRPC(ZNetView.Everybody, "Rift_FrostEvt", hintIndex, 15,
                     boss.transform.position, -1f);
         }
 

@@ -19,7 +19,7 @@ namespace Rift.Boss.Skills {
 
             // Every sub-skill takes its parameters for this HP threshold rather than the current
             // health.
-            double pt = RiftJson.GetNum(p, "paramsHpThreshold", 0.35);
+            double paramsHp = RiftJson.GetNum(p, "paramsHpThreshold", 0.35);
             float tauntLead = Mathf.Max(0f, (float)RiftJson.GetNum(p, "cycleTauntLeadSeconds", 2.5));
             float stepGap = Mathf.Max(0f, (float)RiftJson.GetNum(p, "stepGapSeconds", 3));
             float window = (float)RiftJson.GetNum(p, "attackWindowSeconds", 60);
@@ -48,7 +48,7 @@ namespace Rift.Boss.Skills {
                 yield return new WaitForSeconds(tauntLead);
                 if (!Running(boss, nview)) yield break;
 
-                Dictionary<string, object> fp = Sub(owner, "flame_pillars", pt, phaseWait);
+                Dictionary<string, object> fp = Sub(owner, "flame_pillars", paramsHp, phaseWait);
                 // Passes the cycle count so flame pillars can vary their pattern from one cycle to
                 // the next.
                 fp["cycleIndexStart"] = cycle;
@@ -56,12 +56,12 @@ namespace Rift.Boss.Skills {
                 if (!Running(boss, nview)) yield break;
                 yield return new WaitForSeconds(stepGap);
 
-                yield return RageNovaSkill.Run(owner, boss, Sub(owner, "rage_nova", pt, phaseWait));
+                yield return RageNovaSkill.Run(owner, boss, Sub(owner, "rage_nova", paramsHp, phaseWait));
                 if (!Running(boss, nview)) yield break;
                 yield return new WaitForSeconds(stepGap);
 
                 yield return LightPillarStep(owner, boss, nview,
-                    Sub(owner, "volcano_field", pt, phaseWait), phaseWait);
+                    Sub(owner, "volcano_field", paramsHp, phaseWait), phaseWait);
                 if (!Running(boss, nview)) yield break;
 
                 // The window opens only after all three steps finish; an early exit leaves it

@@ -124,8 +124,8 @@ namespace Rift.Boss.Skills
             go.AddComponent<MonsterSizeLock>().Init(prefab.transform.localScale.x,
                 (float)Plugin.Global.Spawn.MaxSizeMultiplier);
 
-            ZNetView mnv = ch.GetComponent<ZNetView>();
-            ZDO zdo = mnv != null ? mnv.GetZDO() : null;
+            ZNetView minionView = ch.GetComponent<ZNetView>();
+            ZDO zdo = minionView != null ? minionView.GetZDO() : null;
             // This ZDO flag marks the creature as a plains minion for anything that reads the ZDO
             // on other peers.
             if (zdo != null) zdo.Set("Rift_PlainsMinion", 1);

@@ -191,7 +191,7 @@ namespace Rift.Boss.Skills
             float t0 = Time.time;
             // Runs until the wave's trailing edge passes endRadius, plus 0.5s.
             float duration = endRadius / speed + width / speed + 0.5f;
-            float state = width * 0.5f;
+            float halfWidth = width * 0.5f;
             float innerR = 0f;  // 직전 프레임의 파동 반경
 
             while (Time.time - t0 <= duration)
@@ -211,7 +211,7 @@ namespace Rift.Boss.Skills
                     float dist = SwampSkillCommon.Horizontal(pos, center);
                     // Band from the previous frame's radius to the current one, widened by half
                     // the wave width, so fast waves can't skip a player between frames.
-                    if (dist > endRadius || dist < innerR - state || dist > outerR + state) continue;
+                    if (dist > endRadius || dist < innerR - halfWidth || dist > outerR + halfWidth) continue;
                     // Marked before the red and floor checks, so a player crossed while safe is
                     // not hit by the same wave later.
                     struck.Add(player.GetPlayerID());

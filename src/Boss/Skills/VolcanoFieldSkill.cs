@@ -77,7 +77,7 @@ namespace Rift.Boss.Skills
                             float totalHold = castSeconds + warningSeconds + holdSeconds;
                             Vector3 holdPos = new Vector3(boss.transform.position.x, arena.transform.position.y, boss.transform.position.z);
                             owner.StartCoroutine(BossAnchor.Hold(owner, boss, holdPos, totalHold, holdMode, holdSnapDistance));
-                            PlainsSkillCommon.Evt(nview, 0, PlainsBossNet.AEvent.FieldHold, holdPos, totalHold);
+                            PlainsSkillCommon.Evt(nview, 0, PlainsBossNet.FieldEvent.FieldHold, holdPos, totalHold);
                         }
                         // Stored back into animTriggerName, so later cycles start from the
                         // resolved trigger.
@@ -119,7 +119,7 @@ namespace Rift.Boss.Skills
 
                         PlainsSkillCommon.SendEruption(owner, nview, boss, arena, p);
                         hazards.SetLava(layout, fieldEnd);
-                        PlainsSkillCommon.Evt(nview, 0, PlainsBossNet.AEvent.FieldLava, center, activeSeconds);
+                        PlainsSkillCommon.Evt(nview, 0, PlainsBossNet.FieldEvent.FieldLava, center, activeSeconds);
 
                         // Every lava cell with its erupt delay, sorted ascending so one cursor
                         // fires them in time order.
@@ -160,7 +160,7 @@ namespace Rift.Boss.Skills
                         // On this path lava is cleared by the outer finally.
                         if (aborted) break;
                         hazards.ClearLava();
-                        PlainsSkillCommon.Evt(nview, 0, PlainsBossNet.AEvent.FieldLavaFade, center, fadeSeconds);
+                        PlainsSkillCommon.Evt(nview, 0, PlainsBossNet.FieldEvent.FieldLavaFade, center, fadeSeconds);
                     }
                     finally
                     {
