@@ -50,11 +50,11 @@ namespace Rift.Boss.Skills
 					// The profile angle uses time since the warning ended, so the beam rotates
 					// during the delay too.
 					float a = a0 + Mathf.Deg2Rad * BoneCycleMath.ProfileDeg(Time.time - t0 - warn, segs);
-					foreach (Player p2 in c.LivePlayers())
+					foreach (Player player in c.LivePlayers())
 					{
-						Vector3 q = p2.transform.position;
+						Vector3 q = player.transform.position;
 						if (SwampSkillCommon.Horizontal(q, c.S) > reach) continue;
-						long pid = p2.GetPlayerID();
+						long pid = player.GetPlayerID();
 						// Each player is damaged at most once per tick interval, even though the
 						// loop checks every 0.1 s.
 						if (lastTick.TryGetValue(pid, out float lt) && Time.time - lt < tick) continue;
@@ -64,7 +64,7 @@ namespace Rift.Boss.Skills
 						if (BoneCycleMath.RedDepthDeg(d, a, n) < grace) continue;
 						lastTick[pid] = Time.time;
 						ticksByPlayer[pid] = ticksByPlayer.TryGetValue(pid, out int seen) ? seen + 1 : 1;
-						BoneCycleCommon.HitFlat(c.Boss, nv, p2, tickPct);
+						BoneCycleCommon.HitFlat(c.Boss, nv, player, tickPct);
 						// 맞은 플레이어에게 피해 비율(%)을 담은 개인 이벤트를 보낸다.
 						BoneCycleCommon.PlayerEvt(nv, pid, 4, Mathf.Round((float)tickPct*100f));
 					}

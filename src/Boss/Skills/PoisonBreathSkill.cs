@@ -195,12 +195,12 @@ namespace Rift.Boss.Skills
             // rocks.Count.
             int Vis()
             {
-                int si = 0;
+                int count = 0;
                 foreach (Vector3 r in rocks)
                     foreach (Player pl in players)
                         if (SwampSkillCommon.Horizontal(r,
-                                pl.transform.position) <= visMax) { si++; break; }
-                return si;
+                                pl.transform.position) <= visMax) { count++; break; }
+                return count;
             }
 
             // ① 각 생존자 주변(near~far)

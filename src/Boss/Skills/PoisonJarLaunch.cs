@@ -61,11 +61,11 @@ namespace Rift.Boss.Skills
             int assigned = 0;
             foreach (KeyValuePair<float, long> pair in pairs)
             {
-                int pi = (int)(pair.Value >> 8);
-                int pj = (int)(pair.Value & 0xff);
-                if (usedPlayers.Contains(pi) || (mask & (1 << pj)) != 0) continue;
-                usedPlayers.Add(pi);
-                mask |= 1 << pj;
+                int playerIdx = (int)(pair.Value >> 8);
+                int plateIdx = (int)(pair.Value & 0xff);
+                if (usedPlayers.Contains(playerIdx) || (mask & (1 << plateIdx)) != 0) continue;
+                usedPlayers.Add(playerIdx);
+                mask |= 1 << plateIdx;
                 assigned++;
             }
             return assigned;
@@ -88,9 +88,9 @@ namespace Rift.Boss.Skills
             PoisonJarState s = c.S;
             s.Current = PoisonJarState.Stage.Charged;
 
-            Vector3 giant0 = s.GiantJarPos;
+            Vector3 giantPos = s.GiantJarPos;
             float seqStart = Time.time;
-            PoisonJarState.Evt(c.NView, s.JarId, 4, giant0, 0f);
+            PoisonJarState.Evt(c.NView, s.JarId, 4, giantPos, 0f);
             // Iterate over a copy because the jar dictionary is cleared right after, and every
             // carrier gets the same loss timestamp.
             foreach (KeyValuePair<long, PoisonJarState.HeadJar> kv in new List<KeyValuePair<long, PoisonJarState.HeadJar>>(s.Jars))
@@ -112,12 +112,12 @@ namespace Rift.Boss.Skills
 
             // 인원이 바뀌면 그때마다 발판을 새로 짓는다.
             int n = Mathf.Max(1, c.Players().Count);
-            List<Vector3> plates = BuildPlates(c, giant0, n, startDeg, plateRingR);
-            PoisonJarState.Evt(c.NView, n, 5, giant0, startDeg);
+            List<Vector3> plates = BuildPlates(c, giantPos, n, startDeg, plateRingR);
+            PoisonJarState.Evt(c.NView, n, 5, giantPos, startDeg);
 
             for (int attempt = 1; attempt <= attempts; attempt++)
             {
-                PoisonJarState.Evt(c.NView, attempt, 7, giant0, launchWindow);
+                PoisonJarState.Evt(c.NView, attempt, 7, giantPos, launchWindow);
 
                 float keep = launchWindow;
                 float held = 0f;
@@ -145,7 +145,7 @@ namespace Rift.Boss.Skills
                     {
                         empty = false;
                         keep = launchWindow;
-                        PoisonJarState.Evt(c.NView, attempt, 7, giant0, launchWindow);
+                        PoisonJarState.Evt(c.NView, attempt, 7, giantPos, launchWindow);
                     }
                     // Each tick is 0.1 s, matching the wait above; the default 10 s window gives
                     // 100 ticks.
@@ -155,8 +155,8 @@ namespace Rift.Boss.Skills
                     if (onPlates.Count != n)
                     {
                         n = onPlates.Count;
-                        plates = BuildPlates(c, giant0, n, startDeg, plateRingR);
-                        PoisonJarState.Evt(c.NView, n, 5, giant0, startDeg);
+                        plates = BuildPlates(c, giantPos, n, startDeg, plateRingR);
+                        PoisonJarState.Evt(c.NView, n, 5, giantPos, startDeg);
                         // Resetting the cached values forces a fresh mask event after the ring
                         // changes size.
                         lastCount = 0;
@@ -173,7 +173,7 @@ namespace Rift.Boss.Skills
                     {
                         lastMask = mask;
                         lastCount = pressed;
-                        PoisonJarState.Evt(c.NView, mask, 6, giant0, pressed);
+                        PoisonJarState.Evt(c.NView, mask, 6, giantPos, pressed);
                         Plugin.Log.LogInfo($"[Rift] 독 항아리: 발판 mask={mask}, n={n}, pressed={pressed}");
                     }
 
@@ -188,15 +188,15 @@ namespace Rift.Boss.Skills
                 }
 
                 // Earlier failed attempts only announce the miss; the fill level is kept.
-                if (attempt < attempts) PoisonJarState.Evt(c.NView, 0, 10, giant0, s.Filled);
+                if (attempt < attempts) PoisonJarState.Evt(c.NView, 0, 10, giantPos, s.Filled);
                 else
                 {
                     // 마지막 시도 실패만 점유량을 spillKeepRatio 비율로 줄인다.
                     s.Filled = Mathf.FloorToInt(s.Filled * (float)c.Num("spillKeepRatio", 0.5));
-                    PoisonJarState.Evt(c.NView, 1, 10, giant0, s.Filled);
+                    PoisonJarState.Evt(c.NView, 1, 10, giantPos, s.Filled);
                     // Fill and requirement share one float as filled*1000+required, so the
                     // required count must stay below 1000.
-                    PoisonJarState.Evt(c.NView, s.JarId, 3, giant0, s.Filled * 1000f + s.Required);
+                    PoisonJarState.Evt(c.NView, s.JarId, 3, giantPos, s.Filled * 1000f + s.Required);
                     Plugin.Log.LogInfo($"[Rift] 독 항아리: 발판 최종 실패 -> filled={s.Filled}/{s.Required}");
                     s.Current = PoisonJarState.Stage.Filling;
                     result(false);

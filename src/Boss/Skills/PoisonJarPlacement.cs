@@ -72,11 +72,11 @@ namespace Rift.Boss.Skills
                 if (has) return preferred;
             }
             // 후보가 모두 막히면 아레나 중심에서 보스 반대쪽으로 최대 6m, 그것도 막히면 중심.
-            Vector3 centre = arenaCenter - center;
-            centre.y = 0f;
+            Vector3 awayFromBoss = arenaCenter - center;
+            awayFromBoss.y = 0f;
             // If boss and arena centre nearly coincide, forward is used as the direction.
-            centre = centre.sqrMagnitude > 0.01f ? centre.normalized : Vector3.forward;
-            Vector3 fallback = arenaCenter + centre * Mathf.Min(6f, maxR);
+            awayFromBoss = awayFromBoss.sqrMagnitude > 0.01f ? awayFromBoss.normalized : Vector3.forward;
+            Vector3 fallback = arenaCenter + awayFromBoss * Mathf.Min(6f, maxR);
             fallback.y = FloorAt(fallback, arena, floorY);
             if (Blocked(fallback, arena))
             {
@@ -136,12 +136,12 @@ namespace Rift.Boss.Skills
         internal static Vector3 HealZone(JarCtx c)
         {
             float dist = c.Num("healZoneDistance", 12);
-            float quiet = c.Num("healRadius", 4);
+            float healRadius = c.Num("healRadius", 4);
             Vector3 boss = c.Boss.transform.position;
             Vector3 arena = c.Arena != null ? c.Arena.transform.position : boss;
             float floorRadius = c.Arena != null ? c.Arena.FloorRadius : 30f;
             // Keeps the whole heal circle plus 1 m inside the floor.
-            float maxR = Mathf.Max(1f, floorRadius - quiet - 1f);
+            float maxR = Mathf.Max(1f, floorRadius - healRadius - 1f);
             float floorY = PlainsSkillCommon.FloorY(c.Arena, c.Boss);
             Vector3 best = arena;
             for (int i = 0; i < 24; i++)
@@ -155,7 +155,7 @@ namespace Rift.Boss.Skills
                 best = p;
                 // Overlap test adds the heal radius so the two areas stay apart, not only their
                 // centres.
-                if (c.S.HasGiantJar && SwampSkillCommon.Horizontal(p, c.S.GiantJarPos) < c.S.NoPoolRadius + quiet)
+                if (c.S.HasGiantJar && SwampSkillCommon.Horizontal(p, c.S.GiantJarPos) < c.S.NoPoolRadius + healRadius)
                     continue;
                 return p;
             }

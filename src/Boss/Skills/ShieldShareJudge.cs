@@ -294,31 +294,31 @@ namespace Rift.Boss.Skills
             while (Time.time < until)
             {
                 if (!Alive(boss, nview)) { res.Aborted = true; yield break; }
-                List<Player> reinside = Gatherers(boss, arena);
-                int cntre = CountInside(reinside, site, radius);
-                PlainsSkillCommon.Evt(nview, cntre, 96, Vector3.zero, reinside.Count);
+                List<Player> current = Gatherers(boss, arena);
+                int insideCount = CountInside(current, site, radius);
+                PlainsSkillCommon.Evt(nview, insideCount, 96, Vector3.zero, current.Count);
                 // The peak only rises when a wave actually fires; an increase during the
                 // min-interval is retried next tick.
-                if (cntre > gathererPeak)
+                if (insideCount > gathererPeak)
                 {
                     if (Time.time - gatherWaveLastAt >= gatherWaveMinInterval)
                     {
                         gatherWaveLastAt = Time.time;
-                        gathererPeak = cntre;
+                        gathererPeak = insideCount;
                         ShieldShareKnock.GatherWave(p, boss, nview, arena, site, radius, 101);
                     }
                 }
                 else
                 {
                     // A drop lowers the peak, so players re-entering later trigger a fresh wave.
-                    gathererPeak = cntre;
+                    gathererPeak = insideCount;
                 }
                 ShieldShareKnock.ApproachTick(p, boss, arena, site, radius, approachCd);
-                float waitRe = until - Time.time;
-                if (waitRe <= 0f) break;
+                float remaining = until - Time.time;
+                if (remaining <= 0f) break;
                 // The final wait is shortened to the remaining time so judging happens on time,
                 // not up to 0.2 s late.
-                yield return waitRe < 0.2f ? new WaitForSeconds(waitRe) : Tick;
+                yield return remaining < 0.2f ? new WaitForSeconds(remaining) : Tick;
             }
             // 판정 입력(모인 인원과 안/밖)은 여기서 잡혀 타격까지 바뀌지 않음
             List<Player> gatherers = Gatherers(boss, arena);

@@ -146,21 +146,21 @@ namespace Rift.Boss.Skills
 
         private static void KeepChasing(Character minion, ArenaLifecycleComponent arena)
         {
-            MonsterAI mai = minion.GetComponent<MonsterAI>();
+            MonsterAI ai = minion.GetComponent<MonsterAI>();
             ZNetView nview = minion.GetComponent<ZNetView>();
-            if (mai == null || nview == null || !nview.IsOwner()) return;
+            if (ai == null || nview == null || !nview.IsOwner()) return;
             Player closest = Player.GetClosestPlayer(minion.transform.position, (arena != null ? arena.FloorRadius : 50f) * 2.5f);
             if (closest == null) return;
 
             // An existing player target is kept. Clearing the time-since-sensed value stops the AI
             // from losing track of its target and wandering off.
-            if (!(mai.GetTargetCreature() is Player))
+            if (!(ai.GetTargetCreature() is Player))
             {
-                mai.Wakeup();
-                mai.SetAlerted(true);
-                mai.SetTarget(closest);
+                ai.Wakeup();
+                ai.SetAlerted(true);
+                ai.SetTarget(closest);
             }
-            mai.m_timeSinceSensedTargetCreature = 0f;
+            ai.m_timeSinceSensedTargetCreature = 0f;
         }
 
         internal static Character Spawn(GameObject prefab, Character boss, ZNetView nview, ArenaLifecycleComponent arena,
@@ -194,13 +194,13 @@ namespace Rift.Boss.Skills
             RiftAllyPatch.Mark(character);
             go.AddComponent<MonsterSizeLock>().Init(prefab.transform.localScale.x, (float)Plugin.Global.Spawn.MaxSizeMultiplier);
 
-            MonsterAI mai = go.GetComponent<MonsterAI>();
+            MonsterAI ai = go.GetComponent<MonsterAI>();
             Player nearest = Player.GetClosestPlayer(pos, arena.FloorRadius * 2f);
-            if (mai != null && nearest != null)
+            if (ai != null && nearest != null)
             {
-                mai.Wakeup();
-                mai.SetAlerted(true);
-                mai.SetTarget(nearest);
+                ai.Wakeup();
+                ai.SetAlerted(true);
+                ai.SetTarget(nearest);
             }
 
             nview.InvokeRPC(ZNetView.Everybody, "Rift_MtnEvt", new object[] { 0, 21, pos, 0f });

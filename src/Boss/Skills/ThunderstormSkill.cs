@@ -53,23 +53,23 @@ internal static class ThunderstormSkill
                     rounds <= 1 ? 1f : (float)r / (rounds - 1));
                 List<Vector3> strikes = Points(boss, extraStrikes + (isLast ? 2 : 0),
                     strikeRadius, arenaCheckRadius);
-                foreach (Vector3 st in strikes)
+                foreach (Vector3 strike in strikes)
                     nv.InvokeRPC(ZNetView.Everybody, "Rift_StormMark",
-                        new object[] { st, strikeRadius, warn });
+                        new object[] { strike, strikeRadius, warn });
                 yield return new WaitForSeconds(warn);
                 // The boss can die during the warning, so this is checked again before any strike
                 // lands.
                 if (boss == null || boss.IsDead()) yield break;
-                foreach (Vector3 st2 in strikes)
+                foreach (Vector3 strike in strikes)
                     nv.InvokeRPC(ZNetView.Everybody, "Rift_StormStrike",
-                        new object[] { st2, cloudHeight });
-                foreach (Player p2 in Player.GetAllPlayers())
+                        new object[] { strike, cloudHeight });
+                foreach (Player player in Player.GetAllPlayers())
                 {
-                    if (p2 == null || p2.IsDead()) continue;
-                    foreach (Vector3 st3 in strikes)
-                        if (SwampSkillCommon.Horizontal(p2.transform.position, st3) <= strikeRadius)
+                    if (player == null || player.IsDead()) continue;
+                    foreach (Vector3 strike in strikes)
+                        if (SwampSkillCommon.Horizontal(player.transform.position, strike) <= strikeRadius)
                         {
-                            SwampSkillCommon.Hit(boss, nv, p2, damagePercent);
+                            SwampSkillCommon.Hit(boss, nv, player, damagePercent);
                             // A player standing inside several overlapping marks takes only one
                             // hit per round.
                             break;

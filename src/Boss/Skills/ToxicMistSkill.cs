@@ -57,7 +57,7 @@ namespace Rift.Boss.Skills
             float tickInterval = Mathf.Max(0.2f, (float)RiftJson.GetNum(p, "toxicTickInterval", 1));
             double tickPercent = RiftJson.GetNum(p, "toxicTickPercentOfMaxHealth", 0.03);
             float graceSeconds = Mathf.Max(0f, (float)RiftJson.GetNum(p, "toxicGraceSeconds", 3));
-            float cAH = (float)RiftJson.GetNum(p, "contactHeight", 2.5);
+            float contactHeight = (float)RiftJson.GetNum(p, "contactHeight", 2.5);
             float toxicImmuneSeconds = Mathf.Max(0f, (float)RiftJson.GetNum(p, "toxicImmuneSeconds", 15));
             int lightCount = Mathf.Max(1, RiftJson.GetInt(p, "healLightCount", 3));
             float lightRadius = (float)RiftJson.GetNum(p, "healLightRadius", 2.5);
@@ -83,13 +83,13 @@ namespace Rift.Boss.Skills
                 : castTime;
             var domeIds = new List<int>();
             var lightIds = new List<int>();
-            int floorEvP = 0;
+            int floorEvtId = 0;
             try
             {
                 // 시전 전조 애니메이션
                 MistSkillCommon.Taunt(boss, "rift_taunt_toxic_mist");
                 castAnimTrigger = PlainsSkillCommon.ResolveCastTrigger(boss, castAnimTrigger);
-                var eye = SwampSkillCommon.BeginCast(boss, castAnimTrigger, false);
+                var castAi = SwampSkillCommon.BeginCast(boss, castAnimTrigger, false);
                 // EndCast runs however the cast wait ends, including an exception or disposal
                 // mid-wait.
                 try
@@ -98,7 +98,7 @@ namespace Rift.Boss.Skills
                 }
                 finally
                 {
-                    SwampSkillCommon.EndCast(eye);
+                    SwampSkillCommon.EndCast(castAi);
                 }
                 if (!MistSkillCommon.CanRun(boss, stopAtHpPercent)) yield break;
                 ArenaLifecycleComponent arena = MountainSkillCommon.FindArena(boss.transform.position);
@@ -136,8 +136,8 @@ namespace Rift.Boss.Skills
                     owner.Lights.Add(lightId, point, lightRadius, castStart + lightDisplaySeconds + 1f);
                     MistSkillCommon.Evt(nview, MistSkillCommon.NextId(), 32, point, lightDisplaySeconds);
                 }
-                floorEvP = MistSkillCommon.NextId();
-                MistSkillCommon.Evt(nview, floorEvP, 30, arenaCenter, floorRadius);
+                floorEvtId = MistSkillCommon.NextId();
+                MistSkillCommon.Evt(nview, floorEvtId, 30, arenaCenter, floorRadius);
                 // The first damage tick waits out the grace period.
                 float nextTick = castStart + graceSeconds;
                 float nextDome = castStart;
@@ -165,7 +165,7 @@ namespace Rift.Boss.Skills
                         // Healing updates every frame, not just on damage ticks.
                         healSystem?.Update(owner, player, now);
                         if (!tickDue) continue;
-                        if (Mathf.Abs(pp.y - castY) > cAH) continue;    // 높이 밴드 밖에는 판정하지 않는다
+                        if (Mathf.Abs(pp.y - castY) > contactHeight) continue;    // 높이 밴드 밖에는 판정하지 않는다
                         if (immuneUntil.TryGetValue(pid, out float until) && now < until) continue;
                         SwampSkillCommon.Hit(boss, nview, player, tickPercent);
                     }
@@ -180,9 +180,9 @@ namespace Rift.Boss.Skills
                 // The view is fetched again because the boss may be gone by cleanup time.
                 ZNetView cleanupView = boss != null ? boss.GetComponent<ZNetView>() : null;
                 foreach (int id in lightIds) owner.Lights.Remove(id);
-                // floorEvP stays 0 until the floor event is sent. It is reused so the closing
+                // floorEvtId stays 0 until the floor event is sent. It is reused so the closing
                 // event targets the same id.
-                if (floorEvP != 0) MistSkillCommon.Evt(cleanupView, floorEvP, 31, Vector3.zero, 0f);
+                if (floorEvtId != 0) MistSkillCommon.Evt(cleanupView, floorEvtId, 31, Vector3.zero, 0f);
                 foreach (int id in domeIds) MistSkillCommon.Evt(cleanupView, id, 135, Vector3.zero, 0f);
             }
         }

@@ -58,8 +58,8 @@ namespace Rift.Boss.Skills
                     lightMap["name"] = RiftJson.GetStr(p, "witchLightStatusName", "RiftWitchLight");
                     var lightStatus = MountainSkillCommon.BuildStatus(
                         lightMap, "rift_temp_witchlight", lightPrefabName, null);
-                    var arenaPos = MountainSkillCommon.FindArena(boss.transform.position);
-                    var floorY = arenaPos != null ? arenaPos.transform.position.y : boss.transform.position.y;
+                    var arena = MountainSkillCommon.FindArena(boss.transform.position);
+                    var floorY = arena != null ? arena.transform.position.y : boss.transform.position.y;
                     var spawnCenter = new Vector3(
                         boss.transform.position.x, floorY, boss.transform.position.z);
                     var pos = new List<Vector3>();
@@ -219,8 +219,8 @@ namespace Rift.Boss.Skills
             lightMap["name"] = RiftJson.GetStr(p, "witchLightStatusName", "RiftWitchLight");
             var lightStatus = MountainSkillCommon.BuildStatus(
                 lightMap, "rift_temp_witchlight", lightPrefabName, null);
-            var arenaPos = MountainSkillCommon.FindArena(boss.transform.position);
-            var floorY = arenaPos != null ? arenaPos.transform.position.y : boss.transform.position.y;
+            var arena = MountainSkillCommon.FindArena(boss.transform.position);
+            var floorY = arena != null ? arena.transform.position.y : boss.transform.position.y;
             var spawnCenter = new Vector3(
                 boss.transform.position.x, floorY, boss.transform.position.z);
             for (var i = 0; i < lightCount; i++)
