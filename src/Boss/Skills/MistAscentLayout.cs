@@ -125,8 +125,7 @@ namespace Rift.Boss.Skills
         /// <summary>The ledge's outer edge: the floor radius less the outer inset.</summary>
         internal float LedgeOuter(float floorRadius)
         {
-            float v = floorRadius - LedgeOuterInset;
-            return v;
+            return floorRadius - LedgeOuterInset;
         }
     }
 

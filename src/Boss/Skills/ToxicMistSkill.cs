@@ -103,7 +103,7 @@ namespace Rift.Boss.Skills
                 if (!MistSkillCommon.CanRun(boss, stopAtHpPercent)) yield break;
                 ArenaLifecycleComponent arena = MountainSkillCommon.FindArena(boss.transform.position);
                 Vector3 arenaCenter = arena != null ? arena.transform.position : boss.transform.position;
-                float floorRadius = arena != null ? (float)arena.FloorRadius : 25f;
+                float floorRadius = arena != null ? arena.FloorRadius : 25f;
                 float castY = MistLevel.BaseY(owner, arena, boss);
                 float castStart = Time.time;
                 int playerCount = ArenaPlayerCount.Get(boss, arena, arenaCheckRadius);
