@@ -203,7 +203,7 @@ namespace Rift.Boss.Skills
             pieces.AddRange(tiles);
             pieces.Add(new AscentPiece { Kind = 3, X = center.x, Z = center.z,
                 Radius = c.BossR, Top = c.BossTop, SpawnMs = nowMs });
-            pieces.Add(new AscentPiece { Kind = 4, X = center.x, Z = center.z,
+            pieces.Add(new AscentPiece { Kind = KindLedge, X = center.x, Z = center.z,
                 Radius = c.LedgeOuter(floorR), Top = c.LedgeTop, Yaw = ledgeAngleRad * Mathf.Rad2Deg, SpawnMs = nowMs });
             // The platform and ledge are already in pieces here, so rocks are tested against them
             // too. Blocked skips the ledge.
@@ -405,7 +405,7 @@ namespace Rift.Boss.Skills
             {
                 // The ledge is centred on the arena with radius floorR − 1, so its distance test
                 // would reject every rock; it has to be skipped.
-                if (o.Removed || o.Kind == 4) continue;
+                if (o.Removed || o.Kind == KindLedge) continue;
                 float d = new Vector2(o.X - x, o.Z - z).magnitude;
                 if (o.Kind == 2)
                 {

@@ -19,7 +19,7 @@ namespace Rift.Boss.Skills
             var wait = new WaitForSeconds(c.PoisonTickInterval);
             try
             {
-                while (boss != null && !boss.IsDead() && (st.State == 1 || st.State == 2))
+                while (boss != null && !boss.IsDead() && (st.State == MistAscentState.Climbing || st.State == MistAscentState.Upper))
                 {
                     // The wait comes first, so the first damage lands one full interval after the
                     // loop starts.
@@ -30,7 +30,7 @@ namespace Rift.Boss.Skills
                     if (nview == null || !nview.IsValid() || !nview.IsOwner()) yield break;
                     if (!st.PoisonOn) continue;
                     // The state is checked again because it can change during the wait.
-                    if (st.State != 1 && st.State != 2) continue;
+                    if (st.State != MistAscentState.Climbing && st.State != MistAscentState.Upper) continue;
                     // PoisonLevel is relative to Y0, so this is the surface's world height.
                     float level = st.Y0 + st.PoisonLevel(PlainsSkillCommon.NowMs());
                     var arena = MountainSkillCommon.FindArena(boss.transform.position);

@@ -14,7 +14,7 @@ namespace Rift.Boss.Skills
             float arenaCheckRadius, double stopAtHp)
         {
             MistAscentState st = owner.Ascent;
-            if (!((st.State == 1 || st.State == 2) && MistSkillCommon.CanRun(boss, stopAtHp))) yield break;
+            if (!((st.State == MistAscentState.Climbing || st.State == MistAscentState.Upper) && MistSkillCommon.CanRun(boss, stopAtHp))) yield break;
             ZNetView nview = boss.GetComponent<ZNetView>();
             ArenaLifecycleComponent arena = MountainSkillCommon.FindArena(boss.transform.position);
             if (nview == null || arena == null) yield break;
@@ -45,7 +45,7 @@ namespace Rift.Boss.Skills
             // Example: FloorR 30 and inset 0.5 give DeckOuter 29.5 and LeashRadius 27.5.
             st.DeckOuter = Mathf.Max(c.BossR + 1f, st.FloorR - outerInset);
             st.DeckBuiltMs = PlainsSkillCommon.NowMs();
-            st.DeckBuilt = true; st.State = 3; st.LeashRadius = st.DeckOuter - 2f;
+            st.DeckBuilt = true; st.State = MistAscentState.Deck; st.LeashRadius = st.DeckOuter - 2f;
             // Saved after every deck field and State 3 are set, before the rise event.
             st.Save(nview);
             // Example: 3 rings and 16 sectors send 316.

@@ -20,7 +20,7 @@ namespace Rift.Boss.Skills
         {
             MistAscentState st = owner != null ? owner.Ascent : null;
             // A stop threshold of 0 means only the boss's own run state is checked.
-            if (!(st != null && st.State == 3 && st.DeckBuilt && MistSkillCommon.CanRun(boss, 0))) return;
+            if (!(st != null && st.State == MistAscentState.Deck && st.DeckBuilt && MistSkillCommon.CanRun(boss, 0))) return;
             // Any non-altar guide stone already on the deck blocks a new one, so repeated calls
             // create at most one.
             if (FindDeckStones(st).Count > 0) return; // 이미 있음 - 중복 생성 금지

@@ -86,7 +86,7 @@ namespace Rift.Boss.Skills
         {
             // While an ascent is active (State not 0), its center replaces the arena or boss
             // position.
-            return owner.Ascent.State != 0 ? owner.Ascent.Center
+            return owner.Ascent.State != MistAscentState.None ? owner.Ascent.Center
                 : arena != null ? arena.transform.position : boss.transform.position;
         }
         // 초기 배치: 힐러 슬롯 위치에 먼저 두고, 나머지는 보스 후방에 둔다.

@@ -18,7 +18,7 @@ internal static class MistLevel
         var st = owner != null ? owner.Ascent : null;
         // Absolute height: the deck top is stored relative to Y0. Before the deck is built, state
         // 3 still uses the floor.
-        if (st != null && st.State == 3 && st.DeckBuilt) return st.Y0 + st.DeckTop;
+        if (st != null && st.State == MistAscentState.Deck && st.DeckBuilt) return st.Y0 + st.DeckTop;
         return PlainsSkillCommon.FloorY(arena, boss);
     }
 
@@ -29,7 +29,7 @@ internal static class MistLevel
         st = owner != null ? owner.Ascent : null;
         cfg = null;
         // Only state 2 counts as climbing. Any other state returns false with cfg null.
-        if (st == null || st.State != 2) return false;
+        if (st == null || st.State != MistAscentState.Upper) return false;
         cfg = new AscentCfg(owner.PhaseParams("mist_ascent"));
         return true;
     }
@@ -47,7 +47,7 @@ internal static class MistLevel
         // With no ascent state the plain floor is used and pos is left unchanged.
         if (st == null) return floorY;
         // once on the top the deck is the plane.
-        if (st.State == 3 && st.DeckBuilt) return st.Y0 + st.DeckTop;
+        if (st.State == MistAscentState.Deck && st.DeckBuilt) return st.Y0 + st.DeckTop;
 
         // ONLY on the upper deck: pick inside the deck radius. Otherwise ground.
         if (!TryUpper(boss, out _, out var cfg)) return floorY;
