@@ -54,7 +54,7 @@ namespace Rift.Boss.Skills
                 if (eggFieldOn) MistEggFieldSkill.ClearWeaken(boss);
                 int chosenRole = MistRoleVote.Chosen(owner.Roles);
                 // Only mark roles are announced.
-                if (MistRoleLogic.IsMarkRole(chosenRole)) MistRoleAnnounce.Send(boss, 1, chosenRole);
+                if (MistRoleLogic.IsMarkRole(chosenRole)) MistRoleAnnounce.Send(boss, MistRoleAnnounce.Chosen, chosenRole);
                 int startPlayers = ArenaPlayerCount.Get(boss, MountainSkillCommon.FindArena(boss.transform.position), arenaCheckRadius);
                 int startSeekers, startGjalls, startBrutes;
                 // Start summon counts depend on the player count at this moment only.

@@ -23,7 +23,7 @@ namespace Rift.Boss.Skills
             List<Player> players = MistRolesSkill.Targets(boss, arena, arenaCheckRadius);
             if (players.Count == 0) yield break;
             string bossKey = MistDamageLog.KeyOf(nview); if (bossKey == null) yield break;
-            MistRoleCoach.Announce(owner, boss, 7, players.Count);
+            MistRoleCoach.Announce(owner, boss, MistRoleCoach.SkillCrown, players.Count);
             // Masked to 16 bits, so the round id wraps after 65535. All events of this cast share
             // it.
             int round = (++_round) & 0xffff;

@@ -38,7 +38,7 @@ namespace Rift.Boss.Skills {
             List<Player> players = MistRolesSkill.Targets(boss, arena, arenaCheckRadius);
             Player target = Choose(owner, boss, players, null);
             if (target == null) yield break;
-            MistRoleCoach.Announce(owner, boss, 4, players.Count);
+            MistRoleCoach.Announce(owner, boss, MistRoleCoach.SkillPincer, players.Count);
             float floorY = MistLevel.BaseY(owner, arena, boss);
             Vector3 floor = new Vector3(boss.transform.position.x, floorY, boss.transform.position.z);
             Vector3 dir = DirTo(boss, target);

@@ -64,7 +64,7 @@ namespace Rift.Boss.Skills
             MistSkillCommon.Taunt(boss, "rift_taunt_rings");
 
             var arena = MountainSkillCommon.FindArena(boss.transform.position);
-            if (useRoles) MistRoleCoach.Announce(owner, boss, MistRoleAnnounce.HealerWave, MistRolesSkill.Targets(boss, arena, arenaCheckRadius).Count);
+            if (useRoles) MistRoleCoach.Announce(owner, boss, MistRoleCoach.SkillRings, MistRolesSkill.Targets(boss, arena, arenaCheckRadius).Count);
             // 난입으로 인원이 바뀐 만큼 하수인 수를 맞춘다
             MistCycle3Skill.TrimMinionsToPlayers(boss, arena, arenaCheckRadius);
             var floorY = MistLevel.BaseY(owner, arena, boss);

@@ -71,7 +71,7 @@ internal static class MistRoleBattleSkill {
         // A yield break inside this try still runs Cleanup in finally, so the multipliers and
         // visuals are reset on early exits too.
         try {
-            MistRoleAnnounce.Send(boss, 2, role);
+            MistRoleAnnounce.Send(boss, MistRoleAnnounce.BattleStart, role);
             baseAI = SwampSkillCommon.BeginCast(boss, PlainsSkillCommon.ResolveCastTrigger(boss, ""), false);
             if (role == MistRoleVote.Tank && bossZdo != null) {
                 bossZdo.Set("Rift_AtkMult", priorAtk * (float)RiftJson.GetNum(p, "tankBossAtkMult", 1.5d));
@@ -84,8 +84,8 @@ internal static class MistRoleBattleSkill {
                 takenSet = true;
             }
             if (role == MistRoleVote.Healer) {
-                MistRoleAnnounce.Send(boss, 5, role);
-                MistSkillCommon.Evt(nview, 0, 62, boss.transform.position,
+                MistRoleAnnounce.Send(boss, MistRoleAnnounce.HealerWave, role);
+                MistSkillCommon.Evt(nview, 0, MistRoleAnnounce.HealerStartHpEvent, boss.transform.position,
                     (float)RiftJson.GetNum(p, "healerStartHpRatio", 0.5d));
                 owner.StartCoroutine(HealerWave(boss, nview, p, arenaCheckRadius, stopAtHp, true));
                 owner.StartCoroutine(MistHealZoneSkill.Run(owner, boss, p, arenaCheckRadius, stopAtHp));
@@ -156,7 +156,7 @@ internal static class MistRoleBattleSkill {
                 foreach (Player target in MistSkillCommon.ArenaPlayers(boss, arena, arenaCheckRadius))
                     SwampSkillCommon.Hit(boss, nview, target, fail);
             }
-            MistRoleAnnounce.Send(boss, cleared ? 3 : 4, role);
+            MistRoleAnnounce.Send(boss, cleared ? MistRoleAnnounce.BattleClear : MistRoleAnnounce.BattleFail, role);
             Plugin.Log.LogInfo($"[Rift] 4페이즈 역할 전투 종료: {(cleared ? "불씨 모두 끔" : "시간 초과")}, 불씨 {won}/{lights.Count}");
             // The keep count comes from the players still present at the end, not at the start.
             if (cleared) TrimToBrutes(boss, arena, MistBruteTrimMath.KeepCount(MistSkillCommon.ArenaPlayers(boss, arena, arenaCheckRadius).Count));

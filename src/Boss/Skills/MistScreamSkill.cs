@@ -100,7 +100,7 @@ namespace Rift.Boss.Skills
 
             if (useRoles)
             {
-                MistRoleCoach.Announce(owner, boss, 2,
+                MistRoleCoach.Announce(owner, boss, MistRoleCoach.SkillScream,
                     MistSkillCommon.ArenaPlayers(boss, arena, arenaCheckRadius).Count);
             }
 

@@ -84,7 +84,7 @@ internal static class MistVerdictSkill
             if (!MistSkillCommon.CanRun(boss, stopAtHp)) yield break;
             MistLanternSkill.Begin(owner, boss, stopAtHp, arenaCheckRadius, solo: false);
             List<Player> players = MistRolesSkill.Targets(boss, arena, arenaCheckRadius);
-            if (MistRoleCoach.IsSolo(owner, players.Count)) MistRoleCoach.Announce(owner, boss, 1, players.Count);
+            if (MistRoleCoach.IsSolo(owner, players.Count)) MistRoleCoach.Announce(owner, boss, MistRoleCoach.SkillJudge, players.Count);
             else
             {
                 MistSkillCommon.Evt(nview, 9, StTutorial, center, 0f);
