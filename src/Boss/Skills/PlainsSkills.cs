@@ -139,7 +139,7 @@ namespace Rift.Boss.Skills
                 ai.SetTarget(p);
             }
 
-            PlainsSkillCommon.Evt(_nview, 0, 94, pos, 0f);
+            PlainsSkillCommon.Evt(_nview, 0, (int)RiftEventLog.PlainsVfxType.SummonFlash, pos, 0f);
             return ch;
         }
 

@@ -83,7 +83,7 @@ namespace Rift.Boss.Skills
                 if (Time.time < _nextHitEvt) return;
                 if (HitBossView == null || !HitBossView.IsValid() || hit.GetTotalDamage() <= 0f) return;
                 _nextHitEvt = Time.time + HitEvtInterval;
-                PlainsSkillCommon.Evt(HitBossView, 1, 87, hit.m_point, 0f);
+                PlainsSkillCommon.Evt(HitBossView, 1, (int)RiftEventLog.PlainsVfxType.VolcanoRise, hit.m_point, 0f);
             }
         }
 
@@ -151,7 +151,7 @@ namespace Rift.Boss.Skills
         private static void Shout(ZNetView nview, string textKey)
         {
             int i = RiftYagluthTexts.IndexOf(textKey);
-            if (i >= 0) PlainsSkillCommon.Evt(nview, i, 99, Vector3.zero, 0f);
+            if (i >= 0) PlainsSkillCommon.Evt(nview, i, (int)RiftEventLog.PlainsVfxType.BossShout, Vector3.zero, 0f);
         }
 
         /// <summary>마일스톤 값(0-1) → 해당 대사 키.</summary>
@@ -262,7 +262,7 @@ namespace Rift.Boss.Skills
                     Vector3 keepPoint = AnchorPoint(boss.transform.position, center, anchorDistance);
 
                     // ── 시전: 앵커에 고정, 무적, 피격 시 알림(4초에 1회).
-                    PlainsSkillCommon.Evt(nview, 0, 85, keepPoint, castSeconds);
+                    PlainsSkillCommon.Evt(nview, 0, (int)RiftEventLog.PlainsVfxType.RageCharge, keepPoint, castSeconds);
                     Shout(nview, "rift_yag_charge_start");
                     // The earlier value is saved so RestoreInvuln can hand back a longer
                     // invulnerability set by something else.
@@ -293,7 +293,7 @@ namespace Rift.Boss.Skills
                     if (invulnSet) RestoreInvuln(zdo, invulnPrev);
                     invulnSet = false;
                     RageVolcanoBody.ImmuneBoss = null;
-                    PlainsSkillCommon.Evt(nview, 0, 86, boss.transform.position, 0f);
+                    PlainsSkillCommon.Evt(nview, 0, (int)RiftEventLog.PlainsVfxType.RageChargeEnd, boss.transform.position, 0f);
 
                     // ── 화산 등장: 아레나 중앙에 몸체와 소환 관리자.
                     if (!Alive(boss, nview, arena)) yield break;
@@ -301,13 +301,13 @@ namespace Rift.Boss.Skills
                     if (volcano == null) { Plugin.Log.LogWarning("[Rift] rage_volcano: 화산 몸체를 만들지 못해 중단"); yield break; }
                     owner.StartCoroutine(RageVolcanoBody.NormalizeAfterMods(volcano, boss, p));
                     keeper = new RageVolcanoSpawns(p, nview, arena, center);
-                    PlainsSkillCommon.Evt(nview, 0, 87, center, volcanoRadius);
+                    PlainsSkillCommon.Evt(nview, 0, (int)RiftEventLog.PlainsVfxType.VolcanoRise, center, volcanoRadius);
                     Shout(nview, "rift_yag_volcano_rise");
 
                     // ── 게이지: 화산 체력이 깎인 비율만큼 차오르고, 화산이 죽거나 제한 시간이 지나면 끝난다.
                     zdo.Set(GaugeKey, 0f);
                     zdo.Set(EndTimeKey, (float)(ZNet.instance.GetTimeSeconds() + limit));
-                    PlainsSkillCommon.Evt(nview, 1, 88, Vector3.zero, limit);
+                    PlainsSkillCommon.Evt(nview, 1, (int)RiftEventLog.PlainsVfxType.VolcanoGauge, Vector3.zero, limit);
                     chargingSet = true;
                     float deadline = Time.time + limit;
                     float nextAnchorRefresh = Time.time + 5f;
@@ -347,22 +347,22 @@ namespace Rift.Boss.Skills
                     }
                     zdo.Set(GaugeKey, gauge);
                     zdo.Set(EndTimeKey, 0f);
-                    PlainsSkillCommon.Evt(nview, 0, 88, Vector3.zero, 0f);
+                    PlainsSkillCommon.Evt(nview, 0, (int)RiftEventLog.PlainsVfxType.VolcanoGauge, Vector3.zero, 0f);
                     chargingSet = false;
 
                     // ── 분노의 폭발: 시간 초과이고 게이지가 기준 미만이면 아레나 안 플레이어에게 최대 HP 비율 피해 후 대기.
                     if (timedOut && gauge < wrathRatio)
                     {
-                        PlainsSkillCommon.Evt(nview, 0, 92, boss.transform.position, wrathRadius);
+                        PlainsSkillCommon.Evt(nview, 0, (int)RiftEventLog.PlainsVfxType.WrathWave, boss.transform.position, wrathRadius);
                         Shout(nview, "rift_yag_wrath");
                         Wrath(boss, nview, arena, wrathPercent);
-                        PlainsSkillCommon.Evt(nview, 0, 93, Vector3.zero, wrathStun);
+                        PlainsSkillCommon.Evt(nview, 0, (int)RiftEventLog.PlainsVfxType.LocalStun, Vector3.zero, wrathStun);
                         yield return new WaitForSeconds(wrathStun + 0.3f);
                         if (!Alive(boss, nview, arena)) yield break;
                     }
 
                     // ── 화산 폭발: 소환물과 몸체 제거, 보스 피해, 게이지에 비례한 기절.
-                    PlainsSkillCommon.Evt(nview, 0, 89, center, volcanoRadius);
+                    PlainsSkillCommon.Evt(nview, 0, (int)RiftEventLog.PlainsVfxType.VolcanoExplode, center, volcanoRadius);
                     Shout(nview, timedOut ? "rift_yag_timeout_blast" : "rift_yag_success");
                     keeper.DestroyAll();
                     if (volcano != null && !volcano.IsDead()) ArenaLifecycleComponent.DestroyNet(volcano.GetComponent<ZNetView>());
@@ -373,10 +373,10 @@ namespace Rift.Boss.Skills
                     // gauge 0.6 give 26 s. A full gauge, including a killed volcano, gives
                     // stunMax.
                     float stunSec = stunMin + (stunMax - stunMin) * Mathf.Clamp01(gauge);
-                    PlainsSkillCommon.Evt(nview, 0, 90, boss.transform.position, stunSec);
+                    PlainsSkillCommon.Evt(nview, 0, (int)RiftEventLog.PlainsVfxType.BossStun, boss.transform.position, stunSec);
                     yield return PlainsSkillCommon.StaggerBoss(boss, stunSec);
                     if (boss != null && nview != null && nview.IsValid())
-                        PlainsSkillCommon.Evt(nview, 0, 91, boss.transform.position, 0f);
+                        PlainsSkillCommon.Evt(nview, 0, (int)RiftEventLog.PlainsVfxType.BossStunEnd, boss.transform.position, 0f);
                 }
                 finally
                 {
@@ -392,8 +392,8 @@ namespace Rift.Boss.Skills
                         zdo.Set(EndTimeKey, 0f);
                         // The end events are sent again only for stages that were left without
                         // their normal end, so client VFX do not stay stuck.
-                        if (invulnSet) PlainsSkillCommon.Evt(nview, 0, 86, boss.transform.position, 0f);
-                        if (chargingSet) PlainsSkillCommon.Evt(nview, 0, 88, Vector3.zero, 0f);
+                        if (invulnSet) PlainsSkillCommon.Evt(nview, 0, (int)RiftEventLog.PlainsVfxType.RageChargeEnd, boss.transform.position, 0f);
+                        if (chargingSet) PlainsSkillCommon.Evt(nview, 0, (int)RiftEventLog.PlainsVfxType.VolcanoGauge, Vector3.zero, 0f);
                     }
                     if (keeper != null) keeper.DestroyAll();
                     if (volcano != null && !volcano.IsDead()) ArenaLifecycleComponent.DestroyNet(volcano.GetComponent<ZNetView>());
