@@ -72,10 +72,10 @@ namespace Rift.Arena
                     {
                         // 최초 생성 때만 박는다
                         publishZdo.Set("Rift_DungeonSeed", dungeonSeed);
-                        publishZdo.Set("Rift_DungeonGenVer", 4);
+                        publishZdo.Set("Rift_DungeonGenVer", Rift.Dungeon.Gen.DungeonGenerator.GenVersion);
                         publishZdo.Set("Rift_DungeonTplHash", DungeonGenResource.TplHashText);
-                        publishZdo.Set("Rift_DungeonDoorVer", 1);
-                        publishZdo.Set("Rift_DungeonTrapVer", 8);
+                        publishZdo.Set("Rift_DungeonDoorVer", DungeonDoorPlan.DoorPlanVersion);
+                        publishZdo.Set("Rift_DungeonTrapVer", DungeonTrapPlan.TrapPlanVersion);
                         // Records -2 when no DungeonBuilder is present.
                         publishZdo.Set("Rift_DungeonGenAttempt",
                             arenaObj.GetComponent<DungeonBuilder>()?.GenAttempt ?? -2);

@@ -190,7 +190,7 @@ internal static class RiftGatewaySpawner
         if (dungeonSeed > 0 && zdo.GetInt("Rift_DungeonSeed", 0) == 0)
         {
             zdo.Set("Rift_DungeonSeed", dungeonSeed);
-            zdo.Set("Rift_DungeonGenVer", 4);
+            zdo.Set("Rift_DungeonGenVer", Rift.Dungeon.Gen.DungeonGenerator.GenVersion);
         }
 
         // Every event gate is kept, whereas SpawnAbove keeps only party gates.
