@@ -1055,7 +1055,7 @@ namespace Rift.Boss
                 long invuln = zdo != null ? zdo.GetLong("Rift_InvulnUntil", 0L) : 0L;
                 // A pass is refused while an invulnerability window is still in the future, while
                 // Ascent is in state 1 or 4, or while any crossed threshold has not fired yet.
-                return invuln > PlainsSkillCommon.NowMs() || Ascent.State == 1 || Ascent.State == 4 || PendingPhaseCount() > 0;
+                return invuln > PlainsSkillCommon.NowMs() || Ascent.State == MistAscentState.Climbing || Ascent.State == MistAscentState.Collapsing || PendingPhaseCount() > 0;
             }
         }
 
@@ -1103,7 +1103,7 @@ namespace Rift.Boss
             if (ai != null) ai.enabled = true;
             // Saved speeds are restored only when Ascent is idle; otherwise the anchor depth and
             // speeds are left as they are.
-            if (AnchorDepth > 0 && Ascent.State == 0)
+            if (AnchorDepth > 0 && Ascent.State == MistAscentState.None)
             {
                 var saved = AnchorSavedSpeeds;
                 _boss.m_speed = saved.x;

@@ -34,7 +34,7 @@ namespace Rift.Boss.Skills
             AshFanMaze.GroupPlan plan = null;
             AshMazeFlowMath.FanStage stage = AshMazeFlowMath.FanStage.Fresh;
             AshFanMaze.Layout fan;
-            if (st.State == 0)
+            if (st.State == MistAscentState.None)
             {
                 List<Player> targets = MistAscentSkill.Targets(boss, arena, arenaCheckRadius);
                 // Unity's integer Range excludes the upper bound, so the seed is 1..int.MaxValue-1
@@ -134,7 +134,7 @@ namespace Rift.Boss.Skills
                 st.Guard.Release(boss);
                 st.Guard.Unpin(owner, boss);
                 // AshAscend2Skill only runs when State is exactly 2.
-                st.State = 2;
+                st.State = MistAscentState.Upper;
                 st.LeashRadius = c.BossR;
                 st.Save(nview);
                 // The event value is 1 when the maze ended by timeout, otherwise 0.
@@ -384,7 +384,7 @@ namespace Rift.Boss.Skills
             int violations;
             List<AscentPiece> pieces = AshFanPieces.GenerateFanMaze(c, fan, st.Center, floorR, PlainsSkillCommon.NowMs(), out violations);
             st.Pieces.AddRange(pieces);
-            st.State = 1;
+            st.State = MistAscentState.Climbing;
             st.MazeText = AshFanMaze.Encode(fan);
             st.Fan = fan;
             st.Save(nview);

@@ -53,7 +53,7 @@ namespace Rift.Boss.Skills
         internal static IEnumerator RunOnce(BossPhaseController owner, Character boss, Dictionary<string, object> ap1, Dictionary<string, object> p2, float arenaCheckRadius, double stopAtHp, Result result)
         {
             MistAscentState st = owner.Ascent;
-            if (st.State != 2 || !MistSkillCommon.CanRun(boss, stopAtHp)) yield break;
+            if (st.State != MistAscentState.Upper || !MistSkillCommon.CanRun(boss, stopAtHp)) yield break;
             ZNetView nview = boss.GetComponent<ZNetView>();
             ZDO zdo = nview != null && nview.IsValid() ? nview.GetZDO() : null;
             if (zdo == null) yield break;

@@ -62,7 +62,7 @@ namespace Rift.Boss.Skills
                 while (true)
                 {
                     if (!MistSkillCommon.CanRun(boss, stopAtHp)) break;
-                    if (!useAscent || owner.Ascent.State != 2)
+                    if (!useAscent || owner.Ascent.State != MistAscentState.Upper)
                     {
                         yield return wait;
                         continue;

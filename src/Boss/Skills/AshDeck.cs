@@ -67,7 +67,7 @@ namespace Rift.Boss.Skills {
             if (owner == null || boss == null) return null;
             MistAscentState st = owner.Ascent;
             ZNetView nv = boss.GetComponent<ZNetView>();
-            if (st == null || nv == null || st.State != 2) return null;
+            if (st == null || nv == null || st.State != MistAscentState.Upper) return null;
             AscentCfg cfg = new AscentCfg(ascentParams);
             if (!cfg.IsRing) return null;
             Rift.Arena.ArenaLifecycleComponent arena = MountainSkillCommon.FindArena(boss.transform.position);

@@ -30,7 +30,7 @@ namespace Rift.Boss.Skills
         {
             MistAscentState st = owner != null ? owner.Ascent : null;
             // Stones are only placed while the ascent is in state 2.
-            if (st == null || st.State != 2 || !MistSkillCommon.CanRun(boss, 0.0)) return;
+            if (st == null || st.State != MistAscentState.Upper || !MistSkillCommon.CanRun(boss, 0.0)) return;
             Vector3 p = Position(st, c);
             // Skips placement if a stone already stands here, so repeated calls never stack
             // duplicates.
@@ -51,7 +51,7 @@ namespace Rift.Boss.Skills
         internal static void Remove(MistAscentState st, AscentCfg c)
         {
             // Removal runs in any nonzero state, not only in state 2 where Ensure places.
-            if (st == null || st.State == 0) return;
+            if (st == null || st.State == MistAscentState.None) return;
             foreach (var stone in Find(Position(st, c)))
                 ArenaLifecycleComponent.DestroyNet(stone.GetComponent<ZNetView>());
         }

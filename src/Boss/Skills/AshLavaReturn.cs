@@ -139,7 +139,7 @@ namespace Rift.Boss.Skills
             string hintDiag = null; // 진단: 상태가 바뀐 때만 출력
             Character boss = deck.Boss;
             ZNetView nview = deck.NView;
-            while (!handle.Stop && boss != null && !boss.IsDead() && deck.St.State == 2)
+            while (!handle.Stop && boss != null && !boss.IsDead() && deck.St.State == MistAscentState.Upper)
             {
                 yield return tick;
                 // Non-owners exit, so only the owner moves players and sends events.
