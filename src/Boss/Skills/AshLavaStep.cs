@@ -51,7 +51,7 @@ namespace Rift.Boss.Skills
         internal float FloorR;               // 재단 반경
         internal float OuterR;               // 바깥 연결 계단 바깥 가장자리
         internal float BossX, BossZ;         // 보스 현재 위치
-        internal readonly List<(float X, float Z, float Dist)> Players = new List<(float X, float Z, float Dist)>();
+        internal readonly List<(float X, float Y, float Z)> Players = new List<(float X, float Y, float Z)>();
         internal readonly List<(float X, float Z, float R)> Blockers = new List<(float X, float Z, float R)>();
     }
 }
