@@ -46,8 +46,8 @@ namespace Rift.Audio
                     float bubbleWave = Mathf.Sin(900f * t)
                         * Mathf.Exp(-(i % 800) / 120f);
                     // 페이드 인·아웃과 점점 커지는 스웰
-                    float env = Mathf.Min(1f, i / (float)(SampleRate * 0.2f)) * Mathf.Lerp(0.5f, 1f, norm)
-                        * Mathf.Min(1f, (n - i) / (float)(SampleRate * 0.3f));
+                    float env = Mathf.Min(1f, i / (SampleRate * 0.2f)) * Mathf.Lerp(0.5f, 1f, norm)
+                        * Mathf.Min(1f, (n - i) / (SampleRate * 0.3f));
                     // The low-passed noise is small, so it is boosted by 3.5 before the shared 0.5
                     // master gain.
                     data[i] = (lp * 3.5f * quiver + bubble * bubbleWave) * env * 0.5f;
@@ -101,7 +101,7 @@ namespace Rift.Audio
                     // 소프트 클리핑
                     float mix = (float)Math.Tanh((pop * 1.2f + burst + acid + clingMask) * 1.15f);
                     // A 3 ms fade-in (about 66 samples) keeps the first sample from clicking.
-                    data[i] = mix * Mathf.Min(1f, i / (float)(SampleRate * 0.003f));
+                    data[i] = mix * Mathf.Min(1f, i / (SampleRate * 0.003f));
                 }
                 // Starting at 0.0001 instead of zero keeps the division finite if the buffer were
                 // silent.

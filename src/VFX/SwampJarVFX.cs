@@ -555,7 +555,7 @@ namespace Rift.VFX
                             {
                                 // Only the local player is healed by their own pour, once per
                                 // Poured event.
-                                lp.Heal(lp.GetMaxHealth() * (float)Param(owner, "pourHealPercent", 0.1), true);
+                                lp.Heal(lp.GetMaxHealth() * Param(owner, "pourHealPercent", 0.1), true);
                                 PlainsHealZoneVFX.AttachTargetFx(lp);
                             }
                         }

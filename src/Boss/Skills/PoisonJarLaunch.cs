@@ -192,7 +192,7 @@ namespace Rift.Boss.Skills
                 else
                 {
                     // 마지막 시도 실패만 점유량을 spillKeepRatio 비율로 줄인다.
-                    s.Filled = Mathf.FloorToInt(s.Filled * (float)c.Num("spillKeepRatio", 0.5));
+                    s.Filled = Mathf.FloorToInt(s.Filled * c.Num("spillKeepRatio", 0.5));
                     PoisonJarState.Evt(c.NView, 1, 10, giantPos, s.Filled);
                     // Fill and requirement share one float as filled*1000+required, so the
                     // required count must stay below 1000.
