@@ -30,7 +30,6 @@ namespace Rift.Tests
         {
             World w = World.Get();
             var f = SharedFight.Start(w, "Rift_ArenaPlains", "Rift_GoblinKing", 108000, duo: true);
-            float hp = f.Mate.GetMaxHealth();
             string log = f.Wait(60f);
             string fx = string.Join(",", f.Seen);
             f.End();
