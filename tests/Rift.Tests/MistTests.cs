@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -84,6 +85,25 @@ namespace Rift.Tests
             Assert.Contains(f.Me.GetPlayerID(), ids);
             Assert.Contains(f.Mate.GetPlayerID(), ids);
             Assert.DoesNotContain("Exception", log);
+        }
+
+        [Fact]
+        public void ARestoredDeckAscentRestartsItsLeashOnTheRebuiltDeck()
+        {
+            World w = World.Get();
+            var f = SharedFight.Start(w, "Rift_ArenaMistlands", "Rift_SeekerQueen", 141000);
+            BossPhaseController owner = f.Boss.GetComponent<BossPhaseController>();
+            ZDO zdo = f.Boss.GetComponent<ZNetView>().GetZDO();
+            // A deck-stage ascent saved before a reload: the deck keeps its build time, rings and sectors.
+            zdo.Set(MistAscentState.KeyState, MistAscentState.Deck);
+            zdo.Set(MistAscentState.KeyDeck, PlainsSkillCommon.NowMs() + ":2:8");
+            MistAscentSkill.Resume(owner, f.Boss, owner.PhaseParams("mist_ascent"), 80f);
+            MistAscentState st = owner.Ascent;
+            float leash = st.LeashRadius, outer = st.DeckOuter;
+            bool running = st.LeashRunning;
+            f.End();
+            Assert.Equal(outer - 2f, leash);
+            Assert.True(running);
         }
     }
 

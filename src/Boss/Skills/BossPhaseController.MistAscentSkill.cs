@@ -50,17 +50,17 @@ namespace Rift.Boss.Skills
             if (st.State == MistAscentState.S_IDLE
                 && st.TryRestore(nview, arena.transform.position, arena.FloorRadius))
             {
+                if (st.DeckBuilt)
+                {
+                    // Deck size is rebuilt from config and the arena radius, not taken from the
+                    // save, before the det leash radius is taken from it.
+                    st.DeckTop = c.BossTop;
+                    st.DeckOuter = arena.FloorRadius - 0.5f;
+                }
                 if (st.State == MistAscentState.S_DET)
                     st.LeashRadius = st.DeckOuter - 2f;
                 else if (st.State == MistAscentState.S_CHASE)
                     st.LeashRadius = c.BossR;
-                if (st.DeckBuilt)
-                {
-                    // Deck size is rebuilt from config and the arena radius, not taken from the
-                    // save.
-                    st.DeckTop = c.BossTop;
-                    st.DeckOuter = arena.FloorRadius - 0.5f;
-                }
                 Plugin.Log.LogWarning(string.Format(
                     "[Rift] {0} 오르막 상태 복구: 상태={1}, 조각={2}",
                     c.IsRing ? "애쉬랜드" : "안개",
