@@ -105,6 +105,21 @@ namespace Rift.Tests
             Assert.Equal(outer - 2f, leash);
             Assert.True(running);
         }
+
+        [Fact]
+        public void PhaseTwoWithoutInvulnerabilityOpensItsDemoOnTheFirstCycleWithPlayers()
+        {
+            World w = World.Get();
+            var f = SharedFight.Start(w, "Rift_ArenaMistlands", "Rift_SeekerQueen", 143000);
+            BossPhaseController owner = f.Boss.GetComponent<BossPhaseController>();
+            var p = new Dictionary<string, object> { ["invulnEnabled"] = false, ["useAscent"] = false };
+            IEnumerator run = owner.StartSubRun(MistCycle2Skill.Run(owner, f.Boss, p));
+            f.Wait(2f);
+            string demo = f.Boss.GetComponent<ZNetView>().GetZDO().GetString(MistDemoGate.ZdoKey, "");
+            owner.StopSubRun(run);
+            f.End();
+            Assert.StartsWith("2:", demo);
+        }
     }
 
     public class MistRuleTests

@@ -64,9 +64,10 @@ namespace Rift.Boss.Skills
                     noPlayers.Reset();
                     // The demo gate opens once, on the first cycle that has players, and closes
                     // after that cycle's final rest. The finally block releases it in any case.
-                    if (!demoOpen && !demoDone)
+                    if (!demoOpen && !demoDone && !InvulnBonusWindow.Enabled(p))
                     {
                         demoOpen = true;
+                        MistDemoGate.Begin(owner, boss, p, 2);
                     }
 
                     // 2사이클 = 2페의 본체.
