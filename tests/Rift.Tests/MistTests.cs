@@ -120,6 +120,26 @@ namespace Rift.Tests
             f.End();
             Assert.StartsWith("2:", demo);
         }
+
+        [Fact]
+        public void PhaseFourStoppedInTheHandedOverCollapseReleasesItsInvulnerabilityFloor()
+        {
+            World w = World.Get();
+            var f = SharedFight.Start(w, "Rift_ArenaMistlands", "Rift_SeekerQueen", 145000);
+            BossPhaseController owner = f.Boss.GetComponent<BossPhaseController>();
+            ZDO zdo = f.Boss.GetComponent<ZNetView>().GetZDO();
+            // Phase 3 handed over an ascent on the upper ledge.
+            owner.Ascent.State = MistAscentState.Upper;
+            owner.Ascent.Center = f.Center;
+            IEnumerator run = owner.StartSubRun(MistCycle4Skill.Run(owner, f.Boss, owner.PhaseParams("mist_cycle_4")));
+            f.Wait(1f);
+            float held = zdo.GetFloat(InvulnBonusWindow.FloorKey, 0f);
+            owner.StopSubRun(run);
+            float left = zdo.GetFloat(InvulnBonusWindow.FloorKey, 0f);
+            f.End();
+            Assert.True(held > 0f);
+            Assert.Equal(0f, left);
+        }
     }
 
     public class MistRuleTests

@@ -20,21 +20,22 @@ namespace Rift.Boss.Skills
             if (!MistSkillCommon.CanRun(boss, stopAtHp)) yield break;
             InvulnBonusWindow.Begin(owner, boss, 4, owner.PhaseHp("mist_cycle_4"), stopAtHp, p);
 
-            MistAscentSkill.Resume(owner, boss, owner.PhaseParams("mist_ascent"), arenaCheckRadius);
-            // A state that is not idle here means phase 3 handed over its ascent, so it is
-            // collapsed before anything else.
-            if (owner.Ascent.State != AscentState.Idle)
-            {
-                yield return MistCollapseSkill.Run(owner, boss, arenaCheckRadius, stopAtHp);
-                if (!MistSkillCommon.CanRun(boss, stopAtHp)) yield break;
-            }
-
             bool eggFieldOn = MistEggFieldSkill.Enabled(p);
-            // Leftover eggs are cleared only when no egg field has been placed yet.
-            if (!MistEggFieldSkill.Placed) BroodSacSkill.ClearLeftoverEggs(boss);
             ZNetView nview = boss.GetComponent<ZNetView>();
             try
             {
+                MistAscentSkill.Resume(owner, boss, owner.PhaseParams("mist_ascent"), arenaCheckRadius);
+                // A state that is not idle here means phase 3 handed over its ascent, so it is
+                // collapsed before anything else.
+                if (owner.Ascent.State != AscentState.Idle)
+                {
+                    yield return MistCollapseSkill.Run(owner, boss, arenaCheckRadius, stopAtHp);
+                    if (!MistSkillCommon.CanRun(boss, stopAtHp)) yield break;
+                }
+
+                // Leftover eggs are cleared only when no egg field has been placed yet.
+                if (!MistEggFieldSkill.Placed) BroodSacSkill.ClearLeftoverEggs(boss);
+
                 if (eggFieldOn)
                 {
                     yield return MistEggFieldSkill.Run(owner, boss, p, arenaCheckRadius, stopAtHp);
