@@ -62,8 +62,9 @@ namespace Rift.Boss.Skills
                         continue;
                     }
                     noPlayers.Reset();
-                    // The demo gate opens once, on the first cycle that has players, and closes
-                    // after that cycle's final rest. The finally block releases it in any case.
+                    // With the invulnerability windows off, the demo gate opens once, on the first
+                    // cycle that has players, and closes after that cycle's final rest. The
+                    // finally block releases it in any case.
                     if (!demoOpen && !demoDone && !InvulnBonusWindow.Enabled(p))
                     {
                         demoOpen = true;
