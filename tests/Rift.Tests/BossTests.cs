@@ -126,6 +126,8 @@ namespace Rift.Tests
                 world.Run("goto 7000 0 0", "riftopen meadows", "wait 2", "goto 7000 1 4", "wait 1");
                 world.Run("wait 3", "spawn Rift_Eikthyr 7010 1001 4", "wait 3");
                 said = world.Run("hit Rift_Eikthyr 130", "wait 15");
+                // The event arena's mid slot first waits for a phase skill in progress to end.
+                for (int i = 0; i < 4 && !said.Contains("희생의 운석 판정"); i++) said += world.Run("wait 5");
             }
             finally { File.WriteAllText(global, orig); }
             var boss = Spawned<Character>("Rift_Eikthyr", 7010, 4);
