@@ -15,7 +15,8 @@ namespace Rift.Wave
             if (baseScale <= 0f || max <= 0f) { Destroy(this); return; }
             // For example, base 1 with max 1.5 gives a limit of 1.5, so growth to 2 is cut to 1.5.
             _limit = baseScale * max;
-            _target = baseScale;
+            // Starts from the scale already set (a spawner's shrink included), cut to the limit.
+            _target = Mathf.Min(transform.localScale.x, _limit);
         }
 
         private void LateUpdate()

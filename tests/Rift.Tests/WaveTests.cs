@@ -43,6 +43,8 @@ namespace Rift.Tests
         {
             World world = World.Get();
             Vector3 c = Enter(world, -45000, "meadows");
+            Config.SpawnEntryConfig greylings = Plugin.Tiers.Find(t => t.TierId == "meadows").Difficulties["normal"].Floors[0].Waves[0].Spawns[0];
+            greylings.Scale = 0.5;   // as a tier's "scale": 0.5
             try
             {
                 string log = Press(world, c) + world.Run("wait 2");
@@ -59,12 +61,14 @@ namespace Rift.Tests
 
                 log = world.Run("wait 19");
                 Assert.Contains("Neck x3/3", log);
+                Assert.All(mobs, m => Assert.Equal(0.5f, m.transform.localScale.x, 3));   // the size lock keeps it past its 1.5 s settling
                 log = Press(world, c) + Press(world, c) + world.Run("wait 2");
                 Assert.Contains("2층 시작", log);
                 Assert.Equal(6, Mobs(c).Count);
             }
             finally
             {
+                greylings.Scale = 1.0;
                 Leave(world, c);
             }
         }
