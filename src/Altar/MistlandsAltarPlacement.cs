@@ -136,6 +136,16 @@ internal static class MistlandsAltarPlacement
             return "rift_altar_place_uneven";
         }
 
+        // The record board and the guide stone stand 6 m to either side, so the ground 5.5 m to
+        // the left and right must be as level.
+        foreach (var side in new[] { rot * Vector3.right, rot * Vector3.left })
+        {
+            if (Mathf.Abs(Ground(pos + side * 5.5f) - baseHeight) > cfg.MaxHeightDifference)
+            {
+                return "rift_altar_place_uneven";
+            }
+        }
+
         return null;
     }
 
